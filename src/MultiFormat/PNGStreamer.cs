@@ -1,0 +1,164 @@
+namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
+{
+    using System.IO;
+    using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
+    using Zentevik.EvvaVex.Private.Base.Utilities.IO;
+    using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+    using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
+    using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Streamer;
+    using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
+    using Zentevik.EvvaVex.Private.Interfaces.Utilities;
+    using Zentevik.EvvaVex.Private.Interfaces.Viewing;
+    using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
+    using Zentevik.EvvaVex.Private.Interfaces.Viewing.Display;
+
+    /*
+    ** ---------------------------------------------------------------------------
+    **  Class Type: PNGStreamer
+    ** ---------------------------------------------------------------------------
+    */
+    /// <summary>
+    /// Class used to write PNG datastreams.
+    /// </summary>
+    public class PNGStreamer : IMultiFormatStreamer, IDataObjectOutput
+    {
+        /// <summary>
+        /// Handed to the codec only when it supports configuration.
+        /// </summary>
+        private IDataObject configurationData;
+        private IByteOutputStream outputStream;
+
+        /// <summary>
+        /// Fixed, so the codec is always resolved from this context whatever context the calling
+        /// connection uses.
+        /// </summary>
+        private readonly string brokerContext = "MULTIFORMAT";
+
+
+        /*
+        ** -----------------------------------------------------------------------
+        **  Method:      Constructor
+        ** -----------------------------------------------------------------------
+        */
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        public PNGStreamer()
+        {
+            if (LogEvent.streamer.isOn)
+            {
+                Log.LogInfo(LogEvent.streamer, "Instantiating PNGStreamer");
+            }
+        }
+
+
+        /*
+        ** -----------------------------------------------------------------------
+        **  Method:      Init (interface implementation of IDataObjectStream)
+        ** -----------------------------------------------------------------------
+        */
+        /// <summary>
+        /// Initialize the PNG streamer to an output stream
+        /// </summary>
+        public virtual void Init(IByteOutputStream theOutputSteam, IDataObject config)
+        {
+            // The caller owns this stream; this class never closes it.
+            outputStream = theOutputSteam;
+
+            configurationData = config;
+        }
+
+
+        /*
+        ** -----------------------------------------------------------------------
+        **  Method:      Init (interface implementation of IMultiFormatStream)
+        ** -----------------------------------------------------------------------
+        */
+        /// <summary>
+        /// Initialize the PNG streamer to a file
+        /// </summary>
+        /// <param name="fileName">Name of file</param>
+        public virtual void Init(string fileName, IDataObject config)
+        {
+            // FileMode.Append keeps whatever is already in the file and adds the PNG after it.
+            FileStream theWriteStream =
+                FileUtil.GetFullAccessStreamForWrite(fileName, FileMode.Append);
+
+            outputStream = new StreamToByteOutputStreamConverter(theWriteStream);
+
+            configurationData = config;
+        }
+
+
+        /*
+        ** -----------------------------------------------------------------------
+        **  Method:      IDataObjectOutput
+        ** -----------------------------------------------------------------------
+        */
+        /// <summary>
+        /// Returns the image file extension
+        /// </summary>
+        public virtual string FileExtension
+        {
+            get 
+            {
+                return ".png";
+            }
+        }
+
+
+        /*
+        ** -----------------------------------------------------------------------
+        **  Method:      WriteDataObject(IDataObjectOutput.WriteDataObject)
+        ** -----------------------------------------------------------------------
+        */
+        /// <summary>
+        /// Writes the specified Data Object, by converting it to PNG format.
+        /// </summary>
+        public virtual void WriteDataObject(IDataObject dataObject)
+        {
+            // The dataObject has to be created from MultiFormatBroker.
+            // The other option is to maintain both the Repository Broker and 
+            // MultiFormat broker simultaneously and use appropriate converter - expensive.
+
+            ICodec codec = (ICodec)Broker.GetBroker(brokerContext).CreateInstance("ICodec");
+
+            // The codec must be initialised with the object before the configuration is set and
+            // before anything is encoded.
+            codec.Init(dataObject);
+
+            if (codec is IConfiguration)
+            {
+                ((IConfiguration)codec).ConfigurationData = configurationData;
+            }
+            // The whole PNG is encoded into memory first and only then copied out, so memory use
+            // grows with image size.
+            MemoryStream stream = new MemoryStream();
+
+            codec.WritePngStream(stream);
+
+            // Copy chunk size in bytes; for example, a 40000-byte image is written as 16384, 16384
+            // and 7232 bytes.
+            const int blockSize = 16384;
+
+            byte[] buffer = new byte[blockSize];
+
+            // Rewound because writing the PNG leaves the position at the end of the stream.
+            stream.Position = 0;
+
+            int nBytes;
+
+            // Ends once Read returns 0, which happens only after all encoded bytes have been
+            // copied.
+            do
+            {
+                nBytes = stream.Read(buffer, 0, buffer.Length);
+
+                outputStream.WriteBytes(nBytes, 0, buffer);
+
+            } while (nBytes > 0);
+
+            stream.Close();
+        }
+    }
+}

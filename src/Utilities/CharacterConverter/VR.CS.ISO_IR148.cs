@@ -1,0 +1,29 @@
+namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
+{
+    /// <summary>
+    /// Registers the ISO_IR 148 single-byte set. G0 is shared with the other sets; the G1 escape
+    /// and 148 keep it distinct.
+    /// </summary>
+    public sealed class CharacterSetInitializerLatinAlphabetNo5 : CharacterSetInitializer
+    {
+        static readonly private byte[] g0Escape = new byte[] { 0x1b, 0x28, 0x42 };
+        static readonly private byte[] g1Escape = new byte[] { 0x1b, 0x2d, 0x4d };
+        private const bool supportsSeparator = true;
+        private const int g0Id = 6;
+        private const int g1d = 148;
+        private const string definedTerm = "ISO_IR 148";
+        private const string definedTermCe = "ISO 2022 IR 148";
+
+        /// <summary>
+        /// Each call builds a new converter for the given mcsid; nothing is cached here.
+        /// </summary>
+        internal override CharacterConverter Create(int mcsid)
+        {
+            CharacterConverter converter = new CharacterConverterSingleByte(mcsid, supportsSeparator,
+                g0Escape, g1Escape, g0Id, g1d,
+                definedTerm,
+                definedTermCe);
+            return converter;
+        }
+    }
+}
