@@ -4,7 +4,6 @@ using System;
 using System.Text;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
-using Zentevik.EvvaVex.Public.Interfaces.Job.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.IO;
 using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;

@@ -1,0 +1,86 @@
+// Stand-in for the platform's generic data object: a working in-memory attribute store, tags in ascending order.
+using System;
+using System.Collections.Generic;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
+{
+    public class DataObject : MarshalByRefObject, IDataObject
+    {
+        private sealed class Entry
+        {
+            public int DorlelioRepresentation;
+            public int DicomRepresentation;
+            public Array Values;
+        }
+
+        private readonly SortedDictionary<uint, Entry> attributes = new SortedDictionary<uint, Entry>();
+        private readonly Dictionary<uint, object> contextObjects = new Dictionary<uint, object>();
+        private string type;
+
+        public DataObject() { }
+        public DataObject(string type) { this.type = type; }
+
+        public virtual void Init(string dataObjectType) { type = dataObjectType; }
+
+        public virtual string Type { get { return type; } }
+        public virtual int NumberOfAttributes { get { return attributes.Count; } }
+        public virtual uint[] AttributeTags { get { return new List<uint>(attributes.Keys).ToArray(); } }
+        public virtual bool HasAttribute(uint tag) { return attributes.ContainsKey(tag); }
+        public virtual void RemoveTag(uint tag) { attributes.Remove(tag); }
+
+        private T[] Get<T>(uint tag)
+        {
+            Entry e;
+            if (!attributes.TryGetValue(tag, out e)) return null;
+            return e.Values as T[];
+        }
+
+        private void Set(uint tag, int dorlelioRepresentation, int dicomRepresentation, Array values)
+        {
+            attributes[tag] = new Entry { DorlelioRepresentation = dorlelioRepresentation, DicomRepresentation = dicomRepresentation, Values = values };
+        }
+
+        /// <summary>The stored values of the attribute as they were set, or null.</summary>
+        public virtual Array GetValues(uint tag)
+        {
+            Entry e;
+            return attributes.TryGetValue(tag, out e) ? e.Values : null;
+        }
+
+        public virtual byte[] GetByte(uint tag) { return Get<byte>(tag); }
+        public virtual short[] GetInt16(uint tag) { return Get<short>(tag); }
+        public virtual ushort[] GetUInt16(uint tag) { return Get<ushort>(tag); }
+        public virtual int[] GetInt32(uint tag) { return Get<int>(tag); }
+        public virtual uint[] GetUInt32(uint tag) { return Get<uint>(tag); }
+        public virtual long[] GetInt64(uint tag) { return Get<long>(tag); }
+        public virtual float[] GetSingle(uint tag) { return Get<float>(tag); }
+        public virtual double[] GetDouble(uint tag) { return Get<double>(tag); }
+        public virtual string[] GetString(uint tag) { return Get<string>(tag); }
+        public virtual string[] GetDataROID(uint tag) { return Get<string>(tag); }
+        public virtual IDataObject[] GetDataObject(uint tag) { return Get<IDataObject>(tag); }
+
+        public virtual void SetByte(uint tag, int d, int v, byte[] values) { Set(tag, d, v, values); }
+        public virtual void SetInt16(uint tag, int d, int v, short[] values) { Set(tag, d, v, values); }
+        public virtual void SetUInt16(uint tag, int d, int v, ushort[] values) { Set(tag, d, v, values); }
+        public virtual void SetInt32(uint tag, int d, int v, int[] values) { Set(tag, d, v, values); }
+        public virtual void SetUInt32(uint tag, int d, int v, uint[] values) { Set(tag, d, v, values); }
+        public virtual void SetInt64(uint tag, int d, int v, long[] values) { Set(tag, d, v, values); }
+        public virtual void SetSingle(uint tag, int d, int v, float[] values) { Set(tag, d, v, values); }
+        public virtual void SetDouble(uint tag, int d, int v, double[] values) { Set(tag, d, v, values); }
+        public virtual void SetString(uint tag, int d, int v, string[] values) { Set(tag, d, v, values); }
+        public virtual void SetDataROID(uint tag, int d, int v, string[] values) { Set(tag, d, v, values); }
+        public virtual void SetDataObject(uint tag, int d, int v, IDataObject[] values) { Set(tag, d, v, values); }
+
+        public virtual int GetDORLELIORepresentation(uint tag) { Entry e; return attributes.TryGetValue(tag, out e) ? e.DorlelioRepresentation : -1; }
+        public virtual int GetDICOMRepresentation(uint tag) { Entry e; return attributes.TryGetValue(tag, out e) ? e.DicomRepresentation : -1; }
+
+        public virtual object this[uint tag]
+        {
+            get { object o; return contextObjects.TryGetValue(tag, out o) ? o : null; }
+            set { if (value == null) contextObjects.Remove(tag); else contextObjects[tag] = value; }
+        }
+
+        public override string ToString() { return (type ?? "DataObject") + "[" + attributes.Count + " attributes]"; }
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for the platform's factory: creates the class registered for an alias in the default broker context.
+namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
+{
+    public static class Factory
+    {
+        /// <summary>Broker context that Factory registrations go into.</summary>
+        public const string DefaultContext = "DEFAULT";
+
+        public static object CreateInstance(string alias)
+        {
+            return Broker.GetBroker(DefaultContext).CreateInstance(alias);
+        }
+    }
+}

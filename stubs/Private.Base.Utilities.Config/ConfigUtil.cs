@@ -1,0 +1,33 @@
+// Stand-in for the platform's configuration helpers: reads values of configuration data objects, failing on a missing mandatory value.
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Public.Exceptions;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
+{
+    public static class ConfigUtil
+    {
+        /// <summary>The configured string, or null when it is absent and not mandatory.</summary>
+        public static string GetConfigStringValue(IDataObject configuration, uint tag, bool mandatory)
+        {
+            string value = DAIUtil.GetStringValue(configuration, tag);
+            if (value == null && mandatory)
+                throw new FailException("Mandatory configuration attribute 0x" + tag.ToString("X8") + " is missing");
+            return value;
+        }
+
+        /// <summary>The configured attribute's value (a sequence comes as an IDataObjectArray), or null when it is absent and not mandatory.</summary>
+        public static object GetConfigAttributeValue(IDataObject configuration, uint tag, bool mandatory)
+        {
+            object value = null;
+            if (configuration != null && configuration.HasAttribute(tag))
+            {
+                IDataObject[] items = configuration.GetDataObject(tag);
+                value = items != null ? new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataObjectArray(items) : (object)configuration.GetString(tag);
+            }
+            if (value == null && mandatory)
+                throw new FailException("Mandatory configuration attribute 0x" + tag.ToString("X8") + " is missing");
+            return value;
+        }
+    }
+}

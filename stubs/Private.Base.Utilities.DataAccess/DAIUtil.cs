@@ -1,0 +1,57 @@
+// Stand-in for the platform's data-object helpers: typed reads and writes of single values and arrays on an IDataObject.
+using System;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
+{
+    public static class DAIUtil
+    {
+        /// <summary>Representation codes used when a helper writes a value without naming one.</summary>
+        public const int DefaultRepresentation = 0;
+
+        public static string[] GetStringArrayValue(IDataObject dataObject, uint tag)
+        {
+            return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetString(tag);
+        }
+
+        /// <summary>The first string value of the attribute, or null when it is absent or empty.</summary>
+        public static string GetStringValue(IDataObject dataObject, uint tag)
+        {
+            string[] values = GetStringArrayValue(dataObject, tag);
+            return values == null || values.Length == 0 ? null : values[0];
+        }
+
+        public static void SetStringArrayValue(IDataObject dataObject, uint tag, string[] values)
+        {
+            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : DefaultRepresentation;
+            int v = dataObject.HasAttribute(tag) ? dataObject.GetDICOMRepresentation(tag) : DefaultRepresentation;
+            dataObject.SetString(tag, d, v, values);
+        }
+
+        public static void SetStringValue(IDataObject dataObject, uint tag, string value)
+        {
+            SetStringArrayValue(dataObject, tag, value == null ? new string[0] : new[] { value });
+        }
+
+        public static IDataObject[] GetDataObjectArrayValue(IDataObject dataObject, uint tag)
+        {
+            return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetDataObject(tag);
+        }
+
+        public static IDataObject GetDataObjectValue(IDataObject dataObject, uint tag)
+        {
+            IDataObject[] values = GetDataObjectArrayValue(dataObject, tag);
+            return values == null || values.Length == 0 ? null : values[0];
+        }
+
+        public static void SetDataObjectArrayValue(IDataObject dataObject, uint tag, IDataObject[] values)
+        {
+            dataObject.SetDataObject(tag, DefaultRepresentation, DefaultRepresentation, values);
+        }
+
+        public static void SetDataObjectValue(IDataObject dataObject, uint tag, IDataObject value)
+        {
+            SetDataObjectArrayValue(dataObject, tag, new[] { value });
+        }
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for the platform's DICOMException.
+using System;
+
+namespace Zentevik.EvvaVex.Public.Exceptions
+{
+    [Serializable]
+    public class DICOMException : Exception
+    {
+        public DICOMException() { }
+        public DICOMException(string message) : base(message) { }
+        public DICOMException(string message, Exception inner) : base(message, inner) { }
+    }
+}

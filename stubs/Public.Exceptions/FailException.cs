@@ -1,0 +1,13 @@
+// Stand-in for the platform's FailException.
+using System;
+
+namespace Zentevik.EvvaVex.Public.Exceptions
+{
+    [Serializable]
+    public class FailException : Exception
+    {
+        public FailException() { }
+        public FailException(string message) : base(message) { }
+        public FailException(string message, Exception inner) : base(message, inner) { }
+    }
+}
