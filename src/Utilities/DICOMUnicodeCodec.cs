@@ -6,7 +6,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
     using System.Text;
     using Zentevik.EvvaVex.Private.Base.Utilities.Caching;
     using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
-    using Zentevik.EvvaVex.Private.Connectivity.Compress;
     using Zentevik.EvvaVex.Private.Interfaces.Dicom;
     using Zentevik.EvvaVex.Public.Exceptions;
 

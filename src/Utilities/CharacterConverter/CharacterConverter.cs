@@ -102,8 +102,17 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             /// <summary>
             /// Multi byte.
             /// </summary>
-            EncodedToMultiByte
+            EncodedToMultiByte,
+            /// <summary>
+            /// Not encodable by the converter: the same value as EncodedToUnknown.
+            /// </summary>
+            NotEncoded = EncodedToUnknown
         }
+
+        /// <summary>
+        /// Result of CanEncode for a character this converter cannot encode.
+        /// </summary>
+        public const EncodingConstants Inconvertible = EncodingConstants.EncodedToUnknown;
 
         /// <summary>
         /// Contains current G0 and G1 character sets.
