@@ -1030,7 +1030,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xcb, 0xcd, '箇', c);
             AddCharacter(0xcb, 0xce, '芥', c);
             AddCharacter(0xcb, 0xcf, '蓋', c);
-            AddCharacter(0xcb, 0xd0, '豈', c);
+            AddCharacter(0xcb, 0xd0, '\uF900', c);
             AddCharacter(0xcb, 0xd1, '鎧', c);
             AddCharacter(0xcb, 0xd2, '開', c);
             AddCharacter(0xcb, 0xd3, '喀', c);
@@ -1038,7 +1038,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xcb, 0xd5, '坑', c);
             // The same character appears again at 0xCC 0xDA, under a different reading. Keep both
             // entries so that both byte pairs decode.
-            AddCharacter(0xcb, 0xd6, '更', c);
+            AddCharacter(0xcb, 0xd6, '\uF901', c);
             AddCharacter(0xcb, 0xd7, '粳', c);
             AddCharacter(0xcb, 0xd8, '羹', c);
             AddCharacter(0xcb, 0xd9, '醵', c);
@@ -1055,7 +1055,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xcb, 0xe4, '祛', c);
             AddCharacter(0xcb, 0xe5, '距', c);
             AddCharacter(0xcb, 0xe6, '踞', c);
-            AddCharacter(0xcb, 0xe7, '車', c);
+            AddCharacter(0xcb, 0xe7, '\uF902', c);
             AddCharacter(0xcb, 0xe8, '遽', c);
             AddCharacter(0xcb, 0xe9, '鉅', c);
             AddCharacter(0xcb, 0xea, '鋸', c);
@@ -1223,7 +1223,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xcd, 0xce, '誥', c);
             // This repeats the character at 0xCA 0xB9. It is a second code for the same Hanja
             // under a different reading, and it must stay.
-            AddCharacter(0xcd, 0xcf, '賈', c);
+            AddCharacter(0xcd, 0xcf, '\uF903', c);
             AddCharacter(0xcd, 0xd0, '辜', c);
             AddCharacter(0xcd, 0xd1, '錮', c);
             AddCharacter(0xcd, 0xd2, '雇', c);
@@ -1248,7 +1248,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xcd, 0xe5, '袞', c);
             AddCharacter(0xcd, 0xe6, '鯤', c);
             AddCharacter(0xcd, 0xe7, '汨', c);
-            AddCharacter(0xcd, 0xe8, '滑', c);
+            AddCharacter(0xcd, 0xe8, '\uF904', c);
             AddCharacter(0xcd, 0xe9, '骨', c);
             AddCharacter(0xcd, 0xea, '供', c);
             AddCharacter(0xcd, 0xeb, '公', c);
@@ -1286,7 +1286,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xce, 0xab, '藿', c);
             AddCharacter(0xce, 0xac, '郭', c);
             // This repeats the character at 0xCD 0xFA. It is a separate cell with its own reading.
-            AddCharacter(0xce, 0xad, '串', c);
+            AddCharacter(0xce, 0xad, '\uF905', c);
             AddCharacter(0xce, 0xae, '冠', c);
             AddCharacter(0xce, 0xaf, '官', c);
             AddCharacter(0xce, 0xb0, '寬', c);
@@ -1464,7 +1464,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xcf, 0xfa, '饋', c);
             // This repeats the character at 0xCF 0xA3. It is kept as a separate entry so that this
             // byte pair also decodes.
-            AddCharacter(0xcf, 0xfb, '句', c);
+            AddCharacter(0xcf, 0xfb, '\uF906', c);
             AddCharacter(0xcf, 0xfc, '晷', c);
             AddCharacter(0xcf, 0xfd, '歸', c);
             AddCharacter(0xcf, 0xfe, '貴', c);

@@ -21,7 +21,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             // each that follows keep that range, so 0xD0A1 is the lowest code filled here and
             // 0xDFFE the highest.
             AddCharacter(0xd0, 0xa1, '鬼', c);
-            AddCharacter(0xd0, 0xa2, '龜', c);
+            AddCharacter(0xd0, 0xa2, '\uF907', c);
             AddCharacter(0xd0, 0xa3, '叫', c);
             AddCharacter(0xd0, 0xa4, '圭', c);
             AddCharacter(0xd0, 0xa5, '奎', c);
@@ -47,7 +47,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             // show up again under other codes throughout this table. Whether two such entries hold
             // the same char value decides what c keeps for the Unicode-to-bytes direction, so a
             // literal here should not be swapped for a look-alike.
-            AddCharacter(0xd0, 0xb8, '龜', c);
+            AddCharacter(0xd0, 0xb8, '\uF908', c);
             AddCharacter(0xd0, 0xb9, '橘', c);
             AddCharacter(0xd0, 0xba, '克', c);
             AddCharacter(0xd0, 0xbb, '剋', c);
@@ -73,7 +73,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xd0, 0xcf, '饉', c);
             // At 0xD0D0 the lead and trail bytes are equal. The pair is still one ordinary
             // two-byte code, and other rows have the same pattern.
-            AddCharacter(0xd0, 0xd0, '契', c);
+            AddCharacter(0xd0, 0xd0, '\uF909', c);
             AddCharacter(0xd0, 0xd1, '今', c);
             AddCharacter(0xd0, 0xd2, '妗', c);
             AddCharacter(0xd0, 0xd3, '擒', c);
@@ -86,7 +86,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xd0, 0xda, '衾', c);
             AddCharacter(0xd0, 0xdb, '衿', c);
             AddCharacter(0xd0, 0xdc, '襟', c);
-            AddCharacter(0xd0, 0xdd, '金', c);
+            AddCharacter(0xd0, 0xdd, '\uF90A', c);
             AddCharacter(0xd0, 0xde, '錦', c);
             AddCharacter(0xd0, 0xdf, '伋', c);
             AddCharacter(0xd0, 0xe0, '及', c);
@@ -176,70 +176,70 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xd1, 0xd1, '金', c);
             AddCharacter(0xd1, 0xd2, '喫', c);
             AddCharacter(0xd1, 0xd3, '儺', c);
-            AddCharacter(0xd1, 0xd4, '喇', c);
+            AddCharacter(0xd1, 0xd4, '\uF90B', c);
             // The glyph here looks like the one at 0xD2AF.
-            AddCharacter(0xd1, 0xd5, '奈', c);
+            AddCharacter(0xd1, 0xd5, '\uF90C', c);
             AddCharacter(0xd1, 0xd6, '娜', c);
             AddCharacter(0xd1, 0xd7, '懦', c);
-            AddCharacter(0xd1, 0xd8, '懶', c);
+            AddCharacter(0xd1, 0xd8, '\uF90D', c);
             AddCharacter(0xd1, 0xd9, '拏', c);
             AddCharacter(0xd1, 0xda, '拿', c);
-            AddCharacter(0xd1, 0xdb, '癩', c);
-            AddCharacter(0xd1, 0xdc, '羅', c);
-            AddCharacter(0xd1, 0xdd, '蘿', c);
-            AddCharacter(0xd1, 0xde, '螺', c);
-            AddCharacter(0xd1, 0xdf, '裸', c);
-            AddCharacter(0xd1, 0xe0, '邏', c);
+            AddCharacter(0xd1, 0xdb, '\uF90E', c);
+            AddCharacter(0xd1, 0xdc, '\uF90F', c);
+            AddCharacter(0xd1, 0xdd, '\uF910', c);
+            AddCharacter(0xd1, 0xde, '\uF911', c);
+            AddCharacter(0xd1, 0xdf, '\uF912', c);
+            AddCharacter(0xd1, 0xe0, '\uF913', c);
             AddCharacter(0xd1, 0xe1, '那', c);
-            AddCharacter(0xd1, 0xe2, '樂', c);
-            AddCharacter(0xd1, 0xe3, '洛', c);
-            AddCharacter(0xd1, 0xe4, '烙', c);
-            AddCharacter(0xd1, 0xe5, '珞', c);
-            AddCharacter(0xd1, 0xe6, '落', c);
+            AddCharacter(0xd1, 0xe2, '\uF914', c);
+            AddCharacter(0xd1, 0xe3, '\uF915', c);
+            AddCharacter(0xd1, 0xe4, '\uF916', c);
+            AddCharacter(0xd1, 0xe5, '\uF917', c);
+            AddCharacter(0xd1, 0xe6, '\uF918', c);
             AddCharacter(0xd1, 0xe7, '諾', c);
-            AddCharacter(0xd1, 0xe8, '酪', c);
-            AddCharacter(0xd1, 0xe9, '駱', c);
-            AddCharacter(0xd1, 0xea, '亂', c);
-            AddCharacter(0xd1, 0xeb, '卵', c);
+            AddCharacter(0xd1, 0xe8, '\uF919', c);
+            AddCharacter(0xd1, 0xe9, '\uF91A', c);
+            AddCharacter(0xd1, 0xea, '\uF91B', c);
+            AddCharacter(0xd1, 0xeb, '\uF91C', c);
             AddCharacter(0xd1, 0xec, '暖', c);
-            AddCharacter(0xd1, 0xed, '欄', c);
+            AddCharacter(0xd1, 0xed, '\uF91D', c);
             AddCharacter(0xd1, 0xee, '煖', c);
-            AddCharacter(0xd1, 0xef, '爛', c);
-            AddCharacter(0xd1, 0xf0, '蘭', c);
+            AddCharacter(0xd1, 0xef, '\uF91E', c);
+            AddCharacter(0xd1, 0xf0, '\uF91F', c);
             AddCharacter(0xd1, 0xf1, '難', c);
-            AddCharacter(0xd1, 0xf2, '鸞', c);
+            AddCharacter(0xd1, 0xf2, '\uF920', c);
             AddCharacter(0xd1, 0xf3, '捏', c);
             AddCharacter(0xd1, 0xf4, '捺', c);
             AddCharacter(0xd1, 0xf5, '南', c);
-            AddCharacter(0xd1, 0xf6, '嵐', c);
+            AddCharacter(0xd1, 0xf6, '\uF921', c);
             AddCharacter(0xd1, 0xf7, '枏', c);
             AddCharacter(0xd1, 0xf8, '楠', c);
             AddCharacter(0xd1, 0xf9, '湳', c);
-            AddCharacter(0xd1, 0xfa, '濫', c);
+            AddCharacter(0xd1, 0xfa, '\uF922', c);
             AddCharacter(0xd1, 0xfb, '男', c);
-            AddCharacter(0xd1, 0xfc, '藍', c);
-            AddCharacter(0xd1, 0xfd, '襤', c);
-            AddCharacter(0xd1, 0xfe, '拉', c);
+            AddCharacter(0xd1, 0xfc, '\uF923', c);
+            AddCharacter(0xd1, 0xfd, '\uF924', c);
+            AddCharacter(0xd1, 0xfe, '\uF925', c);
             // Row 0xD2 begins here.
             AddCharacter(0xd2, 0xa1, '納', c);
-            AddCharacter(0xd2, 0xa2, '臘', c);
-            AddCharacter(0xd2, 0xa3, '蠟', c);
+            AddCharacter(0xd2, 0xa2, '\uF926', c);
+            AddCharacter(0xd2, 0xa3, '\uF927', c);
             AddCharacter(0xd2, 0xa4, '衲', c);
             AddCharacter(0xd2, 0xa5, '囊', c);
             AddCharacter(0xd2, 0xa6, '娘', c);
-            AddCharacter(0xd2, 0xa7, '廊', c);
-            AddCharacter(0xd2, 0xa8, '朗', c);
-            AddCharacter(0xd2, 0xa9, '浪', c);
-            AddCharacter(0xd2, 0xaa, '狼', c);
-            AddCharacter(0xd2, 0xab, '郎', c);
+            AddCharacter(0xd2, 0xa7, '\uF928', c);
+            AddCharacter(0xd2, 0xa8, '\uF929', c);
+            AddCharacter(0xd2, 0xa9, '\uF92A', c);
+            AddCharacter(0xd2, 0xaa, '\uF92B', c);
+            AddCharacter(0xd2, 0xab, '\uF92C', c);
             AddCharacter(0xd2, 0xac, '乃', c);
-            AddCharacter(0xd2, 0xad, '來', c);
+            AddCharacter(0xd2, 0xad, '\uF92D', c);
             AddCharacter(0xd2, 0xae, '內', c);
             // The glyph here looks like the one at 0xD1D5.
             AddCharacter(0xd2, 0xaf, '奈', c);
             AddCharacter(0xd2, 0xb0, '柰', c);
             AddCharacter(0xd2, 0xb1, '耐', c);
-            AddCharacter(0xd2, 0xb2, '冷', c);
+            AddCharacter(0xd2, 0xb2, '\uF92E', c);
             AddCharacter(0xd2, 0xb3, '女', c);
             AddCharacter(0xd2, 0xb4, '年', c);
             AddCharacter(0xd2, 0xb5, '撚', c);
@@ -251,65 +251,65 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xd2, 0xbb, '寧', c);
             AddCharacter(0xd2, 0xbc, '寗', c);
             AddCharacter(0xd2, 0xbd, '努', c);
-            AddCharacter(0xd2, 0xbe, '勞', c);
+            AddCharacter(0xd2, 0xbe, '\uF92F', c);
             AddCharacter(0xd2, 0xbf, '奴', c);
             AddCharacter(0xd2, 0xc0, '弩', c);
             AddCharacter(0xd2, 0xc1, '怒', c);
-            AddCharacter(0xd2, 0xc2, '擄', c);
-            AddCharacter(0xd2, 0xc3, '櫓', c);
-            AddCharacter(0xd2, 0xc4, '爐', c);
+            AddCharacter(0xd2, 0xc2, '\uF930', c);
+            AddCharacter(0xd2, 0xc3, '\uF931', c);
+            AddCharacter(0xd2, 0xc4, '\uF932', c);
             AddCharacter(0xd2, 0xc5, '瑙', c);
-            AddCharacter(0xd2, 0xc6, '盧', c);
-            AddCharacter(0xd2, 0xc7, '老', c);
-            AddCharacter(0xd2, 0xc8, '蘆', c);
-            AddCharacter(0xd2, 0xc9, '虜', c);
-            AddCharacter(0xd2, 0xca, '路', c);
-            AddCharacter(0xd2, 0xcb, '露', c);
+            AddCharacter(0xd2, 0xc6, '\uF933', c);
+            AddCharacter(0xd2, 0xc7, '\uF934', c);
+            AddCharacter(0xd2, 0xc8, '\uF935', c);
+            AddCharacter(0xd2, 0xc9, '\uF936', c);
+            AddCharacter(0xd2, 0xca, '\uF937', c);
+            AddCharacter(0xd2, 0xcb, '\uF938', c);
             AddCharacter(0xd2, 0xcc, '駑', c);
-            AddCharacter(0xd2, 0xcd, '魯', c);
-            AddCharacter(0xd2, 0xce, '鷺', c);
-            AddCharacter(0xd2, 0xcf, '碌', c);
-            AddCharacter(0xd2, 0xd0, '祿', c);
-            AddCharacter(0xd2, 0xd1, '綠', c);
-            AddCharacter(0xd2, 0xd2, '菉', c);
-            AddCharacter(0xd2, 0xd3, '錄', c);
-            AddCharacter(0xd2, 0xd4, '鹿', c);
-            AddCharacter(0xd2, 0xd5, '論', c);
-            AddCharacter(0xd2, 0xd6, '壟', c);
-            AddCharacter(0xd2, 0xd7, '弄', c);
+            AddCharacter(0xd2, 0xcd, '\uF939', c);
+            AddCharacter(0xd2, 0xce, '\uF93A', c);
+            AddCharacter(0xd2, 0xcf, '\uF93B', c);
+            AddCharacter(0xd2, 0xd0, '\uF93C', c);
+            AddCharacter(0xd2, 0xd1, '\uF93D', c);
+            AddCharacter(0xd2, 0xd2, '\uF93E', c);
+            AddCharacter(0xd2, 0xd3, '\uF93F', c);
+            AddCharacter(0xd2, 0xd4, '\uF940', c);
+            AddCharacter(0xd2, 0xd5, '\uF941', c);
+            AddCharacter(0xd2, 0xd6, '\uF942', c);
+            AddCharacter(0xd2, 0xd7, '\uF943', c);
             AddCharacter(0xd2, 0xd8, '濃', c);
-            AddCharacter(0xd2, 0xd9, '籠', c);
-            AddCharacter(0xd2, 0xda, '聾', c);
+            AddCharacter(0xd2, 0xd9, '\uF944', c);
+            AddCharacter(0xd2, 0xda, '\uF945', c);
             AddCharacter(0xd2, 0xdb, '膿', c);
             AddCharacter(0xd2, 0xdc, '農', c);
             AddCharacter(0xd2, 0xdd, '惱', c);
-            AddCharacter(0xd2, 0xde, '牢', c);
-            AddCharacter(0xd2, 0xdf, '磊', c);
+            AddCharacter(0xd2, 0xde, '\uF946', c);
+            AddCharacter(0xd2, 0xdf, '\uF947', c);
             AddCharacter(0xd2, 0xe0, '腦', c);
-            AddCharacter(0xd2, 0xe1, '賂', c);
-            AddCharacter(0xd2, 0xe2, '雷', c);
+            AddCharacter(0xd2, 0xe1, '\uF948', c);
+            AddCharacter(0xd2, 0xe2, '\uF949', c);
             AddCharacter(0xd2, 0xe3, '尿', c);
-            AddCharacter(0xd2, 0xe4, '壘', c);
-            AddCharacter(0xd2, 0xe5, '屢', c);
-            AddCharacter(0xd2, 0xe6, '樓', c);
-            AddCharacter(0xd2, 0xe7, '淚', c);
-            AddCharacter(0xd2, 0xe8, '漏', c);
-            AddCharacter(0xd2, 0xe9, '累', c);
-            AddCharacter(0xd2, 0xea, '縷', c);
-            AddCharacter(0xd2, 0xeb, '陋', c);
+            AddCharacter(0xd2, 0xe4, '\uF94A', c);
+            AddCharacter(0xd2, 0xe5, '\uF94B', c);
+            AddCharacter(0xd2, 0xe6, '\uF94C', c);
+            AddCharacter(0xd2, 0xe7, '\uF94D', c);
+            AddCharacter(0xd2, 0xe8, '\uF94E', c);
+            AddCharacter(0xd2, 0xe9, '\uF94F', c);
+            AddCharacter(0xd2, 0xea, '\uF950', c);
+            AddCharacter(0xd2, 0xeb, '\uF951', c);
             AddCharacter(0xd2, 0xec, '嫩', c);
             AddCharacter(0xd2, 0xed, '訥', c);
             AddCharacter(0xd2, 0xee, '杻', c);
             AddCharacter(0xd2, 0xef, '紐', c);
-            AddCharacter(0xd2, 0xf0, '勒', c);
-            AddCharacter(0xd2, 0xf1, '肋', c);
-            AddCharacter(0xd2, 0xf2, '凜', c);
-            AddCharacter(0xd2, 0xf3, '凌', c);
-            AddCharacter(0xd2, 0xf4, '稜', c);
-            AddCharacter(0xd2, 0xf5, '綾', c);
+            AddCharacter(0xd2, 0xf0, '\uF952', c);
+            AddCharacter(0xd2, 0xf1, '\uF953', c);
+            AddCharacter(0xd2, 0xf2, '\uF954', c);
+            AddCharacter(0xd2, 0xf3, '\uF955', c);
+            AddCharacter(0xd2, 0xf4, '\uF956', c);
+            AddCharacter(0xd2, 0xf5, '\uF957', c);
             AddCharacter(0xd2, 0xf6, '能', c);
-            AddCharacter(0xd2, 0xf7, '菱', c);
-            AddCharacter(0xd2, 0xf8, '陵', c);
+            AddCharacter(0xd2, 0xf7, '\uF958', c);
+            AddCharacter(0xd2, 0xf8, '\uF959', c);
             AddCharacter(0xd2, 0xf9, '尼', c);
             AddCharacter(0xd2, 0xfa, '泥', c);
             AddCharacter(0xd2, 0xfb, '匿', c);
@@ -481,7 +481,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xd4, 0xe3, '痘', c);
             AddCharacter(0xd4, 0xe4, '竇', c);
             AddCharacter(0xd4, 0xe5, '荳', c);
-            AddCharacter(0xd4, 0xe6, '讀', c);
+            AddCharacter(0xd4, 0xe6, '\uF95A', c);
             AddCharacter(0xd4, 0xe7, '豆', c);
             AddCharacter(0xd4, 0xe8, '逗', c);
             AddCharacter(0xd4, 0xe9, '頭', c);
@@ -507,7 +507,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             // dropped as a duplicate without losing that code.
             AddCharacter(0xd4, 0xfa, '喇', c);
             AddCharacter(0xd4, 0xfb, '懶', c);
-            AddCharacter(0xd4, 0xfc, '拏', c);
+            AddCharacter(0xd4, 0xfc, '\uF95B', c);
             AddCharacter(0xd4, 0xfd, '癩', c);
             AddCharacter(0xd4, 0xfe, '羅', c);
             // Row 0xD5 begins here.
@@ -515,17 +515,17 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xd5, 0xa2, '螺', c);
             AddCharacter(0xd5, 0xa3, '裸', c);
             AddCharacter(0xd5, 0xa4, '邏', c);
-            AddCharacter(0xd5, 0xa5, '樂', c);
+            AddCharacter(0xd5, 0xa5, '\uF95C', c);
             AddCharacter(0xd5, 0xa6, '洛', c);
             AddCharacter(0xd5, 0xa7, '烙', c);
             AddCharacter(0xd5, 0xa8, '珞', c);
             AddCharacter(0xd5, 0xa9, '絡', c);
             AddCharacter(0xd5, 0xaa, '落', c);
-            AddCharacter(0xd5, 0xab, '諾', c);
+            AddCharacter(0xd5, 0xab, '\uF95D', c);
             AddCharacter(0xd5, 0xac, '酪', c);
             AddCharacter(0xd5, 0xad, '駱', c);
             // The glyph here looks like the one at 0xD3A1.
-            AddCharacter(0xd5, 0xae, '丹', c);
+            AddCharacter(0xd5, 0xae, '\uF95E', c);
             AddCharacter(0xd5, 0xaf, '亂', c);
             AddCharacter(0xd5, 0xb0, '卵', c);
             AddCharacter(0xd5, 0xb1, '欄', c);
@@ -631,7 +631,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xd6, 0xb6, '伶', c);
             AddCharacter(0xd6, 0xb7, '囹', c);
             // The glyph here looks like the one at 0xD2BB.
-            AddCharacter(0xd6, 0xb8, '寧', c);
+            AddCharacter(0xd6, 0xb8, '\uF95F', c);
             AddCharacter(0xd6, 0xb9, '岺', c);
             AddCharacter(0xd6, 0xba, '嶺', c);
             AddCharacter(0xd6, 0xbb, '怜', c);
@@ -654,7 +654,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             // Rows 0xD6 and 0xD7 go on repeating glyphs already seen in row 0xD2, with the same
             // effect on encoding as the earlier look-alikes.
             AddCharacter(0xd6, 0xcc, '勞', c);
-            AddCharacter(0xd6, 0xcd, '怒', c);
+            AddCharacter(0xd6, 0xcd, '\uF960', c);
             AddCharacter(0xd6, 0xce, '撈', c);
             AddCharacter(0xd6, 0xcf, '擄', c);
             AddCharacter(0xd6, 0xd0, '櫓', c);
@@ -747,7 +747,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xd7, 0xc8, '律', c);
             AddCharacter(0xd7, 0xc9, '慄', c);
             AddCharacter(0xd7, 0xca, '栗', c);
-            AddCharacter(0xd7, 0xcb, '率', c);
+            AddCharacter(0xd7, 0xcb, '\uF961', c);
             AddCharacter(0xd7, 0xcc, '隆', c);
             AddCharacter(0xd7, 0xcd, '勒', c);
             AddCharacter(0xd7, 0xce, '肋', c);
@@ -772,7 +772,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xd7, 0xe1, '狸', c);
             AddCharacter(0xd7, 0xe2, '理', c);
             AddCharacter(0xd7, 0xe3, '璃', c);
-            AddCharacter(0xd7, 0xe4, '異', c);
+            AddCharacter(0xd7, 0xe4, '\uF962', c);
             AddCharacter(0xd7, 0xe5, '痢', c);
             AddCharacter(0xd7, 0xe6, '籬', c);
             AddCharacter(0xd7, 0xe7, '罹', c);
@@ -1121,7 +1121,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xdb, 0xc2, '龐', c);
             AddCharacter(0xdb, 0xc3, '倍', c);
             AddCharacter(0xdb, 0xc4, '俳', c);
-            AddCharacter(0xdb, 0xc5, '北', c);
+            AddCharacter(0xdb, 0xc5, '\uF963', c);
             AddCharacter(0xdb, 0xc6, '培', c);
             AddCharacter(0xdb, 0xc7, '徘', c);
             AddCharacter(0xdb, 0xc8, '拜', c);
@@ -1153,7 +1153,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xdb, 0xe2, '燔', c);
             AddCharacter(0xdb, 0xe3, '番', c);
             // The glyph here looks like the one at 0xDAF2.
-            AddCharacter(0xdb, 0xe4, '磻', c);
+            AddCharacter(0xdb, 0xe4, '\uF964', c);
             AddCharacter(0xdb, 0xe5, '繁', c);
             AddCharacter(0xdb, 0xe6, '蕃', c);
             AddCharacter(0xdb, 0xe7, '藩', c);
@@ -1185,7 +1185,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xdc, 0xa2, '蘗', c);
             AddCharacter(0xdc, 0xa3, '闢', c);
             AddCharacter(0xdc, 0xa4, '霹', c);
-            AddCharacter(0xdc, 0xa5, '便', c);
+            AddCharacter(0xdc, 0xa5, '\uF965', c);
             AddCharacter(0xdc, 0xa6, '卞', c);
             AddCharacter(0xdc, 0xa7, '弁', c);
             AddCharacter(0xdc, 0xa8, '變', c);
@@ -1281,7 +1281,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xdd, 0xa3, '富', c);
             AddCharacter(0xdd, 0xa4, '府', c);
             // The glyph here looks like the one at 0xDCD6.
-            AddCharacter(0xdd, 0xa5, '復', c);
+            AddCharacter(0xdd, 0xa5, '\uF966', c);
             AddCharacter(0xdd, 0xa6, '扶', c);
             AddCharacter(0xdd, 0xa7, '敷', c);
             AddCharacter(0xdd, 0xa8, '斧', c);
@@ -1331,7 +1331,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xdd, 0xd3, '賁', c);
             AddCharacter(0xdd, 0xd4, '雰', c);
             // The glyph here looks like the one at 0xDCF4.
-            AddCharacter(0xdd, 0xd5, '不', c);
+            AddCharacter(0xdd, 0xd5, '\uF967', c);
             AddCharacter(0xdd, 0xd6, '佛', c);
             AddCharacter(0xdd, 0xd7, '弗', c);
             AddCharacter(0xdd, 0xd8, '彿', c);
@@ -1362,7 +1362,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xdd, 0xf1, '毗', c);
             AddCharacter(0xdd, 0xf2, '毘', c);
             AddCharacter(0xdd, 0xf3, '沸', c);
-            AddCharacter(0xdd, 0xf4, '泌', c);
+            AddCharacter(0xdd, 0xf4, '\uF968', c);
             AddCharacter(0xdd, 0xf5, '琵', c);
             AddCharacter(0xdd, 0xf6, '痺', c);
             AddCharacter(0xdd, 0xf7, '砒', c);
@@ -1465,9 +1465,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xde, 0xf9, '駟', c);
             AddCharacter(0xde, 0xfa, '麝', c);
             AddCharacter(0xde, 0xfb, '削', c);
-            AddCharacter(0xde, 0xfc, '數', c);
+            AddCharacter(0xde, 0xfc, '\uF969', c);
             AddCharacter(0xde, 0xfd, '朔', c);
-            AddCharacter(0xde, 0xfe, '索', c);
+            AddCharacter(0xde, 0xfe, '\uF96A', c);
             // Row 0xDF is the last row this method fills. Its final cell, 0xDFFE, is the highest
             // code added here.
             AddCharacter(0xdf, 0xa1, '傘', c);
@@ -1488,7 +1488,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xdf, 0xb0, '煞', c);
             AddCharacter(0xdf, 0xb1, '薩', c);
             AddCharacter(0xdf, 0xb2, '三', c);
-            AddCharacter(0xdf, 0xb3, '參', c);
+            AddCharacter(0xdf, 0xb3, '\uF96B', c);
             AddCharacter(0xdf, 0xb4, '杉', c);
             AddCharacter(0xdf, 0xb5, '森', c);
             AddCharacter(0xdf, 0xb6, '渗', c);
@@ -1535,7 +1535,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xdf, 0xdf, '賽', c);
             AddCharacter(0xdf, 0xe0, '嗇', c);
             // The glyph here looks like the one at 0xDFDD, which lies in the same row.
-            AddCharacter(0xdf, 0xe1, '塞', c);
+            AddCharacter(0xdf, 0xe1, '\uF96C', c);
             AddCharacter(0xdf, 0xe2, '穡', c);
             // The glyph here looks like the one at 0xDEFE.
             AddCharacter(0xdf, 0xe3, '索', c);
@@ -1543,7 +1543,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xdf, 0xe5, '牲', c);
             AddCharacter(0xdf, 0xe6, '生', c);
             AddCharacter(0xdf, 0xe7, '甥', c);
-            AddCharacter(0xdf, 0xe8, '省', c);
+            AddCharacter(0xdf, 0xe8, '\uF96D', c);
             AddCharacter(0xdf, 0xe9, '笙', c);
             AddCharacter(0xdf, 0xea, '墅', c);
             AddCharacter(0xdf, 0xeb, '壻', c);

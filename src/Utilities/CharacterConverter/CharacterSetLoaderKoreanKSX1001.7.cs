@@ -236,7 +236,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xF2, 0xBA, '芷', c);
             AddCharacter(0xF2, 0xBB, '蜘', c);
             AddCharacter(0xF2, 0xBC, '誌', c);
-            AddCharacter(0xF2, 0xBD, '識', c);
+            AddCharacter(0xF2, 0xBD, '\uF9FC', c);
             AddCharacter(0xF2, 0xBE, '贄', c);
             AddCharacter(0xF2, 0xBF, '趾', c);
             AddCharacter(0xF2, 0xC0, '遲', c);
@@ -297,7 +297,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xF2, 0xF7, '迭', c);
             AddCharacter(0xF2, 0xF8, '斟', c);
             AddCharacter(0xF2, 0xF9, '朕', c);
-            AddCharacter(0xF2, 0xFA, '什', c);
+            AddCharacter(0xF2, 0xFA, '\uF9FD', c);
             AddCharacter(0xF2, 0xFB, '執', c);
             AddCharacter(0xF2, 0xFC, '潗', c);
             AddCharacter(0xF2, 0xFD, '緝', c);
@@ -319,7 +319,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xF3, 0xAE, '此', c);
             AddCharacter(0xF3, 0xAF, '磋', c);
             AddCharacter(0xF3, 0xB0, '箚', c);
-            AddCharacter(0xF3, 0xB1, '茶', c);
+            AddCharacter(0xF3, 0xB1, '\uF9FE', c);
             AddCharacter(0xF3, 0xB2, '蹉', c);
             AddCharacter(0xF3, 0xB3, '車', c);
             AddCharacter(0xF3, 0xB4, '遮', c);
@@ -404,7 +404,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xF4, 0xA4, '悽', c);
             AddCharacter(0xF4, 0xA5, '處', c);
             AddCharacter(0xF4, 0xA6, '倜', c);
-            AddCharacter(0xF4, 0xA7, '刺', c);
+            AddCharacter(0xF4, 0xA7, '\uF9FF', c);
             AddCharacter(0xF4, 0xA8, '剔', c);
             AddCharacter(0xF4, 0xA9, '尺', c);
             AddCharacter(0xF4, 0xAA, '慽', c);
@@ -478,7 +478,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xF4, 0xEB, '請', c);
             AddCharacter(0xF4, 0xEC, '靑', c);
             AddCharacter(0xF4, 0xED, '鯖', c);
-            AddCharacter(0xF4, 0xEE, '切', c);
+            AddCharacter(0xF4, 0xEE, '\uFA00', c);
             AddCharacter(0xF4, 0xEF, '剃', c);
             AddCharacter(0xF4, 0xF0, '替', c);
             AddCharacter(0xF4, 0xF1, '涕', c);
@@ -674,11 +674,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xF6, 0xF1, '卓', c);
             AddCharacter(0xF6, 0xF2, '啄', c);
             AddCharacter(0xF6, 0xF3, '坼', c);
-            AddCharacter(0xF6, 0xF4, '度', c);
+            AddCharacter(0xF6, 0xF4, '\uFA01', c);
             AddCharacter(0xF6, 0xF5, '托', c);
             // Drawn like the 0xF4AC entry. Keep this literal exactly as written and do not replace
             // it with a copy of that other character.
-            AddCharacter(0xF6, 0xF6, '拓', c);
+            AddCharacter(0xF6, 0xF6, '\uFA02', c);
             AddCharacter(0xF6, 0xF7, '擢', c);
             AddCharacter(0xF6, 0xF8, '晫', c);
             AddCharacter(0xF6, 0xF9, '柝', c);
@@ -711,7 +711,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xF7, 0xB5, '宕', c);
             AddCharacter(0xF7, 0xB6, '帑', c);
             AddCharacter(0xF7, 0xB7, '湯', c);
-            AddCharacter(0xF7, 0xB8, '糖', c);
+            AddCharacter(0xF7, 0xB8, '\uFA03', c);
             AddCharacter(0xF7, 0xB9, '蕩', c);
             AddCharacter(0xF7, 0xBA, '兌', c);
             AddCharacter(0xF7, 0xBB, '台', c);
@@ -727,7 +727,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xF7, 0xC5, '跆', c);
             AddCharacter(0xF7, 0xC6, '邰', c);
             AddCharacter(0xF7, 0xC7, '颱', c);
-            AddCharacter(0xF7, 0xC8, '宅', c);
+            AddCharacter(0xF7, 0xC8, '\uFA04', c);
             AddCharacter(0xF7, 0xC9, '擇', c);
             AddCharacter(0xF7, 0xCA, '澤', c);
             AddCharacter(0xF7, 0xCB, '撑', c);
@@ -738,7 +738,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xF7, 0xD0, '討', c);
             AddCharacter(0xF7, 0xD1, '慟', c);
             AddCharacter(0xF7, 0xD2, '桶', c);
-            AddCharacter(0xF7, 0xD3, '洞', c);
+            AddCharacter(0xF7, 0xD3, '\uFA05', c);
             AddCharacter(0xF7, 0xD4, '痛', c);
             AddCharacter(0xF7, 0xD5, '筒', c);
             AddCharacter(0xF7, 0xD6, '統', c);
@@ -843,7 +843,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xF8, 0xDA, '捕', c);
             // Drawn like the entry for 0xF8EC further down this row. Keep both literals exactly as
             // written, because their code points are what the decoder returns.
-            AddCharacter(0xF8, 0xDB, '暴', c);
+            AddCharacter(0xF8, 0xDB, '\uFA06', c);
             AddCharacter(0xF8, 0xDC, '泡', c);
             AddCharacter(0xF8, 0xDD, '浦', c);
             AddCharacter(0xF8, 0xDE, '疱', c);
@@ -866,7 +866,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xF8, 0xED, '曝', c);
             AddCharacter(0xF8, 0xEE, '瀑', c);
             AddCharacter(0xF8, 0xEF, '爆', c);
-            AddCharacter(0xF8, 0xF0, '輻', c);
+            AddCharacter(0xF8, 0xF0, '\uFA07', c);
             AddCharacter(0xF8, 0xF1, '俵', c);
             AddCharacter(0xF8, 0xF2, '剽', c);
             AddCharacter(0xF8, 0xF3, '彪', c);
@@ -978,8 +978,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xF9, 0xFE, '航', c);
             // Row 0xFA starts here. The literal for 0xFAA1 is drawn like the one for 0xFABC later
             // in this row. Keep both exactly as written.
-            AddCharacter(0xFA, 0xA1, '行', c);
-            AddCharacter(0xFA, 0xA2, '降', c);
+            AddCharacter(0xFA, 0xA1, '\uFA08', c);
+            AddCharacter(0xFA, 0xA2, '\uFA09', c);
             AddCharacter(0xFA, 0xA3, '項', c);
             AddCharacter(0xFA, 0xA4, '亥', c);
             AddCharacter(0xFA, 0xA5, '偕', c);
@@ -1049,7 +1049,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xFA, 0xE3, '縣', c);
             AddCharacter(0xFA, 0xE4, '舷', c);
             AddCharacter(0xFA, 0xE5, '衒', c);
-            AddCharacter(0xFA, 0xE6, '見', c);
+            AddCharacter(0xFA, 0xE6, '\uFA0A', c);
             AddCharacter(0xFA, 0xE7, '賢', c);
             AddCharacter(0xFA, 0xE8, '鉉', c);
             AddCharacter(0xFA, 0xE9, '顯', c);
@@ -1178,7 +1178,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             AddCharacter(0xFC, 0xA6, '譁', c);
             AddCharacter(0xFC, 0xA7, '貨', c);
             AddCharacter(0xFC, 0xA8, '靴', c);
-            AddCharacter(0xFC, 0xA9, '廓', c);
+            AddCharacter(0xFC, 0xA9, '\uFA0B', c);
             AddCharacter(0xFC, 0xAA, '擴', c);
             AddCharacter(0xFC, 0xAB, '攫', c);
             AddCharacter(0xFC, 0xAC, '確', c);
