@@ -1,6 +1,8 @@
 // Stand-in for the platform's generic data object: a working in-memory attribute store, tags in ascending order.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
@@ -59,6 +61,36 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
         public virtual string[] GetString(uint tag) { return Get<string>(tag); }
         public virtual string[] GetDataROID(uint tag) { return Get<string>(tag); }
         public virtual IDataObject[] GetDataObject(uint tag) { return Get<IDataObject>(tag); }
+        public virtual IBulkData[] GetBulkData(uint tag) { return Get<IBulkData>(tag); }
+
+        /// <summary>The attributes (DataAttribute over the stored values), in ascending tag order.</summary>
+        public virtual IList Attributes
+        {
+            get
+            {
+                ArrayList list = new ArrayList(attributes.Count);
+                foreach (uint tag in attributes.Keys) list.Add(GetAttribute(tag));
+                return list;
+            }
+        }
+
+        public virtual IDataAttribute GetAttribute(uint tag)
+        {
+            Entry e;
+            return attributes.TryGetValue(tag, out e) ? new DataAttribute(tag, e.DorlelioRepresentation, e.DicomRepresentation, e.Values) : null;
+        }
+
+        public virtual IDataAttributeValue GetAttributeValue(uint tag)
+        {
+            Entry e;
+            return attributes.TryGetValue(tag, out e) ? new ArrayAttributeValue(e.Values) : null;
+        }
+
+        /// <summary>Only the object's own type is known to the generic object, compared ignoring case.</summary>
+        public virtual bool IsKindOfType(string dataObjectType)
+        {
+            return string.Equals(type, dataObjectType, StringComparison.OrdinalIgnoreCase);
+        }
 
         public virtual void SetByte(uint tag, int d, int v, byte[] values) { Set(tag, d, v, values); }
         public virtual void SetInt16(uint tag, int d, int v, short[] values) { Set(tag, d, v, values); }
@@ -71,6 +103,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
         public virtual void SetString(uint tag, int d, int v, string[] values) { Set(tag, d, v, values); }
         public virtual void SetDataROID(uint tag, int d, int v, string[] values) { Set(tag, d, v, values); }
         public virtual void SetDataObject(uint tag, int d, int v, IDataObject[] values) { Set(tag, d, v, values); }
+        public virtual void SetBulkData(uint tag, int d, int v, IBulkData[] values) { Set(tag, d, v, values); }
 
         public virtual int GetDORLELIORepresentation(uint tag) { Entry e; return attributes.TryGetValue(tag, out e) ? e.DorlelioRepresentation : -1; }
         public virtual int GetDICOMRepresentation(uint tag) { Entry e; return attributes.TryGetValue(tag, out e) ? e.DicomRepresentation : -1; }

@@ -33,6 +33,21 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             SetStringArrayValue(dataObject, tag, value == null ? new string[0] : new[] { value });
         }
 
+        /// <summary>The first UInt16 value of the attribute; fails when it is absent or empty.</summary>
+        public static ushort GetUInt16Value(IDataObject dataObject, uint tag)
+        {
+            ushort[] values = dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetUInt16(tag);
+            if (values == null || values.Length == 0)
+                throw new Zentevik.EvvaVex.Public.Exceptions.NotPresentException("No UInt16 value under 0x" + tag.ToString("X8"));
+            return values[0];
+        }
+
+        /// <summary>The platform representation of the attribute, or -1 when it is absent.</summary>
+        public static int GetDORLELIOValueRepresentation(IDataObject dataObject, uint tag)
+        {
+            return dataObject.GetDORLELIORepresentation(tag);
+        }
+
         public static IDataObject[] GetDataObjectArrayValue(IDataObject dataObject, uint tag)
         {
             return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetDataObject(tag);

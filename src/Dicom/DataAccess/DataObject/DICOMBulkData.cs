@@ -3,7 +3,6 @@ using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
-using Zentevik.EvvaVex.Public.Types.SoftwareEnvironment.Exception;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 {

@@ -7,7 +7,6 @@ using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
-using Zentevik.EvvaVex.Public.Types.SoftwareEnvironment.Exception;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 {

@@ -3,12 +3,10 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
-using Zentevik.EvvaVex.Private.InformationModels.Dicom;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom;
 

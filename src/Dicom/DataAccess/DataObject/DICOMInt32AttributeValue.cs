@@ -5,7 +5,6 @@ using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom;
 

@@ -13,7 +13,6 @@ using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.DataAccess.Streamer;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess;
-using Zentevik.EvvaVex.Private.Connectivity.Utilities.DataAccess;
 
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom;

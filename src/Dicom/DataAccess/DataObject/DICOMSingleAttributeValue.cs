@@ -12,7 +12,6 @@ using Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess;
-using Zentevik.EvvaVex.Private.Connectivity.Utilities.DataAccess;
 using DORLELIO = Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;

@@ -1,0 +1,168 @@
+// Stand-in for the platform's standard DICOM data dictionary: every tag's VR, multiplicity and name, read from Data/dicom.dic (Debian dcmtk's dictionary) beside the assembly.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+
+namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
+{
+    public class StandardDataDictionary : MarshalByRefObject, IDataDictionary
+    {
+        /// <summary>One dictionary line: tag (or tag range), VR, name and VM, with the representations derived from them.</summary>
+        public sealed class Entry : IDataAttributeDefinition
+        {
+            internal ushort GroupLow, GroupHigh, ElementLow, ElementHigh;
+            public uint Tag { get; internal set; }
+            public string Name { get; internal set; }
+            public string VR { get; internal set; }
+            public string VM { get; internal set; }
+            public int Representation { get; internal set; }
+            public int DICOMRepresentation { get; internal set; }
+            public int MinMultiplicity { get; internal set; }
+            public int MaxMultiplicity { get; internal set; }
+            public IList NestedObjectTypeDefinitions { get { return new ArrayList(); } }
+
+            internal bool Covers(ushort group, ushort element)
+            {
+                return group >= GroupLow && group <= GroupHigh && element >= ElementLow && element <= ElementHigh;
+            }
+
+            public override string ToString() { return Tag.ToString("X8") + " " + VR + " " + Name + " " + VM; }
+        }
+
+        private static StandardDataDictionary instance;
+        private static readonly object sync = new object();
+
+        private readonly Dictionary<uint, Entry> entries = new Dictionary<uint, Entry>();
+        private readonly List<Entry> ranges = new List<Entry>();
+        private readonly DataAttributeDefinitionIndex index;
+
+        /// <summary>The dictionary read from Data/dicom.dic beside the stand-in assembly.</summary>
+        public static StandardDataDictionary Instance
+        {
+            get
+            {
+                lock (sync)
+                {
+                    if (instance == null)
+                    {
+                        string dir = Path.GetDirectoryName(typeof(StandardDataDictionary).Assembly.Location);
+                        instance = new StandardDataDictionary(Path.Combine(Path.Combine(dir, "Data"), "dicom.dic"));
+                    }
+                    return instance;
+                }
+            }
+        }
+
+        public StandardDataDictionary(string path)
+        {
+            index = new DataAttributeDefinitionIndex(this);
+            foreach (string line in File.ReadAllLines(path))
+            {
+                if (line.Length == 0 || line[0] == '#') continue;
+                string[] f = line.Split('\t');
+                if (f.Length < 4) continue;
+                Entry e = Parse(f[0], f[1], f[2], f[3]);
+                if (e == null) continue;
+                if (e.GroupLow == e.GroupHigh && e.ElementLow == e.ElementHigh) entries[e.Tag] = e;
+                else ranges.Add(e);
+            }
+        }
+
+        private static Entry Parse(string tag, string vr, string name, string vm)
+        {
+            string[] ge = tag.Trim('(', ')').Split(',');
+            if (ge.Length != 2) return null;
+            Entry e = new Entry();
+            if (!ParseRange(ge[0], out e.GroupLow, out e.GroupHigh) || !ParseRange(ge[1], out e.ElementLow, out e.ElementHigh)) return null;
+            e.Tag = ((uint)e.GroupLow << 16) | e.ElementLow;
+            e.Name = name;
+            e.VR = StandardVR(vr);
+            e.VM = vm;
+            int min, max;
+            ParseVM(vm, out min, out max);
+            e.MinMultiplicity = min;
+            e.MaxMultiplicity = max;
+            e.DICOMRepresentation = DicomValueRepresentationStrings.IndexOf(e.VR);
+            e.Representation = PlatformRepresentation(e.VR, max);
+            return e;
+        }
+
+        private static bool ParseRange(string text, out ushort low, out ushort high)
+        {
+            string[] parts = text.Split('-');
+            low = high = 0;
+            if (!ushort.TryParse(parts[0], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out low)) return false;
+            high = low;
+            return parts.Length == 1 || ushort.TryParse(parts[1], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out high);
+        }
+
+        private static void ParseVM(string vm, out int min, out int max)
+        {
+            string[] parts = vm.Split('-');
+            min = 1;
+            int.TryParse(parts[0], out min);
+            string last = parts[parts.Length - 1];
+            if (last.EndsWith("n")) max = int.MaxValue;
+            else if (!int.TryParse(last, out max)) max = min;
+        }
+
+        /// <summary>The VR of the standard's table that a dictionary VR is held as (the ambiguous and newer VRs map to an older one).</summary>
+        public static string StandardVR(string vr)
+        {
+            switch (vr)
+            {
+                case "xs": return "US";
+                case "ox": case "px": case "OF": case "OD": case "OL": case "OV": case "SV": case "UV": return "OB";
+                case "lt": return "OW";
+                case "up": return "UL";
+                case "na": return "UN";
+                case "UC": return "LO";
+                case "UR": return "UT";
+                default: return vr;
+            }
+        }
+
+        /// <summary>The platform representation (RepresentationTypeEnum code) that holds values of the VR.</summary>
+        public static int PlatformRepresentation(string vr, int maxMultiplicity)
+        {
+            bool single = maxMultiplicity == 1;
+            switch (vr)
+            {
+                case "SS": return single ? 1 : 2;
+                case "US": return single ? 3 : 4;
+                case "SL": return single ? 5 : 6;
+                case "UL": case "AT": return single ? 7 : 8;
+                case "FL": return single ? 11 : 12;
+                case "FD": return single ? 13 : 14;
+                case "SQ": return 20;
+                case "OW": return 4;
+                case "OB": case "UN": return 0;
+                default: return single ? 15 : 16;
+            }
+        }
+
+        /// <summary>The entry of the tag (an exact entry first, else a range covering it), or null.</summary>
+        public Entry Find(uint tag)
+        {
+            Entry e;
+            if (entries.TryGetValue(tag, out e)) return e;
+            ushort g = (ushort)(tag >> 16), el = (ushort)tag;
+            foreach (Entry r in ranges)
+                if (r.Covers(g, el)) return r;
+            return null;
+        }
+
+        public virtual string DataDictionaryIdVersion { get { return "DICOM"; } }
+        public virtual string DataDictionaryIdIssuer { get { return "DICOM"; } }
+        public virtual string DataDictionaryIdModality { get { return null; } }
+        public virtual bool HasAttributeDefinition(uint tag) { return Find(tag) != null; }
+        public virtual IDataAttributeDefinition get_AttributeDefinition(uint tag) { return Find(tag); }
+        public virtual DataAttributeDefinitionIndex AttributeDefinition { get { return index; } }
+        public virtual bool HasObjectTypeDefinition(string dataObjectType) { return false; }
+        public virtual IDataObjectTypeDefinition GetObjectTypeDefinition(string dataObjectType) { return null; }
+    }
+}

@@ -1,0 +1,38 @@
+// Stand-in for the platform's dictionary helpers: the shared dictionaries and look-ups of attribute definitions and names.
+using Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+
+namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
+{
+    public static class DAIDictionaryUtil
+    {
+        /// <summary>The DICOM dictionary (the standard dictionary from Data/dicom.dic).</summary>
+        public static IDataDictionary DICOMDictionary { get { return StandardDataDictionary.Instance; } }
+
+        /// <summary>The platform's own information-model dictionary; here the same standard dictionary.</summary>
+        public static IDataDictionary PIIMDictionary { get { return StandardDataDictionary.Instance; } }
+
+        /// <summary>The platform model's DICOM dictionary; here the same standard dictionary.</summary>
+        public static IDataDictionary PIIMDICOMDictionary { get { return StandardDataDictionary.Instance; } }
+
+        /// <summary>The definition of the tag in the dictionary, or null (also for a null dictionary).</summary>
+        public static IDataAttributeDefinition GetAttributeDefinition(uint tag, IDataDictionary dataDictionary)
+        {
+            return dataDictionary == null ? null : dataDictionary.get_AttributeDefinition(tag);
+        }
+
+        /// <summary>The definition of the tag in the dictionary, else in the standard DICOM dictionary, or null.</summary>
+        public static IDataAttributeDefinition SearchAttributeDefinition(uint tag, IDataDictionary dataDictionary)
+        {
+            return GetAttributeDefinition(tag, dataDictionary) ?? StandardDataDictionary.Instance.get_AttributeDefinition(tag);
+        }
+
+        /// <summary>"(gggg,eeee) Name", the name coming from the dictionary when it knows the tag.</summary>
+        public static string GetTagName(uint tag, IDataDictionary dataDictionary)
+        {
+            IDataAttributeDefinition definition = SearchAttributeDefinition(tag, dataDictionary);
+            return definition == null ? Tag.ToString(tag) : Tag.ToString(tag) + " " + definition.Name;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for the platform's DICOM VR codes as constants, in the standard's VR table order (AE=0 ... UT=25).
+namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
+{
+    public static class DICOMVR
+    {
+        public const int AE = 0, AS = 1, AT = 2, CS = 3, DA = 4, DS = 5, DT = 6, FL = 7, FD = 8, IS = 9;
+        public const int LO = 10, LT = 11, OB = 12, OW = 13, PN = 14, SH = 15, SL = 16, SQ = 17, SS = 18, ST = 19;
+        public const int TM = 20, UI = 21, UL = 22, UN = 23, US = 24, UT = 25;
+    }
+}

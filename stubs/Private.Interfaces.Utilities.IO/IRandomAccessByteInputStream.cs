@@ -1,0 +1,9 @@
+// Stand-in for the platform's byte input stream that can be positioned.
+namespace Zentevik.EvvaVex.Private.Interfaces.Utilities.IO
+{
+    public interface IRandomAccessByteInputStream : IByteInputStream
+    {
+        /// <summary>The position of the next byte read, from the start of the stream.</summary>
+        long Offset { get; set; }
+    }
+}

@@ -1,0 +1,31 @@
+// Stand-in for the platform toolkit's tag helpers: a 32-bit tag is group (high 16 bits) and element (low 16 bits).
+using Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels;
+
+namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess
+{
+    public static class Tag
+    {
+        public static uint ToTag(ushort group, ushort element) { return ((uint)group << 16) | element; }
+        public static uint ToTag(int group, int element) { return ((uint)group << 16) | (uint)(element & 0xFFFF); }
+        public static ushort Group(uint tag) { return (ushort)(tag >> 16); }
+        public static ushort Element(uint tag) { return (ushort)(tag & 0xFFFF); }
+
+        /// <summary>"(gggg,eeee)".</summary>
+        public static string ToString(uint tag)
+        {
+            return "(" + Group(tag).ToString("X4") + "," + Element(tag).ToString("X4") + ")";
+        }
+
+        /// <summary>"(gggg,eeee)", optionally followed by the dictionary name, VR and multiplicity of the tag.</summary>
+        public static string ToString(uint tag, bool withName, bool withVR, bool withVM)
+        {
+            string text = ToString(tag);
+            StandardDataDictionary.Entry entry = StandardDataDictionary.Instance.Find(tag);
+            if (entry == null) return text;
+            if (withName) text += " " + entry.Name;
+            if (withVR) text += " " + entry.VR;
+            if (withVM) text += " " + entry.VM;
+            return text;
+        }
+    }
+}

@@ -1,0 +1,18 @@
+// Stand-in for the platform's data dictionary: attribute definitions by tag and object-type definitions by name.
+namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
+{
+    public interface IDataDictionary
+    {
+        string DataDictionaryIdVersion { get; }
+        string DataDictionaryIdIssuer { get; }
+        string DataDictionaryIdModality { get; }
+        bool HasAttributeDefinition(uint tag);
+        /// <summary>The definition of the tag, or null.</summary>
+        IDataAttributeDefinition get_AttributeDefinition(uint tag);
+        /// <summary>The definitions by tag: AttributeDefinition[tag], null for an unknown tag.</summary>
+        DataAttributeDefinitionIndex AttributeDefinition { get; }
+        bool HasObjectTypeDefinition(string dataObjectType);
+        /// <summary>The definition of the object type (name compared ignoring case), or null.</summary>
+        IDataObjectTypeDefinition GetObjectTypeDefinition(string dataObjectType);
+    }
+}

@@ -1,0 +1,17 @@
+// Stand-in for the platform's definition of a data-object type: its name, super type and attributes with their mandatoriness.
+using System.Collections;
+
+namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
+{
+    public interface IDataObjectTypeDefinition
+    {
+        string Name { get; }
+        /// <summary>The type this one specialises, or null.</summary>
+        IDataObjectTypeDefinition Super { get; }
+        /// <summary>The attribute definitions (IDataAttributeDefinition) of the type.</summary>
+        IList AttributeDefinitions { get; }
+        bool HasAttributeDefinition(uint tag);
+        /// <summary>Mandatoriness of the attribute: 0 mandatory, 2 conditional, 4 optional.</summary>
+        int GetMandatoriness(uint tag);
+    }
+}
