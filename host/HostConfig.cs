@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
+using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
+using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace ConnectivityHost
+{
+    /// <summary>
+    /// The start's config file, read line by line:
+    ///   broker CONTEXT ALIAS = CLASS            a broker registration (Factory uses context DEFAULT)
+    ///   wall SECTION.KEY = VALUE                a setting
+    ///   log EVENT = on|off                      switches one log event ("log * = on" sets the default)
+    ///   repository NAME ... end                 a repository: a data object of "TAG = VALUE" lines
+    ///                                           (hex tag, values split on '\'), and "plugin CONTEXT = ALIAS"
+    ///                                           lines that become the items of its plug-in reference sequence.
+    /// '#' starts a comment. ${VAR} or ${VAR:-DEFAULT} in a value is replaced by the environment variable VAR.
+    /// </summary>
+    public class HostConfig
+    {
+        public const uint PluginReferencesTag = 805377201u;
+        public const uint PluginContextTag = 805377202u;
+        public const uint PluginAliasNameTag = 805377203u;
+
+        public readonly Dictionary<string, IDataObject> Repositories = new Dictionary<string, IDataObject>(StringComparer.OrdinalIgnoreCase);
+
+        public static HostConfig Load(string path)
+        {
+            var config = new HostConfig();
+            DataObject repository = null;
+            List<IDataObject> plugins = null;
+            int lineNo = 0;
+            foreach (string raw in File.ReadAllLines(path))
+            {
+                lineNo++;
+                string line = raw.Trim();
+                int hash = line.IndexOf('#');
+                if (hash >= 0) line = line.Substring(0, hash).Trim();
+                if (line.Length == 0) continue;
+                if (repository != null)
+                {
+                    if (line == "end")
+                    {
+                        if (plugins.Count > 0) repository.SetDataObject(PluginReferencesTag, 0, 0, plugins.ToArray());
+                        repository = null;
+                        continue;
+                    }
+                    string key, value;
+                    Split(line, lineNo, out key, out value);
+                    if (key.StartsWith("plugin ", StringComparison.Ordinal))
+                    {
+                        var item = new DataObject("DEFAULT");
+                        item.SetString(PluginContextTag, 0, 0, new[] { key.Substring(7).Trim() });
+                        item.SetString(PluginAliasNameTag, 0, 0, new[] { value });
+                        plugins.Add(item);
+                    }
+                    else
+                    {
+                        repository.SetString(ParseTag(key, lineNo), 0, 0, value.Split('\\'));
+                    }
+                    continue;
+                }
+                if (line.StartsWith("repository ", StringComparison.Ordinal))
+                {
+                    repository = new DataObject("DEFAULT");
+                    plugins = new List<IDataObject>();
+                    config.Repositories[line.Substring(11).Trim()] = repository;
+                    continue;
+                }
+                string k, v;
+                Split(line, lineNo, out k, out v);
+                string[] words = k.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (words[0] == "broker" && words.Length == 3)
+                {
+                    Broker.Register(words[1], words[2], v);
+                }
+                else if (words[0] == "wall" && words.Length == 2 && words[1].Contains("."))
+                {
+                    int dot = words[1].LastIndexOf('.');
+                    Wall.Set(words[1].Substring(0, dot), words[1].Substring(dot + 1), v);
+                }
+                else if (words[0] == "log" && words.Length == 2)
+                {
+                    bool on = v.Equals("on", StringComparison.OrdinalIgnoreCase);
+                    if (words[1] == "*") Log.DefaultOn = on;
+                    else if (words[1] == "debug") Log.DebugOn = on;
+                    else Log.Switch(words[1], on);
+                }
+                else
+                {
+                    throw new FormatException(path + ":" + lineNo + ": unknown line '" + line + "'");
+                }
+            }
+            if (repository != null) throw new FormatException(path + ": repository without 'end'");
+            return config;
+        }
+
+        private static void Split(string line, int lineNo, out string key, out string value)
+        {
+            int eq = line.IndexOf('=');
+            if (eq < 0) throw new FormatException("line " + lineNo + ": 'key = value' expected");
+            key = line.Substring(0, eq).Trim();
+            value = Expand(line.Substring(eq + 1).Trim());
+        }
+
+        private static string Expand(string value)
+        {
+            int start;
+            while ((start = value.IndexOf("${", StringComparison.Ordinal)) >= 0)
+            {
+                int end = value.IndexOf('}', start);
+                if (end < 0) break;
+                string name = value.Substring(start + 2, end - start - 2), fallback = "";
+                int dash = name.IndexOf(":-", StringComparison.Ordinal);
+                if (dash >= 0) { fallback = name.Substring(dash + 2); name = name.Substring(0, dash); }
+                string found = Environment.GetEnvironmentVariable(name);
+                value = value.Substring(0, start) + (string.IsNullOrEmpty(found) ? fallback : found) + value.Substring(end + 1);
+            }
+            return value;
+        }
+
+        public static uint ParseTag(string text, int lineNo)
+        {
+            string hex = text.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? text.Substring(2) : text;
+            uint tag;
+            if (!uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out tag))
+                throw new FormatException("line " + lineNo + ": hex tag expected, not '" + text + "'");
+            return tag;
+        }
+
+        /// <summary>Reads a data object (in-params) from a file of "TAG = VALUE" lines.</summary>
+        public static IDataObject LoadDataObject(string path)
+        {
+            var dataObject = new DataObject("DEFAULT");
+            int lineNo = 0;
+            foreach (string raw in File.ReadAllLines(path))
+            {
+                lineNo++;
+                string line = raw.Trim();
+                if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) continue;
+                string key, value;
+                Split(line, lineNo, out key, out value);
+                dataObject.SetString(ParseTag(key, lineNo), 0, 0, value.Split('\\'));
+            }
+            return dataObject;
+        }
+
+        public IDataObject Repository(string name)
+        {
+            IDataObject repository;
+            if (!Repositories.TryGetValue(name, out repository)) throw new ArgumentException("No repository '" + name + "' in the config");
+            return repository;
+        }
+    }
+}

@@ -1,0 +1,138 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
+
+namespace ConnectivityHost
+{
+    /// <summary>
+    /// The start program. Usage: ConnectivityHost [--config FILE] COMMAND ARGS...
+    ///   plugin store REPOSITORY FILE [SOPCLASSUID]   store a file through the Store plug-in
+    ///   plugin read REPOSITORY PATH [OUTFILE]        read a stored file back through the Access plug-in
+    ///   plugin list REPOSITORY                       list the files, free space and capacity (FileSystem plug-in)
+    ///   plugin delete REPOSITORY PATH                delete a stored file (RepositoryDelete plug-in)
+    ///   convert ALIAS INPARAMS-FILE                  run a conversion plug-in (e.g. MovePlugIn) on an in-params data object
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            try
+            {
+                return Run(args, Console.Out);
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("error: " + e.Message);
+                return 1;
+            }
+        }
+
+        public static string DefaultConfigPath
+        {
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ConnectivityHost.config"); }
+        }
+
+        public static int Run(string[] args, TextWriter output)
+        {
+            var rest = new List<string>(args);
+            string configPath = DefaultConfigPath;
+            if (rest.Count >= 2 && rest[0] == "--config")
+            {
+                configPath = rest[1];
+                rest.RemoveRange(0, 2);
+            }
+            if (rest.Count == 0)
+            {
+                output.WriteLine("usage: ConnectivityHost [--config FILE] plugin store|read|list|delete REPOSITORY ... | convert ALIAS INPARAMS-FILE");
+                return 2;
+            }
+            HostConfig config = HostConfig.Load(configPath);
+            switch (rest[0])
+            {
+                case "plugin":
+                    return RunPlugin(config, rest, output);
+                case "convert":
+                    return Convert(rest, output);
+                default:
+                    output.WriteLine("unknown command " + rest[0]);
+                    return 2;
+            }
+        }
+
+        private static int RunPlugin(HostConfig config, List<string> args, TextWriter output)
+        {
+            if (args.Count < 3) throw new ArgumentException("plugin needs an action and a repository");
+            var plugins = new FilePlugins(config.Repository(args[2]));
+            string action = args[1];
+            if (action == "store")
+            {
+                var info = new Dictionary<int, string>();
+                info[524310] = args.Count > 4 ? args[4] : null;
+                string storedPath;
+                Stream target = plugins.Store.GetWritableStream(info, out storedPath);
+                if (target == null) { output.WriteLine("store failed"); return 1; }
+                using (target)
+                using (Stream source = File.OpenRead(args[3]))
+                {
+                    source.CopyTo(target);
+                }
+                output.WriteLine("stored " + plugins.Store.FinalizeStream(storedPath));
+                return 0;
+            }
+            if (action == "read")
+            {
+                Stream source = plugins.Access.GetReadableStream(args[3]);
+                if (source == null) { output.WriteLine("read failed"); return 1; }
+                long length;
+                using (source)
+                {
+                    if (args.Count > 4)
+                    {
+                        using (Stream target = File.Create(args[4])) source.CopyTo(target);
+                        length = new FileInfo(args[4]).Length;
+                    }
+                    else
+                    {
+                        length = 0;
+                        var buffer = new byte[65536];
+                        int n;
+                        while ((n = source.Read(buffer, 0, buffer.Length)) > 0) length += n;
+                    }
+                }
+                output.WriteLine("read " + length + " bytes");
+                return 0;
+            }
+            if (action == "list")
+            {
+                IList files = plugins.FileSystem.GetFileList(null);
+                foreach (object file in files) output.WriteLine("file " + file);
+                output.WriteLine("free " + plugins.FileSystem.AvailableFreeSpace);
+                output.WriteLine("capacity " + plugins.FileSystem.Capacity);
+                return 0;
+            }
+            if (action == "delete")
+            {
+                bool deleted = plugins.Delete.DeleteFile(args[3]);
+                output.WriteLine("deleted " + deleted);
+                return deleted ? 0 : 1;
+            }
+            throw new ArgumentException("unknown plugin action " + action);
+        }
+
+        private static int Convert(List<string> args, TextWriter output)
+        {
+            if (args.Count < 3) throw new ArgumentException("convert needs an alias and an in-params file");
+            var conversion = (IConversion)Factory.CreateInstance(args[1]);
+            IDataObject inParams = HostConfig.LoadDataObject(args[2]);
+            IDataObject result = conversion.Convert(inParams);
+            foreach (uint tag in result.AttributeTags)
+                output.WriteLine("0x" + tag.ToString("X8") + " = " + string.Join("\\", result.GetString(tag) ?? new string[0]));
+            return 0;
+        }
+    }
+}
