@@ -3,7 +3,6 @@ using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Public.InformationModels.PACSIODFramework;
 
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject

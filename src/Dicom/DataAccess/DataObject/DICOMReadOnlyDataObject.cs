@@ -14,7 +14,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Streamer;
-using Zentevik.EvvaVex.Public.Interfaces.Log;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels;

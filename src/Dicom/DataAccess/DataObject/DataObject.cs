@@ -1,11 +1,9 @@
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Public.Types;
 
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 
-using Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Attributes;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject {
@@ -26,6 +24,17 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject {
         object IContextAccess.this[uint contextID] {
             get {return this[contextID];}
             set {this[contextID] = value;}
+        }
+
+        /// <summary>
+        /// IContextAccess in its method form; the same storage as the indexer.
+        /// </summary>
+        public virtual object get_ContextObject(uint contextID) {
+            return this[contextID];
+        }
+
+        public virtual void set_ContextObject(uint contextID, object value) {
+            this[contextID] = value;
         }
     }
 }
