@@ -88,6 +88,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
             e.MaxMultiplicity = max;
             e.DICOMRepresentation = DicomValueRepresentationStrings.IndexOf(e.VR);
             e.Representation = PlatformRepresentation(e.VR, max);
+            // Pixel, float pixel, double float pixel and waveform data are held as bulk data.
+            if (e.Tag == 0x7FE00010u || e.Tag == 0x7FE00008u || e.Tag == 0x7FE00009u || e.Tag == 0x54001010u) e.Representation = 21;
             return e;
         }
 
