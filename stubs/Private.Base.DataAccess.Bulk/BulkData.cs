@@ -1,12 +1,13 @@
 // Stand-in for the platform's in-memory bulk data: a byte buffer read as a stream from the start.
 using System;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.Bulk
 {
-    public class BulkData : MarshalByRefObject, IBulkData, IDataAttributeValue
+    public class BulkData : MarshalByRefObject, IBulkDataStreamAccess, IPkgDataAttributeValue
     {
         private byte[] data = new byte[0];
         private long position;
@@ -21,7 +22,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Bulk
 
         public virtual int NrOfElements { get { return 1; } }
         public virtual long Size { get { return data.LongLength; } }
-        int IDataAttributeValue.Size { get { return data.Length; } }
+        int IPkgDataAttributeValue.Size { get { return data.Length; } }
         public virtual bool IsFixed { get { return true; } }
 
         public virtual long ReadNext(long numToReadMinimum, long numToReadMaximum, ref byte[] buffer, long offsetInBuffer, out bool atEnd)

@@ -2,12 +2,13 @@
 using System;
 using System.Collections;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 {
-    public class ArrayAttributeValue : MarshalByRefObject, IDataAttributeValue
+    public class ArrayAttributeValue : MarshalByRefObject, IPkgDataAttributeValue
     {
         private Array values;
 

@@ -1,5 +1,6 @@
 // Stand-in for the platform's generic data attribute: tag, platform and DICOM representation and an array value.
 using System;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
@@ -29,14 +30,24 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
         public virtual int DICOMRepresentation { get { return dicomRepresentation; } }
         public virtual IDataAttributeValue Value { get { return value; } set { this.value = value; } }
         public virtual int NrOfElements { get { return value == null ? 0 : value.NrOfElements; } }
-        public virtual int Size { get { return value == null ? 0 : value.Size; } }
+        public virtual int Size { get { return value is IPkgDataAttributeValue ? ((IPkgDataAttributeValue)value).Size : NrOfElements; } }
 
         public virtual void InitFrom(IDataAttribute dataAttribute)
         {
             tag = dataAttribute.Tag;
             dorlelioRepresentation = dataAttribute.DORLELIORepresentation;
             dicomRepresentation = dataAttribute.DICOMRepresentation;
-            value = dataAttribute.Value == null ? null : dataAttribute.Value.Copy();
+            value = CopyOf(dataAttribute.Value);
+        }
+
+        /// <summary>A deep copy of the value: its own Copy when it has one, else a new value of its type initialised from it.</summary>
+        public static IDataAttributeValue CopyOf(IDataAttributeValue source)
+        {
+            if (source == null) return null;
+            if (source is IPkgDataAttributeValue) return ((IPkgDataAttributeValue)source).Copy();
+            IDataAttributeValue copy = (IDataAttributeValue)Activator.CreateInstance(source.GetType());
+            copy.InitFrom(source);
+            return copy;
         }
 
         public virtual void SetNoValue() { value = new ArrayAttributeValue(null); }

@@ -1,11 +1,12 @@
 // Stand-in for the platform's generic sequence value over an array of data objects.
 using System;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 {
-    public class DataObjectArray : MarshalByRefObject, IDataObjectArray
+    public class DataObjectArray : MarshalByRefObject, IDataObjectArray, IPkgDataAttributeValue
     {
         private IDataObject[] elements;
         private int count;

@@ -50,12 +50,14 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Streamer
 
         private static void WriteBulk(BinaryWriter writer, IBulkData bulk)
         {
-            writer.Write(bulk.Size);
+            IBulkDataStreamAccess stream = bulk as IBulkDataStreamAccess;
+            writer.Write(stream == null ? 0L : bulk.Size);
+            if (stream == null) return;
             byte[] buffer = new byte[65536];
             bool atEnd = false;
             while (!atEnd)
             {
-                long n = bulk.ReadNext(1, buffer.Length, ref buffer, 0, out atEnd);
+                long n = stream.ReadNext(1, buffer.Length, ref buffer, 0, out atEnd);
                 if (n <= 0) break;
                 writer.Write(buffer, 0, (int)n);
             }

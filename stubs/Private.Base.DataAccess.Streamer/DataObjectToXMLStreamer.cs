@@ -57,10 +57,12 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Streamer
         {
             byte[] buffer = new byte[65536];
             bool atEnd = false;
+            IBulkDataStreamAccess stream = bulk as IBulkDataStreamAccess;
+            if (stream == null) return;
             writer.WriteStartElement("Bulk");
             while (!atEnd)
             {
-                long n = bulk.ReadNext(1, buffer.Length, ref buffer, 0, out atEnd);
+                long n = stream.ReadNext(1, buffer.Length, ref buffer, 0, out atEnd);
                 if (n <= 0) break;
                 writer.WriteBase64(buffer, 0, (int)n);
             }

@@ -4,7 +4,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 
 namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Bulk
 {
-    public interface IFileMappedBulkData : IBulkData, IDisposable
+    public interface IFileMappedBulkData : IBulkDataStreamAccess, IDisposable
     {
         void Init(string filePathName, long offset, long paramLength);
         string FileName { get; }

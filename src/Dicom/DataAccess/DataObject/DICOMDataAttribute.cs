@@ -330,7 +330,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             get
             {
                 IDataAttributeValue v = Value;
-                return v == null ? 0 : v.Size;
+                return v is IPkgDataAttributeValue ? ((IPkgDataAttributeValue)v).Size : NrOfElements;
             }
         }
 
@@ -363,7 +363,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 }
             }
             IDataAttributeValue source = dataAttribute.Value;
-            value = source == null ? null : source.Copy();
+            value = Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataAttribute.CopyOf(source);
             dicomValue = null;
         }
 
@@ -382,7 +382,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 dicomRepresentation = dataAttribute.DICOMRepresentation;
             }
             IDataAttributeValue source = dataAttribute.Value;
-            Value = source == null ? null : source.Copy();
+            Value = Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataAttribute.CopyOf(source);
         }
 
         #endregion
