@@ -277,6 +277,16 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
             }
         }
 
+        object IContextAccess.get_ContextObject(uint tag)
+        {
+            return this[tag];
+        }
+
+        void IContextAccess.set_ContextObject(uint tag, object value)
+        {
+            this[tag] = value;
+        }
+
         #endregion
 
         #region IContextAccess Members

@@ -4,7 +4,6 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Services;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
-using Zentevik.EvvaVex.Public.Types.Connectivity;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
 {

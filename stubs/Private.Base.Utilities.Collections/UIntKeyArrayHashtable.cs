@@ -22,6 +22,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Collections
         public ICollection Keys { get { return new List<uint>(table.Keys); } }
         public ICollection Values { get { return new List<object>(table.Values); } }
         public bool ContainsKey(uint key) { return table.ContainsKey(key); }
+        public bool ContainsValue(object value) { return table.ContainsValue(value); }
+        /// <summary>Copies the keys into keys, in the order CopyTo gives the values.</summary>
+        public void GetKeys(uint[] keys) { table.Keys.CopyTo(keys, 0); }
+        /// <summary>Copies the values into array from index, in the order GetKeys gives the keys.</summary>
+        public void CopyTo(object[] array, int index) { table.Values.CopyTo(array, index); }
         public void Add(uint key, object value) { table.Add(key, value); }
         public void Remove(uint key) { table.Remove(key); }
         public void Clear() { table.Clear(); }
