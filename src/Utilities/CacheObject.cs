@@ -1,11 +1,9 @@
 using System;
 namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
 {
-    using Zentevik.EvvaVex.Private.Interfaces.Services.QStore.MediaService;
     using Zentevik.EvvaVex.Public.Exceptions;
     using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
     using System.Xml.Serialization;
-    using Zentevik.EvvaVex.Public.Interfaces.Job.Service;
 
     /// <summary>
     /// This holds an object together with its parent sequence number and transfer control value.

@@ -4,9 +4,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
-using Zentevik.EvvaVex.Public.Interfaces.Service;
 using Zentevik.EvvaVex.Public.Services.ServiceToolkit.Logging;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Utilities

@@ -10,5 +10,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
         {
             return Broker.GetBroker(DefaultContext).CreateInstance(alias);
         }
+
+        /// <summary>The process's configuration access layer.</summary>
+        public static Zentevik.EvvaVex.Private.Base.Utilities.Config.ConfigurationAccessLayer ConfigurationAccessLayer
+        {
+            get { return Zentevik.EvvaVex.Private.Base.Utilities.Config.ConfigurationAccessLayer.Instance; }
+        }
     }
 }
