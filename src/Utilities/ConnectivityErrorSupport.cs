@@ -7,7 +7,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Utilities;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing.ResourceManager;
-using ConnectionStatus = Zentevik.EvvaVex.Public.Types.ExecutionStatus;
 
 #endregion
 

@@ -44,6 +44,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
             lock (registrations) return registrations.ContainsKey(alias);
         }
 
+        /// <summary>Creates the class registered for alias in the broker context contextName.</summary>
+        public static object CreateInstance(string alias, string contextName)
+        {
+            return GetBroker(contextName).CreateInstance(alias);
+        }
+
         public object CreateInstance(string alias)
         {
             string typeName;
