@@ -16,7 +16,7 @@ namespace Zentevik.EvvaVex.Services
     /// itself). One instance serves all calls, one at a time, and keeps the files open for reading
     /// and writing by file name.
     /// </summary>
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Single)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Single, IncludeExceptionDetailInFaults = true)]
     public class FileTransferService : IFileTransferAccess, IFileTransferStore, IFileTransferDelete, IFileTransferFileSystem
     {
         public const string ServiceName = "FileTransferService";
