@@ -12,7 +12,8 @@ namespace ConnectivityHost
     /// The file plug-ins of one repository, created the way the platform's file device does it: each
     /// plug-in reference names a context (Access, Store, RepositoryDelete, FileSystem) and an alias;
     /// the Factory creates the alias's class and a plug-in that takes context data gets the home
-    /// directory (tag 0x30011024).
+    /// directory (tag 0x30011024) and one that takes context objects gets the reference's object
+    /// location (tag 0x300115EF), such as a remote plug-in's service address.
     /// </summary>
     public class FilePlugins
     {
@@ -33,11 +34,16 @@ namespace ConnectivityHost
             {
                 string context = ConfigUtil.GetConfigStringValue(references[index], HostConfig.PluginContextTag, true);
                 string alias = ConfigUtil.GetConfigStringValue(references[index], HostConfig.PluginAliasNameTag, true);
+                string location = ConfigUtil.GetConfigStringValue(references[index], HostConfig.ObjectLocationTag, false);
                 object plugin = Factory.CreateInstance(alias);
                 if (plugin is IContextData)
                 {
                     DAIUtil.SetStringValue(childData, DicomHomeDirTag, homeDir);
                     ((IContextData)plugin).ContextData = childData;
+                }
+                if (location != null && plugin is IContextAccess)
+                {
+                    ((IContextAccess)plugin).set_ContextObject(HostConfig.ObjectLocationTag, location);
                 }
                 if (context.Equals("Access", StringComparison.OrdinalIgnoreCase)) Access = (IDICOMFileAccess)plugin;
                 else if (context.Equals("Store", StringComparison.OrdinalIgnoreCase)) Store = (IDICOMFileStore)plugin;

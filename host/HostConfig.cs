@@ -16,7 +16,7 @@ namespace ConnectivityHost
     ///   wall SECTION.KEY = VALUE                a setting
     ///   log EVENT = on|off                      switches one log event ("log * = on" sets the default)
     ///   repository NAME ... end                 a repository: a data object of "TAG = VALUE" lines
-    ///                                           (hex tag, values split on '\'), and "plugin CONTEXT = ALIAS"
+    ///                                           (hex tag, values split on '\'), and "plugin CONTEXT = ALIAS[, LOCATION]"
     ///                                           lines that become the items of its plug-in reference sequence.
     /// '#' starts a comment. ${VAR} or ${VAR:-DEFAULT} in a value is replaced by the environment variable VAR.
     /// </summary>
@@ -25,6 +25,7 @@ namespace ConnectivityHost
         public const uint PluginReferencesTag = 805377201u;
         public const uint PluginContextTag = 805377202u;
         public const uint PluginAliasNameTag = 805377203u;
+        public const uint ObjectLocationTag = 805377263u;
 
         public readonly Dictionary<string, IDataObject> Repositories = new Dictionary<string, IDataObject>(StringComparer.OrdinalIgnoreCase);
 
@@ -55,7 +56,9 @@ namespace ConnectivityHost
                     {
                         var item = new DataObject("DEFAULT");
                         item.SetString(PluginContextTag, 0, 0, new[] { key.Substring(7).Trim() });
-                        item.SetString(PluginAliasNameTag, 0, 0, new[] { value });
+                        int comma = value.IndexOf(',');
+                        item.SetString(PluginAliasNameTag, 0, 0, new[] { (comma < 0 ? value : value.Substring(0, comma)).Trim() });
+                        if (comma >= 0) item.SetString(ObjectLocationTag, 0, 0, new[] { value.Substring(comma + 1).Trim() });
                         plugins.Add(item);
                     }
                     else

@@ -16,6 +16,7 @@ namespace ConnectivityHost
     ///   plugin list REPOSITORY                       list the files, free space and capacity (FileSystem plug-in)
     ///   plugin delete REPOSITORY PATH                delete a stored file (RepositoryDelete plug-in)
     ///   convert ALIAS INPARAMS-FILE                  run a conversion plug-in (e.g. MovePlugIn) on an in-params data object
+    ///   serve-files FOLDER PORT                      serve FOLDER with the stand-in file-transfer service on 127.0.0.1 until standard input ends
     /// </summary>
     public static class Program
     {
@@ -48,7 +49,7 @@ namespace ConnectivityHost
             }
             if (rest.Count == 0)
             {
-                output.WriteLine("usage: ConnectivityHost [--config FILE] plugin store|read|list|delete REPOSITORY ... | convert ALIAS INPARAMS-FILE");
+                output.WriteLine("usage: ConnectivityHost [--config FILE] plugin store|read|list|delete REPOSITORY ... | convert ALIAS INPARAMS-FILE | serve-files FOLDER PORT");
                 return 2;
             }
             HostConfig config = HostConfig.Load(configPath);
@@ -58,6 +59,13 @@ namespace ConnectivityHost
                     return RunPlugin(config, rest, output);
                 case "convert":
                     return Convert(rest, output);
+                case "serve-files":
+                    Zentevik.EvvaVex.Services.FileTransferService.Start(rest[1], int.Parse(rest[2]));
+                    output.WriteLine("serving " + rest[1] + " on port " + rest[2]);
+                    output.Flush();
+                    while (Console.In.ReadLine() != null) { }
+                    Zentevik.EvvaVex.Services.FileTransferService.Stop();
+                    return 0;
                 default:
                     output.WriteLine("unknown command " + rest[0]);
                     return 2;
