@@ -23,6 +23,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Collections
         public ICollection Values { get { return new List<object>(table.Values); } }
         public bool ContainsKey(uint key) { return table.ContainsKey(key); }
         public bool ContainsValue(object value) { return table.ContainsValue(value); }
+        public bool Contains(uint key) { return table.ContainsKey(key); }
+        /// <summary>Only a hint for the expected size; the table grows as needed.</summary>
+        public void EnsureCapacity(int capacity) { }
         /// <summary>Copies the keys into keys, in the order CopyTo gives the values.</summary>
         public void GetKeys(uint[] keys) { table.Keys.CopyTo(keys, 0); }
         /// <summary>Copies the values into array from index, in the order GetKeys gives the keys.</summary>
