@@ -1,0 +1,42 @@
+// Stand-in for the platform's byte-array input stream: serves the bytes of one array in order.
+using System;
+using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
+
+namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
+{
+    public class ByteInputStreamByteArray : IByteInputStream
+    {
+        private byte[] data = new byte[0];
+        private int position;
+
+        /// <summary>Serves the whole array from its start; the array is used as is, not copied.</summary>
+        public virtual void Init(byte[] bytes)
+        {
+            data = bytes;
+            position = 0;
+        }
+
+        public virtual int ReadByte()
+        {
+            return position < data.Length ? data[position++] : -1;
+        }
+
+        public virtual int ReadBytesExact(int count, int offset, byte[] returnBuffer)
+        {
+            int n = Math.Min(count, data.Length - position);
+            Array.Copy(data, position, returnBuffer, offset, n);
+            position += n;
+            return n;
+        }
+
+        public virtual int ReadBytesAvailable(int count, int offset, byte[] returnBuffer)
+        {
+            return ReadBytesExact(count, offset, returnBuffer);
+        }
+
+        public virtual bool EndOfStream
+        {
+            get { return position >= data.Length; }
+        }
+    }
+}
