@@ -1,0 +1,111 @@
+#!/usr/bin/env python3
+"""Writes a small ACR-NEMA MOD disk image (512-byte blocks) in the layout the Acrnema/Access decoders read.
+
+Usage: python3 make_mod_image.py OUT.img
+Block addresses count 512-byte blocks; every structure fills one 1024-byte sector (two blocks):
+  0 VOL1 volume label, 2 VOL2 user label 1 (key descriptors, directory table at 10), 4 VOL3 user label 2,
+  10/12 directory table entries (the last one valid), 14 a slot with status byte 1 (end of the table),
+  20 PKEY directory (2 patients), 24/26 DOBJ directories, 30/32/34 ACR-NEMA objects.
+All numbers are little endian; strings are space padded.
+"""
+import struct
+import sys
+
+SECTOR = 1024
+
+
+def s(text, n):
+    return text.encode("latin-1").ljust(n, b" ")[:n]
+
+
+def sector(data):
+    assert len(data) <= SECTOR, len(data)
+    return data.ljust(SECTOR, b"\0")
+
+
+def tag(group, element):
+    return struct.pack("<HH", group, element)
+
+
+PKEY = [((0x0010, 0x0010), 64), ((0x0010, 0x0020), 16), ((0x0010, 0x0030), 8),
+        ((0x0010, 0x0040), 2), ((0x0008, 0x0020), 8), ((0x0020, 0x0010), 8)]
+OKEY = [((0x0008, 0x0016), 26), ((0x0008, 0x0018), 26), ((0x0008, 0x0020), 8), ((0x0008, 0x0030), 6),
+        ((0x0008, 0x0060), 2), ((0x0018, 0x0015), 16), ((0x0020, 0x000D), 26), ((0x0020, 0x000E), 26),
+        ((0x0020, 0x0010), 8), ((0x0020, 0x0011), 4), ((0x0020, 0x0013), 4), ((0x0028, 0x0010), 2),
+        ((0x0028, 0x0011), 2), ((0x0028, 0x0100), 2), ((0x7FE0, 0x0010), 2)]
+
+
+def descriptor(entries):
+    return b"".join(tag(*t) + struct.pack("<h", n) for t, n in entries)
+
+
+def volume_label():
+    return sector(s("VOL1", 4) + s("01", 2) + s("0600", 4) + struct.pack("<h", 0) + s("TESTMOD1", 8)
+                  + s("2026.12.13", 10) + s("10:00:00", 8) + s("Test Hospital", 64)
+                  + struct.pack("<ii", 594000, 580000) + s("IMAGEFILE", 16) + s("MOD ", 4))
+
+
+def user_label1(dir_table):
+    return sector(s("VOL2", 4) + s("01", 2) + struct.pack("<hh", 2, dir_table)
+                  + descriptor(PKEY) + descriptor(OKEY) + struct.pack("<i", 40))
+
+
+def user_label2():
+    return sector(s("VOL3", 4) + s("01", 2) + s("2026.12.13", 10) + struct.pack("<h", 1))
+
+
+def dir_entry(time, pkey_dir, next_free):
+    return sector(s("2026.12.13", 10) + s(time, 8) + struct.pack("<hiih", 4, next_free, pkey_dir, 1)
+                  + s("  ", 2) + struct.pack("<h", 0))
+
+
+def key_dir(kind, descr, records):
+    data = s(kind, 4) + struct.pack("<iih", 1, 1, len(records))
+    for values, (idx, off) in records:
+        data += b"".join(s(v, n) if isinstance(v, str) else v for v, (_, n) in zip(values, descr))
+        data += struct.pack("<ii", idx, off)
+    return sector(data)
+
+
+def attr(group, element, value):
+    return tag(group, element) + struct.pack("<i", len(value)) + value
+
+
+def acr_object(modality, number, name, pixels):
+    rest = (attr(0x0008, 0x0010, s("ACR-NEMA 2.0", 12)) + attr(0x0008, 0x0060, s(modality, 2))
+            + attr(0x0010, 0x0010, s(name, len(name) + len(name) % 2)) + attr(0x0020, 0x0013, s(str(number), 2))
+            + attr(0x0028, 0x0010, struct.pack("<H", 4)) + attr(0x0028, 0x0011, struct.pack("<H", 4))
+            + attr(0x0028, 0x0100, struct.pack("<H", 16)) + attr(0x7FE0, 0x0010, pixels))
+    return sector(attr(0x0008, 0x0001, struct.pack("<i", len(rest))) + rest)
+
+
+def okey(modality, number, uid):
+    return [s("1.2.840.10008.5.1.4.1.1.7", 26), s(uid, 26), "20261213", "100000", modality, "",
+            s("1.2.3.4", 26), s("1.2.3.4.1", 26), "1", s(str(number), 4), s(str(number), 4),
+            struct.pack("<H", 4), struct.pack("<H", 4), struct.pack("<H", 16), struct.pack("<H", 0)]
+
+
+def main(path):
+    blocks = {
+        0: volume_label(),
+        2: user_label1(10),
+        4: user_label2(),
+        10: dir_entry("09:00:00", 20, 30),
+        12: dir_entry("10:00:00", 20, 36),
+        14: sector(b"\1"),
+        20: key_dir("PKEY", PKEY, [(["Doe^John", "P001", "19700101", "M", "20261213", "S1"], (24, 1)),
+                                   (["Roe^Jane", "P002", "19800202", "F", "20261213", "S2"], (26, 1))]),
+        24: key_dir("DOBJ", OKEY, [(okey("OT", 1, "1.2.3.4.1.1"), (30, 1)), (okey("OT", 2, "1.2.3.4.1.2"), (32, 1))]),
+        26: key_dir("DOBJ", OKEY, [(okey("MR", 1, "1.2.3.5.1.1"), (34, 1))]),
+        30: acr_object("OT", 1, "Doe^John", bytes(range(32))),
+        32: acr_object("OT", 2, "Doe^John", bytes(range(32, 64))),
+        34: acr_object("MR", 1, "Roe^Jane", bytes(range(64, 96))),
+    }
+    end = max(blocks) + 2
+    with open(path, "wb") as out:
+        for block in range(0, end, 2):
+            out.write(blocks.get(block, sector(b"")))
+
+
+if __name__ == "__main__":
+    main(sys.argv[1])
