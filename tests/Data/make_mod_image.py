@@ -2,10 +2,11 @@
 """Writes a small ACR-NEMA MOD disk image (512-byte blocks) in the layout the Acrnema/Access decoders read.
 
 Usage: python3 make_mod_image.py OUT.img
-Block addresses count 512-byte blocks; every structure fills one 1024-byte sector (two blocks):
+Block addresses count 512-byte blocks; every structure fills whole 1024-byte sectors (two blocks each):
   0 VOL1 volume label, 2 VOL2 user label 1 (key descriptors, directory table at 10), 4 VOL3 user label 2,
   10/12 directory table entries (the last one valid), 14 a slot with status byte 1 (end of the table),
-  20 PKEY directory (2 patients), 24/26 DOBJ directories, 30/32/34 ACR-NEMA objects.
+  20 PKEY directory (10 patients over two sectors; the last 8 share the DOBJ directory of the second),
+  24/26 DOBJ directories, 30/32/34 ACR-NEMA objects (each led by (0008,0001) Length to End).
 All numbers are little endian; strings are space padded.
 """
 import struct
@@ -18,9 +19,9 @@ def s(text, n):
     return text.encode("latin-1").ljust(n, b" ")[:n]
 
 
-def sector(data):
-    assert len(data) <= SECTOR, len(data)
-    return data.ljust(SECTOR, b"\0")
+def sector(data, count=1):
+    assert len(data) <= count * SECTOR, len(data)
+    return data.ljust(count * SECTOR, b"\0")
 
 
 def tag(group, element):
@@ -54,17 +55,17 @@ def user_label2():
     return sector(s("VOL3", 4) + s("01", 2) + s("2026.12.13", 10) + struct.pack("<h", 1))
 
 
-def dir_entry(time, pkey_dir, next_free):
-    return sector(s("2026.12.13", 10) + s(time, 8) + struct.pack("<hiih", 4, next_free, pkey_dir, 1)
+def dir_entry(time, pkey_dir, pkey_kb, next_free):
+    return sector(s("2026.12.13", 10) + s(time, 8) + struct.pack("<hiih", 4, next_free, pkey_dir, pkey_kb)
                   + s("  ", 2) + struct.pack("<h", 0))
 
 
-def key_dir(kind, descr, records):
-    data = s(kind, 4) + struct.pack("<iih", 1, 1, len(records))
+def key_dir(kind, descr, records, kb=1):
+    data = s(kind, 4) + struct.pack("<iih", kb, 1, len(records))
     for values, (idx, off) in records:
         data += b"".join(s(v, n) if isinstance(v, str) else v for v, (_, n) in zip(values, descr))
         data += struct.pack("<ii", idx, off)
-    return sector(data)
+    return sector(data, kb)
 
 
 def attr(group, element, value):
@@ -90,21 +91,23 @@ def main(path):
         0: volume_label(),
         2: user_label1(10),
         4: user_label2(),
-        10: dir_entry("09:00:00", 20, 30),
-        12: dir_entry("10:00:00", 20, 36),
+        10: dir_entry("09:00:00", 20, 1, 30),
+        12: dir_entry("10:00:00", 20, 2, 36),
         14: sector(b"\1"),
         20: key_dir("PKEY", PKEY, [(["Doe^John", "P001", "19700101", "M", "20261213", "S1"], (24, 1)),
-                                   (["Roe^Jane", "P002", "19800202", "F", "20261213", "S2"], (26, 1))]),
+                                   (["Roe^Jane", "P002", "19800202", "F", "20261213", "S2"], (26, 1))]
+                                  + [(["Test^Patient%d" % i, "P%03d" % i, "19900101", "O", "20261213", "S%d" % i], (26, 1))
+                                     for i in range(3, 11)], 2),
         24: key_dir("DOBJ", OKEY, [(okey("OT", 1, "1.2.3.4.1.1"), (30, 1)), (okey("OT", 2, "1.2.3.4.1.2"), (32, 1))]),
         26: key_dir("DOBJ", OKEY, [(okey("MR", 1, "1.2.3.5.1.1"), (34, 1))]),
         30: acr_object("OT", 1, "Doe^John", bytes(range(32))),
         32: acr_object("OT", 2, "Doe^John", bytes(range(32, 64))),
         34: acr_object("MR", 1, "Roe^Jane", bytes(range(64, 96))),
     }
-    end = max(blocks) + 2
     with open(path, "wb") as out:
-        for block in range(0, end, 2):
-            out.write(blocks.get(block, sector(b"")))
+        for block in sorted(blocks):
+            out.seek(block * 512)
+            out.write(blocks[block])
 
 
 if __name__ == "__main__":
