@@ -9,11 +9,9 @@ using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Acrnema.NativeModel;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
 using Zentevik.EvvaVex.Private.Interfaces;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Private.Interfaces.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
-using Zentevik.EvvaVex.Public.Types;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access
 {

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using Zentevik.EvvaVex.Private.Connectivity.Acrnema.Interfaces.Access;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 
