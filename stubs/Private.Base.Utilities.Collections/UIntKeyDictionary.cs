@@ -1,4 +1,4 @@
-// Stand-in for the platform's typed dictionary keyed by unsigned 32-bit tags.
+// Stand-in for the platform's typed dictionary keyed by unsigned 32-bit tags; int keys are taken as their unsigned bit pattern.
 using System.Collections.Generic;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.Collections
@@ -7,5 +7,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Collections
     {
         public UIntKeyDictionary() { }
         public UIntKeyDictionary(int capacity) : base(capacity) { }
+
+        public T this[int key]
+        {
+            get { return this[unchecked((uint)key)]; }
+            set { this[unchecked((uint)key)] = value; }
+        }
+
+        public bool TryGetValue(int key, out T value) { return TryGetValue(unchecked((uint)key), out value); }
+        public bool ContainsKey(int key) { return ContainsKey(unchecked((uint)key)); }
+        public void Add(int key, T value) { Add(unchecked((uint)key), value); }
+        public bool Remove(int key) { return Remove(unchecked((uint)key)); }
     }
 }

@@ -8,6 +8,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
     {
         public static readonly string eol = Environment.NewLine;
         public static readonly string fileSeparator = Path.DirectorySeparatorChar.ToString();
+        /// <summary>Whether DICOM that breaks the standard is read as far as possible by default (off: it is rejected).</summary>
+        public static readonly bool AllowIllegalDICOM = false;
         public static readonly string tempPath = Path.Combine(Path.GetTempPath(), "EvvaVex") + Path.DirectorySeparatorChar;
     }
 }

@@ -68,5 +68,55 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         {
             SetDataObjectArrayValue(dataObject, tag, new[] { value });
         }
+
+        /// <summary>The platform representation the attribute already has, else the one its dictionary entry gives, else the fallback.</summary>
+        private static int Representation(IDataObject dataObject, uint tag, int fallback)
+        {
+            if (dataObject.HasAttribute(tag)) return dataObject.GetDORLELIORepresentation(tag);
+            var definition = Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels.StandardDataDictionary.Instance.get_AttributeDefinition(tag);
+            return definition == null ? fallback : definition.Representation;
+        }
+
+        private static int DicomRepresentation(IDataObject dataObject, uint tag)
+        {
+            if (dataObject.HasAttribute(tag)) return dataObject.GetDICOMRepresentation(tag);
+            var definition = Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels.StandardDataDictionary.Instance.get_AttributeDefinition(tag);
+            return definition == null ? -1 : definition.DICOMRepresentation;
+        }
+
+        private static T First<T>(T[] values, uint tag)
+        {
+            if (values == null || values.Length == 0)
+                throw new Zentevik.EvvaVex.Public.Exceptions.NotPresentException("No value under 0x" + tag.ToString("X8"));
+            return values[0];
+        }
+
+        public static short GetInt16Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null, tag); }
+        public static int GetInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null, tag); }
+        public static uint GetUInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetUInt32(tag) : null, tag); }
+
+        /// <summary>The UInt16 values of the attribute, or null when it is absent.</summary>
+        public static ushort[] GetUInt16ArrayValue(IDataObject dataObject, uint tag) { return dataObject.HasAttribute(tag) ? dataObject.GetUInt16(tag) : null; }
+
+        /// <summary>The Double values of the attribute, or null when it is absent.</summary>
+        public static double[] GetDoubleArrayValue(IDataObject dataObject, uint tag) { return dataObject.HasAttribute(tag) ? dataObject.GetDouble(tag) : null; }
+
+        /// <summary>The value object of the attribute, or null when it is absent.</summary>
+        public static IDataAttributeValue GetAttributeValue(IDataObject dataObject, uint tag) { return dataObject.HasAttribute(tag) ? dataObject.GetAttributeValue(tag) : null; }
+
+        public static void SetUInt16Value(IDataObject dataObject, uint tag, ushort value)
+        {
+            dataObject.SetUInt16(tag, Representation(dataObject, tag, 3), DicomRepresentation(dataObject, tag), new[] { value });
+        }
+
+        public static void SetUInt16ArrayValue(IDataObject dataObject, uint tag, ushort[] values)
+        {
+            dataObject.SetUInt16(tag, Representation(dataObject, tag, 4), DicomRepresentation(dataObject, tag), values);
+        }
+
+        public static void SetBulkDataValue(IDataObject dataObject, uint tag, Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData value)
+        {
+            dataObject.SetBulkData(tag, 21, DicomRepresentation(dataObject, tag), new[] { value });
+        }
     }
 }

@@ -34,6 +34,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
             return ReadBytesExact(count, offset, returnBuffer);
         }
 
+        /// <summary>Any object the creator of the stream hangs on it (e.g. the context the bytes were loaded in).</summary>
+        public virtual object Piggyback { get; set; }
+
         public virtual bool EndOfStream
         {
             get { return position >= data.Length; }

@@ -32,5 +32,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
         {
             return new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
         }
+
+        /// <summary>Opens the file in the mode for reading and writing, shared for reading, with a buffer of bufferSize bytes.</summary>
+        public static FileStream GetFullAccessStreamForWrite(string path, FileMode mode, int bufferSize)
+        {
+            return new FileStream(path, mode, FileAccess.ReadWrite, FileShare.Read, bufferSize > 0 ? bufferSize : 4096);
+        }
     }
 }

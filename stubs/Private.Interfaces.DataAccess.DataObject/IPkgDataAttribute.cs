@@ -4,10 +4,10 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject
 {
-    public interface IPkgDataAttribute
+    public interface IPkgDataAttribute : IDataAttribute
     {
-        int DORLELIORepresentation { get; set; }
-        int DICOMRepresentation { get; set; }
+        new int DORLELIORepresentation { get; set; }
+        new int DICOMRepresentation { get; set; }
         /// <summary>The dictionary definition of the attribute, or null.</summary>
         IDataAttributeDefinition AttributeDefinition { get; }
         /// <summary>Sets the tag; representations not yet set are taken from the dictionary.</summary>

@@ -5,5 +5,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Utilities.IO
     {
         /// <summary>The position of the next byte read, from the start of the stream.</summary>
         long Offset { get; set; }
+        /// <summary>Length of the stream in bytes.</summary>
+        long Length { get; }
     }
 }

@@ -8,7 +8,11 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess
         public static uint ToTag(ushort group, ushort element) { return ((uint)group << 16) | element; }
         public static uint ToTag(int group, int element) { return ((uint)group << 16) | (uint)(element & 0xFFFF); }
         public static ushort Group(uint tag) { return (ushort)(tag >> 16); }
+        public static ushort GetGroup(uint tag) { return Group(tag); }
         public static ushort Element(uint tag) { return (ushort)(tag & 0xFFFF); }
+
+        /// <summary>"(gggg,eeee)" of a group and element.</summary>
+        public static string ToString(int group, int element) { return ToString(ToTag(group, element)); }
 
         /// <summary>"(gggg,eeee)".</summary>
         public static string ToString(uint tag)

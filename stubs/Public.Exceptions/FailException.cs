@@ -9,8 +9,13 @@ namespace Zentevik.EvvaVex.Public.Exceptions
         public FailException() { }
         public FailException(string message) : base(message) { }
         public FailException(string message, Exception inner) : base(message, inner) { }
+        public FailException(string message, Exception inner, int errorCode) : base(message, inner) { ErrorCode = errorCode; }
+        public FailException(string message, Exception inner, int errorCode, int detailCode) : base(message, inner) { ErrorCode = errorCode; DetailCode = detailCode; }
 
         /// <summary>A number that tells failures of one kind apart (0 when not set).</summary>
         public int ErrorCode { get; set; }
+
+        /// <summary>A second number that refines ErrorCode (0 when not set).</summary>
+        public int DetailCode { get; set; }
     }
 }

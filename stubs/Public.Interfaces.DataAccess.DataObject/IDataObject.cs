@@ -3,6 +3,8 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 {
     public interface IDataObject : IDataObjectReadAccess, IDataObjectWriteAccess
     {
+        /// <summary>Makes the object ready for use as an object of the type (null: no known type).</summary>
+        void Init(string dataObjectType);
         /// <summary>Context object under the tag, or null.</summary>
         object this[uint tag] { get; set; }
     }

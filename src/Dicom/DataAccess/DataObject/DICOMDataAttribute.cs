@@ -1,6 +1,7 @@
 using System;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
+using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
@@ -19,7 +20,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
     /// its value is used, and one that is written without being changed keeps its bytes.
     /// </summary>
     public class DICOMDataAttribute : MarshalByRefObject, IDICOMDataAttribute, IDataAttributeWriteAccess,
-        IDataAttributeModifyValue, IPkgDataAttribute, IDataObjectCreate
+        IDataAttributeModifyValue, IPkgDataAttribute, IDataObjectCreate, IConfigDICOMTransferSyntax
     {
         private const uint ItemTag = 0xFFFEE000u;
         private const uint ItemDelimitationTag = 0xFFFEE00Du;

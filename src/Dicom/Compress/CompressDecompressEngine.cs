@@ -3,7 +3,7 @@ using System.IO;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
-namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Compress.DefaultCompress
+namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Compress
 {
     /// <summary>
     /// The default compression engine: RLE Lossless (PS3.5 annex G). A frame is split into byte

@@ -1,0 +1,49 @@
+// Stand-in for the platform's input stream over a ushort array: serves its bytes in little-endian order, positionable.
+using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
+
+namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
+{
+    public class ByteInputStreamUShortArray : IRandomAccessByteInputStream
+    {
+        private ushort[] data = new ushort[0];
+        private long position;
+
+        /// <summary>Serves the whole array from its start; the array is used as is, not copied.</summary>
+        public virtual void Init(ushort[] values)
+        {
+            data = values;
+            position = 0;
+        }
+
+        /// <summary>Any object the creator of the stream hangs on it (e.g. the context the bytes were loaded in).</summary>
+        public virtual object Piggyback { get; set; }
+
+        public virtual long Length { get { return data.LongLength * 2; } }
+        public virtual long Offset { get { return position; } set { position = value; } }
+        public virtual bool EndOfStream { get { return position >= Length; } }
+
+        private byte At(long index)
+        {
+            ushort v = data[index >> 1];
+            return (index & 1) == 0 ? (byte)v : (byte)(v >> 8);
+        }
+
+        public virtual int ReadByte()
+        {
+            return position < Length ? At(position++) : -1;
+        }
+
+        public virtual int ReadBytesExact(int count, int offset, byte[] returnBuffer)
+        {
+            int n = (int)System.Math.Min(count, Length - position);
+            for (int i = 0; i < n; i++) returnBuffer[offset + i] = At(position + i);
+            position += n;
+            return n;
+        }
+
+        public virtual int ReadBytesAvailable(int count, int offset, byte[] returnBuffer)
+        {
+            return ReadBytesExact(count, offset, returnBuffer);
+        }
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for the platform's bulk data held in a managed byte array.
+namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Bulk
+{
+    public interface IBulkDataMemory
+    {
+        /// <summary>Takes the bytes as the bulk data.</summary>
+        void Init(byte[] bulkData);
+        /// <summary>Allocates length bytes to be filled through BulkDataByReference.</summary>
+        void Init(int length);
+        /// <summary>The array itself (not a copy).</summary>
+        byte[] BulkDataByReference { get; }
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the platform's mark of an input stream that stays readable after the data object is read, so values can be loaded from it later.
+namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
+{
+    public interface IDICOMExtensible
+    {
+    }
+}

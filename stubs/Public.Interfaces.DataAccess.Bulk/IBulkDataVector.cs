@@ -1,0 +1,11 @@
+// Stand-in for the platform's bulk data made of several bulk data parts (e.g. one per frame).
+using System.Collections;
+
+namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk
+{
+    public interface IBulkDataVector : IBulkData
+    {
+        /// <summary>The parts (IBulkData), in order.</summary>
+        ArrayList BulkObjects { get; }
+    }
+}

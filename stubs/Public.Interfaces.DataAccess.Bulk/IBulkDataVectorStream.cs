@@ -1,0 +1,13 @@
+// Stand-in for the platform's bulk data made of several parts read one after the other as one stream.
+using System.Collections;
+
+namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk
+{
+    public interface IBulkDataVectorStream : IBulkDataStreamAccess
+    {
+        /// <summary>Takes the parts (IBulkData); fixedParts when their sizes are final, explicitClose when the parts are closed with this object.</summary>
+        void Init(ArrayList bulkObjects, bool fixedParts, bool explicitClose);
+        ArrayList BulkObjects { get; }
+        bool ExplicitClose { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for the platform sequence value's indexed Element property as the code calls it (get_Element), over the indexer.
+namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
+{
+    public static class DataObjectArrayAccess
+    {
+        public static IDataObject get_Element(this IDataObjectArray array, int index)
+        {
+            return array[index];
+        }
+    }
+}
