@@ -1,5 +1,6 @@
 // Stand-in for the platform's in-memory bulk data: a byte buffer read as a stream from the start.
 using System;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
@@ -7,7 +8,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.Bulk
 {
-    public class BulkData : MarshalByRefObject, IBulkDataStreamAccess, IPkgDataAttributeValue
+    public class BulkData : MarshalByRefObject, IBulkDataStreamAccess, IBulkDataRandomAccess, IBulkDataMemory, IPkgDataAttributeValue
     {
         private byte[] data = new byte[0];
         private long position;
@@ -16,6 +17,20 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Bulk
 
         /// <summary>Takes the bytes as the whole bulk data and rewinds the stream.</summary>
         public virtual void Init(byte[] bytes) { data = bytes ?? new byte[0]; position = 0; }
+
+        /// <summary>Allocates length bytes (zero) to be filled through BulkDataByReference.</summary>
+        public virtual void Init(int length) { Init(new byte[length]); }
+
+        /// <summary>The array itself (not a copy).</summary>
+        public virtual byte[] BulkDataByReference { get { return data; } }
+
+        public virtual long GetBulkSegment(long offset, long length, ref byte[] buffer, long offsetInBuffer)
+        {
+            long n = Math.Max(0, Math.Min(length, data.LongLength - offset));
+            if (buffer == null || buffer.LongLength < offsetInBuffer + n) Array.Resize(ref buffer, (int)(offsetInBuffer + n));
+            Array.Copy(data, offset, buffer, offsetInBuffer, n);
+            return n;
+        }
 
         /// <summary>The whole bulk data.</summary>
         public virtual byte[] Bytes { get { return data; } }

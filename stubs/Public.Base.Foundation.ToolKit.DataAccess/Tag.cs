@@ -13,6 +13,7 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess
 
         /// <summary>"(gggg,eeee)" of a group and element.</summary>
         public static string ToString(int group, int element) { return ToString(ToTag(group, element)); }
+        public static string ToString(uint group, uint element) { return ToString(((group & 0xFFFF) << 16) | (element & 0xFFFF)); }
 
         /// <summary>"(gggg,eeee)".</summary>
         public static string ToString(uint tag)

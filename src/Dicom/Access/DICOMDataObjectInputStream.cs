@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
-using Zentevik.EvvaVex.Public.Interfaces.Job;
 using Zentevik.EvvaVex.Private.Base.Utilities.Collections;
 using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
@@ -24,15 +23,12 @@ using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit;
 using System;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Private.Interfaces.Viewing.DisplayObject;
-using Zentevik.EvvaVex.Private.InformationModels.ZentevikElscint;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.IO;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Compress;
-using Zentevik.EvvaVex.Private.Connectivity.Dicom.Compress.DefaultCompress;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 {

@@ -16,7 +16,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
     using Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess;
     using Zentevik.EvvaVex.Private.Connectivity.Dicom.Compress;
     using Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject;
-    using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.InformationModel;
     using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Access;
     using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess;
     using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Media;

@@ -14,6 +14,17 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Med
         IDataObject DirectoryRecord { get; }
 
         /// <summary>
+        /// Offset of the directory record in the DICOMDIR stream.
+        /// </summary>
+        int DirectoryRecordOffset { get; set; }
+
+        /// <summary>
+        /// Order in which a record added since the DICOMDIR was read was added, -1 for a record
+        /// read from the DICOMDIR.
+        /// </summary>
+        int AddIndex { get; set; }
+
+        /// <summary>
         /// The multi-referenced directory record this object refers to, or null.
         /// </summary>
         IDICOMDirectoryRecordContainer MrdrRecordContainer { get; }
