@@ -136,10 +136,27 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             set { attributeDefinition = value; }
         }
 
+        /// <summary>
+        /// The transfer syntax the encoded bytes are in. Encoded bytes held in another byte order
+        /// or VR style are decoded with the old syntax before the new one is taken, so they are
+        /// encoded again for the new one.
+        /// </summary>
         public virtual IDICOMTransferSyntax TransferSyntax
         {
             get { return transferSyntax; }
-            set { transferSyntax = value; }
+            set
+            {
+                if (dicomValue != null && transferSyntax != null && value != null
+                    && (transferSyntax.UseBigEndian != value.UseBigEndian || transferSyntax.UseExplicitVR != value.UseExplicitVR))
+                {
+                    if (this.value == null)
+                    {
+                        this.value = DecodeValue(dicomValue);
+                    }
+                    dicomValue = null;
+                }
+                transferSyntax = value;
+            }
         }
 
         public virtual int OffsetInStream
@@ -182,6 +199,17 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
         {
             get
             {
+                // The bytes of a sequence as read hold its items in the form they came in (for
+                // example with explicit lengths); a sequence is always encoded again from its
+                // items, so its length form matches the header it is written with.
+                if (dicomRepresentation == SQRepresentation && dicomValue != null)
+                {
+                    if (value == null)
+                    {
+                        value = DecodeValue(dicomValue);
+                    }
+                    dicomValue = null;
+                }
                 if (dicomValue == null && value != null)
                 {
                     IDICOMDataAttributeValue codec = value as IDICOMDataAttributeValue;
