@@ -39,6 +39,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
         private readonly Dictionary<uint, Entry> entries = new Dictionary<uint, Entry>();
         private readonly List<Entry> ranges = new List<Entry>();
         private readonly DataAttributeDefinitionIndex index;
+        private readonly Dictionary<string, DataObjectTypeDefinition> objectTypes = new Dictionary<string, DataObjectTypeDefinition>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>The dictionary read from Data/dicom.dic beside the stand-in assembly.</summary>
         public static StandardDataDictionary Instance
@@ -51,6 +52,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
                     {
                         string dir = Path.GetDirectoryName(typeof(StandardDataDictionary).Assembly.Location);
                         instance = new StandardDataDictionary(Path.Combine(Path.Combine(dir, "Data"), "dicom.dic"));
+                        instance.ReadObjectTypes(Path.Combine(Path.Combine(dir, "Data"), "objecttypes.txt"));
                     }
                     return instance;
                 }
@@ -69,6 +71,36 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
                 if (e == null) continue;
                 if (e.GroupLow == e.GroupHigh && e.ElementLow == e.ElementHigh) entries[e.Tag] = e;
                 else ranges.Add(e);
+            }
+        }
+
+        /// <summary>Reads object types: "Type" or "Type : Super" lines, each followed by "(gggg,eeee) mandatoriness" lines.</summary>
+        public void ReadObjectTypes(string path)
+        {
+            if (!File.Exists(path)) return;
+            DataObjectTypeDefinition current = null;
+            Dictionary<DataObjectTypeDefinition, string> supers = new Dictionary<DataObjectTypeDefinition, string>();
+            foreach (string raw in File.ReadAllLines(path))
+            {
+                string line = raw.Trim();
+                if (line.Length == 0 || line[0] == '#') continue;
+                if (line[0] == '(')
+                {
+                    string[] f = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    uint tag = uint.Parse(f[0].Trim('(', ')').Replace(",", ""), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                    Entry entry = Find(tag);
+                    if (current != null && entry != null) current.Add(entry, f.Length > 1 ? int.Parse(f[1], CultureInfo.InvariantCulture) : 4);
+                    continue;
+                }
+                string[] parts = line.Split(':');
+                current = new DataObjectTypeDefinition(parts[0].Trim());
+                objectTypes[current.Name] = current;
+                if (parts.Length > 1) supers[current] = parts[1].Trim();
+            }
+            foreach (KeyValuePair<DataObjectTypeDefinition, string> pair in supers)
+            {
+                DataObjectTypeDefinition super;
+                if (objectTypes.TryGetValue(pair.Value, out super)) pair.Key.Super = super;
             }
         }
 
@@ -164,7 +196,12 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
         public virtual bool HasAttributeDefinition(uint tag) { return Find(tag) != null; }
         public virtual IDataAttributeDefinition get_AttributeDefinition(uint tag) { return Find(tag); }
         public virtual DataAttributeDefinitionIndex AttributeDefinition { get { return index; } }
-        public virtual bool HasObjectTypeDefinition(string dataObjectType) { return false; }
-        public virtual IDataObjectTypeDefinition GetObjectTypeDefinition(string dataObjectType) { return null; }
+        public virtual bool HasObjectTypeDefinition(string dataObjectType) { return dataObjectType != null && objectTypes.ContainsKey(dataObjectType); }
+
+        public virtual IDataObjectTypeDefinition GetObjectTypeDefinition(string dataObjectType)
+        {
+            DataObjectTypeDefinition definition;
+            return dataObjectType != null && objectTypes.TryGetValue(dataObjectType, out definition) ? definition : null;
+        }
     }
 }

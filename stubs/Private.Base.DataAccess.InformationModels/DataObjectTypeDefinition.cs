@@ -1,0 +1,58 @@
+// Stand-in for the platform's definition of a data-object type: its name, super type and attributes with their mandatoriness (read from Data/objecttypes.txt).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Zentevik.EvvaVex.Public.Exceptions;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+
+namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
+{
+    public class DataObjectTypeDefinition : MarshalByRefObject, IDataObjectTypeDefinition
+    {
+        private readonly string name;
+        private readonly List<IDataAttributeDefinition> own = new List<IDataAttributeDefinition>();
+        private readonly Dictionary<uint, int> mandatoriness = new Dictionary<uint, int>();
+
+        public DataObjectTypeDefinition(string name) { this.name = name; }
+
+        public virtual string Name { get { return name; } }
+
+        public virtual IDataObjectTypeDefinition Super { get; internal set; }
+
+        /// <summary>Adds an attribute of the type with its mandatoriness.</summary>
+        public virtual void Add(IDataAttributeDefinition attribute, int attributeMandatoriness)
+        {
+            if (!mandatoriness.ContainsKey(attribute.Tag)) own.Add(attribute);
+            mandatoriness[attribute.Tag] = attributeMandatoriness;
+        }
+
+        /// <summary>The type's own attributes, then those of its super types.</summary>
+        public virtual IList AttributeDefinitions
+        {
+            get
+            {
+                ArrayList all = new ArrayList(own);
+                HashSet<uint> seen = new HashSet<uint>(mandatoriness.Keys);
+                for (IDataObjectTypeDefinition s = Super; s != null; s = s.Super)
+                    foreach (IDataAttributeDefinition a in s.AttributeDefinitions)
+                        if (seen.Add(a.Tag)) all.Add(a);
+                return all;
+            }
+        }
+
+        public virtual bool HasAttributeDefinition(uint tag)
+        {
+            return mandatoriness.ContainsKey(tag) || (Super != null && Super.HasAttributeDefinition(tag));
+        }
+
+        public virtual int GetMandatoriness(uint tag)
+        {
+            int m;
+            if (mandatoriness.TryGetValue(tag, out m)) return m;
+            if (Super != null) return Super.GetMandatoriness(tag);
+            throw new NotPresentException("Type " + name + " has no attribute " + tag.ToString("X8"));
+        }
+
+        public override string ToString() { return name; }
+    }
+}
