@@ -1,33 +1,32 @@
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Compress
 {
-    using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-
     /// <summary>
-    /// Compresses the frames of pixel data for an encapsulated transfer syntax, one whole frame
-    /// per call.
+    /// Compresses the frames of pixel data for a compressed transfer syntax, one frame per call.
     /// </summary>
     public interface ICompressEngine
     {
         /// <summary>
-        /// Prepares the engine for frames of the given geometry. Returns the photometric
-        /// interpretation the compressed data will have when it differs from the given one, else null.
+        /// Prepares for frames of the given geometry; returns the photometric interpretation of
+        /// the compressed frames.
         /// </summary>
-        string InitCompressorEngine(string transferSyntaxUID, int rows, int cols, int pixelDepth, int bitsAllocated,
-                                    int samplesPerPixel, string colorInterpretation, short[] planarConfiguration);
+        string InitCompressorEngine(string transferSyntaxUID, int rows, int columns, int bitsStored, int bitsAllocated, int samplesPerPixel, string photometricInterpretation, short[] planarConfiguration);
 
         /// <summary>
-        /// Compresses the first length bytes of data (one frame). The result is returned in
-        /// compressed (a new array, possibly longer than the result); the return value is its length.
+        /// Parameters of the compression (for example the ratio of a lossy one).
         /// </summary>
-        int Compress(byte[] data, int length, ref byte[] compressed);
+        IDataObject OptionalParams { set; }
 
-        /// <summary>Resets the engine between frames.</summary>
+        /// <summary>
+        /// Compresses the frame held in the first frameSize bytes of frame; returns the number of
+        /// compressed bytes put in compressed (allocated as needed).
+        /// </summary>
+        int Compress(byte[] frame, int frameSize, ref byte[] compressed);
+
+        /// <summary>
+        /// Readies the engine for the next frame.
+        /// </summary>
         void ReInit();
-
-        /// <summary>
-        /// Optional parameters: compression ratio (3001,1205) for lossy syntaxes, huffman table
-        /// generation (3001,1206) for lossless ones.
-        /// </summary>
-        IDataObject OptionalParams { get; set; }
     }
 }

@@ -1,25 +1,25 @@
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Compress
 {
     /// <summary>
-    /// Decompresses the fragments of encapsulated pixel data into frames.
+    /// Decompresses the fragments of encapsulated pixel data, frame after frame.
     /// </summary>
     public interface IDecompressEngine
     {
         /// <summary>
-        /// Prepares the engine. Returns the photometric interpretation the decompressed data will
-        /// have when it differs from the given one, else null.
+        /// Prepares for frames of frameSize bytes; returns the photometric interpretation of the
+        /// decompressed frames.
         /// </summary>
-        string InitDecompressorEngine(string transferSyntaxUID, int bitsAllocated, string imageInterpretation,
-                                      short planarConfiguration, int frameSize);
+        string InitDecompressorEngine(string transferSyntaxUID, int bitsAllocated, string photometricInterpretation, short planarConfiguration, int frameSize);
 
         /// <summary>
-        /// Takes the next fragment (length bytes). When the fragments taken so far complete a frame,
-        /// the frame is written into frame from offset on and the number of bytes written is
-        /// returned; otherwise 0.
+        /// Decompresses the first fragmentLength bytes of fragment into frame from offset on;
+        /// returns the number of bytes added to the frame.
         /// </summary>
-        int Decompress(byte[] fragment, int length, ref byte[] frame, int offset);
+        int Decompress(byte[] fragment, int fragmentLength, ref byte[] frame, int offset);
 
-        /// <summary>Resets the engine for the next frame.</summary>
+        /// <summary>
+        /// Readies the engine for the next frame.
+        /// </summary>
         void ReInit();
     }
 }
