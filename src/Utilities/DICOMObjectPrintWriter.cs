@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Collections;
+using Convert = System.Convert;
 
 using Zentevik.EvvaVex.Public.Types;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess;
@@ -10,8 +11,6 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 using Zentevik.EvvaVex.Private.Interfaces;
-using Zentevik.EvvaVex.Private.Interfaces.Decoding;
-using Zentevik.EvvaVex.Private.InformationModels;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities;

@@ -16,6 +16,12 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess
             return "(" + Group(tag).ToString("X4") + "," + Element(tag).ToString("X4") + ")";
         }
 
+        /// <summary>"(gggg,eeee)" of a group and an element.</summary>
+        public static string ToString(uint group, uint element)
+        {
+            return ToString(ToTag((int)group, (int)element));
+        }
+
         /// <summary>"(gggg,eeee)", optionally followed by the dictionary name, VR and multiplicity of the tag.</summary>
         public static string ToString(uint tag, bool withName, bool withVR, bool withVM)
         {
