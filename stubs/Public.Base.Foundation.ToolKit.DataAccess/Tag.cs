@@ -13,17 +13,12 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess
 
         /// <summary>"(gggg,eeee)" of a group and element.</summary>
         public static string ToString(int group, int element) { return ToString(ToTag(group, element)); }
+        public static string ToString(uint group, uint element) { return ToString(((group & 0xFFFF) << 16) | (element & 0xFFFF)); }
 
         /// <summary>"(gggg,eeee)".</summary>
         public static string ToString(uint tag)
         {
             return "(" + Group(tag).ToString("X4") + "," + Element(tag).ToString("X4") + ")";
-        }
-
-        /// <summary>"(gggg,eeee)" of a group and an element.</summary>
-        public static string ToString(uint group, uint element)
-        {
-            return ToString(ToTag((int)group, (int)element));
         }
 
         /// <summary>"(gggg,eeee)", optionally followed by the dictionary name, VR and multiplicity of the tag.</summary>
