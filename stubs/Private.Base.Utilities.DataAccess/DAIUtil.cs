@@ -21,6 +21,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return values == null || values.Length == 0 ? null : values[0];
         }
 
+        /// <summary>The first string value of the attribute (null when absent or empty); contained tells whether the attribute is there.</summary>
+        public static string GetStringValue(IDataObject dataObject, uint tag, out bool contained)
+        {
+            contained = dataObject != null && dataObject.HasAttribute(tag);
+            return GetStringValue(dataObject, tag);
+        }
+
         public static void SetStringArrayValue(IDataObject dataObject, uint tag, string[] values)
         {
             int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : DefaultRepresentation;

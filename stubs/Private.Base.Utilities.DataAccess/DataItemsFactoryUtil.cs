@@ -12,6 +12,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return (IDataAttribute)broker.CreateInstance("IDataAttribute");
         }
 
+        /// <summary>A new data object of the type, made by the broker context's "IDataObject" registration, on the dictionary when one is given.</summary>
+        public static IDataObject CreateDataObject(string dataObjectType, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, string brokerContext)
+        {
+            IDataObject dataObject = (IDataObject)Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(brokerContext).CreateInstance("IDataObject");
+            if (dictionary != null && dataObject is Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISetDictionary)
+                ((Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISetDictionary)dataObject).Dictionary = dictionary;
+            dataObject.Init(dataObjectType);
+            return dataObject;
+        }
+
         public static void SetIInt16(IDataObjectWriteAccess dataObject, uint tag, short value)
         {
             dataObject.SetInt16(tag, 1, -1, new[] { value });
