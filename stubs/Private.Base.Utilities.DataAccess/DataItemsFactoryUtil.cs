@@ -1,22 +1,43 @@
-// Stand-in for the platform's data-item factory helpers: new data items come from the caller's broker context, by interface-name alias.
-using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
+// Stand-in for the platform's factory helpers of data items: creation through a broker and typed setters (DICOM VR left to the object, -1).
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 {
     public static class DataItemsFactoryUtil
     {
-        /// <summary>A new instance of the "IHierarchicalDataObject" alias of the broker's context.</summary>
-        public static IHierarchicalDataObject CreateIHierarchicalDataObject(Broker broker)
+        /// <summary>A new data attribute of the family the broker context registers under "IDataAttribute".</summary>
+        public static IDataAttribute CreateIDataAttribute(IBroker broker)
+        {
+            return (IDataAttribute)broker.CreateInstance("IDataAttribute");
+        }
+
+        /// <summary>A new hierarchical data object of the family the broker context registers under "IHierarchicalDataObject".</summary>
+        public static IHierarchicalDataObject CreateIHierarchicalDataObject(IBroker broker)
         {
             return (IHierarchicalDataObject)broker.CreateInstance("IHierarchicalDataObject");
         }
 
-        /// <summary>A new instance of the "IBulkData" alias of the broker's context.</summary>
-        public static IBulkData CreateIBulkData(Broker broker)
+        /// <summary>A new (in-memory) bulk data item of the kind the broker context registers under "IBulkData".</summary>
+        public static IBulkData CreateIBulkData(IBroker broker)
         {
             return (IBulkData)broker.CreateInstance("IBulkData");
+        }
+
+        public static void SetIInt16(IDataObjectWriteAccess dataObject, uint tag, short value)
+        {
+            dataObject.SetInt16(tag, 1, -1, new[] { value });
+        }
+
+        public static void SetIString(IDataObjectWriteAccess dataObject, uint tag, string value)
+        {
+            dataObject.SetString(tag, 15, -1, new[] { value });
+        }
+
+        public static void SetIDoubleArray(IDataObjectWriteAccess dataObject, uint tag, double[] values)
+        {
+            dataObject.SetDouble(tag, 14, -1, values);
         }
     }
 }
