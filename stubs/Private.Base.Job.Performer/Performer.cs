@@ -1,0 +1,304 @@
+// Stand-in for the platform's performer base: the job lifecycle (start values, a thread per run, acquire, InitializeSteps, one ExecuteStep per completion unit, release), failure codes, out-params and progress events.
+using System;
+using System.Threading;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
+using Zentevik.EvvaVex.Private.Base.Utilities.Threading;
+using Zentevik.EvvaVex.Public.Exceptions;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
+
+namespace Zentevik.EvvaVex.Private.Base.Job.Performer
+{
+    public abstract class Performer : IPerformer
+    {
+        /// <summary>Out-param: the failure code given to FailExecution, 0 when the job succeeded.</summary>
+        public const uint ErrorCodeTag = 805377101u;
+        /// <summary>Out-param: the sub code given as second argument to FailExecution.</summary>
+        public const uint SubErrorCodeTag = 805380117u;
+        /// <summary>Failure code for missing in-params (the code's own calls use 8 for that too).</summary>
+        public const int InParametersErrorCode = 8;
+        /// <summary>Failure code for an exception that ended a step.</summary>
+        public const int ExceptionErrorCode = 1;
+
+        private static readonly BaseLogEvent performerEvent = new BaseLogEvent().Init(1, 1, "Performer");
+
+        /// <summary>Name of the performer, used for its thread and in log lines.</summary>
+        protected string name;
+
+        private readonly object sync = new object();
+        private IDataObject inParameters;
+        private IDataObject outParameters;
+        private PerformerStatus status = PerformerStatus.JobIdle;
+        private PerformerRunMode runMode = PerformerRunMode.Normal;
+        private int priority;
+        private int progress;
+        private int completion;
+        private float userProgress;
+        private volatile bool abortFlag;
+        private bool failed;
+        private int errorCode;
+        private int subErrorCode = -1;
+        private Thread thread;
+
+        public event PerformerChangedEventHandler PerformerChanged;
+        public event PerformerProgressChangedEventHandler PerformerProgressChanged;
+        public event UserProgressChangedEventHandler UserProgressChanged;
+
+        public string Name { get { return name; } }
+
+        public int Priority { get { return priority; } }
+
+        public virtual PerformerRunMode RunMode
+        {
+            get { return runMode; }
+            set { runMode = value; }
+        }
+
+        public PerformerStatus Status { get { lock (sync) return status; } }
+
+        public IDataObject InParameters { get { return inParameters; } }
+
+        public IDataObject OutParameters
+        {
+            get { return outParameters; }
+            protected set { outParameters = value; }
+        }
+
+        /// <summary>Steps done so far.</summary>
+        public int Progress { get { return progress; } }
+
+        /// <summary>Steps in all, as set by SetCompletion.</summary>
+        public int Completion { get { return completion; } }
+
+        /// <summary>Fraction done (0..1) as shown to the user; setting it raises UserProgressChanged.</summary>
+        public float UserProgress
+        {
+            get { return userProgress; }
+            set
+            {
+                userProgress = value;
+                UserProgressChangedEventHandler handler = UserProgressChanged;
+                if (handler != null) handler(this, value);
+            }
+        }
+
+        /// <summary>True once a cancel was asked for.</summary>
+        protected bool AbortFlag { get { return abortFlag; } }
+
+        public virtual void SetStartValues(IDataObject inParameters, int priority, PerformerRunMode runMode)
+        {
+            lock (sync)
+            {
+                if (status != PerformerStatus.JobIdle)
+                    throw new FailException("Start values of " + name + " set while it is " + status);
+                this.inParameters = inParameters;
+                this.priority = priority;
+                RunMode = runMode;
+            }
+        }
+
+        /// <summary>Runs the job on a thread of its own; the end is signalled by PerformerChanged.</summary>
+        public virtual void Start()
+        {
+            lock (sync)
+            {
+                if (status != PerformerStatus.JobIdle)
+                    throw new FailException(name + " started while it is " + status);
+                status = PerformerStatus.Running;
+                thread = ThreadUtil.CreateThread(new ThreadStart(Run));
+                thread.Name = name ?? GetType().Name;
+            }
+            FirePerformerChanged(PerformerStatus.Running);
+            thread.Start();
+        }
+
+        /// <summary>Asks a running job to stop after its current step; it ends as Cancelled.</summary>
+        public virtual void CancelRequest()
+        {
+            if (Status == PerformerStatus.Running)
+                ExecuteAbort();
+        }
+
+        /// <summary>Cancels the job if it runs, waits for its thread and drops its parameters and listeners.</summary>
+        public virtual void Destroy()
+        {
+            CancelRequest();
+            Thread running = thread;
+            if (running != null && running != Thread.CurrentThread)
+                running.Join();
+            PerformerChanged = null;
+            PerformerProgressChanged = null;
+            UserProgressChanged = null;
+            inParameters = null;
+        }
+
+        private void Run()
+        {
+            try
+            {
+                AcquireResources();
+                if (!failed)
+                    InitializeSteps();
+                while (!failed && !abortFlag && !PerformerIsFinished(progress, completion))
+                {
+                    ExecuteStep();
+                    if (failed || abortFlag)
+                        break;
+                    MakeProgress();
+                    DefaultUserProgressCalculation();
+                    FirePerformerProgressChangedEvent();
+                }
+            }
+            catch (Exception e)
+            {
+                Log.LogNonRecoverableError(performerEvent, name + " failed", e);
+                FailExecution(e);
+            }
+
+            PerformerStatus end = failed ? PerformerStatus.Failure : abortFlag ? PerformerStatus.Cancelled : PerformerStatus.Success;
+            try
+            {
+                AdjustOutParameters();
+            }
+            catch (Exception e)
+            {
+                Log.LogNonRecoverableError(performerEvent, name + " failed to set its out-params", e);
+                FailExecution(e);
+                end = PerformerStatus.Failure;
+            }
+            lock (sync) status = end;
+            try
+            {
+                ReleaseResources((int)end);
+            }
+            catch (Exception e)
+            {
+                Log.LogNonRecoverableError(performerEvent, name + " failed to release its resources", e);
+                FailExecution(e);
+            }
+            if (failed)
+                end = PerformerStatus.Failure;
+            WriteCodes();
+            lock (sync) status = end;
+            if (performerEvent.isOn)
+                Log.LogInfo(performerEvent, name + " ended " + end + (failed ? " (code " + errorCode + ")" : ""));
+            FirePerformerChanged(end);
+        }
+
+        /// <summary>Checks the parameters and sets the number of steps (SetCompletion).</summary>
+        protected abstract void InitializeSteps();
+
+        /// <summary>Executes step number Progress.</summary>
+        protected abstract void ExecuteStep();
+
+        protected virtual void AcquireResources()
+        {
+        }
+
+        /// <summary>Called once at the end, with the end status (a PerformerStatus value) already set.</summary>
+        protected virtual void ReleaseResources(int newStatus)
+        {
+        }
+
+        /// <summary>Makes the out-params before the end status is set; the base makes an empty one if there is none.</summary>
+        protected virtual void AdjustOutParameters()
+        {
+            if (outParameters == null)
+                outParameters = new DataObject("PerformerOutParameters");
+        }
+
+        /// <summary>Marks the job to be cancelled; the run loop stops after the current step.</summary>
+        protected virtual void ExecuteAbort()
+        {
+            abortFlag = true;
+        }
+
+        protected virtual void MakeProgress()
+        {
+            SetProgress(progress + 1);
+        }
+
+        protected virtual bool PerformerIsFinished(int currentProgress, int currentCompletion)
+        {
+            return currentProgress >= currentCompletion;
+        }
+
+        protected virtual void DefaultUserProgressCalculation()
+        {
+            UserProgress = completion > 0 ? Math.Min(1.0f, (float)progress / completion) : 1.0f;
+        }
+
+        protected void SetCompletion(int completion)
+        {
+            this.completion = completion;
+        }
+
+        protected void SetProgress(int progress)
+        {
+            this.progress = progress;
+        }
+
+        protected void FirePerformerProgressChangedEvent()
+        {
+            PerformerProgressChangedEventHandler handler = PerformerProgressChanged;
+            if (handler != null) handler(this, progress, completion, outParameters);
+        }
+
+        /// <summary>False, and the job failed, when there are no in-params.</summary>
+        protected bool VerifyInParametersOk()
+        {
+            if (inParameters != null)
+                return true;
+            Log.LogUserRecoverableError(performerEvent, name + ": no in-parameters");
+            FailExecution(InParametersErrorCode);
+            return false;
+        }
+
+        /// <summary>Marks the job failed with a code that goes to the out-params; the caller goes on. The first failure's code is kept.</summary>
+        protected void FailExecution(int errorCode)
+        {
+            Fail(errorCode, -1);
+        }
+
+        protected void FailExecution(int errorCode, int subErrorCode)
+        {
+            Fail(errorCode, subErrorCode);
+        }
+
+        protected void FailExecution(Exception exception)
+        {
+            if (performerEvent.isOn)
+                Log.LogInfo(performerEvent, name + " failed by " + exception.GetType().Name + ": " + exception.Message);
+            Fail(ExceptionErrorCode, -1);
+        }
+
+        private void Fail(int code, int subCode)
+        {
+            lock (sync)
+            {
+                if (failed)
+                    return;
+                failed = true;
+                errorCode = code;
+                subErrorCode = subCode;
+            }
+            WriteCodes();
+        }
+
+        private void WriteCodes()
+        {
+            if (outParameters == null)
+                outParameters = new DataObject("PerformerOutParameters");
+            outParameters.SetInt32(ErrorCodeTag, 0, -1, new int[] { failed ? errorCode : 0 });
+            if (failed && subErrorCode != -1)
+                outParameters.SetInt32(SubErrorCodeTag, 0, -1, new int[] { subErrorCode });
+        }
+
+        private void FirePerformerChanged(PerformerStatus newStatus)
+        {
+            PerformerChangedEventHandler handler = PerformerChanged;
+            if (handler != null) handler(this, newStatus, false);
+        }
+    }
+}

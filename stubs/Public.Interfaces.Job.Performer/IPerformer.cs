@@ -1,0 +1,20 @@
+// Stand-in for the platform's performer interface: start values in, Start on its own thread, status and out-params back.
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Public.Interfaces.Job.Performer
+{
+    public interface IPerformer : IPerformerEvents, IPerformerProgressEvents
+    {
+        void SetStartValues(IDataObject inParameters, int priority, PerformerRunMode runMode);
+
+        void Start();
+
+        void CancelRequest();
+
+        void Destroy();
+
+        PerformerStatus Status { get; }
+
+        IDataObject OutParameters { get; }
+    }
+}
