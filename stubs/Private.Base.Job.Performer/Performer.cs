@@ -2,6 +2,7 @@
 using System;
 using System.Threading;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.Utilities.Audit;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.Threading;
 using Zentevik.EvvaVex.Public.Exceptions;
@@ -40,6 +41,7 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         private int errorCode;
         private int subErrorCode = -1;
         private Thread thread;
+        private IAuditTrail auditTrailComponent;
 
         public event PerformerChangedEventHandler PerformerChanged;
         public event PerformerProgressChangedEventHandler PerformerProgressChanged;
@@ -80,6 +82,17 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
                 userProgress = value;
                 UserProgressChangedEventHandler handler = UserProgressChanged;
                 if (handler != null) handler(this, value);
+            }
+        }
+
+        /// <summary>The audit trail component the performer's audit records go to.</summary>
+        protected IAuditTrail AuditTrailComponent
+        {
+            get
+            {
+                if (auditTrailComponent == null)
+                    auditTrailComponent = AuditTrailUtil.CreateAuditTrailComponent();
+                return auditTrailComponent;
             }
         }
 
