@@ -7,6 +7,18 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
 {
     public static class ConfigUtil
     {
+        /// <summary>Repository configuration: the broker context of its classes, e.g. "DORLELIO_DICOM" (0x30011004).</summary>
+        public const uint BrokerContextTag = 805376004u;
+
+        /// <summary>The broker context of the repository's native (device-level) classes: its configured context without a leading "DORLELIO_"; null when none is configured.</summary>
+        public static string DetermineNativeBrokerContext(IDataObject configuration)
+        {
+            string context = GetConfigStringValue(configuration, BrokerContextTag, false);
+            if (context != null && context.StartsWith("DORLELIO_"))
+                context = context.Substring("DORLELIO_".Length);
+            return context;
+        }
+
         /// <summary>The configured string, or null when it is absent and not mandatory.</summary>
         public static string GetConfigStringValue(IDataObject configuration, uint tag, bool mandatory)
         {

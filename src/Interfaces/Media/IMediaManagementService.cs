@@ -1,0 +1,13 @@
+namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Media
+{
+	/// <summary>
+	/// The removable media service ("RemovableMediaService") that handles the drives of removable media.
+	/// </summary>
+	public interface IMediaManagementService
+	{
+		/// <summary>
+		/// Ejects the medium of the named drive.
+		/// </summary>
+		void EjectMedia(string driveName);
+	}
+}

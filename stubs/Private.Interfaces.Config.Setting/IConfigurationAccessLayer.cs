@@ -1,0 +1,11 @@
+// Stand-in for the platform's configuration access interface: the configured definition (a data object) of a repository by its id.
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
+{
+    public interface IConfigurationAccessLayer
+    {
+        /// <summary>The repository's configuration, or null when no repository has that id.</summary>
+        IDataObject GetRepositoryDefinition(string repositoryId);
+    }
+}
