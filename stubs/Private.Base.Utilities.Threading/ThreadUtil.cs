@@ -11,5 +11,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Threading
             thread.IsBackground = true;
             return thread;
         }
+
+        public static void StartThread(Thread thread)
+        {
+            thread.Start();
+        }
+
+        /// <summary>Runs the callback with its state on a pool thread.</summary>
+        public static void StartInThreadPool(WaitCallback callBack, object state)
+        {
+            ThreadPool.QueueUserWorkItem(callBack, state);
+        }
     }
 }
