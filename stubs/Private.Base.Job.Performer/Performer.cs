@@ -32,11 +32,11 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         private IDataObject outParameters;
         private PerformerStatus status = PerformerStatus.JobIdle;
         private PerformerRunMode runMode = PerformerRunMode.Normal;
-        private int priority;
         private int progress;
         private int completion;
         private float userProgress;
         private volatile bool abortFlag;
+        private volatile bool cancelFlag;
         private bool failed;
         private int errorCode;
         private int subErrorCode = -1;
@@ -48,8 +48,6 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         public event UserProgressChangedEventHandler UserProgressChanged;
 
         public string Name { get { return name; } }
-
-        public int Priority { get { return priority; } }
 
         public virtual PerformerRunMode RunMode
         {
@@ -96,17 +94,21 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
             }
         }
 
-        /// <summary>True once a cancel was asked for.</summary>
+        /// <summary>True once an abort was asked for.</summary>
         protected bool AbortFlag { get { return abortFlag; } }
 
-        public virtual void SetStartValues(IDataObject inParameters, int priority, PerformerRunMode runMode)
+        /// <summary>True once a cancel was asked for.</summary>
+        protected bool CancelFlag { get { return cancelFlag; } }
+
+        /// <summary>In-params, the step to start at (0, or further to resume a job) and the run mode.</summary>
+        public virtual void SetStartValues(IDataObject inParameters, int progress, PerformerRunMode runMode)
         {
             lock (sync)
             {
                 if (status != PerformerStatus.JobIdle)
                     throw new FailException("Start values of " + name + " set while it is " + status);
                 this.inParameters = inParameters;
-                this.priority = priority;
+                this.progress = progress;
                 RunMode = runMode;
             }
         }
@@ -129,6 +131,13 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         /// <summary>Asks a running job to stop after its current step; it ends as Cancelled.</summary>
         public virtual void CancelRequest()
         {
+            cancelFlag = true;
+        }
+
+        /// <summary>Asks a running job to stop now: ExecuteAbort breaks off the current step; it ends as Cancelled.</summary>
+        public virtual void AbortRequest()
+        {
+            abortFlag = true;
             if (Status == PerformerStatus.Running)
                 ExecuteAbort();
         }
@@ -136,7 +145,7 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         /// <summary>Cancels the job if it runs, waits for its thread and drops its parameters and listeners.</summary>
         public virtual void Destroy()
         {
-            CancelRequest();
+            AbortRequest();
             Thread running = thread;
             if (running != null && running != Thread.CurrentThread)
                 running.Join();
@@ -148,15 +157,16 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
 
         private void Run()
         {
+            StartLog();
             try
             {
                 AcquireResources();
                 if (!failed)
                     InitializeSteps();
-                while (!failed && !abortFlag && !PerformerIsFinished(progress, completion))
+                while (!failed && !abortFlag && !cancelFlag && !PerformerIsFinished(progress, completion))
                 {
                     ExecuteStep();
-                    if (failed || abortFlag)
+                    if (failed || abortFlag || cancelFlag)
                         break;
                     MakeProgress();
                     DefaultUserProgressCalculation();
@@ -169,7 +179,7 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
                 FailExecution(e);
             }
 
-            PerformerStatus end = failed ? PerformerStatus.Failure : abortFlag ? PerformerStatus.Cancelled : PerformerStatus.Success;
+            PerformerStatus end = failed ? PerformerStatus.Failure : (abortFlag || cancelFlag) ? PerformerStatus.Cancelled : PerformerStatus.Success;
             try
             {
                 AdjustOutParameters();
@@ -194,8 +204,7 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
                 end = PerformerStatus.Failure;
             WriteCodes();
             lock (sync) status = end;
-            if (performerEvent.isOn)
-                Log.LogInfo(performerEvent, name + " ended " + end + (failed ? " (code " + errorCode + ")" : ""));
+            FinishedLog(name);
             FirePerformerChanged(end);
         }
 
@@ -221,10 +230,27 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
                 outParameters = new DataObject("PerformerOutParameters");
         }
 
-        /// <summary>Marks the job to be cancelled; the run loop stops after the current step.</summary>
+        /// <summary>Breaks off the current step on an abort request (the performer's own connections); the run loop stops after it.</summary>
         protected virtual void ExecuteAbort()
         {
-            abortFlag = true;
+        }
+
+        /// <summary>Logs the start of the job.</summary>
+        protected virtual void StartLog()
+        {
+            if (performerEvent.isOn)
+                Log.LogInfo(performerEvent, name + " started, " + progress + " steps done before");
+        }
+
+        /// <summary>Logs the end of the job and sets the user progress of an ended job to 1.</summary>
+        protected virtual void FinishedLog(string prefix)
+        {
+            UserProgress = 1f;
+            string message = prefix + " ended " + StatusName(Status) + (failed ? " (code " + errorCode + ")" : "") + " after " + progress + " of " + completion + " steps";
+            if (failed)
+                Log.LogInfoAlways(performerEvent, message);
+            else if (performerEvent.isOn)
+                Log.LogInfo(performerEvent, message);
         }
 
         protected virtual void MakeProgress()
@@ -306,6 +332,18 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
             outParameters.SetInt32(ErrorCodeTag, 0, -1, new int[] { failed ? errorCode : 0 });
             if (failed && subErrorCode != -1)
                 outParameters.SetInt32(SubErrorCodeTag, 0, -1, new int[] { subErrorCode });
+        }
+
+        /// <summary>One name per status (the enum's spellings of one status share a value).</summary>
+        private static string StatusName(PerformerStatus status)
+        {
+            switch (status)
+            {
+                case PerformerStatus.Success: return "Success";
+                case PerformerStatus.Failure: return "Failure";
+                case PerformerStatus.Stopped: return "Stopped";
+                default: return status.ToString();
+            }
         }
 
         private void FirePerformerChanged(PerformerStatus newStatus)
