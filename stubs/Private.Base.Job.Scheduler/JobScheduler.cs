@@ -1,14 +1,22 @@
-// Stand-in for the platform's job scheduler: runs a performer job by its performer-type alias (created by the "PerformerFactory") on the performer's own thread and waits for its end.
+// Stand-in for the platform's job scheduler: named job queues (setting JobScheduler.Queues, comma separated), at most JobScheduler.MaxConcurrency jobs at once, performers created by the "PerformerFactory"; Run runs one performer job by alias and waits for its end.
+using System;
+using System.Collections;
 using System.Threading;
+using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
+using Zentevik.EvvaVex.Public.Interfaces.Job.Queue;
+using Zentevik.EvvaVex.Public.Interfaces.Job.Scheduler;
 
 namespace Zentevik.EvvaVex.Private.Base.Job.Scheduler
 {
-    public class JobScheduler
+    public class JobScheduler : IJobScheduler
     {
         private readonly IPerformerFactory performerFactory;
+        private readonly ArrayList queues = new ArrayList();
+        private readonly int maxConcurrency;
+        private readonly Semaphore slots;
 
         public JobScheduler() : this((IPerformerFactory)Factory.CreateInstance("PerformerFactory"))
         {
@@ -17,7 +25,40 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Scheduler
         public JobScheduler(IPerformerFactory performerFactory)
         {
             this.performerFactory = performerFactory;
+            maxConcurrency = Math.Max(1, Wall.RootGetInt("JobScheduler", "MaxConcurrency", 4));
+            slots = new Semaphore(maxConcurrency, maxConcurrency);
+            foreach (string queueName in Wall.RootGetString("JobScheduler", "Queues", "").Split(','))
+            {
+                if (queueName.Trim().Length > 0)
+                    AddQueue(queueName.Trim());
+            }
         }
+
+        public IList Queues { get { lock (queues) return ArrayList.ReadOnly(new ArrayList(queues)); } }
+
+        public int MaxConcurrency { get { return maxConcurrency; } }
+
+        internal IPerformerFactory PerformerFactory { get { return performerFactory; } }
+
+        /// <summary>The queue of that name, made when there is none yet.</summary>
+        public IJobQueue AddQueue(string name)
+        {
+            lock (queues)
+            {
+                foreach (IJobQueue queue in queues)
+                {
+                    if (queue.JobQueueName == name)
+                        return queue;
+                }
+                JobQueue added = new JobQueue(this, name);
+                queues.Add(added);
+                return added;
+            }
+        }
+
+        internal void AcquireSlot() { slots.WaitOne(); }
+
+        internal void ReleaseSlot() { slots.Release(); }
 
         /// <summary>True for the statuses a performer ends in.</summary>
         public static bool IsFinal(PerformerStatus status)
