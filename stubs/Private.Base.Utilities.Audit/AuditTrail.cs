@@ -47,7 +47,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
                     continue;
                 string[] parts = new string[values.Length];
                 for (int i = 0; i < values.Length; i++)
-                    parts[i] = Convert.ToString(values.GetValue(i));
+                    parts[i] = System.Convert.ToString(values.GetValue(i));
                 text.Append(string.Join("\\", parts));
             }
             text.Append(" }");
