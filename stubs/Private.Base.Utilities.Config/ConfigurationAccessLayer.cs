@@ -1,14 +1,18 @@
-// Stand-in for the platform's configuration access layer: hands out the local system's configuration data object.
+// Stand-in for the platform's configuration access layer: hands out the local system's configuration data object and the repository definitions (data objects by repository id) that the start sets from its config.
+using System.Collections.Generic;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Interfaces.Config.Setting;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
 {
-    public class ConfigurationAccessLayer
+    public class ConfigurationAccessLayer : IConfigurationAccessLayer
     {
         private static readonly ConfigurationAccessLayer instance = new ConfigurationAccessLayer();
 
         private IDataObject localSystem = new DataObject("LocalSystem");
+
+        private readonly Dictionary<string, IDataObject> repositoryDefinitions = new Dictionary<string, IDataObject>();
 
         /// <summary>The one layer of the process; Factory.ConfigurationAccessLayer gives the same object.</summary>
         public static ConfigurationAccessLayer Instance { get { return instance; } }
@@ -18,6 +22,19 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
         {
             get { return localSystem; }
             set { localSystem = value; }
+        }
+
+        /// <summary>Sets the configuration of the repository with that id; the start calls this for each repository of its config.</summary>
+        public void SetRepositoryDefinition(string repositoryId, IDataObject definition)
+        {
+            lock (repositoryDefinitions) repositoryDefinitions[repositoryId] = definition;
+        }
+
+        public IDataObject GetRepositoryDefinition(string repositoryId)
+        {
+            IDataObject definition;
+            lock (repositoryDefinitions)
+                return repositoryId != null && repositoryDefinitions.TryGetValue(repositoryId, out definition) ? definition : null;
         }
     }
 }
