@@ -42,6 +42,21 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return values[0];
         }
 
+        /// <summary>The first value of the attribute as an integer, whichever integer or decimal-string form it is held in; fails when it is absent or not a number. The dictionary is not needed: the attribute's values carry their form.</summary>
+        public static int GetIntegerValue(IDataObject dataObject, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, uint tag)
+        {
+            if (dataObject != null && dataObject.HasAttribute(tag))
+            {
+                System.Array values = (System.Array)dataObject.GetInt32(tag) ?? (System.Array)dataObject.GetUInt16(tag) ?? (System.Array)dataObject.GetUInt32(tag)
+                    ?? (System.Array)dataObject.GetInt16(tag) ?? (System.Array)dataObject.GetInt64(tag) ?? (System.Array)dataObject.GetString(tag);
+                int result;
+                if (values != null && values.Length > 0 && int.TryParse(System.Convert.ToString(values.GetValue(0), System.Globalization.CultureInfo.InvariantCulture).Trim(),
+                        System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out result))
+                    return result;
+            }
+            throw new Zentevik.EvvaVex.Public.Exceptions.NotPresentException("No integer value under 0x" + tag.ToString("X8"));
+        }
+
         /// <summary>The platform representation of the attribute, or -1 when it is absent.</summary>
         public static int GetDORLELIOValueRepresentation(IDataObject dataObject, uint tag)
         {

@@ -3,12 +3,9 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Performer;
 
-using Zentevik.EvvaVex.Private.InformationModels.Attributes;
 
-using Zentevik.EvvaVex.Private.Interfaces.Viewing.Common;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Public.Interfaces.DeviceAccess.Store;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 {
