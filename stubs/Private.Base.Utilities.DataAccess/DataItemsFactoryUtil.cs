@@ -1,7 +1,7 @@
 // Stand-in for the platform's factory helpers of data items: creation through a broker and typed setters (DICOM VR left to the object, -1).
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 {
@@ -13,16 +13,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return (IDataAttribute)broker.CreateInstance("IDataAttribute");
         }
 
-        /// <summary>A new hierarchical data object of the family the broker context registers under "IHierarchicalDataObject".</summary>
-        public static IHierarchicalDataObject CreateIHierarchicalDataObject(IBroker broker)
-        {
-            return (IDataAttribute)broker.CreateInstance("IDataAttribute");
-        }
-
         /// <summary>A new data object of the type, made by the broker context's "IDataObject" registration, on the dictionary when one is given.</summary>
         public static IDataObject CreateDataObject(string dataObjectType, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, string brokerContext)
-        /// <summary>A new (in-memory) bulk data item of the kind the broker context registers under "IBulkData".</summary>
-        public static IBulkData CreateIBulkData(IBroker broker)
         {
             IDataObject dataObject = (IDataObject)Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(brokerContext).CreateInstance("IDataObject");
             if (dictionary != null && dataObject is Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISetDictionary)
@@ -46,19 +38,18 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetDouble(tag, 14, -1, values);
         }
 
-        public static void SetIInt16(IDataObjectWriteAccess dataObject, uint tag, short value)
+
+        /// <summary>A new hierarchical data object of the family the broker context registers under "IHierarchicalDataObject".</summary>
+        public static IHierarchicalDataObject CreateIHierarchicalDataObject(IBroker broker)
         {
-            dataObject.SetInt16(tag, 1, -1, new[] { value });
+            return (IHierarchicalDataObject)broker.CreateInstance("IHierarchicalDataObject");
         }
 
-        public static void SetIString(IDataObjectWriteAccess dataObject, uint tag, string value)
-        {
-            dataObject.SetString(tag, 15, -1, new[] { value });
-        }
 
-        public static void SetIDoubleArray(IDataObjectWriteAccess dataObject, uint tag, double[] values)
+        /// <summary>A new (in-memory) bulk data item of the kind the broker context registers under "IBulkData".</summary>
+        public static IBulkData CreateIBulkData(IBroker broker)
         {
-            dataObject.SetDouble(tag, 14, -1, values);
+            return (IBulkData)broker.CreateInstance("IBulkData");
         }
     }
 }
