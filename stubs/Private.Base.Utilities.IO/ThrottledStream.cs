@@ -25,6 +25,15 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
             clock.Restart();
         }
 
+        /// <summary>Longest pause in milliseconds one read or write may take for throttling; 0 or less means no cap.</summary>
+        public int MaxThrottleDelay
+        {
+            get { return maxThrottleDelay; }
+            set { maxThrottleDelay = value; }
+        }
+
+        private int maxThrottleDelay;
+
         public void Unthrottle() { rateKbps = 0; clock.Reset(); }
 
         private void Account(int count)
@@ -33,6 +42,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
             bytesSinceStart += count;
             long dueMs = bytesSinceStart * 8 / rateKbps;
             long aheadMs = dueMs - clock.ElapsedMilliseconds;
+            if (maxThrottleDelay > 0) aheadMs = Math.Min(aheadMs, maxThrottleDelay);
             if (aheadMs > 0) Thread.Sleep((int)Math.Min(aheadMs, int.MaxValue));
         }
 

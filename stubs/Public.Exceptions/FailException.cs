@@ -17,5 +17,11 @@ namespace Zentevik.EvvaVex.Public.Exceptions
 
         /// <summary>A second number that refines ErrorCode (0 when not set).</summary>
         public int DetailCode { get; set; }
+
+        /// <summary>Another name of DetailCode.</summary>
+        public int SubErrorCode { get { return DetailCode; } set { DetailCode = value; } }
+
+        /// <summary>True when the thrower has already logged the failure.</summary>
+        public bool AlreadyLogged { get; set; }
     }
 }

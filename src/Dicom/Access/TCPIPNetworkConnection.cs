@@ -7,8 +7,6 @@ using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 using Zentevik.EvvaVex.Private.Base.Tls;
 using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 using Zentevik.EvvaVex.Private.Base.Utilities.IO;
-using Zentevik.EvvaVex.Public.Interfaces.Log;
-using Zentevik.EvvaVex.Public.Types.SoftwareEnvironment.Exception;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 {
