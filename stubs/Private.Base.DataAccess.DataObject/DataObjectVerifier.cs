@@ -14,6 +14,9 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
         /// <summary>The dictionary the attributes are checked against; the standard DICOM dictionary when not set.</summary>
         public IDataDictionary Dictionary { get; set; }
 
+        /// <summary>Whether an object that fails verification is kept (and its faults only logged) rather than rejected.</summary>
+        public bool RepairInvalidDataObjects { get; set; }
+
         public virtual bool Verify(IDataObject verifyObject)
         {
             return VerifyDataAttributesIntegrity(verifyObject);

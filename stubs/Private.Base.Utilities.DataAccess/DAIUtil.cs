@@ -104,6 +104,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         /// <summary>The value object of the attribute, or null when it is absent.</summary>
         public static IDataAttributeValue GetAttributeValue(IDataObject dataObject, uint tag) { return dataObject.HasAttribute(tag) ? dataObject.GetAttributeValue(tag) : null; }
 
+        public static void SetInt32Value(IDataObject dataObject, uint tag, int value)
+        {
+            dataObject.SetInt32(tag, Representation(dataObject, tag, 5), DicomRepresentation(dataObject, tag), new[] { value });
+        }
+
         public static void SetUInt16Value(IDataObject dataObject, uint tag, ushort value)
         {
             dataObject.SetUInt16(tag, Representation(dataObject, tag, 3), DicomRepresentation(dataObject, tag), new[] { value });

@@ -1,6 +1,8 @@
 // Stand-in for the platform's factory helpers of data items: creation through a broker and typed setters (DICOM VR left to the object, -1).
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 {
@@ -10,6 +12,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static IDataAttribute CreateIDataAttribute(IBroker broker)
         {
             return (IDataAttribute)broker.CreateInstance("IDataAttribute");
+        }
+
+        /// <summary>A new data object of the type, made by the broker as "IDataObject"; initialised with the dictionary where the object takes one.</summary>
+        public static IDataObject CreateDataObject(string type, IDataDictionary dictionary, IBroker broker)
+        {
+            IDataObject dataObject = (IDataObject)broker.CreateInstance("IDataObject");
+            IPkgDataObject pkg = dataObject as IPkgDataObject;
+            if (pkg != null) pkg.Init(type, dictionary);
+            else dataObject.Init(type);
+            return dataObject;
         }
 
         public static void SetIInt16(IDataObjectWriteAccess dataObject, uint tag, short value)

@@ -4,5 +4,6 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess
     public enum DataRepresentation
     {
         LongCodeString = 15,
+        DataObject = 20,
     }
 }
