@@ -16,6 +16,25 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             return value;
         }
 
+        /// <summary>The configured string, or null when it is absent.</summary>
+        public static string GetConfigStringValue(IDataObject configuration, uint tag)
+        {
+            return GetConfigStringValue(configuration, tag, false);
+        }
+
+        /// <summary>The configured attribute's value, or null when it is absent.</summary>
+        public static object GetConfigAttributeValue(IDataObject configuration, uint tag)
+        {
+            return GetConfigAttributeValue(configuration, tag, false);
+        }
+
+        /// <summary>The configured preferred character sets (Specific Character Set terms, first preferred), or null when none are configured.</summary>
+        public static string[] GetCharacterSetPreferences(IDataObject configuration)
+        {
+            string[] values = DAIUtil.GetStringArrayValue(configuration, ConfigKeys.PreferredCharacterSets);
+            return values == null || values.Length == 0 ? null : values;
+        }
+
         /// <summary>The configured attribute's value (a sequence comes as an IDataObjectArray), or null when it is absent and not mandatory.</summary>
         public static object GetConfigAttributeValue(IDataObject configuration, uint tag, bool mandatory)
         {
@@ -23,6 +42,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             if (configuration != null && configuration.HasAttribute(tag))
             {
                 IDataObject[] items = configuration.GetDataObject(tag);
+                if (items != null && items.Length == 1 && configuration.GetDORLELIORepresentation(tag) == 19)
+                    return items[0];    // a single item (not a set) comes as the data object itself
                 value = items != null ? new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataObjectArray(items) : (object)configuration.GetString(tag);
             }
             if (value == null && mandatory)

@@ -11,5 +11,17 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
         /// <summary>Whether DICOM that breaks the standard is read as far as possible by default (off: it is rejected).</summary>
         public static readonly bool AllowIllegalDICOM = false;
         public static readonly string tempPath = Path.Combine(Path.GetTempPath(), "EvvaVex") + Path.DirectorySeparatorChar;
+        /// <summary>Whether service back doors (such as object dumps on log events) are open: the root setting "BackDoors", default off.</summary>
+        public static readonly bool BackDoors = Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping.Wall.RootGetBoolean("BackDoors", false);
+        /// <summary>Root setting names: whether DICOM repositories make their bulk data in shared or in managed memory by default.</summary>
+        public const string DicomRepositoryDefaultUseSharedMem = "DicomRepositoryDefaultUseSharedMem";
+        public const string DicomRepositoryDefaultUseManagedMem = "DicomRepositoryDefaultUseManagedMem";
+        /// <summary>Tags of DICOM attributes the code names.</summary>
+        public const int attribute_TransferSyntaxUID = 0x00020010;
+        public const int attribute_PatientID = 0x00100020;
+        public const int attribute_StudyInstanceUID = 0x0020000D;
+        public const int attribute_SeriesInstanceUID = 0x0020000E;
+        public const int attribute_NumberOfFrames = 0x00280008;
+        public const int attribute_PixelData = 0x7FE00010;
     }
 }

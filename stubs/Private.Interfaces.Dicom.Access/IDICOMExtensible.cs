@@ -3,5 +3,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
 {
     public interface IDICOMExtensible
     {
+        /// <summary>The file the stream reads.</summary>
+        string FileName { get; }
     }
 }

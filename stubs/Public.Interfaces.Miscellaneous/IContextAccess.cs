@@ -7,5 +7,12 @@ namespace Zentevik.EvvaVex.Public.Interfaces.Miscellaneous
         void set_ContextObject(uint tag, object value);
         /// <summary>The same context objects as get_/set_ContextObject.</summary>
         object this[uint tag] { get; set; }
+        void Remove(uint tag);
+        void Clear();
+        int Count { get; }
+        uint[] Tags { get; }
+        object[] Objects { get; }
+        bool ContainsTag(uint tag);
+        bool ContainsObject(object theObject);
     }
 }

@@ -3,7 +3,7 @@ using System.IO;
 
 namespace Zentevik.EvvaVex.Public.Interfaces.Services.MemoryManager
 {
-    public interface ISharedMemoryFactory
+    public interface ISharedMemoryFactory : IMemoryManager
     {
         ISharedMemory CreateSharedMemory(string owner, long length, string label);
         ISharedMemory CreateSharedMemoryUsingFileWithShortLabel(string owner, long length, string label, string fileName, FileAccess access, long offset);

@@ -10,7 +10,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
     using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
     using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
     using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
-    using Zentevik.EvvaVex.Public.Types.MediaStatus;
     using Zentevik.EvvaVex.Public.Utilities.Base.Native;
     using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
     using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;

@@ -6,7 +6,6 @@ using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Media;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
-using LogLevel = Zentevik.EvvaVex.Public.Interfaces.Log.LogLevel;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access {
     /// <summary>

@@ -1,0 +1,8 @@
+// Stand-in for the platform's DICOM access-level connection: configured, then initialized before use.
+namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
+{
+    public interface IDICOMConnection
+    {
+        void Init();
+    }
+}
