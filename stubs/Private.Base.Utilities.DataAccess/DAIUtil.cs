@@ -49,21 +49,6 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return values[0];
         }
 
-        /// <summary>The first value of the attribute as an integer, whichever integer or decimal-string form it is held in; fails when it is absent or not a number. The dictionary is not needed: the attribute's values carry their form.</summary>
-        public static int GetIntegerValue(IDataObject dataObject, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, uint tag)
-        {
-            if (dataObject != null && dataObject.HasAttribute(tag))
-            {
-                System.Array values = (System.Array)dataObject.GetInt32(tag) ?? (System.Array)dataObject.GetUInt16(tag) ?? (System.Array)dataObject.GetUInt32(tag)
-                    ?? (System.Array)dataObject.GetInt16(tag) ?? (System.Array)dataObject.GetInt64(tag) ?? (System.Array)dataObject.GetString(tag);
-                int result;
-                if (values != null && values.Length > 0 && int.TryParse(System.Convert.ToString(values.GetValue(0), System.Globalization.CultureInfo.InvariantCulture).Trim(),
-                        System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out result))
-                    return result;
-            }
-            throw new Zentevik.EvvaVex.Public.Exceptions.NotPresentException("No integer value under 0x" + tag.ToString("X8"));
-        }
-
         /// <summary>The platform representation of the attribute, or -1 when it is absent.</summary>
         public static int GetDORLELIOValueRepresentation(IDataObject dataObject, uint tag)
         {
@@ -115,6 +100,30 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         public static short GetInt16Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null, tag); }
         public static int GetInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null, tag); }
+        /// <summary>The first UInt32 value of the attribute, or the default when it is absent or empty.</summary>
+        public static uint GetUInt32Value(IDataObject dataObject, uint tag, uint defaultValue)
+        {
+            uint[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetUInt32(tag) : null;
+            return values == null || values.Length == 0 ? defaultValue : values[0];
+        }
+
+        /// <summary>The first value of an integer attribute held in any integer or text (IS) representation; fails when it is absent.</summary>
+        public static int GetIntegerValue(IDataObject dataObject, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, uint tag)
+        {
+            switch (dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : -1)
+            {
+                case 1: case 2: return GetInt16Value(dataObject, tag);
+                case 3: case 4: return GetUInt16Value(dataObject, tag);
+                case 5: case 6: return GetInt32Value(dataObject, tag);
+                case 7: case 8: return (int)GetUInt32Value(dataObject, tag);
+                case 15: case 16:
+                    string text = GetStringValue(dataObject, tag);
+                    if (text != null) return int.Parse(text.Trim(), System.Globalization.CultureInfo.InvariantCulture);
+                    break;
+            }
+            throw new Zentevik.EvvaVex.Public.Exceptions.NotPresentException("No integer value under 0x" + tag.ToString("X8"));
+        }
+
         public static uint GetUInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetUInt32(tag) : null, tag); }
 
         /// <summary>The UInt16 values of the attribute, or null when it is absent.</summary>
@@ -125,6 +134,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         /// <summary>The value object of the attribute, or null when it is absent.</summary>
         public static IDataAttributeValue GetAttributeValue(IDataObject dataObject, uint tag) { return dataObject.HasAttribute(tag) ? dataObject.GetAttributeValue(tag) : null; }
+
+        public static void SetInt32Value(IDataObject dataObject, uint tag, int value)
+        {
+            dataObject.SetInt32(tag, Representation(dataObject, tag, 5), DicomRepresentation(dataObject, tag), new[] { value });
+        }
 
         public static void SetUInt16Value(IDataObject dataObject, uint tag, ushort value)
         {

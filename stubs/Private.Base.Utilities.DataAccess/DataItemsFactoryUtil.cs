@@ -2,6 +2,8 @@
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 {
@@ -50,6 +52,17 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static IBulkData CreateIBulkData(IBroker broker)
         {
             return (IBulkData)broker.CreateInstance("IBulkData");
+        }
+
+
+        /// <summary>A new data object of the type, made by the broker as "IDataObject"; initialised with the dictionary where the object takes one.</summary>
+        public static IDataObject CreateDataObject(string type, IDataDictionary dictionary, IBroker broker)
+        {
+            IDataObject dataObject = (IDataObject)broker.CreateInstance("IDataObject");
+            IPkgDataObject pkg = dataObject as IPkgDataObject;
+            if (pkg != null) pkg.Init(type, dictionary);
+            else dataObject.Init(type);
+            return dataObject;
         }
     }
 }
