@@ -6,6 +6,9 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
+using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
+using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
+using Zentevik.EvvaVex.Public.Exceptions;
 
 namespace ConnectivityHost
 {
@@ -72,62 +75,75 @@ namespace ConnectivityHost
             }
         }
 
+        /// <summary>
+        /// The file plug-in jobs, run through the platform's file device: ExtensibleFileDevice takes the
+        /// repository's data object as its configuration and creates the plug-ins it names through the
+        /// Factory.
+        /// </summary>
         private static int RunPlugin(HostConfig config, List<string> args, TextWriter output)
         {
             if (args.Count < 3) throw new ArgumentException("plugin needs an action and a repository");
-            var plugins = new FilePlugins(config.Repository(args[2]));
+            var device = new ExtensibleFileDevice();
+            device.ConfigurationData = config.Repository(args[2]);
             string action = args[1];
             if (action == "store")
             {
                 var info = new Dictionary<int, string>();
                 info[524310] = args.Count > 4 ? args[4] : null;
-                string storedPath;
-                Stream target = plugins.Store.GetWritableStream(info, out storedPath);
-                if (target == null) { output.WriteLine("store failed"); return 1; }
-                using (target)
-                using (Stream source = File.OpenRead(args[3]))
-                {
-                    source.CopyTo(target);
-                }
-                output.WriteLine("stored " + plugins.Store.FinalizeStream(storedPath));
+                device.FileInfo = info;
+                var target = (ExtensibleFileConnection)device.OpenFileWrite(Path.GetFileName(args[3]));
+                byte[] bytes = File.ReadAllBytes(args[3]);
+                target.WriteFinalBytes(bytes.Length, 0, bytes);
+                target.Close();
+                output.WriteLine("stored " + target.FileName);
                 return 0;
             }
             if (action == "read")
             {
-                Stream source = plugins.Access.GetReadableStream(args[3]);
-                if (source == null) { output.WriteLine("read failed"); return 1; }
-                long length;
-                using (source)
+                IByteInputStream source;
+                try
                 {
-                    if (args.Count > 4)
-                    {
-                        using (Stream target = File.Create(args[4])) source.CopyTo(target);
-                        length = new FileInfo(args[4]).Length;
-                    }
-                    else
-                    {
-                        length = 0;
-                        var buffer = new byte[65536];
-                        int n;
-                        while ((n = source.Read(buffer, 0, buffer.Length)) > 0) length += n;
-                    }
+                    source = device.OpenFileRead(args[3]);
                 }
-                output.WriteLine("read " + length + " bytes");
+                catch (FileNotFoundException e)
+                {
+                    output.WriteLine("read failed: " + e.Message);
+                    return 1;
+                }
+                var copy = new MemoryStream();
+                var buffer = new byte[65536];
+                while (!source.EndOfStream)
+                {
+                    int n = source.ReadBytesAvailable(buffer.Length, 0, buffer);
+                    if (n <= 0) break;
+                    copy.Write(buffer, 0, n);
+                }
+                ((ExtensibleFileConnection)source).Close();
+                if (args.Count > 4) File.WriteAllBytes(args[4], copy.ToArray());
+                output.WriteLine("read " + copy.Length + " bytes");
                 return 0;
             }
             if (action == "list")
             {
-                IList files = plugins.FileSystem.GetFileList(null);
-                foreach (object file in files) output.WriteLine("file " + file);
-                output.WriteLine("free " + plugins.FileSystem.AvailableFreeSpace);
-                output.WriteLine("capacity " + plugins.FileSystem.Capacity);
+                foreach (object file in device.Ls(""))
+                    output.WriteLine("file " + file);
+                output.WriteLine("free " + device.AvailableFreeSpace);
+                output.WriteLine("capacity " + device.Capacity);
                 return 0;
             }
             if (action == "delete")
             {
-                bool deleted = plugins.Delete.DeleteFile(args[3]);
-                output.WriteLine("deleted " + deleted);
-                return deleted ? 0 : 1;
+                try
+                {
+                    device.Rm(args[3]);
+                }
+                catch (FailException)
+                {
+                    output.WriteLine("deleted False");
+                    return 1;
+                }
+                output.WriteLine("deleted True");
+                return 0;
             }
             throw new ArgumentException("unknown plugin action " + action);
         }
