@@ -171,7 +171,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
                 case "SL": return single ? 5 : 6;
                 case "UL": case "AT": return single ? 7 : 8;
                 case "FL": return single ? 11 : 12;
-                case "FD": return single ? 13 : 14;
+                case "FD": case "DS": return single ? 13 : 14;
+                case "IS": return single ? 5 : 6;
                 case "SQ": return 20;
                 case "OW": return 4;
                 case "OB": case "UN": return 0;
