@@ -1,9 +1,9 @@
-// Stand-in for the platform's representation names and the check of an attribute's representations against its dictionary definition.
+// Stand-in for the platform toolkit's representation names (DICOM VR and in-memory representation codes as text) and the check of an attribute's representations against its dictionary definition.
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
-using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
+using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
-namespace Zentevik.EvvaVex.Private.Base.Utilities
+namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess
 {
     public static class VRStringUtil
     {
@@ -34,6 +34,23 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities
             if (definition == null) return true;
             return (dorlelioRepresentation == -1 || dorlelioRepresentation == definition.Representation)
                 && (dicomRepresentation == -1 || dicomRepresentation == definition.DICOMRepresentation);
+        }
+
+        /// <summary>The VR name of a dictionary definition; fails on a code that names no VR.</summary>
+        public static string DicomVrDefinitionString(int dicomRepresentation)
+        {
+            if (dicomRepresentation < 0 || dicomRepresentation >= DicomValueRepresentationStrings.dicomVRStrings.Length)
+                throw new FailException("No DICOM VR with code " + dicomRepresentation);
+            return DicomVrString(dicomRepresentation);
+        }
+
+        /// <summary>The representation name of a dictionary definition; fails on an unknown code.</summary>
+        public static string DorlelioVrDefinitionString(int dorlelioRepresentation)
+        {
+            string name = DorlelioVrString(dorlelioRepresentation);
+            if (name == dorlelioRepresentation.ToString())
+                throw new FailException("No representation with code " + dorlelioRepresentation);
+            return name;
         }
     }
 }
