@@ -19,7 +19,7 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         public const uint SubErrorCodeTag = 805380117u;
         /// <summary>Failure code for missing in-params (the code's own calls use 8 for that too).</summary>
         public const int InParametersErrorCode = 8;
-        /// <summary>Failure code for an exception that ended a step.</summary>
+        /// <summary>Failure code for an exception that ended a step (a FailException's own ErrorCode when it has one).</summary>
         public const int ExceptionErrorCode = 1;
 
         private static readonly BaseLogEvent performerEvent = new BaseLogEvent().Init(1, 1, "Performer");
@@ -309,7 +309,8 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         {
             if (performerEvent.isOn)
                 Log.LogInfo(performerEvent, name + " failed by " + exception.GetType().Name + ": " + exception.Message);
-            Fail(ExceptionErrorCode, -1);
+            FailException failException = exception as FailException;
+            Fail(failException != null && failException.ErrorCode != 0 ? failException.ErrorCode : ExceptionErrorCode, -1);
         }
 
         private void Fail(int code, int subCode)
