@@ -21,6 +21,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return values == null || values.Length == 0 ? null : values[0];
         }
 
+        /// <summary>The first string value of the attribute (null when absent or empty); contained tells whether the attribute is there.</summary>
+        public static string GetStringValue(IDataObject dataObject, uint tag, out bool contained)
+        {
+            contained = dataObject != null && dataObject.HasAttribute(tag);
+            return GetStringValue(dataObject, tag);
+        }
+
         public static void SetStringArrayValue(IDataObject dataObject, uint tag, string[] values)
         {
             int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : DefaultRepresentation;
@@ -40,21 +47,6 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             if (values == null || values.Length == 0)
                 throw new Zentevik.EvvaVex.Public.Exceptions.NotPresentException("No UInt16 value under 0x" + tag.ToString("X8"));
             return values[0];
-        }
-
-        /// <summary>The first value of the attribute as an integer, whichever integer or decimal-string form it is held in; fails when it is absent or not a number. The dictionary is not needed: the attribute's values carry their form.</summary>
-        public static int GetIntegerValue(IDataObject dataObject, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, uint tag)
-        {
-            if (dataObject != null && dataObject.HasAttribute(tag))
-            {
-                System.Array values = (System.Array)dataObject.GetInt32(tag) ?? (System.Array)dataObject.GetUInt16(tag) ?? (System.Array)dataObject.GetUInt32(tag)
-                    ?? (System.Array)dataObject.GetInt16(tag) ?? (System.Array)dataObject.GetInt64(tag) ?? (System.Array)dataObject.GetString(tag);
-                int result;
-                if (values != null && values.Length > 0 && int.TryParse(System.Convert.ToString(values.GetValue(0), System.Globalization.CultureInfo.InvariantCulture).Trim(),
-                        System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out result))
-                    return result;
-            }
-            throw new Zentevik.EvvaVex.Public.Exceptions.NotPresentException("No integer value under 0x" + tag.ToString("X8"));
         }
 
         /// <summary>The platform representation of the attribute, or -1 when it is absent.</summary>
@@ -82,6 +74,85 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static void SetDataObjectValue(IDataObject dataObject, uint tag, IDataObject value)
         {
             SetDataObjectArrayValue(dataObject, tag, new[] { value });
+        }
+
+        /// <summary>The platform representation the attribute already has, else the one its dictionary entry gives, else the fallback.</summary>
+        private static int Representation(IDataObject dataObject, uint tag, int fallback)
+        {
+            if (dataObject.HasAttribute(tag)) return dataObject.GetDORLELIORepresentation(tag);
+            var definition = Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels.StandardDataDictionary.Instance.get_AttributeDefinition(tag);
+            return definition == null ? fallback : definition.Representation;
+        }
+
+        private static int DicomRepresentation(IDataObject dataObject, uint tag)
+        {
+            if (dataObject.HasAttribute(tag)) return dataObject.GetDICOMRepresentation(tag);
+            var definition = Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels.StandardDataDictionary.Instance.get_AttributeDefinition(tag);
+            return definition == null ? -1 : definition.DICOMRepresentation;
+        }
+
+        private static T First<T>(T[] values, uint tag)
+        {
+            if (values == null || values.Length == 0)
+                throw new Zentevik.EvvaVex.Public.Exceptions.NotPresentException("No value under 0x" + tag.ToString("X8"));
+            return values[0];
+        }
+
+        public static short GetInt16Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null, tag); }
+        public static int GetInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null, tag); }
+        /// <summary>The first UInt32 value of the attribute, or the default when it is absent or empty.</summary>
+        public static uint GetUInt32Value(IDataObject dataObject, uint tag, uint defaultValue)
+        {
+            uint[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetUInt32(tag) : null;
+            return values == null || values.Length == 0 ? defaultValue : values[0];
+        }
+
+        /// <summary>The first value of an integer attribute held in any integer or text (IS) representation; fails when it is absent.</summary>
+        public static int GetIntegerValue(IDataObject dataObject, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, uint tag)
+        {
+            switch (dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : -1)
+            {
+                case 1: case 2: return GetInt16Value(dataObject, tag);
+                case 3: case 4: return GetUInt16Value(dataObject, tag);
+                case 5: case 6: return GetInt32Value(dataObject, tag);
+                case 7: case 8: return (int)GetUInt32Value(dataObject, tag);
+                case 15: case 16:
+                    string text = GetStringValue(dataObject, tag);
+                    if (text != null) return int.Parse(text.Trim(), System.Globalization.CultureInfo.InvariantCulture);
+                    break;
+            }
+            throw new Zentevik.EvvaVex.Public.Exceptions.NotPresentException("No integer value under 0x" + tag.ToString("X8"));
+        }
+
+        public static uint GetUInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetUInt32(tag) : null, tag); }
+
+        /// <summary>The UInt16 values of the attribute, or null when it is absent.</summary>
+        public static ushort[] GetUInt16ArrayValue(IDataObject dataObject, uint tag) { return dataObject.HasAttribute(tag) ? dataObject.GetUInt16(tag) : null; }
+
+        /// <summary>The Double values of the attribute, or null when it is absent.</summary>
+        public static double[] GetDoubleArrayValue(IDataObject dataObject, uint tag) { return dataObject.HasAttribute(tag) ? dataObject.GetDouble(tag) : null; }
+
+        /// <summary>The value object of the attribute, or null when it is absent.</summary>
+        public static IDataAttributeValue GetAttributeValue(IDataObject dataObject, uint tag) { return dataObject.HasAttribute(tag) ? dataObject.GetAttributeValue(tag) : null; }
+
+        public static void SetInt32Value(IDataObject dataObject, uint tag, int value)
+        {
+            dataObject.SetInt32(tag, Representation(dataObject, tag, 5), DicomRepresentation(dataObject, tag), new[] { value });
+        }
+
+        public static void SetUInt16Value(IDataObject dataObject, uint tag, ushort value)
+        {
+            dataObject.SetUInt16(tag, Representation(dataObject, tag, 3), DicomRepresentation(dataObject, tag), new[] { value });
+        }
+
+        public static void SetUInt16ArrayValue(IDataObject dataObject, uint tag, ushort[] values)
+        {
+            dataObject.SetUInt16(tag, Representation(dataObject, tag, 4), DicomRepresentation(dataObject, tag), values);
+        }
+
+        public static void SetBulkDataValue(IDataObject dataObject, uint tag, Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData value)
+        {
+            dataObject.SetBulkData(tag, 21, DicomRepresentation(dataObject, tag), new[] { value });
         }
     }
 }

@@ -1,0 +1,32 @@
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Media
+{
+    /// <summary>
+    /// A data object of a DICOM medium that stands for a DICOMDIR directory record, possibly one
+    /// that refers to a multi-referenced directory record.
+    /// </summary>
+    public interface IDICOMMediaHierarchicalDataObject
+    {
+        /// <summary>
+        /// The directory record written for this object.
+        /// </summary>
+        IDataObject DirectoryRecord { get; }
+
+        /// <summary>
+        /// Offset of the directory record in the DICOMDIR stream.
+        /// </summary>
+        int DirectoryRecordOffset { get; set; }
+
+        /// <summary>
+        /// Order in which a record added since the DICOMDIR was read was added, -1 for a record
+        /// read from the DICOMDIR.
+        /// </summary>
+        int AddIndex { get; set; }
+
+        /// <summary>
+        /// The multi-referenced directory record this object refers to, or null.
+        /// </summary>
+        IDICOMDirectoryRecordContainer MrdrRecordContainer { get; }
+    }
+}
