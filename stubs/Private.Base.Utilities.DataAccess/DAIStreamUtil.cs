@@ -8,6 +8,18 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
     public static class DAIStreamUtil
     {
         /// <summary>The object as text: its type, then "(gggg,eeee) Name = value" lines; nested objects when recursive; names when withNames.</summary>
+        /// <summary>The data object carried by the transport form, or null.</summary>
+        public static IDataObject GetDataObject(Zentevik.EvvaVex.Public.Types.DataAccess.DataObject.BinaryDataObject binary)
+        {
+            return binary == null ? null : binary.DataObject;
+        }
+
+        /// <summary>The transport form of the data object.</summary>
+        public static Zentevik.EvvaVex.Public.Types.DataAccess.DataObject.BinaryDataObject GetBinaryData(IDataObject dataObject)
+        {
+            return new Zentevik.EvvaVex.Public.Types.DataAccess.DataObject.BinaryDataObject(dataObject);
+        }
+
         public static string StreamDataObject(IDataObject dataObject, bool recursive, bool withNames)
         {
             StringBuilder text = new StringBuilder();

@@ -100,6 +100,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         public static short GetInt16Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null, tag); }
         public static int GetInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null, tag); }
+        /// <summary>The first UInt16 value of the attribute; found tells whether there was one (0 when not).</summary>
+        public static ushort GetUInt16Value(IDataObject dataObject, uint tag, ref bool found)
+        {
+            ushort[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetUInt16(tag) : null;
+            found = values != null && values.Length > 0;
+            return found ? values[0] : (ushort)0;
+        }
+
         /// <summary>The first UInt32 value of the attribute, or the default when it is absent or empty.</summary>
         public static uint GetUInt32Value(IDataObject dataObject, uint tag, uint defaultValue)
         {

@@ -34,6 +34,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access {
 		internal static readonly BaseLogEvent dicomLog = new LogEvent().Init(oid, 20, "dicomLog");
 		internal static readonly BaseLogEvent extFileDevice = new LogEvent().Init(oid, 21, "extensibleFileDevice");
 		internal static readonly BaseLogEvent extFileConnection = new LogEvent().Init(oid, 22, "extensibleFileConnection");
+		internal static readonly BaseLogEvent accessor = new LogEvent().Init(oid, 23, "accessor");
 
 		// this is a list of the the message strings matching IOException messages
 		internal static readonly BaseLogEvent unreachableHost = new LogEvent().Init(oid, 102, "unreachableHost");
