@@ -1,4 +1,4 @@
-// Stand-in for the platform's repository connection: the root of the repository's object hierarchy, closed when done.
+// Stand-in for the platform's repository framework: an open connection to a data repository, with the root of its object hierarchy.
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository
