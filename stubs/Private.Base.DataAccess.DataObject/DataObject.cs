@@ -114,6 +114,57 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
             set { if (value == null) contextObjects.Remove(tag); else contextObjects[tag] = value; }
         }
 
+        /// <summary>A data object is one value (an item of a sequence).</summary>
+        public virtual int NrOfElements { get { return 1; } }
+
+        /// <summary>Equal when the other is a data object with the same tags holding equal values, else NotEqual.</summary>
+        public virtual CompareResult Compare(IDataAttributeValue compareValue)
+        {
+            IDataObject other = compareValue as IDataObject;
+            if (other == null || other.NumberOfAttributes != attributes.Count) return CompareResult.NotEqual;
+            foreach (KeyValuePair<uint, Entry> pair in attributes)
+            {
+                if (!other.HasAttribute(pair.Key)) return CompareResult.NotEqual;
+                Array mine = pair.Value.Values, theirs = ValuesOf(other, pair.Key);
+                if (mine == null || theirs == null ? mine != theirs : mine.Length != theirs.Length) return CompareResult.NotEqual;
+                for (int i = 0; mine != null && i < mine.Length; i++)
+                    if (!Equals(mine.GetValue(i), theirs.GetValue(i))) return CompareResult.NotEqual;
+            }
+            return CompareResult.Equal;
+        }
+
+        /// <summary>Becomes a copy of the data object given: its type and every attribute (values shared, not deep-copied).</summary>
+        public virtual void InitFrom(IDataAttributeValue dataAttributeValue)
+        {
+            IDataObject source = (IDataObject)dataAttributeValue;
+            type = source.Type;
+            attributes.Clear();
+            foreach (uint tag in source.AttributeTags)
+                Set(tag, source.GetDORLELIORepresentation(tag), source.GetDICOMRepresentation(tag), ValuesOf(source, tag));
+        }
+
+        /// <summary>The values of the attribute in the array type of its representation.</summary>
+        private static Array ValuesOf(IDataObject source, uint tag)
+        {
+            DataObject plain = source as DataObject;
+            if (plain != null) return plain.GetValues(tag);
+            switch (source.GetDORLELIORepresentation(tag))
+            {
+                case 1: case 2: return source.GetInt16(tag);
+                case 3: case 4: return source.GetUInt16(tag);
+                case 5: case 6: return source.GetInt32(tag);
+                case 7: case 8: return source.GetUInt32(tag);
+                case 9: case 10: return source.GetInt64(tag);
+                case 11: case 12: return source.GetSingle(tag);
+                case 13: case 14: return source.GetDouble(tag);
+                case 15: case 16: return source.GetString(tag);
+                case 17: case 18: return source.GetDataROID(tag);
+                case 19: case 20: return source.GetDataObject(tag);
+                case 21: return source.GetBulkData(tag);
+                default: return source.GetByte(tag);
+            }
+        }
+
         public override string ToString() { return (type ?? "DataObject") + "[" + attributes.Count + " attributes]"; }
     }
 }

@@ -36,5 +36,20 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             lock (repositoryDefinitions)
                 return repositoryId != null && repositoryDefinitions.TryGetValue(repositoryId, out definition) ? definition : null;
         }
+
+        /// <summary>The definitions of the repositories of that type (a definition's data-object type or a kind of it).</summary>
+        public System.Collections.IList GetRepositoryDefsOfType(string repositoryType)
+        {
+            System.Collections.ArrayList result = new System.Collections.ArrayList();
+            lock (repositoryDefinitions)
+            {
+                foreach (IDataObject definition in repositoryDefinitions.Values)
+                {
+                    if (definition != null && definition.IsKindOfType(repositoryType))
+                        result.Add(definition);
+                }
+            }
+            return result;
+        }
     }
 }

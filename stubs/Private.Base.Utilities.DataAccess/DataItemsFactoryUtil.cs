@@ -15,6 +15,27 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return (IDataAttribute)broker.CreateInstance("IDataAttribute");
         }
 
+        /// <summary>The broker context of the DICOM data model ("DICOM").</summary>
+        public static IBroker DicomContext
+        {
+            get { return Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker("DICOM"); }
+        }
+
+        /// <summary>A new, uninitialised data object of the family the broker context registers under "IDataObject".</summary>
+        public static IDataObject CreateIDataObject(IBroker broker)
+        {
+            return (IDataObject)broker.CreateInstance("IDataObject");
+        }
+
+        /// <summary>A copy of the data object made through its read access: a new object of the broker context, on the dictionary when one is given, initialised from it; null for null.</summary>
+        public static IDataObject CopyDataObjectViaReadAccess(IDataObject source, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, string brokerContext)
+        {
+            if (source == null) return null;
+            IDataObject copy = CreateDataObject(source.Type, dictionary, brokerContext);
+            copy.InitFrom(source);
+            return copy;
+        }
+
         /// <summary>A new data object of the type, made by the broker context's "IDataObject" registration, on the dictionary when one is given.</summary>
         public static IDataObject CreateDataObject(string dataObjectType, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, string brokerContext)
         {

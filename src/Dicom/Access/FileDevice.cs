@@ -14,24 +14,18 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
-using Zentevik.EvvaVex.Public.InformationModels.DataAccess;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 {
 	using Zentevik.EvvaVex.Public.Exceptions;
 	using Zentevik.EvvaVex.Public.Services.Foundation.Access;
-	using Zentevik.EvvaVex.Public.Services.ServicesFoundation;
 	using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 	using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 	using Zentevik.EvvaVex.Private.Base.Utilities.IO;
 	using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
-	using Zentevik.EvvaVex.Public.Interfaces.Job;
 	using System.Security.AccessControl;
-	using Zentevik.EvvaVex.Private.Interfaces.Services;
-	using Zentevik.EvvaVex.Private.Interfaces.Services.QStore.JobControl;
 	using Zentevik.EvvaVex.Private.Base.FileRepository;
 using Zentevik.EvvaVex.Private.Interfaces;
-	using Zentevik.EvvaVex.Public.Interfaces.Job.Access;
 	/// <summary>
 	/// File system based device access.
 	/// </summary>

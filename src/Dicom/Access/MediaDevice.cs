@@ -5,7 +5,6 @@ using Zentevik.EvvaVex.Private.Interfaces.Utilities;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-using LogLevel = Zentevik.EvvaVex.Public.Interfaces.Log.LogLevel;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 {
