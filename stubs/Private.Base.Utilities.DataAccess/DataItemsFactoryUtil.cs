@@ -40,6 +40,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static IDataObject CreateDataObject(string dataObjectType, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, string brokerContext)
         {
             IDataObject dataObject = (IDataObject)Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(brokerContext).CreateInstance("IDataObject");
+            if (dictionary != null && dataObject is Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject.IPkgDataObject)
+            {
+                ((Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject.IPkgDataObject)dataObject).Init(dataObjectType, dictionary);
+                return dataObject;
+            }
             if (dictionary != null && dataObject is Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISetDictionary)
                 ((Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISetDictionary)dataObject).Dictionary = dictionary;
             dataObject.Init(dataObjectType);
