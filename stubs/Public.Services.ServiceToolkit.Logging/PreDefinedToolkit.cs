@@ -15,6 +15,14 @@ namespace Zentevik.EvvaVex.Public.Services.ServiceToolkit.Logging
             lock (sync) Console.WriteLine(line);
         }
 
+        /// <summary>As Log, followed by the references (such as the dump file the entry is about).</summary>
+        public static void Log(int originatorId, int eventId, string[] descriptionParams, string[] resolutionParams, string[] references)
+        {
+            string line = DateTime.Now.ToString("HH:mm:ss.fff") + " SERVICE [" + originatorId + "/" + eventId + "]"
+                + " description: " + Join(descriptionParams) + " resolution: " + Join(resolutionParams) + " references: " + Join(references);
+            lock (sync) Console.WriteLine(line);
+        }
+
         private static string Join(string[] values)
         {
             return values == null ? "-" : "{" + string.Join(", ", values) + "}";
