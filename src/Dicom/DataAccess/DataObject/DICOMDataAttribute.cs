@@ -239,7 +239,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             {
                 if (value == null && dicomValue == null)
                 {
-                    return dicomLength == -1 ? 0 : dicomLength;
+                    return dicomLength == -1 && tag != 0xFFFEE000u ? 0 : dicomLength;
                 }
                 IBulkData bulk = value as IBulkData;
                 if (bulk != null && dicomValue == null)
