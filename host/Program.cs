@@ -19,6 +19,7 @@ namespace ConnectivityHost
     ///   plugin list REPOSITORY                       list the files, free space and capacity (FileSystem plug-in)
     ///   plugin delete REPOSITORY PATH                delete a stored file (RepositoryDelete plug-in)
     ///   convert ALIAS INPARAMS-FILE                  run a conversion plug-in (e.g. MovePlugIn) on an in-params data object
+    ///   dicom print|write|decompress ...              the DICOM file jobs (see DicomJobs)
     ///   serve-files FOLDER PORT                      serve FOLDER with the stand-in file-transfer service on 127.0.0.1 until standard input ends
     /// </summary>
     public static class Program
@@ -62,6 +63,8 @@ namespace ConnectivityHost
                     return RunPlugin(config, rest, output);
                 case "convert":
                     return Convert(rest, output);
+                case "dicom":
+                    return DicomJobs.Run(rest, output);
                 case "serve-files":
                     Zentevik.EvvaVex.Services.FileTransferService.Start(rest[1], int.Parse(rest[2]));
                     output.WriteLine("serving " + rest[1] + " on port " + rest[2]);
