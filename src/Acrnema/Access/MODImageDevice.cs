@@ -1,14 +1,16 @@
 // Stand-in for the MOD drive and its native MODAccess library: register it for the "IMODDevice"
 // alias of the "ACRNEMA_MOD" broker context (in place of MODDevice) and the blocks come from a
 // disk-image file of 512-byte blocks. The image of device number N is the Root setting
-// "acrNemaMODImageN" of the Wall, else the file "PHYSICALDRIVEN.img" in the working folder (the
-// drive name MODDevice would open). Block address A is the byte offset A * 512 of the file.
+// "acrNemaMODImageN" of the Wall, else the file "PHYSICALDRIVEN.img" (the drive name MODDevice
+// would open) in the DICOMHomeDir that ACRNEMAMODConnection hands on from the repository's home
+// folder (0x30011024), else in the working folder. Block address A is the byte offset A * 512.
 using System.IO;
 
 using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Acrnema.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Media;
+using Zentevik.EvvaVex.Private.Interfaces.Dicom;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access
@@ -16,10 +18,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access
 	/// <summary>
 	/// MOD device that reads its sectors from a disk-image file instead of a physical drive.
 	/// </summary>
-	public class MODImageDevice : IOpenMODRead, IEject, IMODDevice
+	public class MODImageDevice : IOpenMODRead, IEject, IMODDevice, IDICOMHomeDir
 	{
 		private const int blockSize = 512;
 
+		private string homeDir;
 		private string imagePath;
 		private FileStream image;
 		private bool locked = false;
@@ -33,9 +36,27 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access
 			get { return imagePath; }
 		}
 
+		/// <summary>
+		/// The folder that holds the image file; set before Init.
+		/// </summary>
+		public virtual string DICOMHomeDir
+		{
+			get { return homeDir; }
+			set { homeDir = value; }
+		}
+
+		/// <summary>
+		/// A MOD volume has no DICOMDIR, so there is nothing to open it with.
+		/// </summary>
+		public virtual DICOMDirContext DICOMDirOpenContext
+		{
+			set { }
+		}
+
 		public virtual void Init(string deviceNumber, bool newSupportLockUnLock)
 		{
-			imagePath = Wall.RootGetString("Root", "acrNemaMODImage" + deviceNumber, "PHYSICALDRIVE" + deviceNumber + ".img");
+			imagePath = Wall.RootGetString("Root", "acrNemaMODImage" + deviceNumber,
+				Path.Combine(homeDir ?? "", "PHYSICALDRIVE" + deviceNumber + ".img"));
 			this.supportLockUnLock = newSupportLockUnLock;
 			Open();
 			Lock();
