@@ -11,6 +11,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
             return Broker.GetBroker(DefaultContext).CreateInstance(alias);
         }
 
+        /// <summary>A new, empty ordered collection.</summary>
+        public static Zentevik.EvvaVex.Private.Interfaces.Utilities.IOrderedCollection CreateIOrderedCollection()
+        {
+            return new Zentevik.EvvaVex.Private.Base.Utilities.Collections.OrderedCollection();
+        }
+
         /// <summary>The process's configuration access layer.</summary>
         public static Zentevik.EvvaVex.Private.Base.Utilities.Config.ConfigurationAccessLayer ConfigurationAccessLayer
         {

@@ -28,6 +28,15 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             return value;
         }
 
+        /// <summary>The configured 32-bit integers, or null when they are absent and not mandatory.</summary>
+        public static int[] GetConfigLongArrayValue(IDataObject configuration, uint tag, bool mandatory)
+        {
+            int[] values = configuration != null && configuration.HasAttribute(tag) ? configuration.GetInt32(tag) : null;
+            if (values == null && mandatory)
+                throw new FailException("Mandatory configuration attribute 0x" + tag.ToString("X8") + " is missing");
+            return values;
+        }
+
         /// <summary>The configured string, or null when it is absent.</summary>
         public static string GetConfigStringValue(IDataObject configuration, uint tag)
         {

@@ -9,5 +9,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.NativeUtilities
             int n = System.Math.Min(source.Length, destination.Length);
             for (int i = 0; i < n; i++) destination[i] = unchecked((ushort)source[i]);
         }
+
+        /// <summary>Copies the bit patterns of the ints into the uints (up to the shorter length).</summary>
+        public static void Int32sToUInt32s(int[] source, uint[] destination)
+        {
+            int n = System.Math.Min(source.Length, destination.Length);
+            for (int i = 0; i < n; i++) destination[i] = unchecked((uint)source[i]);
+        }
     }
 }
