@@ -6,6 +6,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject
     public interface IPersistentDataObjectInit
     {
         void Init(string dataObjectType, string roid);
+        /// <summary>Sets the object id (e.g. the MOD decoder names key records "&lt;PKey&gt;0", "&lt;OKey&gt;1" ...).</summary>
+        string ROID { set; }
         void Init(string dataObjectType, IDataDictionary dataDictionary, string roid);
     }
 }
