@@ -1,9 +1,7 @@
 // Stand-in for the platform's factory helpers of data items: creation through a broker and typed setters (DICOM VR left to the object, -1).
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
-using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 {
@@ -15,26 +13,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return (IDataAttribute)broker.CreateInstance("IDataAttribute");
         }
 
-        /// <summary>A new data object of the type, made by the broker as "IDataObject"; initialised with the dictionary where the object takes one.</summary>
-        public static IDataObject CreateDataObject(string type, IDataDictionary dictionary, IBroker broker)
-        {
-            IDataObject dataObject = (IDataObject)broker.CreateInstance("IDataObject");
-            IPkgDataObject pkg = dataObject as IPkgDataObject;
-            if (pkg != null) pkg.Init(type, dictionary);
-            else dataObject.Init(type);
-            return dataObject;
-        }
-
-        /// <summary>A new hierarchical data object of the family the broker context registers under "IHierarchicalDataObject".</summary>
-        public static IHierarchicalDataObject CreateIHierarchicalDataObject(IBroker broker)
-        {
-            return (IDataAttribute)broker.CreateInstance("IDataAttribute");
-        }
-
         /// <summary>A new data object of the type, made by the broker context's "IDataObject" registration, on the dictionary when one is given.</summary>
         public static IDataObject CreateDataObject(string dataObjectType, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, string brokerContext)
-        /// <summary>A new (in-memory) bulk data item of the kind the broker context registers under "IBulkData".</summary>
-        public static IBulkData CreateIBulkData(IBroker broker)
         {
             IDataObject dataObject = (IDataObject)Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(brokerContext).CreateInstance("IDataObject");
             if (dictionary != null && dataObject is Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISetDictionary)
@@ -43,19 +23,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return dataObject;
         }
 
-        public static void SetIInt16(IDataObjectWriteAccess dataObject, uint tag, short value)
+        /// <summary>The same, made by the given broker.</summary>
+        public static IDataObject CreateDataObject(string dataObjectType, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, IBroker broker)
         {
-            dataObject.SetInt16(tag, 1, -1, new[] { value });
-        }
-
-        public static void SetIString(IDataObjectWriteAccess dataObject, uint tag, string value)
-        {
-            dataObject.SetString(tag, 15, -1, new[] { value });
-        }
-
-        public static void SetIDoubleArray(IDataObjectWriteAccess dataObject, uint tag, double[] values)
-        {
-            dataObject.SetDouble(tag, 14, -1, values);
+            return CreateDataObject(dataObjectType, dictionary, broker.ContextName);
         }
 
         public static void SetIInt16(IDataObjectWriteAccess dataObject, uint tag, short value)
@@ -71,6 +42,20 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static void SetIDoubleArray(IDataObjectWriteAccess dataObject, uint tag, double[] values)
         {
             dataObject.SetDouble(tag, 14, -1, values);
+        }
+
+
+        /// <summary>A new hierarchical data object of the family the broker context registers under "IHierarchicalDataObject".</summary>
+        public static IHierarchicalDataObject CreateIHierarchicalDataObject(IBroker broker)
+        {
+            return (IHierarchicalDataObject)broker.CreateInstance("IHierarchicalDataObject");
+        }
+
+
+        /// <summary>A new (in-memory) bulk data item of the kind the broker context registers under "IBulkData".</summary>
+        public static IBulkData CreateIBulkData(IBroker broker)
+        {
+            return (IBulkData)broker.CreateInstance("IBulkData");
         }
     }
 }

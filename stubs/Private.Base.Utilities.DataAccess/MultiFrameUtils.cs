@@ -1,5 +1,4 @@
 // Stand-in for the platform's multi-frame helpers: the size of one frame from the image pixel module.
-// Stand-in for the platform's multi-frame helpers: number of frames and of voxels of a multi-frame composite, from its DICOM attributes.
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
@@ -19,10 +18,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             long pixels = (long)rows[0] * columns[0] * samplesPerPixel;
             if (bitsAllocated == 1) return (int)((pixels + 7) / 8);
             return (int)(pixels * ((bitsAllocated + 7) / 8));
+        }
+
         private const uint NumberOfFramesTag = 0x00280008u;
+
         private const uint RowsTag = 0x00280010u;
+
         private const uint ColumnsTag = 0x00280011u;
+
         private const uint PerFrameFunctionalGroupsSequenceTag = 0x52009230u;
+
 
         /// <summary>
         /// Number of frames: with countFunctionalGroups, the items of the per-frame functional groups
@@ -38,6 +43,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             }
             return composite.HasAttribute(NumberOfFramesTag) ? DAIUtil.GetIntegerValue(composite, null, NumberOfFramesTag) : 1;
         }
+
 
         /// <summary>Number of voxels of a spectroscopy composite: Rows x Columns of each frame, times the frames.</summary>
         public static int GetNrOfVoxels(IDataObject composite)
