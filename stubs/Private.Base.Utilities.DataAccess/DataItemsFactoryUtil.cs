@@ -2,6 +2,8 @@
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 {
@@ -29,19 +31,29 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return CreateDataObject(dataObjectType, dictionary, broker.ContextName);
         }
 
-        public static void SetIInt16(IDataObjectWriteAccess dataObject, uint tag, short value)
+
+        /// <summary>A new hierarchical data object of the family the broker context registers under "IHierarchicalDataObject".</summary>
+        public static IHierarchicalDataObject CreateIHierarchicalDataObject(IBroker broker)
         {
-            dataObject.SetInt16(tag, 1, -1, new[] { value });
+            return (IHierarchicalDataObject)broker.CreateInstance("IHierarchicalDataObject");
         }
 
-        public static void SetIString(IDataObjectWriteAccess dataObject, uint tag, string value)
+
+        /// <summary>A new (in-memory) bulk data item of the kind the broker context registers under "IBulkData".</summary>
+        public static IBulkData CreateIBulkData(IBroker broker)
         {
-            dataObject.SetString(tag, 15, -1, new[] { value });
+            return (IBulkData)broker.CreateInstance("IBulkData");
         }
 
-        public static void SetIDoubleArray(IDataObjectWriteAccess dataObject, uint tag, double[] values)
+
+        /// <summary>A new data object of the type, made by the broker as "IDataObject"; initialised with the dictionary where the object takes one.</summary>
+        public static IDataObject CreateDataObject(string type, IDataDictionary dictionary, IBroker broker)
         {
-            dataObject.SetDouble(tag, 14, -1, values);
+            IDataObject dataObject = (IDataObject)broker.CreateInstance("IDataObject");
+            IPkgDataObject pkg = dataObject as IPkgDataObject;
+            if (pkg != null) pkg.Init(type, dictionary);
+            else dataObject.Init(type);
+            return dataObject;
         }
 
 

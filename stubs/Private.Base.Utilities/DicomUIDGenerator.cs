@@ -1,4 +1,4 @@
-// Stand-in for the platform's DICOM UID generator: a new UID under the 2.25 root (PS3.5 B.2) made from a random UUID.
+// Stand-in for the platform's DICOM UID generator: a new UID under the UUID-derived root 2.25 (PS3.5 B.2).
 using System;
 using System.Numerics;
 
