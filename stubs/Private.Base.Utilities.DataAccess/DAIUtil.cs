@@ -115,6 +115,23 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return values == null || values.Length == 0 ? defaultValue : values[0];
         }
 
+        /// <summary>The first value of an integer attribute held in any integer or text (IS) representation; fails when it is absent.</summary>
+        public static int GetIntegerValue(IDataObject dataObject, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, uint tag)
+        {
+            switch (dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : -1)
+            {
+                case 1: case 2: return GetInt16Value(dataObject, tag);
+                case 3: case 4: return GetUInt16Value(dataObject, tag);
+                case 5: case 6: return GetInt32Value(dataObject, tag);
+                case 7: case 8: return (int)GetUInt32Value(dataObject, tag);
+                case 15: case 16:
+                    string text = GetStringValue(dataObject, tag);
+                    if (text != null) return int.Parse(text.Trim(), System.Globalization.CultureInfo.InvariantCulture);
+                    break;
+            }
+            throw new Zentevik.EvvaVex.Public.Exceptions.NotPresentException("No integer value under 0x" + tag.ToString("X8"));
+        }
+
         public static uint GetUInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetUInt32(tag) : null, tag); }
 
         /// <summary>The UInt16 values of the attribute, or null when it is absent.</summary>

@@ -51,10 +51,19 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return dataObject;
         }
 
-        /// <summary>The same, made by the given broker.</summary>
-        public static IDataObject CreateDataObject(string dataObjectType, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, IBroker broker)
+        public static void SetIInt16(IDataObjectWriteAccess dataObject, uint tag, short value)
         {
-            return CreateDataObject(dataObjectType, dictionary, broker.ContextName);
+            dataObject.SetInt16(tag, 1, -1, new[] { value });
+        }
+
+        public static void SetIString(IDataObjectWriteAccess dataObject, uint tag, string value)
+        {
+            dataObject.SetString(tag, 15, -1, new[] { value });
+        }
+
+        public static void SetIDoubleArray(IDataObjectWriteAccess dataObject, uint tag, double[] values)
+        {
+            dataObject.SetDouble(tag, 14, -1, values);
         }
 
 
@@ -80,20 +89,6 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             if (pkg != null) pkg.Init(type, dictionary);
             else dataObject.Init(type);
             return dataObject;
-        }
-
-
-        /// <summary>A new hierarchical data object of the family the broker context registers under "IHierarchicalDataObject".</summary>
-        public static IHierarchicalDataObject CreateIHierarchicalDataObject(IBroker broker)
-        {
-            return (IHierarchicalDataObject)broker.CreateInstance("IHierarchicalDataObject");
-        }
-
-
-        /// <summary>A new (in-memory) bulk data item of the kind the broker context registers under "IBulkData".</summary>
-        public static IBulkData CreateIBulkData(IBroker broker)
-        {
-            return (IBulkData)broker.CreateInstance("IBulkData");
         }
     }
 }
