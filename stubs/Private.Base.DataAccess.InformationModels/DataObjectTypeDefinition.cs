@@ -19,6 +19,14 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 
         public virtual IDataObjectTypeDefinition Super { get; internal set; }
 
+        public virtual IDataObjectTypeDefinition Parent { get; internal set; }
+
+        private readonly ArrayList children = new ArrayList();
+
+        public virtual IList Children { get { return ArrayList.ReadOnly(children); } }
+
+        internal void AddChild(IDataObjectTypeDefinition child) { children.Add(child); }
+
         /// <summary>Adds an attribute of the type with its mandatoriness.</summary>
         public virtual void Add(IDataAttributeDefinition attribute, int attributeMandatoriness)
         {

@@ -9,7 +9,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 {
-    public class StandardDataDictionary : MarshalByRefObject, IDataDictionary
+    public class StandardDataDictionary : MarshalByRefObject, IDataDictionary, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISopTypeMapping
     {
         /// <summary>One dictionary line: tag (or tag range), VR, name and VM, with the representations derived from them.</summary>
         public sealed class Entry : IDataAttributeDefinition
@@ -80,6 +80,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
             if (!File.Exists(path)) return;
             DataObjectTypeDefinition current = null;
             Dictionary<DataObjectTypeDefinition, string> supers = new Dictionary<DataObjectTypeDefinition, string>();
+            Dictionary<DataObjectTypeDefinition, string> parents = new Dictionary<DataObjectTypeDefinition, string>();
             foreach (string raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
@@ -93,14 +94,23 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
                     continue;
                 }
                 string[] parts = line.Split(':');
-                current = new DataObjectTypeDefinition(parts[0].Trim());
+                string[] nameAndParent = parts[0].Split(new[] { " in " }, StringSplitOptions.None);
+                current = new DataObjectTypeDefinition(nameAndParent[0].Trim());
                 objectTypes[current.Name] = current;
                 if (parts.Length > 1) supers[current] = parts[1].Trim();
+                if (nameAndParent.Length > 1) parents[current] = nameAndParent[1].Trim();
             }
             foreach (KeyValuePair<DataObjectTypeDefinition, string> pair in supers)
             {
                 DataObjectTypeDefinition super;
                 if (objectTypes.TryGetValue(pair.Value, out super)) pair.Key.Super = super;
+            }
+            foreach (KeyValuePair<DataObjectTypeDefinition, string> pair in parents)
+            {
+                DataObjectTypeDefinition parent;
+                if (!objectTypes.TryGetValue(pair.Value, out parent)) continue;
+                pair.Key.Parent = parent;
+                parent.AddChild(pair.Key);
             }
         }
 
@@ -198,6 +208,18 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
         public virtual IDataAttributeDefinition get_AttributeDefinition(uint tag) { return Find(tag); }
         public virtual DataAttributeDefinitionIndex AttributeDefinition { get { return index; } }
         public virtual bool HasObjectTypeDefinition(string dataObjectType) { return dataObjectType != null && objectTypes.ContainsKey(dataObjectType); }
+
+        /// <summary>Instances of the storage SOP classes (PS3.4 annex B, UIDs below 1.2.840.10008.5.1.4.1.1) are of type IMAGE; other SOP classes have no type here.</summary>
+        public virtual string SopClassUIDToDataObjectType(string sopClassUID)
+        {
+            return sopClassUID != null && sopClassUID.Trim().StartsWith("1.2.840.10008.5.1.4.1.1.", StringComparison.Ordinal) ? "IMAGE" : null;
+        }
+
+        /// <summary>The standard dictionary keeps no table of SOP classes per type: none are known.</summary>
+        public virtual string[] DataObjectTypeToSopClassUID(string dataObjectType)
+        {
+            return null;
+        }
 
         public virtual IDataObjectTypeDefinition GetObjectTypeDefinition(string dataObjectType)
         {

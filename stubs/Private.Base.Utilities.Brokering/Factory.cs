@@ -11,6 +11,18 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
             return Broker.GetBroker(DefaultContext).CreateInstance(alias);
         }
 
+        /// <summary>The storage-device access factory: the one registered as "IDeviceAccessFactory" in the default context, else the folder devices.</summary>
+        public static Zentevik.EvvaVex.Public.Interfaces.DeviceAccess.Repository.IDeviceAccessFactory DeviceAccessFactory
+        {
+            get
+            {
+                Broker broker = Broker.GetBroker(DefaultContext);
+                if (broker.IsRegistered("IDeviceAccessFactory"))
+                    return (Zentevik.EvvaVex.Public.Interfaces.DeviceAccess.Repository.IDeviceAccessFactory)broker.CreateInstance("IDeviceAccessFactory");
+                return new Zentevik.EvvaVex.Private.Base.DeviceAccess.FolderDeviceAccessFactory();
+            }
+        }
+
         /// <summary>The process's configuration access layer.</summary>
         public static Zentevik.EvvaVex.Private.Base.Utilities.Config.ConfigurationAccessLayer ConfigurationAccessLayer
         {

@@ -75,6 +75,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
 
         /// <summary>A new (in-memory) bulk data item of the kind the broker context registers under "IBulkData".</summary>
+        /// <summary>An in-memory bulk data item holding the bytes; the broker, when given, makes the "IBulkData" item.</summary>
+        public static IBulkData CreateIBulkData(byte[] bytes, IBroker broker)
+        {
+            Zentevik.EvvaVex.Private.Base.DataAccess.Bulk.BulkData bulk = broker == null
+                ? new Zentevik.EvvaVex.Private.Base.DataAccess.Bulk.BulkData()
+                : (Zentevik.EvvaVex.Private.Base.DataAccess.Bulk.BulkData)broker.CreateInstance("IBulkData");
+            bulk.Init(bytes);
+            return bulk;
+        }
+
         public static IBulkData CreateIBulkData(IBroker broker)
         {
             return (IBulkData)broker.CreateInstance("IBulkData");
@@ -89,6 +99,33 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             if (pkg != null) pkg.Init(type, dictionary);
             else dataObject.Init(type);
             return dataObject;
+        }
+
+        /// <summary>
+        /// Copies the listed attributes that source has into destination (through modify when given, else the typed
+        /// setters), with their representations; the dictionary, when given, supplies the representations of
+        /// attributes whose source gives none. The broker is not needed for plain values.
+        /// </summary>
+        public static void CopyAttributesViaReadAccess(IDataObjectReadAccess source, IDataObjectWriteAccess destination, IDataObjectAttributeModify modify, uint[] tags, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, IBroker broker)
+        {
+            if (source == null || destination == null || tags == null) return;
+            foreach (uint tag in tags)
+            {
+                if (!source.HasAttribute(tag)) continue;
+                int d = source.GetDORLELIORepresentation(tag), v = source.GetDICOMRepresentation(tag);
+                Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataAttributeDefinition definition =
+                    dictionary == null || d >= 0 && v >= 0 ? null : dictionary.get_AttributeDefinition(tag);
+                if (definition != null)
+                {
+                    if (d < 0) d = definition.Representation;
+                    if (v < 0) v = definition.DICOMRepresentation;
+                }
+                System.Array values = DataObjectUtil.GetValues(source, tag);
+                if (modify != null)
+                    modify.SetAttributeValue(tag, d, v, new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.ArrayAttributeValue(values));
+                else
+                    DataObjectUtil.SetValues(destination, tag, d, v, values);
+            }
         }
     }
 }

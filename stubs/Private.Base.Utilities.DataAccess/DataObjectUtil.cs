@@ -11,7 +11,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
     public static class DataObjectUtil
     {
         /// <summary>The values of an attribute of any data object as a plain array of their element type, or null.</summary>
-        public static Array GetValues(IDataObject dataObject, uint tag)
+        public static Array GetValues(IDataObjectReadAccess dataObject, uint tag)
         {
             Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataObject plain = dataObject as Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataObject;
             if (plain != null) return plain.GetValues(tag);

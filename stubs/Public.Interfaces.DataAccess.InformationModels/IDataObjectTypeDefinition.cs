@@ -8,6 +8,10 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
         string Name { get; }
         /// <summary>The type this one specialises, or null.</summary>
         IDataObjectTypeDefinition Super { get; }
+        /// <summary>The type of the level above in the object hierarchy (patient above study ...), or null.</summary>
+        IDataObjectTypeDefinition Parent { get; }
+        /// <summary>The types (IDataObjectTypeDefinition) of the level below, whose Parent this type is.</summary>
+        IList Children { get; }
         /// <summary>The attribute definitions (IDataAttributeDefinition) of the type.</summary>
         IList AttributeDefinitions { get; }
         bool HasAttributeDefinition(uint tag);

@@ -10,6 +10,10 @@ namespace Zentevik.EvvaVex.Public.Utilities.Base.Native
 
         public void Start() { watch.Reset(); watch.Start(); }
         public void Stop() { watch.Stop(); }
+        public void Reset() { watch.Reset(); }
+
+        /// <summary>The measured time in milliseconds.</summary>
+        public double RunningMilli { get { return watch.Elapsed.TotalMilliseconds; } }
 
         /// <summary>The measured time in milliseconds as text, e.g. "12.345 ms".</summary>
         public string ElapsedMilliStr

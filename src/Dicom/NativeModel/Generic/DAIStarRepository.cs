@@ -1,7 +1,6 @@
 using Zentevik.EvvaVex.Public.Exceptions;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.DataAccessItem;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 

@@ -20,7 +20,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Public.Utilities.Base.Native;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic.Wrappers;
-using Zentevik.MiveLio.DicomFactory.BasicDataTypes;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic
 {

@@ -7,7 +7,6 @@ using Zentevik.MiveLio.DicomFactory;
 
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
-using Zentevik.EvvaVex.Private.Connectivity.Compress;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic.Wrappers;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
@@ -452,6 +451,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic
         #endregion
         #endregion
         #endregion
+
+        /// <summary>The parent of a stored object is the device's; it cannot be set.</summary>
+        IHierarchicalDataObject IHierarchicalDataObject.Parent
+        {
+            get { return Parent; }
+            set { throw new NotSupportedException("The parent of a stored object is given by its device"); }
+        }
 
         #region IDataObject Members
         /// <summary>

@@ -624,6 +624,61 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic.Wrappe
 
         #endregion "HierarchicalDataObject"
 
+        #region Members the data-object interfaces also ask for
+        /// <summary>The root keeps its ROID.</summary>
+        string IPersistentDataObject.ROID
+        {
+            get { return ROID; }
+            set { throw new NotImplementedException(); }
+        }
+
+        /// <summary>The root has no parent to set.</summary>
+        IHierarchicalDataObject IHierarchicalDataObject.Parent
+        {
+            get { return Parent; }
+            set { throw new NotImplementedException(); }
+        }
+
+        public int GetDORLELIORepresentation(uint tag)
+        {
+            LogMessage();
+            return -1;
+        }
+
+        public int GetDICOMRepresentation(uint tag)
+        {
+            LogMessage();
+            return -1;
+        }
+
+        int IDataAttributeValue.NrOfElements
+        {
+            get { return 1; }
+        }
+
+        /// <summary>There is one root per device: equal only to itself.</summary>
+        CompareResult IDataAttributeValue.Compare(IDataAttributeValue compareValue)
+        {
+            return ReferenceEquals(this, compareValue) ? CompareResult.Equal : CompareResult.NotEqual;
+        }
+
+        void IDataAttributeValue.InitFrom(IDataAttributeValue dataAttributeValue)
+        {
+            LogMessage();
+            throw new NotImplementedException();
+        }
+
+        public object this[uint tag]
+        {
+            get
+            {
+                LogMessage();
+                return null;
+            }
+            set { throw new NotImplementedException(); }
+        }
+        #endregion
+
         #region Private Member
         /// <summary>
         /// Method LogMessage. It logs a message with Log level as Warning "Method not supported on ROOT Data Object"

@@ -1,0 +1,71 @@
+// Stand-in for the DICOM object toolkit's conversion of a data object into a DICOM object (VRs from the standard dictionary, sequences and bulk data included).
+using System;
+using Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.MiveLio.DicomFactory;
+
+namespace Zentevik.EvvaVex.Public.Connectivity.Foundation.DicomObjectToolKit
+{
+    public static class DicomObjectFromDataObject
+    {
+        public static DicomObject GetDicomObject(IDataObjectWriteAccess dataObject)
+        {
+            DataObjectOnDicomObject wrapped = dataObject as DataObjectOnDicomObject;
+            if (wrapped != null) return wrapped.DicomObject;
+            IDataObject source = (IDataObject)dataObject;
+            DicomObject result = DicomObjectFactory.CreateDicomObject();
+            foreach (uint tag in source.AttributeTags)
+            {
+                Array values;
+                try { values = DataObjectUtil.GetValues(source, tag); }
+                catch (Exception) { continue; }
+                if (values == null) continue;
+                result.SetValues(tag, VROf(tag, values), ToDicomValues(values));
+            }
+            return result;
+        }
+
+        /// <summary>Values as a DICOM object holds them: items as DICOM objects, bulk data as bytes.</summary>
+        public static Array ToDicomValues(Array values)
+        {
+            IDataObject[] items = values as IDataObject[];
+            if (items != null)
+            {
+                DicomObject[] converted = new DicomObject[items.Length];
+                for (int i = 0; i < items.Length; i++) converted[i] = GetDicomObject(items[i]);
+                return converted;
+            }
+            IBulkData[] bulk = values as IBulkData[];
+            if (bulk != null) return bulk.Length == 0 ? new byte[0] : BytesOf(bulk[0]);
+            return values;
+        }
+
+        public static byte[] BytesOf(IBulkData bulk)
+        {
+            byte[] bytes = null;
+            IBulkDataRandomAccess random = bulk as IBulkDataRandomAccess;
+            if (random == null) throw new NotSupportedException("Bulk data " + bulk.GetType().Name + " cannot be read at random");
+            bytes = new byte[bulk.Size];
+            random.GetBulkSegment(0, bulk.Size, ref bytes, 0);
+            return bytes;
+        }
+
+        /// <summary>The VR of the tag from the standard dictionary, else one that fits the values.</summary>
+        public static string VROf(uint tag, Array values)
+        {
+            StandardDataDictionary.Entry entry = StandardDataDictionary.Instance.Find(tag);
+            if (entry != null && entry.VR.Length == 2 && !entry.VR.Contains("or")) return entry.VR;
+            if (values is IDataObject[] || values is DicomObject[]) return "SQ";
+            if (values is byte[] || values is IBulkData[]) return "OB";
+            if (values is ushort[]) return "US";
+            if (values is short[]) return "SS";
+            if (values is uint[]) return "UL";
+            if (values is int[]) return "SL";
+            if (values is float[]) return "FL";
+            if (values is double[]) return "FD";
+            return "LO";
+        }
+    }
+}

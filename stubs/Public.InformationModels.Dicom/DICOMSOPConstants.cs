@@ -1,0 +1,26 @@
+// Stand-in for the platform's SOP class facts: which SOP classes hold objects made by a modality and which hold derived, non-image objects.
+using System;
+
+namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
+{
+    public static class DICOMSOPConstants
+    {
+        /// <summary>Storage SOP classes (PS3.4 annex B) whose objects are not modality images: presentation states, structured reports and key objects, raw data and registrations, encapsulated documents, RT structure sets, plans and records.</summary>
+        private static readonly string[] NonModalityPrefixes =
+        {
+            "1.2.840.10008.5.1.4.1.1.11.", "1.2.840.10008.5.1.4.1.1.88.", "1.2.840.10008.5.1.4.1.1.66",
+            "1.2.840.10008.5.1.4.1.1.104.", "1.2.840.10008.5.1.4.1.1.481.3", "1.2.840.10008.5.1.4.1.1.481.4",
+            "1.2.840.10008.5.1.4.1.1.481.5", "1.2.840.10008.5.1.4.1.1.481.6", "1.2.840.10008.5.1.4.1.1.481.7",
+            "1.2.840.10008.5.1.4.1.1.481.8", "1.2.840.10008.5.1.4.1.1.481.9"
+        };
+
+        public static bool IsNonModalitySopClass(string sopClassUID)
+        {
+            if (string.IsNullOrEmpty(sopClassUID)) return false;
+            string uid = sopClassUID.Trim();
+            foreach (string prefix in NonModalityPrefixes)
+                if (uid.StartsWith(prefix, StringComparison.Ordinal) || uid + "." == prefix) return true;
+            return false;
+        }
+    }
+}
