@@ -11,7 +11,7 @@ namespace Zentevik.EvvaVex.Public.Exceptions
         public FailException(string message, Exception inner) : base(message, inner) { }
         public FailException(string message, Exception inner, int errorCode) : base(message, inner) { ErrorCode = errorCode; }
         public FailException(string message, Exception inner, int errorCode, int detailCode) : base(message, inner) { ErrorCode = errorCode; DetailCode = detailCode; }
-        public FailException(string message, Exception inner, ErrorClass errorClass, Zentevik.EvvaVex.Public.Exceptions.ErrorCode errorCode) : base(message, inner) { ErrorClass = errorClass; ErrorCode = (int)errorCode; }
+        public FailException(string message, Exception inner, ErrorClass errorClass, int errorCode) : base(message, inner) { ErrorClass = errorClass; ErrorCode = errorCode; }
 
         /// <summary>The class of the failure (0 when not set).</summary>
         public ErrorClass ErrorClass { get; set; }
