@@ -14,8 +14,8 @@ namespace Zentevik.EvvaVex.Private.Base.FileRepository
     public class FileDataRepository : IDataRepository, IBrokerContext
     {
         /// <summary>Configuration tags: the folder of the cache and the name of its file.</summary>
-        public const uint DirectoryTag = 0x30010024u;
-        public const uint FileNameTag = 0x30014006u;
+        public const uint DirectoryTag = 0x30011024u;
+        public const uint FileNameTag = 0x30015006u;
 
         protected string fileName = "FileRepository.apf";
         /// <summary>Name of the dictionary index file; the stand-in uses the standard dictionary.</summary>

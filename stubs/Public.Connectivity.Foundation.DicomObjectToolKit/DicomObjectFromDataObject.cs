@@ -10,11 +10,25 @@ namespace Zentevik.EvvaVex.Public.Connectivity.Foundation.DicomObjectToolKit
 {
     public static class DicomObjectFromDataObject
     {
+        /// <summary>Pixel, float pixel, double float pixel and waveform data: the tags held as bulk data.</summary>
+        private static readonly uint[] BulkTags = { 0x7FE00010u, 0x7FE00008u, 0x7FE00009u, 0x54001010u };
+
         public static DicomObject GetDicomObject(IDataObjectWriteAccess dataObject)
         {
-            DataObjectOnDicomObject wrapped = dataObject as DataObjectOnDicomObject;
-            if (wrapped != null) return wrapped.DicomObject;
             IDataObject source = (IDataObject)dataObject;
+            DataObjectOnDicomObject wrapped = dataObject as DataObjectOnDicomObject;
+            if (wrapped != null)
+            {
+                // The wrapper's own values, plus bulk data it may hold beside its DICOM object.
+                DicomObject copy = wrapped.DicomObject.Clone();
+                foreach (uint tag in BulkTags)
+                {
+                    if (copy.Contains(tag)) continue;
+                    IBulkData[] bulk = source.GetBulkData(tag);
+                    if (bulk != null && bulk.Length > 0 && bulk[0] != null && bulk[0].Size > 0) copy.SetValues(tag, VROf(tag, bulk), BytesOf(bulk[0]));
+                }
+                return copy;
+            }
             DicomObject result = DicomObjectFactory.CreateDicomObject();
             foreach (uint tag in source.AttributeTags)
             {
