@@ -9,7 +9,9 @@ namespace Zentevik.EvvaVex.Private.Base.Tls
     {
         private readonly TcpListener listener;
         private readonly X509Certificate2 certificate;
-        private readonly bool requireClientCertificate;
+        private readonly string certificateName;
+        private readonly int mode;
+        private readonly int cipher;
         private readonly bool allowSelfSigned;
 
         /// <summary>mode as for TLSSocket: 0 and 1 authenticate the client, 2 and 3 do not.</summary>
@@ -19,7 +21,9 @@ namespace Zentevik.EvvaVex.Private.Base.Tls
             certificate = NativeTLS.LoadCertificate(certificateName);
             if (certificate == null)
                 throw new TLSException("A TLS listener needs a certificate", 1);
-            requireClientCertificate = mode <= 1;
+            this.certificateName = certificateName;
+            this.mode = mode;
+            this.cipher = cipher;
             allowSelfSigned = allowSelfSignedCertificates;
             IPAddress address = string.IsNullOrEmpty(ipAddress) ? IPAddress.Any : IPAddress.Parse(ipAddress);
             listener = new TcpListener(address, port);
@@ -28,7 +32,7 @@ namespace Zentevik.EvvaVex.Private.Base.Tls
 
         public Socket Accept()
         {
-            return new TLSSocket(listener.AcceptSocket(), certificate, requireClientCertificate, allowSelfSigned);
+            return new TLSSocket(listener.AcceptSocket(), certificate, certificateName, mode, cipher, allowSelfSigned);
         }
 
         public void Close()

@@ -17,6 +17,9 @@ namespace Zentevik.EvvaVex.Private.Base.Tls
         private string peerCertName;
         private readonly bool allowSelfSigned;
         private readonly bool checkHostName;
+        private readonly string certificateName;
+        private readonly int mode;
+        private readonly int cipher;
 
         /// <summary>
         /// Connects to ipAddress:port and negotiates TLS as client. mode: 0 authenticate and
@@ -27,6 +30,9 @@ namespace Zentevik.EvvaVex.Private.Base.Tls
                          bool checkHostName, bool enableCertificateLookUp, bool allowSelfSignedCertificates, bool checkCertificatePurpose)
             : base(IPAddress.Parse(ipAddress).AddressFamily, SocketType.Stream, ProtocolType.Tcp)
         {
+            this.certificateName = certificateName;
+            this.mode = mode;
+            this.cipher = cipher;
             this.allowSelfSigned = allowSelfSignedCertificates || mode >= 2;
             this.checkHostName = checkHostName;
             try
@@ -60,9 +66,13 @@ namespace Zentevik.EvvaVex.Private.Base.Tls
         }
 
         /// <summary>Server side: negotiates TLS as server on an accepted socket.</summary>
-        internal TLSSocket(Socket accepted, X509Certificate2 certificate, bool requireClientCertificate, bool allowSelfSignedCertificates)
+        internal TLSSocket(Socket accepted, X509Certificate2 certificate, string certificateName, int mode, int cipher, bool allowSelfSignedCertificates)
             : base(accepted.AddressFamily, SocketType.Stream, ProtocolType.Tcp)
         {
+            bool requireClientCertificate = mode <= 1;
+            this.certificateName = certificateName;
+            this.mode = mode;
+            this.cipher = cipher;
             inner = accepted;
             allowSelfSigned = allowSelfSignedCertificates || !requireClientCertificate;
             ssl = new SslStream(new NetworkStream(accepted, false), false, Validate);
@@ -114,6 +124,29 @@ namespace Zentevik.EvvaVex.Private.Base.Tls
         public string PeerCertName
         {
             get { return peerCertName; }
+        }
+
+        /// <summary>The peer's IP address.</summary>
+        public string PeerAddress
+        {
+            get { return ((IPEndPoint)Net.RemoteEndPoint).Address.ToString(); }
+        }
+
+        /// <summary>The name of this side's certificate.</summary>
+        public string GetCertificate()
+        {
+            return certificateName;
+        }
+
+        /// <summary>0 authenticate and encrypt, 1 authenticate only, 2 encrypt only, 3 neither.</summary>
+        public int GetMode()
+        {
+            return mode;
+        }
+
+        public int GetCipherAlgorithm()
+        {
+            return cipher;
         }
 
         public bool TcpNoDelay

@@ -1,5 +1,7 @@
 // Stand-in for the platform's configuration access layer: hands out the local system's configuration data object.
+using System.Collections.Generic;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
@@ -18,6 +20,37 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
         {
             get { return localSystem; }
             set { localSystem = value; }
+        }
+
+        /// <summary>Called AE title of a DICOM network repository configuration (0x30011028).</summary>
+        private const uint calledAETitleTag = 0x30011028;
+
+        private readonly List<IDataObject> networkRepositories = new List<IDataObject>();
+
+        /// <summary>The configured DICOM network repositories; the start adds them from its config.</summary>
+        public IList<IDataObject> DICOMNetworkRepositories
+        {
+            get { return networkRepositories; }
+        }
+
+        /// <summary>The configuration of the DICOM network repository with the AE title, or null.</summary>
+        public IDataObject GetDICOMNetworkRepository(string aeTitle)
+        {
+            if (aeTitle == null)
+                return null;
+            lock (networkRepositories)
+            {
+                foreach (IDataObject repository in networkRepositories)
+                {
+                    if (repository.HasAttribute(calledAETitleTag))
+                    {
+                        string title = DAIUtil.GetStringValue(repository, calledAETitleTag);
+                        if (title != null && title.Trim() == aeTitle.Trim())
+                            return repository;
+                    }
+                }
+            }
+            return null;
         }
     }
 }

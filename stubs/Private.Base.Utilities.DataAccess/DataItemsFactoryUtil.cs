@@ -26,5 +26,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         {
             dataObject.SetDouble(tag, 14, -1, values);
         }
+    
+        public static void SetIDataObject(IDataObjectWriteAccess dataObject, uint tag, IDataObject value)
+        {
+            dataObject.SetDataObject(tag, 20, -1, new[] { value });
+        }
     }
 }

@@ -15,6 +15,14 @@ namespace Zentevik.EvvaVex.Public.Services.ServiceToolkit.Logging
             lock (sync) Console.WriteLine(line);
         }
 
+        /// <summary>As Log, with references (files, links) that belong to the message.</summary>
+        public static void Log(int originatorId, int eventId, string[] descriptionParams, string[] resolutionParams, string[] references)
+        {
+            Log(originatorId, eventId, descriptionParams, resolutionParams);
+            if (references != null)
+                lock (sync) Console.WriteLine("    references: " + Join(references));
+        }
+
         private static string Join(string[] values)
         {
             return values == null ? "-" : "{" + string.Join(", ", values) + "}";

@@ -1,0 +1,51 @@
+// Stand-in for the platform's audit trail helpers: the Audit settings (Audit.Enabled, Audit.LocalNodeIsArchive), audit components and record objects, outcome codes.
+using System.Net;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
+{
+    public static class AuditTrailUtil
+    {
+        /// <summary>Event outcome "success" (DICOM audit message EventOutcomeIndicator).</summary>
+        public const int SUCCESS = 0;
+        /// <summary>Event outcome "major failure" (DICOM audit message EventOutcomeIndicator).</summary>
+        public const int OUTCOME_MAJOR_FAILURE = 12;
+
+        /// <summary>True when the setting Audit.Enabled is true.</summary>
+        public static bool IsAuditEnabled
+        {
+            get { return Wall.RootGetBoolean("Audit", "Enabled", false); }
+        }
+
+        /// <summary>True when the setting Audit.LocalNodeIsArchive is true.</summary>
+        public static bool LocalNodeIsArchive
+        {
+            get { return Wall.RootGetBoolean("Audit", "LocalNodeIsArchive", false); }
+        }
+
+        public static string LocalNodeHostName
+        {
+            get { return Dns.GetHostName(); }
+        }
+
+        public static IAuditTrail CreateAuditTrailComponent()
+        {
+            return new AuditTrail();
+        }
+
+        /// <summary>An empty audit record object of the given type.</summary>
+        public static IDataObject CreateAuditDataObject(string type)
+        {
+            return new DataObject(type);
+        }
+
+        /// <summary>Hands the record to the component when auditing is on.</summary>
+        public static void Audit(IAuditTrail auditTrailComponent, IDataObject auditRecord)
+        {
+            if (IsAuditEnabled && auditTrailComponent != null)
+                auditTrailComponent.Audit(auditRecord);
+        }
+    }
+}

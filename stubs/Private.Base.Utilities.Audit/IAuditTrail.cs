@@ -1,0 +1,10 @@
+// Stand-in for the platform's audit trail component interface: takes audit records (data objects) and keeps them.
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
+{
+    public interface IAuditTrail
+    {
+        void Audit(IDataObject auditRecord);
+    }
+}

@@ -1,0 +1,18 @@
+// Stand-in for the platform interface of a DICOM connection that sets up associations: request, wait for, accept or reject one.
+using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
+
+namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
+{
+    public interface IDICOMAssociate
+    {
+        bool Associate(IDICOMAssociateDescriptor dicomDesc);
+
+        IDICOMAssociateDescriptor WaitForAssociate(ITCPIPNetworkConnection connection, uint ARTIMTimeoutSeconds);
+
+        bool FinishAssociate(IDICOMAssociateDescriptor dicomDesc);
+
+        void RejectAssociate(byte rejectResult, byte rejectSource, byte rejectReason);
+
+        IDICOMAssociateDescriptor AssociateDescriptor { get; }
+    }
+}
