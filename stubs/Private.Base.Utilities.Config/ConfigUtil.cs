@@ -7,6 +7,18 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
 {
     public static class ConfigUtil
     {
+        /// <summary>Repository configuration: the broker context of its classes, e.g. "DORLELIO_DICOM" (0x30011004).</summary>
+        public const uint BrokerContextTag = 805376004u;
+
+        /// <summary>The broker context of the repository's native (device-level) classes: its configured context without a leading "DORLELIO_"; null when none is configured.</summary>
+        public static string DetermineNativeBrokerContext(IDataObject configuration)
+        {
+            string context = GetConfigStringValue(configuration, BrokerContextTag, false);
+            if (context != null && context.StartsWith("DORLELIO_"))
+                context = context.Substring("DORLELIO_".Length);
+            return context;
+        }
+
         /// <summary>The configured string, or null when it is absent and not mandatory.</summary>
         public static string GetConfigStringValue(IDataObject configuration, uint tag, bool mandatory)
         {
@@ -16,6 +28,25 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             return value;
         }
 
+        /// <summary>The configured string, or null when it is absent.</summary>
+        public static string GetConfigStringValue(IDataObject configuration, uint tag)
+        {
+            return GetConfigStringValue(configuration, tag, false);
+        }
+
+        /// <summary>The configured attribute's value, or null when it is absent.</summary>
+        public static object GetConfigAttributeValue(IDataObject configuration, uint tag)
+        {
+            return GetConfigAttributeValue(configuration, tag, false);
+        }
+
+        /// <summary>The configured preferred character sets (Specific Character Set terms, first preferred), or null when none are configured.</summary>
+        public static string[] GetCharacterSetPreferences(IDataObject configuration)
+        {
+            string[] values = DAIUtil.GetStringArrayValue(configuration, ConfigKeys.PreferredCharacterSets);
+            return values == null || values.Length == 0 ? null : values;
+        }
+
         /// <summary>The configured attribute's value (a sequence comes as an IDataObjectArray), or null when it is absent and not mandatory.</summary>
         public static object GetConfigAttributeValue(IDataObject configuration, uint tag, bool mandatory)
         {
@@ -23,6 +54,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             if (configuration != null && configuration.HasAttribute(tag))
             {
                 IDataObject[] items = configuration.GetDataObject(tag);
+                if (items != null && items.Length == 1 && configuration.GetDORLELIORepresentation(tag) == 19)
+                    return items[0];    // a single item (not a set) comes as the data object itself
                 value = items != null ? new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataObjectArray(items) : (object)configuration.GetString(tag);
             }
             if (value == null && mandatory)

@@ -2,15 +2,21 @@
 using System.Collections.Generic;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+// Stand-in for the platform's configuration access layer: hands out the local system's configuration data object and the repository definitions (data objects by repository id) that the start sets from its config.
+using System.Collections.Generic;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Interfaces.Config.Setting;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
 {
-    public class ConfigurationAccessLayer
+    public class ConfigurationAccessLayer : IConfigurationAccessLayer
     {
         private static readonly ConfigurationAccessLayer instance = new ConfigurationAccessLayer();
 
         private IDataObject localSystem = new DataObject("LocalSystem");
+
+        private readonly Dictionary<string, IDataObject> repositoryDefinitions = new Dictionary<string, IDataObject>();
 
         /// <summary>The one layer of the process; Factory.ConfigurationAccessLayer gives the same object.</summary>
         public static ConfigurationAccessLayer Instance { get { return instance; } }
@@ -51,6 +57,17 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
                 }
             }
             return null;
+        /// <summary>Sets the configuration of the repository with that id; the start calls this for each repository of its config.</summary>
+        public void SetRepositoryDefinition(string repositoryId, IDataObject definition)
+        {
+            lock (repositoryDefinitions) repositoryDefinitions[repositoryId] = definition;
+        }
+
+        public IDataObject GetRepositoryDefinition(string repositoryId)
+        {
+            IDataObject definition;
+            lock (repositoryDefinitions)
+                return repositoryId != null && repositoryDefinitions.TryGetValue(repositoryId, out definition) ? definition : null;
         }
     }
 }
