@@ -1,10 +1,7 @@
-// Stand-in for the platform's configuration access layer: hands out the local system's configuration data object.
-using System.Collections.Generic;
-using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
-using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 // Stand-in for the platform's configuration access layer: hands out the local system's configuration data object and the repository definitions (data objects by repository id) that the start sets from its config.
 using System.Collections.Generic;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Interfaces.Config.Setting;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
@@ -57,6 +54,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
                 }
             }
             return null;
+        }
+
         /// <summary>Sets the configuration of the repository with that id; the start calls this for each repository of its config.</summary>
         public void SetRepositoryDefinition(string repositoryId, IDataObject definition)
         {
