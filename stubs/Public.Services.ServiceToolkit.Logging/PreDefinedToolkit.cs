@@ -15,12 +15,12 @@ namespace Zentevik.EvvaVex.Public.Services.ServiceToolkit.Logging
             lock (sync) Console.WriteLine(line);
         }
 
-        /// <summary>As Log, with references (files, links) that belong to the message.</summary>
+        /// <summary>As Log, followed by the references (such as the dump file the entry is about).</summary>
         public static void Log(int originatorId, int eventId, string[] descriptionParams, string[] resolutionParams, string[] references)
         {
-            Log(originatorId, eventId, descriptionParams, resolutionParams);
-            if (references != null)
-                lock (sync) Console.WriteLine("    references: " + Join(references));
+            string line = DateTime.Now.ToString("HH:mm:ss.fff") + " SERVICE [" + originatorId + "/" + eventId + "]"
+                + " description: " + Join(descriptionParams) + " resolution: " + Join(resolutionParams) + " references: " + Join(references);
+            lock (sync) Console.WriteLine(line);
         }
 
         private static string Join(string[] values)
