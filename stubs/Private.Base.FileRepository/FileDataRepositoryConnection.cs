@@ -46,6 +46,10 @@ namespace Zentevik.EvvaVex.Private.Base.FileRepository
 
         public virtual IDataDictionary Dictionary { get { return repository == null ? null : repository.Dictionary; } }
 
+        public virtual string DataDictionaryIdIssuer { get { return Dictionary == null ? null : Dictionary.DataDictionaryIdIssuer; } }
+        public virtual string DataDictionaryIdModality { get { return Dictionary == null ? null : Dictionary.DataDictionaryIdModality; } }
+        public virtual string DataDictionaryIdVersion { get { return Dictionary == null ? null : Dictionary.DataDictionaryIdVersion; } }
+
         public virtual void CloseRepositoryConnection() { }
 
         public virtual IDataObject CreateDataObject(string type)

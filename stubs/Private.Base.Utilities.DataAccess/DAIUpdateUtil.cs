@@ -25,6 +25,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         }
 
         /// <summary>Moves every attribute of source to destination; an attribute destination has already is replaced only with overwrite.</summary>
+        public static void MoveAllAttributes(IDataObject source, IDataObject destination)
+        {
+            MoveAllAttributes(source, destination, true);
+        }
+
         public static void MoveAllAttributes(IDataObject source, IDataObject destination, bool overwrite)
         {
             foreach (uint tag in source.AttributeTags)

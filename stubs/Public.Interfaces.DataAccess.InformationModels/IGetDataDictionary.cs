@@ -4,5 +4,10 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
     public interface IGetDataDictionary
     {
         IDataDictionary Dictionary { get; }
+
+        /// <summary>Issuer, modality and version that identify the data dictionary.</summary>
+        string DataDictionaryIdIssuer { get; }
+        string DataDictionaryIdModality { get; }
+        string DataDictionaryIdVersion { get; }
     }
 }
