@@ -66,6 +66,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetDouble(tag, 14, -1, values);
         }
 
+        public static void SetIDataObject(IDataObjectWriteAccess dataObject, uint tag, IDataObject value)
+        {
+            dataObject.SetDataObject(tag, 20, -1, new[] { value });
+        }
+
 
         /// <summary>A new hierarchical data object of the family the broker context registers under "IHierarchicalDataObject".</summary>
         public static IHierarchicalDataObject CreateIHierarchicalDataObject(IBroker broker)
