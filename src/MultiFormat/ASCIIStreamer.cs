@@ -2,9 +2,7 @@
 
 using System;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Public.Interfaces.Log;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing;
-using Zentevik.EvvaVex.Public.Interfaces.Viewing.Display;
 
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;

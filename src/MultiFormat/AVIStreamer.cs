@@ -5,12 +5,10 @@ using System.IO;
 using System.Drawing;
 using System.Globalization;
 
-using Zentevik.EvvaVex.Public.Interfaces.Log;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
-using Zentevik.EvvaVex.Public.Interfaces.Viewing.Display;
 using Zentevik.EvvaVex.Public.Exceptions;
 
 using Zentevik.EvvaVex.Private.Base.Utilities;

@@ -2,10 +2,8 @@
 using System;
 using System.IO;
 
-using Zentevik.EvvaVex.Public.Interfaces.Log;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Public.Interfaces.Viewing.Display;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;

@@ -4,7 +4,6 @@ using System.IO;
 
 using Zentevik.EvvaVex.Public.Interfaces.Viewing;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Public.Interfaces.Log;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Public.Exceptions;
 

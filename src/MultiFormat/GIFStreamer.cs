@@ -13,9 +13,7 @@ using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing.Display;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Public.Interfaces.Log;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing;
-using Zentevik.EvvaVex.Public.Interfaces.Viewing.Display;
 
 using Zentevik.EvvaVex.Private.Interfaces.Dicom;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;

@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Public.Interfaces.Log;
 
 using Zentevik.EvvaVex.Private.Base.Utilities.IO;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;

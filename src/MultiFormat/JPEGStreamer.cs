@@ -12,9 +12,7 @@ using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing.Display;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Public.Interfaces.Log;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing;
-using Zentevik.EvvaVex.Public.Interfaces.Viewing.Display;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 
 using Zentevik.EvvaVex.Private.Interfaces.Dicom;

@@ -21,8 +21,13 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Bulk
         /// <summary>Allocates length bytes (zero) to be filled through BulkDataByReference.</summary>
         public virtual void Init(int length) { Init(new byte[length]); }
 
+        public virtual void Init(long length) { Init(new byte[length]); }
+
         /// <summary>The array itself (not a copy).</summary>
         public virtual byte[] BulkDataByReference { get { return data; } }
+
+        /// <summary>Lets go of the buffer (a caller still holding BulkDataByReference keeps its array).</summary>
+        public virtual void Dispose() { data = new byte[0]; position = 0; }
 
         public virtual long GetBulkSegment(long offset, long length, ref byte[] buffer, long offsetInBuffer)
         {

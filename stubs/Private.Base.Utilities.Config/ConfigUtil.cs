@@ -62,5 +62,35 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
                 throw new FailException("Mandatory configuration attribute 0x" + tag.ToString("X8") + " is missing");
             return value;
         }
+
+        /// <summary>The configured integer values (any integer representation or IS text), or null when they are absent and not mandatory.</summary>
+        public static int[] GetConfigLongArrayValue(IDataObject configuration, uint tag, bool mandatory)
+        {
+            int[] values = null;
+            if (configuration != null && configuration.HasAttribute(tag))
+            {
+                switch (configuration.GetDORLELIORepresentation(tag))
+                {
+                    case 1: case 2: values = System.Array.ConvertAll(configuration.GetInt16(tag), v => (int)v); break;
+                    case 3: case 4: values = System.Array.ConvertAll(configuration.GetUInt16(tag), v => (int)v); break;
+                    case 5: case 6: values = configuration.GetInt32(tag); break;
+                    case 7: case 8: values = System.Array.ConvertAll(configuration.GetUInt32(tag), v => unchecked((int)v)); break;
+                    default:
+                        string[] texts = configuration.GetString(tag);
+                        if (texts != null)
+                            values = System.Array.ConvertAll(texts, t => t.Trim().StartsWith("0x") ? unchecked((int)System.Convert.ToUInt32(t.Trim().Substring(2), 16)) : int.Parse(t.Trim(), System.Globalization.CultureInfo.InvariantCulture));
+                        break;
+                }
+            }
+            if (values == null && mandatory)
+                throw new FailException("Mandatory configuration attribute 0x" + tag.ToString("X8") + " is missing");
+            return values;
+        }
+
+        /// <summary>"repository TYPE (context)" of a repository configuration for log lines.</summary>
+        public static string RepositoryDescriptiveForLogging(IDataObject configuration, string brokerContext)
+        {
+            return "repository " + (configuration == null ? "" : configuration.Type + " ") + "(" + brokerContext + ")";
+        }
     }
 }

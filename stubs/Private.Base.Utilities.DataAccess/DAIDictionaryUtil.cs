@@ -34,5 +34,21 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             IDataAttributeDefinition definition = SearchAttributeDefinition(tag, dataDictionary);
             return definition == null ? Tag.ToString(tag) : Tag.ToString(tag) + " " + definition.Name;
         }
+
+        /// <summary>Another name of the platform's own information-model dictionary.</summary>
+        public static IDataDictionary PIMDictionary { get { return PIIMDictionary; } }
+
+        /// <summary>The key (identifying) tags of an object type: the unique keys of the matching DICOM level, none for other types.</summary>
+        public static uint[] GetKeyTags(IDataDictionary dataDictionary, string objectType)
+        {
+            switch (objectType)
+            {
+                case "Patient": return new uint[] { 0x00100020 };
+                case "Study": return new uint[] { 0x0020000D };
+                case "Series": return new uint[] { 0x0020000E };
+                case "Image": case "MFImage": case "Frame": case "EncapsulatedPDF": case "EmbeddedDocument": return new uint[] { 0x00080018 };
+                default: return new uint[0];
+            }
+        }
     }
 }

@@ -162,5 +162,48 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         {
             dataObject.SetBulkData(tag, 21, DicomRepresentation(dataObject, tag), new[] { value });
         }
+
+        /// <summary>The first bulk data value of the attribute, or null when it is absent or holds none.</summary>
+        public static Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData GetBulkDataValue(IDataObject dataObject, uint tag)
+        {
+            Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetBulkData(tag) : null;
+            return values == null || values.Length == 0 ? null : values[0];
+        }
+
+        public static void SetUInt32Value(IDataObject dataObject, uint tag, uint value)
+        {
+            dataObject.SetUInt32(tag, Representation(dataObject, tag, 7), DicomRepresentation(dataObject, tag), new[] { value });
+        }
+
+        /// <summary>The value as text: one value as it is, several joined by a backslash; null for a value of no text form (bulk data).</summary>
+        public static string GetStringRepresentationOfValue(IDataAttributeValue value)
+        {
+            if (value is IStringArray) return DAIToString.ComposeStringArrayAttributeValueToString((IStringArray)value);
+            if (value is IString) return DAIToString.ComposeStringAttributeValueToString((IString)value);
+            if (value is IUInt16Array) return DAIToString.ComposeUInt16ArrayAttributeValueToString((IUInt16Array)value);
+            if (value is IUInt16) return DAIToString.ComposeUInt16AttributeValueToString((IUInt16)value);
+            if (value is IInt16Array) return DAIToString.ComposeInt16ArrayAttributeValueToString((IInt16Array)value);
+            if (value is IInt16) return DAIToString.ComposeInt16AttributeValueToString((IInt16)value);
+            if (value is IUInt32Array) return DAIToString.ComposeUInt32ArrayAttributeValueToString((IUInt32Array)value);
+            if (value is IUInt32) return DAIToString.ComposeUInt32AttributeValueToString((IUInt32)value);
+            if (value is IInt32Array) return DAIToString.ComposeInt32ArrayAttributeValueToString((IInt32Array)value);
+            if (value is IInt32) return DAIToString.ComposeInt32AttributeValueToString((IInt32)value);
+            if (value is IInt64Array) return DAIToString.ComposeInt64ArrayAttributeValueToString((IInt64Array)value);
+            if (value is IInt64) return DAIToString.ComposeInt64AttributeValueToString((IInt64)value);
+            if (value is IDoubleArray) return DAIToString.ComposeDoubleArrayAttributeValueToString((IDoubleArray)value);
+            if (value is IDouble) return DAIToString.ComposeDoubleAttributeValueToString((IDouble)value);
+            if (value is ISingleArray) return DAIToString.ComposeSingleArrayAttributeValueToString((ISingleArray)value);
+            if (value is ISingle) return DAIToString.ComposeSingleAttributeValueToString((ISingle)value);
+            if (value is IByteArray) return DAIToString.ComposeByteArrayAttributeValueToString((IByteArray)value);
+            if (value is Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.ArrayAttributeValue)
+            {
+                Array values = ((Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.ArrayAttributeValue)value).Values;
+                if (values == null || values is IDataObject[] || values is Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData[]) return null;
+                string[] texts = new string[values.Length];
+                for (int i = 0; i < texts.Length; i++) texts[i] = System.Convert.ToString(values.GetValue(i), System.Globalization.CultureInfo.InvariantCulture);
+                return string.Join("\\", texts);
+            }
+            return null;
+        }
     }
 }

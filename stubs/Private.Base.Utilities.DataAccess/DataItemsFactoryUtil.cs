@@ -90,5 +90,42 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             else dataObject.Init(type);
             return dataObject;
         }
+
+        /// <summary>A new, empty attribute of the broker context's "IDataAttribute" family for the tag, on the dictionary, with the representations given (-1 leaves the dictionary's).</summary>
+        public static IDataAttribute CreateDataAttribute(uint tag, int dorlelioRepresentation, int dicomRepresentation, string objectType, IDataDictionary dictionary, string brokerContext)
+        {
+            IDataAttribute attribute = CreateIDataAttribute(Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(brokerContext));
+            IPkgDataAttribute pkg = attribute as IPkgDataAttribute;
+            if (pkg != null)
+            {
+                pkg.Init(tag, dictionary);
+                if (dorlelioRepresentation >= 0) pkg.DORLELIORepresentation = dorlelioRepresentation;
+                if (dicomRepresentation >= 0) pkg.DICOMRepresentation = dicomRepresentation;
+            }
+            return attribute;
+        }
+
+        /// <summary>The broker alias of the value class of each platform representation (1 Int16, 2 Int16 array ... 15 String, 16 String array, 21 bulk data).</summary>
+        private static readonly string[] valueAliases = { null, "IInt16", "IInt16Array", "IUInt16", "IUInt16Array", "IInt32", "IInt32Array", "IUInt32", "IUInt32Array",
+            "IInt64", "IInt64Array", "ISingle", "ISingleArray", "IDouble", "IDoubleArray", "IString", "IStringArray", "IDataROID", "IDataROIDArray", "IDataObject", "IDataObjectArray", "IBulkData" };
+
+        /// <summary>A new, empty value of the platform representation, made by the broker context's registration for it.</summary>
+        public static IDataAttributeValue CreateDataAttributeValue(int dorlelioRepresentation, uint tag, string objectType, IDataDictionary dictionary, string brokerContext)
+        {
+            if (dorlelioRepresentation <= 0 || dorlelioRepresentation >= valueAliases.Length)
+                throw new Zentevik.EvvaVex.Public.Exceptions.FailException("No value class for representation " + dorlelioRepresentation + " of 0x" + tag.ToString("X8"));
+            return (IDataAttributeValue)Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(brokerContext).CreateInstance(valueAliases[dorlelioRepresentation]);
+        }
+
+        /// <summary>A copy of the data object: of the broker context's family when one is given, else of the source's own class; on the dictionary when one is given; null for null.</summary>
+        public static IDataObject CopyDataObject(IDataObject source, IDataDictionary dictionary, string brokerContext)
+        {
+            if (source == null) return null;
+            if (brokerContext != null) return CopyDataObjectViaReadAccess(source, dictionary, brokerContext);
+            IDataObject copy = (IDataObject)System.Activator.CreateInstance(source.GetType());
+            if (dictionary != null && copy is IPkgDataObject) ((IPkgDataObject)copy).Init(source.Type, dictionary);
+            copy.InitFrom(source);
+            return copy;
+        }
     }
 }

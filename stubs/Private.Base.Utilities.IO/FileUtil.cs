@@ -33,6 +33,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
             return new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
         }
 
+        /// <summary>Opens the file in the mode for reading and writing, shared for reading.</summary>
+        public static FileStream GetFullAccessStreamForWrite(string path, FileMode mode)
+        {
+            return GetFullAccessStreamForWrite(path, mode, 0);
+        }
+
         /// <summary>Opens the file in the mode for reading and writing, shared for reading, with a buffer of bufferSize bytes.</summary>
         public static FileStream GetFullAccessStreamForWrite(string path, FileMode mode, int bufferSize)
         {

@@ -9,5 +9,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.NativeUtilities
             int n = System.Math.Min(source.Length, destination.Length);
             for (int i = 0; i < n; i++) destination[i] = unchecked((ushort)source[i]);
         }
+
+        public static void Int32sToUInt32s(int[] source, uint[] destination)
+        {
+            for (int i = 0; i < source.Length; i++) destination[i] = unchecked((uint)source[i]);
+        }
     }
 }

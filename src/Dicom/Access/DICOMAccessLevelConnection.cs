@@ -417,6 +417,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
             set { brokerContext = value; }
         }
 
+        /// <summary>
+        /// The broker context under the short name subclasses use when they resolve their broker
+        /// </summary>
+        protected string w
+        {
+            get { return brokerContext; }
+            set { brokerContext = value; }
+        }
+
         #region IDICOMConnection Members
         public virtual IProgressListener ProgressListener
         {
