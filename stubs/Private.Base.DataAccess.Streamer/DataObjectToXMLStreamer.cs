@@ -4,13 +4,24 @@ using System.Text;
 using System.Xml;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Streamer;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.Streamer
 {
-    public class DataObjectToXMLStreamer
+    public class DataObjectToXMLStreamer : IDataObjectOutputStream, IDataObjectOutputStreamCtl
     {
         /// <summary>Whether bulk data values are written (base64) or left out.</summary>
         public bool IsStreamingIBulkData { get; set; }
+
+        /// <summary>The dictionary that names the attributes.</summary>
+        public IDataDictionary Dictionary { get; set; }
+
+        /// <summary>Whether each attribute element carries the dictionary name of its tag.</summary>
+        public bool IsWritingAttributeNames { get; set; }
+
+        /// <summary>Whether each attribute element carries its DICOM representation.</summary>
+        public bool IsWritingDICOMRepresentation { get; set; } = true;
 
         public void WriteDataObject(Stream stream, IDataObject dataObject)
         {
@@ -31,8 +42,10 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Streamer
             {
                 writer.WriteStartElement("Attribute");
                 writer.WriteAttributeString("tag", attribute.Tag.ToString("X8"));
+                IDataAttributeDefinition definition = IsWritingAttributeNames && Dictionary != null ? Dictionary.get_AttributeDefinition(attribute.Tag) : null;
+                if (definition != null) writer.WriteAttributeString("name", definition.Name);
                 writer.WriteAttributeString("representation", attribute.DORLELIORepresentation.ToString());
-                writer.WriteAttributeString("dicomRepresentation", attribute.DICOMRepresentation.ToString());
+                if (IsWritingDICOMRepresentation) writer.WriteAttributeString("dicomRepresentation", attribute.DICOMRepresentation.ToString());
                 IDataAttributeReadAccess read = attribute as IDataAttributeReadAccess;
                 IDataObject[] items = read == null ? null : read.DataObject;
                 IBulkData[] bulk = read == null ? null : read.BulkData;
@@ -46,7 +59,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Streamer
                 }
                 else if (attribute.Value != null)
                 {
-                    writer.WriteString(attribute.Value.ToString());
+                    writer.WriteString(Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.DAIUtil.GetStringRepresentationOfValue(attribute.Value) ?? attribute.Value.ToString());
                 }
                 writer.WriteEndElement();
             }

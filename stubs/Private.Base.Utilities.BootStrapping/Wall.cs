@@ -34,6 +34,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping
             return (wall == null ? null : Lookup(wall.section, key)) ?? defaultValue;
         }
 
+        /// <summary>The setting of this wall, or the default.</summary>
+        public string GetString(string key, string defaultValue)
+        {
+            return GetString(this, key, defaultValue);
+        }
+
         public static bool GetBoolean(Wall wall, string key, bool defaultValue)
         {
             bool result;

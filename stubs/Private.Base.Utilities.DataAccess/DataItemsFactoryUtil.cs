@@ -81,8 +81,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         }
 
 
-        /// <summary>A new data object of the type, made by the broker as "IDataObject"; initialised with the dictionary where the object takes one.</summary>
-        public static IDataObject CreateDataObject(string type, IDataDictionary dictionary, IBroker broker)
+        /// <summary>A new data object of the type, made by the broker as "IDataObject"; initialised with the dictionary where the object takes one. (Generic so that a call with a null broker context picks the string overload.)</summary>
+        public static IDataObject CreateDataObject<TBroker>(string type, IDataDictionary dictionary, TBroker broker) where TBroker : IBroker
         {
             IDataObject dataObject = (IDataObject)broker.CreateInstance("IDataObject");
             IPkgDataObject pkg = dataObject as IPkgDataObject;
@@ -126,6 +126,22 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             if (dictionary != null && copy is IPkgDataObject) ((IPkgDataObject)copy).Init(source.Type, dictionary);
             copy.InitFrom(source);
             return copy;
+        }
+
+        /// <summary>Copies the attributes of the tags that the source holds into the target, each as a copy of its value with its representations; the last two arguments (tag filter, value converter) are not used when null.</summary>
+        public static void CopyAttributesViaReadAccess(IDataObjectReadAccess source, IDataObjectWriteAccess target, IDataObjectAttributeModify targetModify, uint[] tags, object tagFilter, object valueConverter)
+        {
+            IDataObject from = source as IDataObject;
+            foreach (uint tag in tags)
+            {
+                if (from == null || !from.HasAttribute(tag)) continue;
+                IDataAttribute attribute = source.GetAttribute(tag);
+                IDataAttributeValue value = attribute.Value;
+                if (value == null)
+                    targetModify.SetAttributeNoValue(tag, attribute.DORLELIORepresentation, attribute.DICOMRepresentation);
+                else
+                    targetModify.SetAttributeValue(tag, attribute.DORLELIORepresentation, attribute.DICOMRepresentation, value);
+            }
         }
     }
 }
