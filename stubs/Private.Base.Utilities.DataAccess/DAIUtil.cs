@@ -163,10 +163,20 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetBulkData(tag, 21, DicomRepresentation(dataObject, tag), new[] { value });
         }
 
-        /// <summary>The first bulk data value of the attribute, or null when it is absent or holds none.</summary>
+        /// <summary>The first bulk data value of the attribute (bytes of an OB/OW value as in-memory bulk data), or null when it is absent or holds none.</summary>
         public static Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData GetBulkDataValue(IDataObject dataObject, uint tag)
         {
             Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetBulkData(tag) : null;
+            if ((values == null || values.Length == 0) && dataObject != null && dataObject.HasAttribute(tag))
+            {
+                byte[] bytes = dataObject.GetByte(tag);    // an OB/OW value held as bytes serves as in-memory bulk data
+                if (bytes != null)
+                {
+                    Zentevik.EvvaVex.Private.Base.DataAccess.Bulk.BulkData bulk = new Zentevik.EvvaVex.Private.Base.DataAccess.Bulk.BulkData();
+                    bulk.Init(bytes);
+                    return bulk;
+                }
+            }
             return values == null || values.Length == 0 ? null : values[0];
         }
 

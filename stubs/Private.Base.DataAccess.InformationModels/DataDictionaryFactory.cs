@@ -1,0 +1,21 @@
+// Stand-in for the platform's data-dictionary factory: gives the standard dictionary, or the one read from a configured dictionary file (dcmtk dicom.dic format).
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+
+namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
+{
+    public class DataDictionaryFactory : System.MarshalByRefObject, IGetDataDictionary, IDataDictionaryFactoryCtl
+    {
+        private IDataDictionary dictionary;
+
+        public IDataDictionary Dictionary
+        {
+            get { return dictionary ?? StandardDataDictionary.Instance; }
+        }
+
+        public void UseDataDictionaryIndexFile(string indexFile)
+        {
+            dictionary = new StandardDataDictionary(indexFile);
+        }
+    }
+}
