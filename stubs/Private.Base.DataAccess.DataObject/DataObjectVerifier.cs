@@ -1,12 +1,13 @@
-// Stand-in for the platform's data-object verifier: checks each attribute's number of values against the multiplicity its dictionary allows.
+// Stand-in for the platform's data-object verifier: checks each attribute's number of values against the multiplicity its dictionary allows, and filters out attributes its dictionary does not know.
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 {
-    public class DataObjectVerifier
+    public class DataObjectVerifier : IDataObjectVerifier
     {
         /// <summary>Whether the object's type definition, rather than the whole dictionary, decides which attributes are checked.</summary>
         public bool UseObjectType { get; set; }
@@ -16,6 +17,52 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 
         /// <summary>Whether an object that fails verification is kept (and its faults only logged) rather than rejected.</summary>
         public bool RepairInvalidDataObjects { get; set; }
+
+        public IDataDictionary DataDictionary { get { return Dictionary; } set { Dictionary = value; } }
+        public int LogLevel { get; set; }
+        public bool RemoveNonDecodeableDataAttributes { get; set; }
+        public int InformationModelVerifyMode { get; set; }
+        public int DataObjectCheckLevel { get; set; }
+        public IInt32Array MustKeepAttributesForConverter { get; set; }
+
+        /// <summary>Tolerances of the platform's verifier; this stand-in checks multiplicities only, so they change nothing.</summary>
+        public void SetAcceptanceTolerance(bool a, bool b, bool c, bool d, bool e, bool f, bool g) { }
+
+        /// <summary>True when the object passes verification, or when invalid objects are to be kept.</summary>
+        public bool VerifyDataObject(IDataObject dataObject)
+        {
+            return Verify(dataObject) || RepairInvalidDataObjects;
+        }
+
+        /// <summary>Removes, at every level, the attributes the dictionary does not define (private creator groups and the keep-list stay).</summary>
+        public void FilterDataObject(IDataObject dataObject)
+        {
+            IDataDictionary dictionary = Dictionary ?? DAIDictionaryUtil.DICOMDictionary;
+            System.Collections.Generic.List<uint> keep = new System.Collections.Generic.List<uint>();
+            if (MustKeepAttributesForConverter != null)
+                keep.AddRange(System.Array.ConvertAll(MustKeepAttributesForConverter.GetElementsRange(0, MustKeepAttributesForConverter.NrOfElements - 1), v => unchecked((uint)v)));
+            Filter(dataObject, dictionary, keep);
+        }
+
+        private void Filter(IDataObject dataObject, IDataDictionary dictionary, System.Collections.Generic.List<uint> keep)
+        {
+            foreach (uint tag in dataObject.AttributeTags)
+            {
+                if (keep.Contains(tag) || (tag & 0xFFFFu) == 0) continue;
+                if (!dictionary.HasAttributeDefinition(tag))
+                {
+                    if (LogLevel >= 2) Log.LogInfoAlways(null, VerifierSettings() + "Removing attribute 0x" + tag.ToString("X8"));
+                    dataObject.RemoveTag(tag);
+                    continue;
+                }
+                int r = dataObject.GetDORLELIORepresentation(tag);
+                if (r != 19 && r != 20) continue;
+                IDataObject[] items = dataObject.GetDataObject(tag);
+                if (items != null)
+                    foreach (IDataObject item in items)
+                        if (item != null) Filter(item, dictionary, keep);
+            }
+        }
 
         public virtual bool Verify(IDataObject verifyObject)
         {

@@ -14,6 +14,23 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
             "1.2.840.10008.5.1.4.1.1.481.8", "1.2.840.10008.5.1.4.1.1.481.9"
         };
 
+        /// <summary>The object type of the non-image leaves of a series of the modality (PS3.3 C.7.3.1.1.1 defined terms), or null for an image modality.</summary>
+        public static string GetNonImageLeafTypeFromModality(string modality)
+        {
+            switch (modality == null ? null : modality.Trim().ToUpperInvariant())
+            {
+                case "PR": return "PresentationState";
+                case "SR": return "SRDocument";
+                case "KO": return "KOSDocument";
+                case "REG": return "SpatialRegistration";
+                case "RTSTRUCT": return "RTStructureSet";
+                case "RTPLAN": return "RTPlan";
+                case "RTDOSE": return "RTDose";
+                case "DOC": return "EncapsulatedPDF";
+                default: return null;
+            }
+        }
+
         public static bool IsNonModalitySopClass(string sopClassUID)
         {
             if (string.IsNullOrEmpty(sopClassUID)) return false;

@@ -1,0 +1,67 @@
+// Stand-in for the platform's reference converter: keeps the single-frame to multi-frame UID mappings of a transfer and rewrites references (0008,1155 / 0008,1150) by them.
+using System.Collections.Generic;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Private.Interfaces.Process;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
+
+namespace Zentevik.EvvaVex.Private.Base.Process
+{
+    public class ReferenceConverter : IReferenceConversion
+    {
+        private readonly Dictionary<string, string> instanceMap = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> classMap = new Dictionary<string, string>();
+
+        public string ActivePatientID { get; set; }
+        public string MFReference { get; set; }
+
+        public void SetSOPInstanceUIDMappingForSFReference(string sfSopInstanceUID, string mfSopInstanceUID) { Put(instanceMap, sfSopInstanceUID, mfSopInstanceUID); }
+        public void SetmfSOPInstance2mfSOPClassMapping(string mfSopInstanceUID, string mfSopClassUID) { Put(classMap, mfSopInstanceUID, mfSopClassUID); }
+        public void SetOld2NewSopInstanceMapping(string oldSopInstanceUID, string newSopInstanceUID) { Put(instanceMap, oldSopInstanceUID, newSopInstanceUID); }
+        public void SetNewSOPInstance2NewSOPClassMapping(string newSopInstanceUID, string newSopClassUID) { Put(classMap, newSopInstanceUID, newSopClassUID); }
+
+        /// <summary>Maps the SOP instance of a frame position object (0008,0018) to the multi-frame instance of MFReference's class being built.</summary>
+        public void SetMappingForSFFrameReference(IDataObject normalizedSFPosition) { MapToMF(normalizedSFPosition); }
+        public void SetMappingForSFReference(IDataObject derivedSFImage) { MapToMF(derivedSFImage); }
+
+        public IDataObject ConvertSFReference2MFReference(IDataObject composite, IDataObject storeSettings, IDataDictionary dictionary, IDataRepositoryConnection sourceConnection, ref bool converted)
+        {
+            if (composite != null) converted |= Rewrite(composite);
+            return composite;
+        }
+
+        private void MapToMF(IDataObject sfObject)
+        {
+            string sf = DAIUtil.GetStringValue(sfObject, 0x00080018u);
+            if (sf != null && MFReference != null && !instanceMap.ContainsKey(sf)) classMap[sf] = MFReference;
+        }
+
+        private static void Put(Dictionary<string, string> map, string key, string value)
+        {
+            if (key != null && value != null) map[key] = value;
+        }
+
+        private bool Rewrite(IDataObject dataObject)
+        {
+            bool changed = false;
+            string uid = DAIUtil.GetStringValue(dataObject, 0x00081155u), mf, cls;
+            if (uid != null && instanceMap.TryGetValue(uid, out mf))
+            {
+                DAIUtil.SetStringValue(dataObject, 0x00081155u, mf);
+                if (classMap.TryGetValue(mf, out cls)) DAIUtil.SetStringValue(dataObject, 0x00081150u, cls);
+                changed = true;
+            }
+            foreach (uint tag in dataObject.AttributeTags)
+            {
+                int r = dataObject.GetDORLELIORepresentation(tag);
+                if (r != 19 && r != 20) continue;
+                IDataObject[] items = dataObject.GetDataObject(tag);
+                if (items == null) continue;
+                foreach (IDataObject item in items)
+                    if (item != null && Rewrite(item)) changed = true;
+            }
+            return changed;
+        }
+    }
+}

@@ -1,0 +1,56 @@
+// Stand-in for the platform's view on the transfer settings of a repository (store or retrieve settings data object): the setting of a tag.
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Private.Base.Utilities.Repository
+{
+    public class TransferSettings
+    {
+        private readonly IDataObject settings;
+
+        public TransferSettings(IDataObject settings)
+        {
+            this.settings = settings;
+        }
+
+        /// <summary>The settings object when it holds the tag, else null. The platform refines settings per object type and SOP class; this stand-in keeps one value per tag for all.</summary>
+        private IDataObject Holder(string objectType, string sopClass, uint tag)
+        {
+            return settings != null && settings.HasAttribute(tag) ? settings : null;
+        }
+
+        public string GetStringValue(string objectType, string sopClass, uint tag)
+        {
+            return DAIUtil.GetStringValue(Holder(objectType, sopClass, tag), tag);
+        }
+
+        /// <summary>True for a setting "1", "true", "yes" or "on" (any case), or a non-zero number.</summary>
+        public bool GetBooleanValue(string objectType, string sopClass, uint tag)
+        {
+            IDataObject holder = Holder(objectType, sopClass, tag);
+            if (holder == null) return false;
+            int r = holder.GetDORLELIORepresentation(tag);
+            if (r >= 1 && r <= 8)
+            {
+                IDataAttributeValue value = holder.GetAttributeValue(tag);
+                return value != null && value.NrOfElements > 0 && System.Convert.ToInt64(Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.DataObjectUtil.GetValues(holder, tag).GetValue(0)) != 0;
+            }
+            string text = DAIUtil.GetStringValue(holder, tag);
+            if (text == null) return false;
+            text = text.Trim().ToLowerInvariant();
+            return text == "1" || text == "true" || text == "yes" || text == "on";
+        }
+
+        public IDataAttributeValue GetAttributeValue(string objectType, string sopClass, uint tag)
+        {
+            IDataObject holder = Holder(objectType, sopClass, tag);
+            return holder == null ? null : holder.GetAttributeValue(tag);
+        }
+
+        /// <summary>Whether a converter is named under the tag anywhere in the settings.</summary>
+        public bool IsConverterConfigured(uint tag)
+        {
+            return settings != null && !string.IsNullOrEmpty(DAIUtil.GetStringValue(settings, tag));
+        }
+    }
+}

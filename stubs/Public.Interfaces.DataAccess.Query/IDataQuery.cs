@@ -1,0 +1,9 @@
+// Stand-in for the platform's query: an expression over the objects of one type.
+namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query
+{
+    public interface IDataQuery
+    {
+        IDataQueryExpression Expression { get; set; }
+        string ObjectType { get; set; }
+    }
+}
