@@ -56,6 +56,12 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Bulk
             return (uint)(b[0] | b[1] << 8 | b[2] << 16 | b[3] << 24);
         }
 
+        /// <summary>Takes the fragments (BulkData) as they are, instead of reading them from a stream.</summary>
+        public virtual void Init(ArrayList bulkObjects)
+        {
+            fragments = bulkObjects;
+        }
+
         /// <summary>The fragments (BulkData), read from the stream on first use; the basic offset table is left out.</summary>
         public virtual ArrayList BulkObjects
         {

@@ -31,6 +31,12 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Bulk
         public virtual int FrameSize { get { return frameSize; } }
 
         public virtual ArrayList BulkObjects { get { return source.BulkObjects; } }
+
+        /// <summary>This view is made on a compressed stream (the other Init); it takes no parts of its own.</summary>
+        void IBulkDataVector.Init(ArrayList bulkObjects)
+        {
+            throw new System.NotSupportedException("BulkDataRandomOnStream is made on a compressed stream");
+        }
         public virtual long Size { get { return source.Size; } }
         public virtual bool IsFixed { get { return true; } }
         public virtual int NrOfElements { get { return 1; } }

@@ -14,6 +14,17 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Bulk
         private int current;
         private long positionInPart;
 
+        /// <summary>Takes the parts, their sizes final.</summary>
+        public virtual void Init(ArrayList bulkObjects)
+        {
+            Init(bulkObjects, true, false);
+        }
+
+        public virtual void Init(ArrayList bulkObjects, bool fixedParts)
+        {
+            Init(bulkObjects, fixedParts, false);
+        }
+
         public virtual void Init(ArrayList bulkObjects, bool fixedParts, bool explicitClose)
         {
             parts = bulkObjects ?? new ArrayList();

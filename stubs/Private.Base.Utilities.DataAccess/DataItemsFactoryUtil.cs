@@ -56,6 +56,26 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetInt16(tag, 1, -1, new[] { value });
         }
 
+        public static void SetIUInt32(IDataObjectWriteAccess dataObject, uint tag, uint value)
+        {
+            dataObject.SetUInt32(tag, 7, -1, new[] { value });
+        }
+
+        public static void SetIUInt16(IDataObjectWriteAccess dataObject, uint tag, ushort value)
+        {
+            dataObject.SetUInt16(tag, 3, -1, new[] { value });
+        }
+
+        public static void SetIUInt16Array(IDataObjectWriteAccess dataObject, uint tag, ushort[] values)
+        {
+            dataObject.SetUInt16(tag, 4, -1, values);
+        }
+
+        public static void SetIInt32(IDataObjectWriteAccess dataObject, uint tag, int value)
+        {
+            dataObject.SetInt32(tag, 5, -1, new[] { value });
+        }
+
         public static void SetIString(IDataObjectWriteAccess dataObject, uint tag, string value)
         {
             dataObject.SetString(tag, 15, -1, new[] { value });

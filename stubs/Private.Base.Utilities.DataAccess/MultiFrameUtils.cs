@@ -45,6 +45,15 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         }
 
 
+        /// <summary>Bytes of one voxel's spectroscopy data (OF): Data Point Rows x Data Point Columns x 4, twice that for COMPLEX Data Representation (PS3.3 C.8.14.1).</summary>
+        public static int GetVoxelSize(IDataObject composite)
+        {
+            int rows = composite.HasAttribute(0x00289001u) ? DAIUtil.GetIntegerValue(composite, null, 0x00289001u) : 1;
+            int columns = composite.HasAttribute(0x00289002u) ? DAIUtil.GetIntegerValue(composite, null, 0x00289002u) : 1;
+            int values = DAIUtil.GetStringValue(composite, 0x00289108u) == "COMPLEX" ? 2 : 1;
+            return rows * columns * values * 4;
+        }
+
         /// <summary>Number of voxels of a spectroscopy composite: Rows x Columns of each frame, times the frames.</summary>
         public static int GetNrOfVoxels(IDataObject composite)
         {

@@ -5,6 +5,8 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk
 {
     public interface IBulkDataVector : IBulkData
     {
+        /// <summary>Takes the parts (IBulkData), in order.</summary>
+        void Init(ArrayList bulkObjects);
         /// <summary>The parts (IBulkData), in order.</summary>
         ArrayList BulkObjects { get; }
     }

@@ -7,6 +7,8 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk
     {
         /// <summary>Takes the parts (IBulkData); fixedParts when their sizes are final, explicitClose when the parts are closed with this object.</summary>
         void Init(ArrayList bulkObjects, bool fixedParts, bool explicitClose);
+        /// <summary>As the three-argument Init, the parts not closed with this object.</summary>
+        void Init(ArrayList bulkObjects, bool fixedParts);
         ArrayList BulkObjects { get; }
         bool ExplicitClose { get; set; }
     }

@@ -156,7 +156,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
                 ThrowFailException("Number of voxels for MR Spectroscopy data  is invalid.");
             }
             if (floatData != null) {
-                int floatSize = floatData.Size;
+                int floatSize = (int)floatData.Size;
                 for (int i = 0; i < voxelCount; i++) {
                     if (floatData is IBulkDataRandomAccess) {
                         IBulkDataWindow bulkWin = (IBulkDataWindow)Broker.GetBroker("DORLELIO_DICOM").CreateInstance("IBulkDataWindow");
@@ -213,7 +213,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
                 floatBulk.Add(volList);
             }
             IBulkData data = (IBulkData)floatBulk[0];
-            int size = data.Size;
+            int size = (int)data.Size;
             bool BulkDataRandomAccessVector = (((IBulkData)floatBulk[0]) is IBulkDataRandomAccess);
             if (BulkDataRandomAccessVector) {
                 IBulkDataVector vector = (IBulkDataVector)contextBroker.CreateInstance("IBulkDataVector");
