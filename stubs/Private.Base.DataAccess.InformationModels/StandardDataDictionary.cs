@@ -50,7 +50,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
                 {
                     if (instance == null)
                     {
-                        string dir = Path.GetDirectoryName(typeof(StandardDataDictionary).Assembly.Location);
+                        string dir = Path.GetDirectoryName(new Uri(typeof(StandardDataDictionary).Assembly.CodeBase).LocalPath);
                         instance = new StandardDataDictionary(Path.Combine(Path.Combine(dir, "Data"), "dicom.dic"));
                         instance.ReadObjectTypes(Path.Combine(Path.Combine(dir, "Data"), "objecttypes.txt"));
                     }

@@ -30,8 +30,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         public static void SetStringArrayValue(IDataObject dataObject, uint tag, string[] values)
         {
-            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : DefaultRepresentation;
-            int v = dataObject.HasAttribute(tag) ? dataObject.GetDICOMRepresentation(tag) : DefaultRepresentation;
+            // A new attribute is a multi-valued string (15) whose DICOM VR the object takes from its dictionary (-1).
+            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : 15;
+            int v = dataObject.HasAttribute(tag) ? dataObject.GetDICOMRepresentation(tag) : -1;
             dataObject.SetString(tag, d, v, values);
         }
 

@@ -16,7 +16,7 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
                 if (names == null)
                 {
                     var table = new Dictionary<string, string>();
-                    string file = Path.Combine(Path.GetDirectoryName(typeof(SOPUtil).Assembly.Location), "Data", "sopclasses.txt");
+                    string file = Path.Combine(Path.GetDirectoryName(new Uri(typeof(SOPUtil).Assembly.CodeBase).LocalPath), "Data", "sopclasses.txt");
                     if (File.Exists(file))
                     {
                         foreach (string line in File.ReadAllLines(file))
