@@ -93,6 +93,21 @@ namespace Tests
             Assert.Equal(Dcmtk.Tail(file, 32), Dcmtk.Tail(decoded, 32));
         }
 
+        [Fact]
+        public void UnknownPrivateCreatorBlocksMoveTogetherToFreeBlocksFromA0()
+        {
+            string file = Dcmtk.Make(folder, "private",
+                "(0010,0020) LO [PID1]\n(0029,0010) LO [ACME 1.0]\n(0029,0011) LO [OTHER]\n" +
+                "(0029,1001) LO [acme value]\n(0029,1101) LO [other value]\n", "-F +ti");
+            string target = Path.Combine(folder, "written.dcm");
+            Host("dicom", "write", file, target, "1.2.840.10008.1.2.1");
+            string dump = Dcmtk.Run("dcmdump", target);
+            Assert.Contains("(0029,00a0) LO [ACME 1.0]", dump);
+            Assert.Contains("(0029,00a1) LO [OTHER]", dump);
+            Assert.Contains("(0029,a001) UN 61\\63\\6d\\65", dump);
+            Assert.Contains("(0029,a101) UN 6f\\74\\68\\65\\72", dump);
+        }
+
         [Theory]
         [InlineData("ISO_IR 100", "42 75 63 5e 4a e9 72 f4 6d 65", "Buc^Jérôme")]
         [InlineData("ISO_IR 192", "57 61 6e 67 5e 58 69 61 6f 44 6f 6e 67 3d e7 8e 8b 5e e5 b0 8f e6 9d b1 3d", "Wang^XiaoDong=王^小東=")]

@@ -9,7 +9,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 {
-    public class StandardDataDictionary : MarshalByRefObject, IDataDictionary
+    public class StandardDataDictionary : MarshalByRefObject, IDataDictionary, Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMDataDictionary
     {
         /// <summary>One dictionary line: tag (or tag range), VR, name and VM, with the representations derived from them.</summary>
         public sealed class Entry : IDataAttributeDefinition
@@ -204,5 +204,11 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
             DataObjectTypeDefinition definition;
             return dataObjectType != null && objectTypes.TryGetValue(dataObjectType, out definition) ? definition : null;
         }
+
+        /// <summary>The standard dictionary knows no private creators: their blocks are placed by the caller.</summary>
+        public int GetReallocationElement(int group, int element, string recognitionCodeName) { return -1; }
+
+        /// <summary>No private creator strings are known.</summary>
+        public string GetRecognitionCodeString(uint groupSlot) { return null; }
     }
 }
