@@ -82,6 +82,21 @@ namespace Tests
         }
 
         [Fact]
+        public void JpegBaselineIsDecodedAsDcmtkDecodesIt()
+        {
+            string image8 = Image.Replace("(0028,0100) US 16\n(0028,0101) US 16\n(0028,0102) US 15", "(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7")
+                .Replace("(7fe0,0010) OW 1\\2\\3\\4\\5\\6\\7\\8\\9\\10\\11\\12\\13\\14\\15\\1600", "(7fe0,0010) OB 10\\20\\30\\40\\50\\60\\70\\80\\90\\a0\\b0\\c0\\d0\\e0\\f0\\ff");
+            string file = Dcmtk.Make(folder, "image8", image8, "");
+            string compressed = Path.Combine(folder, "baseline.dcm");
+            Dcmtk.Run("dcmcjpeg", "+eb " + file + " " + compressed);
+            string byDcmtk = Path.Combine(folder, "dcmtk.dcm");
+            Dcmtk.Run("dcmdjpeg", compressed + " " + byDcmtk);
+            string target = Path.Combine(folder, "plain.dcm");
+            Host("dicom", "decompress", compressed, target);
+            Assert.Equal(Dcmtk.Tail(byDcmtk, 16), Dcmtk.Tail(target, 16));
+        }
+
+        [Fact]
         public void WrittenAsRleDcmtkDecodesTheSamePixels()
         {
             string file = Dcmtk.Make(folder, "image", Image, "");
