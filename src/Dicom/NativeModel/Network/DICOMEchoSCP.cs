@@ -9,7 +9,6 @@ using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network
 
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Public.Interfaces.Services.ComponentControl;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 

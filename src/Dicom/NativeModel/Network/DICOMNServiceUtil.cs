@@ -1,7 +1,6 @@
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
-using Zentevik.EvvaVex.Private.Base.Utilities.Metrics;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network

@@ -6,7 +6,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.DeviceAccess;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
-using Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Exceptions;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
