@@ -13,6 +13,14 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Bulk
 {
     public class BulkDataRandom : MarshalByRefObject, IBulkDataRandom, IPkgDataAttributeValue
     {
+        /// <summary>A window on the bytes; this object stays open (the window does not close its source).</summary>
+        public virtual IBulkData MakeBulkDataWindow(long offset, long length, bool ownsSource)
+        {
+            BulkDataWindow window = new BulkDataWindow();
+            window.Init(offset, length, this);
+            return window;
+        }
+
         private long baseOffset;
         private long length;
         private IRandomAccessByteInputStream stream;

@@ -35,7 +35,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
         }
 
         /// <summary>The configured attribute's value, or null when it is absent.</summary>
-        public static object GetConfigAttributeValue(IDataObject configuration, uint tag)
+        public static IDataAttributeValue GetConfigAttributeValue(IDataObject configuration, uint tag)
         {
             return GetConfigAttributeValue(configuration, tag, false);
         }
@@ -47,16 +47,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             return values == null || values.Length == 0 ? null : values;
         }
 
-        /// <summary>The configured attribute's value (a sequence comes as an IDataObjectArray), or null when it is absent and not mandatory.</summary>
-        public static object GetConfigAttributeValue(IDataObject configuration, uint tag, bool mandatory)
+        /// <summary>The configured attribute's value (a sequence comes as an IDataObjectArray, a single item as the data object), or null when it is absent and not mandatory.</summary>
+        public static IDataAttributeValue GetConfigAttributeValue(IDataObject configuration, uint tag, bool mandatory)
         {
-            object value = null;
+            IDataAttributeValue value = null;
             if (configuration != null && configuration.HasAttribute(tag))
             {
                 IDataObject[] items = configuration.GetDataObject(tag);
                 if (items != null && items.Length == 1 && configuration.GetDORLELIORepresentation(tag) == 19)
                     return items[0];    // a single item (not a set) comes as the data object itself
-                value = items != null ? new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataObjectArray(items) : (object)configuration.GetString(tag);
+                value = items != null ? new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataObjectArray(items) : configuration.GetAttributeValue(tag);
             }
             if (value == null && mandatory)
                 throw new FailException("Mandatory configuration attribute 0x" + tag.ToString("X8") + " is missing");
@@ -92,5 +92,38 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
         {
             return "repository " + (configuration == null ? "" : configuration.Type + " ") + "(" + brokerContext + ")";
         }
-    }
+    
+        /// <summary>True for a configured "1", "true", "yes" or "on" (any case) or a non-zero number; false when absent and not mandatory.</summary>
+        public static bool GetConfigBooleanValue(IDataObject configuration, uint tag, bool mandatory)
+        {
+            if (configuration == null || !configuration.HasAttribute(tag))
+            {
+                if (mandatory) throw new FailException("Mandatory configuration attribute 0x" + tag.ToString("X8") + " is missing");
+                return false;
+            }
+            int r = configuration.GetDORLELIORepresentation(tag);
+            if (r >= 1 && r <= 10)
+            {
+                System.Array values = Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.DataObjectUtil.GetValues(configuration, tag);
+                return values != null && values.Length > 0 && System.Convert.ToInt64(values.GetValue(0)) != 0;
+            }
+            string text = DAIUtil.GetStringValue(configuration, tag);
+            text = text == null ? "" : text.Trim().ToLowerInvariant();
+            return text == "1" || text == "true" || text == "yes" || text == "on";
+        }
+
+        /// <summary>The SOP class UIDs (under sopTag) of the items of the sequence under listTag (each item pairs a SOP class with its settings); null when there are none.</summary>
+        public static System.Collections.IList AllSopsInPairs(IDataObject configuration, uint listTag, uint sopTag)
+        {
+            IDataObject[] items = DAIUtil.GetDataObjectArrayValue(configuration, listTag);
+            if (items == null) return null;
+            System.Collections.ArrayList sops = new System.Collections.ArrayList();
+            foreach (IDataObject item in items)
+            {
+                string[] uids = DAIUtil.GetStringArrayValue(item, sopTag);
+                if (uids != null) foreach (string uid in uids) if (!string.IsNullOrEmpty(uid) && !sops.Contains(uid)) sops.Add(uid.Trim());
+            }
+            return sops.Count == 0 ? null : sops;
+        }
+}
 }

@@ -50,5 +50,28 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                 default: return new uint[0];
             }
         }
-    }
+    
+        /// <summary>The platform representation the dictionary gives the tag, or -1 when it does not know it.</summary>
+        public static int GetDORLELIOValueRepresentation(uint tag, IDataDictionary dataDictionary)
+        {
+            IDataAttributeDefinition definition = GetAttributeDefinition(tag, dataDictionary);
+            return definition == null ? -1 : definition.Representation;
+        }
+
+        /// <summary>The DICOM representation the dictionary gives the tag, or -1 when it does not know it.</summary>
+        public static int GetDICOMValueRepresentation(uint tag, IDataDictionary dataDictionary)
+        {
+            IDataAttributeDefinition definition = GetAttributeDefinition(tag, dataDictionary);
+            return definition == null ? -1 : definition.DICOMRepresentation;
+        }
+
+        /// <summary>The first type that defines the attribute: the object type, its super types, then the levels above it (with their super types); null when none does.</summary>
+        public static IDataObjectTypeDefinition SearchAttributeInHierarchy(uint tag, IDataDictionary dataDictionary, string objectType)
+        {
+            for (IDataObjectTypeDefinition level = dataDictionary.GetObjectTypeDefinition(objectType); level != null; level = level.Parent)
+                for (IDataObjectTypeDefinition type = level; type != null; type = type.Super)
+                    if (type.HasAttributeDefinition(tag)) return type;
+            return null;
+        }
+}
 }

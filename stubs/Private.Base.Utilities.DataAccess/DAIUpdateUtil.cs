@@ -38,5 +38,45 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                 source.RemoveTag(tag);
             }
         }
-    }
+    
+        /// <summary>Moves the attribute (when present) from source to destination.</summary>
+        public static void MoveDataAttribute(uint tag, IDataObject source, IDataObject destination)
+        {
+            if (source == null || !source.HasAttribute(tag)) return;
+            DataObjectUtil.CopyAttribute(source, destination, tag);
+            source.RemoveTag(tag);
+        }
+
+        /// <summary>Removes, at every level, the attributes the standard DICOM dictionary does not define (group lengths and private creators stay).</summary>
+        public static void RemoveNonDICOMAttributes(IDataObjectModify dataObject)
+        {
+            RemoveNonDICOM(dataObject, DAIDictionaryUtil.DICOMDictionary);
+        }
+
+        private static void RemoveNonDICOM(IDataObject dataObject, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary)
+        {
+            foreach (uint tag in dataObject.AttributeTags)
+            {
+                if ((tag & 0xFFFFu) == 0) continue;
+                if (!dictionary.HasAttributeDefinition(tag)) { dataObject.RemoveTag(tag); continue; }
+                int r = dataObject.GetDORLELIORepresentation(tag);
+                if (r != 19 && r != 20) continue;
+                IDataObject[] items = dataObject.GetDataObject(tag);
+                if (items != null) foreach (IDataObject item in items) if (item != null) RemoveNonDICOM(item, dictionary);
+            }
+        }
+
+        /// <summary>Gives the items of a sequence attribute that have no type the one nested type its dictionary definition names.</summary>
+        public static void CheckForAddingNestedTypeAttribute(IDataAttribute dataAttribute, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary)
+        {
+            Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataAttributeDefinition definition = DAIDictionaryUtil.GetAttributeDefinition(dataAttribute.Tag, dictionary);
+            if (definition == null || definition.NestedObjectTypeDefinitions == null || definition.NestedObjectTypeDefinitions.Count != 1) return;
+            string type = ((Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataObjectTypeDefinition)definition.NestedObjectTypeDefinitions[0]).Name;
+            IDataObject single = dataAttribute.Value as IDataObject;
+            IDataObjectArray array = dataAttribute.Value as IDataObjectArray;
+            IDataObject[] items = single != null ? new[] { single } : array != null && array.NrOfElements > 0 ? array.GetElementsRange(0, array.NrOfElements - 1) : new IDataObject[0];
+            foreach (IDataObject item in items)
+                if (item != null && item.Type == null) item.Init(type);
+        }
+}
 }

@@ -216,5 +216,56 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             }
             return null;
         }
-    }
+    
+        /// <summary>The DICOM representation of the attribute, or -1 when it is absent.</summary>
+        public static int GetDicomValueRepresentation(IDataObject dataObject, uint tag)
+        {
+            return dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetDICOMRepresentation(tag) : -1;
+        }
+
+        /// <summary>The attribute, or null when it is absent.</summary>
+        public static IDataAttribute GetAttribute(IDataObject dataObject, uint tag)
+        {
+            return dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetAttribute(tag) : null;
+        }
+
+        /// <summary>The first value of an integer attribute (see the dictionary overload).</summary>
+        public static int GetIntegerValue(IDataObject dataObject, uint tag)
+        {
+            return GetIntegerValue(dataObject, null, tag);
+        }
+
+        /// <summary>Collects the objects that hold the tag: the object itself under key 0, and the items of each sequence (at any depth) under the tag of that sequence.</summary>
+        public static void FindTagInNestedDataObjects(IDataObject dataObject, uint tag, ref System.Collections.Generic.IDictionary<uint, System.Collections.Generic.IList<IDataObject>> found)
+        {
+            if (found == null) found = new System.Collections.Generic.Dictionary<uint, System.Collections.Generic.IList<IDataObject>>();
+            FindTag(dataObject, 0u, tag, found);
+        }
+
+        private static void FindTag(IDataObject dataObject, uint parentTag, uint tag, System.Collections.Generic.IDictionary<uint, System.Collections.Generic.IList<IDataObject>> found)
+        {
+            if (dataObject == null) return;
+            if (dataObject.HasAttribute(tag))
+            {
+                System.Collections.Generic.IList<IDataObject> list;
+                if (!found.TryGetValue(parentTag, out list)) found[parentTag] = list = new System.Collections.Generic.List<IDataObject>();
+                list.Add(dataObject);
+            }
+            foreach (uint t in dataObject.AttributeTags)
+            {
+                int r = dataObject.GetDORLELIORepresentation(t);
+                if (r != 19 && r != 20) continue;
+                IDataObject[] items = dataObject.GetDataObject(t);
+                if (items != null) foreach (IDataObject item in items) FindTag(item, t, tag, found);
+            }
+        }
+
+        /// <summary>The first Int16 value of the attribute; 0 with found false when it is absent or empty.</summary>
+        public static short GetInt16Value(IDataObject dataObject, uint tag, ref bool found)
+        {
+            short[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null;
+            found = values != null && values.Length > 0;
+            return found ? values[0] : (short)0;
+        }
+}
 }

@@ -189,5 +189,61 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                     DataObjectUtil.SetValues(destination, tag, d, v, values);
             }
         }
-    }
+    
+        public static void SetIUInt32Array(IDataObjectWriteAccess dataObject, uint tag, uint[] values)
+        {
+            dataObject.SetUInt32(tag, 8, -1, values);
+        }
+
+        public static void SetIDataObjectArray(IDataObjectWriteAccess dataObject, uint tag, IDataObject[] values)
+        {
+            dataObject.SetDataObject(tag, 20, -1, values);
+        }
+
+        public static void SetIDataObjectArray(IDataObjectWriteAccess dataObject, uint tag, IDataObjectArray values)
+        {
+            dataObject.SetDataObject(tag, 20, -1, values == null ? new IDataObject[0] : values.GetElementsRange(0, values.NrOfElements - 1));
+        }
+
+        /// <summary>A new, empty data-object array of the broker's "IDataObjectArray" registration (the plain array when it has none).</summary>
+        public static IDataObjectArray CreateIDataObjectArray(IBroker broker)
+        {
+            if (broker is Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker && ((Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker)broker).IsRegistered("IDataObjectArray"))
+                return (IDataObjectArray)broker.CreateInstance("IDataObjectArray");
+            return new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataObjectArray();
+        }
+
+        /// <summary>Sets the attribute to the value (no value for null) with the representations given, through attribute modify access when the object has it, else through the typed setters; factory and dictionary are not needed for that.</summary>
+        public static void SetAttribute(IDataObjectWriteAccess dataObject, uint tag, int dorlelioRepresentation, int dicomRepresentation, IDataAttributeValue value, IDataObjectFactory factory, IDataDictionary dictionary)
+        {
+            IDataObjectAttributeModify modify = dataObject as IDataObjectAttributeModify;
+            if (modify != null)
+            {
+                if (value == null) modify.SetAttributeNoValue(tag, dorlelioRepresentation, dicomRepresentation);
+                else modify.SetAttributeValue(tag, dorlelioRepresentation, dicomRepresentation, value);
+                return;
+            }
+            if (value is IDataObject) { dataObject.SetDataObject(tag, dorlelioRepresentation, dicomRepresentation, new[] { (IDataObject)value }); return; }
+            if (value is IDataObjectArray) { SetIDataObjectArray(dataObject, tag, (IDataObjectArray)value); return; }
+            throw new Zentevik.EvvaVex.Public.Exceptions.FailException("Cannot set attribute 0x" + tag.ToString("X8") + ": the object has no attribute modify access");
+        }
+
+        /// <summary>As the seven-argument SetAttribute, the DICOM representation left to the object.</summary>
+        public static void SetAttribute(IDataObjectWriteAccess dataObject, uint tag, int dorlelioRepresentation, IDataAttributeValue value, IDataObjectFactory factory)
+        {
+            SetAttribute(dataObject, tag, dorlelioRepresentation, -1, value, factory, null);
+        }
+
+        /// <summary>Copies the attribute (when source has it) to destination with the representations given (-1 keeps the source's).</summary>
+        public static void CopyAttribute(IDataObjectReadAccess source, uint tag, int dorlelioRepresentation, int dicomRepresentation, IDataObjectWriteAccess destination, IDataObjectAttributeModify modify)
+        {
+            if (source == null || !source.HasAttribute(tag)) return;
+            int d = dorlelioRepresentation < 0 ? source.GetDORLELIORepresentation(tag) : dorlelioRepresentation;
+            int v = dicomRepresentation < 0 ? source.GetDICOMRepresentation(tag) : dicomRepresentation;
+            if (modify != null)
+                modify.SetAttributeValue(tag, d, v, new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.ArrayAttributeValue(DataObjectUtil.GetValues(source, tag)));
+            else
+                DataObjectUtil.SetValues(destination, tag, d, v, DataObjectUtil.GetValues(source, tag));
+        }
+}
 }

@@ -61,5 +61,82 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             int columns = composite.HasAttribute(ColumnsTag) ? DAIUtil.GetIntegerValue(composite, null, ColumnsTag) : 1;
             return rows * columns * GetNrOfFrames(composite, true);
         }
-    }
+    
+        /// <summary>Whether the object is a multi-frame image: of a type derived from "MFImage", or with more than one frame.</summary>
+        public static bool IsMultiFrameImage(IDataObject dataObject)
+        {
+            return dataObject.IsKindOfType("MFImage") || dataObject.HasAttribute(NumberOfFramesTag) && GetNrOfFrames(dataObject, false) > 1;
+        }
+
+        /// <summary>Whether the object type derives from "MFImage" in the dictionary.</summary>
+        public static bool IsMultiFrameImage(string objectType, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary)
+        {
+            return IsKindOf(objectType, "MFImage", dictionary);
+        }
+
+        /// <summary>Whether the object is an (enhanced) MR spectroscopy object: of a type derived from "EnhancedSpectroscopy", or of the MR Spectroscopy Storage SOP class.</summary>
+        public static bool IsEnhancedSpectroscopy(IDataObject dataObject)
+        {
+            return dataObject.IsKindOfType("EnhancedSpectroscopy") || DAIUtil.GetStringValue(dataObject, 0x00080016u) == "1.2.840.10008.5.1.4.1.1.4.2";
+        }
+
+        public static bool IsEnhancedSpectroscopy(string objectType, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary)
+        {
+            return IsKindOf(objectType, "EnhancedSpectroscopy", dictionary);
+        }
+
+        private static bool IsKindOf(string objectType, string superType, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary)
+        {
+            for (Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataObjectTypeDefinition t = dictionary == null ? null : dictionary.GetObjectTypeDefinition(objectType); t != null; t = t.Super)
+                if (string.Equals(t.Name, superType, System.StringComparison.OrdinalIgnoreCase)) return true;
+            return false;
+        }
+
+        /// <summary>The type of the frames of an image type: its child type that derives from "Frame"; null when it has none.</summary>
+        public static string GetFrameObjectType(Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataObjectTypeDefinition imageType)
+        {
+            if (imageType == null || imageType.Children == null) return null;
+            foreach (Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataObjectTypeDefinition child in imageType.Children)
+                for (Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataObjectTypeDefinition t = child; t != null; t = t.Super)
+                    if (string.Equals(t.Name, "Frame", System.StringComparison.OrdinalIgnoreCase)) return child.Name;
+            return null;
+        }
+
+        /// <summary>Bytes of the pixel data of a volume definition: one frame's size times its frames (functional groups counted when asked).</summary>
+        public static int GetVolumeDefinitionSize(IDataObject volumeDefinition, bool countFunctionalGroups)
+        {
+            return GetFrameSize(volumeDefinition) * GetNrOfFrames(volumeDefinition, countFunctionalGroups);
+        }
+
+        /// <summary>Adds a Referenced Image Sequence (0008,1140) item that references the frames 1..numberOfFrames (0008,1160) of the multi-frame instance (0008,1155, when given).</summary>
+        public static void AddMFImageObjectSequence(IDataObject dataObject, string sopInstanceUID, short numberOfFrames, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary)
+        {
+            IDataObject item = new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataObject();
+            item.Init((string)null);
+            if (sopInstanceUID != null) item.SetString(0x00081155u, 15, 21, new[] { sopInstanceUID });
+            int[] frames = new int[numberOfFrames];
+            for (int i = 0; i < frames.Length; i++) frames[i] = i + 1;
+            item.SetString(0x00081160u, 16, 9, System.Array.ConvertAll(frames, f => f.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            dataObject.SetDataObject(0x00081140u, 20, 17, new[] { item });
+        }
+
+        /// <summary>Whether the object type derives from "MFImage".</summary>
+        public static bool IsMultiFrameImage(Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataObjectTypeDefinition objectType)
+        {
+            return IsKindOf(objectType, "MFImage");
+        }
+
+        /// <summary>Whether the object type derives from "EnhancedSpectroscopy".</summary>
+        public static bool IsEnhancedSpectroscopy(Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataObjectTypeDefinition objectType)
+        {
+            return IsKindOf(objectType, "EnhancedSpectroscopy");
+        }
+
+        private static bool IsKindOf(Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataObjectTypeDefinition objectType, string superType)
+        {
+            for (Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataObjectTypeDefinition t = objectType; t != null; t = t.Super)
+                if (string.Equals(t.Name, superType, System.StringComparison.OrdinalIgnoreCase)) return true;
+            return false;
+        }
+}
 }

@@ -19,5 +19,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Bulk
         bool AutoRealignZeroOffset { get; set; }
         /// <summary>Reads the bytes into memory now (true) so the source is no longer needed.</summary>
         void ReadInPlainMemory(bool now);
+        /// <summary>A bulk data of the length bytes from offset of this one; ownsSource when the window is to close this one.</summary>
+        IBulkData MakeBulkDataWindow(long offset, long length, bool ownsSource);
     }
 }

@@ -1,10 +1,23 @@
-// Stand-in for the platform toolkit's tag helpers: a 32-bit tag is group (high 16 bits) and element (low 16 bits).
+// Stand-in for the platform toolkit's tag helpers: a 32-bit tag is group (high 16 bits) and element (low 16 bits); an instance holds one tag.
 using Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess
 {
-    public static class Tag
+    public class Tag
     {
+        private readonly uint tag;
+
+        public Tag(uint tag) { this.tag = tag; }
+
+        public uint GetTag() { return tag; }
+        public ushort GetGroup() { return Group(tag); }
+        public ushort GetElement() { return Element(tag); }
+
+        public static uint GetTag(uint group, uint element) { return ((group & 0xFFFF) << 16) | (element & 0xFFFF); }
+        public static ushort GetElement(uint tag) { return Element(tag); }
+        /// <summary>The tag of the platform's own (private-range) group and element.</summary>
+        public static uint ToDORLELIOTag(int group, int element) { return ToTag(group, element); }
+
         public static uint ToTag(ushort group, ushort element) { return ((uint)group << 16) | element; }
         public static uint ToTag(int group, int element) { return ((uint)group << 16) | (uint)(element & 0xFFFF); }
         public static ushort Group(uint tag) { return (ushort)(tag >> 16); }

@@ -39,5 +39,27 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
                 if (uid.StartsWith(prefix, StringComparison.Ordinal) || uid + "." == prefix) return true;
             return false;
         }
-    }
+    
+        /// <summary>The storage SOP classes (PS3.4 annex B) of the SOP class table, which a media repository accepts.</summary>
+        public static readonly System.Collections.IList dicomAllACPSOPs = StorageSopClasses();
+
+        /// <summary>The DICOM object type of each storage SOP class, as the standard dictionary maps it.</summary>
+        public static readonly System.Collections.Hashtable sopToDICOMObjectHash = SopTypes();
+
+        private static System.Collections.IList StorageSopClasses()
+        {
+            System.Collections.ArrayList sops = new System.Collections.ArrayList();
+            foreach (string uid in SOPUtil.SopClassUIDs)
+                if (uid.StartsWith("1.2.840.10008.5.1.4.1.1.", StringComparison.Ordinal)) sops.Add(uid);
+            return sops;
+        }
+
+        private static System.Collections.Hashtable SopTypes()
+        {
+            System.Collections.Hashtable table = new System.Collections.Hashtable();
+            foreach (string uid in StorageSopClasses())
+                table[uid] = Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels.StandardDataDictionary.Instance.SopClassUIDToDataObjectType(uid);
+            return table;
+        }
+}
 }

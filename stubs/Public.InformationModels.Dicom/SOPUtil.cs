@@ -38,5 +38,8 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
             string name;
             return sopClassUID != null && Names.TryGetValue(sopClassUID, out name) ? name : sopClassUID;
         }
-    }
+    
+        /// <summary>The SOP class UIDs of the table.</summary>
+        internal static ICollection<string> SopClassUIDs { get { return Names.Keys; } }
+}
 }

@@ -7,5 +7,15 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
         {
             return array[index];
         }
+
+        public static void set_Element(this IDataObjectArray array, int index, IDataObject value)
+        {
+            array[index] = value;
+        }
+
+        public static int get_Element(this IInt32Array array, int index)
+        {
+            return array[index];
+        }
     }
 }

@@ -4,5 +4,9 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
     public interface IMultiDataDictionary
     {
         IDataDictionary[] SecondaryDataDictionaries { get; }
+        /// <summary>Whether look-ups use the primary dictionary.</summary>
+        bool UsePrimary { get; set; }
+        /// <summary>Whether look-ups also use the secondary dictionaries.</summary>
+        bool UseSecondary { get; set; }
     }
 }

@@ -29,7 +29,6 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Codes;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
-using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous.Codes;
 
 using DORLELIOCodes = Zentevik.EvvaVex.Public.Interfaces.DataAccess.Codes;
 

@@ -17,7 +17,6 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationDevices;
 using Zentevik.EvvaVex.Private.InformationModels;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom;
