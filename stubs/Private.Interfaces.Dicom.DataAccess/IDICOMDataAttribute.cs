@@ -5,6 +5,9 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess
 {
     public interface IDICOMDataAttribute : IDataAttribute, IDataAttributeReadAccess
     {
+        /// <summary>Group and element of the tag.</summary>
+        ushort Group { get; }
+        ushort Element { get; }
         /// <summary>The encoded value bytes (encoded from the value when not held).</summary>
         byte[] DICOMValue { get; }
         /// <summary>Length of the encoded value in bytes (for an item tag: the item length read).</summary>

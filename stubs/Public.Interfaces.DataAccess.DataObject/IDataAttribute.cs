@@ -4,8 +4,6 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
     public interface IDataAttribute
     {
         uint Tag { get; }
-        ushort Group { get; }
-        ushort Element { get; }
         int DORLELIORepresentation { get; }
         int DICOMRepresentation { get; }
         IDataAttributeValue Value { get; }
