@@ -3,16 +3,11 @@ using System.Collections;
 using System.Collections.Generic;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Public.Interfaces.DeviceAccess;
-using Zentevik.EvvaVex.Public.Interfaces.DeviceAccess.Optical;
-using Zentevik.EvvaVex.Public.Interfaces.Job.Services;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
-using Zentevik.EvvaVex.Public.Interfaces.Viewing.DisplayAdapter;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Utilities;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataSet;
 using Tag = Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess.Tag;
 using DicomUIDGenerator = Zentevik.EvvaVex.Private.Base.Utilities.DicomUIDGenerator;
 

@@ -50,5 +50,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                 default: return new uint[0];
             }
         }
+
+        /// <summary>The dictionary holding all object types and attributes of all models; here the standard dictionary with its object types.</summary>
+        public static IDataDictionary CompleteMultiDictionaryFromCache { get { return StandardDataDictionary.Instance; } }
     }
 }

@@ -215,5 +215,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             }
             return null;
         }
+
+        /// <summary>The Int64 values of the attribute, or null when it is absent.</summary>
+        public static long[] GetInt64ArrayValue(IDataObject dataObject, uint tag) { return dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetInt64(tag) : null; }
     }
 }

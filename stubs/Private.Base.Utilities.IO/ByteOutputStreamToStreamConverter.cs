@@ -5,6 +5,8 @@ using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
 {
+    using Stream = System.IO.Stream;    // not the namespace Private.Base.Utilities.Stream
+
     public class ByteOutputStreamToStreamConverter : Stream
     {
         private readonly IByteOutputStream output;

@@ -5,6 +5,8 @@ using System.Security.Principal;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
 {
+    using Stream = System.IO.Stream;    // not the namespace Private.Base.Utilities.Stream
+
     public static class FileUtil
     {
         /// <summary>Directory security granting everyone full control; null where the runtime has no Windows ACLs, which leaves default security.</summary>

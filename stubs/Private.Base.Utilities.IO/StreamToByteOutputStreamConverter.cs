@@ -4,6 +4,8 @@ using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
 {
+    using Stream = System.IO.Stream;    // not the namespace Private.Base.Utilities.Stream
+
     public class StreamToByteOutputStreamConverter : IByteOutputStream, IIOControl
     {
         private readonly Stream stream;

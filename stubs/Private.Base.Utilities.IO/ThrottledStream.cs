@@ -6,6 +6,8 @@ using System.Threading;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
 {
+    using Stream = System.IO.Stream;    // not the namespace Private.Base.Utilities.Stream
+
     public class ThrottledStream : Stream
     {
         private readonly Stream inner;

@@ -4,6 +4,8 @@ using System.Text;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
 {
+    using Stream = System.IO.Stream;    // not the namespace Private.Base.Utilities.Stream
+
     public class UnicodeWriter : StreamWriter
     {
         public UnicodeWriter(Stream stream) : base(stream, Encoding.Unicode) { }

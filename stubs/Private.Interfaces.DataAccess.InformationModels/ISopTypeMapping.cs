@@ -5,5 +5,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels
     {
         /// <summary>The object type of the SOP class, or null.</summary>
         string SopClassUIDToDataObjectType(string sopClassUID);
+        /// <summary>The SOP Class UIDs whose objects are of the type; empty or null for a type of no SOP class.</summary>
+        string[] DataObjectTypeToSopClassUID(string dataObjectType);
     }
 }

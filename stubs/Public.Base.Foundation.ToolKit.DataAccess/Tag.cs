@@ -3,8 +3,15 @@ using Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess
 {
-    public static class Tag
+    public class Tag
     {
+        private readonly uint tag;
+
+        /// <summary>A tag value, written as "(gggg,eeee)".</summary>
+        public Tag(uint tag) { this.tag = tag; }
+
+        public override string ToString() { return ToString(tag); }
+
         public static uint ToTag(ushort group, ushort element) { return ((uint)group << 16) | element; }
         public static uint ToTag(int group, int element) { return ((uint)group << 16) | (uint)(element & 0xFFFF); }
         public static ushort Group(uint tag) { return (ushort)(tag >> 16); }

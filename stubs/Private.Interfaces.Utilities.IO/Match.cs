@@ -1,7 +1,7 @@
 // Stand-in for the platform's wildcard matcher of names: '*' any run of characters, '?' one character, letters compared without case.
 using System.Text.RegularExpressions;
 
-namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
+namespace Zentevik.EvvaVex.Private.Interfaces.Utilities.IO
 {
     public class Match
     {

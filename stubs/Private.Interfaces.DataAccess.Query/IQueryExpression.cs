@@ -1,0 +1,10 @@
+// Stand-in for the platform's wrapper of a query's expression: the expression tree built by the expression factory.
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
+
+namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Query
+{
+    public interface IQueryExpression
+    {
+        IDataQueryExpression QueryExpression { get; }
+    }
+}
