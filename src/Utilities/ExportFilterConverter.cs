@@ -9,7 +9,6 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 using Zentevik.EvvaVex.Private.Connectivity;
-using Zentevik.EvvaVex.Private.InformationModels.DataAccess.Dicom;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
 {

@@ -218,5 +218,25 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         /// <summary>The Int64 values of the attribute, or null when it is absent.</summary>
         public static long[] GetInt64ArrayValue(IDataObject dataObject, uint tag) { return dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetInt64(tag) : null; }
+
+        /// <summary>The first Double value of the attribute; fails when it is absent or empty.</summary>
+        public static double GetDoubleValue(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetDouble(tag) : null, tag); }
+
+        public static void SetDoubleArrayValue(IDataObject dataObject, uint tag, double[] values)
+        {
+            dataObject.SetDouble(tag, Representation(dataObject, tag, 14), DicomRepresentation(dataObject, tag), values);
+        }
+
+        /// <summary>Sets a decimal string (DS) attribute: Double values with DICOM VR DS.</summary>
+        public static void SetDoubleStringArrayValue(IDataObject dataObject, uint tag, double[] values)
+        {
+            dataObject.SetDouble(tag, 14, Zentevik.EvvaVex.Private.TypeCode.VR_Code.DS, values);
+        }
+
+        /// <summary>Sets a single-valued decimal string (DS) attribute.</summary>
+        public static void SetDoubleStringValue(IDataObject dataObject, uint tag, double value)
+        {
+            dataObject.SetDouble(tag, 13, Zentevik.EvvaVex.Private.TypeCode.VR_Code.DS, new[] { value });
+        }
     }
 }

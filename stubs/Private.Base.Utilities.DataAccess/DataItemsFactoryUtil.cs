@@ -143,5 +143,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                     targetModify.SetAttributeValue(tag, attribute.DORLELIORepresentation, attribute.DICOMRepresentation, value);
             }
         }
+
+        /// <summary>Copies the attribute of the tag, when the source holds it, into the target with its representations.</summary>
+        public static void CopyAttribute(IDataObjectReadAccess source, IDataObjectWriteAccess target, uint tag)
+        {
+            DataObjectUtil.CopyAttribute((IDataObject)source, (IDataObject)target, tag);
+        }
     }
 }
