@@ -28,6 +28,15 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             return value;
         }
 
+        /// <summary>The configured 32-bit integers, or null when they are absent and not mandatory.</summary>
+        public static int[] GetConfigLongArrayValue(IDataObject configuration, uint tag, bool mandatory)
+        {
+            int[] values = configuration != null && configuration.HasAttribute(tag) ? configuration.GetInt32(tag) : null;
+            if (values == null && mandatory)
+                throw new FailException("Mandatory configuration attribute 0x" + tag.ToString("X8") + " is missing");
+            return values;
+        }
+
         /// <summary>The configured string, or null when it is absent.</summary>
         public static string GetConfigStringValue(IDataObject configuration, uint tag)
         {
@@ -61,30 +70,6 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             if (value == null && mandatory)
                 throw new FailException("Mandatory configuration attribute 0x" + tag.ToString("X8") + " is missing");
             return value;
-        }
-
-        /// <summary>The configured integer values (any integer representation or IS text), or null when they are absent and not mandatory.</summary>
-        public static int[] GetConfigLongArrayValue(IDataObject configuration, uint tag, bool mandatory)
-        {
-            int[] values = null;
-            if (configuration != null && configuration.HasAttribute(tag))
-            {
-                switch (configuration.GetDORLELIORepresentation(tag))
-                {
-                    case 1: case 2: values = System.Array.ConvertAll(configuration.GetInt16(tag), v => (int)v); break;
-                    case 3: case 4: values = System.Array.ConvertAll(configuration.GetUInt16(tag), v => (int)v); break;
-                    case 5: case 6: values = configuration.GetInt32(tag); break;
-                    case 7: case 8: values = System.Array.ConvertAll(configuration.GetUInt32(tag), v => unchecked((int)v)); break;
-                    default:
-                        string[] texts = configuration.GetString(tag);
-                        if (texts != null)
-                            values = System.Array.ConvertAll(texts, t => t.Trim().StartsWith("0x") ? unchecked((int)System.Convert.ToUInt32(t.Trim().Substring(2), 16)) : int.Parse(t.Trim(), System.Globalization.CultureInfo.InvariantCulture));
-                        break;
-                }
-            }
-            if (values == null && mandatory)
-                throw new FailException("Mandatory configuration attribute 0x" + tag.ToString("X8") + " is missing");
-            return values;
         }
 
         /// <summary>"repository TYPE (context)" of a repository configuration for log lines.</summary>
