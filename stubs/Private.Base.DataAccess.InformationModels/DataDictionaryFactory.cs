@@ -13,6 +13,10 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
             get { return dictionary ?? StandardDataDictionary.Instance; }
         }
 
+        public string DataDictionaryIdIssuer { get { return Dictionary.DataDictionaryIdIssuer; } }
+        public string DataDictionaryIdModality { get { return Dictionary.DataDictionaryIdModality; } }
+        public string DataDictionaryIdVersion { get { return Dictionary.DataDictionaryIdVersion; } }
+
         public void UseDataDictionaryIndexFile(string indexFile)
         {
             dictionary = new StandardDataDictionary(indexFile);

@@ -66,6 +66,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetDouble(tag, 14, -1, values);
         }
 
+        public static void SetIDataObject(IDataObjectWriteAccess dataObject, uint tag, IDataObject value)
+        {
+            dataObject.SetDataObject(tag, 20, -1, new[] { value });
+        }
+
 
         /// <summary>A new hierarchical data object of the family the broker context registers under "IHierarchicalDataObject".</summary>
         public static IHierarchicalDataObject CreateIHierarchicalDataObject(IBroker broker)
@@ -75,6 +80,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
 
         /// <summary>A new (in-memory) bulk data item of the kind the broker context registers under "IBulkData".</summary>
+        /// <summary>An in-memory bulk data item holding the bytes; the broker, when given, makes the "IBulkData" item.</summary>
+        public static IBulkData CreateIBulkData(byte[] bytes, IBroker broker)
+        {
+            Zentevik.EvvaVex.Private.Base.DataAccess.Bulk.BulkData bulk = broker == null
+                ? new Zentevik.EvvaVex.Private.Base.DataAccess.Bulk.BulkData()
+                : (Zentevik.EvvaVex.Private.Base.DataAccess.Bulk.BulkData)broker.CreateInstance("IBulkData");
+            bulk.Init(bytes);
+            return bulk;
+        }
+
         public static IBulkData CreateIBulkData(IBroker broker)
         {
             return (IBulkData)broker.CreateInstance("IBulkData");
@@ -128,19 +143,30 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return copy;
         }
 
-        /// <summary>Copies the attributes of the tags that the source holds into the target, each as a copy of its value with its representations; the last two arguments (tag filter, value converter) are not used when null.</summary>
-        public static void CopyAttributesViaReadAccess(IDataObjectReadAccess source, IDataObjectWriteAccess target, IDataObjectAttributeModify targetModify, uint[] tags, object tagFilter, object valueConverter)
+        /// <summary>
+        /// Copies the listed attributes that source has into destination (through modify when given, else the typed
+        /// setters), with their representations; the dictionary, when given, supplies the representations of
+        /// attributes whose source gives none. The broker is not needed for plain values.
+        /// </summary>
+        public static void CopyAttributesViaReadAccess(IDataObjectReadAccess source, IDataObjectWriteAccess destination, IDataObjectAttributeModify modify, uint[] tags, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, IBroker broker)
         {
-            IDataObject from = source as IDataObject;
+            if (source == null || destination == null || tags == null) return;
             foreach (uint tag in tags)
             {
-                if (from == null || !from.HasAttribute(tag)) continue;
-                IDataAttribute attribute = source.GetAttribute(tag);
-                IDataAttributeValue value = attribute.Value;
-                if (value == null)
-                    targetModify.SetAttributeNoValue(tag, attribute.DORLELIORepresentation, attribute.DICOMRepresentation);
+                if (!source.HasAttribute(tag)) continue;
+                int d = source.GetDORLELIORepresentation(tag), v = source.GetDICOMRepresentation(tag);
+                Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataAttributeDefinition definition =
+                    dictionary == null || d >= 0 && v >= 0 ? null : dictionary.get_AttributeDefinition(tag);
+                if (definition != null)
+                {
+                    if (d < 0) d = definition.Representation;
+                    if (v < 0) v = definition.DICOMRepresentation;
+                }
+                System.Array values = DataObjectUtil.GetValues(source, tag);
+                if (modify != null)
+                    modify.SetAttributeValue(tag, d, v, new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.ArrayAttributeValue(values));
                 else
-                    targetModify.SetAttributeValue(tag, attribute.DORLELIORepresentation, attribute.DICOMRepresentation, value);
+                    DataObjectUtil.SetValues(destination, tag, d, v, values);
             }
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for the platform's factory of the items a parsed query is built from.
+// Stand-in for the platform's maker of query objects.
 namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query
 {
     public interface IDataQueryItemsFactory
