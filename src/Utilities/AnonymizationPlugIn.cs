@@ -8,6 +8,7 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Utilities;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataSet;
 using Tag = Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess.Tag;
 using DicomUIDGenerator = Zentevik.EvvaVex.Private.Base.Utilities.DicomUIDGenerator;
 

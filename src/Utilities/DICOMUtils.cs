@@ -27,6 +27,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
     public class DICOMUtils
     {
         /// <summary>
+        /// Mandatoriness of an attribute that an object type defines as optional (0 mandatory,
+        /// 2 conditional, 4 optional).
+        /// </summary>
+        public const int Mandatoriness_Optional = 4;
+
+        /// <summary>
         /// Cache from series type name to the SOP class UIDs of its child object types, keyed
         /// without regard to case. It is filled lazily by GetSOPClassForSeries and has no locking.
         /// </summary>

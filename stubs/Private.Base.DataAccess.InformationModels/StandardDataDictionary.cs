@@ -206,7 +206,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
         public virtual string DataDictionaryIdModality { get { return null; } }
         public virtual bool HasAttributeDefinition(uint tag) { return Find(tag) != null; }
         public virtual IDataAttributeDefinition get_AttributeDefinition(uint tag) { return Find(tag); }
-        public virtual DataAttributeDefinitionIndex AttributeDefinition { get { return index; } }
+        public virtual dynamic AttributeDefinition { get { return index; } }
         public virtual bool HasObjectTypeDefinition(string dataObjectType) { return dataObjectType != null && objectTypes.ContainsKey(dataObjectType); }
 
         /// <summary>Instances of the storage SOP classes (PS3.4 annex B, UIDs below 1.2.840.10008.5.1.4.1.1) are of type IMAGE; other SOP classes have no type here.</summary>

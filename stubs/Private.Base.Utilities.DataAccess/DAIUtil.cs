@@ -239,5 +239,25 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         {
             dataObject.SetDouble(tag, 13, Zentevik.EvvaVex.Private.TypeCode.VR_Code.DS, new[] { value });
         }
+
+        /// <summary>Adds to found the object and every sequence item nested in it (depth first) that holds the tag.</summary>
+        public static void FindTagInNestedDataObjects(IDataObject dataObject, uint tag, System.Collections.IList found)
+        {
+            if (dataObject == null) return;
+            if (dataObject.HasAttribute(tag)) found.Add(dataObject);
+            foreach (uint t in dataObject.AttributeTags)
+            {
+                int representation = dataObject.GetDORLELIORepresentation(t);
+                if (representation != 19 && representation != 20) continue;
+                IDataObject[] items = dataObject.GetDataObject(t);
+                if (items != null) foreach (IDataObject item in items) FindTagInNestedDataObjects(item, tag, found);
+            }
+        }
+
+        /// <summary>Sets a single string value with the DICOM VR given (its code in the standard VR table order).</summary>
+        public static void SetStringValue(IDataObject dataObject, uint tag, string value, int dicomRepresentation)
+        {
+            dataObject.SetString(tag, Representation(dataObject, tag, 15), dicomRepresentation, value == null ? new string[0] : new[] { value });
+        }
     }
 }

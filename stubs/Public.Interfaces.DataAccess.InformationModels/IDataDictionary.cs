@@ -9,8 +9,8 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
         bool HasAttributeDefinition(uint tag);
         /// <summary>The definition of the tag, or null.</summary>
         IDataAttributeDefinition get_AttributeDefinition(uint tag);
-        /// <summary>The definitions by tag: AttributeDefinition[tag], null for an unknown tag.</summary>
-        DataAttributeDefinitionIndex AttributeDefinition { get; }
+        /// <summary>The definitions by tag: AttributeDefinition[tag] or AttributeDefinition(tag) (the code uses both forms of the indexed property), null for an unknown tag.</summary>
+        dynamic AttributeDefinition { get; }
         bool HasObjectTypeDefinition(string dataObjectType);
         /// <summary>The definition of the object type (name compared ignoring case), or null.</summary>
         IDataObjectTypeDefinition GetObjectTypeDefinition(string dataObjectType);
