@@ -7,7 +7,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 {
-    public class DataObject : MarshalByRefObject, IDataObject
+    public class DataObject : MarshalByRefObject, IDataObject, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISetDictionary
     {
         private sealed class Entry
         {
@@ -18,6 +18,9 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 
         private readonly SortedDictionary<uint, Entry> attributes = new SortedDictionary<uint, Entry>();
         private readonly Dictionary<uint, object> contextObjects = new Dictionary<uint, object>();
+
+        /// <summary>The dictionary the object was handed (null when none); it describes the object's type and attributes.</summary>
+        public virtual Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary Dictionary { get; set; }
         private string type;
 
         public DataObject() { }
