@@ -58,7 +58,7 @@ namespace ConnectivityHost
             return 0;
         }
 
-        private static IDataObjectModify NewObject()
+        internal static IDataObjectModify NewObject()
         {
             return (IDataObjectModify)DataItemsFactoryUtil.CreateDataObject(null, DAIDictionaryUtil.DICOMDictionary, "DICOM");
         }

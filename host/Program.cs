@@ -20,6 +20,7 @@ namespace ConnectivityHost
     ///   plugin delete REPOSITORY PATH                delete a stored file (RepositoryDelete plug-in)
     ///   convert ALIAS INPARAMS-FILE                  run a conversion plug-in (e.g. MovePlugIn) on an in-params data object
     ///   dicom print|write|decompress ...              the DICOM file jobs (see DicomJobs)
+    ///   daistar store|list|access|delete ...          the DAIStar storage repository jobs (see RepositoryJobs)
     ///   serve-files FOLDER PORT                      serve FOLDER with the stand-in file-transfer service on 127.0.0.1 until standard input ends
     /// </summary>
     public static class Program
@@ -63,6 +64,8 @@ namespace ConnectivityHost
                     return RunPlugin(config, rest, output);
                 case "convert":
                     return Convert(rest, output);
+                case "daistar":
+                    return RepositoryJobs.Run(config, rest, output);
                 case "dicom":
                     return DicomJobs.Run(rest, output);
                 case "serve-files":

@@ -17,7 +17,7 @@ namespace Zentevik.EvvaVex.Private.Base.DeviceAccess
         {
             new uint[] { 0x00100010u, 0x00100020u, 0x00100030u, 0x00100040u },
             new uint[] { 0x00080020u, 0x00080030u, 0x00080050u, 0x00080090u, 0x00081030u, 0x0020000Du, 0x00200010u, 0x00100020u },
-            new uint[] { 0x00080060u, 0x0008103Eu, 0x0020000Eu, 0x00200011u },
+            new uint[] { 0x00080060u, 0x0008103Eu, 0x0020000Eu, 0x00200011u, 0x0020000Du, 0x00100020u },
         };
 
         private readonly string deviceId;

@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The DAIStar storage repository jobs of the start program (repository DaiStar of its config).</summary>
+    public class DaiStarTests : IDisposable
+    {
+        private readonly string folder = HostRun.NewFolder();
+
+        public DaiStarTests()
+        {
+            Environment.SetEnvironmentVariable("DAISTAR_ROOT", Path.Combine(folder, "device"));
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void StoreBrowseAccessAndDeleteAnImage()
+        {
+            string file = Dcmtk.Make(folder, "image",
+                "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.3.4.5]\n(0008,0060) CS [OT]\n" +
+                "(0010,0010) PN [Doe^John]\n(0010,0020) LO [PID1]\n(0020,000d) UI [1.2.3.1]\n(0020,000e) UI [1.2.3.1.1]\n", "");
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "daistar", "store", "DaiStar", file));
+            const string image = "<PATIENT>PID1<STUDY>1.2.3.1<SERIES>1.2.3.1.1<IMAGE>1.2.3.4.5";
+            Assert.Equal(0, HostRun.Run(out output, "daistar", "list", "DaiStar"));
+            Assert.Contains("SERIES <PATIENT>PID1<STUDY>1.2.3.1<SERIES>1.2.3.1.1", output);
+            Assert.Contains("IMAGE " + image, output);
+            Assert.Equal(0, HostRun.Run(out output, "daistar", "access", "DaiStar", image));
+            Assert.Contains("0x00100010 Doe^John", output);
+            Assert.Equal(0, HostRun.Run(out output, "daistar", "delete", "DaiStar", image));
+            Assert.Equal(0, HostRun.Run(out output, "daistar", "list", "DaiStar"));
+            Assert.DoesNotContain("IMAGE", output);
+        }
+    }
+}
