@@ -9,7 +9,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 {
-    public class StandardDataDictionary : MarshalByRefObject, IDataDictionary, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISopTypeMapping, Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMDataDictionary
+    public class StandardDataDictionary : MarshalByRefObject, IDataDictionary, Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMDataDictionary, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISopTypeMapping
     {
         /// <summary>One dictionary line: tag (or tag range), VR, name and VM, with the representations derived from them.</summary>
         public sealed class Entry : IDataAttributeDefinition
