@@ -1,8 +1,12 @@
-// Stand-in for the platform's DICOM VR enumeration (codes in the standard VR table order, as TypeCode.VR_Code).
+// Stand-in for the platform's VR names of its own (DORLELIO) value representations: each names the representation code (as the data objects use it: 3 UInt16, 11 Single, 15 String, 20 data-object array, 21 bulk data) that a value of that DICOM VR takes.
 namespace Zentevik.EvvaVex.Private
 {
-    public enum VR
+    public static class VR
     {
-        LO = TypeCode.VR_Code.LO,
+        public const int US = 3;
+        public const int FL = 11;
+        public const int CS = 15, LO = 15, SH = 15, UI = 15;
+        public const int SQ = 20;
+        public const int OB = 21, OT = 21;
     }
 }
