@@ -53,6 +53,7 @@ namespace ConnectivityHost
                 uint tag = HostConfig.ParseTag(args[next].Substring(0, eq), 0);
                 DAIUtil.SetStringValue(dataSet, tag, args[next].Substring(eq + 1));
             }
+            connection.DICOMHomeDir = Path.GetDirectoryName(target);
             connection.WriteDataObject(target, meta, dataSet);
             output.WriteLine("written " + target + " (" + new FileInfo(target).Length + " bytes)");
             return 0;

@@ -5,6 +5,7 @@ using System.IO;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
@@ -12,7 +13,7 @@ namespace ConnectivityHost
 {
     /// <summary>
     /// The start's config file, read line by line:
-    ///   broker CONTEXT ALIAS = CLASS            a broker registration (Factory uses context DEFAULT)
+    ///   broker CONTEXT[,CONTEXT...] ALIAS = CLASS   a broker registration (Factory uses context DEFAULT)
     ///   wall SECTION.KEY = VALUE                a setting
     ///   log EVENT = on|off                      switches one log event ("log * = on" sets the default)
     ///   repository NAME ... end                 a repository: a data object of "TAG = VALUE" lines
@@ -63,7 +64,7 @@ namespace ConnectivityHost
                     }
                     else
                     {
-                        repository.SetString(ParseTag(key, lineNo), 0, 0, value.Split('\\'));
+                        SetValue(repository, key, value, lineNo);
                     }
                     continue;
                 }
@@ -79,7 +80,8 @@ namespace ConnectivityHost
                 string[] words = k.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 if (words[0] == "broker" && words.Length == 3)
                 {
-                    Broker.Register(words[1], words[2], v);
+                    foreach (string context in words[1].Split(','))
+                        Broker.Register(context, words[2], v);
                 }
                 else if (words[0] == "wall" && words.Length == 2 && words[1].Contains("."))
                 {
@@ -147,9 +149,32 @@ namespace ConnectivityHost
                 if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) continue;
                 string key, value;
                 Split(line, lineNo, out key, out value);
-                dataObject.SetString(ParseTag(key, lineNo), 0, 0, value.Split('\\'));
+                SetValue(dataObject, key, value, lineNo);
             }
             return dataObject;
+        }
+
+        /// <summary>Sets "TAG = A\\B" as strings, "TAG us = N" as one UInt16, "TAG int32 = A\\B" as Int32 values (hex or decimal).</summary>
+        private static void SetValue(IDataObject dataObject, string key, string value, int lineNo)
+        {
+            string[] parts = key.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            uint tag = ParseTag(parts[0], lineNo);
+            string type = parts.Length > 1 ? parts[1] : "string";
+            string[] values = value.Split('\\');
+            if (type == "us")
+                DAIUtil.SetUInt16Value(dataObject, tag, (ushort)ParseNumber(values[0]));
+            else if (type == "int32")
+                dataObject.SetInt32(tag, 6, -1, Array.ConvertAll(values, v => (int)ParseNumber(v)));
+            else
+                dataObject.SetString(tag, 0, 0, values);
+        }
+
+        private static long ParseNumber(string text)
+        {
+            text = text.Trim();
+            return text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+                ? long.Parse(text.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture)
+                : long.Parse(text, CultureInfo.InvariantCulture);
         }
 
         public IDataObject Repository(string name)

@@ -30,15 +30,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         public static void SetStringArrayValue(IDataObject dataObject, uint tag, string[] values)
         {
-            // A new attribute is a multi-valued string (15) whose DICOM VR the object takes from its dictionary (-1).
-            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : 15;
+            // A new attribute is a multi-valued string (16) whose DICOM VR the object takes from its dictionary (-1).
+            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : 16;
             int v = dataObject.HasAttribute(tag) ? dataObject.GetDICOMRepresentation(tag) : -1;
             dataObject.SetString(tag, d, v, values);
         }
 
+        /// <summary>Sets one string value; null sets an empty value.</summary>
         public static void SetStringValue(IDataObject dataObject, uint tag, string value)
         {
-            SetStringArrayValue(dataObject, tag, value == null ? new string[0] : new[] { value });
+            SetStringArrayValue(dataObject, tag, new[] { value ?? "" });
         }
 
         /// <summary>The first UInt16 value of the attribute; fails when it is absent or empty.</summary>
@@ -257,7 +258,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         /// <summary>Sets a single string value with the DICOM VR given (its code in the standard VR table order).</summary>
         public static void SetStringValue(IDataObject dataObject, uint tag, string value, int dicomRepresentation)
         {
-            dataObject.SetString(tag, Representation(dataObject, tag, 15), dicomRepresentation, value == null ? new string[0] : new[] { value });
+            dataObject.SetString(tag, Representation(dataObject, tag, 15), dicomRepresentation, new[] { value ?? "" });
         }
     }
 }

@@ -45,5 +45,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
         {
             return ReadBytesExact(count, offset, returnBuffer);
         }
+
+        /// <summary>An array holds no resources: closing and flushing do nothing.</summary>
+        public void Close() { }
+
+        public void Flush() { }
     }
 }

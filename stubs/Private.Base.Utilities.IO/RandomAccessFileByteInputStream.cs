@@ -52,6 +52,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
             return stream.Read(returnBuffer, offset, count);
         }
 
+        /// <summary>Nothing is buffered for writing.</summary>
+        public void Flush() { }
+
         public void Close()
         {
             stream.Close();

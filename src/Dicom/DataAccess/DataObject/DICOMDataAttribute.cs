@@ -604,6 +604,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 Value = single;
                 return;
             }
+            // Not one value: the attribute becomes the array form, so its representation matches its value.
+            if (dorlelioRepresentation == singleRepresentation && arrayRepresentation != -1)
+            {
+                dorlelioRepresentation = arrayRepresentation;
+            }
             IDataAttributeValue array = dorlelioRepresentation == arrayRepresentation ? CreateValue(dorlelioRepresentation, dicomRepresentation) : createArray();
             FillArray(array, values);
             Value = array;

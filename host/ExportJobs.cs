@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Private.Connectivity.Interfaces.MultiFormat;
+using Zentevik.EvvaVex.Private.Connectivity.MultiFormat;
+using Zentevik.EvvaVex.Private.Connectivity.Utilities;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
+
+namespace ConnectivityHost
+{
+    /// <summary>
+    /// The export and anonymization jobs:
+    ///   export SINK FILE...            write the DICOM files through the multi-format sink SINK (a repository of the config:
+    ///                                  its broker context names the format); a movie sink gets the files as one series
+    ///   anonymize IN OUT [INPARAMS]    anonymize the data set of IN through AnonymizeController, write OUT
+    /// </summary>
+    public static class ExportJobs
+    {
+        private const uint BrokerContextTag = 0x30011004u;
+        private const uint FileNameTag = 0x30012023u;
+
+        public static int Export(HostConfig config, List<string> args, TextWriter output)
+        {
+            IDataObject sinkConfig = config.Repository(args[1]);
+            var sink = new MultiFormatSink();
+            sink.Init(sinkConfig);
+            var connection = sink.ConnectToSink();
+            if (DAIUtil.GetStringValue(sinkConfig, BrokerContextTag).EndsWith("_AVI", StringComparison.Ordinal))
+            {
+                IDataObject series = DataItemsFactoryUtil.CreateDataObject(null, null, "DEFAULT");
+                series.Init("Series");
+                connection.PushObject(series, 0, 0);
+                for (int i = 2; i < args.Count; i++)
+                    connection.PushObject(Load(args[i]), 1, 1);   // each image under the series, the first object pushed
+                connection.PushObject(null, 0, 2);
+            }
+            else
+            {
+                for (int i = 2; i < args.Count; i++)
+                {
+                    IPersistentDataObject stored;
+                    ((IDataStore)connection).StoreObject(Load(args[i]), null, out stored);
+                }
+            }
+            foreach (IDataObject written in ((IMultiFormatConnection)connection).FileNameObjectCollection)
+                output.WriteLine("written " + DAIUtil.GetStringValue(written, FileNameTag));
+            connection.CloseSinkConnection();
+            return 0;
+        }
+
+        private static IDataObject Load(string file)
+        {
+            using (Stream stream = File.OpenRead(file))
+            {
+                IDataObject composite = new DICOMTagExtractor().ExtractFromDICOM(stream, null);
+                ((IPkgDataObject)composite).Type = "Image";
+                return composite;
+            }
+        }
+
+        public static int Anonymize(List<string> args, TextWriter output)
+        {
+            string input = Path.GetFullPath(args[1]);
+            var file = new Zentevik.EvvaVex.Private.Connectivity.Dicom.Access.DICOMFileConnection();
+            file.DICOMHomeDir = Path.GetDirectoryName(input);
+            IDataObjectModify meta = DicomJobs.NewObject(), dataSet = DicomJobs.NewObject();
+            file.ReadDataObject(input, meta, dataSet);
+            var controller = new AnonymizeController(DAIDictionaryUtil.DICOMDictionary);
+            IDataObject inParams = args.Count > 3 ? HostConfig.LoadDataObject(args[3]) : DataItemsFactoryUtil.CreateDataObject(null, null, "DEFAULT");
+            controller.InParamsData = inParams;
+            IDataObject result = controller.AnonymizeComposite(DAIUtil.GetStringValue(dataSet, 0x00080016u), null, inParams, dataSet);
+            // The meta header names the new instance.
+            DAIUtil.SetStringValue(meta, 0x00020003u, DAIUtil.GetStringValue(result, 0x00080018u));
+            file.DICOMHomeDir = Path.GetDirectoryName(Path.GetFullPath(args[2]));
+            var written = result as IDataObjectModify ?? (IDataObjectModify)DataItemsFactoryUtil.CopyDataObject(result, DAIDictionaryUtil.DICOMDictionary, "DICOM");
+            file.WriteDataObject(Path.GetFullPath(args[2]), meta, written);
+            output.WriteLine("anonymized " + args[2]);
+            return 0;
+        }
+    }
+}
