@@ -20,6 +20,8 @@ namespace ConnectivityHost
     ///   plugin delete REPOSITORY PATH                delete a stored file (RepositoryDelete plug-in)
     ///   convert ALIAS INPARAMS-FILE                  run a conversion plug-in (e.g. MovePlugIn) on an in-params data object
     ///   dicom print|write|decompress ...              the DICOM file jobs (see DicomJobs)
+    ///   daistar store|list|access|delete ...          the DAIStar storage repository jobs (see RepositoryJobs)
+    ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
     ///   serve-files FOLDER PORT                      serve FOLDER with the stand-in file-transfer service on 127.0.0.1 until standard input ends
     /// </summary>
     public static class Program
@@ -63,6 +65,12 @@ namespace ConnectivityHost
                     return RunPlugin(config, rest, output);
                 case "convert":
                     return Convert(rest, output);
+                case "daistar":
+                    return RepositoryJobs.Run(config, rest, output);
+                case "export":
+                    return ExportJobs.Export(config, rest, output);
+                case "anonymize":
+                    return ExportJobs.Anonymize(rest, output);
                 case "dicom":
                     return DicomJobs.Run(rest, output);
                 case "serve-files":

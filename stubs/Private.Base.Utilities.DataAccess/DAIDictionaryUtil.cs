@@ -73,5 +73,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                     if (type.HasAttributeDefinition(tag)) return type;
             return null;
         }
-}
+
+        /// <summary>The dictionary holding all object types and attributes of all models; here the standard dictionary with its object types.</summary>
+        public static IDataDictionary CompleteMultiDictionaryFromCache { get { return StandardDataDictionary.Instance; } }
+    }
 }

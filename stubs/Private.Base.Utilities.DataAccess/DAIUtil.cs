@@ -30,15 +30,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         public static void SetStringArrayValue(IDataObject dataObject, uint tag, string[] values)
         {
-            // A new attribute is a multi-valued string (15) whose DICOM VR the object takes from its dictionary (-1).
-            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : 15;
+            // A new attribute is a multi-valued string (16) whose DICOM VR the object takes from its dictionary (-1).
+            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : 16;
             int v = dataObject.HasAttribute(tag) ? dataObject.GetDICOMRepresentation(tag) : -1;
             dataObject.SetString(tag, d, v, values);
         }
 
+        /// <summary>Sets one string value; null sets an empty value.</summary>
         public static void SetStringValue(IDataObject dataObject, uint tag, string value)
         {
-            SetStringArrayValue(dataObject, tag, value == null ? new string[0] : new[] { value });
+            SetStringArrayValue(dataObject, tag, new[] { value ?? "" });
         }
 
         /// <summary>The first UInt16 value of the attribute; fails when it is absent or empty.</summary>
@@ -267,5 +268,48 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             found = values != null && values.Length > 0;
             return found ? values[0] : (short)0;
         }
-}
+
+        /// <summary>The Int64 values of the attribute, or null when it is absent.</summary>
+        public static long[] GetInt64ArrayValue(IDataObject dataObject, uint tag) { return dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetInt64(tag) : null; }
+
+        /// <summary>The first Double value of the attribute; fails when it is absent or empty.</summary>
+        public static double GetDoubleValue(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetDouble(tag) : null, tag); }
+
+        public static void SetDoubleArrayValue(IDataObject dataObject, uint tag, double[] values)
+        {
+            dataObject.SetDouble(tag, Representation(dataObject, tag, 14), DicomRepresentation(dataObject, tag), values);
+        }
+
+        /// <summary>Sets a decimal string (DS) attribute: Double values with DICOM VR DS.</summary>
+        public static void SetDoubleStringArrayValue(IDataObject dataObject, uint tag, double[] values)
+        {
+            dataObject.SetDouble(tag, 14, Zentevik.EvvaVex.Private.TypeCode.VR_Code.DS, values);
+        }
+
+        /// <summary>Sets a single-valued decimal string (DS) attribute.</summary>
+        public static void SetDoubleStringValue(IDataObject dataObject, uint tag, double value)
+        {
+            dataObject.SetDouble(tag, 13, Zentevik.EvvaVex.Private.TypeCode.VR_Code.DS, new[] { value });
+        }
+
+        /// <summary>Adds to found the object and every sequence item nested in it (depth first) that holds the tag.</summary>
+        public static void FindTagInNestedDataObjects(IDataObject dataObject, uint tag, System.Collections.IList found)
+        {
+            if (dataObject == null) return;
+            if (dataObject.HasAttribute(tag)) found.Add(dataObject);
+            foreach (uint t in dataObject.AttributeTags)
+            {
+                int representation = dataObject.GetDORLELIORepresentation(t);
+                if (representation != 19 && representation != 20) continue;
+                IDataObject[] items = dataObject.GetDataObject(t);
+                if (items != null) foreach (IDataObject item in items) FindTagInNestedDataObjects(item, tag, found);
+            }
+        }
+
+        /// <summary>Sets a single string value with the DICOM VR given (its code in the standard VR table order).</summary>
+        public static void SetStringValue(IDataObject dataObject, uint tag, string value, int dicomRepresentation)
+        {
+            dataObject.SetString(tag, Representation(dataObject, tag, 15), dicomRepresentation, new[] { value ?? "" });
+        }
+    }
 }

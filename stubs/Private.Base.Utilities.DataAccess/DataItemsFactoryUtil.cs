@@ -36,10 +36,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return copy;
         }
 
-        /// <summary>A new data object of the type, made by the broker context's "IDataObject" registration, on the dictionary when one is given.</summary>
+        /// <summary>A new data object of the type, made by the broker context's "IDataObject" registration (DEFAULT when no context is given), on the dictionary when one is given.</summary>
         public static IDataObject CreateDataObject(string dataObjectType, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, string brokerContext)
         {
-            IDataObject dataObject = (IDataObject)Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(brokerContext).CreateInstance("IDataObject");
+            IDataObject dataObject = (IDataObject)Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(brokerContext ?? "DEFAULT").CreateInstance("IDataObject");
             if (dictionary != null && dataObject is Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject.IPkgDataObject)
             {
                 ((Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject.IPkgDataObject)dataObject).Init(dataObjectType, dictionary);
@@ -245,5 +245,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             else
                 DataObjectUtil.SetValues(destination, tag, d, v, DataObjectUtil.GetValues(source, tag));
         }
-}
+
+        /// <summary>Copies the attribute of the tag, when the source holds it, into the target with its representations.</summary>
+        public static void CopyAttribute(IDataObjectReadAccess source, IDataObjectWriteAccess target, uint tag)
+        {
+            DataObjectUtil.CopyAttribute((IDataObject)source, (IDataObject)target, tag);
+        }
+    }
 }
