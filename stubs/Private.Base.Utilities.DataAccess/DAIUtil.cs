@@ -163,5 +163,18 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         {
             dataObject.SetBulkData(tag, 21, DicomRepresentation(dataObject, tag), new[] { value });
         }
+
+        /// <summary>All 32-bit values of the attribute, or null when it is absent.</summary>
+        public static uint[] GetUInt32ArrayValue(IDataObject dataObject, uint tag)
+        {
+            return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetUInt32(tag);
+        }
+
+        /// <summary>Sets one string value with the DICOM representation given.</summary>
+        public static void SetStringValue(IDataObject dataObject, uint tag, string value, int dicomRepresentation)
+        {
+            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : DefaultRepresentation;
+            dataObject.SetString(tag, d, dicomRepresentation, new[] { value });
+        }
     }
 }

@@ -132,5 +132,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                     DataObjectUtil.SetValues(destination, tag, d, v, values);
             }
         }
+
+        public static void SetIUInt16(IDataObjectWriteAccess dataObject, uint tag, ushort value)
+        {
+            dataObject.SetUInt16(tag, 3, -1, new[] { value });
+        }
     }
 }

@@ -22,5 +22,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities
             double d = double.Parse(value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture);
             return checked((int)Math.Round(d, MidpointRounding.AwayFromZero));
         }
+
+        /// <summary>The value as hexadecimal with at least the digits (upper case), with a "0x" prefix when asked.</summary>
+        public static string ToHexString(int value, int digits, bool withPrefix)
+        {
+            string hex = value.ToString("X" + digits, System.Globalization.CultureInfo.InvariantCulture);
+            return withPrefix ? "0x" + hex : hex;
+        }
     }
 }

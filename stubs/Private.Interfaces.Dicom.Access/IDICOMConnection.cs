@@ -1,8 +1,17 @@
-// Stand-in for the platform's DICOM access-level connection: configured, then initialized before use.
+// Stand-in for the platform's DICOM access-level connection: configured, then initialized before use; a network connection also carries its association.
 namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
 {
     public interface IDICOMConnection
     {
         void Init();
+
+        /// <summary>The association of a network connection; null for other connections.</summary>
+        IDICOMAssociateDescriptor AssociateDescriptor { get; }
+
+        /// <summary>Ends the association (network) in order; nothing for other connections.</summary>
+        void Release();
+
+        /// <summary>Aborts the association (network); nothing for other connections.</summary>
+        void Abort();
     }
 }

@@ -32,5 +32,12 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess
             if (withVM) text += " " + entry.VM;
             return text;
         }
+
+        /// <summary>Command elements (PS3.7 annex E).</summary>
+        public const uint CommandField = 0x00000100;
+        public const uint Status = 0x00000900;
+        public const uint OffendingElement = 0x00000901;
+        public const uint ErrorComment = 0x00000902;
+        public const uint AffectedSOPInstanceUID = 0x00001000;
     }
 }

@@ -9,5 +9,8 @@ namespace Zentevik.EvvaVex.Public.Exceptions
         public DICOMException() { }
         public DICOMException(string message) : base(message) { }
         public DICOMException(string message, Exception inner) : base(message, inner) { }
+
+        /// <summary>True when the thrower has already logged the failure.</summary>
+        public bool AlreadyLogged { get; set; }
     }
 }

@@ -1,5 +1,7 @@
 // Stand-in for the platform's SOP class facts: which SOP classes hold objects made by a modality and which hold derived, non-image objects.
 using System;
+using System.Collections;
+using System.IO;
 
 namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
 {
@@ -21,6 +23,28 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
             foreach (string prefix in NonModalityPrefixes)
                 if (uid.StartsWith(prefix, StringComparison.Ordinal) || uid + "." == prefix) return true;
             return false;
+        }
+
+        /// <summary>Object types of the platform's own (PIIM) information model by SOP class UID; this stand-in has none.</summary>
+        public static readonly Hashtable sopToPIIMObjectHash = new Hashtable();
+
+        /// <summary>DICOM information object (SOP class name) by SOP class UID, from Data/sopclasses.txt.</summary>
+        public static readonly Hashtable sopToDICOMObjectHash = ReadSopClasses();
+
+        private static Hashtable ReadSopClasses()
+        {
+            Hashtable table = new Hashtable();
+            string file = Path.Combine(Path.Combine(Path.GetDirectoryName(typeof(DICOMSOPConstants).Assembly.Location), "Data"), "sopclasses.txt");
+            if (File.Exists(file))
+            {
+                foreach (string line in File.ReadAllLines(file))
+                {
+                    int tab = line.IndexOf('\t');
+                    if (tab > 0 && !line.StartsWith("#"))
+                        table[line.Substring(0, tab).Trim()] = line.Substring(tab + 1).Trim();
+                }
+            }
+            return table;
         }
     }
 }

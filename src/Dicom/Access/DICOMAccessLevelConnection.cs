@@ -426,6 +426,21 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
                 this.progressListener = value;
             }
         }
+
+        // A connection without an association (file, media) has none to give, release or abort; a
+        // network connection lists IDICOMConnection again and answers these with its own members.
+        IDICOMAssociateDescriptor IDICOMConnection.AssociateDescriptor
+        {
+            get { return null; }
+        }
+
+        void IDICOMConnection.Release()
+        {
+        }
+
+        void IDICOMConnection.Abort()
+        {
+        }
         #endregion
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
    /// Connection class which deals with a DICOM network association. It must handle
    /// the low level DICOM reading/writing over the association and CharacterSet conversions.
    /// </summary>
-   public class DICOMNetworkConnection : DICOMAccessLevelConnection, IDICOMAssociate, IDataObjectInput,IDataObjectOutput, IDICOMNetworkStreamInput, IGetVolumeLabel, IWriteByteStream, IDICOMForceReassociate, IImportContext, ISessionID
+   public class DICOMNetworkConnection : DICOMAccessLevelConnection, IDICOMAssociate, IDataObjectInput,IDataObjectOutput, IDICOMNetworkStreamInput, IGetVolumeLabel, IWriteByteStream, IDICOMForceReassociate, IImportContext, ISessionID, IDICOMConnection
    {
       /// <summary>
       /// Wait before associating for retry. Defaults to -1.

@@ -1,6 +1,7 @@
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Private.Base.Utilities.Metrics;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network

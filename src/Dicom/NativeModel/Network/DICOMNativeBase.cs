@@ -292,5 +292,60 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
             // behind.
             Reset();
         }
+
+        /// <summary>Reads into a data object given as plain IDataObject (it must be modifiable).</summary>
+        protected virtual void ReadDataObject(IDataObject dataObject, string info)
+        {
+            ReadDataObject((IDataObjectModify)dataObject, info);
+        }
+
+        #region DIMSE command constants
+        // Command element tags (PS3.7 annex E) and data element tags the DIMSE services use.
+        public const uint DICOM_AFFECTED_SOP_CLASS_UID = 0x00000002;
+        public const uint DICOM_REQUESTED_SOP_CLASS_UID = 0x00000003;
+        public const uint DICOM_COMMAND_FIELD = 0x00000100;
+        public const uint DICOM_MESSAGE_ID = 0x00000110;
+        public const uint DICOM_MESSAGE_ID_BEING_RESPONDED_TO = 0x00000120;
+        public const uint DICOM_COMMANDGROUP_DATA_SET_TYPE = 0x00000800;
+        public const uint DICOM_STATUS = 0x00000900;
+        public const uint DICOM_AFFECTED_SOP_INSTANCE_UID = 0x00001000;
+        public const uint DICOM_REQUESTED_SOP_INSTANCE_UID = 0x00001001;
+        public const uint DICOM_EVENT_TYPE_ID = 0x00001002;
+        public const uint DICOM_ATTRIBUTEIDENTIFIERLIST = 0x00001005;
+        public const uint DICOM_ACTION_TYPE_ID = 0x00001008;
+        public const uint DICOM_NUMBER_OF_REMAINING_SUB_OPERATIONS = 0x00001020;
+        public const uint DICOM_NUMBER_OF_COMPLETED_SUB_OPERATIONS = 0x00001021;
+        public const uint DICOM_NUMBER_OF_FAILED_SUB_OPERATIONS = 0x00001022;
+        public const uint DICOM_NUMBER_OF_WARNING_SUB_OPERATIONS = 0x00001023;
+        public const uint DICOM_QUERY_RETRIEVE_LEVEL = 0x00080052;
+        public const uint DICOM_FAILED_SOP_INSTANCE_UID_LIST = 0x00080058;
+
+        // Command field values (PS3.7 annex E).
+        public const ushort DICOM_C_STORE_RQ = 0x0001;
+        public const ushort DICOM_C_FIND_RQ = 0x0020;
+        public const ushort DICOM_C_FIND_RQ_FIELD = 0x0020;
+        public const ushort DICOM_C_MOVE_RQ = 0x0021;
+        public const ushort DICOM_C_ECHO_RQ = 0x0030;
+        public const ushort DICOM_N_EVENT_REPORT_RQ = 0x0100;
+        public const ushort DICOM_N_EVENT_REPORT_RSP = 0x8100;
+        public const ushort DICOM_N_GET_RQ = 0x0110;
+        public const ushort DICOM_N_GET_RSP = 0x8110;
+        public const ushort DICOM_N_SET_RQ = 0x0120;
+        public const ushort DICOM_N_SET_RSP = 0x8120;
+        public const ushort DICOM_N_ACTION_RQ = 0x0130;
+        public const ushort DICOM_N_ACTION_RSP = 0x8130;
+        public const ushort DICOM_N_CREATE_RQ = 0x0140;
+        public const ushort DICOM_N_CREATE_RSP = 0x8140;
+        public const ushort DICOM_N_DELETE_RQ = 0x0150;
+        public const ushort DICOM_N_DELETE_RSP = 0x8150;
+        public const ushort DICOM_C_CANCEL_RQ_FIELD = 0x0FFF;
+
+        // Representations given when a command element is set: the in-memory representation of
+        // the value, and the DICOM representation left to the dictionary (-1).
+        public const int DICOM_VR_US = 3;
+        public const int DICOM_VR_AT = 7;
+        public const int DICOM_VR_UI = 15;
+        public const int DICOM_MULTIPLICITY_SINGLE = -1;
+        #endregion
     }
 }

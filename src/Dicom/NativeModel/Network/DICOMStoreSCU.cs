@@ -16,6 +16,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 	{
 		internal IDataObject iod = null;
 
+		/// <summary>
+		/// The C-STORE request command, built once and reused for each request.
+		/// </summary>
+		private IDataObject aa = null;
+
 		private IByteInputStream byteStream = null;
 
 		private System.Collections.Hashtable associatedSOPs = null;
