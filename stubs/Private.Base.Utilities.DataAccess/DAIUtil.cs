@@ -109,6 +109,20 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return found ? values[0] : (ushort)0;
         }
 
+        /// <summary>The first value of a 16-bit attribute (signed or unsigned) as Int16; found tells whether there was one.</summary>
+        public static short GetInt16Value(IDataObject dataObject, uint tag, ref bool found)
+        {
+            found = false;
+            if (dataObject == null || !dataObject.HasAttribute(tag))
+                return 0;
+            int representation = dataObject.GetDORLELIORepresentation(tag);
+            if (representation == 3 || representation == 4)
+                return unchecked((short)GetUInt16Value(dataObject, tag, ref found));
+            short[] values = dataObject.GetInt16(tag);
+            found = values != null && values.Length > 0;
+            return found ? values[0] : (short)0;
+        }
+
         /// <summary>The first UInt32 value of the attribute, or the default when it is absent or empty.</summary>
         public static uint GetUInt32Value(IDataObject dataObject, uint tag, uint defaultValue)
         {

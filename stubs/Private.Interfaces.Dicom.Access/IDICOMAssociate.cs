@@ -14,5 +14,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
         void RejectAssociate(byte rejectResult, byte rejectSource, byte rejectReason);
 
         IDICOMAssociateDescriptor AssociateDescriptor { get; }
+
+        /// <summary>Aborts the association (A-ABORT).</summary>
+        void Abort();
     }
 }

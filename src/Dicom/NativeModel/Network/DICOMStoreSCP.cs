@@ -24,6 +24,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 	{
 		private int scpState;
 
+		/// <summary>
+		/// The C-STORE request command being answered.
+		/// </summary>
+		private IDataObject request;
+
 		public DICOMStoreSCP()
 		{
 			// Set before Reset so logging during the reset already uses the request event.
