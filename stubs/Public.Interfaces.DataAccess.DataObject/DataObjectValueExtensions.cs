@@ -33,5 +33,19 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
             found = values != null && values.Length > 0;
             return found ? values[0] : (ushort)0;
         }
+
+        /// <summary>The first string value of the attribute, or null when it is absent.</summary>
+        public static string GetStringValue(this IDataObject dataObject, uint tag)
+        {
+            string[] values = dataObject.HasAttribute(tag) ? dataObject.GetString(tag) : null;
+            return values == null || values.Length == 0 ? null : values[0];
+        }
+
+        /// <summary>The first 16-bit value of the attribute, or 0 when it is absent.</summary>
+        public static ushort GetUInt16Value(this IDataObject dataObject, uint tag)
+        {
+            bool found = false;
+            return GetUInt16Value(dataObject, tag, ref found);
+        }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject;
-using Zentevik.EvvaVex.Private.Connectivity.Dicom.DataSets;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess;
