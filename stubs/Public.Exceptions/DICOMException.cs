@@ -1,10 +1,10 @@
-// Stand-in for the platform's DICOMException.
+// Stand-in for the platform's DICOMException: a DICOM protocol error, an I/O error of the DICOM layer (callers catch it as IOException).
 using System;
 
 namespace Zentevik.EvvaVex.Public.Exceptions
 {
     [Serializable]
-    public class DICOMException : Exception
+    public class DICOMException : System.IO.IOException
     {
         public DICOMException() { }
         public DICOMException(string message) : base(message) { }
