@@ -110,6 +110,20 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return found ? values[0] : (ushort)0;
         }
 
+        /// <summary>The first value of a 16-bit attribute (signed or unsigned) as Int16; found tells whether there was one.</summary>
+        public static short GetInt16Value(IDataObject dataObject, uint tag, ref bool found)
+        {
+            found = false;
+            if (dataObject == null || !dataObject.HasAttribute(tag))
+                return 0;
+            int representation = dataObject.GetDORLELIORepresentation(tag);
+            if (representation == 3 || representation == 4)
+                return unchecked((short)GetUInt16Value(dataObject, tag, ref found));
+            short[] values = dataObject.GetInt16(tag);
+            found = values != null && values.Length > 0;
+            return found ? values[0] : (short)0;
+        }
+
         /// <summary>The first UInt32 value of the attribute, or the default when it is absent or empty.</summary>
         public static uint GetUInt32Value(IDataObject dataObject, uint tag, uint defaultValue)
         {
@@ -261,14 +275,6 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             }
         }
 
-        /// <summary>The first Int16 value of the attribute; 0 with found false when it is absent or empty.</summary>
-        public static short GetInt16Value(IDataObject dataObject, uint tag, ref bool found)
-        {
-            short[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null;
-            found = values != null && values.Length > 0;
-            return found ? values[0] : (short)0;
-        }
-
         /// <summary>The Int64 values of the attribute, or null when it is absent.</summary>
         public static long[] GetInt64ArrayValue(IDataObject dataObject, uint tag) { return dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetInt64(tag) : null; }
 
@@ -310,6 +316,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static void SetStringValue(IDataObject dataObject, uint tag, string value, int dicomRepresentation)
         {
             dataObject.SetString(tag, Representation(dataObject, tag, 15), dicomRepresentation, new[] { value ?? "" });
+        }
+
+        /// <summary>All 32-bit values of the attribute, or null when it is absent.</summary>
+        public static uint[] GetUInt32ArrayValue(IDataObject dataObject, uint tag)
+        {
+            return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetUInt32(tag);
         }
     }
 }

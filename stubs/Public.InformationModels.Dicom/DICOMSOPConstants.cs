@@ -1,5 +1,7 @@
 // Stand-in for the platform's SOP class facts: which SOP classes hold objects made by a modality and which hold derived, non-image objects.
 using System;
+using System.Collections;
+using System.IO;
 
 namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
 {
@@ -61,5 +63,8 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
                 table[uid] = Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels.StandardDataDictionary.Instance.SopClassUIDToDataObjectType(uid);
             return table;
         }
-}
+
+        /// <summary>Object types of the platform's own (PIIM) information model by SOP class UID; this stand-in has none.</summary>
+        public static readonly Hashtable sopToPIIMObjectHash = new Hashtable();
+    }
 }
