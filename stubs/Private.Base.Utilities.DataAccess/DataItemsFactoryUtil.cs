@@ -67,6 +67,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         }
 
 
+        /// <summary>A new persistent data object of the family the broker context registers under "IPersistentDataObject".</summary>
+        public static IPersistentDataObject CreateIPersistentDataObject(IBroker broker)
+        {
+            return (IPersistentDataObject)broker.CreateInstance("IPersistentDataObject");
+        }
+
         /// <summary>A new hierarchical data object of the family the broker context registers under "IHierarchicalDataObject".</summary>
         public static IHierarchicalDataObject CreateIHierarchicalDataObject(IBroker broker)
         {

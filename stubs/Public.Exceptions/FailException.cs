@@ -4,7 +4,7 @@ using System;
 namespace Zentevik.EvvaVex.Public.Exceptions
 {
     [Serializable]
-    public class FailException : Exception
+    public class FailException : Exception, IErrorReport
     {
         public FailException() { }
         public FailException(string message) : base(message) { }

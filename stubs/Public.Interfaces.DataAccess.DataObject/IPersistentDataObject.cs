@@ -3,7 +3,7 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 {
     public interface IPersistentDataObject : IHierarchicalDataObject
     {
-        string ROID { get; set; }
+        string ROID { get; }
         string ParentROID { get; }
         void Load();
         void ForceLoad();

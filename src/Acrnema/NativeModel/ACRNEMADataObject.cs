@@ -1,4 +1,3 @@
-using Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Attributes;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject;

@@ -10,7 +10,6 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Base.Utilities.Collections;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
-using Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Attributes;
 using Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess;

@@ -629,7 +629,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic.Wrappe
         string IPersistentDataObject.ROID
         {
             get { return ROID; }
-            set { throw new NotImplementedException(); }
         }
 
         /// <summary>The root has no parent to set.</summary>

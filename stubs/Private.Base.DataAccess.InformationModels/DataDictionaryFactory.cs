@@ -1,0 +1,35 @@
+// Stand-in for the platform's data-dictionary factory: gives the standard dictionary, or the one read from a configured dictionary file (dcmtk dicom.dic format).
+using System.IO;
+using System.Reflection;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+
+namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
+{
+    public class DataDictionaryFactory : System.MarshalByRefObject, IGetDataDictionary, IDataDictionaryFactoryCtl
+    {
+        private IDataDictionary dictionary;
+
+        public IDataDictionary Dictionary
+        {
+            get { return dictionary ?? StandardDataDictionary.Instance; }
+        }
+
+        public void UseDataDictionaryIndexFile(string indexFile)
+        {
+            dictionary = new StandardDataDictionary(indexFile);
+        }
+
+        /// <summary>
+        /// Fills the dictionary given (a new DataDictionary when null) from the index file, a path below the Data folder
+        /// shipped beside the resource assembly.
+        /// </summary>
+        public static IDataDictionary CreateDataDictionary(DataDictionary dataDictionary, string indexFile, Assembly resourceAssembly)
+        {
+            DataDictionary result = dataDictionary ?? new DataDictionary();
+            string dataDir = Path.Combine(Path.GetDirectoryName(resourceAssembly.Location), "Data");
+            result.LoadIndexFile(Path.Combine(dataDir, indexFile.Replace('/', Path.DirectorySeparatorChar)));
+            return result;
+        }
+    }
+}
