@@ -38,9 +38,10 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
             return e.Values as T[];
         }
 
+        /// <summary>Keeps a copy of the values array, so a caller may reuse its array for the next attribute.</summary>
         private void Set(uint tag, int dorlelioRepresentation, int dicomRepresentation, Array values)
         {
-            attributes[tag] = new Entry { DorlelioRepresentation = dorlelioRepresentation, DicomRepresentation = dicomRepresentation, Values = values };
+            attributes[tag] = new Entry { DorlelioRepresentation = dorlelioRepresentation, DicomRepresentation = dicomRepresentation, Values = values == null ? null : (Array)values.Clone() };
         }
 
         /// <summary>The stored values of the attribute as they were set, or null.</summary>
