@@ -47,6 +47,10 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
             set { dictionary = value; }
         }
 
+        public virtual string DataDictionaryIdVersion { get { return dictionary == null ? null : dictionary.DataDictionaryIdVersion; } }
+        public virtual string DataDictionaryIdIssuer { get { return dictionary == null ? null : dictionary.DataDictionaryIdIssuer; } }
+        public virtual string DataDictionaryIdModality { get { return dictionary == null ? null : dictionary.DataDictionaryIdModality; } }
+
         public virtual IHierarchicalDataObject Parent
         {
             get
