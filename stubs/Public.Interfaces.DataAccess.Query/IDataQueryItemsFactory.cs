@@ -4,5 +4,6 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query
     public interface IDataQueryItemsFactory
     {
         IDataQuery CreateDataQuery();
+        IDataSortAttribute CreateDataSortAttribute();
     }
 }
