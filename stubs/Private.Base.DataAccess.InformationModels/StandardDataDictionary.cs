@@ -78,10 +78,16 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
         public void ReadObjectTypes(string path)
         {
             if (!File.Exists(path)) return;
+            ReadObjectTypes(File.ReadAllLines(path));
+        }
+
+        /// <summary>Reads object types from lines of the form ReadObjectTypes(path) reads.</summary>
+        public void ReadObjectTypes(IEnumerable<string> lines)
+        {
             DataObjectTypeDefinition current = null;
             Dictionary<DataObjectTypeDefinition, string> supers = new Dictionary<DataObjectTypeDefinition, string>();
             Dictionary<DataObjectTypeDefinition, string> parents = new Dictionary<DataObjectTypeDefinition, string>();
-            foreach (string raw in File.ReadAllLines(path))
+            foreach (string raw in lines)
             {
                 string line = raw.Trim();
                 if (line.Length == 0 || line[0] == '#') continue;
