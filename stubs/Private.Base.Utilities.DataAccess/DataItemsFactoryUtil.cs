@@ -175,5 +175,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                     DataObjectUtil.SetValues(destination, tag, d, v, values);
             }
         }
+
+        /// <summary>Copies the attribute of the tag, when the source holds it, into the target with its representations.</summary>
+        public static void CopyAttribute(IDataObjectReadAccess source, IDataObjectWriteAccess target, uint tag)
+        {
+            DataObjectUtil.CopyAttribute((IDataObject)source, (IDataObject)target, tag);
+        }
     }
 }
