@@ -175,5 +175,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         {
             DataObjectUtil.CopyAttribute((IDataObject)source, (IDataObject)target, tag);
         }
+
+        public static void SetIUInt16(IDataObjectWriteAccess dataObject, uint tag, ushort value)
+        {
+            dataObject.SetUInt16(tag, 3, -1, new[] { value });
+        }
     }
 }

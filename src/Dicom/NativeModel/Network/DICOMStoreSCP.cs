@@ -6,7 +6,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.DeviceAccess;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
-using Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Exceptions;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
@@ -24,6 +23,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 	public class DICOMStoreSCP : DICOMNativeBase, IDataObjectInput, ISCPController
 	{
 		private int scpState;
+
+		/// <summary>
+		/// The C-STORE request command being answered.
+		/// </summary>
+		private IDataObject request;
 
 		public DICOMStoreSCP()
 		{
