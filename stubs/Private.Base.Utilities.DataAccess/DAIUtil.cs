@@ -30,15 +30,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         public static void SetStringArrayValue(IDataObject dataObject, uint tag, string[] values)
         {
-            // A new attribute is a multi-valued string (15) whose DICOM VR the object takes from its dictionary (-1).
-            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : 15;
+            // A new attribute is a multi-valued string (16) whose DICOM VR the object takes from its dictionary (-1).
+            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : 16;
             int v = dataObject.HasAttribute(tag) ? dataObject.GetDICOMRepresentation(tag) : -1;
             dataObject.SetString(tag, d, v, values);
         }
 
+        /// <summary>Sets one string value; null sets an empty value.</summary>
         public static void SetStringValue(IDataObject dataObject, uint tag, string value)
         {
-            SetStringArrayValue(dataObject, tag, value == null ? new string[0] : new[] { value });
+            SetStringArrayValue(dataObject, tag, new[] { value ?? "" });
         }
 
         /// <summary>The first UInt16 value of the attribute; fails when it is absent or empty.</summary>
@@ -109,6 +110,20 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return found ? values[0] : (ushort)0;
         }
 
+        /// <summary>The first value of a 16-bit attribute (signed or unsigned) as Int16; found tells whether there was one.</summary>
+        public static short GetInt16Value(IDataObject dataObject, uint tag, ref bool found)
+        {
+            found = false;
+            if (dataObject == null || !dataObject.HasAttribute(tag))
+                return 0;
+            int representation = dataObject.GetDORLELIORepresentation(tag);
+            if (representation == 3 || representation == 4)
+                return unchecked((short)GetUInt16Value(dataObject, tag, ref found));
+            short[] values = dataObject.GetInt16(tag);
+            found = values != null && values.Length > 0;
+            return found ? values[0] : (short)0;
+        }
+
         /// <summary>The first UInt32 value of the attribute, or the default when it is absent or empty.</summary>
         public static uint GetUInt32Value(IDataObject dataObject, uint tag, uint defaultValue)
         {
@@ -162,6 +177,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static void SetBulkDataValue(IDataObject dataObject, uint tag, Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData value)
         {
             dataObject.SetBulkData(tag, 21, DicomRepresentation(dataObject, tag), new[] { value });
+        }
+
+        /// <summary>All 32-bit values of the attribute, or null when it is absent.</summary>
+        public static uint[] GetUInt32ArrayValue(IDataObject dataObject, uint tag)
+        {
+            return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetUInt32(tag);
         }
 
         /// <summary>The first bulk data value of the attribute (bytes of an OB/OW value as in-memory bulk data), or null when it is absent or holds none.</summary>
@@ -238,6 +259,70 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static void SetDoubleStringValue(IDataObject dataObject, uint tag, double value)
         {
             dataObject.SetDouble(tag, 13, Zentevik.EvvaVex.Private.TypeCode.VR_Code.DS, new[] { value });
+        }
+
+        /// <summary>Adds to found the object and every sequence item nested in it (depth first) that holds the tag.</summary>
+        public static void FindTagInNestedDataObjects(IDataObject dataObject, uint tag, System.Collections.IList found)
+        {
+            if (dataObject == null) return;
+            if (dataObject.HasAttribute(tag)) found.Add(dataObject);
+            foreach (uint t in dataObject.AttributeTags)
+            {
+                int representation = dataObject.GetDORLELIORepresentation(t);
+                if (representation != 19 && representation != 20) continue;
+                IDataObject[] items = dataObject.GetDataObject(t);
+                if (items != null) foreach (IDataObject item in items) FindTagInNestedDataObjects(item, tag, found);
+            }
+        }
+
+        /// <summary>Sets a single string value with the DICOM VR given (its code in the standard VR table order).</summary>
+        public static void SetStringValue(IDataObject dataObject, uint tag, string value, int dicomRepresentation)
+        {
+            dataObject.SetString(tag, Representation(dataObject, tag, 15), dicomRepresentation, new[] { value ?? "" });
+        }
+
+    
+        /// <summary>The DICOM representation of the attribute, or -1 when it is absent.</summary>
+        public static int GetDicomValueRepresentation(IDataObject dataObject, uint tag)
+        {
+            return dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetDICOMRepresentation(tag) : -1;
+        }
+
+        /// <summary>The attribute, or null when it is absent.</summary>
+        public static IDataAttribute GetAttribute(IDataObject dataObject, uint tag)
+        {
+            return dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetAttribute(tag) : null;
+        }
+
+        /// <summary>The first value of an integer attribute (see the dictionary overload).</summary>
+        public static int GetIntegerValue(IDataObject dataObject, uint tag)
+        {
+            return GetIntegerValue(dataObject, null, tag);
+        }
+
+        /// <summary>Collects the objects that hold the tag: the object itself under key 0, and the items of each sequence (at any depth) under the tag of that sequence.</summary>
+        public static void FindTagInNestedDataObjects(IDataObject dataObject, uint tag, ref System.Collections.Generic.IDictionary<uint, System.Collections.Generic.IList<IDataObject>> found)
+        {
+            if (found == null) found = new System.Collections.Generic.Dictionary<uint, System.Collections.Generic.IList<IDataObject>>();
+            FindTag(dataObject, 0u, tag, found);
+        }
+
+        private static void FindTag(IDataObject dataObject, uint parentTag, uint tag, System.Collections.Generic.IDictionary<uint, System.Collections.Generic.IList<IDataObject>> found)
+        {
+            if (dataObject == null) return;
+            if (dataObject.HasAttribute(tag))
+            {
+                System.Collections.Generic.IList<IDataObject> list;
+                if (!found.TryGetValue(parentTag, out list)) found[parentTag] = list = new System.Collections.Generic.List<IDataObject>();
+                list.Add(dataObject);
+            }
+            foreach (uint t in dataObject.AttributeTags)
+            {
+                int r = dataObject.GetDORLELIORepresentation(t);
+                if (r != 19 && r != 20) continue;
+                IDataObject[] items = dataObject.GetDataObject(t);
+                if (items != null) foreach (IDataObject item in items) FindTag(item, t, tag, found);
+            }
         }
     }
 }

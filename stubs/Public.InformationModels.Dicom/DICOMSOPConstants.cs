@@ -1,5 +1,7 @@
 // Stand-in for the platform's SOP class facts: which SOP classes hold objects made by a modality and which hold derived, non-image objects.
 using System;
+using System.Collections;
+using System.IO;
 
 namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
 {
@@ -38,6 +40,31 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
             foreach (string prefix in NonModalityPrefixes)
                 if (uid.StartsWith(prefix, StringComparison.Ordinal) || uid + "." == prefix) return true;
             return false;
+        }
+
+        /// <summary>Object types of the platform's own (PIIM) information model by SOP class UID; this stand-in has none.</summary>
+        public static readonly Hashtable sopToPIIMObjectHash = new Hashtable();
+
+        /// <summary>The storage SOP classes (PS3.4 annex B) of the SOP class table, which a media repository accepts.</summary>
+        public static readonly System.Collections.IList dicomAllACPSOPs = StorageSopClasses();
+
+        /// <summary>The DICOM object type of each storage SOP class, as the standard dictionary maps it.</summary>
+        public static readonly System.Collections.Hashtable sopToDICOMObjectHash = SopTypes();
+
+        private static System.Collections.IList StorageSopClasses()
+        {
+            System.Collections.ArrayList sops = new System.Collections.ArrayList();
+            foreach (string uid in SOPUtil.SopClassUIDs)
+                if (uid.StartsWith("1.2.840.10008.5.1.4.1.1.", StringComparison.Ordinal)) sops.Add(uid);
+            return sops;
+        }
+
+        private static System.Collections.Hashtable SopTypes()
+        {
+            System.Collections.Hashtable table = new System.Collections.Hashtable();
+            foreach (string uid in StorageSopClasses())
+                table[uid] = Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels.StandardDataDictionary.Instance.SopClassUIDToDataObjectType(uid);
+            return table;
         }
     }
 }
