@@ -1,5 +1,6 @@
 // Stand-in for the platform's data dictionary read from a dictionary index file: the index gives the dictionary's
-// id (version, issuer, modality) and its object types; the attribute definitions are the standard ones (Data/dicom.dic).
+// id (version, issuer, modality), its object types and the object type of each SOP class it names; the attribute
+// definitions are the standard ones (Data/dicom.dic).
 using System.Collections.Generic;
 using System.IO;
 
@@ -10,6 +11,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
         private string version;
         private string issuer;
         private string modality;
+        private readonly Dictionary<string, string> sopTypes = new Dictionary<string, string>();
 
         public DataDictionary()
             : base(Path.Combine(Path.Combine(Path.GetDirectoryName(typeof(StandardDataDictionary).Assembly.Location), "Data"), "dicom.dic"))
@@ -40,8 +42,32 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
                 if (key == "Version") version = value;
                 else if (key == "Issuer") issuer = value;
                 else if (key == "Modality") modality = value;
+                else if (key == "SopClass")
+                {
+                    string[] uidAndType = value.Split(new[] { ' ', '\t' }, System.StringSplitOptions.RemoveEmptyEntries);
+                    if (uidAndType.Length == 2) sopTypes[uidAndType[0]] = uidAndType[1];
+                }
             }
             ReadObjectTypes(typeLines);
+        }
+
+        /// <summary>The type the index maps the SOP class to; without "SopClass" lines, the standard dictionary's answer.</summary>
+        public override string SopClassUIDToDataObjectType(string sopClassUID)
+        {
+            if (sopTypes.Count == 0) return base.SopClassUIDToDataObjectType(sopClassUID);
+            string type;
+            return sopClassUID != null && sopTypes.TryGetValue(sopClassUID.Trim(), out type) ? type : null;
+        }
+
+        /// <summary>The SOP classes the index maps to the type or to a type derived from it; null when none.</summary>
+        public override string[] DataObjectTypeToSopClassUID(string dataObjectType)
+        {
+            if (sopTypes.Count == 0) return base.DataObjectTypeToSopClassUID(dataObjectType);
+            List<string> uids = new List<string>();
+            foreach (KeyValuePair<string, string> pair in sopTypes)
+                for (Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataObjectTypeDefinition t = GetObjectTypeDefinition(pair.Value); t != null; t = t.Super)
+                    if (string.Equals(t.Name, dataObjectType, System.StringComparison.OrdinalIgnoreCase)) { uids.Add(pair.Key); break; }
+            return uids.Count == 0 ? null : uids.ToArray();
         }
     }
 }

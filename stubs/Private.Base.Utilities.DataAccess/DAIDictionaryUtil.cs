@@ -10,8 +10,22 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         /// <summary>The DICOM dictionary (the standard dictionary from Data/dicom.dic).</summary>
         public static IDataDictionary DICOMDictionary { get { return StandardDataDictionary.Instance; } }
 
-        /// <summary>The platform's own information-model dictionary; here the same standard dictionary.</summary>
-        public static IDataDictionary PIIMDictionary { get { return StandardDataDictionary.Instance; } }
+        /// <summary>The platform's own (PIIM) information-model dictionary: the standard attributes with the PIIM object types and SOP class mapping of Data/InformationModels/Piim/PIIMDataDictionaryIndex.apf.</summary>
+        public static IDataDictionary PIIMDictionary
+        {
+            get
+            {
+                lock (piimSync)
+                {
+                    if (piimDictionary == null)
+                        piimDictionary = DataDictionaryFactory.CreateDataDictionary(null, "InformationModels/Piim/PIIMDataDictionaryIndex.apf", typeof(StandardDataDictionary).Assembly);
+                    return piimDictionary;
+                }
+            }
+        }
+
+        private static IDataDictionary piimDictionary;
+        private static readonly object piimSync = new object();
 
         /// <summary>The platform model's DICOM dictionary; here the same standard dictionary.</summary>
         public static IDataDictionary PIIMDICOMDictionary { get { return StandardDataDictionary.Instance; } }

@@ -92,13 +92,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return false;
         }
 
-        /// <summary>The type of the frames of an image type: its child type that derives from "Frame"; null when it has none.</summary>
+        /// <summary>The type of the frames of an image type: the child type, of it or of a super type, that derives from "Frame"; null when there is none.</summary>
         public static string GetFrameObjectType(Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataObjectTypeDefinition imageType)
         {
-            if (imageType == null || imageType.Children == null) return null;
-            foreach (Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataObjectTypeDefinition child in imageType.Children)
-                for (Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataObjectTypeDefinition t = child; t != null; t = t.Super)
-                    if (string.Equals(t.Name, "Frame", System.StringComparison.OrdinalIgnoreCase)) return child.Name;
+            for (Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataObjectTypeDefinition type = imageType; type != null; type = type.Super)
+            {
+                if (type.Children == null) continue;
+                foreach (Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataObjectTypeDefinition child in type.Children)
+                    for (Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataObjectTypeDefinition t = child; t != null; t = t.Super)
+                        if (string.Equals(t.Name, "Frame", System.StringComparison.OrdinalIgnoreCase)) return child.Name;
+            }
             return null;
         }
 
