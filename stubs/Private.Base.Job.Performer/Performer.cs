@@ -22,6 +22,21 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         /// <summary>Failure code for an exception that ended a step (a FailException's own ErrorCode when it has one).</summary>
         public const int ExceptionErrorCode = 1;
 
+        /// <summary>Steps of a one-step job (a performer that sets it as its completion starts out as a success).</summary>
+        protected const int completionSuccess = 1;
+        /// <summary>Failure code: in-params or configuration data missing or not usable.</summary>
+        protected const int completionBadData = StatusCode.ERR_INPARS;
+        /// <summary>Failure code: an internal error ended the work.</summary>
+        protected const int completionInternalError = StatusCode.ERR_INTERNAL;
+        /// <summary>Failure code: the work cannot be done by this device and is given up as done.</summary>
+        protected const int completionOfficiallyDone = StatusCode.ERR_OFFICIALLY_DONE;
+        /// <summary>In-param: id of the repository the job works on.</summary>
+        protected const uint REPOSITORY_ID = TagConstants.REPOSITORY_ID;
+        /// <summary>In-param: label of the medium.</summary>
+        protected const uint MEDIUM_LABEL = TagConstants.MEDIUM_LABEL;
+        /// <summary>Repository configuration: home directory or device name.</summary>
+        protected const uint HOME_DIR = TagConstants.HOME_DIR;
+
         private static readonly BaseLogEvent performerEvent = new BaseLogEvent().Init(1, 1, "Performer");
 
         /// <summary>Name of the performer, used for its thread and in log lines.</summary>

@@ -9,5 +9,15 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         public const uint HOME_DIR = 805376036u;
         /// <summary>Repository configuration: name of the repository class (0x30011002).</summary>
         public const uint REPOSITORY_CLASS_NAME = 805376002u;
+        /// <summary>In-param: the ROIDs of the objects the job works on (0x30018004).</summary>
+        public const uint SELECTED_ROIDS = 805380100u;
+        /// <summary>In-param: label of the medium (0x3001800E).</summary>
+        public const uint MEDIUM_LABEL = 805380110u;
+        /// <summary>Out-param: sub status code of a failed job (0x30018015).</summary>
+        public const uint SUB_ERR_CODE = 805380117u;
+        /// <summary>Repository configuration: aliases of the connection plug-ins (IConnectionPlugin) to attach (0x30011030).</summary>
+        public const uint CONNECTION_PLUGINS = 805376048u;
+        /// <summary>Connection context handed to the connection plug-ins of a delete.</summary>
+        public const string DELETE = "Delete";
     }
 }

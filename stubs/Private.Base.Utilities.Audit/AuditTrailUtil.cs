@@ -13,6 +13,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
         /// <summary>Event outcome "major failure" (DICOM audit message EventOutcomeIndicator).</summary>
         public const int OUTCOME_MAJOR_FAILURE = 12;
 
+        /// <summary>Audit message types (record object types).</summary>
+        public const string DicomInstancesDeletedObject = "DicomInstancesDeletedObject";
+        public const string StudyDeletedObject = "StudyDeletedObject";
+
         /// <summary>True when the setting Audit.Enabled is true.</summary>
         public static bool IsAuditEnabled
         {

@@ -29,6 +29,18 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
             }
         }
 
+        /// <summary>The repository factory: the one registered as "IDataRepositoryFactory" in the default context, else the one that goes by the repository definitions.</summary>
+        public static Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository.IDataRepositoryFactory DataRepositoryFactory
+        {
+            get
+            {
+                Broker broker = Broker.GetBroker(DefaultContext);
+                if (broker.IsRegistered("IDataRepositoryFactory"))
+                    return (Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository.IDataRepositoryFactory)broker.CreateInstance("IDataRepositoryFactory");
+                return new Zentevik.EvvaVex.Private.Base.DataAccess.Repository.DataRepositoryFactory();
+            }
+        }
+
         /// <summary>The process's configuration access layer.</summary>
         public static Zentevik.EvvaVex.Private.Base.Utilities.Config.ConfigurationAccessLayer ConfigurationAccessLayer
         {

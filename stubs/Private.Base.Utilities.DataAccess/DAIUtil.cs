@@ -14,6 +14,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetString(tag);
         }
 
+        /// <summary>The object ids (ROIDs) the attribute holds, or null when it is absent.</summary>
+        public static string[] GetDataROIDArrayValue(IDataObject dataObject, uint tag)
+        {
+            return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetDataROID(tag);
+        }
+
         /// <summary>The first string value of the attribute, or null when it is absent or empty.</summary>
         public static string GetStringValue(IDataObject dataObject, uint tag)
         {

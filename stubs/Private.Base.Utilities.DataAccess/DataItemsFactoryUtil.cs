@@ -21,10 +21,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             get { return Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker("DICOM"); }
         }
 
-        /// <summary>A new, uninitialised data object of the family the broker context registers under "IDataObject".</summary>
+        /// <summary>A new, uninitialised data object of the family the broker context (the default one when null) registers under "IDataObject".</summary>
         public static IDataObject CreateIDataObject(IBroker broker)
         {
-            return (IDataObject)broker.CreateInstance("IDataObject");
+            return (IDataObject)(broker ?? Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Factory.DefaultContext)).CreateInstance("IDataObject");
         }
 
         /// <summary>A copy of the data object made through its read access: a new object of the broker context, on the dictionary when one is given, initialised from it; null for null.</summary>

@@ -6,6 +6,8 @@ namespace Zentevik.EvvaVex.Public.Exceptions
         /// <summary>Internal error (the code's own calls give 4103 with missing in-params too).</summary>
         public const int INTERNAL_ERROR = 4103;
         public const int ERR_CONFIGURATION = 4104;
+        /// <summary>Internal error of a repository operation (carried by InProtectedException with its sub code).</summary>
+        public const int ERR_INTERNAL = 4105;
         /// <summary>Not enough input data to do the work.</summary>
         public const int InsufficientDataInput = 0x0101;
         /// <summary>The input data refer to something other than what they must.</summary>

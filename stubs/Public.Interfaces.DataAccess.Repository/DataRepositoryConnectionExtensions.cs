@@ -14,6 +14,14 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository
             return factory.CreateDataObject(type);
         }
 
+        public static IPersistentDataObject AccessObject(this IDataRepositoryConnection connection, string roid)
+        {
+            IDataAccess access = connection as IDataAccess;
+            if (access == null)
+                throw new FailException("Connection " + connection.GetType().FullName + " gives no access to stored objects");
+            return access.AccessObject(roid);
+        }
+
         public static void StoreObject(this IDataRepositoryConnection connection, IDataObject dataObject, IPersistentDataObject parent, out IPersistentDataObject persistentDataObject)
         {
             IDataStore store = connection as IDataStore;

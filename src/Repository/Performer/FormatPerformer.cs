@@ -16,6 +16,7 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 {
+    using Performer = Zentevik.EvvaVex.Private.Base.Job.Performer.Performer;
     /// <summary>
     /// A Performer that formats a drive, converting the follows:
     /// 1) mediumID -> device

@@ -1,0 +1,30 @@
+// Stand-in for the platform's repository factory: the repository definition of the id (configuration access layer) names a native broker context (0x30011004); that context's "IDataRepository" is created and initialised with the definition.
+using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
+using Zentevik.EvvaVex.Private.Base.Utilities.Config;
+using Zentevik.EvvaVex.Public.Exceptions;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
+
+namespace Zentevik.EvvaVex.Private.Base.DataAccess.Repository
+{
+    public class DataRepositoryFactory : IDataRepositoryFactory
+    {
+        /// <summary>Alias of the repository class in the repository's native broker context.</summary>
+        public const string RepositoryAlias = "IDataRepository";
+
+        public IDataRepository CreateDataRepository(string repositoryId)
+        {
+            IDataObject definition = Factory.ConfigurationAccessLayer.GetRepositoryDefinition(repositoryId);
+            if (definition == null)
+                throw new FailException("No repository definition for '" + repositoryId + "'");
+            string context = ConfigUtil.DetermineNativeBrokerContext(definition);
+            if (context == null)
+                throw new FailException("Repository definition of '" + repositoryId + "' names no broker context");
+            IDataRepository repository = Broker.GetBroker(context).CreateInstance(RepositoryAlias) as IDataRepository;
+            if (repository == null)
+                throw new FailException("Class registered as " + RepositoryAlias + " in context " + context + " is not a repository");
+            repository.Init(definition);
+            return repository;
+        }
+    }
+}
