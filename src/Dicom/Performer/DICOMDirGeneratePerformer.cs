@@ -5,7 +5,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Performer;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom;
-using Zentevik.EvvaVex.Private.Interfaces.Dicom.Repository;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
 

@@ -13,7 +13,6 @@ using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Public.Exceptions;
-using Zentevik.EvvaVex.Private.Interfaces.Dicom.Repository;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Performer;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer

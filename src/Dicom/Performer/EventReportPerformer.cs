@@ -6,7 +6,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
-using Zentevik.EvvaVex.Private.Connectivity.Compress.Compress;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
 {
