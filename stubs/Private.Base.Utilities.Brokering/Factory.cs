@@ -11,12 +11,6 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
             return Broker.GetBroker(DefaultContext).CreateInstance(alias);
         }
 
-        /// <summary>A new, empty ordered collection.</summary>
-        public static Zentevik.EvvaVex.Private.Interfaces.Utilities.IOrderedCollection CreateIOrderedCollection()
-        {
-            return new Zentevik.EvvaVex.Private.Base.Utilities.Collections.OrderedCollection();
-        }
-
         /// <summary>The storage-device access factory: the one registered as "IDeviceAccessFactory" in the default context, else the folder devices.</summary>
         public static Zentevik.EvvaVex.Public.Interfaces.DeviceAccess.Repository.IDeviceAccessFactory DeviceAccessFactory
         {
@@ -27,6 +21,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
                     return (Zentevik.EvvaVex.Public.Interfaces.DeviceAccess.Repository.IDeviceAccessFactory)broker.CreateInstance("IDeviceAccessFactory");
                 return new Zentevik.EvvaVex.Private.Base.DeviceAccess.FolderDeviceAccessFactory();
             }
+        }
+
+        /// <summary>A new, empty ordered collection.</summary>
+        public static Zentevik.EvvaVex.Private.Interfaces.Utilities.IOrderedCollection CreateIOrderedCollection()
+        {
+            return new Zentevik.EvvaVex.Private.Base.Utilities.Collections.OrderedCollection();
         }
 
         /// <summary>The repository factory: the one registered as "IDataRepositoryFactory" in the default context, else the one that goes by the repository definitions.</summary>
