@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Collections;
-using Zentevik.EvvaVex.Private.Base.Msil;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
@@ -12,7 +11,6 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Performer;
-using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.InformationEntityStructure;
 
 using DIDTag = Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess.Tag;
 
