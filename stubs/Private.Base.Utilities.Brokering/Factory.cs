@@ -41,6 +41,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
             }
         }
 
+        /// <summary>The repository configured under the id, initialised with its definition (through DataRepositoryFactory).</summary>
+        public static Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository.IDataRepository CreateIDataRepository(string repositoryId)
+        {
+            return DataRepositoryFactory.CreateDataRepository(repositoryId);
+        }
+
         /// <summary>The process's configuration access layer.</summary>
         public static Zentevik.EvvaVex.Private.Base.Utilities.Config.ConfigurationAccessLayer ConfigurationAccessLayer
         {

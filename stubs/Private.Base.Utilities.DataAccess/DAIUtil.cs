@@ -14,6 +14,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetString(tag);
         }
 
+        /// <summary>The 64-bit values the attribute holds, or null when it is absent.</summary>
+        public static long[] GetInt64ArrayValue(IDataObject dataObject, uint tag)
+        {
+            return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetInt64(tag);
+        }
+
         /// <summary>The object ids (ROIDs) the attribute holds, or null when it is absent.</summary>
         public static string[] GetDataROIDArrayValue(IDataObject dataObject, uint tag)
         {

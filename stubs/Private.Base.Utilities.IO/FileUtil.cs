@@ -28,7 +28,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
         }
 
         /// <summary>Creates (or truncates) the file and opens it for reading and writing, shared for reading.</summary>
-        public static Stream GetFullAccessStreamForWrite(string path)
+        public static System.IO.Stream GetFullAccessStreamForWrite(string path)
         {
             return new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
         }

@@ -6,10 +6,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
 {
     public class StreamToByteInputStreamConverter : IByteInputStream
     {
-        private readonly Stream stream;
+        private readonly System.IO.Stream stream;
         private bool endOfStream;
 
-        public StreamToByteInputStreamConverter(Stream stream)
+        public StreamToByteInputStreamConverter(System.IO.Stream stream)
         {
             this.stream = stream;
         }

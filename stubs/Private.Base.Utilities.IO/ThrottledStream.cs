@@ -6,16 +6,16 @@ using System.Threading;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
 {
-    public class ThrottledStream : Stream
+    public class ThrottledStream : System.IO.Stream
     {
-        private readonly Stream inner;
+        private readonly System.IO.Stream inner;
         private int rateKbps;
         private long bytesSinceStart;
         private readonly Stopwatch clock = new Stopwatch();
 
-        public ThrottledStream(Stream inner) { this.inner = inner; }
+        public ThrottledStream(System.IO.Stream inner) { this.inner = inner; }
 
-        public Stream UnderlyingStream { get { return inner; } }
+        public System.IO.Stream UnderlyingStream { get { return inner; } }
 
         /// <summary>Limits reads and writes to the rate from now on; 0 or less means no limit.</summary>
         public void Throttle(int theThrottleRateInKbps)

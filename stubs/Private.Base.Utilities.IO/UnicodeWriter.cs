@@ -6,6 +6,6 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
 {
     public class UnicodeWriter : StreamWriter
     {
-        public UnicodeWriter(Stream stream) : base(stream, Encoding.Unicode) { }
+        public UnicodeWriter(System.IO.Stream stream) : base(stream, Encoding.Unicode) { }
     }
 }

@@ -9,8 +9,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Job.Performer;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Performer;
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Repository.Performer;
-using Zentevik.EvvaVex.Private.Connectivity.RemovableMediaEvents.Interfaces;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
@@ -18,7 +16,6 @@ using Zentevik.EvvaVex.Private.Interfaces.Dicom.Piim;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 using Zentevik.EvvaVex.Public.Exceptions;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Types;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom;
 
 #endregion
