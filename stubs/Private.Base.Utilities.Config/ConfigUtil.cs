@@ -71,5 +71,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
                 throw new FailException("Mandatory configuration attribute 0x" + tag.ToString("X8") + " is missing");
             return value;
         }
+
+        /// <summary>"repository TYPE (context)" of a repository configuration for log lines.</summary>
+        public static string RepositoryDescriptiveForLogging(IDataObject configuration, string brokerContext)
+        {
+            return "repository " + (configuration == null ? "" : configuration.Type + " ") + "(" + brokerContext + ")";
+        }
     }
 }

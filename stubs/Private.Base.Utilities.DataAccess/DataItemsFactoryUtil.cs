@@ -56,6 +56,26 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetInt16(tag, 1, -1, new[] { value });
         }
 
+        public static void SetIUInt32(IDataObjectWriteAccess dataObject, uint tag, uint value)
+        {
+            dataObject.SetUInt32(tag, 7, -1, new[] { value });
+        }
+
+        public static void SetIUInt16(IDataObjectWriteAccess dataObject, uint tag, ushort value)
+        {
+            dataObject.SetUInt16(tag, 3, -1, new[] { value });
+        }
+
+        public static void SetIUInt16Array(IDataObjectWriteAccess dataObject, uint tag, ushort[] values)
+        {
+            dataObject.SetUInt16(tag, 4, -1, values);
+        }
+
+        public static void SetIInt32(IDataObjectWriteAccess dataObject, uint tag, int value)
+        {
+            dataObject.SetInt32(tag, 5, -1, new[] { value });
+        }
+
         public static void SetIString(IDataObjectWriteAccess dataObject, uint tag, string value)
         {
             dataObject.SetString(tag, 15, -1, new[] { value });
@@ -71,6 +91,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetDataObject(tag, 20, -1, new[] { value });
         }
 
+
+        /// <summary>A new persistent data object of the family the broker context registers under "IPersistentDataObject".</summary>
+        public static IPersistentDataObject CreateIPersistentDataObject(IBroker broker)
+        {
+            return (IPersistentDataObject)broker.CreateInstance("IPersistentDataObject");
+        }
 
         /// <summary>A new hierarchical data object of the family the broker context registers under "IHierarchicalDataObject".</summary>
         public static IHierarchicalDataObject CreateIHierarchicalDataObject(IBroker broker)
@@ -96,14 +122,51 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         }
 
 
-        /// <summary>A new data object of the type, made by the broker as "IDataObject"; initialised with the dictionary where the object takes one.</summary>
-        public static IDataObject CreateDataObject(string type, IDataDictionary dictionary, IBroker broker)
+        /// <summary>A new data object of the type, made by the broker as "IDataObject"; initialised with the dictionary where the object takes one. (Generic so that a call with a null broker context picks the string overload.)</summary>
+        public static IDataObject CreateDataObject<TBroker>(string type, IDataDictionary dictionary, TBroker broker) where TBroker : IBroker
         {
             IDataObject dataObject = (IDataObject)broker.CreateInstance("IDataObject");
             IPkgDataObject pkg = dataObject as IPkgDataObject;
             if (pkg != null) pkg.Init(type, dictionary);
             else dataObject.Init(type);
             return dataObject;
+        }
+
+        /// <summary>A new, empty attribute of the broker context's "IDataAttribute" family for the tag, on the dictionary, with the representations given (-1 leaves the dictionary's).</summary>
+        public static IDataAttribute CreateDataAttribute(uint tag, int dorlelioRepresentation, int dicomRepresentation, string objectType, IDataDictionary dictionary, string brokerContext)
+        {
+            IDataAttribute attribute = CreateIDataAttribute(Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(brokerContext));
+            IPkgDataAttribute pkg = attribute as IPkgDataAttribute;
+            if (pkg != null)
+            {
+                pkg.Init(tag, dictionary);
+                if (dorlelioRepresentation >= 0) pkg.DORLELIORepresentation = dorlelioRepresentation;
+                if (dicomRepresentation >= 0) pkg.DICOMRepresentation = dicomRepresentation;
+            }
+            return attribute;
+        }
+
+        /// <summary>The broker alias of the value class of each platform representation (1 Int16, 2 Int16 array ... 15 String, 16 String array, 21 bulk data).</summary>
+        private static readonly string[] valueAliases = { null, "IInt16", "IInt16Array", "IUInt16", "IUInt16Array", "IInt32", "IInt32Array", "IUInt32", "IUInt32Array",
+            "IInt64", "IInt64Array", "ISingle", "ISingleArray", "IDouble", "IDoubleArray", "IString", "IStringArray", "IDataROID", "IDataROIDArray", "IDataObject", "IDataObjectArray", "IBulkData" };
+
+        /// <summary>A new, empty value of the platform representation, made by the broker context's registration for it.</summary>
+        public static IDataAttributeValue CreateDataAttributeValue(int dorlelioRepresentation, uint tag, string objectType, IDataDictionary dictionary, string brokerContext)
+        {
+            if (dorlelioRepresentation <= 0 || dorlelioRepresentation >= valueAliases.Length)
+                throw new Zentevik.EvvaVex.Public.Exceptions.FailException("No value class for representation " + dorlelioRepresentation + " of 0x" + tag.ToString("X8"));
+            return (IDataAttributeValue)Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(brokerContext).CreateInstance(valueAliases[dorlelioRepresentation]);
+        }
+
+        /// <summary>A copy of the data object: of the broker context's family when one is given, else of the source's own class; on the dictionary when one is given; null for null.</summary>
+        public static IDataObject CopyDataObject(IDataObject source, IDataDictionary dictionary, string brokerContext)
+        {
+            if (source == null) return null;
+            if (brokerContext != null) return CopyDataObjectViaReadAccess(source, dictionary, brokerContext);
+            IDataObject copy = (IDataObject)System.Activator.CreateInstance(source.GetType());
+            if (dictionary != null && copy is IPkgDataObject) ((IPkgDataObject)copy).Init(source.Type, dictionary);
+            copy.InitFrom(source);
+            return copy;
         }
 
         /// <summary>
@@ -131,6 +194,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                 else
                     DataObjectUtil.SetValues(destination, tag, d, v, values);
             }
+        }
+
+        /// <summary>Copies the attribute of the tag, when the source holds it, into the target with its representations.</summary>
+        public static void CopyAttribute(IDataObjectReadAccess source, IDataObjectWriteAccess target, uint tag)
+        {
+            DataObjectUtil.CopyAttribute((IDataObject)source, (IDataObject)target, tag);
         }
     }
 }

@@ -4,12 +4,14 @@ using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
 {
+    using Stream = System.IO.Stream;    // not the namespace Private.Base.Utilities.Stream
+
     public class StreamToByteInputStreamConverter : IByteInputStream
     {
-        private readonly System.IO.Stream stream;
+        private readonly Stream stream;
         private bool endOfStream;
 
-        public StreamToByteInputStreamConverter(System.IO.Stream stream)
+        public StreamToByteInputStreamConverter(Stream stream)
         {
             this.stream = stream;
         }

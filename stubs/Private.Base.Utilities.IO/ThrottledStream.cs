@@ -6,16 +6,18 @@ using System.Threading;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
 {
-    public class ThrottledStream : System.IO.Stream
+    using Stream = System.IO.Stream;    // not the namespace Private.Base.Utilities.Stream
+
+    public class ThrottledStream : Stream
     {
-        private readonly System.IO.Stream inner;
+        private readonly Stream inner;
         private int rateKbps;
         private long bytesSinceStart;
         private readonly Stopwatch clock = new Stopwatch();
 
-        public ThrottledStream(System.IO.Stream inner) { this.inner = inner; }
+        public ThrottledStream(Stream inner) { this.inner = inner; }
 
-        public System.IO.Stream UnderlyingStream { get { return inner; } }
+        public Stream UnderlyingStream { get { return inner; } }
 
         /// <summary>Limits reads and writes to the rate from now on; 0 or less means no limit.</summary>
         public void Throttle(int theThrottleRateInKbps)

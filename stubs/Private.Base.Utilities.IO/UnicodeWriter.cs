@@ -4,8 +4,10 @@ using System.Text;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
 {
+    using Stream = System.IO.Stream;    // not the namespace Private.Base.Utilities.Stream
+
     public class UnicodeWriter : StreamWriter
     {
-        public UnicodeWriter(System.IO.Stream stream) : base(stream, Encoding.Unicode) { }
+        public UnicodeWriter(Stream stream) : base(stream, Encoding.Unicode) { }
     }
 }
