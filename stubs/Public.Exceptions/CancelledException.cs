@@ -1,10 +1,10 @@
-// Stand-in for the platform's CancelledException: the operation was ended by a cancel request.
+// Stand-in for the platform's CancelledException: the operation was cancelled (by the user or the peer).
 using System;
 
 namespace Zentevik.EvvaVex.Public.Exceptions
 {
     [Serializable]
-    public class CancelledException : FailException
+    public class CancelledException : Exception
     {
         public CancelledException() { }
         public CancelledException(string message) : base(message) { }
