@@ -42,6 +42,9 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         /// <summary>Name of the performer, used for its thread and in log lines.</summary>
         protected string name;
 
+        /// <summary>Configuration of the performer (its performer definition), or null when it has none.</summary>
+        protected IDataObject configData;
+
         private readonly object sync = new object();
         private IDataObject inParameters;
         private IDataObject outParameters;
@@ -63,6 +66,13 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         public event UserProgressChangedEventHandler UserProgressChanged;
 
         public string Name { get { return name; } }
+
+        /// <summary>The performer's configuration; the scheduler sets it before the start values when the performer type has one.</summary>
+        public virtual IDataObject ConfigData
+        {
+            get { return configData; }
+            set { configData = value; }
+        }
 
         public virtual PerformerRunMode RunMode
         {

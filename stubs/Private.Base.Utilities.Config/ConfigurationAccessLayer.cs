@@ -25,6 +25,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             set { localSystem = value; }
         }
 
+        /// <summary>The DICOM network repository configuration of this node (its own AE title, port); the start sets it from its config (null until then).</summary>
+        public IDataObject LocalDICOMNetworkRepository { get; set; }
+
         /// <summary>Called AE title of a DICOM network repository configuration (0x30011028).</summary>
         private const uint calledAETitleTag = 0x30011028;
 

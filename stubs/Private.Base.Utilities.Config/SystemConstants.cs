@@ -11,6 +11,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
         /// <summary>Whether DICOM that breaks the standard is read as far as possible by default (off: it is rejected).</summary>
         public static readonly bool AllowIllegalDICOM = false;
         public static readonly string tempPath = Path.Combine(Path.GetTempPath(), "EvvaVex") + Path.DirectorySeparatorChar;
+        /// <summary>Folder where the platform keeps data across runs (caches): "Persistency" below tempPath.</summary>
+        public static readonly string persistencyPath = Path.Combine(tempPath, "Persistency") + Path.DirectorySeparatorChar;
         /// <summary>Whether service back doors (such as object dumps on log events) are open: the root setting "BackDoors", default off.</summary>
         public static readonly bool BackDoors = Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping.Wall.RootGetBoolean("BackDoors", false);
         /// <summary>Root setting names: whether DICOM repositories make their bulk data in shared or in managed memory by default.</summary>

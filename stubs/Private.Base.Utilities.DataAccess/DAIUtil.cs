@@ -27,6 +27,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return values == null || values.Length == 0 ? null : values[0];
         }
 
+        /// <summary>The first string value of the attribute, or the default when it is absent or empty.</summary>
+        public static string GetStringValue(IDataObject dataObject, uint tag, string defaultValue)
+        {
+            return GetStringValue(dataObject, tag) ?? defaultValue;
+        }
+
         /// <summary>The first string value of the attribute (null when absent or empty); contained tells whether the attribute is there.</summary>
         public static string GetStringValue(IDataObject dataObject, uint tag, out bool contained)
         {
@@ -60,6 +66,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static int GetDORLELIOValueRepresentation(IDataObject dataObject, uint tag)
         {
             return dataObject.GetDORLELIORepresentation(tag);
+        }
+
+        /// <summary>The data objects (sequence items) the attribute holds, or null when it is absent.</summary>
+        public static IDataObject[] GetDataObjectArrayValue(IDataObjectReadAccess dataObject, uint tag)
+        {
+            return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetDataObject(tag);
         }
 
         public static IDataObject[] GetDataObjectArrayValue(IDataObject dataObject, uint tag)

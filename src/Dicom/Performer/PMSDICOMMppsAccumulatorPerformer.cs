@@ -10,14 +10,10 @@ using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Mpps;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Mpps;
-using Zentevik.EvvaVex.Private.Connectivity.RemovableMediaEvents;
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
-using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Job.Steps;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
-using Zentevik.EvvaVex.Public.Interfaces.Job.Step;
-using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous.DicomObjectToolKit;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
 {

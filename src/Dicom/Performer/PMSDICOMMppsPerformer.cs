@@ -10,7 +10,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Mpps;
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Compress;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Mpps;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Utilities;
