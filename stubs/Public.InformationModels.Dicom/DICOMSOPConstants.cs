@@ -63,5 +63,17 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
             }
             return table;
         }
+
+        /// <summary>The storage SOP classes (PS3.4 annex B) of the SOP class table, which a media repository accepts.</summary>
+        public static readonly System.Collections.IList dicomAllACPSOPs = StorageSopClasses();
+
+
+        private static System.Collections.IList StorageSopClasses()
+        {
+            System.Collections.ArrayList sops = new System.Collections.ArrayList();
+            foreach (string uid in SOPUtil.SopClassUIDs)
+                if (uid.StartsWith("1.2.840.10008.5.1.4.1.1.", StringComparison.Ordinal)) sops.Add(uid);
+            return sops;
+        }
     }
 }
