@@ -14,6 +14,22 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetString(tag);
         }
 
+        /// <summary>Sets the object ids (ROIDs) of the attribute (platform representation 18).</summary>
+        public static void SetDataROIDArrayValue(IDataObject dataObject, uint tag, string[] roids)
+        {
+            dataObject.SetDataROID(tag, 18, -1, roids);
+        }
+
+        /// <summary>Adds to found every object, the given one or a sequence item at any depth below it, that holds the tag.</summary>
+        public static void FindTagInNestedDataObjects(IDataObject dataObject, uint tag, System.Collections.IList found)
+        {
+            System.Collections.Generic.IDictionary<uint, System.Collections.Generic.IList<IDataObject>> byParent = null;
+            FindTagInNestedDataObjects(dataObject, tag, ref byParent);
+            foreach (System.Collections.Generic.IList<IDataObject> holders in byParent.Values)
+                foreach (IDataObject holder in holders)
+                    found.Add(holder);
+        }
+
         /// <summary>The object ids (ROIDs) the attribute holds, or null when it is absent.</summary>
         public static string[] GetDataROIDArrayValue(IDataObject dataObject, uint tag)
         {

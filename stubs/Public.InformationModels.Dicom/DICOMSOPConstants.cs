@@ -64,6 +64,9 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
             return table;
         }
 
+        /// <summary>The image object types a multi-format (bitmap, movie) export writes: single-frame and multi-frame images and their frames.</summary>
+        public static readonly string[] supportedMultiFormatImageTypes = { "SFImage", "MFImage", "Frame", "Image" };
+
         /// <summary>The storage SOP classes (PS3.4 annex B) of the SOP class table, which a media repository accepts.</summary>
         public static readonly System.Collections.IList dicomAllACPSOPs = StorageSopClasses();
 

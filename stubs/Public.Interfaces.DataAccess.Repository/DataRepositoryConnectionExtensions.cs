@@ -1,4 +1,5 @@
 // Stand-in for the platform's repository framework: object creation and storing called on a plain connection, handed to the connection's own factory and store.
+using System.Collections;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
@@ -20,6 +21,14 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository
             if (access == null)
                 throw new FailException("Connection " + connection.GetType().FullName + " gives no access to stored objects");
             return access.AccessObject(roid);
+        }
+
+        public static IList AccessObjects(this IDataRepositoryConnection connection, IList roidCltn)
+        {
+            IDataAccess access = connection as IDataAccess;
+            if (access == null)
+                throw new FailException("Connection " + connection.GetType().FullName + " gives no access to stored objects");
+            return access.AccessObjects(roidCltn);
         }
 
         public static void StoreObject(this IDataRepositoryConnection connection, IDataObject dataObject, IPersistentDataObject parent, out IPersistentDataObject persistentDataObject)

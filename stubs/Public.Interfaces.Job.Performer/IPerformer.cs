@@ -11,6 +11,9 @@ namespace Zentevik.EvvaVex.Public.Interfaces.Job.Performer
 
         void CancelRequest();
 
+        /// <summary>Asks a running job to stop now (breaking off its current step).</summary>
+        void AbortRequest();
+
         void Destroy();
 
         PerformerStatus Status { get; }

@@ -21,6 +21,7 @@ using FailException = Zentevik.EvvaVex.Public.Exceptions.FailException;
 using Zentevik.EvvaVex.Public.InformationModels.Dicom;
 namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 {
+    using Performer = Zentevik.EvvaVex.Private.Base.Job.Performer.Performer;
     /// <summary>
     /// Handles multi formats transfer performer
     /// </summary>
