@@ -21,10 +21,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             get { return Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker("DICOM"); }
         }
 
-        /// <summary>A new, uninitialised data object of the family the broker context registers under "IDataObject".</summary>
+        /// <summary>A new, uninitialised data object of the family the broker context (the default one when null) registers under "IDataObject".</summary>
         public static IDataObject CreateIDataObject(IBroker broker)
         {
-            return (IDataObject)broker.CreateInstance("IDataObject");
+            return (IDataObject)(broker ?? Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Factory.DefaultContext)).CreateInstance("IDataObject");
         }
 
         /// <summary>A copy of the data object made through its read access: a new object of the broker context, on the dictionary when one is given, initialised from it; null for null.</summary>
@@ -91,6 +91,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetDataObject(tag, 20, -1, new[] { value });
         }
 
+
+        /// <summary>A new persistent data object of the family the broker context registers under "IPersistentDataObject".</summary>
+        public static IPersistentDataObject CreateIPersistentDataObject(IBroker broker)
+        {
+            return (IPersistentDataObject)broker.CreateInstance("IPersistentDataObject");
+        }
 
         /// <summary>A new hierarchical data object of the family the broker context registers under "IHierarchicalDataObject".</summary>
         public static IHierarchicalDataObject CreateIHierarchicalDataObject(IBroker broker)

@@ -1,4 +1,4 @@
-// Stand-in for the platform data object's writers as the code calls them on the object itself: the attribute-modify setter and a string setter of one value.
+// Stand-in for the platform data object's writers as the code calls them on the object itself: the attribute-modify setter (the string setter of one value is in DataObjectValueExtensions).
 namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 {
     public static class DataObjectWriteAccess
