@@ -136,6 +136,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static short GetInt16Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null, tag); }
         public static int GetInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null, tag); }
         /// <summary>The first UInt16 value of the attribute; found tells whether there was one (0 when not).</summary>
+        /// <summary>The first 16-bit value of the attribute, or the default when it is absent or empty.</summary>
+        public static ushort GetUInt16Value(IDataObject dataObject, uint tag, ushort defaultValue)
+        {
+            bool found = false;
+            ushort value = dataObject == null ? (ushort)0 : GetUInt16Value(dataObject, tag, ref found);
+            return found ? value : defaultValue;
+        }
+
         public static ushort GetUInt16Value(IDataObject dataObject, uint tag, ref bool found)
         {
             ushort[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetUInt16(tag) : null;
