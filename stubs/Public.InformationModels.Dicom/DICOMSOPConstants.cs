@@ -45,31 +45,14 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
         /// <summary>Object types of the platform's own (PIIM) information model by SOP class UID; this stand-in has none.</summary>
         public static readonly Hashtable sopToPIIMObjectHash = new Hashtable();
 
-        /// <summary>DICOM information object (SOP class name) by SOP class UID, from Data/sopclasses.txt.</summary>
-        public static readonly Hashtable sopToDICOMObjectHash = ReadSopClasses();
-
-        private static Hashtable ReadSopClasses()
-        {
-            Hashtable table = new Hashtable();
-            string file = Path.Combine(Path.Combine(Path.GetDirectoryName(typeof(DICOMSOPConstants).Assembly.Location), "Data"), "sopclasses.txt");
-            if (File.Exists(file))
-            {
-                foreach (string line in File.ReadAllLines(file))
-                {
-                    int tab = line.IndexOf('\t');
-                    if (tab > 0 && !line.StartsWith("#"))
-                        table[line.Substring(0, tab).Trim()] = line.Substring(tab + 1).Trim();
-                }
-            }
-            return table;
-        }
-
-        /// <summary>The image object types a multi-format (bitmap, movie) export writes: single-frame and multi-frame images and their frames.</summary>
-        public static readonly string[] supportedMultiFormatImageTypes = { "SFImage", "MFImage", "Frame", "Image" };
-
         /// <summary>The storage SOP classes (PS3.4 annex B) of the SOP class table, which a media repository accepts.</summary>
         public static readonly System.Collections.IList dicomAllACPSOPs = StorageSopClasses();
 
+        /// <summary>The DICOM object type of each storage SOP class, as the standard dictionary maps it.</summary>
+        public static readonly System.Collections.Hashtable sopToDICOMObjectHash = SopTypes();
+
+        /// <summary>The image object types a multi-format (bitmap, movie) export writes: single-frame and multi-frame images and their frames.</summary>
+        public static readonly string[] supportedMultiFormatImageTypes = { "SFImage", "MFImage", "Frame", "Image" };
 
         private static System.Collections.IList StorageSopClasses()
         {
@@ -77,6 +60,14 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
             foreach (string uid in SOPUtil.SopClassUIDs)
                 if (uid.StartsWith("1.2.840.10008.5.1.4.1.1.", StringComparison.Ordinal)) sops.Add(uid);
             return sops;
+        }
+
+        private static System.Collections.Hashtable SopTypes()
+        {
+            System.Collections.Hashtable table = new System.Collections.Hashtable();
+            foreach (string uid in StorageSopClasses())
+                table[uid] = Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels.StandardDataDictionary.Instance.SopClassUIDToDataObjectType(uid);
+            return table;
         }
     }
 }
