@@ -30,15 +30,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         public static void SetStringArrayValue(IDataObject dataObject, uint tag, string[] values)
         {
-            // A new attribute is a multi-valued string (15) whose DICOM VR the object takes from its dictionary (-1).
-            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : 15;
+            // A new attribute is a multi-valued string (16) whose DICOM VR the object takes from its dictionary (-1).
+            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : 16;
             int v = dataObject.HasAttribute(tag) ? dataObject.GetDICOMRepresentation(tag) : -1;
             dataObject.SetString(tag, d, v, values);
         }
 
+        /// <summary>Sets one string value; null sets an empty value.</summary>
         public static void SetStringValue(IDataObject dataObject, uint tag, string value)
         {
-            SetStringArrayValue(dataObject, tag, value == null ? new string[0] : new[] { value });
+            SetStringArrayValue(dataObject, tag, new[] { value ?? "" });
         }
 
         /// <summary>The first UInt16 value of the attribute; fails when it is absent or empty.</summary>
@@ -184,11 +185,100 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetUInt32(tag);
         }
 
-        /// <summary>Sets one string value with the DICOM representation given.</summary>
+        /// <summary>The first bulk data value of the attribute (bytes of an OB/OW value as in-memory bulk data), or null when it is absent or holds none.</summary>
+        public static Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData GetBulkDataValue(IDataObject dataObject, uint tag)
+        {
+            Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetBulkData(tag) : null;
+            if ((values == null || values.Length == 0) && dataObject != null && dataObject.HasAttribute(tag))
+            {
+                byte[] bytes = dataObject.GetByte(tag);    // an OB/OW value held as bytes serves as in-memory bulk data
+                if (bytes != null)
+                {
+                    Zentevik.EvvaVex.Private.Base.DataAccess.Bulk.BulkData bulk = new Zentevik.EvvaVex.Private.Base.DataAccess.Bulk.BulkData();
+                    bulk.Init(bytes);
+                    return bulk;
+                }
+            }
+            return values == null || values.Length == 0 ? null : values[0];
+        }
+
+        public static void SetUInt32Value(IDataObject dataObject, uint tag, uint value)
+        {
+            dataObject.SetUInt32(tag, Representation(dataObject, tag, 7), DicomRepresentation(dataObject, tag), new[] { value });
+        }
+
+        /// <summary>The value as text: one value as it is, several joined by a backslash; null for a value of no text form (bulk data).</summary>
+        public static string GetStringRepresentationOfValue(IDataAttributeValue value)
+        {
+            if (value is IStringArray) return DAIToString.ComposeStringArrayAttributeValueToString((IStringArray)value);
+            if (value is IString) return DAIToString.ComposeStringAttributeValueToString((IString)value);
+            if (value is IUInt16Array) return DAIToString.ComposeUInt16ArrayAttributeValueToString((IUInt16Array)value);
+            if (value is IUInt16) return DAIToString.ComposeUInt16AttributeValueToString((IUInt16)value);
+            if (value is IInt16Array) return DAIToString.ComposeInt16ArrayAttributeValueToString((IInt16Array)value);
+            if (value is IInt16) return DAIToString.ComposeInt16AttributeValueToString((IInt16)value);
+            if (value is IUInt32Array) return DAIToString.ComposeUInt32ArrayAttributeValueToString((IUInt32Array)value);
+            if (value is IUInt32) return DAIToString.ComposeUInt32AttributeValueToString((IUInt32)value);
+            if (value is IInt32Array) return DAIToString.ComposeInt32ArrayAttributeValueToString((IInt32Array)value);
+            if (value is IInt32) return DAIToString.ComposeInt32AttributeValueToString((IInt32)value);
+            if (value is IInt64Array) return DAIToString.ComposeInt64ArrayAttributeValueToString((IInt64Array)value);
+            if (value is IInt64) return DAIToString.ComposeInt64AttributeValueToString((IInt64)value);
+            if (value is IDoubleArray) return DAIToString.ComposeDoubleArrayAttributeValueToString((IDoubleArray)value);
+            if (value is IDouble) return DAIToString.ComposeDoubleAttributeValueToString((IDouble)value);
+            if (value is ISingleArray) return DAIToString.ComposeSingleArrayAttributeValueToString((ISingleArray)value);
+            if (value is ISingle) return DAIToString.ComposeSingleAttributeValueToString((ISingle)value);
+            if (value is IByteArray) return DAIToString.ComposeByteArrayAttributeValueToString((IByteArray)value);
+            if (value is Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.ArrayAttributeValue)
+            {
+                Array values = ((Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.ArrayAttributeValue)value).Values;
+                if (values == null || values is IDataObject[] || values is Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData[]) return null;
+                string[] texts = new string[values.Length];
+                for (int i = 0; i < texts.Length; i++) texts[i] = System.Convert.ToString(values.GetValue(i), System.Globalization.CultureInfo.InvariantCulture);
+                return string.Join("\\", texts);
+            }
+            return null;
+        }
+
+        /// <summary>The Int64 values of the attribute, or null when it is absent.</summary>
+        public static long[] GetInt64ArrayValue(IDataObject dataObject, uint tag) { return dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetInt64(tag) : null; }
+
+        /// <summary>The first Double value of the attribute; fails when it is absent or empty.</summary>
+        public static double GetDoubleValue(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetDouble(tag) : null, tag); }
+
+        public static void SetDoubleArrayValue(IDataObject dataObject, uint tag, double[] values)
+        {
+            dataObject.SetDouble(tag, Representation(dataObject, tag, 14), DicomRepresentation(dataObject, tag), values);
+        }
+
+        /// <summary>Sets a decimal string (DS) attribute: Double values with DICOM VR DS.</summary>
+        public static void SetDoubleStringArrayValue(IDataObject dataObject, uint tag, double[] values)
+        {
+            dataObject.SetDouble(tag, 14, Zentevik.EvvaVex.Private.TypeCode.VR_Code.DS, values);
+        }
+
+        /// <summary>Sets a single-valued decimal string (DS) attribute.</summary>
+        public static void SetDoubleStringValue(IDataObject dataObject, uint tag, double value)
+        {
+            dataObject.SetDouble(tag, 13, Zentevik.EvvaVex.Private.TypeCode.VR_Code.DS, new[] { value });
+        }
+
+        /// <summary>Adds to found the object and every sequence item nested in it (depth first) that holds the tag.</summary>
+        public static void FindTagInNestedDataObjects(IDataObject dataObject, uint tag, System.Collections.IList found)
+        {
+            if (dataObject == null) return;
+            if (dataObject.HasAttribute(tag)) found.Add(dataObject);
+            foreach (uint t in dataObject.AttributeTags)
+            {
+                int representation = dataObject.GetDORLELIORepresentation(t);
+                if (representation != 19 && representation != 20) continue;
+                IDataObject[] items = dataObject.GetDataObject(t);
+                if (items != null) foreach (IDataObject item in items) FindTagInNestedDataObjects(item, tag, found);
+            }
+        }
+
+        /// <summary>Sets a single string value with the DICOM VR given (its code in the standard VR table order).</summary>
         public static void SetStringValue(IDataObject dataObject, uint tag, string value, int dicomRepresentation)
         {
-            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : DefaultRepresentation;
-            dataObject.SetString(tag, d, dicomRepresentation, new[] { value });
+            dataObject.SetString(tag, Representation(dataObject, tag, 15), dicomRepresentation, new[] { value ?? "" });
         }
     }
 }

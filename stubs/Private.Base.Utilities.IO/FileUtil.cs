@@ -5,6 +5,8 @@ using System.Security.Principal;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
 {
+    using Stream = System.IO.Stream;    // not the namespace Private.Base.Utilities.Stream
+
     public static class FileUtil
     {
         /// <summary>Directory security granting everyone full control; null where the runtime has no Windows ACLs, which leaves default security.</summary>
@@ -31,6 +33,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
         public static Stream GetFullAccessStreamForWrite(string path)
         {
             return new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
+        }
+
+        /// <summary>Opens the file in the mode for reading and writing, shared for reading.</summary>
+        public static FileStream GetFullAccessStreamForWrite(string path, FileMode mode)
+        {
+            return GetFullAccessStreamForWrite(path, mode, 0);
         }
 
         /// <summary>Opens the file in the mode for reading and writing, shared for reading, with a buffer of bufferSize bytes.</summary>
