@@ -58,16 +58,15 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         public static void SetStringArrayValue(IDataObject dataObject, uint tag, string[] values)
         {
-            // A new attribute is a multi-valued string (16) whose DICOM VR the object takes from its dictionary (-1).
-            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : 16;
+            // A new attribute is a multi-valued string (15) whose DICOM VR the object takes from its dictionary (-1).
+            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : 15;
             int v = dataObject.HasAttribute(tag) ? dataObject.GetDICOMRepresentation(tag) : -1;
             dataObject.SetString(tag, d, v, values);
         }
 
-        /// <summary>Sets one string value; null sets an empty value.</summary>
         public static void SetStringValue(IDataObject dataObject, uint tag, string value)
         {
-            SetStringArrayValue(dataObject, tag, new[] { value ?? "" });
+            SetStringArrayValue(dataObject, tag, value == null ? new string[0] : new[] { value });
         }
 
         /// <summary>The first UInt16 value of the attribute; fails when it is absent or empty.</summary>
@@ -137,25 +136,19 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static short GetInt16Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null, tag); }
         public static int GetInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null, tag); }
         /// <summary>The first UInt16 value of the attribute; found tells whether there was one (0 when not).</summary>
+        /// <summary>The first 16-bit value of the attribute, or the default when it is absent or empty.</summary>
+        public static ushort GetUInt16Value(IDataObject dataObject, uint tag, ushort defaultValue)
+        {
+            bool found = false;
+            ushort value = dataObject == null ? (ushort)0 : GetUInt16Value(dataObject, tag, ref found);
+            return found ? value : defaultValue;
+        }
+
         public static ushort GetUInt16Value(IDataObject dataObject, uint tag, ref bool found)
         {
             ushort[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetUInt16(tag) : null;
             found = values != null && values.Length > 0;
             return found ? values[0] : (ushort)0;
-        }
-
-        /// <summary>The first value of a 16-bit attribute (signed or unsigned) as Int16; found tells whether there was one.</summary>
-        public static short GetInt16Value(IDataObject dataObject, uint tag, ref bool found)
-        {
-            found = false;
-            if (dataObject == null || !dataObject.HasAttribute(tag))
-                return 0;
-            int representation = dataObject.GetDORLELIORepresentation(tag);
-            if (representation == 3 || representation == 4)
-                return unchecked((short)GetUInt16Value(dataObject, tag, ref found));
-            short[] values = dataObject.GetInt16(tag);
-            found = values != null && values.Length > 0;
-            return found ? values[0] : (short)0;
         }
 
         /// <summary>The first UInt32 value of the attribute, or the default when it is absent or empty.</summary>
@@ -343,6 +336,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                 IDataObject[] items = dataObject.GetDataObject(t);
                 if (items != null) foreach (IDataObject item in items) FindTag(item, t, tag, found);
             }
+        }
+
+
+
+        /// <summary>The first Int16 value of the attribute; 0 with found false when it is absent or empty.</summary>
+        public static short GetInt16Value(IDataObject dataObject, uint tag, ref bool found)
+        {
+            short[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null;
+            found = values != null && values.Length > 0;
+            return found ? values[0] : (short)0;
         }
     }
 }
