@@ -14,11 +14,39 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetString(tag);
         }
 
+        /// <summary>Sets the object ids (ROIDs) of the attribute (platform representation 18).</summary>
+        public static void SetDataROIDArrayValue(IDataObject dataObject, uint tag, string[] roids)
+        {
+            dataObject.SetDataROID(tag, 18, -1, roids);
+        }
+
+        /// <summary>Adds to found every object, the given one or a sequence item at any depth below it, that holds the tag.</summary>
+        public static void FindTagInNestedDataObjects(IDataObject dataObject, uint tag, System.Collections.IList found)
+        {
+            System.Collections.Generic.IDictionary<uint, System.Collections.Generic.IList<IDataObject>> byParent = null;
+            FindTagInNestedDataObjects(dataObject, tag, ref byParent);
+            foreach (System.Collections.Generic.IList<IDataObject> holders in byParent.Values)
+                foreach (IDataObject holder in holders)
+                    found.Add(holder);
+        }
+
+        /// <summary>The object ids (ROIDs) the attribute holds, or null when it is absent.</summary>
+        public static string[] GetDataROIDArrayValue(IDataObject dataObject, uint tag)
+        {
+            return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetDataROID(tag);
+        }
+
         /// <summary>The first string value of the attribute, or null when it is absent or empty.</summary>
         public static string GetStringValue(IDataObject dataObject, uint tag)
         {
             string[] values = GetStringArrayValue(dataObject, tag);
             return values == null || values.Length == 0 ? null : values[0];
+        }
+
+        /// <summary>The first string value of the attribute, or the default when it is absent or empty.</summary>
+        public static string GetStringValue(IDataObject dataObject, uint tag, string defaultValue)
+        {
+            return GetStringValue(dataObject, tag) ?? defaultValue;
         }
 
         /// <summary>The first string value of the attribute (null when absent or empty); contained tells whether the attribute is there.</summary>
@@ -30,16 +58,15 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         public static void SetStringArrayValue(IDataObject dataObject, uint tag, string[] values)
         {
-            // A new attribute is a multi-valued string (16) whose DICOM VR the object takes from its dictionary (-1).
-            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : 16;
+            // A new attribute is a multi-valued string (15) whose DICOM VR the object takes from its dictionary (-1).
+            int d = dataObject.HasAttribute(tag) ? dataObject.GetDORLELIORepresentation(tag) : 15;
             int v = dataObject.HasAttribute(tag) ? dataObject.GetDICOMRepresentation(tag) : -1;
             dataObject.SetString(tag, d, v, values);
         }
 
-        /// <summary>Sets one string value; null sets an empty value.</summary>
         public static void SetStringValue(IDataObject dataObject, uint tag, string value)
         {
-            SetStringArrayValue(dataObject, tag, new[] { value ?? "" });
+            SetStringArrayValue(dataObject, tag, value == null ? new string[0] : new[] { value });
         }
 
         /// <summary>The first UInt16 value of the attribute; fails when it is absent or empty.</summary>
@@ -55,6 +82,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static int GetDORLELIOValueRepresentation(IDataObject dataObject, uint tag)
         {
             return dataObject.GetDORLELIORepresentation(tag);
+        }
+
+        /// <summary>The data objects (sequence items) the attribute holds, or null when it is absent.</summary>
+        public static IDataObject[] GetDataObjectArrayValue(IDataObjectReadAccess dataObject, uint tag)
+        {
+            return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetDataObject(tag);
         }
 
         public static IDataObject[] GetDataObjectArrayValue(IDataObject dataObject, uint tag)
@@ -103,25 +136,19 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static short GetInt16Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null, tag); }
         public static int GetInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null, tag); }
         /// <summary>The first UInt16 value of the attribute; found tells whether there was one (0 when not).</summary>
+        /// <summary>The first 16-bit value of the attribute, or the default when it is absent or empty.</summary>
+        public static ushort GetUInt16Value(IDataObject dataObject, uint tag, ushort defaultValue)
+        {
+            bool found = false;
+            ushort value = dataObject == null ? (ushort)0 : GetUInt16Value(dataObject, tag, ref found);
+            return found ? value : defaultValue;
+        }
+
         public static ushort GetUInt16Value(IDataObject dataObject, uint tag, ref bool found)
         {
             ushort[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetUInt16(tag) : null;
             found = values != null && values.Length > 0;
             return found ? values[0] : (ushort)0;
-        }
-
-        /// <summary>The first value of a 16-bit attribute (signed or unsigned) as Int16; found tells whether there was one.</summary>
-        public static short GetInt16Value(IDataObject dataObject, uint tag, ref bool found)
-        {
-            found = false;
-            if (dataObject == null || !dataObject.HasAttribute(tag))
-                return 0;
-            int representation = dataObject.GetDORLELIORepresentation(tag);
-            if (representation == 3 || representation == 4)
-                return unchecked((short)GetUInt16Value(dataObject, tag, ref found));
-            short[] values = dataObject.GetInt16(tag);
-            found = values != null && values.Length > 0;
-            return found ? values[0] : (short)0;
         }
 
         /// <summary>The first UInt32 value of the attribute, or the default when it is absent or empty.</summary>
@@ -298,20 +325,6 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetDouble(tag, 13, Zentevik.EvvaVex.Private.TypeCode.VR_Code.DS, new[] { value });
         }
 
-        /// <summary>Adds to found the object and every sequence item nested in it (depth first) that holds the tag.</summary>
-        public static void FindTagInNestedDataObjects(IDataObject dataObject, uint tag, System.Collections.IList found)
-        {
-            if (dataObject == null) return;
-            if (dataObject.HasAttribute(tag)) found.Add(dataObject);
-            foreach (uint t in dataObject.AttributeTags)
-            {
-                int representation = dataObject.GetDORLELIORepresentation(t);
-                if (representation != 19 && representation != 20) continue;
-                IDataObject[] items = dataObject.GetDataObject(t);
-                if (items != null) foreach (IDataObject item in items) FindTagInNestedDataObjects(item, tag, found);
-            }
-        }
-
         /// <summary>Sets a single string value with the DICOM VR given (its code in the standard VR table order).</summary>
         public static void SetStringValue(IDataObject dataObject, uint tag, string value, int dicomRepresentation)
         {
@@ -322,6 +335,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static uint[] GetUInt32ArrayValue(IDataObject dataObject, uint tag)
         {
             return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetUInt32(tag);
+        }
+
+
+
+        /// <summary>The first Int16 value of the attribute; 0 with found false when it is absent or empty.</summary>
+        public static short GetInt16Value(IDataObject dataObject, uint tag, ref bool found)
+        {
+            short[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null;
+            found = values != null && values.Length > 0;
+            return found ? values[0] : (short)0;
         }
     }
 }

@@ -48,6 +48,9 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
         /// <summary>The DICOM object type of each storage SOP class, as the standard dictionary maps it.</summary>
         public static readonly System.Collections.Hashtable sopToDICOMObjectHash = SopTypes();
 
+        /// <summary>The image object types a multi-format (bitmap, movie) export writes: single-frame and multi-frame images and their frames.</summary>
+        public static readonly string[] supportedMultiFormatImageTypes = { "SFImage", "MFImage", "Frame", "Image" };
+
         private static System.Collections.IList StorageSopClasses()
         {
             System.Collections.ArrayList sops = new System.Collections.ArrayList();

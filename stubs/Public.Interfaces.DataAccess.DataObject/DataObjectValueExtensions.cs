@@ -1,4 +1,4 @@
-// Stand-in for the platform's single-value accessors of data objects: set one value, read a 16-bit value with a found flag; set an attribute's value object on the object itself.
+// Stand-in for the platform's single-value accessors of data objects: set one value, read a 16-bit value with a found flag.
 namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 {
     public static class DataObjectValueExtensions
@@ -21,12 +21,6 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
         public static void SetString(this IDataObjectAttributeModify dataObject, uint tag, int dorlelioRepresentation, int dicomRepresentation, string value)
         {
             ((IDataObjectWriteAccess)dataObject).SetString(tag, dorlelioRepresentation, dicomRepresentation, new[] { value });
-        }
-
-        /// <summary>Sets the value object of the attribute through the object's attribute modify access.</summary>
-        public static void SetAttributeValue(this IDataObject dataObject, uint tag, int dorlelioRepresentation, int dicomRepresentation, IDataAttributeValue value)
-        {
-            ((IDataObjectAttributeModify)dataObject).SetAttributeValue(tag, dorlelioRepresentation, dicomRepresentation, value);
         }
 
         /// <summary>The first 16-bit value of the attribute; found tells whether it is there.</summary>

@@ -1,8 +1,9 @@
-// Stand-in for the platform interface of a repository or connection that can check whether it can be used now (for a network peer: a verification round trip).
+// Stand-in for the platform's check whether a repository (or connection) can be reached and used.
 namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository
 {
     public interface IVerifyUsability
     {
+        /// <summary>True when usable; else a status code and text say why not.</summary>
         bool VerifyUsability(out uint statusCode, out string statusText);
     }
 }
