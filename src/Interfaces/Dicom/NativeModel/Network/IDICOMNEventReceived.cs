@@ -1,0 +1,16 @@
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network
+{
+    /// <summary>
+    /// An N-EVENT-REPORT just received: its command and data set.
+    /// </summary>
+    public interface IDICOMNEventReceived
+    {
+        IDataObject NEventReportRequest { get; }
+
+        IDataObject NEventReportData { get; }
+
+        event DICOMNEventHandler DICOMNEventReceived;
+    }
+}
