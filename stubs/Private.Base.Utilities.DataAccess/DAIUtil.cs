@@ -14,11 +14,39 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetString(tag);
         }
 
+        /// <summary>Sets the object ids (ROIDs) of the attribute (platform representation 18).</summary>
+        public static void SetDataROIDArrayValue(IDataObject dataObject, uint tag, string[] roids)
+        {
+            dataObject.SetDataROID(tag, 18, -1, roids);
+        }
+
+        /// <summary>Adds to found every object, the given one or a sequence item at any depth below it, that holds the tag.</summary>
+        public static void FindTagInNestedDataObjects(IDataObject dataObject, uint tag, System.Collections.IList found)
+        {
+            System.Collections.Generic.IDictionary<uint, System.Collections.Generic.IList<IDataObject>> byParent = null;
+            FindTagInNestedDataObjects(dataObject, tag, ref byParent);
+            foreach (System.Collections.Generic.IList<IDataObject> holders in byParent.Values)
+                foreach (IDataObject holder in holders)
+                    found.Add(holder);
+        }
+
+        /// <summary>The object ids (ROIDs) the attribute holds, or null when it is absent.</summary>
+        public static string[] GetDataROIDArrayValue(IDataObject dataObject, uint tag)
+        {
+            return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetDataROID(tag);
+        }
+
         /// <summary>The first string value of the attribute, or null when it is absent or empty.</summary>
         public static string GetStringValue(IDataObject dataObject, uint tag)
         {
             string[] values = GetStringArrayValue(dataObject, tag);
             return values == null || values.Length == 0 ? null : values[0];
+        }
+
+        /// <summary>The first string value of the attribute, or the default when it is absent or empty.</summary>
+        public static string GetStringValue(IDataObject dataObject, uint tag, string defaultValue)
+        {
+            return GetStringValue(dataObject, tag) ?? defaultValue;
         }
 
         /// <summary>The first string value of the attribute (null when absent or empty); contained tells whether the attribute is there.</summary>
@@ -55,6 +83,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static int GetDORLELIOValueRepresentation(IDataObject dataObject, uint tag)
         {
             return dataObject.GetDORLELIORepresentation(tag);
+        }
+
+        /// <summary>The data objects (sequence items) the attribute holds, or null when it is absent.</summary>
+        public static IDataObject[] GetDataObjectArrayValue(IDataObjectReadAccess dataObject, uint tag)
+        {
+            return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetDataObject(tag);
         }
 
         public static IDataObject[] GetDataObjectArrayValue(IDataObject dataObject, uint tag)
@@ -261,24 +295,54 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetDouble(tag, 13, Zentevik.EvvaVex.Private.TypeCode.VR_Code.DS, new[] { value });
         }
 
-        /// <summary>Adds to found the object and every sequence item nested in it (depth first) that holds the tag.</summary>
-        public static void FindTagInNestedDataObjects(IDataObject dataObject, uint tag, System.Collections.IList found)
-        {
-            if (dataObject == null) return;
-            if (dataObject.HasAttribute(tag)) found.Add(dataObject);
-            foreach (uint t in dataObject.AttributeTags)
-            {
-                int representation = dataObject.GetDORLELIORepresentation(t);
-                if (representation != 19 && representation != 20) continue;
-                IDataObject[] items = dataObject.GetDataObject(t);
-                if (items != null) foreach (IDataObject item in items) FindTagInNestedDataObjects(item, tag, found);
-            }
-        }
-
         /// <summary>Sets a single string value with the DICOM VR given (its code in the standard VR table order).</summary>
         public static void SetStringValue(IDataObject dataObject, uint tag, string value, int dicomRepresentation)
         {
             dataObject.SetString(tag, Representation(dataObject, tag, 15), dicomRepresentation, new[] { value ?? "" });
+        }
+
+    
+        /// <summary>The DICOM representation of the attribute, or -1 when it is absent.</summary>
+        public static int GetDicomValueRepresentation(IDataObject dataObject, uint tag)
+        {
+            return dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetDICOMRepresentation(tag) : -1;
+        }
+
+        /// <summary>The attribute, or null when it is absent.</summary>
+        public static IDataAttribute GetAttribute(IDataObject dataObject, uint tag)
+        {
+            return dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetAttribute(tag) : null;
+        }
+
+        /// <summary>The first value of an integer attribute (see the dictionary overload).</summary>
+        public static int GetIntegerValue(IDataObject dataObject, uint tag)
+        {
+            return GetIntegerValue(dataObject, null, tag);
+        }
+
+        /// <summary>Collects the objects that hold the tag: the object itself under key 0, and the items of each sequence (at any depth) under the tag of that sequence.</summary>
+        public static void FindTagInNestedDataObjects(IDataObject dataObject, uint tag, ref System.Collections.Generic.IDictionary<uint, System.Collections.Generic.IList<IDataObject>> found)
+        {
+            if (found == null) found = new System.Collections.Generic.Dictionary<uint, System.Collections.Generic.IList<IDataObject>>();
+            FindTag(dataObject, 0u, tag, found);
+        }
+
+        private static void FindTag(IDataObject dataObject, uint parentTag, uint tag, System.Collections.Generic.IDictionary<uint, System.Collections.Generic.IList<IDataObject>> found)
+        {
+            if (dataObject == null) return;
+            if (dataObject.HasAttribute(tag))
+            {
+                System.Collections.Generic.IList<IDataObject> list;
+                if (!found.TryGetValue(parentTag, out list)) found[parentTag] = list = new System.Collections.Generic.List<IDataObject>();
+                list.Add(dataObject);
+            }
+            foreach (uint t in dataObject.AttributeTags)
+            {
+                int r = dataObject.GetDORLELIORepresentation(t);
+                if (r != 19 && r != 20) continue;
+                IDataObject[] items = dataObject.GetDataObject(t);
+                if (items != null) foreach (IDataObject item in items) FindTag(item, t, tag, found);
+            }
         }
     }
 }

@@ -45,6 +45,8 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
         /// <summary>Object types of the platform's own (PIIM) information model by SOP class UID; this stand-in has none.</summary>
         public static readonly Hashtable sopToPIIMObjectHash = new Hashtable();
 
+
+
         /// <summary>DICOM information object (SOP class name) by SOP class UID, from Data/sopclasses.txt.</summary>
         public static readonly Hashtable sopToDICOMObjectHash = ReadSopClasses();
 
@@ -61,6 +63,28 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
                         table[line.Substring(0, tab).Trim()] = line.Substring(tab + 1).Trim();
                 }
             }
+            return table;
+        }
+
+        /// <summary>The image object types a multi-format (bitmap, movie) export writes: single-frame and multi-frame images and their frames.</summary>
+        public static readonly string[] supportedMultiFormatImageTypes = { "SFImage", "MFImage", "Frame", "Image" };
+        /// <summary>The storage SOP classes (PS3.4 annex B) of the SOP class table, which a media repository accepts.</summary>
+        public static readonly System.Collections.IList dicomAllACPSOPs = StorageSopClasses();
+
+
+        private static System.Collections.IList StorageSopClasses()
+        {
+            System.Collections.ArrayList sops = new System.Collections.ArrayList();
+            foreach (string uid in SOPUtil.SopClassUIDs)
+                if (uid.StartsWith("1.2.840.10008.5.1.4.1.1.", StringComparison.Ordinal)) sops.Add(uid);
+            return sops;
+        }
+
+        private static System.Collections.Hashtable SopTypes()
+        {
+            System.Collections.Hashtable table = new System.Collections.Hashtable();
+            foreach (string uid in StorageSopClasses())
+                table[uid] = Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels.StandardDataDictionary.Instance.SopClassUIDToDataObjectType(uid);
             return table;
         }
     }
