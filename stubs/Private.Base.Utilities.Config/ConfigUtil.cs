@@ -110,5 +110,5 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             }
             return sops.Count == 0 ? null : sops;
         }
-}
+    }
 }

@@ -36,10 +36,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return copy;
         }
 
-        /// <summary>A new data object of the type, made by the broker context's "IDataObject" registration, on the dictionary when one is given.</summary>
+        /// <summary>A new data object of the type, made by the broker context's "IDataObject" registration, on the dictionary when one is given; a null context is DEFAULT.</summary>
         public static IDataObject CreateDataObject(string dataObjectType, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, string brokerContext)
         {
-            IDataObject dataObject = (IDataObject)Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(brokerContext).CreateInstance("IDataObject");
+            IDataObject dataObject = (IDataObject)Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(brokerContext ?? "DEFAULT").CreateInstance("IDataObject");
             if (dictionary != null && dataObject is Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject.IPkgDataObject)
             {
                 ((Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject.IPkgDataObject)dataObject).Init(dataObjectType, dictionary);
@@ -256,6 +256,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static void CopyAttribute(IDataObjectReadAccess source, IDataObjectWriteAccess target, uint tag)
         {
             DataObjectUtil.CopyAttribute((IDataObject)source, (IDataObject)target, tag);
+        }
+    
+        /// <summary>A new, empty ROID array of the broker's "IDataROIDArray" registration (the plain array without broker or registration).</summary>
+        public static IDataROIDArray CreateIDataROIDArray(IBroker broker)
+        {
+            if (broker is Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker && ((Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker)broker).IsRegistered("IDataROIDArray"))
+                return (IDataROIDArray)broker.CreateInstance("IDataROIDArray");
+            return new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataROIDArray();
         }
     }
 }

@@ -63,13 +63,19 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         /// </summary>
         public static void FilterObject(IDataObject target, IDataObject source, bool filterUnknownTags, int depth, IBroker broker)
         {
+            FilterObject(target, source, filterUnknownTags, false, depth, broker);
+        }
+
+        /// <summary>As FilterObject above; with overwrite, attributes target already has are replaced by the source's.</summary>
+        public static void FilterObject(IDataObject target, IDataObject source, bool filterUnknownTags, bool overwrite, int depth, IBroker broker)
+        {
             if (target == null || source == null) return;
             IGetDataDictionary holder = target as IGetDataDictionary;
             IDataDictionary dictionary = (holder == null ? null : holder.Dictionary) ?? DAIDictionaryUtil.PIIMDictionary;
             IDataObjectTypeDefinition definition = target.Type == null ? null : dictionary.GetObjectTypeDefinition(target.Type);
             foreach (uint tag in source.AttributeTags)
             {
-                if (target.HasAttribute(tag)) continue;
+                if (!overwrite && target.HasAttribute(tag)) continue;
                 if (definition != null && !definition.HasAttributeDefinition(tag)) continue;
                 if (filterUnknownTags && !dictionary.HasAttributeDefinition(tag)) continue;
                 Array values = GetValues(source, tag);
@@ -81,7 +87,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                     {
                         filtered[i] = (IDataObject)broker.CreateInstance("IDataObject");
                         filtered[i].Init(items[i].Type);
-                        FilterObject(filtered[i], items[i], filterUnknownTags, depth - 1, broker);
+                        FilterObject(filtered[i], items[i], filterUnknownTags, overwrite, depth - 1, broker);
                     }
                     values = filtered;
                 }

@@ -141,5 +141,5 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                 if (string.Equals(t.Name, superType, System.StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
-}
+    }
 }

@@ -41,5 +41,5 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
     
         /// <summary>The SOP class UIDs of the table.</summary>
         internal static ICollection<string> SopClassUIDs { get { return Names.Keys; } }
-}
+    }
 }

@@ -2,7 +2,7 @@
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
-namespace Zentevik.EvvaVex.Private.Base.Utilities.Repository
+namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
 {
     public class TransferSettings
     {
