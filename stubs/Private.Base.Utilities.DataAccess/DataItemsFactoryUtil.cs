@@ -36,10 +36,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return copy;
         }
 
-        /// <summary>A new data object of the type, made by the broker context's "IDataObject" registration, on the dictionary when one is given.</summary>
+        /// <summary>A new data object of the type, made by the broker context's "IDataObject" registration, on the dictionary when one is given; a null context is DEFAULT.</summary>
         public static IDataObject CreateDataObject(string dataObjectType, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, string brokerContext)
         {
-            IDataObject dataObject = (IDataObject)Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(brokerContext).CreateInstance("IDataObject");
+            IDataObject dataObject = (IDataObject)Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(brokerContext ?? "DEFAULT").CreateInstance("IDataObject");
             if (dictionary != null && dataObject is Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject.IPkgDataObject)
             {
                 ((Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject.IPkgDataObject)dataObject).Init(dataObjectType, dictionary);
