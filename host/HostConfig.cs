@@ -5,6 +5,7 @@ using System.IO;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
+using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
@@ -73,6 +74,8 @@ namespace ConnectivityHost
                     repository = new DataObject("DEFAULT");
                     plugins = new List<IDataObject>();
                     config.Repositories[line.Substring(11).Trim()] = repository;
+                    // The platform's configuration access layer knows each repository by its name.
+                    ConfigurationAccessLayer.Instance.SetRepositoryDefinition(line.Substring(11).Trim(), repository);
                     continue;
                 }
                 string k, v;
@@ -154,7 +157,7 @@ namespace ConnectivityHost
             return dataObject;
         }
 
-        /// <summary>Sets "TAG = A\\B" as strings, "TAG us = N" as one UInt16, "TAG int32 = A\\B" as Int32 values (hex or decimal).</summary>
+        /// <summary>Sets "TAG = A\\B" as strings, "TAG us = N" as one UInt16, "TAG int32 = A\\B" as Int32 values (hex or decimal), "TAG roid = A\\B" as object ids.</summary>
         private static void SetValue(IDataObject dataObject, string key, string value, int lineNo)
         {
             string[] parts = key.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -163,6 +166,8 @@ namespace ConnectivityHost
             string[] values = value.Split('\\');
             if (type == "us")
                 DAIUtil.SetUInt16Value(dataObject, tag, (ushort)ParseNumber(values[0]));
+            else if (type == "roid")
+                dataObject.SetDataROID(tag, 18, -1, values);
             else if (type == "int32")
                 dataObject.SetInt32(tag, 6, -1, Array.ConvertAll(values, v => (int)ParseNumber(v)));
             else

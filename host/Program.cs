@@ -21,6 +21,7 @@ namespace ConnectivityHost
     ///   convert ALIAS INPARAMS-FILE                  run a conversion plug-in (e.g. MovePlugIn) on an in-params data object
     ///   dicom print|write|decompress ...              the DICOM file jobs (see DicomJobs)
     ///   daistar store|list|access|delete ...          the DAIStar storage repository jobs (see RepositoryJobs)
+    ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
     ///   serve-files FOLDER PORT                      serve FOLDER with the stand-in file-transfer service on 127.0.0.1 until standard input ends
     /// </summary>
@@ -67,6 +68,8 @@ namespace ConnectivityHost
                     return Convert(rest, output);
                 case "daistar":
                     return RepositoryJobs.Run(config, rest, output);
+                case "perform":
+                    return PerformerJobs.Run(rest, output);
                 case "export":
                     return ExportJobs.Export(config, rest, output);
                 case "anonymize":

@@ -37,5 +37,24 @@ namespace Tests
             Assert.Equal(0, HostRun.Run(out output, "daistar", "list", "DaiStar"));
             Assert.DoesNotContain("IMAGE", output);
         }
+
+        [Fact]
+        public void DeletePerformerRemovesTheSelectedObjectAndFailsWhenItIsGone()
+        {
+            string file = Dcmtk.Make(folder, "image",
+                "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.3.4.9]\n(0010,0020) LO [PID2]\n" +
+                "(0020,000d) UI [1.2.3.2]\n(0020,000e) UI [1.2.3.2.1]\n", "");
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "daistar", "store", "DaiStar", file));
+            string inParams = Path.Combine(folder, "in.txt");
+            File.WriteAllText(inParams, "0x30012005 = DaiStar\n0x30012004 roid = <PATIENT>PID2<STUDY>1.2.3.2<SERIES>1.2.3.2.1<IMAGE>1.2.3.4.9\n");
+            Assert.Equal(0, HostRun.Run(out output, "perform", "Delete", inParams));
+            Assert.Contains("status Success", output);
+            Assert.Equal(0, HostRun.Run(out output, "daistar", "list", "DaiStar"));
+            Assert.DoesNotContain("1.2.3.4.9", output);
+            Assert.Equal(1, HostRun.Run(out output, "perform", "Delete", inParams));
+            Assert.Contains("status Failure", output);
+            Assert.Contains("out 0x3001144D = 13", output);
+        }
     }
 }

@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Zentevik.EvvaVex.Private.Base.Job.Performer;
+using Zentevik.EvvaVex.Private.Base.Job.Scheduler;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
+
+namespace ConnectivityHost
+{
+    /// <summary>
+    /// A performer job, submitted the way the platform does it: the job scheduler creates the performer by its alias
+    /// (broker context Performer), hands it the in-params data object and starts it.
+    ///   perform ALIAS INPARAMS-FILE [TIMEOUT-SECONDS]    prints the end status, the error code and the out-params
+    /// </summary>
+    public static class PerformerJobs
+    {
+        public static int Run(List<string> args, TextWriter output)
+        {
+            if (args.Count < 3) throw new ArgumentException("perform needs an alias and an in-params file");
+            IDataObject inParams = HostConfig.LoadDataObject(args[2]);
+            int timeout = args.Count > 3 ? int.Parse(args[3]) * 1000 : 600000;
+            IPerformer performer = new JobScheduler().Run(args[1], inParams, timeout);
+            bool success = performer.Status == PerformerStatus.Success;
+            output.WriteLine("status " + (success ? "Success" : performer.Status == PerformerStatus.Cancelled ? "Cancelled" : "Failure"));
+            IDataObject outParams = performer.OutParameters;
+            if (outParams != null)
+            {
+                foreach (uint tag in outParams.AttributeTags)
+                    output.WriteLine("out 0x" + tag.ToString("X8") + " = " + outParams.GetAttribute(tag).Value);
+            }
+            return success ? 0 : 1;
+        }
+    }
+}
