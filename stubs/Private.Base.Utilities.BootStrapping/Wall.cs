@@ -59,6 +59,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping
         }
 
         public static string RootGetString(string section, string key, string defaultValue) { return GetString(RootGetWall(section), key, defaultValue); }
+        public static string RootGetString(string key, string defaultValue) { return GetString(RootGetWall("Root"), key, defaultValue); }
         public static bool RootGetBoolean(string section, string key, bool defaultValue) { return GetBoolean(RootGetWall(section), key, defaultValue); }
         public static bool RootGetBoolean(string key, bool defaultValue) { return GetBoolean(RootGetWall("Root"), key, defaultValue); }
         public static int RootGetInt(string section, string key, int defaultValue) { return GetInt(RootGetWall(section), key, defaultValue); }

@@ -110,5 +110,58 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             }
             return sops.Count == 0 ? null : sops;
         }
-}
+
+        /// <summary>The local node's definition held by a composed configuration (0x30011079).</summary>
+        public const uint LocalRepositoryDescriptorTag = 0x30011079;
+
+        /// <summary>The configuration of the parent section: "System" is the local system (ConfigurationAccessLayer.LocalSystem).</summary>
+        private static IDataObject Parent(string parent)
+        {
+            return parent == "System" ? ConfigurationAccessLayer.Instance.LocalSystem : ConfigurationAccessLayer.Instance.GetRepositoryDefinition(parent);
+        }
+
+        /// <summary>The value from the configuration, else from the parent section; null when in neither and not mandatory.</summary>
+        public static IDataAttributeValue GetAttributeValueInParent(IDataObject configuration, string parent, uint tag, bool mandatory)
+        {
+            IDataAttributeValue value = GetConfigAttributeValue(configuration, tag, false);
+            if (value == null)
+                value = GetConfigAttributeValue(Parent(parent), tag, mandatory);
+            return value;
+        }
+
+        /// <summary>The string from the configuration, else from the parent section; null when in neither and not mandatory.</summary>
+        public static string GetStringValueInParent(IDataObject configuration, string parent, uint tag, bool mandatory)
+        {
+            string value = GetConfigStringValue(configuration, tag, false);
+            if (value == null)
+                value = GetConfigStringValue(Parent(parent), tag, mandatory);
+            return value;
+        }
+
+        /// <summary>The string of the local node's definition: the one the configuration holds (0x30011079), else the configured local DICOM node.</summary>
+        public static string GetStringValueFromLocalDefinition(IDataObject configuration, uint tag, bool mandatory)
+        {
+            IDataObject local = null;
+            if (configuration != null && configuration.HasAttribute(LocalRepositoryDescriptorTag))
+            {
+                IDataObject[] items = configuration.GetDataObject(LocalRepositoryDescriptorTag);
+                if (items != null && items.Length > 0)
+                    local = items[0];
+            }
+            if (local == null)
+                local = ConfigurationAccessLayer.Instance.LocalDICOMNetworkRepository;
+            return GetConfigStringValue(local, tag, mandatory);
+        }
+
+        /// <summary>TLS certificate (0x30011032), encryption (0x30011033) and authentication (0x30011034) of a configuration; false when no certificate is configured.</summary>
+        public static bool GetTLSSecureInfo(IDataObject configuration, out string certificate, out bool encryption, out bool authentication)
+        {
+            certificate = GetConfigStringValue(configuration, 0x30011032, false);
+            string enc = GetConfigStringValue(configuration, 0x30011033, false);
+            string auth = GetConfigStringValue(configuration, 0x30011034, false);
+            encryption = enc != null && (enc.Trim().ToUpperInvariant() == "TRUE" || enc.Trim() == "1");
+            authentication = auth == null || auth.Trim().ToUpperInvariant() == "TRUE" || auth.Trim() == "1";
+            return !string.IsNullOrEmpty(certificate);
+        }
+    }
 }

@@ -28,6 +28,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
         /// <summary>The DICOM network repository configuration of this node (its own AE title, port); the start sets it from its config (null until then).</summary>
         public IDataObject LocalDICOMNetworkRepository { get; set; }
 
+        /// <summary>The configuration data dictionary (configuration tags live in the standard dictionary stand-in).</summary>
+        public Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary Dictionary
+        {
+            get { return DAIDictionaryUtil.DICOMDictionary; }
+        }
+
         /// <summary>Called AE title of a DICOM network repository configuration (0x30011028).</summary>
         private const uint calledAETitleTag = 0x30011028;
 

@@ -7,5 +7,14 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
     {
         /// <summary>The repository's configuration, or null when no repository has that id.</summary>
         IDataObject GetRepositoryDefinition(string repositoryId);
+
+        /// <summary>The configuration data dictionary.</summary>
+        Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary Dictionary { get; }
+
+        /// <summary>The configuration of the DICOM network repository with the AE title, or null.</summary>
+        IDataObject GetDICOMNetworkRepository(string aeTitle);
+
+        /// <summary>The local DICOM network node (its AE title, port ...).</summary>
+        IDataObject LocalDICOMNetworkRepository { get; }
     }
 }

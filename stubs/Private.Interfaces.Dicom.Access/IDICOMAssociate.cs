@@ -17,5 +17,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
 
         /// <summary>Aborts the association (A-ABORT).</summary>
         void Abort();
+
+        /// <summary>Aborts the association with the reason (PS3.8 9.3.8).</summary>
+        void Abort(byte abortReason);
     }
 }

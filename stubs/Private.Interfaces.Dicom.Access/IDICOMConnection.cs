@@ -13,5 +13,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
 
         /// <summary>Aborts the association (network); nothing for other connections.</summary>
         void Abort();
+
+        /// <summary>Whether bulk data (pixel data) is read only when it is used.</summary>
+        bool LazyBulkData { get; set; }
     }
 }

@@ -11,5 +11,9 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
         bool IsAccepted { get; }
         int AcceptanceState { get; }
         string AcceptedTransferSyntax { get; }
+        /// <summary>True when an SCP/SCU role selection is proposed for the context.</summary>
+        bool ExplicitRequestSCPSCURoles { get; }
+        bool HasSCPRole { get; }
+        bool HasSCURole { get; }
     }
 }

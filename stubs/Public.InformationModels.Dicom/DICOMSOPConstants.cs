@@ -42,6 +42,25 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
             return false;
         }
 
+        /// <summary>SOP classes an SCU association proposes when the peer's configuration lists none (PS3.4): verification, storage, query/retrieve, worklist, MPPS, storage commitment, print.</summary>
+        public static readonly string[] dicomACPDefaultNetworkSCUSOPs =
+        {
+            "1.2.840.10008.1.1", "1.2.840.10008.5.1.4.1.1.1", "1.2.840.10008.5.1.4.1.1.2", "1.2.840.10008.5.1.4.1.1.4",
+            "1.2.840.10008.5.1.4.1.1.7", "1.2.840.10008.5.1.4.1.1.6.1", "1.2.840.10008.5.1.4.1.1.12.1", "1.2.840.10008.5.1.4.1.1.11.1",
+            "1.2.840.10008.5.1.4.1.2.1.1", "1.2.840.10008.5.1.4.1.2.1.2", "1.2.840.10008.5.1.4.1.2.2.1", "1.2.840.10008.5.1.4.1.2.2.2",
+            "1.2.840.10008.5.1.4.1.2.3.1", "1.2.840.10008.5.1.4.1.2.3.2", "1.2.840.10008.5.1.4.31", "1.2.840.10008.3.1.2.3.3",
+            "1.2.840.10008.1.20.1", "1.2.840.10008.5.1.1.9", "1.2.840.10008.5.1.1.18"
+        };
+
+        /// <summary>SOP classes an SCP association accepts when its configuration lists none: verification, storage, query/retrieve, storage commitment.</summary>
+        public static readonly string[] dicomACPDefaultNetworkSCPSOPs =
+        {
+            "1.2.840.10008.1.1", "1.2.840.10008.5.1.4.1.1.1", "1.2.840.10008.5.1.4.1.1.2", "1.2.840.10008.5.1.4.1.1.4",
+            "1.2.840.10008.5.1.4.1.1.7", "1.2.840.10008.5.1.4.1.1.6.1", "1.2.840.10008.5.1.4.1.1.12.1", "1.2.840.10008.5.1.4.1.1.11.1",
+            "1.2.840.10008.5.1.4.1.2.1.1", "1.2.840.10008.5.1.4.1.2.1.2", "1.2.840.10008.5.1.4.1.2.2.1", "1.2.840.10008.5.1.4.1.2.2.2",
+            "1.2.840.10008.5.1.4.1.2.3.1", "1.2.840.10008.5.1.4.1.2.3.2", "1.2.840.10008.1.20.1"
+        };
+
         /// <summary>Object types of the platform's own (PIIM) information model by SOP class UID; this stand-in has none.</summary>
         public static readonly Hashtable sopToPIIMObjectHash = new Hashtable();
 

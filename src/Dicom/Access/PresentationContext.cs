@@ -97,6 +97,24 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
             get { return acceptedTransferSyntax; }
         }
 
+        /// <summary>True when a role selection is proposed for this context.</summary>
+        public virtual bool ExplicitRequestSCPSCURoles
+        {
+            get { return roleSelectionProposed; }
+        }
+
+        /// <summary>The SCP role: as answered when the selection was answered, else as proposed.</summary>
+        public virtual bool HasSCPRole
+        {
+            get { return roleSelectionAnswered ? acceptedSCPRole : proposedSCPRole; }
+        }
+
+        /// <summary>The SCU role: as answered when the selection was answered, else as proposed.</summary>
+        public virtual bool HasSCURole
+        {
+            get { return roleSelectionAnswered ? acceptedSCURole : proposedSCURole; }
+        }
+
         /// <summary>True when the requestor proposed a role selection for this context.</summary>
         public virtual bool IsRoleSelectionProposed
         {

@@ -2,8 +2,6 @@ using System;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject;
-using Zentevik.EvvaVex.Private.Connectivity.Dicom.DataSets;
-using Zentevik.EvvaVex.Private.Connectivity.Dicom.DataSets.SOPClassUIDDictionary;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;

@@ -10,29 +10,21 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 
-using Zentevik.EvvaVex.Public.Base.Foundation.DataType;
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit;
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
-using Zentevik.EvvaVex.Public.Base.Foundation.DataAccess;
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataType;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
-using Zentevik.EvvaVex.Private.Base.Utilities.VirtualFileSystem;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom;
-using Zentevik.EvvaVex.Private.Interfaces.Dicom.DataType;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
-using Zentevik.EvvaVex.Private.Interfaces.Dicom.DataType.CompositePDU;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Utilities;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess;
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess.Network;
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataType;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 {

@@ -1,0 +1,10 @@
+// Stand-in for the platform interface of a dictionary factory that gives the DICOM data dictionary.
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+
+namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess
+{
+    public interface IDICOMGetDataDictionary
+    {
+        IDataDictionary DICOMDictionary { get; }
+    }
+}
