@@ -20,7 +20,7 @@ namespace ConnectivityHost
     ///   plugin delete REPOSITORY PATH                delete a stored file (RepositoryDelete plug-in)
     ///   convert ALIAS INPARAMS-FILE                  run a conversion plug-in (e.g. MovePlugIn) on an in-params data object
     ///   dicom print|write|decompress ...              the DICOM file jobs (see DicomJobs)
-    ///   daistar store|list|access|delete ...          the DAIStar storage repository jobs (see RepositoryJobs)
+    ///   repo store|list|access|delete ...             the repository jobs (see RepositoryJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
     ///   serve-files FOLDER PORT                      serve FOLDER with the stand-in file-transfer service on 127.0.0.1 until standard input ends
@@ -66,7 +66,7 @@ namespace ConnectivityHost
                     return RunPlugin(config, rest, output);
                 case "convert":
                     return Convert(rest, output);
-                case "daistar":
+                case "repo":
                     return RepositoryJobs.Run(config, rest, output);
                 case "perform":
                     return PerformerJobs.Run(rest, output);

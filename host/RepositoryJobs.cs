@@ -3,27 +3,28 @@ using System.Collections.Generic;
 using System.IO;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
-using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic;
+using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 
 namespace ConnectivityHost
 {
     /// <summary>
-    /// The DAIStar storage repository jobs: the repository is initialised with its config data object and opened
-    /// with ConnectToRepository, as the platform does it.
-    ///   daistar store REPOSITORY FILE       store the data set of a DICOM file, print its ROID
-    ///   daistar list REPOSITORY             print the patient / study / series / image ROIDs
-    ///   daistar access REPOSITORY ROID      read an object, print its type and attributes
-    ///   daistar delete REPOSITORY ROID      delete an object and what lies below it
+    /// The repository jobs: the platform's repository factory creates the repository of the config (its native broker
+    /// context, tag 0x30011004, registers the class as IDataRepository) and initialises it with its data object; the
+    /// job opens it with ConnectToRepository, as the platform does it.
+    ///   repo store REPOSITORY FILE       store the data set of a DICOM file, print its ROID
+    ///   repo list REPOSITORY             print the objects below the root, level by level, with their ROIDs
+    ///   repo access REPOSITORY ROID      read an object, print its type and attributes
+    ///   repo delete REPOSITORY ROID      delete an object and what lies below it
     /// </summary>
     public static class RepositoryJobs
     {
         public static int Run(HostConfig config, List<string> args, TextWriter output)
         {
-            if (args.Count < 3) throw new ArgumentException("daistar needs an action and a repository");
-            var repository = new DAIStarRepository();
-            repository.Init(config.Repository(args[2]));
+            if (args.Count < 3) throw new ArgumentException("repo needs an action and a repository");
+            config.Repository(args[2]);
+            IDataRepository repository = Factory.CreateIDataRepository(args[2]);
             IDataRepositoryConnection connection = repository.ConnectToRepository();
             switch (args[1])
             {
@@ -50,6 +51,9 @@ namespace ConnectivityHost
                     output.WriteLine("type " + found.Type);
                     foreach (uint tag in found.AttributeTags)
                         output.WriteLine("0x" + tag.ToString("X8") + " " + found.GetAttribute(tag).Value);
+                    IRefObjectROID reference = found as IRefObjectROID;
+                    if (reference != null && reference.RefObjectROID != null)
+                        output.WriteLine("ref " + reference.RefObjectROID);
                     return 0;
                 }
                 case "delete":
@@ -57,15 +61,18 @@ namespace ConnectivityHost
                     output.WriteLine("deleted " + args[3]);
                     return 0;
                 default:
-                    throw new ArgumentException("unknown daistar action " + args[1]);
+                    throw new ArgumentException("unknown repo action " + args[1]);
             }
         }
 
         private static void List(IHierarchicalDataObject parent, string indent, TextWriter output)
         {
+            if (parent.Children == null) return;   // a leaf
             foreach (IHierarchicalDataObject child in parent.Children)
             {
-                output.WriteLine(indent + child.Type + " " + ((IPersistentDataObject)child).ROID);
+                IRefObjectROID reference = child as IRefObjectROID;
+                output.WriteLine(indent + child.Type + " " + ((IPersistentDataObject)child).ROID
+                    + (reference != null && reference.RefObjectROID != null ? " ref " + reference.RefObjectROID : ""));
                 List(child, indent + "  ", output);
             }
         }

@@ -26,15 +26,15 @@ namespace Tests
                 "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.3.4.5]\n(0008,0060) CS [OT]\n" +
                 "(0010,0010) PN [Doe^John]\n(0010,0020) LO [PID1]\n(0020,000d) UI [1.2.3.1]\n(0020,000e) UI [1.2.3.1.1]\n", "");
             string output;
-            Assert.Equal(0, HostRun.Run(out output, "daistar", "store", "DaiStar", file));
+            Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", file));
             const string image = "<PATIENT>PID1<STUDY>1.2.3.1<SERIES>1.2.3.1.1<IMAGE>1.2.3.4.5";
-            Assert.Equal(0, HostRun.Run(out output, "daistar", "list", "DaiStar"));
+            Assert.Equal(0, HostRun.Run(out output, "repo", "list", "DaiStar"));
             Assert.Contains("SERIES <PATIENT>PID1<STUDY>1.2.3.1<SERIES>1.2.3.1.1", output);
             Assert.Contains("IMAGE " + image, output);
-            Assert.Equal(0, HostRun.Run(out output, "daistar", "access", "DaiStar", image));
+            Assert.Equal(0, HostRun.Run(out output, "repo", "access", "DaiStar", image));
             Assert.Contains("0x00100010 Doe^John", output);
-            Assert.Equal(0, HostRun.Run(out output, "daistar", "delete", "DaiStar", image));
-            Assert.Equal(0, HostRun.Run(out output, "daistar", "list", "DaiStar"));
+            Assert.Equal(0, HostRun.Run(out output, "repo", "delete", "DaiStar", image));
+            Assert.Equal(0, HostRun.Run(out output, "repo", "list", "DaiStar"));
             Assert.DoesNotContain("IMAGE", output);
         }
 
@@ -45,12 +45,12 @@ namespace Tests
                 "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.3.4.9]\n(0010,0020) LO [PID2]\n" +
                 "(0020,000d) UI [1.2.3.2]\n(0020,000e) UI [1.2.3.2.1]\n", "");
             string output;
-            Assert.Equal(0, HostRun.Run(out output, "daistar", "store", "DaiStar", file));
+            Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", file));
             string inParams = Path.Combine(folder, "in.txt");
             File.WriteAllText(inParams, "0x30012005 = DaiStar\n0x30012004 roid = <PATIENT>PID2<STUDY>1.2.3.2<SERIES>1.2.3.2.1<IMAGE>1.2.3.4.9\n");
             Assert.Equal(0, HostRun.Run(out output, "perform", "Delete", inParams));
             Assert.Contains("status Success", output);
-            Assert.Equal(0, HostRun.Run(out output, "daistar", "list", "DaiStar"));
+            Assert.Equal(0, HostRun.Run(out output, "repo", "list", "DaiStar"));
             Assert.DoesNotContain("1.2.3.4.9", output);
             Assert.Equal(1, HostRun.Run(out output, "perform", "Delete", inParams));
             Assert.Contains("status Failure", output);

@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The ACR-NEMA MOD repository of the start's config, on a disk image made by tests/Data/make_mod_image.py.</summary>
+    public class ModTests : IDisposable
+    {
+        private readonly string home = HostRun.NewFolder();
+
+        public ModTests()
+        {
+            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "Data", "make_mod_image.py");
+            Dcmtk.Run("python3", script + " " + Path.Combine(home, "PHYSICALDRIVE1.img"));
+            Environment.SetEnvironmentVariable("MOD_HOME", home);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(home, true);
+        }
+
+        [Fact]
+        public void PatientKeysObjectKeysAndAnObjectAreReadFromTheDiskImage()
+        {
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "repo", "list", "MOD"));
+            // The patient key directory spans two sectors: ten patients, the last ones read across the boundary.
+            Assert.Contains("PKey <PKey>9", output);
+            Assert.Contains("OKey <OKey>1+<PKey>0 ref ", output);
+            Assert.Equal(0, HostRun.Run(out output, "repo", "access", "MOD", "<PKey>0"));
+            Assert.Contains("Doe^John", output);
+            Assert.Equal(0, HostRun.Run(out output, "repo", "access", "MOD", "30:1:<OKey>0+<PKey>0"));
+            Assert.Contains("type CompositeDataObject", output);
+            Assert.Contains("0x00080001 126", output);
+            Assert.Contains("0x7FE00010 ", output);
+        }
+    }
+}
