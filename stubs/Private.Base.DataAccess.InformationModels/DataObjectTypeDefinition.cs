@@ -7,7 +7,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 {
-    public class DataObjectTypeDefinition : MarshalByRefObject, IDataObjectTypeDefinition
+    public class DataObjectTypeDefinition : MarshalByRefObject, IDataObjectTypeDefinition, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.IDataObjectTypeModule
     {
         private readonly string name;
         private readonly List<IDataAttributeDefinition> own = new List<IDataAttributeDefinition>();
@@ -62,5 +62,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
         }
 
         public override string ToString() { return name; }
+
+        /// <summary>Types are defined by their attributes, not by modules (PS3.3): the type uses no module by name.</summary>
+        public virtual string GetModuleUsage(string moduleName) { return null; }
     }
 }

@@ -9,7 +9,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 {
-    public class StandardDataDictionary : MarshalByRefObject, IDataDictionary, Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMDataDictionary, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISopTypeMapping
+    public class StandardDataDictionary : MarshalByRefObject, IDataDictionary, Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMDataDictionary, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISopTypeMapping, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.IDataDictionaryModule
     {
         /// <summary>One dictionary line: tag (or tag range), VR, name and VM, with the representations derived from them.</summary>
         public sealed class Entry : IDataAttributeDefinition
@@ -238,5 +238,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 
         /// <summary>No private creator strings are known.</summary>
         public string GetRecognitionCodeString(uint groupSlot) { return null; }
+
+        /// <summary>The object-type files define types by their attributes, not by modules (PS3.3): no module is mandatory for a type here.</summary>
+        public virtual bool IsModuleMandatory(string moduleName, string objectType) { return false; }
     }
 }
