@@ -106,5 +106,22 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Bulk
             if (other == null) throw new FailException("The type is not equal to this data attribute value");
             Init(new ArrayList(other.BulkObjects), other.IsFixed, false);
         }
+
+        /// <summary>Sets the window onto the part that holds the whole range (offset counted from the start of the first part); false when the range crosses parts.</summary>
+        public virtual bool GetWindow(long offset, long length, IBulkDataWindow window)
+        {
+            long start = 0;
+            foreach (IBulkData part in parts)
+            {
+                long size = part.Size;
+                if (offset >= start && offset + length <= start + size)
+                {
+                    window.Init(offset - start, length, part);
+                    return true;
+                }
+                start += size;
+            }
+            return false;
+        }
     }
 }

@@ -92,5 +92,20 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
         {
             return "[" + GetType().Name + " UseObjectType=" + UseObjectType + "] ";
         }
+
+        /// <summary>As FilterDataObject, with the log level given for this call (2 and up log each removed attribute).</summary>
+        public void FilterDataObject(IDataObject dataObject, int logLevel)
+        {
+            int saved = LogLevel;
+            LogLevel = logLevel;
+            try
+            {
+                FilterDataObject(dataObject);
+            }
+            finally
+            {
+                LogLevel = saved;
+            }
+        }
     }
 }

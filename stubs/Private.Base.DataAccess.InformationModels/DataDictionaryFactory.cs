@@ -6,7 +6,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 {
-    public class DataDictionaryFactory : System.MarshalByRefObject, IGetDataDictionary, IDataDictionaryFactoryCtl
+    public class DataDictionaryFactory : System.MarshalByRefObject, IGetDataDictionary, IDataDictionaryFactoryCtl, Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMDataDictionaryFactory
     {
         private IDataDictionary dictionary;
 
@@ -18,6 +18,19 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
         public string DataDictionaryIdIssuer { get { return Dictionary.DataDictionaryIdIssuer; } }
         public string DataDictionaryIdModality { get { return Dictionary.DataDictionaryIdModality; } }
         public string DataDictionaryIdVersion { get { return Dictionary.DataDictionaryIdVersion; } }
+
+        /// <summary>The media profiles the dictionary was made for (from InitMedia).</summary>
+        public Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject[] SupportedMedia { get; private set; }
+
+        /// <summary>The data translation items of the repository (from InitMedia).</summary>
+        public Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject[] DataTranslationItems { get; private set; }
+
+        /// <summary>Takes the media profiles and data translations of a media repository; the standard dictionary serves every profile.</summary>
+        public void InitMedia(Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject[] supportedMedia, Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject[] dataTranslationItems)
+        {
+            SupportedMedia = supportedMedia;
+            DataTranslationItems = dataTranslationItems;
+        }
 
         public void UseDataDictionaryIndexFile(string indexFile)
         {

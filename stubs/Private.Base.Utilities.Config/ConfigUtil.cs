@@ -110,5 +110,27 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             }
             return sops.Count == 0 ? null : sops;
         }
+
+        /// <summary>The configuration attribute of the tag from the object or, when it lacks it, from the objects above it up to the one of the section type given; null when none has it (mandatory: fails then).</summary>
+        public static IDataAttributeValue GetAttributeValueInParent(IDataObject configuration, string sectionType, uint tag, bool mandatory)
+        {
+            for (IDataObject level = configuration; level != null; level = level is IHierarchicalDataObject ? ((IHierarchicalDataObject)level).Parent : null)
+            {
+                IDataAttributeValue value = GetConfigAttributeValue(level, tag, false);
+                if (value != null || level.Type == sectionType) return value ?? GetConfigAttributeValue(level, tag, mandatory);
+            }
+            return GetConfigAttributeValue(null, tag, mandatory);
+        }
+
+        /// <summary>As GetAttributeValueInParent, the first string value.</summary>
+        public static string GetStringValueInParent(IDataObject configuration, string sectionType, uint tag, bool mandatory)
+        {
+            for (IDataObject level = configuration; level != null; level = level is IHierarchicalDataObject ? ((IHierarchicalDataObject)level).Parent : null)
+            {
+                string value = Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.DAIUtil.GetStringValue(level, tag);
+                if (value != null || level.Type == sectionType) return value ?? GetConfigStringValue(level, tag, mandatory);
+            }
+            return GetConfigStringValue(null, tag, mandatory);
+        }
 }
 }

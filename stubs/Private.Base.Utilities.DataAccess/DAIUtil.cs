@@ -296,5 +296,32 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             found = values != null && values.Length > 0;
             return found ? values[0] : (short)0;
         }
+
+        /// <summary>The first string value of the attribute, or the default when it is absent or empty.</summary>
+        public static string GetStringValue(IDataObject dataObject, uint tag, string defaultValue)
+        {
+            return GetStringValue(dataObject, tag) ?? defaultValue;
+        }
+
+        /// <summary>The first Int32 value of the attribute, or the default when it is absent or empty.</summary>
+        public static int GetInt32Value(IDataObject dataObject, uint tag, int defaultValue)
+        {
+            int[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null;
+            return values == null || values.Length == 0 ? defaultValue : values[0];
+        }
+
+        /// <summary>The first UInt32 value of the attribute; found tells whether there was one (0 when not).</summary>
+        public static uint GetUInt32Value(IDataObject dataObject, uint tag, ref bool found)
+        {
+            uint[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetUInt32(tag) : null;
+            found = values != null && values.Length > 0;
+            return found ? values[0] : 0u;
+        }
+
+        /// <summary>The bytes of an OB attribute, or null when it is absent.</summary>
+        public static byte[] GetByteArrayValue(IDataObject dataObject, uint tag)
+        {
+            return dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetByte(tag) : null;
+        }
     }
 }

@@ -257,5 +257,55 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             else
                 DataObjectUtil.SetValues(destination, tag, d, v, DataObjectUtil.GetValues(source, tag));
         }
+
+        /// <summary>The broker context of the DICOM media data model ("DICOM_MEDIA").</summary>
+        public static IBroker DicomMediaContext
+        {
+            get { return Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker("DICOM_MEDIA"); }
+        }
+
+        public static void SetIStringArray(IDataObjectWriteAccess dataObject, uint tag, string[] values)
+        {
+            dataObject.SetString(tag, 16, -1, values);
+        }
+
+        /// <summary>A new, empty value of the platform representation, made by the broker's registration for it.</summary>
+        public static IDataAttributeValue CreateIDataAttributeValue(int dorlelioRepresentation, IBroker broker)
+        {
+            if (dorlelioRepresentation <= 0 || dorlelioRepresentation >= valueAliases.Length)
+                throw new Zentevik.EvvaVex.Public.Exceptions.FailException("No value class for representation " + dorlelioRepresentation);
+            return (IDataAttributeValue)broker.CreateInstance(valueAliases[dorlelioRepresentation]);
+        }
+
+        /// <summary>As the overload with a broker context name, the broker given itself.</summary>
+        public static IDataAttribute CreateDataAttribute(uint tag, int dorlelioRepresentation, int dicomRepresentation, string objectType, IDataDictionary dictionary, Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker broker)
+        {
+            return CreateDataAttribute(tag, dorlelioRepresentation, dicomRepresentation, objectType, dictionary, broker.ContextName);
+        }
+
+        /// <summary>As the overload with a broker context name, the broker given itself.</summary>
+        public static IDataAttributeValue CreateDataAttributeValue(int dorlelioRepresentation, uint tag, string objectType, IDataDictionary dictionary, Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker broker)
+        {
+            return CreateDataAttributeValue(dorlelioRepresentation, tag, objectType, dictionary, broker.ContextName);
+        }
+
+        /// <summary>Sets the attribute to the one value given as text, converted to the platform representation (numbers read with the invariant culture, 0 when the text is no number).</summary>
+        public static void SetAttribute(IDataObjectWriteAccess dataObject, uint tag, int dorlelioRepresentation, string value)
+        {
+            System.Globalization.CultureInfo c = System.Globalization.CultureInfo.InvariantCulture;
+            double number;
+            if (!double.TryParse(value, System.Globalization.NumberStyles.Float, c, out number)) number = 0;
+            switch (dorlelioRepresentation)
+            {
+                case 1: case 2: dataObject.SetInt16(tag, dorlelioRepresentation, -1, new[] { (short)number }); break;
+                case 3: case 4: dataObject.SetUInt16(tag, dorlelioRepresentation, -1, new[] { (ushort)number }); break;
+                case 5: case 6: dataObject.SetInt32(tag, dorlelioRepresentation, -1, new[] { (int)number }); break;
+                case 7: case 8: dataObject.SetUInt32(tag, dorlelioRepresentation, -1, new[] { (uint)number }); break;
+                case 9: case 10: dataObject.SetInt64(tag, dorlelioRepresentation, -1, new[] { (long)number }); break;
+                case 11: case 12: dataObject.SetSingle(tag, dorlelioRepresentation, -1, new[] { (float)number }); break;
+                case 13: case 14: dataObject.SetDouble(tag, dorlelioRepresentation, -1, new[] { number }); break;
+                default: dataObject.SetString(tag, dorlelioRepresentation == 16 ? 16 : 15, -1, new[] { value }); break;
+            }
+        }
     }
 }

@@ -5,7 +5,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 {
     public static class PatientAnonymization
     {
-        public static string AnonymizePatientInfoForDeployment(string text)
+        public static string AnonymizePatientInfoForDeployment(this string text)
         {
             if (text == null || !Wall.RootGetBoolean("Logging", "anonymizeForDeployment", false)) return text;
             return new string('*', text.Length);

@@ -18,5 +18,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject
         void SetAcceptanceTolerance(bool a, bool b, bool c, bool d, bool e, bool f, bool g);
         bool VerifyDataObject(IDataObject dataObject);
         void FilterDataObject(IDataObject dataObject);
+        /// <summary>As FilterDataObject, logging removals at the given log level.</summary>
+        void FilterDataObject(IDataObject dataObject, int logLevel);
     }
 }

@@ -4,5 +4,6 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
     public interface IPkgDataDelete
     {
         void DeleteObjectByRoid(string roid);
+        void DeleteObjectsByRoid(System.Collections.IList roidCltn, out System.Collections.IList deletedRoidCltn);
     }
 }

@@ -4,5 +4,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
     public interface IDICOMConnection
     {
         void Init();
+        /// <summary>Read files through random access rather than as a stream.</summary>
+        bool PreferRandomOverStream { get; set; }
     }
 }

@@ -5,5 +5,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
     {
         /// <summary>The file the stream reads.</summary>
         string FileName { get; }
+
+        /// <summary>True when the file is read in place (values are loaded from it later).</summary>
+        bool IsExtensibleRep { get; }
     }
 }

@@ -8,6 +8,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
     {
         int ReadMetaHeader(string fileName, IDataObject metaHeader);
         IByteInputStream GetByteInputStream(string fileName, int offset);
+        /// <summary>As GetByteInputStream, the file opened for reading only.</summary>
+        IByteInputStream GetByteInputStreamReadOnly(string fileName, int offset);
         IByteInputStream ReadMetaHeaderAndStream(string fileName, IDataObject metaHeader);
     }
 }

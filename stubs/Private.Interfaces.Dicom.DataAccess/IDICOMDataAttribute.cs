@@ -12,6 +12,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess
         /// <summary>Bytes before the attribute in its stream.</summary>
         int OffsetInStream { get; set; }
         bool HasDecodedValue();
+        /// <summary>True for a group length attribute (element 0000).</summary>
+        bool IsGroupLengthAttribute { get; }
         bool HasEncodedValue();
         /// <summary>Drops the encoded bytes, so they are encoded again from the value when next needed.</summary>
         void ForgetDICOMValue();

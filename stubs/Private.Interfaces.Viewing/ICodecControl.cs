@@ -11,5 +11,9 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Viewing
         double PixelAspectRatio { get; set; }
         bool SignedPixels { get; set; }
         IDataObject DataObject { get; }
+        int SamplesPerPixel { get; set; }
+        string PhotometricInterpretation { get; set; }
+        /// <summary>Rows and columns of the image made (width = columns).</summary>
+        System.Drawing.Size Size { get; set; }
     }
 }

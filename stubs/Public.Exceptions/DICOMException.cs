@@ -9,5 +9,9 @@ namespace Zentevik.EvvaVex.Public.Exceptions
         public DICOMException() { }
         public DICOMException(string message) : base(message) { }
         public DICOMException(string message, Exception inner) : base(message, inner) { }
+        public DICOMException(string message, int errorCode) : base(message) { ErrorCode = errorCode; }
+
+        /// <summary>A number that tells failures of one kind apart (0 when not set).</summary>
+        public int ErrorCode { get; set; }
     }
 }

@@ -4,7 +4,7 @@ using System;
 namespace Zentevik.EvvaVex.Public.Exceptions
 {
     [Serializable]
-    public class FailException : Exception, IErrorReport
+    public class FailException : McsException, IErrorReport
     {
         public FailException() { }
         public FailException(string message) : base(message) { }
@@ -15,9 +15,6 @@ namespace Zentevik.EvvaVex.Public.Exceptions
 
         /// <summary>The class of the failure (0 when not set).</summary>
         public ErrorClass ErrorClass { get; set; }
-
-        /// <summary>A number that tells failures of one kind apart (0 when not set).</summary>
-        public int ErrorCode { get; set; }
 
         /// <summary>A second number that refines ErrorCode (0 when not set).</summary>
         public int DetailCode { get; set; }

@@ -61,5 +61,16 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
                 table[uid] = Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels.StandardDataDictionary.Instance.SopClassUIDToDataObjectType(uid);
             return table;
         }
+
+        /// <summary>Object types of the platform's own (PIIM) information model by SOP class UID; this stand-in has none.</summary>
+        public static readonly System.Collections.Hashtable sopToPIIMObjectHash = new System.Collections.Hashtable();
+
+        /// <summary>The modality of a non-image leaf object type (the inverse of GetNonImageLeafTypeFromModality); null for other types.</summary>
+        public static string GetModalityValueFromPiimObject(string piimObjectType)
+        {
+            foreach (string modality in new[] { "PR", "SR", "KO", "REG", "RTSTRUCT", "RTPLAN", "RTDOSE", "DOC" })
+                if (GetNonImageLeafTypeFromModality(modality) == piimObjectType) return modality;
+            return null;
+        }
 }
 }

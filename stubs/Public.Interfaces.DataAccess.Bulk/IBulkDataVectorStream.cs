@@ -11,5 +11,7 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk
         void Init(ArrayList bulkObjects, bool fixedParts);
         ArrayList BulkObjects { get; }
         bool ExplicitClose { get; set; }
+        /// <summary>Sets the window onto the part that holds the whole range; false when no one part holds it.</summary>
+        bool GetWindow(long offset, long length, IBulkDataWindow window);
     }
 }

@@ -4,6 +4,7 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
     public enum CompareResult
     {
         Equal = 0,
+        Ok = Equal,
         EQUAL = Equal,
         CompareResultEqual = Equal,
         /// <summary>The values differ but have no order.</summary>

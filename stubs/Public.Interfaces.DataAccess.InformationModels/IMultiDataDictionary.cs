@@ -8,5 +8,7 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
         bool UsePrimary { get; set; }
         /// <summary>Whether look-ups also use the secondary dictionaries.</summary>
         bool UseSecondary { get; set; }
+        /// <summary>Adds a dictionary consulted after the primary one.</summary>
+        void AddSecondaryDataDictionary(IDataDictionary dictionary);
     }
 }

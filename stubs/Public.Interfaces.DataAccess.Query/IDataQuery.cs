@@ -5,5 +5,7 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query
     {
         IDataQueryExpression Expression { get; set; }
         string ObjectType { get; set; }
+        /// <summary>The attributes the result is sorted by (null for none).</summary>
+        System.Collections.IList SortAttributes { get; set; }
     }
 }

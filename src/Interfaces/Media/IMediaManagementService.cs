@@ -9,5 +9,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Media
 		/// Ejects the medium of the named drive.
 		/// </summary>
 		void EjectMedia(string driveName);
+
+		/// <summary>
+		/// Whether this machine may read removable media.
+		/// </summary>
+		bool IsReadAllowed(string machineName);
 	}
 }

@@ -434,6 +434,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
         }
 
         /// <summary>
+        /// A group length attribute: element 0000 of its group.
+        /// </summary>
+        public virtual bool IsGroupLengthAttribute
+        {
+            get { return (tag & 0xFFFFu) == 0; }
+        }
+
+        /// <summary>
         /// Bulk data: the dictionary holds the attribute as bulk data (pixel data and the like).
         /// </summary>
         public virtual bool IsBulkDataAttribute

@@ -12,7 +12,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 	using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 	using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 	using Zentevik.EvvaVex.Private.Base.Utilities.Config;
-	using Zentevik.EvvaVex.Private.Base.Utilities.Config.ConfigAdministrator;
 	using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 	using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 	using Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject;

@@ -2,6 +2,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 {
     using System;
     using System.Collections;
+    using Convert = System.Convert;
     using System.Collections.Generic;
     using System.Data;
     using System.Drawing;

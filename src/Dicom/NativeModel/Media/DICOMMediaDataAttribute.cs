@@ -1,6 +1,5 @@
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Connectivity;
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject;
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 {

@@ -406,7 +406,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                 {
                     // The stream is fetched before the obsolete check and inside the lock, so the
                     // accessor always gets the stream that is current under the lock.
-                    IRandomAccessByteInputStream stream = readwriteController.DICOMDIRStream;
+                    IRandomAccessByteInputStream stream = (IRandomAccessByteInputStream)readwriteController.DICOMDIRStream;
                     CheckObsolete();
                     if (accessor == null)
                     {

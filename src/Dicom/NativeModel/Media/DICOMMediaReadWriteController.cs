@@ -4,7 +4,6 @@ using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
-using Zentevik.EvvaVex.Private.Connectivity.RemovableMediaEvents;
 using System;
 using System.Collections;
 using System.Collections.Generic;

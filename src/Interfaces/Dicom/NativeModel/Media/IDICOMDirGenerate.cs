@@ -13,6 +13,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Med
 		void DicomDirGenerate(string filePath, IProgressListener progressListener);
 
 		/// <summary>
+		/// As DicomDirGenerate; patientDetails takes the patients written (one string array per patient).
+		/// </summary>
+		void DicomDirGenerate(string filePath, IProgressListener progressListener, System.Collections.Generic.List<string[]> patientDetails);
+
+		/// <summary>
 		/// Adds the files stored since the DICOMDIR below filePath was written.
 		/// </summary>
 		void DicomDirExtend(string filePath);

@@ -1,17 +1,18 @@
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Media;
 
-namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Media
+namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess
 {
     /// <summary>
     /// A data object of a DICOM medium that stands for a DICOMDIR directory record, possibly one
     /// that refers to a multi-referenced directory record.
     /// </summary>
-    public interface IDICOMMediaHierarchicalDataObject
+    public partial interface IDICOMMediaHierarchicalDataObject : IPersistentDataObject
     {
         /// <summary>
         /// The directory record written for this object.
         /// </summary>
-        IDataObject DirectoryRecord { get; }
+        IDataObject DirectoryRecord { get; set; }
 
         /// <summary>
         /// Offset of the directory record in the DICOMDIR stream.
@@ -27,6 +28,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Med
         /// <summary>
         /// The multi-referenced directory record this object refers to, or null.
         /// </summary>
-        IDICOMDirectoryRecordContainer MrdrRecordContainer { get; }
+        IDICOMDirectoryRecordContainer MrdrRecordContainer { get; set; }
     }
 }
