@@ -1,4 +1,4 @@
-// Stand-in for the platform's property bundles: named sets of default values, found by the bundle class's full name and filled by InitializeContents.
+// Stand-in for the platform's property bundles: named sets of default values, found by the bundle class's full name and filled by InitializeContents; a Wall setting "BundleClassName.key" overrules a default.
 using System;
 using System.Collections.Generic;
 
@@ -18,6 +18,20 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Collections
 
         public abstract void InitializeContents();
 
+        /// <summary>Settings overrule the defaults: a Wall setting "BundleClassName.key" replaces the value of the key (read as the default's type).</summary>
+        private void ApplySettings(string section)
+        {
+            foreach (string key in new List<string>(values.Keys))
+            {
+                string setting = Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping.Wall.RootGetString(section, key, null);
+                if (setting == null) continue;
+                object current = values[key];
+                if (current is bool) values[key] = bool.Parse(setting);
+                else if (current is int) values[key] = int.Parse(setting, System.Globalization.CultureInfo.InvariantCulture);
+                else values[key] = setting;
+            }
+        }
+
         /// <summary>Creates (once) and fills the bundle whose class has the given full name.</summary>
         public static PropertyBundle GetBundle(string bundleName)
         {
@@ -35,6 +49,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Collections
                     throw new Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.InitializationException("No property bundle " + bundleName);
                 bundle = (PropertyBundle)Activator.CreateInstance(type);
                 bundle.InitializeContents();
+                bundle.ApplySettings(type.Name);
                 loaded[bundleName] = bundle;
                 return bundle;
             }

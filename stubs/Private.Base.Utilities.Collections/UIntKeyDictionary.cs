@@ -8,9 +8,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Collections
         public UIntKeyDictionary() { }
         public UIntKeyDictionary(int capacity) : base(capacity) { }
 
+        /// <summary>The value under the key, or the default (null) when there is none.</summary>
         public T this[int key]
         {
-            get { return this[unchecked((uint)key)]; }
+            get { T value; return TryGetValue(unchecked((uint)key), out value) ? value : default(T); }
             set { this[unchecked((uint)key)] = value; }
         }
 

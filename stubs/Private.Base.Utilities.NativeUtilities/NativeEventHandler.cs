@@ -45,10 +45,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.NativeUtilities
             EventWaitHandle[] handles;
             lock (events)
                 handles = events.ToArray();
-            int index = WaitHandle.WaitAny(handles);
-            if (index >= 0 && index < handles.Length)
-                handles[index].Reset();
-            return index;
+            return WaitHandle.WaitAny(handles);
         }
 
         public void Dispose()

@@ -1,9 +1,9 @@
-// Stand-in for the platform's DICOMDIR open modes: build a new DICOMDIR, or use the existing one as is.
+// Stand-in for the platform's DICOMDIR open modes: Explicit starts a new DICOMDIR, build writes one for the files present; an unset mode (0) reads the DICOMDIR that is there.
 namespace Zentevik.EvvaVex.Private.Interfaces.Dicom
 {
     public enum DICOMDirContext
     {
-        Explicit,
-        build,
+        Explicit = 1,
+        build = 2,
     }
 }
