@@ -53,6 +53,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         /// <summary>The dictionary holding all object types and attributes of all models; here the standard dictionary with its object types.</summary>
         public static IDataDictionary CompleteMultiDictionaryFromCache { get { return StandardDataDictionary.Instance; } }
+
     
         /// <summary>The platform representation the dictionary gives the tag, or -1 when it does not know it.</summary>
         public static int GetDORLELIOValueRepresentation(uint tag, IDataDictionary dataDictionary)

@@ -14,6 +14,22 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetString(tag);
         }
 
+        /// <summary>Sets the object ids (ROIDs) of the attribute (platform representation 18).</summary>
+        public static void SetDataROIDArrayValue(IDataObject dataObject, uint tag, string[] roids)
+        {
+            dataObject.SetDataROID(tag, 18, -1, roids);
+        }
+
+        /// <summary>Adds to found every object, the given one or a sequence item at any depth below it, that holds the tag.</summary>
+        public static void FindTagInNestedDataObjects(IDataObject dataObject, uint tag, System.Collections.IList found)
+        {
+            System.Collections.Generic.IDictionary<uint, System.Collections.Generic.IList<IDataObject>> byParent = null;
+            FindTagInNestedDataObjects(dataObject, tag, ref byParent);
+            foreach (System.Collections.Generic.IList<IDataObject> holders in byParent.Values)
+                foreach (IDataObject holder in holders)
+                    found.Add(holder);
+        }
+
         /// <summary>The object ids (ROIDs) the attribute holds, or null when it is absent.</summary>
         public static string[] GetDataROIDArrayValue(IDataObject dataObject, uint tag)
         {
@@ -25,6 +41,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         {
             string[] values = GetStringArrayValue(dataObject, tag);
             return values == null || values.Length == 0 ? null : values[0];
+        }
+
+        /// <summary>The first string value of the attribute, or the default when it is absent or empty.</summary>
+        public static string GetStringValue(IDataObject dataObject, uint tag, string defaultValue)
+        {
+            return GetStringValue(dataObject, tag) ?? defaultValue;
         }
 
         /// <summary>The first string value of the attribute (null when absent or empty); contained tells whether the attribute is there.</summary>
@@ -60,6 +82,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static int GetDORLELIOValueRepresentation(IDataObject dataObject, uint tag)
         {
             return dataObject.GetDORLELIORepresentation(tag);
+        }
+
+        /// <summary>The data objects (sequence items) the attribute holds, or null when it is absent.</summary>
+        public static IDataObject[] GetDataObjectArrayValue(IDataObjectReadAccess dataObject, uint tag)
+        {
+            return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetDataObject(tag);
         }
 
         public static IDataObject[] GetDataObjectArrayValue(IDataObject dataObject, uint tag)
@@ -108,6 +136,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static short GetInt16Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null, tag); }
         public static int GetInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null, tag); }
         /// <summary>The first UInt16 value of the attribute; found tells whether there was one (0 when not).</summary>
+        /// <summary>The first 16-bit value of the attribute, or the default when it is absent or empty.</summary>
+        public static ushort GetUInt16Value(IDataObject dataObject, uint tag, ushort defaultValue)
+        {
+            bool found = false;
+            ushort value = dataObject == null ? (ushort)0 : GetUInt16Value(dataObject, tag, ref found);
+            return found ? value : defaultValue;
+        }
+
         public static ushort GetUInt16Value(IDataObject dataObject, uint tag, ref bool found)
         {
             ushort[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetUInt16(tag) : null;
@@ -168,6 +204,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static void SetBulkDataValue(IDataObject dataObject, uint tag, Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData value)
         {
             dataObject.SetBulkData(tag, 21, DicomRepresentation(dataObject, tag), new[] { value });
+        }
+
+        /// <summary>All 32-bit values of the attribute, or null when it is absent.</summary>
+        public static uint[] GetUInt32ArrayValue(IDataObject dataObject, uint tag)
+        {
+            return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetUInt32(tag);
         }
 
         /// <summary>The first bulk data value of the attribute (bytes of an OB/OW value as in-memory bulk data), or null when it is absent or holds none.</summary>
@@ -245,6 +287,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         {
             dataObject.SetDouble(tag, 13, Zentevik.EvvaVex.Private.TypeCode.VR_Code.DS, new[] { value });
         }
+
+        /// <summary>Sets a single string value with the DICOM VR given (its code in the standard VR table order).</summary>
+        public static void SetStringValue(IDataObject dataObject, uint tag, string value, int dicomRepresentation)
+        {
+            dataObject.SetString(tag, Representation(dataObject, tag, 15), dicomRepresentation, new[] { value ?? "" });
+        }
+
     
         /// <summary>The DICOM representation of the attribute, or -1 when it is absent.</summary>
         public static int GetDicomValueRepresentation(IDataObject dataObject, uint tag)
@@ -289,18 +338,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             }
         }
 
+
+
         /// <summary>The first Int16 value of the attribute; 0 with found false when it is absent or empty.</summary>
         public static short GetInt16Value(IDataObject dataObject, uint tag, ref bool found)
         {
             short[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null;
             found = values != null && values.Length > 0;
             return found ? values[0] : (short)0;
-        }
-
-        /// <summary>The first string value of the attribute, or the default when it is absent or empty.</summary>
-        public static string GetStringValue(IDataObject dataObject, uint tag, string defaultValue)
-        {
-            return GetStringValue(dataObject, tag) ?? defaultValue;
         }
 
         /// <summary>The first Int32 value of the attribute, or the default when it is absent or empty.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for the platform's DICOM access-level connection: configured, then initialized before use.
+// Stand-in for the platform's DICOM access-level connection: configured, then initialized before use; a network connection also carries its association.
 namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
 {
     public interface IDICOMConnection
@@ -6,5 +6,14 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
         void Init();
         /// <summary>Read files through random access rather than as a stream.</summary>
         bool PreferRandomOverStream { get; set; }
+
+        /// <summary>The association of a network connection; null for other connections.</summary>
+        IDICOMAssociateDescriptor AssociateDescriptor { get; }
+
+        /// <summary>Ends the association (network) in order; nothing for other connections.</summary>
+        void Release();
+
+        /// <summary>Aborts the association (network); nothing for other connections.</summary>
+        void Abort();
     }
 }

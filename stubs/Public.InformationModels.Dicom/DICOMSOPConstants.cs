@@ -1,5 +1,7 @@
 // Stand-in for the platform's SOP class facts: which SOP classes hold objects made by a modality and which hold derived, non-image objects.
 using System;
+using System.Collections;
+using System.IO;
 
 namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
 {
@@ -39,12 +41,20 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
                 if (uid.StartsWith(prefix, StringComparison.Ordinal) || uid + "." == prefix) return true;
             return false;
         }
-    
+
+        /// <summary>Object types of the platform's own (PIIM) information model by SOP class UID; this stand-in has none.</summary>
+        public static readonly Hashtable sopToPIIMObjectHash = new Hashtable();
+
+
+
         /// <summary>The storage SOP classes (PS3.4 annex B) of the SOP class table, which a media repository accepts.</summary>
         public static readonly System.Collections.IList dicomAllACPSOPs = StorageSopClasses();
 
         /// <summary>The DICOM object type of each storage SOP class, as the standard dictionary maps it.</summary>
         public static readonly System.Collections.Hashtable sopToDICOMObjectHash = SopTypes();
+
+        /// <summary>The image object types a multi-format (bitmap, movie) export writes: single-frame and multi-frame images and their frames.</summary>
+        public static readonly string[] supportedMultiFormatImageTypes = { "SFImage", "MFImage", "Frame", "Image" };
 
         private static System.Collections.IList StorageSopClasses()
         {
@@ -62,9 +72,6 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
             return table;
         }
 
-        /// <summary>Object types of the platform's own (PIIM) information model by SOP class UID; this stand-in has none.</summary>
-        public static readonly System.Collections.Hashtable sopToPIIMObjectHash = new System.Collections.Hashtable();
-
         /// <summary>The modality of a non-image leaf object type (the inverse of GetNonImageLeafTypeFromModality); null for other types.</summary>
         public static string GetModalityValueFromPiimObject(string piimObjectType)
         {
@@ -72,5 +79,5 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
                 if (GetNonImageLeafTypeFromModality(modality) == piimObjectType) return modality;
             return null;
         }
-}
+    }
 }

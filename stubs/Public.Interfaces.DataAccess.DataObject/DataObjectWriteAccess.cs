@@ -1,4 +1,4 @@
-// Stand-in for the platform data object's writers as the code calls them on the object itself: the attribute-modify setter and a string setter of one value.
+// Stand-in for the platform data object's writers as the code calls them on the object itself: the attribute-modify setter (the string setter of one value is in DataObjectValueExtensions).
 namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 {
     public static class DataObjectWriteAccess
@@ -7,12 +7,6 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
         public static void SetAttributeValue(this IDataObject dataObject, uint tag, int dorlelioRepresentation, int dicomRepresentation, IDataAttributeValue value)
         {
             ((IDataObjectAttributeModify)dataObject).SetAttributeValue(tag, dorlelioRepresentation, dicomRepresentation, value);
-        }
-
-        /// <summary>Sets a string attribute of one value.</summary>
-        public static void SetString(this IDataObjectWriteAccess dataObject, uint tag, int dorlelioRepresentation, int dicomRepresentation, string value)
-        {
-            dataObject.SetString(tag, dorlelioRepresentation, dicomRepresentation, new[] { value });
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the platform interface of a connection that gives the query-expression factory its queries are built with.
+// Stand-in for the platform's repository framework: a connection that gives the factory of the query expressions it evaluates.
 namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query
 {
     public interface IGetDataQueryExpressionFactory
