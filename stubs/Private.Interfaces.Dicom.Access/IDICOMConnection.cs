@@ -4,6 +4,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
     public interface IDICOMConnection
     {
         void Init();
+        /// <summary>Read files through random access rather than as a stream.</summary>
+        bool PreferRandomOverStream { get; set; }
 
         /// <summary>The association of a network connection; null for other connections.</summary>
         IDICOMAssociateDescriptor AssociateDescriptor { get; }

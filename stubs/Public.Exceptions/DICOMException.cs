@@ -9,6 +9,10 @@ namespace Zentevik.EvvaVex.Public.Exceptions
         public DICOMException() { }
         public DICOMException(string message) : base(message) { }
         public DICOMException(string message, Exception inner) : base(message, inner) { }
+        public DICOMException(string message, int errorCode) : base(message) { ErrorCode = errorCode; }
+
+        /// <summary>A number that tells failures of one kind apart (0 when not set).</summary>
+        public int ErrorCode { get; set; }
 
         /// <summary>True when the thrower has already logged the failure.</summary>
         public bool AlreadyLogged { get; set; }
