@@ -8,5 +8,6 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Logging
     {
         public AbsorbedException() : base("Processing absorbed") { }
         public AbsorbedException(string message) : base(message) { }
+        public AbsorbedException(string message, Exception innerException) : base(message, innerException) { }
     }
 }

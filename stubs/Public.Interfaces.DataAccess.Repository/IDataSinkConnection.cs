@@ -7,7 +7,6 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository
 {
     public interface IDataSinkConnection
     {
-        string Name { get; set; }
         void PushObject(IDataObject dataObject, int parentSequenceNumber, int transferControl);
         void PushObjectWithBulk(IDataObject dataObject, int parentSequenceNumber, int transferControl, IBulkDataCluster dataCluster);
         void PushObjects(IList dataObjects, int parentSequenceNumber, int transferControl);

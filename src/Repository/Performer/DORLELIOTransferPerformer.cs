@@ -7,8 +7,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.IO;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
-using Zentevik.EvvaVex.Private.Configurables.Interfaces;
-using Zentevik.EvvaVex.Private.Configurables.Repository;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Performer;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Utilities;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
@@ -22,6 +20,7 @@ using IOLogEvent = Zentevik.EvvaVex.Private.Base.Utilities.IO.LogEvent;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 {
+    using Performer = Zentevik.EvvaVex.Private.Base.Job.Performer.Performer;
 	/// <summary>
 	/// The class implements a Performer that conforms to the IPerformer interface.
 	/// </summary>

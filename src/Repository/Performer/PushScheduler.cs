@@ -3,19 +3,15 @@ using System.Collections;
 using System.Collections.Generic;
 
 using Zentevik.EvvaVex.Private.Interfaces.Utilities.Threading;
-using Zentevik.EvvaVex.Public.Interfaces.Log;
 using Zentevik.EvvaVex.Public.Exceptions;
-using Buffer = Zentevik.EvvaVex.Private.Base.Utilities.Misc.Buffer;
 using System.Globalization;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Piim;
 
-using Zentevik.EvvaVex.Public.Interfaces.Misc.ConfigDataElems;
 using System.Threading;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Performer;
-using Zentevik.EvvaVex.Private.Base.Utilities.Misc;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;

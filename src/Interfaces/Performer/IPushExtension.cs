@@ -1,0 +1,6 @@
+namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Performer
+{
+	public interface IPushExtension
+	{
+	}
+}

@@ -1,0 +1,162 @@
+// Stand-in for the platform's pull client: reads the selected objects with their parents and children from the source connection and hands them out one by one, each with the sequence number of its parent in the run (0: top).
+using System;
+using System.Collections;
+using System.Text;
+using Zentevik.EvvaVex.Private.Base.Utilities.Collections;
+using Zentevik.EvvaVex.Private.Base.Utilities.Config;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository.Client;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
+
+namespace Zentevik.EvvaVex.Private.Base.Repository.Client
+{
+    public class PullClient : IPullClient, IDataSourceConnection, IGetNrOfLeaves
+    {
+        private readonly RepositoryClient client;
+        // The run: the objects in pull order and, per object, the 1-based index of its parent in the run (0: top).
+        private readonly ArrayList run = new ArrayList();
+        private readonly ArrayList parents = new ArrayList();
+        private readonly Hashtable indexByRoid = new Hashtable();
+        private int next;
+        private int nrOfLeaves;
+        private long estimatedSize;
+
+        public PullClient(RepositoryClient client)
+        {
+            this.client = client;
+        }
+
+        public bool SizeEstimationEnabled { get; set; }
+        public int NrOfLeaves { get { return nrOfLeaves; } }
+        public long EstimatedTotalPullSize { get { return estimatedSize; } }
+        public int ProgressUnitCount { get { return run.Count; } }
+
+        public void InitializePull(string[] selection, bool allowFrameSelection, ITransferSettings transferSettings)
+        {
+            run.Clear(); parents.Clear(); indexByRoid.Clear();
+            next = 0; nrOfLeaves = 0; estimatedSize = 0;
+            if (selection == null)
+                return;
+            foreach (string roid in selection)
+            {
+                IHierarchicalDataObject selected = client.AccessStorableObjectForROID(roid);
+                if (!allowFrameSelection && selected.IsKindOfType("Frame") && selected.Parent != null)
+                    selected = selected.Parent;
+                // The parents first, top down, each once per run.
+                ArrayList ancestors = new ArrayList();
+                for (IHierarchicalDataObject p = selected.Parent; p is IPersistentDataObject && ((IPersistentDataObject)p).ROID != null; p = p.Parent)
+                    ancestors.Insert(0, p);
+                int parentIndex = 0;
+                foreach (IHierarchicalDataObject ancestor in ancestors)
+                    parentIndex = Add(ancestor, parentIndex);
+                AddWithChildren(selected, parentIndex);
+            }
+        }
+
+        private int Add(IHierarchicalDataObject dataObject, int parentIndex)
+        {
+            string roid = ((IPersistentDataObject)dataObject).ROID;
+            if (indexByRoid.ContainsKey(roid))
+                return (int)indexByRoid[roid];
+            client.RepositoryCache.AddStorableObject(dataObject);
+            run.Add(dataObject);
+            parents.Add(parentIndex);
+            indexByRoid[roid] = run.Count;
+            if (dataObject.NumberOfChildren == 0)
+            {
+                nrOfLeaves++;
+                if (SizeEstimationEnabled)
+                {
+                    foreach (uint tag in dataObject.AttributeTags)
+                    {
+                        IBulkData[] bulk = dataObject.GetBulkData(tag);
+                        if (bulk != null)
+                            foreach (IBulkData b in bulk)
+                                if (b != null) estimatedSize += b.Size;
+                    }
+                }
+            }
+            return run.Count;
+        }
+
+        private void AddWithChildren(IHierarchicalDataObject dataObject, int parentIndex)
+        {
+            int index = Add(dataObject, parentIndex);
+            IList children = dataObject.Children;
+            if (children == null)
+                return;
+            foreach (object child in children)
+                AddWithChildren((IHierarchicalDataObject)child, index);
+        }
+
+        /// <summary>The next object of the run; null (transferControl START) when the run is done.</summary>
+        public IDataObject PullObject(out int parentSequenceNumber, out int transferControl)
+        {
+            lock (run)
+            {
+                if (next >= run.Count)
+                {
+                    parentSequenceNumber = 0;
+                    transferControl = TransferControlConstants.START;
+                    return null;
+                }
+                IDataObject dataObject = (IDataObject)run[next];
+                parentSequenceNumber = (int)parents[next];
+                if (run.Count == 1)
+                    transferControl = TransferControlConstants.START_STOP;
+                else if (next == 0)
+                    transferControl = TransferControlConstants.START;
+                else if (next == run.Count - 1)
+                    transferControl = TransferControlConstants.STOP;
+                else
+                    transferControl = TransferControlConstants.CONTINUE;
+                next++;
+                client.RepositoryCache.GetStorableObject(((IPersistentDataObject)dataObject).ROID).IsPulled = true;
+                return dataObject;
+            }
+        }
+
+        public IList PullObjects(out int parentSequenceNumber, out int transferControl)
+        {
+            IDataObject dataObject = PullObject(out parentSequenceNumber, out transferControl);
+            return dataObject == null ? null : new ArrayList { dataObject };
+        }
+
+        public void CloseSourceConnection()
+        {
+            Close();
+        }
+
+        public void GetPulledStatus(string objectType, ISet completedObjects, ISet failedObjects)
+        {
+            foreach (StorableObject entry in client.RepositoryCache.StorableObjects)
+            {
+                if (!entry.IsKindOfObjectType(objectType))
+                    continue;
+                if (entry.IsPulled) completedObjects.Add(entry);
+                else failedObjects.Add(entry);
+            }
+        }
+
+        /// <summary>No object of the source refers to another here, so none is associated.</summary>
+        public object GetAssociatedObject(IDataObject dataObject)
+        {
+            return null;
+        }
+
+        public void ToStringBuilder(StringBuilder sb)
+        {
+            sb.Append("PullClient: ").Append(next).Append(" of ").Append(run.Count).Append(" objects pulled, ").Append(nrOfLeaves).Append(" leaves");
+        }
+
+        public void Close()
+        {
+            lock (run)
+            {
+                next = run.Count;
+            }
+        }
+    }
+}

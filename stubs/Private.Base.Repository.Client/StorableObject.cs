@@ -1,0 +1,51 @@
+// Stand-in for the platform's repository client: the cache entry of an object read from a source connection (a data object of the same type, so it can be handed on as one).
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Private.Base.Repository.Client
+{
+    public class StorableObject : DataObject, IStorableObject, IStorableObjectKey
+    {
+        private readonly RepositoryCache cache;
+        private readonly IDataObject original;
+        private readonly string roid;
+        private readonly string parentRoid;
+
+        public StorableObject(RepositoryCache cache, IDataObject original) : base(original.Type)
+        {
+            this.cache = cache;
+            this.original = original;
+            IPersistentDataObject persistent = original as IPersistentDataObject;
+            if (persistent != null)
+            {
+                roid = persistent.ROID;
+                parentRoid = persistent.ParentROID;
+            }
+        }
+
+        public string ROID { get { return roid; } }
+
+        public IDataObject OriginalDataObject { get { return original; } }
+
+        public bool IsLeaf
+        {
+            get
+            {
+                IHierarchicalDataObject hierarchical = original as IHierarchicalDataObject;
+                return hierarchical == null || hierarchical.NumberOfChildren == 0;
+            }
+        }
+
+        public IStorableObjectKey ParentKey { get { return parentRoid == null ? null : cache.GetStorableObject(parentRoid); } }
+
+        public bool IsPulled { get; set; }
+
+        public bool IsKindOfObjectType(string objectType)
+        {
+            return original.IsKindOfType(objectType);
+        }
+
+        IStorableObject IStorableObjectKey.StorableObject { get { return this; } }
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for the platform's transfer settings: the settings of a transfer from the source and target configurations and in-params.
+namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
+{
+    public interface ITransferSettings
+    {
+        /// <summary>Single-frame images are to be converted to multi-frame at the target.</summary>
+        bool SF2MFConversionRequired { get; set; }
+
+        /// <summary>The selected objects are pulled in the order of their ROIDs.</summary>
+        bool ROIDOrderSensitiveProcessing { get; set; }
+    }
+}

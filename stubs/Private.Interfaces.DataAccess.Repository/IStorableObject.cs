@@ -1,0 +1,24 @@
+// Stand-in for the platform's repository client: the cache entry of an object read from a source connection.
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
+{
+    public interface IStorableObject
+    {
+        string ROID { get; }
+
+        /// <summary>The object as read from the source connection.</summary>
+        IDataObject OriginalDataObject { get; }
+
+        /// <summary>True for an object without children (an image, a frame).</summary>
+        bool IsLeaf { get; }
+
+        /// <summary>The key of the parent's entry (the parent of a top object has no storable object).</summary>
+        IStorableObjectKey ParentKey { get; }
+
+        /// <summary>Whether the object was handed on by the pull client.</summary>
+        bool IsPulled { get; set; }
+
+        bool IsKindOfObjectType(string objectType);
+    }
+}
