@@ -8,6 +8,11 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
 {
     public abstract class InteractivePerformer : Performer, IInteractive
     {
+        protected InteractivePerformer()
+        {
+            interactive = true;
+        }
+
         private volatile bool interactiveDone;
 
         /// <summary>True once the client said no more data will come.</summary>

@@ -45,6 +45,9 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         /// <summary>Configuration of the performer (its performer definition), or null when it has none.</summary>
         protected IDataObject configData;
 
+        /// <summary>True for a performer that takes more data while it runs (an InteractivePerformer).</summary>
+        protected bool interactive;
+
         private readonly object sync = new object();
         private IDataObject inParameters;
         private IDataObject outParameters;
@@ -56,6 +59,7 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         private volatile bool abortFlag;
         private volatile bool cancelFlag;
         private bool failed;
+        private volatile bool hanging;
         private int errorCode;
         private int subErrorCode = -1;
         private Thread thread;
@@ -109,7 +113,7 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         }
 
         /// <summary>The audit trail component the performer's audit records go to.</summary>
-        protected IAuditTrail AuditTrailComponent
+        public IAuditTrail AuditTrailComponent
         {
             get
             {
@@ -120,10 +124,10 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         }
 
         /// <summary>True once an abort was asked for.</summary>
-        protected bool AbortFlag { get { return abortFlag; } }
+        public bool AbortFlag { get { return abortFlag; } }
 
         /// <summary>True once a cancel was asked for.</summary>
-        protected bool CancelFlag { get { return cancelFlag; } }
+        public bool CancelFlag { get { return cancelFlag; } }
 
         /// <summary>In-params, the step to start at (0, or further to resume a job) and the run mode.</summary>
         public virtual void SetStartValues(IDataObject inParameters, int progress, PerformerRunMode runMode)
@@ -320,7 +324,7 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         }
 
         /// <summary>Marks the job failed with a code that goes to the out-params; the caller goes on. The first failure's code is kept.</summary>
-        protected void FailExecution(int errorCode)
+        public void FailExecution(int errorCode)
         {
             Fail(errorCode, -1);
         }
@@ -330,7 +334,7 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
             Fail(errorCode, subErrorCode);
         }
 
-        protected void FailExecution(Exception exception)
+        public void FailExecution(Exception exception)
         {
             if (performerEvent.isOn)
                 Log.LogInfo(performerEvent, name + " failed by " + exception.GetType().Name + ": " + exception.Message);
@@ -375,7 +379,31 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         private void FirePerformerChanged(PerformerStatus newStatus)
         {
             PerformerChangedEventHandler handler = PerformerChanged;
-            if (handler != null) handler(this, newStatus, false);
+            if (handler != null) handler(this, newStatus, hanging);
+        }
+
+        /// <summary>True while the job waits for something outside it (a medium, the user); listeners hear it through PerformerChanged.</summary>
+        protected bool Hanging { get { return hanging; } }
+
+        /// <summary>The job waits: PerformerChanged tells the listeners, with the status unchanged.</summary>
+        protected void StartHanging()
+        {
+            hanging = true;
+            FirePerformerChanged(Status);
+        }
+
+        /// <summary>The job goes on: PerformerChanged tells the listeners, with the status unchanged.</summary>
+        protected void StopHanging()
+        {
+            hanging = false;
+            FirePerformerChanged(Status);
+        }
+
+        /// <summary>Logs the progress and completion where the caller names.</summary>
+        protected void LogSet(string where)
+        {
+            if (performerEvent.isOn)
+                Log.LogInfo(performerEvent, name + " " + where + ": progress " + progress + " of " + completion);
         }
     }
 }

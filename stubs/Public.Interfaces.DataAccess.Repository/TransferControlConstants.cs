@@ -11,5 +11,8 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository
         public const int STOP = 2;
         /// <summary>The only object of a run.</summary>
         public const int START_STOP = 3;
+
+        /// <summary>The names of the values, by value.</summary>
+        public static readonly string[] strings = { "START", "CONTINUE", "STOP", "START_STOP" };
     }
 }
