@@ -1,8 +1,6 @@
-using DicomFactory;
 using Zentevik.EvvaVex.Private.Base.Repository.Query;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.Collections;
-using Zentevik.EvvaVex.Private.Base.Utilities.Data;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network;

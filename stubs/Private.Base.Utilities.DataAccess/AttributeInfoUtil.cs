@@ -13,5 +13,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dicomRepresentation = attribute == null ? -1 : attribute.DICOMRepresentation;
             return attribute;
         }
-    }
+    
+        /// <summary>The attribute with the DICOM representation it is stored in; null and -1 when the object does not hold it.</summary>
+        public static IDataAttribute GetStoredDicomVR(IDataObject dataObject, uint tag, out int dicomRepresentation)
+        {
+            int representation;
+            return GetStoredVRInformation(dataObject, tag, out representation, out dicomRepresentation);
+        }
+}
 }

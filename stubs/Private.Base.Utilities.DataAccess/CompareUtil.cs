@@ -50,5 +50,42 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             }
             return CompareResult.Equal;
         }
-    }
+    
+        /// <summary>Person names (PS3.5 6.2, PN): equal when each component group ('=') has the same components ('^'), ignoring case, padding and trailing empty components.</summary>
+        public static bool ComparePatientName(IDataAttributeValue first, IDataAttributeValue second)
+        {
+            return NormalizedPersonName(first) == NormalizedPersonName(second);
+        }
+
+        private static string NormalizedPersonName(IDataAttributeValue value)
+        {
+            string name = value == null ? null : (value is IString ? ((IString)value).Value : value.ToString());
+            if (name == null) return null;
+            string[] groups = name.Split('=');
+            for (int g = 0; g < groups.Length; g++)
+            {
+                string[] parts = groups[g].Split('^');
+                for (int i = 0; i < parts.Length; i++) parts[i] = parts[i].Trim().ToUpperInvariant();
+                groups[g] = string.Join("^", parts).TrimEnd('^');
+            }
+            return string.Join("=", groups).TrimEnd('=');
+        }
+
+        /// <summary>Equal when both objects hold equal values (or both none) for each of the tags; NotEqual otherwise.</summary>
+        public static CompareResult CompareObjectsOnTags(IDataObject first, IDataObject second, uint[] tags)
+        {
+            foreach (uint tag in tags)
+            {
+                IDataAttributeValue a = first.HasAttribute(tag) ? first.GetAttributeValue(tag) : null;
+                IDataAttributeValue b = second.HasAttribute(tag) ? second.GetAttributeValue(tag) : null;
+                if (a == null || b == null)
+                {
+                    if (a != b) return CompareResult.NotEqual;
+                    continue;
+                }
+                if (a.Compare(b) != CompareResult.Equal) return CompareResult.NotEqual;
+            }
+            return CompareResult.Equal;
+        }
+}
 }

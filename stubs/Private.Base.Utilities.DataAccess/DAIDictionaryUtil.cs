@@ -65,6 +65,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             }
         }
     
+        /// <summary>The key tags of the object's own type.</summary>
+        public static uint[] GetKeyTags(Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject dataObject)
+        {
+            return GetKeyTags(null, dataObject.Type);
+        }
+
         /// <summary>The platform representation the dictionary gives the tag, or -1 when it does not know it.</summary>
         public static int GetDORLELIOValueRepresentation(uint tag, IDataDictionary dataDictionary)
         {

@@ -206,6 +206,26 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetBulkData(tag, 21, DicomRepresentation(dataObject, tag), new[] { value });
         }
 
+        public static void SetBulkDataValue(IDataObject dataObject, uint tag, Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData value, int dicomRepresentation)
+        {
+            dataObject.SetBulkData(tag, 21, dicomRepresentation, new[] { value });
+        }
+
+        /// <summary>The object itself or its nearest ancestor (IHierarchicalDataObject.Parent) that holds the tag; null when none does.</summary>
+        public static IDataObject FindTagInHierarchy(IDataObject dataObject, uint tag)
+        {
+            while (dataObject != null && !dataObject.HasAttribute(tag))
+                dataObject = dataObject is IHierarchicalDataObject ? ((IHierarchicalDataObject)dataObject).Parent as IDataObject : null;
+            return dataObject;
+        }
+
+        /// <summary>The tag's value in the object or its nearest ancestor that holds it; null when none does.</summary>
+        public static IDataAttributeValue GetAttributeValueInHierarchy(IDataObject dataObject, uint tag)
+        {
+            IDataObject holder = FindTagInHierarchy(dataObject, tag);
+            return holder == null ? null : holder.GetAttributeValue(tag);
+        }
+
         /// <summary>The first bulk data value of the attribute (bytes of an OB/OW value as in-memory bulk data), or null when it is absent or holds none.</summary>
         public static Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData GetBulkDataValue(IDataObject dataObject, uint tag)
         {

@@ -97,5 +97,36 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
                 if (GetNonImageLeafTypeFromModality(modality) == piimObjectType) return modality;
             return null;
         }
-    }
+    
+        /// <summary>The storage SOP class whose object type has the name (case ignored), or null when none has.</summary>
+        public static string GetSOPClassUID(string imageType)
+        {
+            foreach (string uid in dicomAllACPSOPs)
+            {
+                object type = sopToDICOMObjectHash[uid];
+                if (type != null && string.Equals((string)type, imageType, StringComparison.OrdinalIgnoreCase)) return uid;
+            }
+            return null;
+        }
+
+        /// <summary>A storage SOP class of objects made by a modality (not a presentation state, report, document, registration or RT object).</summary>
+        public static bool IsModalitySopClass(string sopClassUID)
+        {
+            return !string.IsNullOrEmpty(sopClassUID) && dicomAllACPSOPs.Contains(sopClassUID.Trim()) && !IsNonModalitySopClass(sopClassUID);
+        }
+
+        /// <summary>The series type of the platform's information model for the modality: its own type (modality + "Series") when the model defines one, else "GeneralSeries".</summary>
+        public static string GetPiimSeries(string modality)
+        {
+            string type = modality.Trim().ToUpperInvariant() + "Series";
+            try
+            {
+                if (Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.DAIDictionaryUtil.PIIMDictionary.GetObjectTypeDefinition(type) != null) return type;
+            }
+            catch (Zentevik.EvvaVex.Public.Exceptions.NotPresentException)
+            {
+            }
+            return "GeneralSeries";
+        }
+}
 }

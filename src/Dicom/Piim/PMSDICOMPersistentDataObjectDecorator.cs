@@ -3,9 +3,7 @@ using System.Collections;
 using System.Globalization;
 using System.Text;
 
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Common;
 using Zentevik.EvvaVex.Public.Exceptions;
-using Zentevik.EvvaVex.Public.Interfaces.Connectivity.Foundation.DicomObjectToolKit;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
@@ -15,10 +13,8 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces;
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network.DStoreSCP;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
 
-using newdicom = DicomFactory;
 using Zentevik.EvvaVex.Public.Utilities;
 using System.Collections.Generic;
 

@@ -10,7 +10,6 @@ using Zentevik.EvvaVex.Public.Exceptions;
 
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Offline;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
 using BrokerFactory = Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
@@ -388,6 +387,112 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
 		{
 			throw new FailException("GetBulkData method not implemented");
 		}
+        #endregion
+
+        #region Members the data-object interfaces also ask for
+        // The root holds no attributes: it is read through Children only and nothing is written on it.
+        IHierarchicalDataObject IHierarchicalDataObject.Parent
+        {
+            get { return Parent; }
+            set { throw new FailException("Parent not allowed on PMSDICOM Root object"); }
+        }
+
+        int IDataObjectReadAccess.GetDORLELIORepresentation(uint tag)
+        {
+            return -1;
+        }
+
+        int IDataObjectReadAccess.GetDICOMRepresentation(uint tag)
+        {
+            return -1;
+        }
+
+        object IDataObject.this[uint tag]
+        {
+            get { return null; }
+            set { throw new FailException("Write not allowed on PMSDICOM Root object"); }
+        }
+
+        int IDataAttributeValue.NrOfElements
+        {
+            get { return 1; }
+        }
+
+        /// <summary>There is one root per connection: equal only to itself.</summary>
+        CompareResult IDataAttributeValue.Compare(IDataAttributeValue compareValue)
+        {
+            return ReferenceEquals(this, compareValue) ? CompareResult.Equal : CompareResult.NotEqual;
+        }
+
+        void IDataAttributeValue.InitFrom(IDataAttributeValue dataAttributeValue)
+        {
+            throw new FailException("Object is already initialized");
+        }
+
+        void IDataObjectWriteAccess.RemoveTag(uint tag)
+        {
+            throw new FailException("RemoveTag not allowed on PMSDICOM Root object");
+        }
+
+        void IDataObjectWriteAccess.SetBulkData(uint tag, int dorlelioRepresentation, int dicomRepresentation, IBulkData[] values)
+        {
+            throw new FailException("SetBulkData not allowed on PMSDICOM Root object");
+        }
+
+        void IDataObjectWriteAccess.SetByte(uint tag, int dorlelioRepresentation, int dicomRepresentation, byte[] values)
+        {
+            throw new FailException("SetByte not allowed on PMSDICOM Root object");
+        }
+
+        void IDataObjectWriteAccess.SetDataObject(uint tag, int dorlelioRepresentation, int dicomRepresentation, IDataObject[] values)
+        {
+            throw new FailException("SetDataObject not allowed on PMSDICOM Root object");
+        }
+
+        void IDataObjectWriteAccess.SetDataROID(uint tag, int dorlelioRepresentation, int dicomRepresentation, string[] values)
+        {
+            throw new FailException("SetDataROID not allowed on PMSDICOM Root object");
+        }
+
+        void IDataObjectWriteAccess.SetDouble(uint tag, int dorlelioRepresentation, int dicomRepresentation, double[] values)
+        {
+            throw new FailException("SetDouble not allowed on PMSDICOM Root object");
+        }
+
+        void IDataObjectWriteAccess.SetInt16(uint tag, int dorlelioRepresentation, int dicomRepresentation, short[] values)
+        {
+            throw new FailException("SetInt16 not allowed on PMSDICOM Root object");
+        }
+
+        void IDataObjectWriteAccess.SetInt32(uint tag, int dorlelioRepresentation, int dicomRepresentation, int[] values)
+        {
+            throw new FailException("SetInt32 not allowed on PMSDICOM Root object");
+        }
+
+        void IDataObjectWriteAccess.SetInt64(uint tag, int dorlelioRepresentation, int dicomRepresentation, long[] values)
+        {
+            throw new FailException("SetInt64 not allowed on PMSDICOM Root object");
+        }
+
+        void IDataObjectWriteAccess.SetSingle(uint tag, int dorlelioRepresentation, int dicomRepresentation, float[] values)
+        {
+            throw new FailException("SetSingle not allowed on PMSDICOM Root object");
+        }
+
+        void IDataObjectWriteAccess.SetString(uint tag, int dorlelioRepresentation, int dicomRepresentation, string[] values)
+        {
+            throw new FailException("SetString not allowed on PMSDICOM Root object");
+        }
+
+        void IDataObjectWriteAccess.SetUInt16(uint tag, int dorlelioRepresentation, int dicomRepresentation, ushort[] values)
+        {
+            throw new FailException("SetUInt16 not allowed on PMSDICOM Root object");
+        }
+
+        void IDataObjectWriteAccess.SetUInt32(uint tag, int dorlelioRepresentation, int dicomRepresentation, uint[] values)
+        {
+            throw new FailException("SetUInt32 not allowed on PMSDICOM Root object");
+        }
         #endregion
     }
 }

@@ -1,0 +1,16 @@
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
+
+namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim
+{
+    /// <summary>
+    /// The root of a PIIM repository connection: it shows the native connection's objects as PIIM objects.
+    /// </summary>
+    public interface IRootDataObject
+    {
+        /// <summary>Sets the PIIM connection and the native connection under it; only once.</summary>
+        void Init(IDataRepositoryConnection theDorlelioConnection, IDataRepositoryConnection theNativeConnection);
+
+        /// <summary>The object that gives full access to the objects below the root.</summary>
+        IDataAccess FullAccessProvider { set; }
+    }
+}
