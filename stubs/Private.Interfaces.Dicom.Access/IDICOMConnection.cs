@@ -1,9 +1,12 @@
 // Stand-in for the platform's DICOM access-level connection: configured, then initialized before use; a network connection also carries its association.
 namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
 {
-    public interface IDICOMConnection
+    public interface IDICOMConnection : IDataObjectOutput
     {
         void Init();
+
+        /// <summary>Sets up the association (network); false for connections without one.</summary>
+        bool Associate(IDICOMAssociateDescriptor dicomDesc);
 
         /// <summary>The association of a network connection; null for other connections.</summary>
         IDICOMAssociateDescriptor AssociateDescriptor { get; }

@@ -11,5 +11,11 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
         public const ushort ReceivedNSetResponse = 0x8120;
         public const ushort ReceivedNActionResponse = 0x8130;
         public const ushort ReceivedNCreateResponse = 0x8140;
+
+        /// <summary>Requests, and the command element tags of their fields.</summary>
+        public const ushort DICOM_N_EVENT_REPORT_RQ = 0x0100;
+        public const ushort DICOM_N_ACTION_RQ = 0x0130;
+        public const uint DICOM_COMMAND_FIELD = 0x00000100;
+        public const uint DICOM_COMMANDGROUP_DATA_SET_TYPE = 0x00000800;
     }
 }

@@ -47,5 +47,27 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
             bool found = false;
             return GetUInt16Value(dataObject, tag, ref found);
         }
+
+        /// <summary>For objects that are both writable and attribute-modifiable.</summary>
+        public static void SetUInt16<T>(this T dataObject, uint tag, int dorlelioRepresentation, int dicomRepresentation, ushort value) where T : IDataObjectWriteAccess, IDataObjectAttributeModify
+        {
+            ((IDataObjectWriteAccess)dataObject).SetUInt16(tag, dorlelioRepresentation, dicomRepresentation, new[] { value });
+        }
+
+        public static void SetString<T>(this T dataObject, uint tag, int dorlelioRepresentation, int dicomRepresentation, string value) where T : IDataObjectWriteAccess, IDataObjectAttributeModify
+        {
+            ((IDataObjectWriteAccess)dataObject).SetString(tag, dorlelioRepresentation, dicomRepresentation, new[] { value });
+        }
+
+        /// <summary>With the representation given as an unsigned number.</summary>
+        public static void SetUInt16(this IDataObjectWriteAccess dataObject, uint tag, uint dorlelioRepresentation, int dicomRepresentation, ushort value)
+        {
+            dataObject.SetUInt16(tag, (int)dorlelioRepresentation, dicomRepresentation, new[] { value });
+        }
+
+        public static void SetInt32(this IDataObjectWriteAccess dataObject, uint tag, int dorlelioRepresentation, int dicomRepresentation, int value)
+        {
+            dataObject.SetInt32(tag, dorlelioRepresentation, dicomRepresentation, new[] { value });
+        }
     }
 }

@@ -450,6 +450,18 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
         void IDICOMConnection.Abort()
         {
         }
+
+        bool IDICOMConnection.Associate(IDICOMAssociateDescriptor dicomDesc)
+        {
+            return false;
+        }
+
+        // File and media connections write a data object with its file (path and meta header); a
+        // connection that writes objects one by one lists IDataObjectOutput itself.
+        void IDataObjectOutput.WriteDataObject(IDataObject dataObject)
+        {
+            throw new NotSupportedException(GetType().Name + " does not write single data objects");
+        }
         #endregion
 
         /// <summary>

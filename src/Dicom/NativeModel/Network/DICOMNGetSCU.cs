@@ -5,7 +5,6 @@ using Zentevik.EvvaVex.Public.Interfaces.Services;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.Services;
 
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
@@ -18,7 +17,6 @@ using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Controller;
 
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject;
 

@@ -16,6 +16,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 		{
 		}
 
+		/// <summary>
+		/// The status taken for a response that carries none (0xC000: the response cannot be
+		/// understood).
+		/// </summary>
+		public const ushort INVALID_DICOM_RESPONSE = 0xC000;
+
 		public static bool CommandHasDataSet(IDataObject commandObject)
 		{
 			bool exist = false;

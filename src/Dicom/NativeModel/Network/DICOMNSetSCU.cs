@@ -2,18 +2,14 @@ using System;
 using System.IO;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
-using Zentevik.EvvaVex.Private.Base.Utilities.Structure;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
-using Zentevik.EvvaVex.Private.Interfaces.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
-using Zentevik.EvvaVex.Private.Interfaces.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
-using Zentevik.EvvaVex.Public.Utilities.Structure;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 {

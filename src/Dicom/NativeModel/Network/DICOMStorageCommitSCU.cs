@@ -10,8 +10,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.DeviceAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
-using Zentevik.EvvaVex.Private.Connectivity.Compress;
-using Zentevik.EvvaVex.Private.Connectivity.Security;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
@@ -19,7 +17,6 @@ using Zentevik.EvvaVex.Public.Types;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Foundation;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 {

@@ -1,0 +1,11 @@
+// Stand-in for the platform's in-memory value representations by DICOM VR name (DorlelioVR codes: strings 15, OB 0, US 3, SQ 19).
+namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
+{
+    public enum DORLELIOValueRepresentations
+    {
+        OB = 0,
+        US = 3,
+        LO = 15,
+        SQ = 19
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for the platform's DIMSE command element tags by id (PS3.7 annex E).
+namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
+{
+    public static class DicomTagID
+    {
+        public const uint AFFECTED_SOP_CLASS_UID = 0x00000002;
+        public const uint AFFECTED_SOP_INSTANCE_UID = 0x00001000;
+        public const uint COMMANDGROUP_DATA_SET_TYPE = 0x00000800;
+        public const uint COMMAND_FIELD = 0x00000100;
+        public const uint MESSAGE_ID = 0x00000110;
+        public const uint MESSAGE_ID_BEING_RESPONDED_TO = 0x00000120;
+        public const uint STATUS = 0x00000900;
+    }
+}
