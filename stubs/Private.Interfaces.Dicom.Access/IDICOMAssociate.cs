@@ -20,5 +20,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
 
         /// <summary>Aborts the association with the reason (PS3.8 9.3.8).</summary>
         void Abort(byte abortReason);
+
+        /// <summary>Releases the association in order (A-RELEASE).</summary>
+        void Release();
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using Zentevik.EvvaVex.Private.Base.Utilities.Threading;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject;
-using Zentevik.EvvaVex.Private.Connectivity.Dicom.Threading;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;

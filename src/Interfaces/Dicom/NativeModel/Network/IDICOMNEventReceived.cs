@@ -11,6 +11,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Net
 
         IDataObject NEventReportData { get; }
 
+        /// <summary>True when reading the report failed with an I/O error (the association is gone).</summary>
+        bool IOError { get; }
+
         event DICOMNEventHandler DICOMNEventReceived;
     }
 }

@@ -1,8 +1,6 @@
-namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network
+// Stand-in for the platform's association uses (AssociationUsage values; TransferPerformerDelegate and DICOMPrintSCU name them in Private.Interfaces.DataAccess.Repository).
+namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
 {
-	/// <summary>
-	/// The uses of an association (IDICOMAssociationContext.AssociationUsage).
-	/// </summary>
 	public static class AssociationContextConstants
 	{
 		/// <summary>Any use: every configured SOP class is proposed.</summary>
