@@ -53,6 +53,12 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
             return mandatoriness.ContainsKey(tag) || (Super != null && Super.HasAttributeDefinition(tag));
         }
 
+        /// <summary>The attributes of a type are its query keys (the Find* types list the C-FIND keys).</summary>
+        public virtual bool GetQueryable(uint tag)
+        {
+            return HasAttributeDefinition(tag);
+        }
+
         public virtual int GetMandatoriness(uint tag)
         {
             int m;

@@ -9,7 +9,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 {
-    public class StandardDataDictionary : MarshalByRefObject, IDataDictionary, Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMDataDictionary, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISopTypeMapping
+    public class StandardDataDictionary : MarshalByRefObject, IDataDictionary, Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMDataDictionary, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISopTypeMapping, Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject.IObjectMapping
     {
         /// <summary>One dictionary line: tag (or tag range), VR, name and VM, with the representations derived from them.</summary>
         public sealed class Entry : IDataAttributeDefinition
@@ -238,5 +238,28 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 
         /// <summary>No private creator strings are known.</summary>
         public string GetRecognitionCodeString(uint groupSlot) { return null; }
+
+        /// <summary>
+        /// The level object types of a query/retrieve model (PS3.4 C.6): patient root PATIENT to
+        /// IMAGE, study root STUDY to IMAGE, patient/study only PATIENT and STUDY; none for other
+        /// SOP classes.
+        /// </summary>
+        public virtual IList GetObjectTypesForSOP(string sopClassUID)
+        {
+            string[] levels;
+            if (sopClassUID != null && sopClassUID.StartsWith("1.2.840.10008.5.1.4.1.2.1."))
+                levels = new[] { "PATIENT", "STUDY", "SERIES", "IMAGE" };
+            else if (sopClassUID != null && sopClassUID.StartsWith("1.2.840.10008.5.1.4.1.2.2."))
+                levels = new[] { "STUDY", "SERIES", "IMAGE" };
+            else if (sopClassUID != null && sopClassUID.StartsWith("1.2.840.10008.5.1.4.1.2.3."))
+                levels = new[] { "PATIENT", "STUDY" };
+            else
+                levels = new string[0];
+            ArrayList types = new ArrayList();
+            foreach (string level in levels)
+                if (HasObjectTypeDefinition(level))
+                    types.Add(new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.StringAttributeValue(level));
+            return types;
+        }
     }
 }

@@ -13,11 +13,15 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
         private static readonly BaseLogEvent auditEvent = new BaseLogEvent().Init(1, 2, "AuditTrail");
         private static readonly object fileLock = new object();
 
+        public IDataObjectReadAccess Context { get; set; }
+
         public void Audit(IDataObject auditRecord)
         {
             if (auditRecord == null)
                 return;
             StringBuilder text = new StringBuilder();
+            if (Context is IDataObject)
+                Append(text, (IDataObject)Context, "");
             Append(text, auditRecord, "");
             Log.LogInfoAlways(auditEvent, text.ToString());
             string file = Wall.RootGetString("Audit", "File", null);

@@ -2,6 +2,7 @@
 using System.Net;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
@@ -50,6 +51,22 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
         {
             if (IsAuditEnabled && auditTrailComponent != null)
                 auditTrailComponent.Audit(auditRecord);
+        }
+
+        /// <summary>Hands a record given for reading to the component when auditing is on.</summary>
+        public static void Audit(IAuditTrail auditTrailComponent, IDataObjectReadAccess auditRecord)
+        {
+            Audit(auditTrailComponent, auditRecord as IDataObject);
+        }
+
+        /// <summary>An audit record object ("RemoteNode") for a DICOM peer: AE title, address and host name.</summary>
+        public static IDataObject CreateRemoteNodeObject(string aeTitle, string address, string hostName)
+        {
+            IDataObject node = CreateAuditDataObject("RemoteNode");
+            DataItemsFactoryUtil.SetIString(node, 0x30011028, aeTitle);
+            DataItemsFactoryUtil.SetIString(node, 0x30011031, address);
+            DataItemsFactoryUtil.SetIString(node, 0x30011030, hostName);
+            return node;
         }
     }
 }

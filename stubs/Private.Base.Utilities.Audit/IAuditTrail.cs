@@ -6,5 +6,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
     public interface IAuditTrail
     {
         void Audit(IDataObject auditRecord);
+
+        /// <summary>Data that every record of this component carries (set once before the first record).</summary>
+        IDataObjectReadAccess Context { get; set; }
     }
 }

@@ -77,5 +77,19 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                     if (type.HasAttributeDefinition(tag)) return type;
             return null;
         }
+
+        /// <summary>DIMSE command element tags (PS3.7 annex E) and command values the N-ACTION SCP names.</summary>
+        public const uint DICOM_COMMANDGROUP_AFFECTED_SOP_CLASS_UID = 0x00000002;
+        public const uint DICOM_COMMAND_FIELD = 0x00000100;
+        public const uint DICOM_COMMAND_MESSAGE_ID = 0x00000110;
+        public const uint DICOM_COMMANDGROUP_MESSAGE_ID_BEING_RESPND_TO = 0x00000120;
+        public const uint DICOM_COMMANDGROUP_DATA_SET_TYPE = 0x00000800;
+        public const uint DICOM_COMMAND_STATUS = 0x00000900;
+        public const uint DICOM_AI_ACTION_TYPE_ID = 0x00001008;
+        public const ushort DICOM_Ai_ACTION_RQ = 0x0130;
+        /// <summary>The bit that makes a command field a response.</summary>
+        public const ushort DICOM_COMMAND_TYPE_RESPONSE = 0x8000;
+        /// <summary>Command Data Set Type (0000,0800) value when no data set follows.</summary>
+        public const ushort DICOM_COMMAND_NOT_PRESENT = 0x0101;
     }
 }

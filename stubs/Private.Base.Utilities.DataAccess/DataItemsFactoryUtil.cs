@@ -258,5 +258,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             else
                 DataObjectUtil.SetValues(destination, tag, d, v, DataObjectUtil.GetValues(source, tag));
         }
+
+        public static void SetIStringArray(IDataObjectWriteAccess dataObject, uint tag, string[] values)
+        {
+            dataObject.SetString(tag, 16, -1, values);
+        }
+
+        /// <summary>The type of a data object read before its type is known ("FOREIGN", as DICOM data objects name it).</summary>
+        public const string TYPE_FOREIGN = "FOREIGN";
+
+        /// <summary>The DICOM representation code of UI (DICOMVR.UI).</summary>
+        public const int VR_UI = 21;
     }
 }

@@ -15,6 +15,8 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
         /// <summary>The attribute definitions (IDataAttributeDefinition) of the type.</summary>
         IList AttributeDefinitions { get; }
         bool HasAttributeDefinition(uint tag);
+        /// <summary>Whether the attribute is a query key of the type (its own or its super types' attributes).</summary>
+        bool GetQueryable(uint tag);
         /// <summary>Mandatoriness of the attribute: 0 mandatory, 2 conditional, 4 optional.</summary>
         int GetMandatoriness(uint tag);
     }

@@ -9,7 +9,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Collections;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess;
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Network;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
@@ -85,6 +84,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
         /// <summary> DICOM pending status code indicates that at least one matching find is possible. See chapter "2.1.3
         /// Status Values in DICOM Find and Move Response Messages" on page 30 of DICOM PS 3.7 2004 </summary>
         protected const ushort DICOM_PENDING_STATUS_WARNING_CODE = 65281;
+
+        /// <summary>
+        /// The C-FIND request command, built once and reused for each query.
+        /// </summary>
+        private IDataObject aa;
 
         protected internal IDataQuery dataQuery;
 

@@ -7,5 +7,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Net
     public interface IStatusLogging
     {
         void LogStatusOnce(ushort dicomStatus);
+
+        /// <summary>Logs the summary for the status (for example all pending warnings at the end of a query).</summary>
+        void LogStatus(ushort dicomStatus);
     }
 }

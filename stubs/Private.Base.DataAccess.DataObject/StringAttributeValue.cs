@@ -1,0 +1,16 @@
+// Stand-in for the platform's single string value (IString) as the data model hands out names, e.g. object type names.
+namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
+{
+    public class StringAttributeValue : ArrayAttributeValue, Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IString
+    {
+        public StringAttributeValue() : base(new string[] { null }) { }
+
+        public StringAttributeValue(string value) : base(new[] { value }) { }
+
+        public string Value
+        {
+            get { return (string)Values.GetValue(0); }
+            set { Values = new[] { value }; }
+        }
+    }
+}
