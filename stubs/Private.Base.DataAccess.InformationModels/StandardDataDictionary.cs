@@ -9,7 +9,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 {
-    public class StandardDataDictionary : MarshalByRefObject, IDataDictionary, Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMDataDictionary, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISopTypeMapping, Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject.IObjectMapping
+    public class StandardDataDictionary : MarshalByRefObject, IDataDictionary, Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMDataDictionary, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISopTypeMapping, Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject.IObjectMapping, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.IDataDictionaryModule
     {
         /// <summary>One dictionary line: tag (or tag range), VR, name and VM, with the representations derived from them.</summary>
         public sealed class Entry : IDataAttributeDefinition
@@ -261,5 +261,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
                     types.Add(new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.StringAttributeValue(level));
             return types;
         }
+
+        /// <summary>The object-type files define types by their attributes, not by modules (PS3.3): no module is mandatory for a type here.</summary>
+        public virtual bool IsModuleMandatory(string moduleName, string objectType) { return false; }
     }
 }

@@ -10,8 +10,22 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         /// <summary>The DICOM dictionary (the standard dictionary from Data/dicom.dic).</summary>
         public static IDataDictionary DICOMDictionary { get { return StandardDataDictionary.Instance; } }
 
-        /// <summary>The platform's own information-model dictionary; here the same standard dictionary.</summary>
-        public static IDataDictionary PIIMDictionary { get { return StandardDataDictionary.Instance; } }
+        /// <summary>The platform's own (PIIM) information-model dictionary: the standard attributes with the PIIM object types and SOP class mapping of Data/InformationModels/Piim/PIIMDataDictionaryIndex.apf.</summary>
+        public static IDataDictionary PIIMDictionary
+        {
+            get
+            {
+                lock (piimSync)
+                {
+                    if (piimDictionary == null)
+                        piimDictionary = DataDictionaryFactory.CreateDataDictionary(null, "InformationModels/Piim/PIIMDataDictionaryIndex.apf", typeof(StandardDataDictionary).Assembly);
+                    return piimDictionary;
+                }
+            }
+        }
+
+        private static IDataDictionary piimDictionary;
+        private static readonly object piimSync = new object();
 
         /// <summary>The platform model's DICOM dictionary; here the same standard dictionary.</summary>
         public static IDataDictionary PIIMDICOMDictionary { get { return StandardDataDictionary.Instance; } }
@@ -50,10 +64,6 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                 default: return new uint[0];
             }
         }
-
-        /// <summary>The dictionary holding all object types and attributes of all models; here the standard dictionary with its object types.</summary>
-        public static IDataDictionary CompleteMultiDictionaryFromCache { get { return StandardDataDictionary.Instance; } }
-
     
         /// <summary>The platform representation the dictionary gives the tag, or -1 when it does not know it.</summary>
         public static int GetDORLELIOValueRepresentation(uint tag, IDataDictionary dataDictionary)
@@ -91,5 +101,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public const ushort DICOM_COMMAND_TYPE_RESPONSE = 0x8000;
         /// <summary>Command Data Set Type (0000,0800) value when no data set follows.</summary>
         public const ushort DICOM_COMMAND_NOT_PRESENT = 0x0101;
+
+        /// <summary>The dictionary holding all object types and attributes of all models; here the standard dictionary with its object types.</summary>
+        public static IDataDictionary CompleteMultiDictionaryFromCache { get { return StandardDataDictionary.Instance; } }
     }
 }

@@ -4,6 +4,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
     public interface IDICOMConnection : IDataObjectOutput
     {
         void Init();
+        /// <summary>Read files through random access rather than as a stream.</summary>
+        bool PreferRandomOverStream { get; set; }
 
         /// <summary>Sets up the association (network); false for connections without one.</summary>
         bool Associate(IDICOMAssociateDescriptor dicomDesc);

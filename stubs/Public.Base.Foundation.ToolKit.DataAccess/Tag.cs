@@ -10,8 +10,6 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess
         /// <summary>A tag value, written as "(gggg,eeee)".</summary>
         public Tag(uint tag) { this.tag = tag; }
 
-        public override string ToString() { return ToString(tag); }
-
         public uint GetTag() { return tag; }
         public ushort GetGroup() { return Group(tag); }
         public ushort GetElement() { return Element(tag); }
@@ -20,6 +18,8 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess
         public static ushort GetElement(uint tag) { return Element(tag); }
         /// <summary>The tag of the platform's own (private-range) group and element.</summary>
         public static uint ToDORLELIOTag(int group, int element) { return ToTag(group, element); }
+
+        public override string ToString() { return ToString(tag); }
 
         public static uint ToTag(ushort group, ushort element) { return ((uint)group << 16) | element; }
         public static uint ToTag(int group, int element) { return ((uint)group << 16) | (uint)(element & 0xFFFF); }

@@ -41,6 +41,7 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
                 if (uid.StartsWith(prefix, StringComparison.Ordinal) || uid + "." == prefix) return true;
             return false;
         }
+    
 
         /// <summary>SOP classes an SCU association proposes when the peer's configuration lists none (PS3.4): verification, storage, query/retrieve, worklist, MPPS, storage commitment, print.</summary>
         public static readonly string[] dicomACPDefaultNetworkSCUSOPs =
@@ -61,35 +62,14 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
             "1.2.840.10008.5.1.4.1.2.3.1", "1.2.840.10008.5.1.4.1.2.3.2", "1.2.840.10008.1.20.1"
         };
 
-        /// <summary>Object types of the platform's own (PIIM) information model by SOP class UID; this stand-in has none.</summary>
-        public static readonly Hashtable sopToPIIMObjectHash = new Hashtable();
-
-
-
-        /// <summary>DICOM information object (SOP class name) by SOP class UID, from Data/sopclasses.txt.</summary>
-        public static readonly Hashtable sopToDICOMObjectHash = ReadSopClasses();
-
-        private static Hashtable ReadSopClasses()
-        {
-            Hashtable table = new Hashtable();
-            string file = Path.Combine(Path.Combine(Path.GetDirectoryName(typeof(DICOMSOPConstants).Assembly.Location), "Data"), "sopclasses.txt");
-            if (File.Exists(file))
-            {
-                foreach (string line in File.ReadAllLines(file))
-                {
-                    int tab = line.IndexOf('\t');
-                    if (tab > 0 && !line.StartsWith("#"))
-                        table[line.Substring(0, tab).Trim()] = line.Substring(tab + 1).Trim();
-                }
-            }
-            return table;
-        }
-
         /// <summary>The image object types a multi-format (bitmap, movie) export writes: single-frame and multi-frame images and their frames.</summary>
         public static readonly string[] supportedMultiFormatImageTypes = { "SFImage", "MFImage", "Frame", "Image" };
+
         /// <summary>The storage SOP classes (PS3.4 annex B) of the SOP class table, which a media repository accepts.</summary>
         public static readonly System.Collections.IList dicomAllACPSOPs = StorageSopClasses();
 
+        /// <summary>The DICOM object type of each storage SOP class, as the standard dictionary maps it.</summary>
+        public static readonly System.Collections.Hashtable sopToDICOMObjectHash = SopTypes();
 
         private static System.Collections.IList StorageSopClasses()
         {
@@ -105,6 +85,17 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
             foreach (string uid in StorageSopClasses())
                 table[uid] = Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels.StandardDataDictionary.Instance.SopClassUIDToDataObjectType(uid);
             return table;
+        }
+
+        /// <summary>Object types of the platform's own (PIIM) information model by SOP class UID; this stand-in has none.</summary>
+        public static readonly Hashtable sopToPIIMObjectHash = new Hashtable();
+
+        /// <summary>The modality of a non-image leaf object type (the inverse of GetNonImageLeafTypeFromModality); null for other types.</summary>
+        public static string GetModalityValueFromPiimObject(string piimObjectType)
+        {
+            foreach (string modality in new[] { "PR", "SR", "KO", "REG", "RTSTRUCT", "RTPLAN", "RTDOSE", "DOC" })
+                if (GetNonImageLeafTypeFromModality(modality) == piimObjectType) return modality;
+            return null;
         }
     }
 }
