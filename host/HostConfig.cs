@@ -76,6 +76,8 @@ namespace ConnectivityHost
                     config.Repositories[line.Substring(11).Trim()] = repository;
                     // The platform's configuration access layer knows each repository by its name.
                     ConfigurationAccessLayer.Instance.SetRepositoryDefinition(line.Substring(11).Trim(), repository);
+                    // The repository named System is this node: the configuration access layer's local system.
+                    if (line.Substring(11).Trim() == "System") ConfigurationAccessLayer.Instance.LocalSystem = repository;
                     continue;
                 }
                 string k, v;

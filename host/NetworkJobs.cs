@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Zentevik.EvvaVex.Private.Base.Utilities.Config;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
+using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network;
+using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace ConnectivityHost
+{
+    /// <summary>
+    /// The DICOM network SCU jobs, on the library's network connection and DIMSE service classes. A peer is a
+    /// repository of the config (called AE title 0x30011028, port 0x30011029, host 0x30011030); this node is the
+    /// config's "System" repository (AE title 0x30011028, implementation class UID and version 0x00020012/13).
+    ///   network echo PEER               C-ECHO, prints the status
+    ///   network store PEER FILE...      C-STORE of each DICOM file
+    /// </summary>
+    public static class NetworkJobs
+    {
+        private const uint AETitleTag = 0x30011028u, PortTag = 0x30011029u, HostTag = 0x30011030u;
+        private const uint ApplicationContextTag = 0x30011025u, ImplementationClassUIDTag = 0x00020012u, ImplementationVersionTag = 0x00020013u;
+        private const string VerificationSopClass = "1.2.840.10008.1.1";
+
+        public static int Run(HostConfig config, List<string> args, TextWriter output)
+        {
+            if (args.Count < 3) throw new ArgumentException("network needs an action and a peer");
+            IDataObject peer = config.Repository(args[2]);
+            if (args[1] == "echo")
+            {
+                DICOMNetworkConnection connection = Associate(peer, new[] { VerificationSopClass });
+                var echo = new DICOMEchoSCU();
+                echo.Connection = connection;
+                echo.Dictionary = DAIDictionaryUtil.DICOMDictionary;
+                uint status;
+                string text;
+                bool verified = echo.VerifyUsability(out status, out text);
+                connection.Release();
+                output.WriteLine("echo " + (verified ? "verified" : "failed") + " status " + status + " " + text);
+                return verified ? 0 : 1;
+            }
+            if (args[1] == "store")
+            {
+                var dataSets = new List<IDataObject>();
+                var sopClasses = new List<string>();
+                for (int i = 3; i < args.Count; i++)
+                {
+                    string input = Path.GetFullPath(args[i]);
+                    var file = new DICOMFileConnection();
+                    file.DICOMHomeDir = Path.GetDirectoryName(input);
+                    file.LazyBulkData = false;
+                    IDataObjectModify meta = DicomJobs.NewObject(), dataSet = DicomJobs.NewObject();
+                    file.ReadDataObject(input, meta, dataSet);
+                    dataSets.Add(dataSet);
+                    string sop = DAIUtil.GetStringValue(dataSet, 0x00080016u);
+                    if (!sopClasses.Contains(sop)) sopClasses.Add(sop);
+                }
+                DICOMNetworkConnection connection = Associate(peer, sopClasses.ToArray());
+                var store = new DICOMStoreSCU();
+                store.Connection = connection;
+                store.Dictionary = DAIDictionaryUtil.DICOMDictionary;
+                foreach (IDataObject dataSet in dataSets)
+                {
+                    store.WriteDataObject(dataSet);
+                    output.WriteLine("stored " + DAIUtil.GetStringValue(dataSet, 0x00080018u));
+                }
+                connection.Release();
+                return 0;
+            }
+            throw new ArgumentException("unknown network action " + args[1]);
+        }
+
+        /// <summary>Associates with the peer, one presentation context per SOP class (explicit and implicit little endian).</summary>
+        private static DICOMNetworkConnection Associate(IDataObject peer, string[] sopClasses)
+        {
+            IDataObject local = ConfigurationAccessLayer.Instance.LocalSystem;
+            var descriptor = new Zentevik.EvvaVex.Private.Connectivity.Dicom.Access.DICOMAssociateDescriptor();
+            descriptor.CalledAETitle = DAIUtil.GetStringValue(peer, AETitleTag);
+            descriptor.CallingAETitle = DAIUtil.GetStringValue(local, AETitleTag);
+            descriptor.TCPIPAddressURL = DAIUtil.GetStringValue(peer, HostTag) + "#" + DAIUtil.GetStringValue(peer, PortTag);
+            descriptor.ApplicationContextName = DAIUtil.GetStringValue(local, ApplicationContextTag) ?? "1.2.840.10008.3.1.1.1";
+            descriptor.ImplementationClassUID = DAIUtil.GetStringValue(local, ImplementationClassUIDTag);
+            descriptor.ImplementationVersionName = DAIUtil.GetStringValue(local, ImplementationVersionTag);
+            var contexts = new IPresentationContext[sopClasses.Length];
+            for (int i = 0; i < sopClasses.Length; i++)
+                contexts[i] = new PresentationContext(sopClasses[i], new[] { "1.2.840.10008.1.2.1", "1.2.840.10008.1.2" }, 2 * i + 1);
+            descriptor.PresentationContexts = contexts;
+            var connection = new DICOMNetworkConnection();
+            connection.Init();
+            if (!connection.Associate(descriptor))
+                throw new IOException("Association with " + descriptor.CalledAETitle + " at " + descriptor.TCPIPAddressURL + " was not accepted");
+            return connection;
+        }
+    }
+}
