@@ -16,6 +16,7 @@ namespace ConnectivityHost
     /// config's "System" repository (AE title 0x30011028, implementation class UID and version 0x00020012/13).
     ///   network echo PEER               C-ECHO, prints the status
     ///   network store PEER FILE...      C-STORE of each DICOM file
+    ///   network echo-scp PORT           the SCP side for one association on 127.0.0.1:PORT: answers its C-ECHO requests
     /// </summary>
     public static class NetworkJobs
     {
@@ -26,6 +27,7 @@ namespace ConnectivityHost
         public static int Run(HostConfig config, List<string> args, TextWriter output)
         {
             if (args.Count < 3) throw new ArgumentException("network needs an action and a peer");
+            if (args[1] == "echo-scp") return EchoScp(int.Parse(args[2]), output);
             IDataObject peer = config.Repository(args[2]);
             if (args[1] == "echo")
             {
@@ -69,6 +71,59 @@ namespace ConnectivityHost
                 return 0;
             }
             throw new ArgumentException("unknown network action " + args[1]);
+        }
+
+        /// <summary>Accepts one association for this node's AE title, with the verification SOP class, and answers each C-ECHO request on it until the peer releases.</summary>
+        private static int EchoScp(int port, TextWriter output)
+        {
+            IDataObject local = ConfigurationAccessLayer.Instance.LocalSystem;
+            var network = new TCPIPNetwork("127.0.0.1", port);
+            output.WriteLine("listening on " + port);
+            output.Flush();
+            try
+            {
+                var connection = new DICOMNetworkConnection();
+                connection.Init();
+                IDICOMAssociateDescriptor request = connection.WaitForAssociate(network.AcceptIncomingRequest(), 30);
+                var accepted = new Zentevik.EvvaVex.Private.Connectivity.Dicom.Access.DICOMAssociateDescriptor();
+                accepted.CalledAETitle = DAIUtil.GetStringValue(local, AETitleTag);
+                accepted.CallingAETitle = request.CallingAETitle;
+                accepted.ImplementationClassUID = DAIUtil.GetStringValue(local, ImplementationClassUIDTag);
+                accepted.ImplementationVersionName = DAIUtil.GetStringValue(local, ImplementationVersionTag);
+                accepted.MaxDataPDULength = 16384;
+                accepted.PresentationContexts = new IPresentationContext[] { new PresentationContext(VerificationSopClass, new[] { "1.2.840.10008.1.2.1", "1.2.840.10008.1.2" }, 1) };
+                if (!connection.FinishAssociate(accepted))
+                {
+                    output.WriteLine("association from " + request.CallingAETitle + " not accepted");
+                    return 1;
+                }
+                int answered = 0;
+                while (true)
+                {
+                    IDataObjectModify command = DicomJobs.NewObject();
+                    try
+                    {
+                        connection.ReadDataObject(command);
+                    }
+                    catch (Exception)
+                    {
+                        break;   // the peer released the association or closed the connection
+                    }
+                    var echo = new DICOMEchoSCP();
+                    echo.Connection = connection;
+                    echo.Dictionary = DAIDictionaryUtil.DICOMDictionary;
+                    echo.RequestCommand = command;
+                    if (!echo.IsValidRequest(command)) break;
+                    echo.OnRequestCompleted(0);
+                    answered++;
+                }
+                output.WriteLine("answered " + answered + " C-ECHO request(s) from " + request.CallingAETitle);
+                return answered > 0 ? 0 : 1;
+            }
+            finally
+            {
+                network.CloseListener();
+            }
         }
 
         /// <summary>Associates with the peer, one presentation context per SOP class (explicit and implicit little endian).</summary>

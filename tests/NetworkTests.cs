@@ -50,6 +50,31 @@ namespace Tests
         }
 
         [Fact]
+        public void TheProjectsOwnScpAnswersEchoscuAndTheProjectsOwnScu()
+        {
+            foreach (bool ownScu in new[] { false, true })
+            {
+                int port = Peer.FreePort();
+                string scpOutput = null;
+                var scp = System.Threading.Tasks.Task.Run(() => HostRun.Run(out scpOutput, "network", "echo-scp", port.ToString()));
+                System.Threading.Thread.Sleep(1000);
+                if (ownScu)
+                {
+                    Environment.SetEnvironmentVariable("OWNSCP_PORT", port.ToString());
+                    string output;
+                    Assert.Equal(0, HostRun.Run(out output, "network", "echo", "OwnSCP"));
+                }
+                else
+                {
+                    Dcmtk.Run("echoscu", "-aec CONNHOST 127.0.0.1 " + port);
+                }
+                Assert.True(scp.Wait(20000));
+                Assert.Equal(0, scp.Result);
+                Assert.Contains("answered 1 C-ECHO request(s)", scpOutput);
+            }
+        }
+
+        [Fact]
         public void ARefusedAssociationFailsTheJob()
         {
             using (StoreScp("--refuse"))
