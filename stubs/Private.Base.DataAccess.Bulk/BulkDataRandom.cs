@@ -52,6 +52,13 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Bulk
             baseOffset = offset; this.length = length; this.plainMemory = plainMemory; position = 0;
         }
 
+        /// <summary>The bytes are read into plain memory (the factory and element type are not used here) when the loader runs the request.</summary>
+        public virtual void SetupFastLoad(IPrimitiveArrayFactory memoryFactory, Type elementType, Zentevik.EvvaVex.Public.Services.MemoryManager.FastFileLoader loader, Zentevik.EvvaVex.Public.Services.MemoryManager.FastLoadCallBack callback, object state, bool startNow)
+        {
+            loader.SetupRequest(() => ReadInPlainMemory(true), r => { if (callback != null) callback(this, state); }, state);
+            if (startNow) loader.RequestsGo();
+        }
+
         public virtual void FallbackFile(string fileName, long offset)
         {
             fallbackFileName = fileName;

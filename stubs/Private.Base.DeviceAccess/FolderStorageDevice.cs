@@ -142,6 +142,35 @@ namespace Zentevik.EvvaVex.Private.Base.DeviceAccess
             throw new NotPresentException("No stored instance " + indexURI);
         }
 
+        public event EventHandler<FetchProgressChangedEventArgs> ProgressChanged;
+        public event EventHandler<FetchCompleteEventArgs> FetchCompleted;
+
+        /// <summary>Fetches one instance after the other on a pool thread; a failure ends the fetch with the error.</summary>
+        public void FetchAsync(string[] indexURIs, string transferSyntaxUID, object userState)
+        {
+            System.Threading.ThreadPool.QueueUserWorkItem(delegate
+            {
+                List<KeyValuePair<string, string>> result = new List<KeyValuePair<string, string>>();
+                Exception error = null;
+                try
+                {
+                    for (int i = 0; i < indexURIs.Length; i++)
+                    {
+                        KeyValuePair<string, string> pair = new KeyValuePair<string, string>(indexURIs[i], Fetch(indexURIs[i], transferSyntaxUID));
+                        result.Add(pair);
+                        EventHandler<FetchProgressChangedEventArgs> progress = ProgressChanged;
+                        if (progress != null) progress(this, new FetchProgressChangedEventArgs((i + 1) * 100 / indexURIs.Length, new[] { pair }, userState));
+                    }
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+                EventHandler<FetchCompleteEventArgs> completed = FetchCompleted;
+                if (completed != null) completed(this, new FetchCompleteEventArgs(result, error, false, userState));
+            });
+        }
+
         public string Store(DicomObject dicomObject, out string compositeURI)
         {
             compositeURI = null;

@@ -15,6 +15,7 @@ namespace Zentevik.EvvaVex.Private.Base.DeviceAccess
 
         public LoadableDicomObject(string path)
         {
+            URI = path;
             DicomObject stored = DicomObjectFile.Load(path);
             byte[] bytes = null;
             stored.Get(Zentevik.EvvaVex.Public.Connectivity.Foundation.DicomObjectToolKit.DicomObjectConversionUtils.GetUspDictionaryTag(PixelDataTag), ref bytes);
@@ -24,6 +25,8 @@ namespace Zentevik.EvvaVex.Private.Base.DeviceAccess
         }
 
         public DicomObject Header { get { return header; } }
+
+        public string URI { get; private set; }
 
         public IntPtr Pixels
         {

@@ -23,6 +23,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping
 
         public static Wall RootGetWall(string section) { return new Wall(section); }
 
+        /// <summary>The sub-section of this wall ("section.sub").</summary>
+        public Wall GetWall(string subSection) { return new Wall(section + "." + subSection); }
+
         private static string Lookup(string section, string key)
         {
             string value;

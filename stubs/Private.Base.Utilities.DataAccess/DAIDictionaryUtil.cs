@@ -65,6 +65,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             }
         }
     
+        /// <summary>The topmost super type of the object type (the type itself when it has none).</summary>
+        public static string GetTopSuperObjectType(string objectType, IDataDictionary dataDictionary)
+        {
+            IDataObjectTypeDefinition definition = dataDictionary.GetObjectTypeDefinition(objectType);
+            while (definition.Super != null) definition = definition.Super;
+            return definition.Name;
+        }
+
         /// <summary>The key tags of the object's own type.</summary>
         public static uint[] GetKeyTags(Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject dataObject)
         {

@@ -134,6 +134,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         }
 
         public static short GetInt16Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null, tag); }
+        /// <summary>All values of the attribute, or null when it is absent.</summary>
+        public static System.Collections.Generic.IList<int> GetInt32ArrayValue(IDataObject dataObject, uint tag) { return dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null; }
+
         public static int GetInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null, tag); }
         /// <summary>The first UInt16 value of the attribute; found tells whether there was one (0 when not).</summary>
         /// <summary>The first 16-bit value of the attribute, or the default when it is absent or empty.</summary>

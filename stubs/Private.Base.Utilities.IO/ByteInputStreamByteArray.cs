@@ -16,6 +16,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
             position = 0;
         }
 
+        /// <summary>Serves length bytes from offset of the array.</summary>
+        public virtual void Init(byte[] bytes, int offset, int length)
+        {
+            byte[] window = new byte[length];
+            Array.Copy(bytes, offset, window, 0, length);
+            Init(window);
+        }
+
         public virtual int ReadByte()
         {
             return position < data.Length ? data[position++] : -1;

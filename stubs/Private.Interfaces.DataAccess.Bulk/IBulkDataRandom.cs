@@ -21,5 +21,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Bulk
         void ReadInPlainMemory(bool now);
         /// <summary>A bulk data of the length bytes from offset of this one; ownsSource when the window is to close this one.</summary>
         IBulkData MakeBulkDataWindow(long offset, long length, bool ownsSource);
+        /// <summary>Has the loader read the bytes into memory with its other requests, then calls the callback (if any) with the state.</summary>
+        void SetupFastLoad(IPrimitiveArrayFactory memoryFactory, Type elementType, Zentevik.EvvaVex.Public.Services.MemoryManager.FastFileLoader loader, Zentevik.EvvaVex.Public.Services.MemoryManager.FastLoadCallBack callback, object state, bool startNow);
     }
 }

@@ -128,5 +128,13 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
             }
             return "GeneralSeries";
         }
+
+        /// <summary>Series types of the information model that hold no modality images (presentation states, reports, key objects, registrations, RT objects, documents, raw data).</summary>
+        public static bool IsNonModalitySeriesType(string seriesType)
+        {
+            if (seriesType == null || !seriesType.EndsWith("Series", StringComparison.Ordinal)) return false;
+            string leafType = seriesType.Substring(0, seriesType.Length - "Series".Length);
+            return leafType == "RawData" || leafType == "EmbeddedDocument" || GetModalityValueFromPiimObject(leafType) != null;
+        }
 }
 }

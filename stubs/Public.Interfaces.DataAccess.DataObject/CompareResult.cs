@@ -7,6 +7,7 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
         Ok = Equal,
         EQUAL = Equal,
         CompareResultEqual = Equal,
+        Equals = Equal,
         /// <summary>The values differ but have no order.</summary>
         NotEqual = 1,
         CompareResultDifferent = NotEqual,

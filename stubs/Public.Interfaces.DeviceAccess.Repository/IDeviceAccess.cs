@@ -19,5 +19,9 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DeviceAccess.Repository
         /// <summary>Stores the object; returns its index URI (null on failure) and gives its composite URI.</summary>
         string Store(DicomObject dicomObject, out string compositeURI);
         void Delete(string indexURI);
+        /// <summary>Fetches the instances on another thread: ProgressChanged per instance, then FetchCompleted, both with the userState.</summary>
+        void FetchAsync(string[] indexURIs, string transferSyntaxUID, object userState);
+        event System.EventHandler<FetchProgressChangedEventArgs> ProgressChanged;
+        event System.EventHandler<FetchCompleteEventArgs> FetchCompleted;
     }
 }

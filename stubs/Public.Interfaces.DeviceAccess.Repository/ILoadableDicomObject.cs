@@ -7,6 +7,8 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DeviceAccess.Repository
     public interface ILoadableDicomObject : IDisposable
     {
         DicomObject Header { get; }
+        /// <summary>The composite URI it was loaded from.</summary>
+        string URI { get; }
         /// <summary>The pixel data in unmanaged memory, valid until Dispose.</summary>
         IntPtr Pixels { get; }
     }

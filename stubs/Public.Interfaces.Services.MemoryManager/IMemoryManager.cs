@@ -4,5 +4,7 @@ namespace Zentevik.EvvaVex.Public.Interfaces.Services.MemoryManager
     public interface IMemoryManager
     {
         string LabelPrefix { get; set; }
+        /// <summary>The memory budget blocks are taken from when the caller names none.</summary>
+        string DefaultBudgetID { get; set; }
     }
 }

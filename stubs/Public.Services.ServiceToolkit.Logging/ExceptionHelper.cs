@@ -18,5 +18,11 @@ namespace Zentevik.EvvaVex.Public.Services.ServiceToolkit.Logging
                 return !((NotPresentException)e).AlreadyLogged;
             return true;
         }
-    }
+    
+        /// <summary>The stack of the calling thread, for a log message.</summary>
+        public static string GetStackTraceFromCurrentThread()
+        {
+            return Environment.StackTrace;
+        }
+}
 }

@@ -1,4 +1,5 @@
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Media
@@ -13,5 +14,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Med
 
         /// <summary>The file access the connection works through.</summary>
         IDICOMConnection AccessLevel { get; }
+
+        /// <summary>Reads the DICOMDIR record of the entry's file again, so its attributes are current.</summary>
+        void TouchDirInfoOfFile(IHierarchicalDataObject dicomdirEntry);
     }
 }
