@@ -15,6 +15,50 @@ namespace Zentevik.EvvaVex.Private.Base.Process
 
         public string ActivePatientID { get; set; }
         public string MFReference { get; set; }
+        public string SFReference { get; set; }
+
+        private readonly Dictionary<string, List<string>> mfToSf = new Dictionary<string, List<string>>();
+
+        public void SetMappingForMFReference(IDataObject sfObject, string mfSopInstanceUID)
+        {
+            string sf = DAIUtil.GetStringValue(sfObject, 0x00080018u);
+            if (sf == null || mfSopInstanceUID == null) return;
+            List<string> frames;
+            if (!mfToSf.TryGetValue(mfSopInstanceUID, out frames)) mfToSf[mfSopInstanceUID] = frames = new List<string>();
+            frames.Add(sf);
+        }
+
+        /// <summary>A reference (0008,1155) to a split multi-frame instance points at the single-frame instance of its referenced frame (0008,1160; the first without one), of class SFReference.</summary>
+        public IDataObject ConvertMFReference2SFReference(IDataObject dataObject, bool recursive)
+        {
+            if (dataObject == null) return null;
+            string uid = DAIUtil.GetStringValue(dataObject, 0x00081155u);
+            List<string> frames;
+            if (uid != null && mfToSf.TryGetValue(uid, out frames) && frames.Count > 0)
+            {
+                int frame = dataObject.HasAttribute(0x00081160u) ? DAIUtil.GetInt32Value(dataObject, 0x00081160u) : 1;
+                DAIUtil.SetStringValue(dataObject, 0x00081155u, frames[frame >= 1 && frame <= frames.Count ? frame - 1 : 0]);
+                if (SFReference != null) DAIUtil.SetStringValue(dataObject, 0x00081150u, SFReference);
+                if (dataObject.HasAttribute(0x00081160u)) ((IDataObjectWriteAccess)dataObject).RemoveTag(0x00081160u);
+            }
+            if (recursive)
+                foreach (uint tag in dataObject.AttributeTags)
+                {
+                    int r = dataObject.GetDORLELIORepresentation(tag);
+                    if (r != 19 && r != 20) continue;
+                    IDataObject[] items = dataObject.GetDataObject(tag);
+                    if (items != null)
+                        foreach (IDataObject item in items) ConvertMFReference2SFReference(item, true);
+                }
+            return dataObject;
+        }
+
+        public void ClearHashMapping()
+        {
+            instanceMap.Clear();
+            classMap.Clear();
+            mfToSf.Clear();
+        }
 
         public void SetSOPInstanceUIDMappingForSFReference(string sfSopInstanceUID, string mfSopInstanceUID) { Put(instanceMap, sfSopInstanceUID, mfSopInstanceUID); }
         public void SetmfSOPInstance2mfSOPClassMapping(string mfSopInstanceUID, string mfSopClassUID) { Put(classMap, mfSopInstanceUID, mfSopClassUID); }

@@ -134,6 +134,22 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         }
 
         public static short GetInt16Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null, tag); }
+        /// <summary>The first value of the attribute; isValid tells whether it had one (0 when not).</summary>
+        public static int GetInt32Value(IDataObject dataObject, uint tag, ref bool isValid)
+        {
+            int[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null;
+            isValid = values != null && values.Length > 0;
+            return isValid ? values[0] : 0;
+        }
+
+        /// <summary>Whether the list holds the string (ordinal comparison).</summary>
+        public static bool ContainsString(System.Collections.IList list, string value)
+        {
+            foreach (object item in list)
+                if (item is string && string.Equals((string)item, value, StringComparison.Ordinal)) return true;
+            return false;
+        }
+
         /// <summary>All values of the attribute, or null when it is absent.</summary>
         public static System.Collections.Generic.IList<int> GetInt32ArrayValue(IDataObject dataObject, uint tag) { return dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null; }
 

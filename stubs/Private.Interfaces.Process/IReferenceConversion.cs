@@ -17,5 +17,13 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Process
         /// <summary>The composite with its references to single-frame instances rewritten to the multi-frame ones they went into; converted tells whether any was.</summary>
         IDataObject ConvertSFReference2MFReference(IDataObject composite, IDataObject storeSettings, IDataDictionary dictionary,
             Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository.IDataRepositoryConnection sourceConnection, ref bool converted);
+        /// <summary>The SOP class of the single-frame instances multi-frame ones are split into.</summary>
+        string SFReference { get; set; }
+        /// <summary>Notes that the single-frame object was made from the next frame of the multi-frame instance.</summary>
+        void SetMappingForMFReference(IDataObject sfObject, string mfSopInstanceUID);
+        /// <summary>The object with its references to multi-frame instances rewritten to the single-frame ones made from them.</summary>
+        IDataObject ConvertMFReference2SFReference(IDataObject dataObject, bool recursive);
+        /// <summary>Forgets all mappings.</summary>
+        void ClearHashMapping();
     }
 }
