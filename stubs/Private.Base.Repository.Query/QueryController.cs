@@ -16,6 +16,12 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
             this.connection = connection;
         }
 
+        /// <summary>As Init(connection); evaluateItself tells that the controller evaluates the queries by walking the connection's hierarchy, the only way this stand-in has.</summary>
+        public void Init(IDataRepositoryConnection connection, bool evaluateItself)
+        {
+            Init(connection);
+        }
+
         public IDataQueryExpressionFactory DataQueryExpressionFactory
         {
             get { return expressionFactory; }

@@ -21,6 +21,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             get { return Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker("DICOM"); }
         }
 
+        /// <summary>The broker context of the platform's view of ACR-NEMA MOD data ("DORLELIO_ACRNEMA_MOD").</summary>
+        public static IBroker DorlelioACRNEMAModContext
+        {
+            get { return Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker("DORLELIO_ACRNEMA_MOD"); }
+        }
+
         /// <summary>A new, uninitialised data object of the family the broker context (the default one when null) registers under "IDataObject".</summary>
         public static IDataObject CreateIDataObject(IBroker broker)
         {

@@ -6,5 +6,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Utilities
     public interface IOrderedCollection : IList
     {
         void QuickSort(IComparer comparer);
+        /// <summary>Adds the elements of the collection at the end, in its order.</summary>
+        void AddAll(ICollection collection);
     }
 }

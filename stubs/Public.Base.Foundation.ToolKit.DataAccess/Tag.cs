@@ -10,6 +10,11 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess
         /// <summary>A tag value, written as "(gggg,eeee)".</summary>
         public Tag(uint tag) { this.tag = tag; }
 
+        /// <summary>DICOM tags the toolkit names (PS3.6).</summary>
+        public const uint TAG_DICOMSOPCLASSUID = 0x00080016;
+        public const uint TAG_DICOMMODALITY = 0x00080060;
+        public const uint TAG_DICOMSERIESINSTANCEUID = 0x0020000E;
+
         public uint GetTag() { return tag; }
         public ushort GetGroup() { return Group(tag); }
         public ushort GetElement() { return Element(tag); }

@@ -418,5 +418,171 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Piim
                 }
 			}
 		}
-    }
+    
+        #region Members the data-object interfaces also ask for
+        // The root holds no attributes: it is read through Children only and nothing is read from or written on it.
+        IHierarchicalDataObject IHierarchicalDataObject.Parent
+        {
+            get { return Parent; }
+            set { throw new FailException("Parent not allowed on ACRNEMA Root object"); }
+        }
+
+        int IDataObjectReadAccess.GetDORLELIORepresentation(uint tag)
+        {
+            return -1;
+        }
+
+        int IDataObjectReadAccess.GetDICOMRepresentation(uint tag)
+        {
+            return -1;
+        }
+
+        object IDataObject.this[uint tag]
+        {
+            get { return null; }
+            set { throw new FailException("Write not allowed on ACRNEMA Root object"); }
+        }
+
+        int IDataAttributeValue.NrOfElements
+        {
+            get { return 1; }
+        }
+
+        /// <summary>There is one root per connection: equal only to itself.</summary>
+        CompareResult IDataAttributeValue.Compare(IDataAttributeValue compareValue)
+        {
+            return ReferenceEquals(this, compareValue) ? CompareResult.Equal : CompareResult.NotEqual;
+        }
+
+        void IDataAttributeValue.InitFrom(IDataAttributeValue dataAttributeValue)
+        {
+            throw new FailException("Already initialized");
+        }
+
+        void IDataObjectWriteAccess.RemoveTag(uint tag)
+        {
+            throw new FailException("RemoveTag not allowed on ACRNEMA Root object");
+        }
+
+        byte[] IDataObjectReadAccess.GetByte(uint tag)
+        {
+            throw new FailException("GetByte method not implemented");
+        }
+
+        short[] IDataObjectReadAccess.GetInt16(uint tag)
+        {
+            throw new FailException("GetInt16 method not implemented");
+        }
+
+        ushort[] IDataObjectReadAccess.GetUInt16(uint tag)
+        {
+            throw new FailException("GetUInt16 method not implemented");
+        }
+
+        int[] IDataObjectReadAccess.GetInt32(uint tag)
+        {
+            throw new FailException("GetInt32 method not implemented");
+        }
+
+        uint[] IDataObjectReadAccess.GetUInt32(uint tag)
+        {
+            throw new FailException("GetUInt32 method not implemented");
+        }
+
+        long[] IDataObjectReadAccess.GetInt64(uint tag)
+        {
+            throw new FailException("GetInt64 method not implemented");
+        }
+
+        float[] IDataObjectReadAccess.GetSingle(uint tag)
+        {
+            throw new FailException("GetSingle method not implemented");
+        }
+
+        double[] IDataObjectReadAccess.GetDouble(uint tag)
+        {
+            throw new FailException("GetDouble method not implemented");
+        }
+
+        string[] IDataObjectReadAccess.GetString(uint tag)
+        {
+            throw new FailException("GetString method not implemented");
+        }
+
+        string[] IDataObjectReadAccess.GetDataROID(uint tag)
+        {
+            throw new FailException("GetDataROID method not implemented");
+        }
+
+        IDataObject[] IDataObjectReadAccess.GetDataObject(uint tag)
+        {
+            throw new FailException("GetDataObject method not implemented");
+        }
+
+        Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData[] IDataObjectReadAccess.GetBulkData(uint tag)
+        {
+            throw new FailException("GetBulkData method not implemented");
+        }
+
+        void IDataObjectWriteAccess.SetBulkData(uint tag, int dorlelioRepresentation, int dicomRepresentation, Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData[] values)
+        {
+            throw new FailException("SetBulkData not allowed on ACRNEMA Root object");
+        }
+
+        void IDataObjectWriteAccess.SetByte(uint tag, int dorlelioRepresentation, int dicomRepresentation, byte[] values)
+        {
+            throw new FailException("SetByte not allowed on ACRNEMA Root object");
+        }
+
+        void IDataObjectWriteAccess.SetDataObject(uint tag, int dorlelioRepresentation, int dicomRepresentation, IDataObject[] values)
+        {
+            throw new FailException("SetDataObject not allowed on ACRNEMA Root object");
+        }
+
+        void IDataObjectWriteAccess.SetDataROID(uint tag, int dorlelioRepresentation, int dicomRepresentation, string[] values)
+        {
+            throw new FailException("SetDataROID not allowed on ACRNEMA Root object");
+        }
+
+        void IDataObjectWriteAccess.SetDouble(uint tag, int dorlelioRepresentation, int dicomRepresentation, double[] values)
+        {
+            throw new FailException("SetDouble not allowed on ACRNEMA Root object");
+        }
+
+        void IDataObjectWriteAccess.SetInt16(uint tag, int dorlelioRepresentation, int dicomRepresentation, short[] values)
+        {
+            throw new FailException("SetInt16 not allowed on ACRNEMA Root object");
+        }
+
+        void IDataObjectWriteAccess.SetInt32(uint tag, int dorlelioRepresentation, int dicomRepresentation, int[] values)
+        {
+            throw new FailException("SetInt32 not allowed on ACRNEMA Root object");
+        }
+
+        void IDataObjectWriteAccess.SetInt64(uint tag, int dorlelioRepresentation, int dicomRepresentation, long[] values)
+        {
+            throw new FailException("SetInt64 not allowed on ACRNEMA Root object");
+        }
+
+        void IDataObjectWriteAccess.SetSingle(uint tag, int dorlelioRepresentation, int dicomRepresentation, float[] values)
+        {
+            throw new FailException("SetSingle not allowed on ACRNEMA Root object");
+        }
+
+        void IDataObjectWriteAccess.SetString(uint tag, int dorlelioRepresentation, int dicomRepresentation, string[] values)
+        {
+            throw new FailException("SetString not allowed on ACRNEMA Root object");
+        }
+
+        void IDataObjectWriteAccess.SetUInt16(uint tag, int dorlelioRepresentation, int dicomRepresentation, ushort[] values)
+        {
+            throw new FailException("SetUInt16 not allowed on ACRNEMA Root object");
+        }
+
+        void IDataObjectWriteAccess.SetUInt32(uint tag, int dorlelioRepresentation, int dicomRepresentation, uint[] values)
+        {
+            throw new FailException("SetUInt32 not allowed on ACRNEMA Root object");
+        }
+        #endregion
+}
 }

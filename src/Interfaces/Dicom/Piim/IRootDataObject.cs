@@ -1,11 +1,13 @@
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim
 {
     /// <summary>
-    /// The root of a PIIM repository connection: it shows the native connection's objects as PIIM objects.
+    /// The root of a PIIM repository connection: it shows the native connection's objects as PIIM objects. It is
+    /// the persistent, hierarchical top object whose children are the patients.
     /// </summary>
-    public interface IRootDataObject
+    public interface IRootDataObject : IHierarchicalDataObject, IPersistentDataObject
     {
         /// <summary>Sets the PIIM connection and the native connection under it; only once.</summary>
         void Init(IDataRepositoryConnection theDorlelioConnection, IDataRepositoryConnection theNativeConnection);
