@@ -61,6 +61,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
             }
         }
 
+        /// <summary>Notes the patient, study and instance the object names, the object being pushed under the parent with the sequence number (0: top); the parent's attributes were noted when it was pushed.</summary>
+        public void ExtractAttributesFromObject(IDataObject dataObject, int parentSequenceNumber)
+        {
+            ExtractAttributesFromObject(dataObject);
+        }
+
         /// <summary>Notes the patient, study and instance the object names (when it names any).</summary>
         public void ExtractAttributesFromObject(IDataObject dataObject)
         {

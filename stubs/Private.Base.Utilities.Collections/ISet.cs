@@ -8,5 +8,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Collections
         bool Contains(object item);
         bool Add(object item);
         void AddAll(IEnumerable items);
+        /// <summary>True when the set has no items.</summary>
+        bool Empty { get; }
     }
 }

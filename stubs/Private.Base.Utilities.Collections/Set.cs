@@ -9,6 +9,15 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Collections
         private readonly ArrayList order = new ArrayList();
         private readonly Hashtable items = new Hashtable();
 
+        public Set() { }
+
+        /// <summary>A set with room for the number of items before it grows.</summary>
+        public Set(int capacity)
+        {
+            order = new ArrayList(capacity);
+            items = new Hashtable(capacity);
+        }
+
         public bool Contains(object item) { return item != null && items.ContainsKey(item); }
         public bool Add(object item)
         {
@@ -19,6 +28,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Collections
         }
         public void AddAll(IEnumerable values) { foreach (object value in values) Add(value); }
         public int Count { get { return order.Count; } }
+        public bool Empty { get { return order.Count == 0; } }
         public object SyncRoot { get { return order.SyncRoot; } }
         public bool IsSynchronized { get { return false; } }
         public void CopyTo(Array array, int index) { order.CopyTo(array, index); }

@@ -13,6 +13,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Collections
         public bool Add(object item) { return items.Add((string)item); }
         public void AddAll(IEnumerable values) { foreach (object value in values) Add(value); }
         public int Count { get { return items.Count; } }
+        public bool Empty { get { return items.Count == 0; } }
         public object SyncRoot { get { return items; } }
         public bool IsSynchronized { get { return false; } }
         public void CopyTo(Array array, int index) { foreach (string item in items) array.SetValue(item, index++); }

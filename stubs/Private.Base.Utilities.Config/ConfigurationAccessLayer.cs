@@ -7,7 +7,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
 {
-    public class ConfigurationAccessLayer : IConfigurationAccessLayer
+    public class ConfigurationAccessLayer : IConfigurationAccessLayer, Zentevik.EvvaVex.Private.Configurables.Interfaces.IConfigurationAccessLayer
     {
         private static readonly ConfigurationAccessLayer instance = new ConfigurationAccessLayer();
 

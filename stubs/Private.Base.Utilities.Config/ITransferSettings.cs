@@ -8,5 +8,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
 
         /// <summary>The selected objects are pulled in the order of their ROIDs.</summary>
         bool ROIDOrderSensitiveProcessing { get; set; }
+
+        /// <summary>The setting of the tag for objects of the type and SOP class, or null.</summary>
+        string GetStringValue(string objectType, string sopClass, uint tag);
     }
 }

@@ -4,19 +4,36 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
 {
-    public class TransferSettings
+    public class TransferSettings : ITransferSettings
     {
         private readonly IDataObject settings;
+        // The settings looked at in turn when a tag is asked for (the in-params first, then the target's and the source's configuration).
+        private readonly IDataObject[] layers;
 
         public TransferSettings(IDataObject settings)
         {
             this.settings = settings;
+            this.layers = new IDataObject[] { settings };
         }
+
+        /// <summary>The settings of a transfer: a tag set in the in-params wins over the target's configuration, which wins over the source's.</summary>
+        public TransferSettings(IDataObject sourceConfig, IDataObject targetConfig, object sourceConnection, object targetConnection, IDataObject inParams)
+        {
+            this.settings = targetConfig;
+            this.layers = new IDataObject[] { inParams, targetConfig, sourceConfig };
+        }
+
+        public bool SF2MFConversionRequired { get; set; }
+
+        public bool ROIDOrderSensitiveProcessing { get; set; }
 
         /// <summary>The settings object when it holds the tag, else null. The platform refines settings per object type and SOP class; this stand-in keeps one value per tag for all.</summary>
         private IDataObject Holder(string objectType, string sopClass, uint tag)
         {
-            return settings != null && settings.HasAttribute(tag) ? settings : null;
+            foreach (IDataObject layer in layers)
+                if (layer != null && layer.HasAttribute(tag))
+                    return layer;
+            return null;
         }
 
         public string GetStringValue(string objectType, string sopClass, uint tag)
@@ -50,7 +67,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
         /// <summary>Whether a converter is named under the tag anywhere in the settings.</summary>
         public bool IsConverterConfigured(uint tag)
         {
-            return settings != null && !string.IsNullOrEmpty(DAIUtil.GetStringValue(settings, tag));
+            foreach (IDataObject layer in layers)
+                if (layer != null && !string.IsNullOrEmpty(DAIUtil.GetStringValue(layer, tag)))
+                    return true;
+            return false;
         }
     }
 }

@@ -135,6 +135,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         public static short GetInt16Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null, tag); }
         public static int GetInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null, tag); }
+        /// <summary>The first Int32 value of the attribute; success tells whether there was one (0 when not).</summary>
+        public static int GetInt32Value(IDataObject dataObject, uint tag, ref bool success)
+        {
+            int[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null;
+            success = values != null && values.Length > 0;
+            return success ? values[0] : 0;
+        }
         /// <summary>The first UInt16 value of the attribute; found tells whether there was one (0 when not).</summary>
         /// <summary>The first 16-bit value of the attribute, or the default when it is absent or empty.</summary>
         public static ushort GetUInt16Value(IDataObject dataObject, uint tag, ushort defaultValue)
@@ -307,6 +314,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         /// <summary>The first Double value of the attribute; fails when it is absent or empty.</summary>
         public static double GetDoubleValue(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetDouble(tag) : null, tag); }
+        /// <summary>The first double value of the attribute; success tells whether there was one (0 when not).</summary>
+        public static double GetDoubleValue(IDataObject dataObject, uint tag, ref bool success)
+        {
+            double[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetDouble(tag) : null;
+            success = values != null && values.Length > 0;
+            return success ? values[0] : 0;
+        }
 
         public static void SetDoubleArrayValue(IDataObject dataObject, uint tag, double[] values)
         {

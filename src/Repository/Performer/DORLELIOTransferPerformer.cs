@@ -7,6 +7,7 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.IO;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
+using Zentevik.EvvaVex.Private.Configurables.Interfaces;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Performer;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Utilities;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
