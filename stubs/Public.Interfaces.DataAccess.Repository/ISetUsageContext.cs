@@ -1,8 +1,8 @@
-// Stand-in for the platform interface of a repository told the context it is used in: importing for an export target with its dictionary and configuration.
+// Stand-in for the platform interface by which a repository learns the dictionary (and configuration) of the repository its objects go to.
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
-namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
+namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository
 {
     public interface ISetUsageContext
     {
