@@ -85,7 +85,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
         }
 
         /// <summary>The audit record: message type, action, outcome, local host and the noted objects.</summary>
-        public IDataObject ConstructAuditTrailRecords()
+        public IDataObject[] ConstructAuditTrailRecords()
         {
             IDataObject record = AuditTrailUtil.CreateAuditDataObject(auditMessageType);
             if (objectAction != null)
@@ -95,7 +95,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
                 record.SetString(LocalHostNameTag, 0, -1, new string[] { localHostName });
             if (participants.Count > 0)
                 record.SetDataObject(ParticipantObjectTag, 0, -1, (IDataObject[])participants.ToArray(typeof(IDataObject)));
-            return record;
+            return new IDataObject[] { record };
         }
     }
 }

@@ -51,5 +51,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
             if (IsAuditEnabled && auditTrailComponent != null)
                 auditTrailComponent.Audit(auditRecord);
         }
+
+        /// <summary>Hands each record to the component when auditing is on.</summary>
+        public static void Audit(IAuditTrail auditTrailComponent, IDataObject[] auditRecords)
+        {
+            if (auditRecords == null) return;
+            foreach (IDataObject auditRecord in auditRecords)
+                Audit(auditTrailComponent, auditRecord);
+        }
     }
 }

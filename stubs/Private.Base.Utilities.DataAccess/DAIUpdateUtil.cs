@@ -47,6 +47,19 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             source.RemoveTag(tag);
         }
 
+        /// <summary>Moves the attribute from the source tag to the destination tag; a missing source attribute is skipped, or is a NotPresentException when mandatory.</summary>
+        public static void MoveDataAttribute(uint sourceTag, IDataObject source, uint destinationTag, IDataObject destination, bool mandatory)
+        {
+            if (source == null || !source.HasAttribute(sourceTag))
+            {
+                if (mandatory)
+                    throw new Zentevik.EvvaVex.Public.Exceptions.NotPresentException("No attribute 0x" + sourceTag.ToString("X8") + " to move");
+                return;
+            }
+            DataObjectUtil.SetValues(destination, destinationTag, source.GetDORLELIORepresentation(sourceTag), source.GetDICOMRepresentation(sourceTag), DataObjectUtil.GetValues(source, sourceTag));
+            source.RemoveTag(sourceTag);
+        }
+
         /// <summary>Removes, at every level, the attributes the standard DICOM dictionary does not define (group lengths and private creators stay).</summary>
         public static void RemoveNonDICOMAttributes(IDataObjectModify dataObject)
         {

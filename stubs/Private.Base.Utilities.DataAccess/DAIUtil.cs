@@ -235,6 +235,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetUInt32(tag, Representation(dataObject, tag, 7), DicomRepresentation(dataObject, tag), new[] { value });
         }
 
+        /// <summary>The attribute's value as text (see GetStringRepresentationOfValue(IDataAttributeValue)); "NULL" when the object has no such attribute.</summary>
+        public static string GetStringRepresentationOfValue(IDataObject dataObject, uint tag)
+        {
+            if (dataObject == null || !dataObject.HasAttribute(tag)) return "NULL";
+            return GetStringRepresentationOfValue(dataObject.GetAttributeValue(tag));
+        }
+
         /// <summary>The value as text: one value as it is, several joined by a backslash; null for a value of no text form (bulk data).</summary>
         public static string GetStringRepresentationOfValue(IDataAttributeValue value)
         {

@@ -16,6 +16,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Repository
             return false;
         }
 
+        /// <summary>True when the data object is of the type or of a sub type of it.</summary>
+        public static bool IsKindOf(string type, Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject dataObject)
+        {
+            return dataObject != null && dataObject.IsKindOfType(type);
+        }
+
         /// <summary>Sorts the type names by their depth in the type hierarchy (roots first), names of one depth alphabetically.</summary>
         public static void SortOnHierarchyLevel(string[] objectTypes)
         {
