@@ -235,6 +235,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetUInt32(tag, Representation(dataObject, tag, 7), DicomRepresentation(dataObject, tag), new[] { value });
         }
 
+        /// <summary>The object itself or the nearest object above it that is of the type (or a sub type), or null.</summary>
+        public static IHierarchicalDataObject FindObjectTypeInHierarchy(IHierarchicalDataObject dataObject, string objectType)
+        {
+            for (IHierarchicalDataObject d = dataObject; d != null; d = d.Parent)
+                if (d.IsKindOfType(objectType)) return d;
+            return null;
+        }
+
         /// <summary>The attribute's value as text (see GetStringRepresentationOfValue(IDataAttributeValue)); "NULL" when the object has no such attribute.</summary>
         public static string GetStringRepresentationOfValue(IDataObject dataObject, uint tag)
         {
