@@ -11,5 +11,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
 
         /// <summary>The repository, connection and configuration that the data written here comes from.</summary>
         void SetACPExportContext(IDataRepository sourceDataRepository, IDataRepositoryConnection sourceDataRepositoryConnection, IDataObject sourceConfigData);
+
+        /// <summary>True while a transfer through the connection runs.</summary>
+        bool TransferInProgress { set; }
     }
 }

@@ -9,5 +9,8 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
         /// <summary>Definition of the attribute the object holds under the tag, or null.</summary>
         IDataAttributeDefinition GetAttributeDefinition(uint tag);
         string GetName(uint tag);
+        /// <summary>The representation codes of the attribute under the tag, as the object's dictionary gives them.</summary>
+        int GetDORLELIORepresentation(uint tag);
+        int GetDICOMRepresentation(uint tag);
     }
 }
