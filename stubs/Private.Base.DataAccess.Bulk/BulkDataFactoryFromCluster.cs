@@ -1,4 +1,5 @@
 // Stand-in for the platform's cluster bulk allocator: bulk data of pushed objects is allocated by the sink's cluster factory (the contextual one first), so the source reads straight into the sink's storage.
+using System.Collections;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
@@ -32,7 +33,16 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Bulk
 
         public IBulkData AllocBulkData(IDataObject dataObject, uint tag, long byteCount)
         {
-            return contextualFactory != null ? contextualFactory.AllocBulkData(dataObject, tag, byteCount) : factory.AllocBulkData(dataObject, tag, byteCount);
+            return AllocBulkData(new ArrayList { dataObject }, tag, byteCount);
+        }
+
+        /// <summary>Bulk data for the attribute of the last object of the context (the objects from the top down to it); the contextual factory gets the whole context.</summary>
+        public IBulkData AllocBulkData(IList context, uint tag, long byteCount)
+        {
+            if (contextualFactory != null)
+                return contextualFactory.AllocBulkData(context, tag, byteCount);
+            IDataObject current = context != null && context.Count > 0 ? (IDataObject)context[context.Count - 1] : null;
+            return factory.AllocBulkData(current, tag, byteCount);
         }
 
         /// <summary>Ends the current cluster. The factories here allocate each bulk data to its size, so no cluster space is left to give back.</summary>

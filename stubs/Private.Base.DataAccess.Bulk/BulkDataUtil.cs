@@ -57,5 +57,12 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Bulk
         {
             BulkDataCopyTo(source, (IBulkDataMemory)target);
         }
+
+        /// <summary>Copies the bulk data into target and gives target. The bytes are copied as read (no format is negotiated between the two: this stand-in's bulk data have one format).</summary>
+        public static IBulkData BulkDataCopyTo(IBulkData source, IBulkData target, bool useBulkFormatNegotiate)
+        {
+            BulkDataCopyTo(source, target);
+            return target;
+        }
     }
 }
