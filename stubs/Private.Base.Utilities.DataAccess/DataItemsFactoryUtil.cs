@@ -277,6 +277,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetString(tag, 16, -1, values);
         }
 
+        /// <summary>The type of a data object read before its type is known ("FOREIGN", as DICOM data objects name it).</summary>
+        public const string TYPE_FOREIGN = "FOREIGN";
+
+        /// <summary>The DICOM representation code of UI (DICOMVR.UI).</summary>
+        public const int VR_UI = 21;
+
         /// <summary>A new, empty value of the platform representation, made by the broker's registration for it.</summary>
         public static IDataAttributeValue CreateIDataAttributeValue(int dorlelioRepresentation, IBroker broker)
         {
