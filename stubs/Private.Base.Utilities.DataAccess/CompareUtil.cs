@@ -30,6 +30,37 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         }
 
         /// <summary>Equal when both hold the same tags with equal values; NotEqual otherwise.</summary>
+        /// <summary>Equal when both objects have the same values (or both lack the attribute) under each tag; else NotEqual.</summary>
+        public static CompareResult CompareObjectsOnTags(IDataObject first, IDataObject second, uint[] tags)
+        {
+            foreach (uint tag in tags)
+            {
+                IDataAttributeValue a = first.HasAttribute(tag) ? first.GetAttributeValue(tag) : null;
+                IDataAttributeValue b = second.HasAttribute(tag) ? second.GetAttributeValue(tag) : null;
+                if (a == null || b == null)
+                {
+                    if (a != b) return CompareResult.NotEqual;
+                    continue;
+                }
+                if (a.Compare(b) != CompareResult.Equal) return CompareResult.NotEqual;
+            }
+            return CompareResult.Equal;
+        }
+
+        /// <summary>True when the person names are the same: per '^' component, ignoring case, surrounding spaces and empty trailing components.</summary>
+        public static bool ComparePatientName(IDataAttributeValue first, IDataAttributeValue second)
+        {
+            return string.Equals(NormalizedName(DAIUtil.GetStringRepresentationOfValue(first)), NormalizedName(DAIUtil.GetStringRepresentationOfValue(second)), StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static string NormalizedName(string name)
+        {
+            if (name == null) return string.Empty;
+            string[] parts = name.Split('^');
+            for (int i = 0; i < parts.Length; i++) parts[i] = parts[i].Trim();
+            return string.Join("^", parts).TrimEnd('^');
+        }
+
         public static CompareResult Compare(IDataObject first, IDataObject second)
         {
             if (first == null || second == null)

@@ -235,6 +235,21 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetUInt32(tag, Representation(dataObject, tag, 7), DicomRepresentation(dataObject, tag), new[] { value });
         }
 
+        /// <summary>The object itself or the nearest object above it that has the attribute, or null.</summary>
+        public static IDataObject FindTagInHierarchy(IDataObject dataObject, uint tag)
+        {
+            for (IDataObject d = dataObject; d != null; d = d is IHierarchicalDataObject ? ((IHierarchicalDataObject)d).Parent : null)
+                if (d.HasAttribute(tag)) return d;
+            return null;
+        }
+
+        /// <summary>The attribute's value on the object or the nearest object above it that has it, or null.</summary>
+        public static IDataAttributeValue GetAttributeValueInHierarchy(IDataObject dataObject, uint tag)
+        {
+            IDataObject holder = FindTagInHierarchy(dataObject, tag);
+            return holder == null ? null : holder.GetAttributeValue(tag);
+        }
+
         /// <summary>The object itself or the nearest object above it that is of the type (or a sub type), or null.</summary>
         public static IHierarchicalDataObject FindObjectTypeInHierarchy(IHierarchicalDataObject dataObject, string objectType)
         {
