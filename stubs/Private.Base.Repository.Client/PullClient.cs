@@ -46,7 +46,8 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
                     selected = selected.Parent;
                 // The parents first, top down, each once per run.
                 ArrayList ancestors = new ArrayList();
-                for (IHierarchicalDataObject p = selected.Parent; p is IPersistentDataObject && ((IPersistentDataObject)p).ROID != null; p = p.Parent)
+                // The repository root (the object without a parent) is not pulled: the objects below it go under the target's root.
+                for (IHierarchicalDataObject p = selected.Parent; p != null && p.Parent != null && p is IPersistentDataObject; p = p.Parent)
                     ancestors.Insert(0, p);
                 int parentIndex = 0;
                 foreach (IHierarchicalDataObject ancestor in ancestors)

@@ -10,7 +10,6 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
         private readonly RepositoryCache cache;
         private readonly IDataObject original;
         private readonly string roid;
-        private readonly string parentRoid;
 
         public StorableObject(RepositoryCache cache, IDataObject original) : base(original.Type)
         {
@@ -18,10 +17,7 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
             this.original = original;
             IPersistentDataObject persistent = original as IPersistentDataObject;
             if (persistent != null)
-            {
                 roid = persistent.ROID;
-                parentRoid = persistent.ParentROID;
-            }
         }
 
         public string ROID { get { return roid; } }
@@ -37,7 +33,16 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
             }
         }
 
-        public IStorableObjectKey ParentKey { get { return parentRoid == null ? null : cache.GetStorableObject(parentRoid); } }
+        /// <summary>The cache entry of the parent object (null for a top object: the repository root is not cached).</summary>
+        public IStorableObjectKey ParentKey
+        {
+            get
+            {
+                IHierarchicalDataObject hierarchical = original as IHierarchicalDataObject;
+                IPersistentDataObject parent = hierarchical == null ? null : hierarchical.Parent as IPersistentDataObject;
+                return parent == null ? null : cache.GetStorableObject(parent.ROID);
+            }
+        }
 
         public bool IsPulled { get; set; }
 
