@@ -134,14 +134,6 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         }
 
         public static short GetInt16Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null, tag); }
-        /// <summary>The first value of the attribute; isValid tells whether it had one (0 when not).</summary>
-        public static int GetInt32Value(IDataObject dataObject, uint tag, ref bool isValid)
-        {
-            int[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null;
-            isValid = values != null && values.Length > 0;
-            return isValid ? values[0] : 0;
-        }
-
         /// <summary>Whether the list holds the string (ordinal comparison).</summary>
         public static bool ContainsString(System.Collections.IList list, string value)
         {
@@ -154,6 +146,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static System.Collections.Generic.IList<int> GetInt32ArrayValue(IDataObject dataObject, uint tag) { return dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null; }
 
         public static int GetInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null, tag); }
+        /// <summary>The first Int32 value of the attribute; success tells whether there was one (0 when not).</summary>
+        public static int GetInt32Value(IDataObject dataObject, uint tag, ref bool success)
+        {
+            int[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null;
+            success = values != null && values.Length > 0;
+            return success ? values[0] : 0;
+        }
         /// <summary>The first UInt16 value of the attribute; found tells whether there was one (0 when not).</summary>
         /// <summary>The first 16-bit value of the attribute, or the default when it is absent or empty.</summary>
         public static ushort GetUInt16Value(IDataObject dataObject, uint tag, ushort defaultValue)
@@ -230,21 +229,6 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetBulkData(tag, 21, dicomRepresentation, new[] { value });
         }
 
-        /// <summary>The object itself or its nearest ancestor (IHierarchicalDataObject.Parent) that holds the tag; null when none does.</summary>
-        public static IDataObject FindTagInHierarchy(IDataObject dataObject, uint tag)
-        {
-            while (dataObject != null && !dataObject.HasAttribute(tag))
-                dataObject = dataObject is IHierarchicalDataObject ? ((IHierarchicalDataObject)dataObject).Parent as IDataObject : null;
-            return dataObject;
-        }
-
-        /// <summary>The tag's value in the object or its nearest ancestor that holds it; null when none does.</summary>
-        public static IDataAttributeValue GetAttributeValueInHierarchy(IDataObject dataObject, uint tag)
-        {
-            IDataObject holder = FindTagInHierarchy(dataObject, tag);
-            return holder == null ? null : holder.GetAttributeValue(tag);
-        }
-
         /// <summary>The first bulk data value of the attribute (bytes of an OB/OW value as in-memory bulk data), or null when it is absent or holds none.</summary>
         public static Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData GetBulkDataValue(IDataObject dataObject, uint tag)
         {
@@ -265,6 +249,36 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public static void SetUInt32Value(IDataObject dataObject, uint tag, uint value)
         {
             dataObject.SetUInt32(tag, Representation(dataObject, tag, 7), DicomRepresentation(dataObject, tag), new[] { value });
+        }
+
+        /// <summary>The object itself or the nearest object above it that has the attribute, or null.</summary>
+        public static IDataObject FindTagInHierarchy(IDataObject dataObject, uint tag)
+        {
+            for (IDataObject d = dataObject; d != null; d = d is IHierarchicalDataObject ? ((IHierarchicalDataObject)d).Parent : null)
+                if (d.HasAttribute(tag)) return d;
+            return null;
+        }
+
+        /// <summary>The attribute's value on the object or the nearest object above it that has it, or null.</summary>
+        public static IDataAttributeValue GetAttributeValueInHierarchy(IDataObject dataObject, uint tag)
+        {
+            IDataObject holder = FindTagInHierarchy(dataObject, tag);
+            return holder == null ? null : holder.GetAttributeValue(tag);
+        }
+
+        /// <summary>The object itself or the nearest object above it that is of the type (or a sub type), or null.</summary>
+        public static IHierarchicalDataObject FindObjectTypeInHierarchy(IHierarchicalDataObject dataObject, string objectType)
+        {
+            for (IHierarchicalDataObject d = dataObject; d != null; d = d.Parent)
+                if (d.IsKindOfType(objectType)) return d;
+            return null;
+        }
+
+        /// <summary>The attribute's value as text (see GetStringRepresentationOfValue(IDataAttributeValue)); "NULL" when the object has no such attribute.</summary>
+        public static string GetStringRepresentationOfValue(IDataObject dataObject, uint tag)
+        {
+            if (dataObject == null || !dataObject.HasAttribute(tag)) return "NULL";
+            return GetStringRepresentationOfValue(dataObject.GetAttributeValue(tag));
         }
 
         /// <summary>The value as text: one value as it is, several joined by a backslash; null for a value of no text form (bulk data).</summary>
@@ -346,6 +360,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         /// <summary>The first Double value of the attribute; fails when it is absent or empty.</summary>
         public static double GetDoubleValue(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetDouble(tag) : null, tag); }
+        /// <summary>The first double value of the attribute; success tells whether there was one (0 when not).</summary>
+        public static double GetDoubleValue(IDataObject dataObject, uint tag, ref bool success)
+        {
+            double[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetDouble(tag) : null;
+            success = values != null && values.Length > 0;
+            return success ? values[0] : 0;
+        }
 
         public static void SetDoubleArrayValue(IDataObject dataObject, uint tag, double[] values)
         {

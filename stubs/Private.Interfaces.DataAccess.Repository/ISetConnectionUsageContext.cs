@@ -12,7 +12,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
         /// <summary>The repository, connection and configuration that the data written here comes from.</summary>
         void SetACPExportContext(IDataRepository sourceDataRepository, IDataRepositoryConnection sourceDataRepositoryConnection, IDataObject sourceConfigData);
 
-        /// <summary>Set while a transfer through the connection runs.</summary>
+        /// <summary>True while a transfer through the connection runs.</summary>
         bool TransferInProgress { set; }
     }
 }
