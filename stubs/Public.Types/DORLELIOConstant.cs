@@ -1,0 +1,18 @@
+// Stand-in for the platform's constants of its own (DORLELIO) information model: tags of the attributes of a service request (print, reconstruction ...) handed to a service session (private group 3004).
+namespace Zentevik.EvvaVex.Public.Types
+{
+    public enum DORLELIOConstant : uint
+    {
+        /// <summary>The kind of service asked for.</summary>
+        DORLELIO_PIM_SERVICE_REQUEST_TYPE = 0x30041001,
+        DORLELIO_PIM_SERVICE_NR_OF_COPIES = 0x30041002,
+        DORLELIO_PIM_SERVICE_RECONSTRUCTION_METHOD = 0x30041003,
+        DORLELIO_SERVICE_FILM_SIZE_ID = 0x30041004,
+        DORLELIO_PIM_SERVICE_FILM_ORIENTATION = 0x30041005,
+        DORLELIO_PIM_SERVICE_FILM_DESTINATION = 0x30041006,
+        /// <summary>Sequence of the objects the service works on.</summary>
+        DORLELIO_PIM_SERVICE_DATA_SEQUENCE = 0x30041007,
+        DORLELIO_PIM_SERVICE_SOP_CLASS_UID = 0x30041008,
+        DORLELIO_PIM_SERVICE_SOP_INSTANCE_UID = 0x30041009
+    }
+}
