@@ -57,16 +57,27 @@ namespace Tests
                 int port = Peer.FreePort();
                 string scpOutput = null;
                 var scp = System.Threading.Tasks.Task.Run(() => HostRun.Run(out scpOutput, "network", "echo-scp", port.ToString()));
-                System.Threading.Thread.Sleep(1000);
-                if (ownScu)
+                // The SCP serves one association: wait until it listens by retrying while the connection is refused.
+                for (int attempt = 0; ; attempt++)
                 {
-                    Environment.SetEnvironmentVariable("OWNSCP_PORT", port.ToString());
-                    string output;
-                    Assert.Equal(0, HostRun.Run(out output, "network", "echo", "OwnSCP"));
-                }
-                else
-                {
-                    Dcmtk.Run("echoscu", "-aec CONNHOST 127.0.0.1 " + port);
+                    try
+                    {
+                        if (ownScu)
+                        {
+                            Environment.SetEnvironmentVariable("OWNSCP_PORT", port.ToString());
+                            string output;
+                            Assert.Equal(0, HostRun.Run(out output, "network", "echo", "OwnSCP"));
+                        }
+                        else
+                        {
+                            Dcmtk.Run("echoscu", "-aec CONNHOST 127.0.0.1 " + port);
+                        }
+                        break;
+                    }
+                    catch (Exception e) when (attempt < 50 && !scp.IsCompleted && (e is System.Net.Sockets.SocketException || e.ToString().Contains("refused")))
+                    {
+                        System.Threading.Thread.Sleep(200);
+                    }
                 }
                 Assert.True(scp.Wait(20000));
                 Assert.Equal(0, scp.Result);
