@@ -233,6 +233,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
             return dataObjectType != null && objectTypes.TryGetValue(dataObjectType, out definition) ? definition : null;
         }
 
+        public virtual IList AllObjectTypeDefinitions { get { return new ArrayList(objectTypes.Values); } }
+
         /// <summary>The standard dictionary knows no private creators: their blocks are placed by the caller.</summary>
         public int GetReallocationElement(int group, int element, string recognitionCodeName) { return -1; }
 

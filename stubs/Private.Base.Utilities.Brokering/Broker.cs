@@ -10,6 +10,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
 {
     public class Broker : IBroker
     {
+        /// <summary>Names of the broker contexts.</summary>
+        public const string BROKER_DEFAULT = "DEFAULT", BROKER_DICOM_SCU = "DICOM_SCU", BROKER_DICOM_SCP = "DICOM_SCP";
+
         private static readonly Dictionary<string, Broker> brokers = new Dictionary<string, Broker>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, string> registrations = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly string contextName;

@@ -46,7 +46,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Collections
                     if (type != null) break;
                 }
                 if (type == null || !typeof(PropertyBundle).IsAssignableFrom(type))
-                    throw new Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.InitializationException("No property bundle " + bundleName);
+                    throw new Zentevik.EvvaVex.Public.Exceptions.InitializationException("No property bundle " + bundleName);
                 bundle = (PropertyBundle)Activator.CreateInstance(type);
                 bundle.InitializeContents();
                 bundle.ApplySettings(type.Name);

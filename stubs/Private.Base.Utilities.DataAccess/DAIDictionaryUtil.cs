@@ -10,6 +10,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         /// <summary>The DICOM dictionary (the standard dictionary from Data/dicom.dic).</summary>
         public static IDataDictionary DICOMDictionary { get { return StandardDataDictionary.Instance; } }
 
+        /// <summary>The dictionary of configuration data objects (its tags are read by their stored values).</summary>
+        public static IDataDictionary ConfigDictionary { get { return StandardDataDictionary.Instance; } }
+
+        /// <summary>Network node configuration: AE title, port, host name, IP address.</summary>
+        public const uint AET_TAG = 0x30011028u, PORT_NUMBER_TAG = 0x30011029u, HOST_NAME_TAG = 0x30011030u, HOST_IP_ADDRESS_TAG = 0x30011031u;
+        /// <summary>Network node configuration: the repository that receives the objects of a C-MOVE, and the one tried when it is not set.</summary>
+        public const uint CALLBACK_REPOSITORY_ID_TAG = 0x3001105Au, ALTERNATE_CALLBACK_REPOSITORY_ID_TAG = 0x3001105Bu;
+
         /// <summary>The platform's own (PIIM) information-model dictionary: the standard attributes with the PIIM object types and SOP class mapping of Data/InformationModels/Piim/PIIMDataDictionaryIndex.apf.</summary>
         public static IDataDictionary PIIMDictionary
         {

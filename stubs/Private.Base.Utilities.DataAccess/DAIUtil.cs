@@ -151,6 +151,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return found ? values[0] : (ushort)0;
         }
 
+        /// <summary>The out form of GetUInt16Value(dataObject, tag, ref found). C# tells ref and out overloads apart only by another parameter, hence outForm (not used).</summary>
+        public static ushort GetUInt16Value(IDataObject dataObject, uint tag, out bool found, bool outForm = true)
+        {
+            found = false;
+            return GetUInt16Value(dataObject, tag, ref found);
+        }
+
         /// <summary>The first UInt32 value of the attribute, or the default when it is absent or empty.</summary>
         public static uint GetUInt32Value(IDataObject dataObject, uint tag, uint defaultValue)
         {

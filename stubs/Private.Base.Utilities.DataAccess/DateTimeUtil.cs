@@ -18,5 +18,21 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                 return time.Replace(":", "");
             return time;
         }
+    
+        /// <summary>True for a DICOM DA value yyyymmdd that is a real calendar date.</summary>
+        public static bool IsCorrectDate(string date)
+        {
+            System.DateTime d;
+            return date != null && date.Length == 8 && System.DateTime.TryParseExact(date, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out d);
+        }
+
+        /// <summary>True for a DICOM TM value hh[mm[ss[.f{1,6}]]] within the day.</summary>
+        public static bool IsCorrectTime(string time)
+        {
+            if (time == null) return false;
+            System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(time, @"^(\d\d)((\d\d)((\d\d)(\.\d{1,6})?)?)?$");
+            if (!m.Success) return false;
+            return int.Parse(m.Groups[1].Value) < 24 && (m.Groups[3].Value == "" || int.Parse(m.Groups[3].Value) < 60) && (m.Groups[5].Value == "" || int.Parse(m.Groups[5].Value) < 61);
+        }
     }
 }

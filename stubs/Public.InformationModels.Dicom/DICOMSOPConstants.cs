@@ -7,6 +7,16 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
 {
     public static class DICOMSOPConstants
     {
+        public const string dicomVerificationClassUID = "1.2.840.10008.1.1";
+        public const string dicomFindPatientRootSOPClassUID = "1.2.840.10008.5.1.4.1.2.1.1";
+        public const string dicomMovePatientRootSOPClassUID = "1.2.840.10008.5.1.4.1.2.1.2";
+        public const string dicomFindStudyRootSOPClassUID = "1.2.840.10008.5.1.4.1.2.2.1";
+        public const string dicomMoveStudyRootSOPClassUID = "1.2.840.10008.5.1.4.1.2.2.2";
+        public const string dicomFindPatientStudyOnlySOPClassUID = "1.2.840.10008.5.1.4.1.2.3.1";
+        public const string dicomMovePatientStudyOnlySOPClassUID = "1.2.840.10008.5.1.4.1.2.3.2";
+        /// <summary>Modality Performed Procedure Step SOP class.</summary>
+        public const string mppsSOPClassUID = "1.2.840.10008.3.1.2.3.3";
+
         /// <summary>Storage SOP classes (PS3.4 annex B) whose objects are not modality images: presentation states, structured reports and key objects, raw data and registrations, encapsulated documents, RT structure sets, plans and records.</summary>
         private static readonly string[] NonModalityPrefixes =
         {

@@ -14,5 +14,7 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
         bool HasObjectTypeDefinition(string dataObjectType);
         /// <summary>The definition of the object type (name compared ignoring case), or null.</summary>
         IDataObjectTypeDefinition GetObjectTypeDefinition(string dataObjectType);
+        /// <summary>Every object-type definition of the dictionary (IDataObjectTypeDefinition items).</summary>
+        System.Collections.IList AllObjectTypeDefinitions { get; }
     }
 }

@@ -1,6 +1,4 @@
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
-using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.InformationModels;
-using Zentevik.EvvaVex.Private.Base.Utilities.Log;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;

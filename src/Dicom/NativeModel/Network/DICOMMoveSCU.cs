@@ -4,22 +4,17 @@ using System.Collections;
 using System.Threading;
 using System.Text;
 
-using Zentevik.EvvaVex.Public.Constants;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Exceptions;
 
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
-using Zentevik.EvvaVex.Private.Base.Utilities.Exceptions;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Performer;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities;
-using Zentevik.EvvaVex.Public.Interfaces.Services.ComponentControl;
-using Zentevik.EvvaVex.Public.Interfaces.Log;
-using Zentevik.EvvaVex.Private.Interfaces.Orchestration.Thread;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
 
 

@@ -293,7 +293,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 Log.LogInfo(LogEvent.moveStore, formatClassName + "Retrieved Object with RefROID - '" + movableROID + "'");
             }
             
-            return compositeDataObject;
+            return (IPersistentDataObject)compositeDataObject;
         }
         /// <summary>
         /// Retrieves each ROID in order through AccessObject. The first failure throws and the

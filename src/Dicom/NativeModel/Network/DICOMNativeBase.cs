@@ -204,6 +204,27 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
         }
 
 
+        /// <summary>Status of a successful DIMSE response.</summary>
+        protected const ushort RESP_SUCCESS = 0x0000;
+
+        /// <summary>As ThrowFailException(e, msg, details) without details.</summary>
+        protected void ThrowFailException(Exception e, string msg)
+        {
+            ThrowFailException(e, msg, null);
+        }
+
+        /// <summary>As ThrowIOException(e, msg, details) without details.</summary>
+        protected void ThrowIOException(Exception e, string msg)
+        {
+            ThrowIOException(e, msg, null);
+        }
+
+        /// <summary>As LogError(t, msg, details) without details.</summary>
+        protected void LogError(Exception t, string msg)
+        {
+            LogError(t, msg, null);
+        }
+
         // Summary:
         //     Throws an exception and logs the given context info
         protected virtual void ThrowFailException(Exception e, string msg, string details)

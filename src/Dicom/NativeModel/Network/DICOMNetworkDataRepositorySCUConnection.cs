@@ -29,16 +29,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network {
     using Zentevik.EvvaVex.Private.Interfaces.Dicom;
     using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
     using Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess;
-    using Zentevik.EvvaVex.Private.Interfaces.Dicom.NativeModel;
-    using Zentevik.EvvaVex.Private.Interfaces.Dicom.NativeModel.Network;
     using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
-    using Zentevik.EvvaVex.Private.Interfaces.Dicom.NativeModel.Network.Adapter;
     using Zentevik.EvvaVex.Private.Interfaces.Utilities;
     using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 
     using Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels;
     using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
-    using Zentevik.EvvaVex.Private.Interfaces.Log;
 
     /// <summary>
     /// DICOMNetworkDataRepositorySCUConnection class

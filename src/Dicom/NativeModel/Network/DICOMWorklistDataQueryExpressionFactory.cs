@@ -5,15 +5,10 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.InformationModels.Dicom;
-using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess.ValueRepresentation;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
-using Zentevik.EvvaVex.Private.Interfaces.Utilities.Brokering;
-using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO.Query;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.File;
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit;
-using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess.File.Directory;
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network

@@ -4,8 +4,6 @@ using System;
 using System.Collections;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
-using Zentevik.EvvaVex.Private.Codecs.DaiQueryExpressionFactory;
-using Zentevik.EvvaVex.Private.Configurables.TransferSyntax;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess;

@@ -1,7 +1,7 @@
 // Stand-in for the platform's InitializationException.
 using System;
 
-namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
+namespace Zentevik.EvvaVex.Public.Exceptions
 {
     [Serializable]
     public class InitializationException : Exception
