@@ -6,7 +6,8 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 {
-    public class DataDictionaryFactory : System.MarshalByRefObject, IGetDataDictionary, IDataDictionaryFactoryCtl, Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMDataDictionaryFactory
+    public class DataDictionaryFactory : System.MarshalByRefObject, IGetDataDictionary, IDataDictionaryFactoryCtl, Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMDataDictionaryFactory,
+        Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMGetDataDictionary, Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMNetworkDataDictionaryFactory
     {
         private IDataDictionary dictionary;
 
@@ -18,6 +19,15 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
         public string DataDictionaryIdIssuer { get { return Dictionary.DataDictionaryIdIssuer; } }
         public string DataDictionaryIdModality { get { return Dictionary.DataDictionaryIdModality; } }
         public string DataDictionaryIdVersion { get { return Dictionary.DataDictionaryIdVersion; } }
+
+        /// <summary>The DICOM dictionary (the one the factory gives).</summary>
+        public IDataDictionary DICOMDictionary { get { return Dictionary; } }
+
+        /// <summary>The dictionary of the query/retrieve root models: the factory's dictionary, whose PATIENT, STUDY, SERIES and IMAGE types the models map to.</summary>
+        public IDataDictionary RootModelDictionary { get { return Dictionary; } }
+
+        /// <summary>The SOP classes negotiated with the network peer (set by the SCU connection once associated).</summary>
+        public System.Collections.IList SupportedSOPs { get; set; }
 
         /// <summary>The media profiles the dictionary was made for (from InitMedia).</summary>
         public Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject[] SupportedMedia { get; private set; }
