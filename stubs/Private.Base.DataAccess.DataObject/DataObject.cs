@@ -87,7 +87,10 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
         public virtual IDataAttributeValue GetAttributeValue(uint tag)
         {
             Entry e;
-            return attributes.TryGetValue(tag, out e) ? new ArrayAttributeValue(e.Values) : null;
+            if (!attributes.TryGetValue(tag, out e)) return null;
+            // One UInt32 comes as IUInt32, as the platform's typed values do.
+            if (e.Values is uint[] && e.Values.Length == 1) return new UInt32AttributeValue((uint)e.Values.GetValue(0));
+            return new ArrayAttributeValue(e.Values);
         }
 
         /// <summary>Only the object's own type is known to the generic object, compared ignoring case.</summary>

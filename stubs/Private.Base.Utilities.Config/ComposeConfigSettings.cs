@@ -51,7 +51,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
                 composed.SetDataObject(LocalRepositoryDescriptorTag, 19, 17, new IDataObject[] { local });
 
             // The association reads the port as an unsigned 32-bit value.
-            if (composed.HasAttribute(PortNumberTag) && composed.GetDORLELIORepresentation(PortNumberTag) >= 15)
+            if (composed.GetValues(PortNumberTag) is string[])
             {
                 string[] port = composed.GetString(PortNumberTag);
                 composed.RemoveTag(PortNumberTag);
