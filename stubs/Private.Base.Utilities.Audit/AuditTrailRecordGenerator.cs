@@ -61,6 +61,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
             }
         }
 
+        /// <summary>Notes the patient, study and instance the object names, the object being pushed under the parent with the sequence number (0: top); the parent's attributes were noted when it was pushed.</summary>
+        public void ExtractAttributesFromObject(IDataObject dataObject, int parentSequenceNumber)
+        {
+            ExtractAttributesFromObject(dataObject);
+        }
+
         /// <summary>Notes the patient, study and instance the object names (when it names any).</summary>
         public void ExtractAttributesFromObject(IDataObject dataObject)
         {
@@ -79,7 +85,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
         }
 
         /// <summary>The audit record: message type, action, outcome, local host and the noted objects.</summary>
-        public IDataObject ConstructAuditTrailRecords()
+        public IDataObject[] ConstructAuditTrailRecords()
         {
             IDataObject record = AuditTrailUtil.CreateAuditDataObject(auditMessageType);
             if (objectAction != null)
@@ -89,7 +95,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
                 record.SetString(LocalHostNameTag, 0, -1, new string[] { localHostName });
             if (participants.Count > 0)
                 record.SetDataObject(ParticipantObjectTag, 0, -1, (IDataObject[])participants.ToArray(typeof(IDataObject)));
-            return record;
+            return new IDataObject[] { record };
         }
     }
 }

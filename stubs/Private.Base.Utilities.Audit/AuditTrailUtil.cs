@@ -53,6 +53,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
                 auditTrailComponent.Audit(auditRecord);
         }
 
+        /// <summary>Hands each record to the component when auditing is on.</summary>
+        public static void Audit(IAuditTrail auditTrailComponent, IDataObject[] auditRecords)
+        {
+            if (auditRecords == null) return;
+            foreach (IDataObject auditRecord in auditRecords)
+                Audit(auditTrailComponent, auditRecord);
+        }
+
         /// <summary>Hands a record given for reading to the component when auditing is on.</summary>
         public static void Audit(IAuditTrail auditTrailComponent, IDataObjectReadAccess auditRecord)
         {

@@ -135,6 +135,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         public static short GetInt16Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt16(tag) : null, tag); }
         public static int GetInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null, tag); }
+        /// <summary>The first Int32 value of the attribute; success tells whether there was one (0 when not).</summary>
+        public static int GetInt32Value(IDataObject dataObject, uint tag, ref bool success)
+        {
+            int[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null;
+            success = values != null && values.Length > 0;
+            return success ? values[0] : 0;
+        }
         /// <summary>The first UInt16 value of the attribute; found tells whether there was one (0 when not).</summary>
         /// <summary>The first 16-bit value of the attribute, or the default when it is absent or empty.</summary>
         public static ushort GetUInt16Value(IDataObject dataObject, uint tag, ushort defaultValue)
@@ -235,6 +242,36 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetUInt32(tag, Representation(dataObject, tag, 7), DicomRepresentation(dataObject, tag), new[] { value });
         }
 
+        /// <summary>The object itself or the nearest object above it that has the attribute, or null.</summary>
+        public static IDataObject FindTagInHierarchy(IDataObject dataObject, uint tag)
+        {
+            for (IDataObject d = dataObject; d != null; d = d is IHierarchicalDataObject ? ((IHierarchicalDataObject)d).Parent : null)
+                if (d.HasAttribute(tag)) return d;
+            return null;
+        }
+
+        /// <summary>The attribute's value on the object or the nearest object above it that has it, or null.</summary>
+        public static IDataAttributeValue GetAttributeValueInHierarchy(IDataObject dataObject, uint tag)
+        {
+            IDataObject holder = FindTagInHierarchy(dataObject, tag);
+            return holder == null ? null : holder.GetAttributeValue(tag);
+        }
+
+        /// <summary>The object itself or the nearest object above it that is of the type (or a sub type), or null.</summary>
+        public static IHierarchicalDataObject FindObjectTypeInHierarchy(IHierarchicalDataObject dataObject, string objectType)
+        {
+            for (IHierarchicalDataObject d = dataObject; d != null; d = d.Parent)
+                if (d.IsKindOfType(objectType)) return d;
+            return null;
+        }
+
+        /// <summary>The attribute's value as text (see GetStringRepresentationOfValue(IDataAttributeValue)); "NULL" when the object has no such attribute.</summary>
+        public static string GetStringRepresentationOfValue(IDataObject dataObject, uint tag)
+        {
+            if (dataObject == null || !dataObject.HasAttribute(tag)) return "NULL";
+            return GetStringRepresentationOfValue(dataObject.GetAttributeValue(tag));
+        }
+
         /// <summary>The value as text: one value as it is, several joined by a backslash; null for a value of no text form (bulk data).</summary>
         public static string GetStringRepresentationOfValue(IDataAttributeValue value)
         {
@@ -314,6 +351,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         /// <summary>The first Double value of the attribute; fails when it is absent or empty.</summary>
         public static double GetDoubleValue(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetDouble(tag) : null, tag); }
+        /// <summary>The first double value of the attribute; success tells whether there was one (0 when not).</summary>
+        public static double GetDoubleValue(IDataObject dataObject, uint tag, ref bool success)
+        {
+            double[] values = dataObject != null && dataObject.HasAttribute(tag) ? dataObject.GetDouble(tag) : null;
+            success = values != null && values.Length > 0;
+            return success ? values[0] : 0;
+        }
 
         public static void SetDoubleArrayValue(IDataObject dataObject, uint tag, double[] values)
         {
