@@ -8,5 +8,9 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository
         public const int I_LAST_OBJECT = TransferControlConstants.STOP;
         /// <summary>A single object, stored on its own.</summary>
         public const int I_STORE = TransferControlConstants.START_STOP;
+        public const int Continue = TransferControlConstants.CONTINUE;
+        public const int Stop = TransferControlConstants.STOP;
+        /// <summary>Stop, also when the sink would rather go on.</summary>
+        public const int StopForced = 3;
     }
 }
