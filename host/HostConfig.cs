@@ -77,7 +77,8 @@ namespace ConnectivityHost
                     // The platform's configuration access layer knows each repository by its name.
                     ConfigurationAccessLayer.Instance.SetRepositoryDefinition(line.Substring(11).Trim(), repository);
                     // The repository named System is this node: the configuration access layer's local system.
-                    if (line.Substring(11).Trim() == "System") ConfigurationAccessLayer.Instance.LocalSystem = repository;
+                    if (line.Substring(11).Trim() == "System")
+                        ConfigurationAccessLayer.Instance.LocalSystem = ConfigurationAccessLayer.Instance.LocalDICOMNetworkRepository = repository;
                     continue;
                 }
                 string k, v;

@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Collections;
+using Zentevik.EvvaVex.Private.Base.Repository.Query;
+using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network;
@@ -16,6 +21,8 @@ namespace ConnectivityHost
     /// config's "System" repository (AE title 0x30011028, implementation class UID and version 0x00020012/13).
     ///   network echo PEER               C-ECHO, prints the status
     ///   network store PEER FILE...      C-STORE of each DICOM file
+    ///   network find PEER LEVEL TAG=PATTERN...   C-FIND through the peer's network repository (ConnectToRepository,
+    ///                                   query expression, Evaluate); prints each result's attributes
     ///   network echo-scp PORT           the SCP side for one association on 127.0.0.1:PORT: answers its C-ECHO requests
     /// </summary>
     public static class NetworkJobs
@@ -28,6 +35,7 @@ namespace ConnectivityHost
         {
             if (args.Count < 3) throw new ArgumentException("network needs an action and a peer");
             if (args[1] == "echo-scp") return EchoScp(int.Parse(args[2]), output);
+            if (args[1] == "find") return Find(config, args, output);
             IDataObject peer = config.Repository(args[2]);
             if (args[1] == "echo")
             {
@@ -71,6 +79,37 @@ namespace ConnectivityHost
                 return 0;
             }
             throw new ArgumentException("unknown network action " + args[1]);
+        }
+
+        private static int Find(HostConfig config, List<string> args, TextWriter output)
+        {
+            config.Repository(args[2]);
+            IDataRepository repository = Factory.CreateIDataRepository(args[2]);
+            IDataRepositoryConnection connection = repository.ConnectToRepository();
+            try
+            {
+                IDataQueryExpressionFactory factory = ((IGetDataQueryExpressionFactory)connection).DataQueryExpressionFactory;
+                IDataQueryExpression expression = null;
+                for (int i = 4; i < args.Count; i++)
+                {
+                    int eq = args[i].IndexOf('=');
+                    IDataQueryExpression match = factory.Matches(HostConfig.ParseTag(args[i].Substring(0, eq), 0), args[i].Substring(eq + 1));
+                    expression = expression == null ? match : factory.And(expression, match);
+                }
+                IList results = ((IDataQueryEvaluate)connection).Evaluate(new DataQuery(args[3], expression ?? factory.AlwaysTrue()));
+                output.WriteLine("found " + results.Count);
+                foreach (IDataObject result in results)
+                {
+                    output.WriteLine("result " + result.Type);
+                    foreach (uint tag in result.AttributeTags)
+                        output.WriteLine("  0x" + tag.ToString("X8") + " " + DAIUtil.GetStringRepresentationOfValue(result, tag));
+                }
+                return 0;
+            }
+            finally
+            {
+                connection.CloseRepositoryConnection();
+            }
         }
 
         /// <summary>Accepts one association for this node's AE title, with the verification SOP class, and answers each C-ECHO request on it until the peer releases.</summary>

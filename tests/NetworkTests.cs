@@ -86,6 +86,32 @@ namespace Tests
         }
 
         [Fact]
+        public void FindAtStudyLevelThroughTheNetworkRepositoryListsTheArchivesStudies()
+        {
+            string db = Path.Combine(folder, "db");
+            Directory.CreateDirectory(db);
+            string cfg = Path.Combine(folder, "qr.cfg");
+            using (var archive = new Peer("dcmqrscp", port =>
+            {
+                File.WriteAllText(cfg, "NetworkTCPPort = " + port + "\nMaxPDUSize = 16384\nMaxAssociations = 16\n" +
+                    "HostTable BEGIN\nHostTable END\nVendorTable BEGIN\nVendorTable END\n" +
+                    "AETable BEGIN\nQRSCP " + db + " RW (200, 1024mb) ANY\nAETable END\n");
+                return "-c " + cfg;
+            }, folder))
+            {
+                string first = Dcmtk.Make(folder, "first", "(0008,0016) UI =CTImageStorage\n(0008,0018) UI [1.2.3.9.1]\n(0010,0010) PN [Doe^John]\n(0010,0020) LO [P1]\n(0020,000d) UI [1.2.3.9]\n(0020,000e) UI [1.2.3.9.0]\n", "");
+                string second = Dcmtk.Make(folder, "second", "(0008,0016) UI =CTImageStorage\n(0008,0018) UI [1.2.3.8.1]\n(0010,0010) PN [Roe^Jane]\n(0010,0020) LO [P2]\n(0020,000d) UI [1.2.3.8]\n(0020,000e) UI [1.2.3.8.0]\n", "");
+                Dcmtk.Run("storescu", "-aec QRSCP 127.0.0.1 " + archive.Port + " " + first + " " + second);
+                Environment.SetEnvironmentVariable("QRSCP_PORT", archive.Port.ToString());
+                string output;
+                Assert.Equal(0, HostRun.Run(out output, "network", "find", "QRSCP", "STUDY"));
+                Assert.Contains("found 2", output);
+                Assert.Contains("0x0020000D 1.2.3.9\n", output.Replace("\r", ""));
+                Assert.Contains("0x0020000D 1.2.3.8\n", output.Replace("\r", ""));
+            }
+        }
+
+        [Fact]
         public void ARefusedAssociationFailsTheJob()
         {
             using (StoreScp("--refuse"))
