@@ -67,9 +67,11 @@ namespace ConnectivityHost
 
         private static void List(IHierarchicalDataObject parent, string indent, TextWriter output)
         {
-            if (parent.Children == null) return;   // a leaf
-            foreach (IHierarchicalDataObject child in parent.Children)
+            System.Collections.IList children = parent.Children;
+            if (children == null) return;   // a leaf
+            for (int i = 0; i < children.Count; i++)   // by index: a lazy collection may be its own enumerator
             {
+                var child = (IHierarchicalDataObject)children[i];
                 IRefObjectROID reference = child as IRefObjectROID;
                 output.WriteLine(indent + child.Type + " " + ((IPersistentDataObject)child).ROID
                     + (reference != null && reference.RefObjectROID != null ? " ref " + reference.RefObjectROID : ""));
