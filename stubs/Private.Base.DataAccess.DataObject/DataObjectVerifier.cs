@@ -18,6 +18,9 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
         /// <summary>Whether an object that fails verification is kept (and its faults only logged) rather than rejected.</summary>
         public bool RepairInvalidDataObjects { get; set; }
 
+        /// <summary>Whether an object that fails verification is rejected even when RepairInvalidDataObjects is set.</summary>
+        public bool RejectInvalidDataObjects { get; set; }
+
         public IDataDictionary DataDictionary { get { return Dictionary; } set { Dictionary = value; } }
         public int LogLevel { get; set; }
         public bool RemoveNonDecodeableDataAttributes { get; set; }
@@ -28,10 +31,10 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
         /// <summary>Tolerances of the platform's verifier; this stand-in checks multiplicities only, so they change nothing.</summary>
         public void SetAcceptanceTolerance(bool a, bool b, bool c, bool d, bool e, bool f, bool g) { }
 
-        /// <summary>True when the object passes verification, or when invalid objects are to be kept.</summary>
+        /// <summary>True when the object passes verification, or when invalid objects are to be kept and not rejected.</summary>
         public bool VerifyDataObject(IDataObject dataObject)
         {
-            return Verify(dataObject) || RepairInvalidDataObjects;
+            return Verify(dataObject) || (RepairInvalidDataObjects && !RejectInvalidDataObjects);
         }
 
         /// <summary>Removes, at every level, the attributes the dictionary does not define (private creator groups and the keep-list stay).</summary>

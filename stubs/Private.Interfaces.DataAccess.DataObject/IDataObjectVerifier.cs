@@ -10,6 +10,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject
         /// <summary>0 silent, 1 errors, 2 errors and removed attributes.</summary>
         int LogLevel { get; set; }
         bool RepairInvalidDataObjects { get; set; }
+        /// <summary>Whether an object that fails verification is refused even where repairing is allowed.</summary>
+        bool RejectInvalidDataObjects { get; set; }
         bool RemoveNonDecodeableDataAttributes { get; set; }
         int InformationModelVerifyMode { get; set; }
         int DataObjectCheckLevel { get; set; }

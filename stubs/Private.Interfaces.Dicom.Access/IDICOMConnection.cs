@@ -21,5 +21,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.Access
 
         /// <summary>Whether bulk data (pixel data) is read only when it is used.</summary>
         bool LazyBulkData { get; set; }
+
+        /// <summary>The settings of the connection (AE titles, SOP classes, timeouts).</summary>
+        Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject ConfigurationData { get; set; }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections;
 
 namespace Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess
 {
-    public interface IDICOMNetworkDataDictionaryFactory
+    public interface IDICOMNetworkDataDictionaryFactory : IDICOMGetDataDictionary
     {
         IList SupportedSOPs { set; }
     }

@@ -54,6 +54,41 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
         /// <summary>(0002,0010) Transfer Syntax UID</summary>
         public const uint TransferSyntaxUIDTag = 0x00020010u;
 
+        /// <summary>(0000,0002) Affected SOP Class UID</summary>
+        public const uint DICOM_AFFECTED_SOP_CLASS_UID_TAG = 0x00000002u;
+        /// <summary>(0000,0100) Command Field</summary>
+        public const uint DICOM_COMMAND_FIELD_TAG = 0x00000100u;
+        /// <summary>(0000,0110) Message ID</summary>
+        public const uint DICOM_MESSAGE_ID_TAG = 0x00000110u;
+        /// <summary>(0000,0120) Message ID Being Responded To, the move request's ID in a C-MOVE response</summary>
+        public const uint DICOM_MOVE_MESSAGE_ID_TAG = 0x00000120u;
+        /// <summary>(0000,0800) Command Data Set Type</summary>
+        public const uint DICOM_COMMAND_DATA_SET_TYPE_TAG = 0x00000800u;
+        /// <summary>(0000,0900) Status</summary>
+        public const uint DICOM_STATUS_TAG = 0x00000900u;
+        /// <summary>(0000,1020) Number of Remaining Sub-operations</summary>
+        public const uint DICOM_MOVE_SUB_OPERATIONS_REMAINING_TAG = 0x00001020u;
+        /// <summary>(0000,1021) Number of Completed Sub-operations</summary>
+        public const uint DICOM_MOVE_SUB_OPERATIONS_COMPLETED_TAG = 0x00001021u;
+        /// <summary>(0000,1022) Number of Failed Sub-operations</summary>
+        public const uint DICOM_MOVE_SUB_OPERATIONS_FAILED_TAG = 0x00001022u;
+        /// <summary>(0000,1023) Number of Warning Sub-operations</summary>
+        public const uint DICOM_MOVE_SUB_OPERATIONS_WARNING_TAG = 0x00001023u;
+        /// <summary>(0008,0052) Query/Retrieve Level</summary>
+        public const uint DICOM_QUERY_RETRIEVE_LEVEL_TAG = 0x00080052u;
+        /// <summary>(0008,0058) Failed SOP Instance UID List</summary>
+        public const uint DICOM_SOP_FAILED_TAG = 0x00080058u;
+
+        /// <summary>Command Field values (PS3.7 E.1).</summary>
+        public const ushort DICOM_C_MOVE_RQ = 0x0021;
+        public const ushort DICOM_C_MOVE_RSP = 0x8021;
+        public const ushort DICOM_C_CANCEL_RQ = 0x0FFF;
+        /// <summary>Command Data Set Type meaning no data set follows.</summary>
+        public const ushort DICOM_COMMAND_DATA_SET_MISSING_TYPE = 0x0101;
+        /// <summary>C-MOVE statuses (PS3.4 C.4.2.1.5): success, and pending while sub-operations go on.</summary>
+        public const ushort MOVE_OPERATION_COMPLETED_SUCCESSFULLY_STATUS = 0x0000;
+        public const ushort PENDING_SUB_OPERATION_STATUS = 0xFF00;
+
         public static class TAG
         {
             public const int SIZE_OF_ATTRIBUTE_HEADER_EXPLICIT_VR = 12;

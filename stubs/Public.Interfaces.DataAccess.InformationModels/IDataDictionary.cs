@@ -16,5 +16,7 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
         IDataObjectTypeDefinition GetObjectTypeDefinition(string dataObjectType);
         /// <summary>Every object-type definition of the dictionary (IDataObjectTypeDefinition items).</summary>
         System.Collections.IList AllObjectTypeDefinitions { get; }
+        /// <summary>The object types a query of the SOP class can be matched against, or null for an unknown SOP class.</summary>
+        System.Collections.IList GetObjectTypesForSOP(string sopClassUID);
     }
 }

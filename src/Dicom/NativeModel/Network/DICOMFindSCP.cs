@@ -40,6 +40,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
         private int[] lockVariable = new int[1];
 
         /// <summary>
+        /// The C-FIND request command being answered (set through RequestCommand). A C-CANCEL is
+        /// checked against it, and the responses copy its SOP class and message ID.
+        /// </summary>
+        private IDataObject query;
+
+        /// <summary>
         /// Constructor of the SCP. The FindSCP is constructed by the Framework.
         /// </summary>
         public DICOMFindSCP()

@@ -27,6 +27,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
         private int[] Lock = new int[1];
         private ArrayList failedSops;
 
+        /// <summary>
+        /// The C-MOVE request command being served (set through RequestCommand). A C-CANCEL is
+        /// checked against it, and the responses copy its SOP class and message ID.
+        /// </summary>
+        private IDataObject request;
+
         #region ctor
 
         /// <summary>

@@ -45,6 +45,16 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 		/// </summary>
 		protected bool isSessionIdOwner = true;
 
+		/// <summary>
+		/// The dictionary factory set through ISetDictionaryFactory, used here as the DICOM network
+		/// dictionary factory it must be: it gives the DICOM and root-model dictionaries and takes
+		/// the SOP classes agreed on the association.
+		/// </summary>
+		private new IDICOMNetworkDataDictionaryFactory dictionaryFactory
+		{
+			get { return (IDICOMNetworkDataDictionaryFactory) base.dictionaryFactory; }
+		}
+
         /// <summary>
         /// Constructor
         /// </summary>
@@ -144,7 +154,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 // A read that fails because the peer released or lost the association is a normal
                 // end. It stops the transfer with null instead of throwing.
                 IDICOMAssociateDescriptor ad = connection.AssociateDescriptor;
-                switch(ad.GetAssociationState())
+                switch((uint) ad.GetAssociationState())
                 {
                     case (uint) DICOMAssociationState.ASSOCIATION_LOST:
                     case (uint) DICOMAssociationState.STATE_1:
@@ -380,7 +390,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
             if (!Associated)
             {
                 IDICOMAssociateDescriptor ad = connection.AssociateDescriptor;
-                switch(ad.GetAssociationState())
+                switch((uint) ad.GetAssociationState())
                 {
                     case (uint) DICOMAssociationState.ASSOCIATION_LOST:
                     case (uint) DICOMAssociationState.STATE_1:
@@ -431,7 +441,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 if (connection != null)
                 {
                     IDICOMAssociateDescriptor ad = connection.AssociateDescriptor;
-                    switch (ad.GetAssociationState())
+                    switch ((uint) ad.GetAssociationState())
                     {
                         case (uint) DICOMAssociationState.ASSOCIATION_LOST:
                         case (uint) DICOMAssociationState.STATE_1:
@@ -461,7 +471,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
             uint requestType;
             try
             {
-                requestType = newCommand.CmdType;
+                requestType = (uint) newCommand.CmdType;
             }
             catch (NotPresentException ex)
             {
@@ -676,7 +686,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 // A lost association or state 1 counts as an ordinary end of the session, so no
                 // error is logged and no exception is thrown.
                 IDICOMAssociateDescriptor ad = connection.AssociateDescriptor;
-                switch(ad.GetAssociationState())
+                switch((uint) ad.GetAssociationState())
                 {
                     case (uint) DICOMAssociationState.ASSOCIATION_LOST:
                     case (uint) DICOMAssociationState.STATE_1:
@@ -848,6 +858,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
             dictionaryFactory.SupportedSOPs = supportedSOPs;
         }
 
+
+        private void ReadDICOMRequest(IDataObject dicomObject)
+        {
+            // The request objects are created through the broker as IDataObject; they are read
+            // into as the modifiable objects they are.
+            ReadDICOMRequest((IDataObjectModify) dicomObject);
+        }
 
         private void ReadDICOMRequest(IDataObjectModify dicomObject)
         {

@@ -22,6 +22,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 	    /// </summary>
 	    internal static readonly BaseLogEvent unknown;
 
+	    /// <summary>
+	    /// Log level given to a data-object verifier: errors and removed attributes are logged as warnings.
+	    /// </summary>
+	    internal const int warning = 2;
+
 		#region Constructors
 
 		/// <summary>
