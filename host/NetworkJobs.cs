@@ -11,6 +11,8 @@ using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
+using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
+using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace ConnectivityHost
@@ -23,6 +25,9 @@ namespace ConnectivityHost
     ///   network store PEER FILE...      C-STORE of each DICOM file
     ///   network find PEER LEVEL TAG=PATTERN...   C-FIND through the peer's network repository (ConnectToRepository,
     ///                                   query expression, Evaluate); prints each result's attributes
+    ///   network scp REPOSITORY [FOLDER] the SCP repository connection for one association on the repository's port: answers
+    ///                                   C-ECHO, keeps each C-STORE object as a DICOM file in FOLDER, answers C-FIND with
+    ///                                   the kept objects whose keys match
     ///   network echo-scp PORT           the SCP side for one association on 127.0.0.1:PORT: answers its C-ECHO requests
     /// </summary>
     public static class NetworkJobs
@@ -36,6 +41,7 @@ namespace ConnectivityHost
             if (args.Count < 3) throw new ArgumentException("network needs an action and a peer");
             if (args[1] == "echo-scp") return EchoScp(int.Parse(args[2]), output);
             if (args[1] == "find") return Find(config, args, output);
+            if (args[1] == "scp") return Scp(config, args, output);
             IDataObject peer = config.Repository(args[2]);
             if (args[1] == "echo")
             {
@@ -79,6 +85,115 @@ namespace ConnectivityHost
                 return 0;
             }
             throw new ArgumentException("unknown network action " + args[1]);
+        }
+
+        private const int CStore = 0x0001, CFind = 0x0020, Pending = 0xFF00, Success = 0x0000;
+
+        private static int Scp(HostConfig config, List<string> args, TextWriter output)
+        {
+            IDataObject scpConfig = config.Repository(args[2]);
+            string folder = args.Count > 3 ? Path.GetFullPath(args[3]) : Path.Combine(Path.GetTempPath(), "scp-received");
+            Directory.CreateDirectory(folder);
+            // The configuration access layer knows the nodes by AE title: the listener first, then the peers.
+            var nodes = ConfigurationAccessLayer.Instance.DICOMNetworkRepositories;
+            nodes.Clear();
+            nodes.Add(scpConfig);
+            foreach (KeyValuePair<string, IDataObject> node in config.Repositories)
+                if (node.Value != scpConfig && node.Key != "System" && node.Value.HasAttribute(AETitleTag)) nodes.Add(node.Value);
+            IDataRepository repository = Factory.CreateIDataRepository(args[2]);
+            var network = new TCPIPNetwork("127.0.0.1", int.Parse(DAIUtil.GetStringValue(scpConfig, PortTag)));
+            output.WriteLine("listening");
+            output.Flush();
+            try
+            {
+                ((ISetTCPIPConnection)repository).TCPIPConnection = network.AcceptIncomingRequest();
+                IDataRepositoryConnection connection = repository.ConnectToRepository();
+                while (true)
+                {
+                    IDaemonCmd command = ((IRequestDataRepositoryConnection)connection).PullDICOMRequestCommand();
+                    if (command == null) break;   // the peer released the association
+                    int parent, control;
+                    if (command.CmdType == CStore)
+                    {
+                        IDataObject dataSet = ((IDataSourceConnection)connection).PullObject(out parent, out control);
+                        WriteFile(dataSet, Path.Combine(folder, DAIUtil.GetStringValue(dataSet, 0x00080018u) + ".dcm"));
+                        output.WriteLine("stored " + DAIUtil.GetStringValue(dataSet, 0x00080018u));
+                    }
+                    else if (command.CmdType == CFind)
+                    {
+                        IDataObject query = ((IDataSourceConnection)connection).PullObject(out parent, out control);
+                        int matches = 0;
+                        foreach (IDataObject candidate in Stored(folder))
+                            if (Matches(query, candidate))
+                            {
+                                ((IDICOMFindResult)connection).SendFindMatch(Answer(query, candidate), Pending);
+                                matches++;
+                            }
+                        output.WriteLine("find " + query.Type + ": " + matches + " match(es)");
+                    }
+                    else
+                    {
+                        output.WriteLine("request 0x" + command.CmdType.ToString("X4"));
+                    }
+                    command.Response = Success;
+                }
+                connection.CloseRepositoryConnection();
+                return 0;
+            }
+            finally
+            {
+                network.CloseListener();
+            }
+        }
+
+        /// <summary>The data sets of the DICOM files kept in the folder.</summary>
+        private static IEnumerable<IDataObject> Stored(string folder)
+        {
+            foreach (string path in Directory.GetFiles(folder, "*.dcm"))
+            {
+                var file = new DICOMFileConnection();
+                file.DICOMHomeDir = folder;
+                IDataObjectModify meta = DicomJobs.NewObject(), dataSet = DicomJobs.NewObject();
+                file.ReadDataObject(path, meta, dataSet);
+                yield return dataSet;
+            }
+        }
+
+        /// <summary>A candidate matches when each key of the query with a value (other than the level) has that value, '*' matching any rest.</summary>
+        private static bool Matches(IDataObject query, IDataObject candidate)
+        {
+            foreach (uint tag in query.AttributeTags)
+            {
+                string key = DAIUtil.GetStringRepresentationOfValue(query, tag);
+                if (tag == 0x00080052u || string.IsNullOrEmpty(key) || key == "*") continue;
+                string value = DAIUtil.GetStringRepresentationOfValue(candidate, tag) ?? "";
+                bool match = key.EndsWith("*") ? value.StartsWith(key.TrimEnd('*'), StringComparison.Ordinal) : value == key;
+                if (!match) return false;
+            }
+            return true;
+        }
+
+        /// <summary>The query's keys with the candidate's values.</summary>
+        private static IDataObject Answer(IDataObject query, IDataObject candidate)
+        {
+            IDataObjectModify answer = DicomJobs.NewObject();
+            foreach (uint tag in query.AttributeTags)
+            {
+                string value = tag == 0x00080052u ? DAIUtil.GetStringValue(query, tag) : DAIUtil.GetStringRepresentationOfValue(candidate, tag);
+                DAIUtil.SetStringValue(answer, tag, value);
+            }
+            return answer;
+        }
+
+        private static void WriteFile(IDataObject dataSet, string path)
+        {
+            IDataObjectModify meta = DicomJobs.NewObject();
+            DAIUtil.SetStringValue(meta, 0x00020010u, "1.2.840.10008.1.2.1");
+            DAIUtil.SetStringValue(meta, 0x00020002u, DAIUtil.GetStringValue(dataSet, 0x00080016u));
+            DAIUtil.SetStringValue(meta, 0x00020003u, DAIUtil.GetStringValue(dataSet, 0x00080018u));
+            var file = new DICOMFileConnection();
+            file.DICOMHomeDir = Path.GetDirectoryName(path);
+            file.WriteDataObject(path, meta, dataSet as IDataObjectModify ?? (IDataObjectModify)DataItemsFactoryUtil.CopyDataObject(dataSet, DAIDictionaryUtil.DICOMDictionary, "DICOM"));
         }
 
         private static int Find(HostConfig config, List<string> args, TextWriter output)

@@ -111,6 +111,44 @@ namespace Tests
             }
         }
 
+        /// <summary>Runs the start's SCP for one association while the client (a dcmtk tool) talks to it.</summary>
+        private string ServeOneAssociation(string kept, Func<int, string> client)
+        {
+            int port = Peer.FreePort();
+            Environment.SetEnvironmentVariable("SCP_PORT", port.ToString());
+            string scpOutput = null;
+            var scp = System.Threading.Tasks.Task.Run(() => HostRun.Run(out scpOutput, "network", "scp", "SCP", kept));
+            string clientOutput = null;
+            for (int attempt = 0; clientOutput == null; attempt++)
+            {
+                try
+                {
+                    clientOutput = client(port);
+                }
+                catch (Exception e) when (attempt < 50 && !scp.IsCompleted && e.Message.Contains("refused"))
+                {
+                    System.Threading.Thread.Sleep(200);
+                }
+            }
+            Assert.True(scp.Wait(20000));
+            Assert.Equal(0, scp.Result);
+            return scpOutput + clientOutput;
+        }
+
+        [Fact]
+        public void TheScpConnectionKeepsStoredObjectsAndAnswersFindWithTheMatchingOnes()
+        {
+            string kept = Path.Combine(folder, "kept");
+            string file = Dcmtk.Make(folder, "image", "(0008,0016) UI =CTImageStorage\n(0008,0018) UI [1.2.3.7.1]\n(0010,0020) LO [P7]\n(0020,000d) UI [1.2.3.7]\n(0020,000e) UI [1.2.3.7.0]\n", "");
+            string output = ServeOneAssociation(kept, port => Dcmtk.Run("storescu", "-aet DCMTK -aec CONNHOST 127.0.0.1 " + port + " " + file));
+            Assert.Contains("stored 1.2.3.7.1", output);
+            Assert.Contains("(0010,0020) LO [P7]", Dcmtk.Run("dcmdump", Path.Combine(kept, "1.2.3.7.1.dcm")));
+            output = ServeOneAssociation(kept, port => Dcmtk.Run("findscu", "-S -aet DCMTK -aec CONNHOST -k QueryRetrieveLevel=STUDY -k PatientID=P7 -k StudyInstanceUID 127.0.0.1 " + port));
+            Assert.Contains("find STUDY: 1 match(es)", output);
+            output = ServeOneAssociation(kept, port => Dcmtk.Run("findscu", "-S -aet DCMTK -aec CONNHOST -k QueryRetrieveLevel=STUDY -k PatientID=OTHER 127.0.0.1 " + port));
+            Assert.Contains("find STUDY: 0 match(es)", output);
+        }
+
         [Fact]
         public void ARefusedAssociationFailsTheJob()
         {
