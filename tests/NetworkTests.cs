@@ -111,6 +111,25 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void WorklistQueryThroughTheWorklistRepositoryReturnsTheScheduledItem()
+        {
+            string worklists = Path.Combine(folder, "worklists");
+            Directory.CreateDirectory(Path.Combine(worklists, "WLMSCP"));
+            File.WriteAllText(Path.Combine(worklists, "WLMSCP", "lockfile"), "");
+            string dump = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "Data", "worklist.dump");
+            Dcmtk.Run("dump2dcm", dump + " " + Path.Combine(worklists, "WLMSCP", "item.wl"));
+            using (var worklist = new Peer("wlmscpfs", port => "-dfp " + worklists + " " + port, folder))
+            {
+                Environment.SetEnvironmentVariable("WLMSCP_PORT", worklist.Port.ToString());
+                string output;
+                Assert.Equal(0, HostRun.Run(out output, "network", "find", "WLMSCP", "FindWorklist"));
+                Assert.Contains("found 1", output);
+                Assert.Contains("0x00100010 Doe^John", output);
+                Assert.Contains("0x00401001 RP001", output);
+            }
+        }
+
         /// <summary>Runs the start's SCP for one association while the client (a dcmtk tool) talks to it.</summary>
         private string ServeOneAssociation(string kept, Func<int, string> client)
         {

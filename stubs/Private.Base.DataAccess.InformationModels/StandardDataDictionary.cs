@@ -255,6 +255,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
                 levels = new[] { "STUDY", "SERIES", "IMAGE" };
             else if (sopClassUID != null && sopClassUID.StartsWith("1.2.840.10008.5.1.4.1.2.3."))
                 levels = new[] { "PATIENT", "STUDY" };
+            else if (sopClassUID == "1.2.840.10008.5.1.4.31")   // modality worklist
+                levels = new[] { "WORKLISTPATIENT" };
             else
                 levels = new string[0];
             ArrayList types = new ArrayList();
