@@ -28,6 +28,7 @@ namespace ConnectivityHost
     ///   network scp REPOSITORY [FOLDER] the SCP repository connection for one association on the repository's port: answers
     ///                                   C-ECHO, keeps each C-STORE object as a DICOM file in FOLDER, answers C-FIND with
     ///                                   the kept objects whose keys match
+    ///   network move PEER ROID DESTINATION-AE   C-MOVE through the peer's network repository
     ///   network echo-scp PORT           the SCP side for one association on 127.0.0.1:PORT: answers its C-ECHO requests
     /// </summary>
     public static class NetworkJobs
@@ -42,6 +43,7 @@ namespace ConnectivityHost
             if (args[1] == "echo-scp") return EchoScp(int.Parse(args[2]), output);
             if (args[1] == "find") return Find(config, args, output);
             if (args[1] == "scp") return Scp(config, args, output);
+            if (args[1] == "move") return Move(config, args, output);
             IDataObject peer = config.Repository(args[2]);
             if (args[1] == "echo")
             {
@@ -196,6 +198,24 @@ namespace ConnectivityHost
             file.WriteDataObject(path, meta, dataSet as IDataObjectModify ?? (IDataObjectModify)DataItemsFactoryUtil.CopyDataObject(dataSet, DAIDictionaryUtil.DICOMDictionary, "DICOM"));
         }
 
+        /// <summary>C-MOVE of the object of a ROID (as find prints it) to a destination AE title, through the peer's network repository.</summary>
+        private static int Move(HostConfig config, List<string> args, TextWriter output)
+        {
+            config.Repository(args[2]);
+            IDataRepositoryConnection connection = Factory.CreateIDataRepository(args[2]).ConnectToRepository();
+            try
+            {
+                IString destination = new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.StringAttributeValue(args[4]);
+                bool moved = ((IDICOMMove)connection).Move(args[3], destination);
+                output.WriteLine("moved " + moved);
+                return moved ? 0 : 1;
+            }
+            finally
+            {
+                connection.CloseRepositoryConnection();
+            }
+        }
+
         private static int Find(HostConfig config, List<string> args, TextWriter output)
         {
             config.Repository(args[2]);
@@ -215,7 +235,8 @@ namespace ConnectivityHost
                 output.WriteLine("found " + results.Count);
                 foreach (IDataObject result in results)
                 {
-                    output.WriteLine("result " + result.Type);
+                    IPersistentDataObject persistent = result as IPersistentDataObject;
+                    output.WriteLine("result " + result.Type + (persistent != null ? " " + persistent.ROID : ""));
                     foreach (uint tag in result.AttributeTags)
                         output.WriteLine("  0x" + tag.ToString("X8") + " " + DAIUtil.GetStringRepresentationOfValue(result, tag));
                 }

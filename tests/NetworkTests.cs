@@ -86,15 +86,16 @@ namespace Tests
         }
 
         [Fact]
-        public void FindAtStudyLevelThroughTheNetworkRepositoryListsTheArchivesStudies()
+        public void FindAtStudyLevelThroughTheNetworkRepositoryListsTheArchivesStudiesAndMoveSendsOne()
         {
             string db = Path.Combine(folder, "db");
             Directory.CreateDirectory(db);
             string cfg = Path.Combine(folder, "qr.cfg");
+            using (var destination = StoreScp(""))
             using (var archive = new Peer("dcmqrscp", port =>
             {
                 File.WriteAllText(cfg, "NetworkTCPPort = " + port + "\nMaxPDUSize = 16384\nMaxAssociations = 16\n" +
-                    "HostTable BEGIN\nHostTable END\nVendorTable BEGIN\nVendorTable END\n" +
+                    "HostTable BEGIN\ndest = (STORESCP, 127.0.0.1, " + destination.Port + ")\nHostTable END\nVendorTable BEGIN\nVendorTable END\n" +
                     "AETable BEGIN\nQRSCP " + db + " RW (200, 1024mb) ANY\nAETable END\n");
                 return "-c " + cfg;
             }, folder))
@@ -108,7 +109,12 @@ namespace Tests
                 Assert.Contains("found 2", output);
                 Assert.Contains("0x0020000D 1.2.3.9\n", output.Replace("\r", ""));
                 Assert.Contains("0x0020000D 1.2.3.8\n", output.Replace("\r", ""));
+                Assert.Contains("result STUDY <PATIENT><STUDY>1.2.3.9", output);
+                Assert.Equal(0, HostRun.Run(out output, "network", "move", "QRSCP", "<PATIENT><STUDY>1.2.3.9", "STORESCP"));
+                Assert.Contains("moved True", output);
             }
+            Assert.True(File.Exists(Path.Combine(folder, "received", "CT.1.2.3.9.1")));
+            Assert.False(File.Exists(Path.Combine(folder, "received", "CT.1.2.3.8.1")));
         }
 
         [Fact]
