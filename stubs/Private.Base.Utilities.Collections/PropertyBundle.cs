@@ -9,28 +9,26 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Collections
         private static readonly Dictionary<string, PropertyBundle> loaded = new Dictionary<string, PropertyBundle>();
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
-        /// <summary>The value of a property, or null when the bundle does not hold it.</summary>
+        /// <summary>Settings section of the bundle (its class name), set when the bundle is loaded.</summary>
+        private string section;
+
+        /// <summary>The value of a property (a current Wall setting "BundleClassName.key" overrules the default), or null when the bundle does not hold it.</summary>
         public object this[string key]
         {
-            get { object v; return values.TryGetValue(key, out v) ? v : null; }
+            get
+            {
+                object current;
+                if (!values.TryGetValue(key, out current)) return null;
+                string setting = section == null ? null : Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping.Wall.RootGetString(section, key, null);
+                if (setting == null) return current;
+                if (current is bool) return bool.Parse(setting);
+                if (current is int) return int.Parse(setting, System.Globalization.CultureInfo.InvariantCulture);
+                return setting;
+            }
             set { values[key] = value; }
         }
 
         public abstract void InitializeContents();
-
-        /// <summary>Settings overrule the defaults: a Wall setting "BundleClassName.key" replaces the value of the key (read as the default's type).</summary>
-        private void ApplySettings(string section)
-        {
-            foreach (string key in new List<string>(values.Keys))
-            {
-                string setting = Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping.Wall.RootGetString(section, key, null);
-                if (setting == null) continue;
-                object current = values[key];
-                if (current is bool) values[key] = bool.Parse(setting);
-                else if (current is int) values[key] = int.Parse(setting, System.Globalization.CultureInfo.InvariantCulture);
-                else values[key] = setting;
-            }
-        }
 
         /// <summary>Creates (once) and fills the bundle whose class has the given full name.</summary>
         public static PropertyBundle GetBundle(string bundleName)
@@ -49,7 +47,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Collections
                     throw new Zentevik.EvvaVex.Public.Exceptions.InitializationException("No property bundle " + bundleName);
                 bundle = (PropertyBundle)Activator.CreateInstance(type);
                 bundle.InitializeContents();
-                bundle.ApplySettings(type.Name);
+                bundle.section = type.Name;
                 loaded[bundleName] = bundle;
                 return bundle;
             }
