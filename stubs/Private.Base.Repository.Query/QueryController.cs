@@ -6,7 +6,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 
 namespace Zentevik.EvvaVex.Private.Base.Repository.Query
 {
-    public class QueryController : IGetDataQueryExpressionFactory, IDataQueryEvaluate
+    public class QueryController : IGetDataQueryExpressionFactory, IDataQueryEvaluate, IDataQueryItemsFactory
     {
         private IDataRepositoryConnection connection;
         private readonly QueryExpressionFactory expressionFactory = new QueryExpressionFactory();
@@ -20,6 +20,16 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
         public void Init(IDataRepositoryConnection connection, bool evaluateItself)
         {
             Init(connection);
+        }
+
+        public IDataQuery CreateDataQuery()
+        {
+            return new DataQuery();
+        }
+
+        public IDataSortAttribute CreateDataSortAttribute()
+        {
+            return new DataSortAttribute();
         }
 
         public IDataQueryExpressionFactory DataQueryExpressionFactory

@@ -15,12 +15,18 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
         public const uint PatientIDTag = 0x00100020u;
         public const uint StudyInstanceUIDTag = 0x0020000Du;
         public const uint SOPInstanceUIDTag = 0x00080018u;
+        public const uint RemoteNodeTag = 0x30019005u;
+        public const uint MediaIDTag = 0x30019006u;
+        public const uint MediaTypeTag = 0x30019007u;
 
         private readonly string auditMessageType;
         private readonly ArrayList participants = new ArrayList();
         private string objectAction;
         private int eventOutcomeIndicator = AuditTrailUtil.SUCCESS;
         private string localHostName = AuditTrailUtil.LocalNodeHostName;
+        private IDataObject rNodeConfigParameters;
+        private string mediaID;
+        private string mediaType;
 
         public AuditTrailRecordGenerator(string auditMessageType)
         {
@@ -43,6 +49,20 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
         {
             get { return localHostName; }
             set { localHostName = value; }
+        }
+
+        /// <summary>The configuration (or accepted association) of the remote node the record is about.</summary>
+        public IDataObject RNodeConfigParameters
+        {
+            get { return rNodeConfigParameters; }
+            set { rNodeConfigParameters = value; }
+        }
+
+        /// <summary>Notes the medium the record is about.</summary>
+        public void SetMediaParameters(string mediaID, string mediaType)
+        {
+            this.mediaID = mediaID;
+            this.mediaType = mediaType;
         }
 
         /// <summary>Notes the object and, below it, every object of its hierarchy that names an instance.</summary>
@@ -93,6 +113,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
             record.SetInt32(EventOutcomeIndicatorTag, 0, -1, new int[] { eventOutcomeIndicator });
             if (localHostName != null)
                 record.SetString(LocalHostNameTag, 0, -1, new string[] { localHostName });
+            if (rNodeConfigParameters != null)
+                record.SetDataObject(RemoteNodeTag, 0, -1, new IDataObject[] { rNodeConfigParameters });
+            if (mediaID != null)
+                record.SetString(MediaIDTag, 0, -1, new string[] { mediaID });
+            if (mediaType != null)
+                record.SetString(MediaTypeTag, 0, -1, new string[] { mediaType });
             if (participants.Count > 0)
                 record.SetDataObject(ParticipantObjectTag, 0, -1, (IDataObject[])participants.ToArray(typeof(IDataObject)));
             return new IDataObject[] { record };

@@ -4,6 +4,7 @@ using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
 {
@@ -75,6 +76,25 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
             DataItemsFactoryUtil.SetIString(node, 0x30011031, address);
             DataItemsFactoryUtil.SetIString(node, 0x30011030, hostName);
             return node;
+        }
+
+        /// <summary>The audit object type recorded for a job of the in-params' type: the setting Audit.ObjectType.&lt;type&gt;, null when none is set.</summary>
+        public static string GetAuditObjectType(string performerType)
+        {
+            return Wall.RootGetString("Audit", "ObjectType." + performerType, null);
+        }
+
+        /// <summary>The ID of the medium a repository works on: its volume label, null when it has none.</summary>
+        public static string GetMediaID(IDataRepository mediaRepository)
+        {
+            IGetVolumeLabel labelled = mediaRepository as IGetVolumeLabel;
+            return labelled == null ? null : labelled.VolumeLabel;
+        }
+
+        /// <summary>The type of the medium a repository configuration describes: the configuration's object type.</summary>
+        public static string GetMediaType(IDataObject configuration)
+        {
+            return configuration == null ? null : configuration.Type;
         }
     }
 }

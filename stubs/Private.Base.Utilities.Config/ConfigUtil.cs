@@ -163,5 +163,25 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             authentication = auth == null || auth.Trim().ToUpperInvariant() == "TRUE" || auth.Trim() == "1";
             return !string.IsNullOrEmpty(certificate);
         }
+
+        /// <summary>Repository configuration: the object type (hierarchy level) at which bulk data is clustered, e.g. "SERIES".</summary>
+        public const uint BulkClusterLevelTag = 0x300172A0u;
+
+        /// <summary>Repository configuration: whether objects pushed into it are filtered by its dictionary ("true"/"false").</summary>
+        public const uint PushFilteringTag = 0x300172A1u;
+
+        /// <summary>The configured bulk-data cluster level, null when none is configured.</summary>
+        public static string GetConfiguredBulkClusterLevel(IDataObject configuration)
+        {
+            return GetConfigStringValue(configuration, BulkClusterLevelTag, false);
+        }
+
+        /// <summary>True when pushed objects must be filtered by the target's dictionary: as the target configures it, else when source and target have different native broker contexts.</summary>
+        public static bool NeedTargetPushFiltering(IDataObject sourceConfiguration, IDataObject targetConfiguration)
+        {
+            if (targetConfiguration != null && targetConfiguration.HasAttribute(PushFilteringTag))
+                return GetConfigBooleanValue(targetConfiguration, PushFilteringTag, false);
+            return DetermineNativeBrokerContext(sourceConfiguration) != DetermineNativeBrokerContext(targetConfiguration);
+        }
     }
 }

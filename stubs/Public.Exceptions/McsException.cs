@@ -12,6 +12,11 @@ namespace Zentevik.EvvaVex.Public.Exceptions
             FailRetry = 0x0110
         }
 
+        /// <summary>The error code of a call made by a caller that may not make it (or in a state that forbids it).</summary>
+        public const int EC_IllegalCaller = 0x0101;
+        /// <summary>The error code of a call given a parameter value it cannot take.</summary>
+        public const int EC_IllegalParameterValue = 0x0102;
+
         public McsException() { }
         public McsException(string message) : base(message) { }
         public McsException(string message, Exception inner) : base(message, inner) { }

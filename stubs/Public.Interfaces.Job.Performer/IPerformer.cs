@@ -19,5 +19,8 @@ namespace Zentevik.EvvaVex.Public.Interfaces.Job.Performer
         PerformerStatus Status { get; }
 
         IDataObject OutParameters { get; }
+
+        /// <summary>The in-params given with the start values.</summary>
+        IDataObject InParameters { get; }
     }
 }

@@ -10,5 +10,7 @@ namespace Zentevik.EvvaVex.Public.Interfaces.Job.Performer
         Cancel = 2,
         /// <summary>Run once; a stopped run is not resumed.</summary>
         PerformerRunOnce = 3,
+        /// <summary>Run for a user who waits on it (RunMode.interactive): deeper queues between pull and push.</summary>
+        Interactive = 4,
     }
 }

@@ -6,7 +6,6 @@ using System.IO;
 using System.Text;
 
 using Zentevik.EvvaVex.Private.Base.Repository.Client;
-using Zentevik.EvvaVex.Private.Base.Repository.Performer;
 using Zentevik.EvvaVex.Private.Base.Repository.Query;
 using Zentevik.EvvaVex.Private.Base.Utilities;
 using Zentevik.EvvaVex.Private.Base.Utilities.Audit;
