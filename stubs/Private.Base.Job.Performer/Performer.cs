@@ -1,4 +1,4 @@
-// Stand-in for the platform's performer base: the job lifecycle (start values, a thread per run, acquire, InitializeSteps, one ExecuteStep per completion unit, release), failure codes, out-params and progress events.
+// Stand-in for the platform's performer base: the job lifecycle (start values, a thread per run, InitializeSteps, acquire, one ExecuteStep per completion unit, release), failure codes, out-params and progress events.
 using System;
 using System.Threading;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
@@ -189,9 +189,10 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
             StartLog();
             try
             {
-                AcquireResources();
+                // The steps are set up first; the resources they name are then acquired.
+                InitializeSteps();
                 if (!failed)
-                    InitializeSteps();
+                    AcquireResources();
                 while (!failed && !abortFlag && !cancelFlag && !PerformerIsFinished(progress, completion))
                 {
                     ExecuteStep();
