@@ -60,7 +60,7 @@ namespace Zentevik.EvvaVex.Public.Connectivity.Foundation.DicomObjectToolKit
 
         public virtual IDataAttributeValue GetAttributeValue(uint tag)
         {
-            return HasAttribute(tag) ? new ArrayAttributeValue(DataValues(tag)) : null;
+            return HasAttribute(tag) ? TypedAttributeValue<object>.For(DataValues(tag)) : null;
         }
 
         public virtual int GetDORLELIORepresentation(uint tag)
