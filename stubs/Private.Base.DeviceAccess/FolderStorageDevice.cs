@@ -175,7 +175,19 @@ namespace Zentevik.EvvaVex.Private.Base.DeviceAccess
         {
             compositeURI = null;
             string sopInstanceUID = Value(dicomObject, 0x00080018u);
-            if (sopInstanceUID.Length == 0) return null;
+            if (sopInstanceUID.Length == 0)
+            {
+                // A patient, study or series record (no instance): the index holds it through the instances
+                // stored below it, so nothing is written; its index URI is that of its deepest identified level.
+                for (int level = 2; level >= 0; level--)
+                {
+                    bool identified = true;
+                    for (int i = 0; i <= level; i++)
+                        identified &= Value(dicomObject, DicomObjectConversionUtils.IdentifyingTag(Levels[i])).Length > 0;
+                    if (identified) return IndexURI(dicomObject, level);
+                }
+                return null;
+            }
             compositeURI = Path.GetFullPath(Path.Combine(folder, sopInstanceUID + Extension));
             DicomObjectFile.Save(dicomObject, compositeURI);
             lock (this)
