@@ -92,7 +92,7 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
                 AddWithChildren((IHierarchicalDataObject)child, index);
         }
 
-        /// <summary>The next object of the run; null (transferControl START) when the run is done.</summary>
+        /// <summary>The next object of the run; null when the run is done: transferControl STOP after a run pulled to its end, START when there was nothing to pull.</summary>
         public IDataObject PullObject(out int parentSequenceNumber, out int transferControl)
         {
             lock (run)
@@ -100,7 +100,7 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
                 if (next >= run.Count)
                 {
                     parentSequenceNumber = 0;
-                    transferControl = TransferControlConstants.START;
+                    transferControl = run.Count > 0 ? TransferControlConstants.STOP : TransferControlConstants.START;
                     return null;
                 }
                 IDataObject dataObject = (IDataObject)run[next];
