@@ -60,7 +60,14 @@ namespace Zentevik.EvvaVex.Public.Connectivity.Foundation.DicomObjectToolKit
 
         public virtual IDataAttributeValue GetAttributeValue(uint tag)
         {
-            return HasAttribute(tag) ? TypedAttributeValue<object>.For(DataValues(tag)) : null;
+            if (!HasAttribute(tag)) return null;
+            // Bulk attributes (pixel data ...) come as their bulk data, as the platform holds them.
+            if (GetDORLELIORepresentation(tag) == DAIValueRepresentation.BulkData)
+            {
+                IBulkData[] bulk = GetBulkData(tag);
+                return bulk == null || bulk.Length == 0 ? null : bulk[0];
+            }
+            return TypedAttributeValue<object>.For(DataValues(tag));
         }
 
         public virtual int GetDORLELIORepresentation(uint tag)
@@ -68,6 +75,7 @@ namespace Zentevik.EvvaVex.Public.Connectivity.Foundation.DicomObjectToolKit
             if (!HasAttribute(tag)) return -1;
             string vr = dicomObject.GetVR(tag);
             StandardDataDictionary.Entry entry = StandardDataDictionary.Instance.Find(tag);
+            if (entry != null && entry.Representation == DAIValueRepresentation.BulkData) return DAIValueRepresentation.BulkData;
             return StandardDataDictionary.PlatformRepresentation(vr ?? (entry == null ? "UN" : entry.VR), entry == null ? 0 : entry.MaxMultiplicity);
         }
 
