@@ -1,6 +1,5 @@
 // Stand-in for the platform's typed attribute values: the values of one attribute as an array of their element type, read and written as single values or ranges.
 using System;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 {
@@ -36,22 +35,6 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
         public void SetElementsRange(int beginIndex, int endIndex, T[] rangeValues)
         {
             Array.Copy(rangeValues, 0, Values, beginIndex, endIndex - beginIndex + 1);
-        }
-
-        /// <summary>The typed value of the values by their element type (data objects as a data-object array); an untyped one for other types.</summary>
-        public static IDataAttributeValue For(Array values)
-        {
-            if (values is string[]) return new StringValues((string[])values);
-            if (values is byte[]) return new ByteValues((byte[])values);
-            if (values is ushort[]) return new UInt16Values((ushort[])values);
-            if (values is short[]) return new Int16Values((short[])values);
-            if (values is uint[]) return new UInt32Values((uint[])values);
-            if (values is int[]) return new Int32Values((int[])values);
-            if (values is long[]) return new Int64Values((long[])values);
-            if (values is float[]) return new SingleValues((float[])values);
-            if (values is double[]) return new DoubleValues((double[])values);
-            if (values is IDataObject[]) return new DataObjectArray((IDataObject[])values);
-            return new ArrayAttributeValue(values);
         }
     }
 }

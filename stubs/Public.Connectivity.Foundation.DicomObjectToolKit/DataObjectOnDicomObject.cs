@@ -67,7 +67,7 @@ namespace Zentevik.EvvaVex.Public.Connectivity.Foundation.DicomObjectToolKit
                 IBulkData[] bulk = GetBulkData(tag);
                 return bulk == null || bulk.Length == 0 ? null : bulk[0];
             }
-            return TypedAttributeValue<object>.For(DataValues(tag));
+            return TypedAttributeValues.For(DataValues(tag));
         }
 
         public virtual int GetDORLELIORepresentation(uint tag)
