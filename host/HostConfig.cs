@@ -143,7 +143,7 @@ namespace ConnectivityHost
             return tag;
         }
 
-        /// <summary>Reads a data object (in-params) from a file of "TAG = VALUE" lines.</summary>
+        /// <summary>Reads a data object (in-params) from a file of "TAG = VALUE" lines; a line "type = NAME" gives its type.</summary>
         public static IDataObject LoadDataObject(string path)
         {
             var dataObject = new DataObject("DEFAULT");
@@ -155,7 +155,8 @@ namespace ConnectivityHost
                 if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) continue;
                 string key, value;
                 Split(line, lineNo, out key, out value);
-                SetValue(dataObject, key, value, lineNo);
+                if (key == "type") dataObject.Init(value);
+                else SetValue(dataObject, key, value, lineNo);
             }
             return dataObject;
         }

@@ -56,5 +56,25 @@ namespace Tests
             Assert.Contains("status Failure", output);
             Assert.Contains("out 0x3001144D = 13", output);
         }
+
+        [Fact]
+        public void TransferPerformerCopiesTheSelectedImageToAnotherRepository()
+        {
+            string file = Dcmtk.Make(folder, "image",
+                "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.3.4.8]\n(0010,0020) LO [PID3]\n" +
+                "(0020,000d) UI [1.2.3.3]\n(0020,000e) UI [1.2.3.3.1]\n(0028,0010) US 2\n(0028,0011) US 2\n(0028,0100) US 8\n" +
+                "(0028,0101) US 8\n(0028,0102) US 7\n(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(7fe0,0010) OB 01\\02\\03\\04\n", "");
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", file));
+            string inParams = Path.Combine(folder, "transfer.txt");
+            File.WriteAllText(inParams, "type = DORLELIOTransferInParams\n0x30012005 = DaiStar\n0x30012001 = DaiStar2\n" +
+                "0x30012004 roid = DEV1:<PATIENT>PID3<STUDY>1.2.3.3<SERIES>1.2.3.3.1<IMAGE>1.2.3.4.8\n");
+            Assert.Equal(0, HostRun.Run(out output, "perform", "Transfer", inParams));
+            Assert.Contains("status Success", output);
+            Assert.Equal(0, HostRun.Run(out output, "repo", "list", "DaiStar2"));
+            Assert.Contains("IMAGE <PATIENT>PID3<STUDY>1.2.3.3<SERIES>1.2.3.3.1<IMAGE>1.2.3.4.8", output);
+            Assert.Equal(0, HostRun.Run(out output, "repo", "access", "DaiStar2", "DEV2:<PATIENT>PID3<STUDY>1.2.3.3<SERIES>1.2.3.3.1<IMAGE>1.2.3.4.8"));
+            Assert.Contains("0x00100020 PID3", output);
+        }
     }
 }
