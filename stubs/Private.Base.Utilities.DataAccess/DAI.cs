@@ -16,5 +16,21 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public const uint ProviderPhysicalRepositorySupportedMediaType = 0x20000030;
         public const uint ProviderPhysicalRepositoryMediaState = 0x40016000;
         public const uint ProviderPhysicalRepositoryMediaPresence = 0x40016007;
+        /// <summary>Raw data objects: the original pixel data, and the nested part with the original object's attributes (private group 2001).</summary>
+        public const uint SpecificOriginalData = 0x20011080;
+        public const uint ImageDataV2Part = 0x20011081;
+        /// <summary>DICOM attributes the converters name (tags from the standard).</summary>
+        public const uint ImplementationClassUID = 0x00020012;
+        public const uint SOPClassUID = 0x00080016;
+        public const uint SOPInstanceUID = 0x00080018;
+        public const uint OriginalSpecializedSOPClassUID = 0x0008001B;
+        public const uint SeriesDate = 0x00080021;
+        public const uint ContentDate = 0x00080023;
+        public const uint SeriesTime = 0x00080031;
+        public const uint ContentTime = 0x00080033;
+        public const uint CreatorVersionUID = 0x00089123;
+        public const uint InstanceNumber = 0x00200013;
+        public const uint AcquisitionContextSequence = 0x00400555;
+        public const uint PixelData = 0x7FE00010;
     }
 }
