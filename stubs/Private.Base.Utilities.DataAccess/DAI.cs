@@ -32,5 +32,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         public const uint InstanceNumber = 0x00200013;
         public const uint AcquisitionContextSequence = 0x00400555;
         public const uint PixelData = 0x7FE00010;
+        /// <summary>Raw data objects: the uncompressed source image kept as a nested object; context data: the SOP class UIDs a conversion is enabled for.</summary>
+        public const uint UncompressedImage = 0x20011082;
+        public const uint DORLELIO_ConversionEnabledFor = 0x30011E08;
     }
 }

@@ -94,5 +94,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                 SetValues(target, tag, source.GetDORLELIORepresentation(tag), source.GetDICOMRepresentation(tag), values);
             }
         }
+        /// <summary>
+        /// As FilterObject above with the attributes the filter leaves out removed from target afterwards (only those
+        /// not in target before); deep filters sequences through all levels, otherwise they are copied as they are.
+        /// </summary>
+        public static void FilterObject(IDataObject target, IDataObject source, bool filterUnknownTags, bool overwrite, FilterAttribute filter, IBroker broker, bool deep)
+        {
+            bool hadEchoTime = target != null && target.HasAttribute(0x00180081u);
+            FilterObject(target, source, filterUnknownTags, overwrite, deep ? int.MaxValue : 0, broker);
+            if (filter == FilterAttribute.imageNotEchoTime && target != null && !hadEchoTime && target.HasAttribute(0x00180081u))
+                ((IDataObjectWriteAccess)target).RemoveTag(0x00180081u);
+        }
     }
 }

@@ -34,5 +34,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             if (!m.Success) return false;
             return int.Parse(m.Groups[1].Value) < 24 && (m.Groups[3].Value == "" || int.Parse(m.Groups[3].Value) < 60) && (m.Groups[5].Value == "" || int.Parse(m.Groups[5].Value) < 61);
         }
+        /// <summary>The current local time as yyyyMMddHHmmss.fff: the first 8 characters are a DICOM DA value, the rest a TM value.</summary>
+        public static string NowInMilliSeconds()
+        {
+            return System.DateTime.Now.ToString("yyyyMMddHHmmss.fff", System.Globalization.CultureInfo.InvariantCulture);
+        }
     }
 }
