@@ -6,6 +6,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 {
     public static class DAIUtil
     {
+        /// <summary>Representations of bulk (pixel) data: the platform's bulk code (21) and DICOM OB (12).</summary>
+        public const int DorlelioVr = 21, DCMVr = 12;
+
         /// <summary>Representation codes used when a helper writes a value without naming one.</summary>
         public const int DefaultRepresentation = 0;
 

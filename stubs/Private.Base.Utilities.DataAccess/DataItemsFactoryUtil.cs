@@ -175,6 +175,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return copy;
         }
 
+        /// <summary>As below; no broker.</summary>
+        public static void CopyAttributesViaReadAccess(IDataObjectReadAccess source, IDataObjectWriteAccess destination, IDataObjectAttributeModify modify, uint[] tags, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary)
+        {
+            CopyAttributesViaReadAccess(source, destination, modify, tags, dictionary, null);
+        }
+
         /// <summary>
         /// Copies the listed attributes that source has into destination (through modify when given, else the typed
         /// setters), with their representations; the dictionary, when given, supplies the representations of
