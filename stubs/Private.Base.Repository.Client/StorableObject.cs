@@ -51,6 +51,16 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
             return original.IsKindOfType(objectType);
         }
 
+        private bool copied;
+
+        /// <summary>Copies the original's attributes into this entry once (later calls keep the entry's own changes).</summary>
+        public void ForceCopyNow()
+        {
+            if (copied) return;
+            InitFrom((IDataAttributeValue)original);
+            copied = true;
+        }
+
         IStorableObject IStorableObjectKey.StorableObject { get { return this; } }
     }
 }

@@ -23,6 +23,20 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             this.layers = new IDataObject[] { inParams, targetConfig, sourceConfig };
         }
 
+        /// <summary>Settings for a conversion of the processing mode with no configuration behind them (every tag unset); the flag is kept as Defaults.</summary>
+        public TransferSettings(Zentevik.EvvaVex.Private.Interfaces.Dicom.PIIM2DICOMProcessingMode processingMode, bool defaults)
+        {
+            this.layers = new IDataObject[0];
+            ProcessingMode = processingMode;
+            Defaults = defaults;
+        }
+
+        public Zentevik.EvvaVex.Private.Interfaces.Dicom.PIIM2DICOMProcessingMode ProcessingMode { get; private set; }
+
+        public bool Defaults { get; private set; }
+
+        public bool ApplyPreferredPS { get; set; }
+
         public bool SF2MFConversionRequired { get; set; }
 
         public bool ROIDOrderSensitiveProcessing { get; set; }

@@ -42,6 +42,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return copy;
         }
 
+        /// <summary>A shallow copy: a new object of the broker context with the source's attributes (nested objects and bulk data shared); null for null.</summary>
+        public static IDataObject ShallowCopyDataObject(IDataObject source, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, string brokerContext)
+        {
+            return CopyDataObjectViaReadAccess(source, dictionary, brokerContext);
+        }
+
         /// <summary>A new data object of the type, made by the broker context's "IDataObject" registration, on the dictionary when one is given; a null context is DEFAULT.</summary>
         public static IDataObject CreateDataObject(string dataObjectType, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, string brokerContext)
         {

@@ -20,5 +20,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
         bool IsPulled { get; set; }
 
         bool IsKindOfObjectType(string objectType);
+
+        /// <summary>Makes the entry hold its own copy of the original's attributes now, so changes to it leave the original as read.</summary>
+        void ForceCopyNow();
     }
 }

@@ -5,6 +5,9 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Process
 {
     public interface IPresentationStateUtilities
     {
+        /// <summary>The presentation state split into one presentation state per referenced series, made through the factory.</summary>
+        System.Collections.Generic.IList<IDataObject> SplitPresentationState(IDataObject presentationState, IDataObjectFactory factory);
+
         void CreateImageSpecificPresentationState(IDataObject image, IDataObject template, out IDataObject presentationState);
     }
 }
