@@ -16,6 +16,7 @@ namespace ConnectivityHost
     ///   export SINK FILE...            write the DICOM files through the multi-format sink SINK (a repository of the config:
     ///                                  its broker context names the format); a movie sink gets the files as one series
     ///   anonymize IN OUT [INPARAMS]    anonymize the data set of IN through AnonymizeController, write OUT
+    ///   extract FILE [TAG...]          the given tags (all without any) of a DICOM file through DICOMTagExtractor
     /// </summary>
     public static class ExportJobs
     {
@@ -59,6 +60,20 @@ namespace ConnectivityHost
                 ((IPkgDataObject)composite).Type = "Image";
                 return composite;
             }
+        }
+
+        public static int Extract(List<string> args, TextWriter output)
+        {
+            uint[] tags = null;
+            if (args.Count > 2)
+            {
+                tags = new uint[args.Count - 2];
+                for (int i = 2; i < args.Count; i++) tags[i - 2] = HostConfig.ParseTag(args[i], 0);
+            }
+            IDataObject extracted = new DICOMTagExtractor().ExtractFromDICOM(File.OpenRead(args[1]), tags);
+            foreach (uint tag in extracted.AttributeTags)
+                output.WriteLine("0x" + tag.ToString("X8") + " " + DAIUtil.GetStringRepresentationOfValue(extracted, tag));
+            return 0;
         }
 
         public static int Anonymize(List<string> args, TextWriter output)

@@ -75,6 +75,8 @@ namespace ConnectivityHost
                     return PerformerJobs.Run(rest, output);
                 case "export":
                     return ExportJobs.Export(config, rest, output);
+                case "extract":
+                    return ExportJobs.Extract(rest, output);
                 case "anonymize":
                     return ExportJobs.Anonymize(rest, output);
                 case "dicom":

@@ -95,5 +95,16 @@ namespace Tests
             Assert.Contains("(0020,000d) UI [2.25.", dump);
             Assert.Contains("(0028,0010) US 4", dump);
         }
+
+        [Fact]
+        public void TagExtractionGivesJustTheRequestedTags()
+        {
+            string ct = Dcmtk.Make(folder, "ct", CT, "");
+            string text;
+            Assert.Equal(0, HostRun.Run(out text, "extract", ct, "0x00100020", "0x00080018"));
+            Assert.Contains("0x00100020 PID123", text);
+            Assert.Contains("0x00080018 1.2.3.4.5.6.7.8.1", text);
+            Assert.DoesNotContain("0x00100010", text);
+        }
     }
 }
