@@ -1,5 +1,9 @@
 // Stand-in for the platform's generic query controller: evaluates queries on a connection that cannot, by walking its hierarchy from the root.
 using System.Collections;
+using System.Threading;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
@@ -10,10 +14,24 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
     {
         private IDataRepositoryConnection connection;
         private readonly QueryExpressionFactory expressionFactory = new QueryExpressionFactory();
+        private IList queryResult;
+
+        /// <summary>The dictionary of the connection's objects (its DICOM dictionary, else the standard one).</summary>
+        protected IDataDictionary dictionary;
+
+        /// <summary>The factory of the expressions the connection itself evaluates.</summary>
+        protected IDataQueryExpressionFactory nativeQueryExpressionFactory;
+
+        /// <summary>1 while an evaluation runs, 0 when none does (or it was given up).</summary>
+        protected int status;
 
         public void Init(IDataRepositoryConnection connection)
         {
             this.connection = connection;
+            IDICOMGetDataDictionary dictionaryHolder = connection as IDICOMGetDataDictionary;
+            dictionary = dictionaryHolder != null && dictionaryHolder.DICOMDictionary != null ? dictionaryHolder.DICOMDictionary : DAIDictionaryUtil.DICOMDictionary;
+            IGetDataQueryExpressionFactory factoryHolder = connection as IGetDataQueryExpressionFactory;
+            nativeQueryExpressionFactory = factoryHolder != null && factoryHolder.DataQueryExpressionFactory != null ? factoryHolder.DataQueryExpressionFactory : expressionFactory;
         }
 
         /// <summary>As Init(connection); evaluateItself tells that the controller evaluates the queries by walking the connection's hierarchy, the only way this stand-in has.</summary>
@@ -32,38 +50,102 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
             return new DataSortAttribute();
         }
 
-        public IDataQueryExpressionFactory DataQueryExpressionFactory
+        public virtual IDataQueryExpressionFactory DataQueryExpressionFactory
         {
             get { return expressionFactory; }
         }
 
-        /// <summary>The objects of the query's type below the connection's root that meet its expression; null when none does.</summary>
+        /// <summary>The objects of the query's type below the connection's root (or below the domain InitEvaluate gives) that meet its expression, as GetQueryResult makes them; null when none does.</summary>
         public IList Evaluate(IDataQuery query)
         {
-            ArrayList found = new ArrayList();
-            Collect(connection.Root, query, found);
-            return found.Count == 0 ? null : found;
+            return EvaluateRestrictedDomain(query, null);
         }
 
         /// <summary>As Evaluate, among the domain's objects and their descendants.</summary>
         public IList EvaluateRestrictedDomain(IDataQuery query, IList restrictedDomain)
         {
-            ArrayList found = new ArrayList();
-            foreach (object domainObject in restrictedDomain)
-                Collect(domainObject as IHierarchicalDataObject, query, found);
-            return found.Count == 0 ? null : found;
+            lock (this)
+            {
+                status = 1;
+                try
+                {
+                    IList domain = InitEvaluate(query, restrictedDomain);
+                    IList found = Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Factory.CreateIOrderedCollection();
+                    if (domain == null)
+                        Collect(connection.Root, query, found);
+                    else
+                        foreach (object domainObject in domain)
+                            Collect(domainObject as IHierarchicalDataObject, query, found);
+                    queryResult = found;
+                    return GetQueryResult();
+                }
+                finally
+                {
+                    ClearEvaluate();
+                    status = 0;
+                    Monitor.PulseAll(this);
+                }
+            }
         }
 
-        private static void Collect(IHierarchicalDataObject node, IDataQuery query, IList found)
+        /// <summary>Prepares an evaluation; gives the domain to search, null for the whole connection.</summary>
+        protected virtual IList InitEvaluate(IDataQuery query, IList domain)
+        {
+            return domain;
+        }
+
+        /// <summary>The objects the last evaluation found, in the order found.</summary>
+        protected virtual IList GetQueryResult()
+        {
+            return queryResult;
+        }
+
+        /// <summary>Drops what the last evaluation kept.</summary>
+        protected virtual void ClearEvaluate()
+        {
+            queryResult = null;
+        }
+
+        /// <summary>Waits (holding this controller's lock) until the running evaluation ends.</summary>
+        protected virtual void WaitForCancel()
+        {
+            while (status != 0)
+                Monitor.Wait(this);
+        }
+
+        /// <summary>The children of the domain of the given type (all of them when the type is null).</summary>
+        protected virtual IList GetChildren(string childrenType, IHierarchicalDataObject domain)
+        {
+            IList children = domain.Children;
+            if (childrenType == null || children == null) return children;
+            ArrayList typed = new ArrayList();
+            foreach (object child in children)
+                if (child is IDataObject && childrenType.Equals(GetObjectType((IDataObject)child))) typed.Add(child);
+            return typed;
+        }
+
+        /// <summary>The object type a native object is taken for.</summary>
+        protected virtual string GetObjectType(IDataObject nativeObject)
+        {
+            return nativeObject.Type;
+        }
+
+        /// <summary>The object itself or its nearest ancestor of the given type; null when none is.</summary>
+        protected virtual IHierarchicalDataObject FindObjectTypeInHierarchy(IHierarchicalDataObject hierarchObj, string queryObjectType)
+        {
+            return DAIUtil.FindObjectTypeInHierarchy(hierarchObj, queryObjectType);
+        }
+
+        private void Collect(IHierarchicalDataObject node, IDataQuery query, IList found)
         {
             if (node == null) return;
             IDataObject dataObject = node as IDataObject;
-            if (dataObject != null && dataObject.IsKindOfType(query.ObjectType))
+            if (dataObject != null && (dataObject.IsKindOfType(query.ObjectType) || query.ObjectType.Equals(GetObjectType(dataObject))))
             {
                 if (query.Expression == null || ((QueryExpression)query.Expression).Matches(dataObject)) found.Add(dataObject);
                 return;
             }
-            IList children = node.Children;
+            IList children = GetChildren(null, node);
             if (children != null)
                 foreach (object child in children)
                     Collect(child as IHierarchicalDataObject, query, found);

@@ -2,10 +2,11 @@
 using System;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Query;
 
 namespace Zentevik.EvvaVex.Private.Base.Repository.Query
 {
-    public class QueryExpression : IDataQueryExpression
+    public class QueryExpression : IPkgDataQueryExpression
     {
         private readonly Predicate<IDataObject> test;
 
@@ -15,9 +16,15 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
         }
 
         /// <summary>Whether the object meets the expression.</summary>
-        public bool Matches(IDataObject dataObject)
+        public virtual bool Matches(IDataObject dataObject)
         {
             return test(dataObject);
+        }
+
+        /// <summary>Whether the object meets the expression (a missing attribute fails its test either way).</summary>
+        public bool Evaluate(IDataObject dataObject, bool matchMissingAttributes)
+        {
+            return Matches(dataObject);
         }
     }
 }

@@ -1,5 +1,8 @@
 // Stand-in for the platform's query-expression factory: handed to the RQL parser, and the factory of its generic query controller (expressions tested on each data object).
+using System.Collections;
 using System.Text.RegularExpressions;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
 
@@ -7,57 +10,79 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
 {
     public class QueryExpressionFactory : IDataQueryExpressionFactory
     {
-        public IDataQueryExpression AlwaysTrue() { return new QueryExpression(o => true); }
+        private readonly bool carried;
+
+        public QueryExpressionFactory() { }
+
+        /// <summary>The factory a query controller hands out: its expressions are carried by a query (Expression, with the tags they test), tested on the connection's objects with the dictionary's definitions.</summary>
+        public QueryExpressionFactory(IDataDictionary dictionary, IDataQueryExpressionFactory nativeFactory, bool strict, IDataRepositoryConnection connection)
+        {
+            carried = true;
+        }
+
+        /// <summary>The expression as this factory hands it out: wrapped with the tags it and its operands test when the factory is a controller's.</summary>
+        private IDataQueryExpression Out(IDataQueryExpression made, uint[] tags, params IDataQueryExpression[] operands)
+        {
+            if (!carried) return made;
+            ArrayList requested = new ArrayList();
+            foreach (uint tag in tags) if (!requested.Contains(tag)) requested.Add(tag);
+            foreach (IDataQueryExpression operand in operands)
+                if (operand is Expression)
+                    foreach (object tag in ((Expression)operand).RequestedTags) if (!requested.Contains(tag)) requested.Add(tag);
+            return new Expression((QueryExpression)made, requested);
+        }
+
+        public IDataQueryExpression AlwaysTrue() { return Out(new QueryExpression(o => true), new uint[0]); }
 
         public IDataQueryExpression And(IDataQueryExpression firstExpression, IDataQueryExpression secondExpression)
         {
-            return new QueryExpression(o => ((QueryExpression)firstExpression).Matches(o) && ((QueryExpression)secondExpression).Matches(o));
+            return Out(new QueryExpression(o => ((QueryExpression)firstExpression).Matches(o) && ((QueryExpression)secondExpression).Matches(o)), new uint[0], firstExpression, secondExpression);
         }
 
         public IDataQueryExpression Or(IDataQueryExpression firstExpression, IDataQueryExpression secondExpression)
         {
-            return new QueryExpression(o => ((QueryExpression)firstExpression).Matches(o) || ((QueryExpression)secondExpression).Matches(o));
+            return Out(new QueryExpression(o => ((QueryExpression)firstExpression).Matches(o) || ((QueryExpression)secondExpression).Matches(o)), new uint[0], firstExpression, secondExpression);
         }
 
         public IDataQueryExpression Not(IDataQueryExpression expression)
         {
-            return new QueryExpression(o => !((QueryExpression)expression).Matches(o));
+            return Out(new QueryExpression(o => !((QueryExpression)expression).Matches(o)), new uint[0], expression);
         }
 
         /// <summary>A sequence attribute with an item that meets the sub-expression.</summary>
         public IDataQueryExpression Contains(uint tag, IDataQueryExpression subExpression)
         {
-            return new QueryExpression(o =>
+            return Out(new QueryExpression(o =>
             {
                 IDataObject[] items = o.HasAttribute(tag) ? o.GetDataObject(tag) : null;
                 if (items != null)
                     foreach (IDataObject item in items)
                         if (item != null && ((QueryExpression)subExpression).Matches(item)) return true;
                 return false;
-            });
+            }), new[] { tag }, subExpression);
         }
 
-        public IDataQueryExpression Exists(uint tag) { return new QueryExpression(o => o.HasAttribute(tag)); }
+        public IDataQueryExpression Exists(uint tag) { return Out(new QueryExpression(o => o.HasAttribute(tag)), new[] { tag }); }
 
-        public IDataQueryExpression Equals(uint tag, IDataAttributeValue val) { return Comparing(tag, val, r => r == CompareResult.Equal); }
+        public IDataQueryExpression Equals(uint tag, IDataAttributeValue val) { return Out(Comparing(tag, val, r => r == CompareResult.Equal), new[] { tag }); }
 
-        public IDataQueryExpression Less(uint tag, IDataAttributeValue val) { return Comparing(tag, val, r => r == CompareResult.IsSmaller); }
+        public IDataQueryExpression Less(uint tag, IDataAttributeValue val) { return Out(Comparing(tag, val, r => r == CompareResult.IsSmaller), new[] { tag }); }
 
-        public IDataQueryExpression LessEqual(uint tag, IDataAttributeValue val) { return Comparing(tag, val, r => r == CompareResult.IsSmaller || r == CompareResult.Equal); }
+        public IDataQueryExpression LessEqual(uint tag, IDataAttributeValue val) { return Out(Comparing(tag, val, r => r == CompareResult.IsSmaller || r == CompareResult.Equal), new[] { tag }); }
 
-        public IDataQueryExpression Greater(uint tag, IDataAttributeValue val) { return Comparing(tag, val, r => r == CompareResult.GreaterThan); }
+        public IDataQueryExpression Greater(uint tag, IDataAttributeValue val) { return Out(Comparing(tag, val, r => r == CompareResult.GreaterThan), new[] { tag }); }
 
-        public IDataQueryExpression GreaterEqual(uint tag, IDataAttributeValue val) { return Comparing(tag, val, r => r == CompareResult.GreaterThan || r == CompareResult.Equal); }
+        public IDataQueryExpression GreaterEqual(uint tag, IDataAttributeValue val) { return Out(Comparing(tag, val, r => r == CompareResult.GreaterThan || r == CompareResult.Equal), new[] { tag }); }
 
         /// <summary>A string attribute that matches a DICOM wildcard (* any run, ? one character).</summary>
         public IDataQueryExpression Matches(uint tag, string wildcardString)
         {
             Regex pattern = new Regex("^" + Regex.Escape(wildcardString).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.Singleline);
-            return new QueryExpression(o =>
+            return Out(new QueryExpression(o =>
             {
                 IDataAttributeValue value = o.HasAttribute(tag) ? o.GetAttributeValue(tag) : null;
                 return value is IString && ((IString)value).Value != null && pattern.IsMatch(((IString)value).Value.Trim());
-            });
+            }), new[] { tag });
         }
 
         /// <summary>The object's value of the tag compared with the given one (object value first).</summary>

@@ -15,6 +15,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return (IDataAttribute)broker.CreateInstance("IDataAttribute");
         }
 
+        /// <summary>A new string value: of the family the broker context registers under "IString", a plain one when no context is given.</summary>
+        public static IString CreateIString(IBroker broker)
+        {
+            if (broker == null) return new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.StringAttributeValue();
+            return (IString)broker.CreateInstance("IString");
+        }
+
         /// <summary>The broker context of the DICOM data model ("DICOM").</summary>
         public static IBroker DicomContext
         {

@@ -43,6 +43,32 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
             }
         }
 
+        /// <summary>The Modality (0008,0060) values of the series of an object type: "A" or "A|B"; for a type "XXSeries" the modality XX when it is a defined term (PS3.3 C.7.3.1.1.1); null when the type names none.</summary>
+        public static string GetModalityValueFromSeries(string seriesType)
+        {
+            if (seriesType == null) return null;
+            string type = seriesType.Trim().ToUpperInvariant();
+            switch (type)
+            {
+                case "PRESENTATIONSERIES": case "PRESENTATIONSTATESERIES": return "PR";
+                case "SRSERIES": case "SRDOCUMENTSERIES": return "SR|KO";
+                case "KOSSERIES": return "KO";
+                case "SPATIALREGISTRATIONSERIES": return "REG";
+                case "ENCAPSULATEDPDFSERIES": case "EMBEDDEDDOCUMENTSERIES": return "DOC";
+                case "RAWDATASERIES": return "OT";
+                case "PETSERIES": return "PT";
+                case "SCSERIES": return "OT";
+            }
+            if (!type.EndsWith("SERIES")) return null;
+            string modality = type.Substring(0, type.Length - "SERIES".Length);
+            return Array.IndexOf(ModalityTerms, modality) >= 0 ? modality : null;
+        }
+
+        private static readonly string[] ModalityTerms =
+        {
+            "CR", "CT", "MR", "NM", "US", "OT", "XA", "RF", "DX", "MG", "IO", "PX", "PT", "ES", "SM", "XC", "GM", "OP", "RG", "BI", "HD", "ECG", "EPS", "IVUS", "OCT", "RTIMAGE", "RTDOSE", "RTSTRUCT", "RTPLAN", "RTRECORD", "AU", "SEG", "LS", "OPT"
+        };
+
         public static bool IsNonModalitySopClass(string sopClassUID)
         {
             if (string.IsNullOrEmpty(sopClassUID)) return false;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Text;
 using System.Threading;
 using System.Globalization;
-using Zentevik.EvvaVex.Public.Types.Unmanaged;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
