@@ -51,6 +51,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             : base(dictionary, referencedPersistentDataObject)
         {}
 
+        /// <summary>
+        /// The persistent object this decorator was built on.
+        /// </summary>
+        public new IPersistentDataObject Delegator
+        {
+            get { return (IPersistentDataObject)base.Delegator; }
+        }
+
         #endregion //Constructor
 
         #region implements  PMSDICOMHierarchicalDataObjectDecorator

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Threading;
 using System.Collections.Generic;
 
-using Zentevik.EvvaVex.Private.Base.Repository.DataAccess.Datasource;
 using Zentevik.EvvaVex.Private.Base.Repository.Query;
 using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
@@ -13,13 +12,11 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Collections;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
-using Zentevik.EvvaVex.Private.Base.Utilities.Process;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Query;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
-using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Services;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities;
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
 using Zentevik.EvvaVex.Public.Exceptions;
@@ -27,7 +24,6 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Results;
 #endregion
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
