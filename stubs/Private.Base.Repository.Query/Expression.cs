@@ -22,6 +22,11 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
         /// <summary>The tags the expression tests, each once (boxed uint).</summary>
         public IList RequestedTags { get; private set; }
 
+        public override IDataQueryExpression Convert(IDataQueryExpressionFactory factory)
+        {
+            return DataQueryExpression == null ? factory.AlwaysTrue() : DataQueryExpression.Convert(factory);
+        }
+
         public override bool Matches(IDataObject dataObject)
         {
             return DataQueryExpression == null || DataQueryExpression.Evaluate(dataObject, false);

@@ -21,6 +21,15 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
             return test(dataObject);
         }
 
+        /// <summary>How the factory that made it makes the same expression with another factory.</summary>
+        internal Func<IDataQueryExpressionFactory, IDataQueryExpression> Rebuild { get; set; }
+
+        /// <summary>The same expression built anew with another factory.</summary>
+        public virtual IDataQueryExpression Convert(IDataQueryExpressionFactory factory)
+        {
+            return Rebuild(factory);
+        }
+
         /// <summary>Whether the object meets the expression (a missing attribute fails its test either way).</summary>
         public bool Evaluate(IDataObject dataObject, bool matchMissingAttributes)
         {

@@ -21,32 +21,33 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
         }
 
         /// <summary>The expression as this factory hands it out: wrapped with the tags it and its operands test when the factory is a controller's.</summary>
-        private IDataQueryExpression Out(IDataQueryExpression made, uint[] tags, params IDataQueryExpression[] operands)
+        private IDataQueryExpression Out(QueryExpression made, uint[] tags, System.Func<IDataQueryExpressionFactory, IDataQueryExpression> rebuild, params IDataQueryExpression[] operands)
         {
+            made.Rebuild = rebuild;
             if (!carried) return made;
             ArrayList requested = new ArrayList();
             foreach (uint tag in tags) if (!requested.Contains(tag)) requested.Add(tag);
             foreach (IDataQueryExpression operand in operands)
                 if (operand is Expression)
                     foreach (object tag in ((Expression)operand).RequestedTags) if (!requested.Contains(tag)) requested.Add(tag);
-            return new Expression((QueryExpression)made, requested);
+            return new Expression(made, requested) { Rebuild = rebuild };
         }
 
-        public IDataQueryExpression AlwaysTrue() { return Out(new QueryExpression(o => true), new uint[0]); }
+        public IDataQueryExpression AlwaysTrue() { return Out(new QueryExpression(o => true), new uint[0], f => f.AlwaysTrue()); }
 
         public IDataQueryExpression And(IDataQueryExpression firstExpression, IDataQueryExpression secondExpression)
         {
-            return Out(new QueryExpression(o => ((QueryExpression)firstExpression).Matches(o) && ((QueryExpression)secondExpression).Matches(o)), new uint[0], firstExpression, secondExpression);
+            return Out(new QueryExpression(o => ((QueryExpression)firstExpression).Matches(o) && ((QueryExpression)secondExpression).Matches(o)), new uint[0], f => f.And(In(firstExpression, f), In(secondExpression, f)), firstExpression, secondExpression);
         }
 
         public IDataQueryExpression Or(IDataQueryExpression firstExpression, IDataQueryExpression secondExpression)
         {
-            return Out(new QueryExpression(o => ((QueryExpression)firstExpression).Matches(o) || ((QueryExpression)secondExpression).Matches(o)), new uint[0], firstExpression, secondExpression);
+            return Out(new QueryExpression(o => ((QueryExpression)firstExpression).Matches(o) || ((QueryExpression)secondExpression).Matches(o)), new uint[0], f => f.Or(In(firstExpression, f), In(secondExpression, f)), firstExpression, secondExpression);
         }
 
         public IDataQueryExpression Not(IDataQueryExpression expression)
         {
-            return Out(new QueryExpression(o => !((QueryExpression)expression).Matches(o)), new uint[0], expression);
+            return Out(new QueryExpression(o => !((QueryExpression)expression).Matches(o)), new uint[0], f => f.Not(In(expression, f)), expression);
         }
 
         /// <summary>A sequence attribute with an item that meets the sub-expression.</summary>
@@ -59,20 +60,20 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
                     foreach (IDataObject item in items)
                         if (item != null && ((QueryExpression)subExpression).Matches(item)) return true;
                 return false;
-            }), new[] { tag }, subExpression);
+            }), new[] { tag }, f => f.Contains(tag, In(subExpression, f)), subExpression);
         }
 
-        public IDataQueryExpression Exists(uint tag) { return Out(new QueryExpression(o => o.HasAttribute(tag)), new[] { tag }); }
+        public IDataQueryExpression Exists(uint tag) { return Out(new QueryExpression(o => o.HasAttribute(tag)), new[] { tag }, f => f.Exists(tag)); }
 
-        public IDataQueryExpression Equals(uint tag, IDataAttributeValue val) { return Out(Comparing(tag, val, r => r == CompareResult.Equal), new[] { tag }); }
+        public IDataQueryExpression Equals(uint tag, IDataAttributeValue val) { return Out(Comparing(tag, val, r => r == CompareResult.Equal), new[] { tag }, f => f.Equals(tag, val)); }
 
-        public IDataQueryExpression Less(uint tag, IDataAttributeValue val) { return Out(Comparing(tag, val, r => r == CompareResult.IsSmaller), new[] { tag }); }
+        public IDataQueryExpression Less(uint tag, IDataAttributeValue val) { return Out(Comparing(tag, val, r => r == CompareResult.IsSmaller), new[] { tag }, f => f.Less(tag, val)); }
 
-        public IDataQueryExpression LessEqual(uint tag, IDataAttributeValue val) { return Out(Comparing(tag, val, r => r == CompareResult.IsSmaller || r == CompareResult.Equal), new[] { tag }); }
+        public IDataQueryExpression LessEqual(uint tag, IDataAttributeValue val) { return Out(Comparing(tag, val, r => r == CompareResult.IsSmaller || r == CompareResult.Equal), new[] { tag }, f => f.LessEqual(tag, val)); }
 
-        public IDataQueryExpression Greater(uint tag, IDataAttributeValue val) { return Out(Comparing(tag, val, r => r == CompareResult.GreaterThan), new[] { tag }); }
+        public IDataQueryExpression Greater(uint tag, IDataAttributeValue val) { return Out(Comparing(tag, val, r => r == CompareResult.GreaterThan), new[] { tag }, f => f.Greater(tag, val)); }
 
-        public IDataQueryExpression GreaterEqual(uint tag, IDataAttributeValue val) { return Out(Comparing(tag, val, r => r == CompareResult.GreaterThan || r == CompareResult.Equal), new[] { tag }); }
+        public IDataQueryExpression GreaterEqual(uint tag, IDataAttributeValue val) { return Out(Comparing(tag, val, r => r == CompareResult.GreaterThan || r == CompareResult.Equal), new[] { tag }, f => f.GreaterEqual(tag, val)); }
 
         /// <summary>A string attribute that matches a DICOM wildcard (* any run, ? one character).</summary>
         public IDataQueryExpression Matches(uint tag, string wildcardString)
@@ -82,11 +83,17 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
             {
                 IDataAttributeValue value = o.HasAttribute(tag) ? o.GetAttributeValue(tag) : null;
                 return value is IString && ((IString)value).Value != null && pattern.IsMatch(((IString)value).Value.Trim());
-            }), new[] { tag });
+            }), new[] { tag }, f => f.Matches(tag, wildcardString));
         }
 
         /// <summary>The object's value of the tag compared with the given one (object value first).</summary>
-        private static IDataQueryExpression Comparing(uint tag, IDataAttributeValue val, System.Predicate<CompareResult> accept)
+        /// <summary>The operand as made by the other factory.</summary>
+        private static IDataQueryExpression In(IDataQueryExpression operand, IDataQueryExpressionFactory factory)
+        {
+            return ((QueryExpression)operand).Convert(factory);
+        }
+
+        private static QueryExpression Comparing(uint tag, IDataAttributeValue val, System.Predicate<CompareResult> accept)
         {
             return new QueryExpression(o =>
             {

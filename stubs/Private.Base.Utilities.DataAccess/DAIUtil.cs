@@ -69,6 +69,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             SetStringArrayValue(dataObject, tag, value == null ? new string[0] : new[] { value });
         }
 
+        /// <summary>Writes the number as the attribute's one string value (integer string, IS).</summary>
+        public static void SetIntegerStringValue(IDataObject dataObject, uint tag, int value)
+        {
+            SetStringValue(dataObject, tag, value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        }
+
         /// <summary>The first UInt16 value of the attribute; fails when it is absent or empty.</summary>
         public static ushort GetUInt16Value(IDataObject dataObject, uint tag)
         {

@@ -7,5 +7,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Query
     public interface IPkgDataQueryExpression : IDataQueryExpression
     {
         bool Evaluate(IDataObject dataObject, bool matchMissingAttributes);
+
+        /// <summary>The same expression built anew with another factory.</summary>
+        IDataQueryExpression Convert(IDataQueryExpressionFactory factory);
     }
 }

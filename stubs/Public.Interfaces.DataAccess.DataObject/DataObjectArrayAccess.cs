@@ -17,5 +17,10 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
         {
             return array[index];
         }
+
+        public static string get_Element(this IStringArray array, int index)
+        {
+            return array[index];
+        }
     }
 }

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Threading;
 using System.Collections.Generic;
 
+using Zentevik.EvvaVex.Private.Base.Repository.DataAccess.Datasource;
 using Zentevik.EvvaVex.Private.Base.Repository.Query;
 using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
