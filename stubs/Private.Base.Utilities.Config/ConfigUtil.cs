@@ -19,6 +19,15 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             return context;
         }
 
+        /// <summary>The broker context of the repository's platform-level classes: its configured context, with a leading "DORLELIO_" added when missing; null when none is configured.</summary>
+        public static string DetermineDORLELIOBrokerContext(IDataObject configuration)
+        {
+            string context = GetConfigStringValue(configuration, BrokerContextTag, false);
+            if (context != null && !context.StartsWith("DORLELIO_"))
+                context = "DORLELIO_" + context;
+            return context;
+        }
+
         /// <summary>The configured string, or null when it is absent and not mandatory.</summary>
         public static string GetConfigStringValue(IDataObject configuration, uint tag, bool mandatory)
         {

@@ -1,4 +1,6 @@
 // Stand-in for the platform's dictionary that consults further (secondary) dictionaries.
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
 namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
 {
     public interface IMultiDataDictionary
@@ -10,5 +12,9 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
         bool UseSecondary { get; set; }
         /// <summary>Adds a dictionary consulted after the primary one.</summary>
         void AddSecondaryDataDictionary(IDataDictionary dictionary);
+        /// <summary>The configuration of the repository the primary dictionary serves.</summary>
+        IDataObject PrimaryConfigurationData { get; set; }
+        /// <summary>The configuration of the repository the secondary dictionaries serve (an export target).</summary>
+        IDataObject SecondaryConfigurationData { get; set; }
     }
 }
