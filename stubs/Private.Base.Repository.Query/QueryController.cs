@@ -55,7 +55,7 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
             get { return expressionFactory; }
         }
 
-        /// <summary>The objects of the query's type below the connection's root (or below the domain InitEvaluate gives) that meet its expression, as GetQueryResult makes them; null when none does.</summary>
+        /// <summary>The objects of the query's type below the connection's root (or below the domain InitEvaluate gives) that meet its expression, as GetQueryResult makes them; null when there are none.</summary>
         public IList Evaluate(IDataQuery query)
         {
             return EvaluateRestrictedDomain(query, null);
@@ -77,7 +77,8 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
                         foreach (object domainObject in domain)
                             Collect(domainObject as IHierarchicalDataObject, query, found);
                     queryResult = found;
-                    return GetQueryResult();
+                    IList result = GetQueryResult();
+                    return result == null || result.Count == 0 ? null : result;
                 }
                 finally
                 {
