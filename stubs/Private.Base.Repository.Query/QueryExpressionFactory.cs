@@ -75,24 +75,25 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
 
         public IDataQueryExpression GreaterEqual(uint tag, IDataAttributeValue val) { return Out(Comparing(tag, val, r => r == CompareResult.GreaterThan || r == CompareResult.Equal), new[] { tag }, f => f.GreaterEqual(tag, val)); }
 
-        /// <summary>A string attribute that matches a DICOM wildcard (* any run, ? one character).</summary>
+        /// <summary>A string attribute (its first value) that matches a DICOM wildcard (* any run, ? one character).</summary>
         public IDataQueryExpression Matches(uint tag, string wildcardString)
         {
             Regex pattern = new Regex("^" + Regex.Escape(wildcardString).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.Singleline);
             return Out(new QueryExpression(o =>
             {
                 IDataAttributeValue value = o.HasAttribute(tag) ? o.GetAttributeValue(tag) : null;
-                return value is IString && ((IString)value).Value != null && pattern.IsMatch(((IString)value).Value.Trim());
+                string text = value is IString ? ((IString)value).Value : value != null ? Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.DAIUtil.GetStringValue(o, tag) : null;
+                return text != null && pattern.IsMatch(text.Trim());
             }), new[] { tag }, f => f.Matches(tag, wildcardString));
         }
 
-        /// <summary>The object's value of the tag compared with the given one (object value first).</summary>
         /// <summary>The operand as made by the other factory.</summary>
         private static IDataQueryExpression In(IDataQueryExpression operand, IDataQueryExpressionFactory factory)
         {
             return ((QueryExpression)operand).Convert(factory);
         }
 
+        /// <summary>The object's value of the tag compared with the given one (object value first).</summary>
         private static QueryExpression Comparing(uint tag, IDataAttributeValue val, System.Predicate<CompareResult> accept)
         {
             return new QueryExpression(o =>
