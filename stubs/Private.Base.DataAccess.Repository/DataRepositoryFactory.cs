@@ -7,7 +7,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.Repository
 {
-    public class DataRepositoryFactory : IDataRepositoryFactory
+    public class DataRepositoryFactory : IDataRepositoryFactory, IDataSourceFactory
     {
         /// <summary>Alias of the repository class in the repository's native broker context.</summary>
         public const string RepositoryAlias = "IDataRepository";
@@ -25,6 +25,12 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Repository
                 throw new FailException("Class registered as " + RepositoryAlias + " in context " + context + " is not a repository");
             repository.Init(definition);
             return repository;
+        }
+
+        /// <summary>The repository of the id as a data source; null when its class is no data source.</summary>
+        public IDataSource CreateDataSource(string repositoryId)
+        {
+            return CreateDataRepository(repositoryId) as IDataSource;
         }
     }
 }

@@ -11,7 +11,7 @@ using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
 
 namespace Zentevik.EvvaVex.Private.Base.Job.Performer
 {
-    public abstract class Performer : IPerformer
+    public abstract class Performer : IPerformer, Zentevik.EvvaVex.Private.Base.Utilities.ICancel
     {
         /// <summary>Out-param: the failure code given to FailExecution, 0 when the job succeeded.</summary>
         public const uint ErrorCodeTag = 805377101u;

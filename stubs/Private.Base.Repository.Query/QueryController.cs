@@ -1,12 +1,13 @@
 // Stand-in for the platform's generic query controller: evaluates queries on a connection that cannot, by walking its hierarchy from the root.
 using System.Collections;
+using System.Threading;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 
 namespace Zentevik.EvvaVex.Private.Base.Repository.Query
 {
-    public class QueryController : IGetDataQueryExpressionFactory, IDataQueryEvaluate, IDataQueryItemsFactory
+    public class QueryController : IGetDataQueryExpressionFactory, IDataQueryEvaluate, IDataQueryItemsFactory, IAsynchronousDataQueryEvaluate
     {
         private IDataRepositoryConnection connection;
         private readonly QueryExpressionFactory expressionFactory = new QueryExpressionFactory();
@@ -52,6 +53,52 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
             foreach (object domainObject in restrictedDomain)
                 Collect(domainObject as IHierarchicalDataObject, query, found);
             return found.Count == 0 ? null : found;
+        }
+
+        private readonly object asyncLock = new object();
+        private IList asyncResults;
+        private bool asyncDone = true;
+
+        /// <summary>Evaluates the query on a thread; GetTimedOutQueryResult gives its results.</summary>
+        public void StartEvaluate(IDataQuery dataQuery)
+        {
+            StartAsync(delegate { return Evaluate(dataQuery); });
+        }
+
+        public void StartEvaluateRestrictedDomain(IDataQuery dataQuery, IList domain)
+        {
+            StartAsync(delegate { return EvaluateRestrictedDomain(dataQuery, domain); });
+        }
+
+        /// <summary>Drops results not yet fetched and ends the query.</summary>
+        public void StopEvaluate()
+        {
+            lock (asyncLock) { asyncResults = null; asyncDone = true; Monitor.PulseAll(asyncLock); }
+        }
+
+        public bool GetTimedOutQueryResult(int milliseconds, out IList resultsSincePreviousCall)
+        {
+            lock (asyncLock)
+            {
+                if (!asyncDone) Monitor.Wait(asyncLock, milliseconds);
+                resultsSincePreviousCall = asyncResults == null ? new ArrayList() : asyncResults;
+                asyncResults = null;
+                return asyncDone;
+            }
+        }
+
+        private void StartAsync(System.Func<IList> evaluate)
+        {
+            lock (asyncLock) { asyncResults = null; asyncDone = false; }
+            new Thread(delegate()
+            {
+                IList found = null;
+                try { found = evaluate(); }
+                finally
+                {
+                    lock (asyncLock) { if (!asyncDone) asyncResults = found; asyncDone = true; Monitor.PulseAll(asyncLock); }
+                }
+            }) { IsBackground = true }.Start();
         }
 
         private static void Collect(IHierarchicalDataObject node, IDataQuery query, IList found)

@@ -8,6 +8,16 @@ namespace Zentevik.EvvaVex.Private.Base.Tls
     {
         private static TLSConfig config = new TLSConfig();
 
+        /// <summary>Writes the host name of the address (of the address family) into result, at most capacity characters; the address itself when no name resolves.</summary>
+        public static void tls_native_gethostnamefromip(string ipAddress, int capacity, int addressFamily, System.Text.StringBuilder result)
+        {
+            string name;
+            try { name = System.Net.Dns.GetHostEntry(System.Net.IPAddress.Parse(ipAddress)).HostName; }
+            catch (System.Net.Sockets.SocketException) { name = ipAddress; }
+            result.Length = 0;
+            result.Append(name.Length > capacity ? name.Substring(0, capacity) : name);
+        }
+
         public static void TlsInit(TLSConfig theConfig)
         {
             config = theConfig ?? new TLSConfig();

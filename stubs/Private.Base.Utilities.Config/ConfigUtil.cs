@@ -98,7 +98,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
         }
 
         /// <summary>The SOP class UIDs (under sopTag) of the items of the sequence under listTag (each item pairs a SOP class with its settings); null when there are none.</summary>
-        public static System.Collections.IList AllSopsInPairs(IDataObject configuration, uint listTag, uint sopTag)
+        public static string[] AllSopsInPairs(IDataObject configuration, uint listTag, uint sopTag)
         {
             IDataObject[] items = DAIUtil.GetDataObjectArrayValue(configuration, listTag);
             if (items == null) return null;
@@ -108,7 +108,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
                 string[] uids = DAIUtil.GetStringArrayValue(item, sopTag);
                 if (uids != null) foreach (string uid in uids) if (!string.IsNullOrEmpty(uid) && !sops.Contains(uid)) sops.Add(uid.Trim());
             }
-            return sops.Count == 0 ? null : sops;
+            return sops.Count == 0 ? null : (string[])sops.ToArray(typeof(string));
         }
 
         /// <summary>The local node's definition held by a composed configuration (0x30011079).</summary>
@@ -174,6 +174,24 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
         public static string GetConfiguredBulkClusterLevel(IDataObject configuration)
         {
             return GetConfigStringValue(configuration, BulkClusterLevelTag, false);
+        }
+
+        /// <summary>As GetConfiguredBulkClusterLevel(configuration), for the repository of the id.</summary>
+        public static string GetConfiguredBulkClusterLevel(string repositoryId)
+        {
+            return GetConfiguredBulkClusterLevel(Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Factory.ConfigurationAccessLayer.GetRepositoryDefinition(repositoryId));
+        }
+
+        /// <summary>Repository configuration: the tag that holds the storage-commitment status of its objects.</summary>
+        public const uint StorageCommitStatusTag = 0x30017252u;
+
+        /// <summary>The tag the repository of the id configures for the storage-commitment status of its objects; 0 when none is configured.</summary>
+        public static uint GetConfiguredStorageCommitStatusTag(string repositoryId)
+        {
+            IDataObject configuration = Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Factory.ConfigurationAccessLayer.GetRepositoryDefinition(repositoryId);
+            bool found = false;
+            uint tag = configuration == null ? 0u : DAIUtil.GetUInt32Value(configuration, StorageCommitStatusTag, ref found);
+            return found ? tag : 0u;
         }
 
         /// <summary>True when pushed objects must be filtered by the target's dictionary: as the target configures it, else when source and target have different native broker contexts.</summary>

@@ -45,6 +45,27 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             get { return networkRepositories; }
         }
 
+        private readonly System.Collections.ArrayList scpPerformers = new System.Collections.ArrayList();
+
+        /// <summary>The configurations of the DICOM SCP listener daemons; the start adds them from its config.</summary>
+        public System.Collections.IList DICOMSCPPerformers
+        {
+            get { return scpPerformers; }
+        }
+
+        /// <summary>The configured DICOM network repositories but the local one.</summary>
+        public System.Collections.IList RemoteDICOMNetworkRepositories
+        {
+            get
+            {
+                System.Collections.ArrayList remote = new System.Collections.ArrayList();
+                lock (networkRepositories)
+                    foreach (IDataObject repository in networkRepositories)
+                        if (repository != LocalDICOMNetworkRepository) remote.Add(repository);
+                return remote;
+            }
+        }
+
         /// <summary>The configuration of the DICOM network repository with the AE title, or null.</summary>
         public IDataObject GetDICOMNetworkRepository(string aeTitle)
         {

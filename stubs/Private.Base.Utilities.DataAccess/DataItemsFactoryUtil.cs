@@ -92,6 +92,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetDouble(tag, 14, -1, values);
         }
 
+        public static void SetIDataROIDArray(IDataObjectWriteAccess dataObject, uint tag, string[] values)
+        {
+            dataObject.SetDataROID(tag, 18, -1, values);
+        }
+
         public static void SetIDataObject(IDataObjectWriteAccess dataObject, uint tag, IDataObject value)
         {
             dataObject.SetDataObject(tag, 20, -1, new[] { value });

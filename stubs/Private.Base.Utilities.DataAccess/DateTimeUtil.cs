@@ -1,8 +1,31 @@
-// Stand-in for the platform's normalisation of DICOM DA and TM values written in the old ACR-NEMA form (yyyy.mm.dd, hh:mm:ss.frac).
+// Stand-in for the platform's date-time utility: normalisation of DICOM DA and TM values written in the old ACR-NEMA form (yyyy.mm.dd, hh:mm:ss.frac), and a point in time written as a DICOM DT value.
 namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 {
-    public static class DateTimeUtil
+    public class DateTimeUtil
     {
+        private readonly System.DateTime value;
+
+        public DateTimeUtil(System.DateTime value)
+        {
+            this.value = value;
+        }
+
+        public static System.DateTime Now()
+        {
+            return System.DateTime.Now;
+        }
+
+        public DateTimeUtil AddSeconds(int seconds)
+        {
+            return new DateTimeUtil(value.AddSeconds(seconds));
+        }
+
+        /// <summary>The time as a DICOM DT value yyyyMMddHHmmss.</summary>
+        public override string ToString()
+        {
+            return value.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
         /// <summary>"yyyy.mm.dd" as "yyyymmdd"; other values (also ranges and null) as they are.</summary>
         public static string ConvertDate(string date)
         {

@@ -9,15 +9,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 {
     public static class StatusTagAnnotater
     {
-        /// <summary>Annotates each object of the set (a cache entry stands for the object it was read from).</summary>
-        public static void AnnotateSet(ICollection objects, uint statusTag, string status)
+        /// <summary>Annotates each object of the set (a cache entry stands for the object it was read from); false when there is no set.</summary>
+        public static bool AnnotateSet(ICollection objects, uint statusTag, string status)
         {
-            if (objects == null) return;
+            if (objects == null) return false;
             foreach (object item in objects)
             {
                 IStorableObject entry = item as IStorableObject;
                 AnnotateObject(entry != null ? entry.OriginalDataObject : item as IDataObject, statusTag, status);
             }
+            return true;
         }
 
         /// <summary>Sets the status text under the tag and saves a stored object.</summary>
@@ -38,6 +39,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             IDataDictionary dictionary = holder != null ? holder.Dictionary : null;
             if (dictionary == null || !dictionary.HasObjectTypeDefinition(connection.Root.Type)) return null;
             return Find(dictionary.GetObjectTypeDefinition(connection.Root.Type), statusTag);
+        }
+
+        /// <summary>As GetAnnotationLevel(statusTag, connection, configuration), with the configuration of the repository of the id.</summary>
+        public static string GetAnnotationLevel(uint statusTag, IDataRepositoryConnection connection, string repositoryId)
+        {
+            return GetAnnotationLevel(statusTag, connection, Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Factory.ConfigurationAccessLayer.GetRepositoryDefinition(repositoryId));
         }
 
         private static string Find(IDataObjectTypeDefinition definition, uint tag)

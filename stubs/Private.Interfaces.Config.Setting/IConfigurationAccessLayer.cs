@@ -16,5 +16,11 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 
         /// <summary>The local DICOM network node (its AE title, port ...).</summary>
         IDataObject LocalDICOMNetworkRepository { get; }
+
+        /// <summary>The configurations (data objects) of the DICOM SCP listener daemons.</summary>
+        System.Collections.IList DICOMSCPPerformers { get; }
+
+        /// <summary>The configurations of the remote DICOM network nodes (all but the local one).</summary>
+        System.Collections.IList RemoteDICOMNetworkRepositories { get; }
     }
 }

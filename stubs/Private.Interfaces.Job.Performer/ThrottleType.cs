@@ -5,6 +5,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Job.Performer
     {
         None = 0,
         Read = 1,
+        DICOMIMPORT = Read,
         Input = Read,
         IOReadBytes = Read,
         IncomingThrottle = Read,

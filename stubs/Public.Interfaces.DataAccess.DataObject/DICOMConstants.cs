@@ -83,6 +83,13 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
         public const ushort DICOM_C_MOVE_RQ = 0x0021;
         public const ushort DICOM_C_MOVE_RSP = 0x8021;
         public const ushort DICOM_C_CANCEL_RQ = 0x0FFF;
+        public const ushort C_STORE_RQ = 0x0001;
+        public const ushort C_FIND_RQ = 0x0020;
+        public const ushort C_MOVE_RQ = DICOM_C_MOVE_RQ;
+        public const ushort C_ECHO_RQ = 0x0030;
+        public const ushort C_CANCEL_RQ = DICOM_C_CANCEL_RQ;
+        public const ushort N_EVENT_REPORT_RQ = 0x0100;
+        public const ushort N_ACTION_RQ = 0x0130;
         /// <summary>Command Data Set Type meaning no data set follows.</summary>
         public const ushort DICOM_COMMAND_DATA_SET_MISSING_TYPE = 0x0101;
         /// <summary>C-MOVE statuses (PS3.4 C.4.2.1.5): success, and pending while sub-operations go on.</summary>

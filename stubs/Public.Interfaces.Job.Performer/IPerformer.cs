@@ -22,5 +22,11 @@ namespace Zentevik.EvvaVex.Public.Interfaces.Job.Performer
 
         /// <summary>The in-params given with the start values.</summary>
         IDataObject InParameters { get; }
+
+        /// <summary>Steps done so far.</summary>
+        int Progress { get; }
+
+        /// <summary>Steps in all.</summary>
+        int Completion { get; }
     }
 }

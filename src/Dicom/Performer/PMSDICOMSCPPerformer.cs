@@ -12,11 +12,8 @@ using NativeTLS = Zentevik.EvvaVex.Private.Base.Tls.NativeTLS;
 using IDataObject = Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject;
 using IConfigurationAccessLayer = Zentevik.EvvaVex.Private.Interfaces.Config.Setting.IConfigurationAccessLayer;
 using IGetJobScheduler = Zentevik.EvvaVex.Private.Interfaces.Job.Performer.IGetJobScheduler;
-using JobObj = Zentevik.EvvaVex.Public.Interfaces.Job.Scheduler.JobObj;
-using IWorkItem = Zentevik.EvvaVex.Public.Interfaces.Job.Scheduler.IWorkItem;
 using IJobContext = Zentevik.EvvaVex.Public.Interfaces.Job.Scheduler.IJobContext;
 using IJobScheduler = Zentevik.EvvaVex.Public.Interfaces.Job.Scheduler.IJobScheduler;
-using IJobStartInfo = Zentevik.EvvaVex.Public.Interfaces.Job.Scheduler.IJobStartInfo;
 using IComponentControl = Zentevik.EvvaVex.Public.Interfaces.Services.ComponentControl.IComponentControl;
 using ComponentState = Zentevik.EvvaVex.Public.Interfaces.Services.ComponentControl.ComponentState;
 

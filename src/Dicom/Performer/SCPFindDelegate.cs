@@ -3,7 +3,6 @@ using System.Collections;
 using System.Threading;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
-using Zentevik.EvvaVex.Private.InformationModels.Reference;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;

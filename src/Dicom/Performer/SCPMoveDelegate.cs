@@ -13,7 +13,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
     using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim;
     using Zentevik.EvvaVex.Private.Interfaces.Config.Setting;
     using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
-    using Zentevik.EvvaVex.Private.Interfaces.Viewing.ViewInfoSink;
     using Zentevik.EvvaVex.Public.Interfaces.DataAccess;
     using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
     using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
@@ -27,7 +26,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
     using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
     using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Performer;
     using System.Threading;
-    using Zentevik.EvvaVex.Public.InformationModels.Viewing;
     using Zentevik.EvvaVex.Public.InformationModels;
 
     /// <summary>

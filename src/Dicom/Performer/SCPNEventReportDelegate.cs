@@ -6,7 +6,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
-using Zentevik.EvvaVex.Private.Base.Repository.Performer;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities;
 using Zentevik.EvvaVex.Public.Exceptions;

@@ -6,14 +6,12 @@ using System.Threading;
 
 using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
-using Zentevik.EvvaVex.Private.Base.Utilities.Common;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.Threading;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network;
-using Zentevik.EvvaVex.Private.Connectivity.IO;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess;
@@ -44,7 +42,6 @@ using Zentevik.EvvaVex.Private.Base.DataAccess.Bulk;
 
 using Zentevik.EvvaVex.Public.InformationModels;
 
-using Zentevik.EvvaVex.Private.InformationModels.DORLELIODictionary;
 using Zentevik.EvvaVex.Public.Interfaces.Job;
 using Zentevik.EvvaVex.Private.Base.Job.Performer;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;

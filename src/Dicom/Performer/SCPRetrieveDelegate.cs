@@ -18,7 +18,6 @@ using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
-using Zentevik.EvvaVex.Public.Interfaces.Log;
 using Zentevik.EvvaVex.Private.Base.Utilities.Audit;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;

@@ -12,6 +12,17 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
     private string sopInstUID;
     private string reason; //holds the optional error comment
 
+    /// <summary>
+    /// Status values of a C-MOVE response ('PS 3.4 C.4.2.1.5'), and of a rejected argument ('PS 3.7 C').
+    /// </summary>
+    public const ushort SUCCESS = 0x0000;
+    public const ushort MOVESUCCESS = 0xB000;         // warning: sub-operations complete, one or more failures
+    public const ushort CANCEL = 0xFE00;
+    public const ushort REFUSED = 0xA702;             // refused: out of resources, unable to perform sub-operations
+    public const ushort FAILEDMOVEDESTINATION = 0xA801;
+    public const ushort FAILEDIDENTIFIER = 0xA900;    // identifier does not match SOP class
+    public const ushort MISTYPEDARGUMENT = 0x0212;
+
     public enum DICOMStatus
     {
       Success,

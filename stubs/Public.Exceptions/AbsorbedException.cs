@@ -1,7 +1,7 @@
 // Stand-in for the platform's AbsorbedException: ends a processing chain on purpose; the catcher drops it without reporting an error.
 using System;
 
-namespace Zentevik.EvvaVex.Private.Base.Utilities.Logging
+namespace Zentevik.EvvaVex.Public.Exceptions
 {
     [Serializable]
     public class AbsorbedException : Exception

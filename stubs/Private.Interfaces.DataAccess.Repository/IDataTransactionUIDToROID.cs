@@ -1,0 +1,9 @@
+// Stand-in for the platform's interface of a repository that finds the objects of a transaction (storage commitment, event report) by its transaction UID.
+
+namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
+{
+    public interface IDataTransactionUIDToROID
+    {
+        string ComputeROIDFromTransactionUid(string transactionUid);
+    }
+}
