@@ -21,6 +21,27 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
             this.connection = connection;
         }
 
+        private IDataRepository repository;
+
+        /// <summary>A client of the repository; Open connects to it.</summary>
+        public RepositoryClient(IDataRepository repository)
+        {
+            if (repository == null)
+                throw new ArgumentNullException("repository");
+            this.repository = repository;
+        }
+
+        public IDataRepository DataRepository { get { return repository; } }
+
+        /// <summary>Connects to the repository, when not yet connected.</summary>
+        public void Open()
+        {
+            if (connection == null)
+                connection = repository.ConnectToRepository();
+        }
+
+        public IDataRepositoryConnection RepositoryConnection { get { return connection; } }
+
         public IDataRepositoryConnection Connection { get { return connection; } }
 
         public IPullClient PullClient

@@ -90,6 +90,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetDataObject(tag);
         }
 
+        /// <summary>As GetDataObjectArrayValue(dataObject, tag); present tells whether the attribute is there.</summary>
+        public static IDataObject[] GetDataObjectArrayValue(IDataObject dataObject, uint tag, ref bool present)
+        {
+            present = dataObject != null && dataObject.HasAttribute(tag);
+            return present ? GetDataObjectArrayValue(dataObject, tag) : null;
+        }
+
         public static IDataObject[] GetDataObjectArrayValue(IDataObject dataObject, uint tag)
         {
             return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetDataObject(tag);

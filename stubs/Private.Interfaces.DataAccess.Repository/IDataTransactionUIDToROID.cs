@@ -5,5 +5,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
     public interface IDataTransactionUIDToROID
     {
         string ComputeROIDFromTransactionUid(string transactionUid);
+
+        /// <summary>The transaction UID that stands for the object of the ROID.</summary>
+        string ComputeTransactionUidFromROID(string roid);
     }
 }

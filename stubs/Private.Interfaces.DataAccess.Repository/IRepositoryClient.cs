@@ -2,6 +2,7 @@
 using Zentevik.EvvaVex.Private.Base.Repository.Client;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository.Client;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 
 namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
 {
@@ -15,6 +16,15 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
 
         /// <summary>The object with the ROID, read once and then kept in the cache.</summary>
         IHierarchicalDataObject AccessStorableObjectForROID(string roid);
+
+        /// <summary>The repository of the client (null for a client made over a connection).</summary>
+        IDataRepository DataRepository { get; }
+
+        /// <summary>Connects to the repository.</summary>
+        void Open();
+
+        /// <summary>The connection, once open.</summary>
+        IDataRepositoryConnection RepositoryConnection { get; }
 
         /// <summary>Closes the pull client and the connection.</summary>
         void Close();

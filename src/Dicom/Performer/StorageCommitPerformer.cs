@@ -18,15 +18,10 @@ using Zentevik.EvvaVex.Private.Interfaces.Utilities;
 
 using Zentevik.EvvaVex.Private.Base.Utilities;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
-using Zentevik.EvvaVex.Private.Base.Utilities.Communication;
 using Zentevik.EvvaVex.Private.Base.Utilities.Collections;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
-using Zentevik.EvvaVex.Private.Base.Repository.Performer;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
-using Zentevik.EvvaVex.Private.Base.Utilities.Attributes;
-using Zentevik.EvvaVex.Private.Base.Utilities.ComponentControl;
-using Zentevik.EvvaVex.Private.Base.Foundation.ToolKit;
 using Zentevik.EvvaVex.Private.Base.Job.Performer;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
 
