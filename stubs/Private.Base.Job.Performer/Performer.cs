@@ -54,7 +54,8 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         private PerformerStatus status = PerformerStatus.JobIdle;
         private PerformerRunMode runMode = PerformerRunMode.Normal;
         private int progress;
-        private int completion;
+        /// <summary>-1 until SetCompletion: a performer that sets no number of steps runs its steps until one of them sets it (as the SCP performer does at the end of its association).</summary>
+        private int completion = -1;
         private float userProgress;
         private volatile bool abortFlag;
         private volatile bool cancelFlag;
@@ -290,7 +291,7 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
 
         protected virtual bool PerformerIsFinished(int currentProgress, int currentCompletion)
         {
-            return currentProgress >= currentCompletion;
+            return currentCompletion >= 0 && currentProgress >= currentCompletion;
         }
 
         protected virtual void DefaultUserProgressCalculation()
