@@ -99,6 +99,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetDataObject(tag);
         }
 
+        /// <summary>As GetDataObjectArrayValue(dataObject, tag); present tells whether the attribute is there.</summary>
+        public static IDataObject[] GetDataObjectArrayValue(IDataObject dataObject, uint tag, ref bool present)
+        {
+            present = dataObject != null && dataObject.HasAttribute(tag);
+            return present ? GetDataObjectArrayValue(dataObject, tag) : null;
+        }
+
         public static IDataObject[] GetDataObjectArrayValue(IDataObject dataObject, uint tag)
         {
             return dataObject == null || !dataObject.HasAttribute(tag) ? null : dataObject.GetDataObject(tag);
@@ -152,7 +159,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         }
 
         /// <summary>All values of the attribute, or null when it is absent.</summary>
-        public static System.Collections.Generic.IList<int> GetInt32ArrayValue(IDataObject dataObject, uint tag) { return dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null; }
+        public static int[] GetInt32ArrayValue(IDataObject dataObject, uint tag) { return dataObject.HasAttribute(tag) ? new System.Collections.Generic.List<int>(dataObject.GetInt32(tag)).ToArray() : null; }
 
         public static int GetInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null, tag); }
         /// <summary>The first Int32 value of the attribute; success tells whether there was one (0 when not).</summary>
