@@ -161,7 +161,7 @@ namespace ConnectivityHost
             return dataObject;
         }
 
-        /// <summary>Sets "TAG = A\\B" as strings, "TAG us = N" as one UInt16, "TAG int32 = A\\B" as Int32 values (hex or decimal), "TAG roid = A\\B" as object ids.</summary>
+        /// <summary>Sets "TAG = A\\B" as strings, "TAG us = N" / "TAG ul = N" as one UInt16 / UInt32, "TAG int32 = A\\B" as Int32 values (hex or decimal), "TAG roid = A\\B" as object ids.</summary>
         private static void SetValue(IDataObject dataObject, string key, string value, int lineNo)
         {
             string[] parts = key.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -170,6 +170,8 @@ namespace ConnectivityHost
             string[] values = value.Split('\\');
             if (type == "us")
                 DAIUtil.SetUInt16Value(dataObject, tag, (ushort)ParseNumber(values[0]));
+            else if (type == "ul")
+                dataObject.SetUInt32(tag, 7, -1, new[] { (uint)ParseNumber(values[0]) });
             else if (type == "roid")
                 dataObject.SetDataROID(tag, 18, -1, values);
             else if (type == "int32")

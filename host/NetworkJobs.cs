@@ -96,14 +96,9 @@ namespace ConnectivityHost
             IDataObject scpConfig = config.Repository(args[2]);
             string folder = args.Count > 3 ? Path.GetFullPath(args[3]) : Path.Combine(Path.GetTempPath(), "scp-received");
             Directory.CreateDirectory(folder);
-            // The configuration access layer knows the nodes by AE title: the listener first, then the peers.
-            var nodes = ConfigurationAccessLayer.Instance.DICOMNetworkRepositories;
-            nodes.Clear();
-            nodes.Add(scpConfig);
-            foreach (KeyValuePair<string, IDataObject> node in config.Repositories)
-                if (node.Value != scpConfig && node.Key != "System" && node.Value.HasAttribute(AETitleTag)) nodes.Add(node.Value);
+            KnowNodes(config, scpConfig);
             IDataRepository repository = Factory.CreateIDataRepository(args[2]);
-            var network = new TCPIPNetwork("127.0.0.1", int.Parse(DAIUtil.GetStringValue(scpConfig, PortTag)));
+            var network = new TCPIPNetwork("127.0.0.1", int.Parse(DAIUtil.GetStringRepresentationOfValue(scpConfig, PortTag)));
             output.WriteLine("listening");
             output.Flush();
             try
@@ -146,6 +141,39 @@ namespace ConnectivityHost
             {
                 network.CloseListener();
             }
+        }
+
+        /// <summary>The configuration access layer knows the nodes by AE title: the listener first, then the peers.</summary>
+        private static void KnowNodes(HostConfig config, IDataObject scpConfig)
+        {
+            var nodes = ConfigurationAccessLayer.Instance.DICOMNetworkRepositories;
+            nodes.Clear();
+            nodes.Add(scpConfig);
+            foreach (KeyValuePair<string, IDataObject> node in config.Repositories)
+                if (node.Value != scpConfig && node.Key != "System" && node.Value.HasAttribute(AETitleTag)) nodes.Add(node.Value);
+        }
+
+        /// <summary>
+        /// Starts the DICOM listener daemons as the platform does (PMSDICOMSCPPerformer: a connection accepter per daemon,
+        /// an SCP performer per association) for the daemon definitions named, and stops them when standard input ends
+        /// or after the seconds given.
+        /// </summary>
+        public static int Listen(HostConfig config, List<string> args, TextWriter output)
+        {
+            IDataObject daemon = config.Repository(args[1]);
+            IDataObject scpConfig = config.Repository(DAIUtil.GetStringValue(daemon, 0x30011086u));
+            KnowNodes(config, scpConfig);
+            ConfigurationAccessLayer.Instance.LocalDICOMNetworkRepository = scpConfig;
+            ConfigurationAccessLayer.Instance.DICOMSCPPerformers.Clear();
+            ConfigurationAccessLayer.Instance.DICOMSCPPerformers.Add(daemon);
+            var daemons = new Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer.PMSDICOMSCPPerformer(true, null);
+            output.WriteLine("listening");
+            output.Flush();
+            if (args.Count > 2) System.Threading.Thread.Sleep(int.Parse(args[2]) * 1000);
+            else while (Console.In.ReadLine() != null) { }
+            daemons.StopDaemons();
+            output.WriteLine("stopped");
+            return 0;
         }
 
         /// <summary>The data sets of the DICOM files kept in the folder.</summary>

@@ -21,7 +21,8 @@ namespace ConnectivityHost
     ///   convert ALIAS INPARAMS-FILE                  run a conversion plug-in (e.g. MovePlugIn) on an in-params data object
     ///   dicom print|write|decompress ...              the DICOM file jobs (see DicomJobs)
     ///   repo store|list|access|delete ...             the repository jobs (see RepositoryJobs)
-    ///   network echo|store PEER ...                   DICOM network SCU jobs (see NetworkJobs)
+    ///   network echo|store|find|move|scp|echo-scp ...  DICOM network jobs (see NetworkJobs)
+    ///   listen DAEMON [SECONDS]                       the DICOM listener daemons until standard input ends (see NetworkJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
     ///   serve-files FOLDER PORT                      serve FOLDER with the stand-in file-transfer service on 127.0.0.1 until standard input ends
@@ -69,6 +70,8 @@ namespace ConnectivityHost
                     return Convert(rest, output);
                 case "repo":
                     return RepositoryJobs.Run(config, rest, output);
+                case "listen":
+                    return NetworkJobs.Listen(config, rest, output);
                 case "network":
                     return NetworkJobs.Run(config, rest, output);
                 case "perform":

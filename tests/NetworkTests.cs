@@ -175,6 +175,30 @@ namespace Tests
         }
 
         [Fact]
+        public void TheListenerDaemonsAnswerEchoscu()
+        {
+            int port = Peer.FreePort();
+            Environment.SetEnvironmentVariable("SCP_PORT", port.ToString());
+            string daemonOutput = null;
+            var daemons = System.Threading.Tasks.Task.Run(() => HostRun.Run(out daemonOutput, "listen", "Listener1", "6"));
+            string echo = null;
+            for (int attempt = 0; echo == null; attempt++)
+            {
+                try
+                {
+                    echo = Dcmtk.Run("echoscu", "-v -aet DCMTK -aec CONNHOST 127.0.0.1 " + port);
+                }
+                catch (Exception e) when (attempt < 40 && e.Message.Contains("refused"))
+                {
+                    System.Threading.Thread.Sleep(200);
+                }
+            }
+            Assert.Contains("Received Echo Response (Success)", echo);
+            Assert.True(daemons.Wait(20000));
+            Assert.Contains("stopped", daemonOutput);
+        }
+
+        [Fact]
         public void ARefusedAssociationFailsTheJob()
         {
             using (StoreScp("--refuse"))
