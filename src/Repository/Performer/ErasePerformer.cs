@@ -3,9 +3,7 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
-using Zentevik.EvvaVex.Private.Base.Utilities.Tracing;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media;
-using Zentevik.EvvaVex.Private.Interfaces.MediaManagement.RemovableMedia;
 using System;
 using Zentevik.EvvaVex.Private.Base.Utilities;
 namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
