@@ -11,9 +11,9 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         protected InteractivePerformer()
         {
             interactive = true;
+            // No steps until the first data comes.
+            SetCompletion(0);
         }
-
-        private volatile bool interactiveDone;
 
         /// <summary>True once the client said no more data will come.</summary>
         public virtual bool InteractiveDone { get { return interactiveDone; } }
@@ -21,6 +21,7 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         public virtual void SetInteractiveDone()
         {
             interactiveDone = true;
+            ResumeFromWaitingForInput();
         }
 
         /// <summary>Hands the value data to the performer's ScheduleData.</summary>

@@ -7,6 +7,7 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.Threading;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.Job;
 using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
 
 namespace Zentevik.EvvaVex.Private.Base.Job.Performer
@@ -61,6 +62,11 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         private volatile bool cancelFlag;
         private bool failed;
         private volatile bool hanging;
+        /// <summary>True once the client said no more data will come (an interactive performer).</summary>
+        protected volatile bool interactiveDone;
+        private readonly object inputSync = new object();
+        private volatile bool waitingForInput;
+        private volatile bool disabled;
         private int errorCode;
         private int subErrorCode = -1;
         private Thread thread;
@@ -196,6 +202,12 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
                     AcquireResources();
                 while (!failed && !abortFlag && !cancelFlag && !PerformerIsFinished(progress, completion))
                 {
+                    // An interactive job that has done all its steps waits for more data (or the end of input).
+                    if (disabled || (this is IInteractive && progress >= completion))
+                    {
+                        WaitForInput();
+                        continue;
+                    }
                     ExecuteStep();
                     if (failed || abortFlag || cancelFlag)
                         break;
@@ -237,6 +249,43 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
             lock (sync) status = end;
             FinishedLog(name);
             FirePerformerChanged(end);
+        }
+
+        /// <summary>True while the job waits for more data before its next step.</summary>
+        protected bool IsWaitingForInput { get { return waitingForInput; } }
+
+        /// <summary>Ends the wait for input: the job checks again whether it is finished or has steps to do.</summary>
+        protected void ResumeFromWaitingForInput()
+        {
+            lock (inputSync)
+            {
+                waitingForInput = false;
+                Monitor.PulseAll(inputSync);
+            }
+        }
+
+        /// <summary>Holds the job before its next step until EnabledMode.</summary>
+        public virtual void DisabledMode()
+        {
+            disabled = true;
+        }
+
+        /// <summary>Lets a held job go on.</summary>
+        public virtual void EnabledMode()
+        {
+            disabled = false;
+            ResumeFromWaitingForInput();
+        }
+
+        private void WaitForInput()
+        {
+            lock (inputSync)
+            {
+                waitingForInput = true;
+                while (waitingForInput && !abortFlag && !cancelFlag && !failed && (disabled || (progress >= completion && !interactiveDone)))
+                    Monitor.Wait(inputSync, 100);
+                waitingForInput = false;
+            }
         }
 
         /// <summary>Checks the parameters and sets the number of steps (SetCompletion).</summary>

@@ -37,8 +37,14 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
         {
             run.Clear(); parents.Clear(); indexByRoid.Clear();
             next = 0; nrOfLeaves = 0; estimatedSize = 0;
+            AddAdditionalRoids(selection, allowFrameSelection);
+        }
+
+        public void AddAdditionalRoids(string[] selection, bool allowFrameSelection)
+        {
             if (selection == null)
                 return;
+            lock (run)
             foreach (string roid in selection)
             {
                 IHierarchicalDataObject selected = client.AccessStorableObjectForROID(roid);

@@ -126,5 +126,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         /// <summary>The dictionary holding all object types and attributes of all models; here the standard dictionary with its object types.</summary>
         public static IDataDictionary CompleteMultiDictionaryFromCache { get { return StandardDataDictionary.Instance; } }
+
+        /// <summary>The PIIM multi dictionary (all models); here the same complete dictionary.</summary>
+        public static IDataDictionary PIMMultiDictionary { get { return CompleteMultiDictionaryFromCache; } }
     }
 }

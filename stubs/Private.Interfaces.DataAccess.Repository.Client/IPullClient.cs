@@ -11,6 +11,9 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository.Client
         /// <summary>Reads the objects of the ROIDs with their parents and children, in the order they are pulled.</summary>
         void InitializePull(string[] selection, bool allowFrameSelection, ITransferSettings transferSettings);
 
+        /// <summary>Adds objects of more ROIDs (with their parents and children) to the end of the run.</summary>
+        void AddAdditionalRoids(string[] selection, bool allowFrameSelection);
+
         /// <summary>Adds the cached objects of the type to completed (pulled) or failed (not pulled).</summary>
         void GetPulledStatus(string objectType, ISet completedObjects, ISet failedObjects);
 
