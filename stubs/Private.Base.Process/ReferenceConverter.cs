@@ -12,6 +12,8 @@ namespace Zentevik.EvvaVex.Private.Base.Process
     {
         private readonly Dictionary<string, string> instanceMap = new Dictionary<string, string>();
         private readonly Dictionary<string, string> classMap = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> sfToMf = new Dictionary<string, string>();
+        private readonly Dictionary<string, List<string>> oldToNew = new Dictionary<string, List<string>>();
 
         public string ActivePatientID { get; set; }
         public string MFReference { get; set; }
@@ -58,11 +60,38 @@ namespace Zentevik.EvvaVex.Private.Base.Process
             instanceMap.Clear();
             classMap.Clear();
             mfToSf.Clear();
+            sfToMf.Clear();
+            oldToNew.Clear();
         }
 
-        public void SetSOPInstanceUIDMappingForSFReference(string sfSopInstanceUID, string mfSopInstanceUID) { Put(instanceMap, sfSopInstanceUID, mfSopInstanceUID); }
+        public void SetSOPInstanceUIDMappingForSFReference(string sfSopInstanceUID, string mfSopInstanceUID) { Put(instanceMap, sfSopInstanceUID, mfSopInstanceUID); Put(sfToMf, sfSopInstanceUID, mfSopInstanceUID); }
         public void SetmfSOPInstance2mfSOPClassMapping(string mfSopInstanceUID, string mfSopClassUID) { Put(classMap, mfSopInstanceUID, mfSopClassUID); }
-        public void SetOld2NewSopInstanceMapping(string oldSopInstanceUID, string newSopInstanceUID) { Put(instanceMap, oldSopInstanceUID, newSopInstanceUID); }
+        public void SetOld2NewSopInstanceMapping(string oldSopInstanceUID, string newSopInstanceUID)
+        {
+            Put(instanceMap, oldSopInstanceUID, newSopInstanceUID);
+            if (oldSopInstanceUID == null || newSopInstanceUID == null) return;
+            List<string> news;
+            if (!oldToNew.TryGetValue(oldSopInstanceUID, out news)) oldToNew[oldSopInstanceUID] = news = new List<string>();
+            if (!news.Contains(newSopInstanceUID)) news.Add(newSopInstanceUID);
+        }
+
+        /// <summary>The new SOP instances made from the old one (several when it was split), or null.</summary>
+        public System.Collections.IList GetNewSopInstanceUIDForOldSopInstance(string oldSopInstanceUID)
+        {
+            List<string> news;
+            return oldSopInstanceUID != null && oldToNew.TryGetValue(oldSopInstanceUID, out news) ? news : null;
+        }
+
+        /// <summary>The multi-frame instance the single-frame instance went into, or null.</summary>
+        public string GetSOPInstanceUIDMappingForSFReference(string sfSopInstanceUID) { return Get(sfToMf, sfSopInstanceUID); }
+        public string GetmfSOPInstance2mfSOPClassMapping(string mfSopInstanceUID) { return Get(classMap, mfSopInstanceUID); }
+        public string GetNewSOPInstance2NewSOPClassMapping(string newSopInstanceUID) { return Get(classMap, newSopInstanceUID); }
+
+        private static string Get(Dictionary<string, string> map, string key)
+        {
+            string value;
+            return key != null && map.TryGetValue(key, out value) ? value : null;
+        }
         public void SetNewSOPInstance2NewSOPClassMapping(string newSopInstanceUID, string newSopClassUID) { Put(classMap, newSopInstanceUID, newSopClassUID); }
 
         /// <summary>Maps the SOP instance of a frame position object (0008,0018) to the multi-frame instance of MFReference's class being built.</summary>

@@ -67,10 +67,12 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
             string roid = ((IPersistentDataObject)dataObject).ROID;
             if (indexByRoid.ContainsKey(roid))
                 return (int)indexByRoid[roid];
-            client.RepositoryCache.AddStorableObject(dataObject);
+            StorableObject entry = (StorableObject)client.RepositoryCache.AddStorableObject(dataObject);
             run.Add(dataObject);
             parents.Add(parentIndex);
             indexByRoid[roid] = run.Count;
+            entry.PullSequenceNumber = run.Count;
+            entry.ParentPullSequenceNumber = parentIndex;
             if (dataObject.NumberOfChildren == 0)
             {
                 nrOfLeaves++;

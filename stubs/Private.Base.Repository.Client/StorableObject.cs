@@ -46,6 +46,10 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
 
         public bool IsPulled { get; set; }
 
+        public int PullSequenceNumber { get; set; }
+
+        public int ParentPullSequenceNumber { get; set; }
+
         public bool IsKindOfObjectType(string objectType)
         {
             return original.IsKindOfType(objectType);

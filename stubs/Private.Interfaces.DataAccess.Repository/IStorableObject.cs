@@ -19,6 +19,12 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
         /// <summary>Whether the object was handed on by the pull client.</summary>
         bool IsPulled { get; set; }
 
+        /// <summary>1-based place of the object in the pull run.</summary>
+        int PullSequenceNumber { get; }
+
+        /// <summary>PullSequenceNumber of the object's parent in the run (0: a top object).</summary>
+        int ParentPullSequenceNumber { get; }
+
         bool IsKindOfObjectType(string objectType);
 
         /// <summary>Makes the entry hold its own copy of the original's attributes now, so changes to it leave the original as read.</summary>

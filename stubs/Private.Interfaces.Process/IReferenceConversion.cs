@@ -23,6 +23,10 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Process
         void SetMappingForMFReference(IDataObject sfObject, string mfSopInstanceUID);
         /// <summary>The object with its references to multi-frame instances rewritten to the single-frame ones made from them.</summary>
         IDataObject ConvertMFReference2SFReference(IDataObject dataObject, bool recursive);
+        System.Collections.IList GetNewSopInstanceUIDForOldSopInstance(string oldSopInstanceUID);
+        string GetSOPInstanceUIDMappingForSFReference(string sfSopInstanceUID);
+        string GetmfSOPInstance2mfSOPClassMapping(string mfSopInstanceUID);
+        string GetNewSOPInstance2NewSOPClassMapping(string newSopInstanceUID);
         /// <summary>Forgets all mappings.</summary>
         void ClearHashMapping();
     }

@@ -986,7 +986,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
                 DataItemsFactoryUtil.SetIString(storageCommitObject,
                                                 ReferencedSopInstanceUidTag,
                                                 sopInstanceUID);
-                return storageCommitObject;
+                return (IDataObject)storageCommitObject;
             }
 
             Log.LogWarning(LogEvent.imageTransfer, "Ignored: leaf object does not contain sop class UID ["
