@@ -18,7 +18,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
 	/// Lists repository files whose names match any of the given patterns, walking subdirectories
 	/// breadth-first from ".". DICOMDIR entries are left out.
 	/// </summary>
-	public class NameFilter
+	public class NameFilter : Filter.INameFilter
 	{
 		private ArrayList directoryList;
 		private ArrayList subDirectoryList;

@@ -87,6 +87,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
             ExtractAttributesFromObject(dataObject);
         }
 
+        /// <summary>Notes the patient, study and instance a DICOM data set names.</summary>
+        public void ExtractAttributesFromDICOMdataObject(IDataObject dataObject)
+        {
+            ExtractAttributesFromObject(dataObject);
+        }
+
         /// <summary>Notes the patient, study and instance the object names (when it names any).</summary>
         public void ExtractAttributesFromObject(IDataObject dataObject)
         {

@@ -19,6 +19,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Audit
         public const string DicomInstancesDeletedObject = "DicomInstancesDeletedObject";
         public const string StudyDeletedObject = "StudyDeletedObject";
 
+        /// <summary>The attributes an audit record names: patient ID, study instance UID, SOP instance UID.</summary>
+        public static readonly uint[] AuditInfoTags = { AuditTrailRecordGenerator.PatientIDTag, AuditTrailRecordGenerator.StudyInstanceUIDTag, AuditTrailRecordGenerator.SOPInstanceUIDTag };
+
         /// <summary>True when the setting Audit.Enabled is true.</summary>
         public static bool IsAuditEnabled
         {

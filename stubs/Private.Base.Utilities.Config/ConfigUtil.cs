@@ -120,6 +120,53 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             return sops.Count == 0 ? null : (string[])sops.ToArray(typeof(string));
         }
 
+        /// <summary>The SOP class and transfer syntax lists of the items of the sequence under listTag (one entry per item); when there are none, one entry of the default SOP classes with the default transfer syntaxes.</summary>
+        public static void SopTxExtract(IDataObject configuration, uint listTag, uint sopTag, uint txTag, out string[][] sops, out string[][] txs,
+            System.Collections.IList defaultSops, string[] defaultTxs, bool mandatory)
+        {
+            IDataObject[] items = DAIUtil.GetDataObjectArrayValue(configuration, listTag);
+            System.Collections.Generic.List<string[]> sopList = new System.Collections.Generic.List<string[]>();
+            System.Collections.Generic.List<string[]> txList = new System.Collections.Generic.List<string[]>();
+            if (items != null)
+                foreach (IDataObject item in items)
+                {
+                    string[] itemSops = DAIUtil.GetStringArrayValue(item, sopTag);
+                    if (itemSops == null) continue;
+                    string[] itemTxs = DAIUtil.GetStringArrayValue(item, txTag);
+                    sopList.Add(itemSops);
+                    txList.Add(itemTxs ?? defaultTxs);
+                }
+            if (sopList.Count == 0)
+            {
+                if (mandatory)
+                    throw new Zentevik.EvvaVex.Public.Exceptions.FailException("No SOP classes configured under 0x" + listTag.ToString("X8"));
+                string[] all = new string[defaultSops == null ? 0 : defaultSops.Count];
+                if (defaultSops != null) defaultSops.CopyTo(all, 0);
+                sopList.Add(all);
+                txList.Add(defaultTxs);
+            }
+            sops = sopList.ToArray();
+            txs = txList.ToArray();
+        }
+
+        /// <summary>Per SOP class, the transfer syntax lists it is paired with (entry i of sops with entry i of txs).</summary>
+        public static System.Collections.Generic.Dictionary<string, System.Collections.Generic.IList<string[]>> BuildSopToTxsMap(string[][] sops, string[][] txs)
+        {
+            System.Collections.Generic.Dictionary<string, System.Collections.Generic.IList<string[]>> map = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.IList<string[]>>();
+            for (int i = 0; sops != null && i < sops.Length; i++)
+            {
+                if (sops[i] == null) continue;
+                foreach (string sop in sops[i])
+                {
+                    if (string.IsNullOrEmpty(sop)) continue;
+                    System.Collections.Generic.IList<string[]> list;
+                    if (!map.TryGetValue(sop.Trim(), out list)) map[sop.Trim()] = list = new System.Collections.Generic.List<string[]>();
+                    if (txs != null && i < txs.Length && txs[i] != null) list.Add(txs[i]);
+                }
+            }
+            return map;
+        }
+
         /// <summary>The local node's definition held by a composed configuration (0x30011079).</summary>
         public const uint LocalRepositoryDescriptorTag = 0x30011079;
 

@@ -169,6 +169,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             success = values != null && values.Length > 0;
             return success ? values[0] : 0;
         }
+        /// <summary>As GetInt32Value(dataObject, tag, ref success), with found as an out-argument (the tag taken as long: C# allows no overload that differs in out and ref alone).</summary>
+        public static int GetInt32Value(IDataObject dataObject, long tag, out bool found)
+        {
+            found = false;
+            return GetInt32Value(dataObject, (uint)tag, ref found);
+        }
         /// <summary>The first UInt16 value of the attribute; found tells whether there was one (0 when not).</summary>
         /// <summary>The first 16-bit value of the attribute, or the default when it is absent or empty.</summary>
         public static ushort GetUInt16Value(IDataObject dataObject, uint tag, ushort defaultValue)

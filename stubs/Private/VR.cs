@@ -7,6 +7,8 @@ namespace Zentevik.EvvaVex.Private
         public const int FL = 11;
         public const int CS = 15, LO = 15, SH = 15, UI = 15;
         public const int SQ = 20;
+        /// <summary>The platform's own names: a string value, a data-object array.</summary>
+        public const int STRING = 15, DATA_OBJECT = 20;
         public const int OB = 21, OT = 21;
     }
 }

@@ -7,6 +7,12 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
 {
     public static class DICOMSOPConstants
     {
+        /// <summary>Media Storage SOP Class UID of the file meta information (0002,0002).</summary>
+        public const uint SOP_CLASS_UID = 0x00020002;
+        /// <summary>Media Storage SOP Instance UID of the file meta information (0002,0003).</summary>
+        public const uint SOP_INSTANCE_UID = 0x00020003;
+        /// <summary>Referenced SOP Class UID (0008,1150) and Referenced SOP Instance UID (0008,1155) of a storage commitment item.</summary>
+        public const uint REFERENCED_SOP_CLASS_UID = 0x00081150, REFERENCED_SOP_INSTANCE_UID = 0x00081155;
         public const string dicomVerificationClassUID = "1.2.840.10008.1.1";
         public const string dicomFindPatientRootSOPClassUID = "1.2.840.10008.5.1.4.1.2.1.1";
         public const string dicomMovePatientRootSOPClassUID = "1.2.840.10008.5.1.4.1.2.1.2";

@@ -34,6 +34,10 @@ using Zentevik.EvvaVex.Public.InformationModels.Dicom;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
 {
+	using Performer = Zentevik.EvvaVex.Private.Base.Job.Performer.Performer;
+	using StatusTagAnnotater = Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.StatusTagAnnotater;
+	using ISet = Zentevik.EvvaVex.Private.Base.Utilities.Collections.ISet;
+
 	/// <summary>
 	/// Copies DICOM objects from a source repository to a target repository.
 	/// </summary>

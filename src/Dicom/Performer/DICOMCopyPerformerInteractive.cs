@@ -2,13 +2,10 @@ using System;
 using System.Collections;
 using Zentevik.EvvaVex.Private.Base.Job.Performer;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
-using Zentevik.EvvaVex.Private.Interfaces.Dicom.Repository;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository.NativeDataRep;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Repository;
 using Zentevik.EvvaVex.Private.InformationModels.Performer;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels;
 
