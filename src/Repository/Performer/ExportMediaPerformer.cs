@@ -8,10 +8,7 @@ using System.Collections;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
 
-using Zentevik.EvvaVex.Private.Interfaces.Connectivity.Repository;
 
-using Zentevik.EvvaVex.Private.Interfaces.Service.RemovableMediaService;
-using Zentevik.EvvaVex.Private.Connectivity.Compress;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Media;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Performer;
@@ -19,7 +16,6 @@ using Zentevik.EvvaVex.Private.Interfaces.Services.QStore;
 using Zentevik.EvvaVex.Private.Interfaces.Services.QStore.MediaService;
 using Zentevik.EvvaVex.Private.Interfaces.Services.QStore.StoreService;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Private.Interfaces.RemovableMediaEvents;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
@@ -32,12 +28,9 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Public.Interfaces.Job;
 using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
-using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous._91;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Streamer;
 using Zentevik.EvvaVex.Public.Interfaces.Services.ComponentControl;
-using Zentevik.EvvaVex.Public.Interfaces.Services.ServiceToolkit.Logging;
 
-using Zentevik.EvvaVex.Public.Services.Foundation.ServiceToolkit.ServiceUtilities;
 using Zentevik.EvvaVex.Public.Services.Foundation.Access;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Brokering = Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
