@@ -19,7 +19,8 @@ namespace ConnectivityHost
     ///   log EVENT = on|off                      switches one log event ("log * = on" sets the default)
     ///   repository NAME ... end                 a repository: a data object of "TAG = VALUE" lines
     ///                                           (hex tag, values split on '\'), and "plugin CONTEXT = ALIAS[, LOCATION]"
-    ///                                           lines that become the items of its plug-in reference sequence.
+    ///                                           lines that become the items of its plug-in reference sequence;
+    ///                                           a first line "type = NAME" gives it a type.
     /// '#' starts a comment. ${VAR} or ${VAR:-DEFAULT} in a value is replaced by the environment variable VAR.
     /// </summary>
     public class HostConfig
@@ -62,6 +63,11 @@ namespace ConnectivityHost
                         item.SetString(PluginAliasNameTag, 0, 0, new[] { (comma < 0 ? value : value.Substring(0, comma)).Trim() });
                         if (comma >= 0) item.SetString(ObjectLocationTag, 0, 0, new[] { value.Substring(comma + 1).Trim() });
                         plugins.Add(item);
+                    }
+                    else if (key == "type")
+                    {
+                        // "type = NAME" (first in the block) gives the repository definition its type.
+                        repository.Init(value);
                     }
                     else
                     {
