@@ -69,6 +69,12 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Scheduler
         /// <summary>Creates the performer, gives it its in-params, starts it and waits (at most timeoutMs, -1 for ever) for its end. The performer is returned for its Status and OutParameters.</summary>
         public IPerformer Run(string performerType, IDataObject inParameters, int timeoutMs)
         {
+            return Run(performerType, inParameters, timeoutMs, null);
+        }
+
+        /// <summary>As Run, calling started with the performer once it runs (a client of an interactive performer hands it its data then).</summary>
+        public IPerformer Run(string performerType, IDataObject inParameters, int timeoutMs, Action<IPerformer> started)
+        {
             IPerformer performer = performerFactory.CreatePerformerOfType(performerType);
             performer.SetStartValues(inParameters, 0, PerformerRunMode.Normal);
             using (ManualResetEvent ended = new ManualResetEvent(false))
@@ -79,6 +85,7 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Scheduler
                 };
                 performer.PerformerChanged += onChanged;
                 performer.Start();
+                if (started != null) started(performer);
                 ended.WaitOne(timeoutMs);
                 performer.PerformerChanged -= onChanged;
             }
