@@ -92,12 +92,23 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             lock (repositoryDefinitions) repositoryDefinitions[repositoryId] = definition;
         }
 
+        /// <summary>The definition known by that name; else the one whose repository id (0x30011059) it is; null when none.</summary>
         public IDataObject GetRepositoryDefinition(string repositoryId)
         {
             IDataObject definition;
             lock (repositoryDefinitions)
-                return repositoryId != null && repositoryDefinitions.TryGetValue(repositoryId, out definition) ? definition : null;
+            {
+                if (repositoryId == null) return null;
+                if (repositoryDefinitions.TryGetValue(repositoryId, out definition)) return definition;
+                foreach (IDataObject candidate in repositoryDefinitions.Values)
+                    if (candidate != null && repositoryId == Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.DAIUtil.GetStringValue(candidate, RepositoryIdTag))
+                        return candidate;
+                return null;
+            }
         }
+
+        /// <summary>A repository definition's repository id (0x30011059).</summary>
+        public const uint RepositoryIdTag = 0x30011059;
 
         /// <summary>The definitions of the repositories of that type (a definition's data-object type or a kind of it).</summary>
         public System.Collections.IList GetRepositoryDefsOfType(string repositoryType)

@@ -60,6 +60,22 @@ namespace Zentevik.EvvaVex.Public.Connectivity.Foundation.DicomObjectToolKit
         {
             byte[] bytes = null;
             IBulkDataRandomAccess random = bulk as IBulkDataRandomAccess;
+            IBulkDataStreamAccess stream = bulk as IBulkDataStreamAccess;
+            if (random == null && stream != null)
+            {
+                // Bulk data that can only be streamed (e.g. as it came in over the network) is read once, in order.
+                bytes = new byte[bulk.Size];
+                long done = 0;
+                bool atEnd = false;
+                while (done < bytes.Length && !atEnd)
+                {
+                    long n = stream.ReadNext(1, bytes.Length - done, ref bytes, done, out atEnd);
+                    if (n <= 0) break;
+                    done += n;
+                }
+                if (done < bytes.Length) throw new System.IO.IOException("Bulk data ended after " + done + " of " + bytes.Length + " bytes");
+                return bytes;
+            }
             if (random == null) throw new NotSupportedException("Bulk data " + bulk.GetType().Name + " cannot be read at random");
             bytes = new byte[bulk.Size];
             random.GetBulkSegment(0, bulk.Size, ref bytes, 0);
