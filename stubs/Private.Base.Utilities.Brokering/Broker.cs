@@ -21,8 +21,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
 
         public string ContextName { get { return contextName; } }
 
+        /// <summary>The broker of the context; no context (null) is the default context DEFAULT.</summary>
         public static Broker GetBroker(string contextName)
         {
+            if (contextName == null)
+                contextName = "DEFAULT";
             lock (brokers)
             {
                 Broker broker;

@@ -12,8 +12,9 @@ namespace Zentevik.EvvaVex.Public.Services.Foundation.Remoting
             Hashtable settings = new Hashtable();
             settings["name"] = properties.ChannelName;
             IPCChannelProperties ipc = properties as IPCChannelProperties;
+            // The port carries the process id: several processes on this machine (the start, test runs) each keep their own.
             if (ipc != null && ipc.PortName != null)
-                settings["portName"] = ipc.PortName;
+                settings["portName"] = ipc.PortName + "_" + System.Diagnostics.Process.GetCurrentProcess().Id;
             ChannelServices.RegisterChannel(new IpcChannel(settings, null, null), properties.IsSecured);
         }
     }

@@ -1,0 +1,171 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+using Zentevik.EvvaVex.Private.Base.Job.Scheduler;
+using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
+
+// The tests point the shipped config at their folders and ports through process-wide environment variables, so test
+// classes must not run at the same time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>Performer jobs of the start program (perform ALIAS INPARAMS) and the listener daemons (listen DAEMON).</summary>
+    public class PerformerTests : IDisposable
+    {
+        private readonly string folder = HostRun.NewFolder();
+        private readonly string media;
+
+        public PerformerTests()
+        {
+            media = Path.Combine(folder, "medium");
+            Environment.SetEnvironmentVariable("DICOM_MEDIA_HOME", media);
+            Environment.SetEnvironmentVariable("DAISTAR_ROOT", Path.Combine(folder, "device"));
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        private string InParams(string name, string text)
+        {
+            string path = Path.Combine(folder, name + ".txt");
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        private string Image(string name, string sopInstance)
+        {
+            return Dcmtk.Make(folder, name,
+                "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [" + sopInstance + "]\n(0010,0020) LO [PID8]\n" +
+                "(0020,000d) UI [1.2.8.1]\n(0020,000e) UI [1.2.8.1.1]\n(0028,0010) US 2\n(0028,0011) US 2\n(0028,0100) US 8\n" +
+                "(0028,0101) US 8\n(0028,0102) US 7\n(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(7fe0,0010) OB 01\\02\\03\\04\n", "");
+        }
+
+        private const string Series = "<PATIENT>PID8<STUDY>1.2.8.1<SERIES>1.2.8.1.1";
+
+        [Fact]
+        public void FormatEraseAndEjectWorkOnTheFolderMedium()
+        {
+            Directory.CreateDirectory(Path.Combine(media, "DICOM"));
+            File.WriteAllText(Path.Combine(media, "DICOM", "IM1"), "x");
+            string output;
+            Assert.True(HostRun.Run(out output, "perform", "Format", InParams("format", "0x30012005 = Removable\n0x3001200E = VOL8\n")) == 0, output);
+            Assert.Empty(Directory.GetFileSystemEntries(media));
+            Assert.Equal("VOL8", File.ReadAllText(media + ".label"));
+
+            File.WriteAllText(Path.Combine(media, "IM2"), "x");
+            string medium = InParams("medium", "0x30012005 = Removable\n");
+            Assert.Equal(0, HostRun.Run(out output, "perform", "Erase", medium));
+            Assert.Empty(Directory.GetFileSystemEntries(media));
+            Assert.Equal(0, HostRun.Run(out output, "perform", "Eject", medium));
+            Assert.Contains("status Success", output);
+        }
+
+        [Fact]
+        public void FailedMediumJobsGiveTheirStatusAndSubStatusCodes()
+        {
+            string output;
+            // No repository id: bad in-params (8); eject adds the sub-status internal error (4103).
+            string none = InParams("none", "0x3001200E = VOL8\n");
+            Assert.Equal(1, HostRun.Run(out output, "perform", "Format", none));
+            Assert.Contains("status Failure", output);
+            Assert.Contains("out 0x3001144D = 8", output);
+            Assert.Equal(1, HostRun.Run(out output, "perform", "Eject", none));
+            Assert.Contains("out 0x3001144D = 8", output);
+            Assert.Contains("out 0x30012015 = 4103", output);
+            // The medium's folder is not there: path not found (10).
+            Assert.Equal(1, HostRun.Run(out output, "perform", "Eject", InParams("medium", "0x30012005 = Removable\n")));
+            Assert.Contains("out 0x3001144D = 10", output);
+        }
+
+        [Fact]
+        public void InteractiveTransferTakesMoreObjectsWhileItRuns()
+        {
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", Image("first", "1.2.8.1.1.1")));
+            Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", Image("second", "1.2.8.1.1.2")));
+            string inParams = InParams("transfer", "type = DORLELIOTransferInParams\n0x30012005 = DaiStar\n0x30012001 = DaiStar2\n" +
+                "0x30012004 roid = DEV1:" + Series + "<IMAGE>1.2.8.1.1.1\n");
+            string more = InParams("more", "type = AddROIDsControl\n0x30012005 = DaiStar\n0x30012004 roid = DEV1:" + Series + "<IMAGE>1.2.8.1.1.2\n");
+            Assert.Equal(0, HostRun.Run(out output, "perform", "TransferInteractive", inParams, "60", more));
+            Assert.Contains("status Success", output);
+            Assert.Contains("out 0x30018033 = " + Series + "<IMAGE>1.2.8.1.1.1\\" + Series + "<IMAGE>1.2.8.1.1.2", output);
+            Assert.Equal(0, HostRun.Run(out output, "repo", "list", "DaiStar2"));
+            Assert.Contains("IMAGE " + Series + "<IMAGE>1.2.8.1.1.2", output);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AnInteractiveJobWaitsForInputUntilCancelledOrAborted(bool abort)
+        {
+            ConnectivityHost.HostConfig.Load(ConnectivityHost.Program.DefaultConfigPath);
+            var inParams = ConnectivityHost.HostConfig.LoadDataObject(InParams("empty", "type = DORLELIOTransferInParams\n0x30012005 = DaiStar\n0x30012001 = DaiStar2\n"));
+            PerformerStatus whileWaiting = PerformerStatus.JobIdle;
+            IPerformer performer = new JobScheduler().Run("TransferInteractive", inParams, 20000, started =>
+            {
+                Thread.Sleep(1000);
+                whileWaiting = started.Status;
+                if (abort) started.AbortRequest(); else started.CancelRequest();
+            });
+            Assert.Equal(PerformerStatus.Running, whileWaiting);
+            Assert.Equal(PerformerStatus.Cancelled, performer.Status);
+        }
+
+        private static string EchoOrStore(string tool, string arguments, int port)
+        {
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    return Dcmtk.Run(tool, "-v -aet DCMTK -aec CONNHOST 127.0.0.1 " + port + " " + arguments);
+                }
+                catch (Exception e) when (attempt < 40 && e.Message.Contains("refused"))
+                {
+                    Thread.Sleep(200);
+                }
+            }
+        }
+
+        [Fact]
+        public void TheListenerStoresWhatStorescuSendsIntoItsRepository()
+        {
+            int port = Peer.FreePort();
+            Environment.SetEnvironmentVariable("SCP_PORT", port.ToString());
+            string first = Image("first", "1.2.8.1.1.3"), second = Image("second", "1.2.8.1.1.4");
+            string daemonOutput = null;
+            Task<int> daemons = Task.Run(() => HostRun.Run(out daemonOutput, "listen", "Listener1", "8"));
+            string stored = EchoOrStore("storescu", first + " " + second, port);
+            Assert.Contains("Received Store Response (Success)", stored);
+            Assert.True(daemons.Wait(20000));
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "repo", "list", "DaiStar"));
+            Assert.Contains("IMAGE " + Series + "<IMAGE>1.2.8.1.1.3", output);
+            Assert.Contains("IMAGE " + Series + "<IMAGE>1.2.8.1.1.4", output);
+        }
+
+        [Fact]
+        public void AnAssociationOverTheLimitIsRejected()
+        {
+            int port = Peer.FreePort();
+            Environment.SetEnvironmentVariable("LISTENER_PORT", port.ToString());
+            string daemonOutput = null;
+            Task<int> daemons = Task.Run(() => HostRun.Run(out daemonOutput, "listen", "Listener2", "70"));
+            Assert.Contains("Received Echo Response (Success)", EchoOrStore("echoscu", "", port));
+            // A connection that sends nothing holds the daemon's one slot; the next association waits 30 s, then is rejected.
+            using (var holder = new TcpClient())
+            {
+                holder.Connect(IPAddress.Loopback, port);
+                Exception rejected = Assert.ThrowsAny<Exception>(() => Dcmtk.Run("echoscu", "-to 60 -aet DCMTK -aec CONNHOST 127.0.0.1 " + port));
+                Assert.True(rejected.Message.Contains("Local Limit Exceeded"), rejected.Message);
+            }
+            Assert.True(daemons.Wait(60000));
+        }
+    }
+}
