@@ -156,7 +156,7 @@ namespace Tests
             int port = Peer.FreePort();
             Environment.SetEnvironmentVariable("LISTENER_PORT", port.ToString());
             string daemonOutput = null;
-            Task<int> daemons = Task.Run(() => HostRun.Run(out daemonOutput, "listen", "Listener2", "70"));
+            Task<int> daemons = Task.Run(() => HostRun.Run(out daemonOutput, "listen", "Listener2", "50"));
             Assert.Contains("Received Echo Response (Success)", EchoOrStore("echoscu", "", port));
             // A connection that sends nothing holds the daemon's one slot; the next association waits 30 s, then is rejected.
             using (var holder = new TcpClient())
