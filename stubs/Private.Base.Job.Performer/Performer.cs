@@ -436,6 +436,9 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         /// <summary>True while the job waits for something outside it (a medium, the user); listeners hear it through PerformerChanged.</summary>
         protected bool Hanging { get { return hanging; } }
 
+        /// <summary>True while the job waits for something outside it.</summary>
+        public bool IsHanging { get { return hanging; } }
+
         /// <summary>The job waits: PerformerChanged tells the listeners, with the status unchanged.</summary>
         protected void StartHanging()
         {

@@ -40,6 +40,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return (IDataObject)(broker ?? Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Factory.DefaultContext)).CreateInstance("IDataObject");
         }
 
+        /// <summary>A new, uninitialised data object of the default broker context.</summary>
+        public static IDataObject CreateIDataObject()
+        {
+            return CreateIDataObject((IBroker)null);
+        }
+
         /// <summary>A copy of the data object made through its read access: a new object of the broker context, on the dictionary when one is given, initialised from it; null for null.</summary>
         public static IDataObject CopyDataObjectViaReadAccess(IDataObject source, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary, string brokerContext)
         {

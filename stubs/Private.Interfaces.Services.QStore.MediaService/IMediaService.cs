@@ -8,5 +8,6 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Services.QStore.MediaService
         QStoreMediaInfo GetMediaInfo(string driveId);
         bool IsMediaInserted(string driveId);
         void OpenTray(string driveId);
+        bool IsTrayClosed(string driveId);
     }
 }

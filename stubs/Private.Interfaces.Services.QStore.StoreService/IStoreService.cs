@@ -7,5 +7,11 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Services.QStore.StoreService
         string[] GetStoreIDs(string storageId, string userName);
 
         QStoreStoreInfo GetStoreInfo(string storeId);
+
+        /// <summary>Makes a store of the storage id for the user; its id.</summary>
+        string CreateStore(string storageId, string userName);
+
+        /// <summary>Lets the store be written to again.</summary>
+        void UnfreezeStore(string storeId);
     }
 }

@@ -28,5 +28,14 @@ namespace Zentevik.EvvaVex.Public.Interfaces.Job.Performer
 
         /// <summary>Steps in all.</summary>
         int Completion { get; }
+
+        /// <summary>True while the job waits for something outside it (a medium, the user).</summary>
+        bool IsHanging { get; }
+
+        /// <summary>True once an abort was asked for.</summary>
+        bool AbortFlag { get; }
+
+        /// <summary>True once a cancel was asked for.</summary>
+        bool CancelFlag { get; }
     }
 }

@@ -14,5 +14,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Media
 		/// Whether this machine may read removable media.
 		/// </summary>
 		bool IsReadAllowed(string machineName);
+
+		/// <summary>
+		/// The medium type (e.g. CD, DVD) the repository's drive may write, or null when any.
+		/// </summary>
+		string GetWriteMediaRestriction(string repositoryId);
 	}
 }

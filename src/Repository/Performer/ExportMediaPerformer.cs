@@ -16,6 +16,7 @@ using Zentevik.EvvaVex.Private.Interfaces.Services.QStore;
 using Zentevik.EvvaVex.Private.Interfaces.Services.QStore.MediaService;
 using Zentevik.EvvaVex.Private.Interfaces.Services.QStore.StoreService;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Interfaces.RemovableMediaEvents;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
@@ -40,6 +41,8 @@ using Log = Zentevik.EvvaVex.Private.Base.Utilities.Logging.Log;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 {
+    using ISet = Zentevik.EvvaVex.Private.Base.Utilities.Collections.ISet;
+
     public class ExportMediaPerformer : Private.Base.Job.Performer.Performer, IResume, ISubtaskProgressEvent
     {
         #region enums
