@@ -23,6 +23,7 @@ namespace ConnectivityHost
     ///   repo store|list|access|delete ...             the repository jobs (see RepositoryJobs)
     ///   network echo|store|find|move|scp|echo-scp ...  DICOM network jobs (see NetworkJobs)
     ///   listen DAEMON [SECONDS]                       the DICOM listener daemons until standard input ends (see NetworkJobs)
+    ///   service mpps|mpps-scp|commit|commit-scp|print ...  DICOM normalized-service jobs (see ServiceJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
     ///   serve-files FOLDER PORT                      serve FOLDER with the stand-in file-transfer service on 127.0.0.1 until standard input ends
@@ -74,6 +75,8 @@ namespace ConnectivityHost
                     return NetworkJobs.Listen(config, rest, output);
                 case "network":
                     return NetworkJobs.Run(config, rest, output);
+                case "service":
+                    return ServiceJobs.Run(config, rest, output);
                 case "perform":
                     return PerformerJobs.Run(rest, output);
                 case "export":

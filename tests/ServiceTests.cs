@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The DICOM normalized-service jobs of the start program (MPPS, storage commitment, print) on 127.0.0.1.</summary>
+    public class ServiceTests : IDisposable
+    {
+        private readonly string folder = HostRun.NewFolder();
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        /// <summary>A serving command of the start, run on a thread; its output so far.</summary>
+        private sealed class Server
+        {
+            private readonly StringWriter text = new StringWriter();
+            private readonly TextWriter writer;
+            public readonly Task<int> Task;
+
+            public Server(params string[] args)
+            {
+                writer = TextWriter.Synchronized(text);
+                Task = System.Threading.Tasks.Task.Run(() => ConnectivityHost.Program.Run(args, writer));
+                WaitFor("listening");
+            }
+
+            public string Output
+            {
+                get { lock (writer) return text.ToString(); }
+            }
+
+            /// <summary>Waits (at most 20 s) until the output holds the text or the command has ended; returns the output.</summary>
+            public string WaitFor(string expected)
+            {
+                for (int i = 0; i < 200 && !Task.IsCompleted && !Output.Contains(expected); i++) Thread.Sleep(100);
+                return Output;
+            }
+        }
+
+        private string MppsFile(string name, string dump)
+        {
+            return Dcmtk.Make(folder, name, "(0008,0018) UI [1.2.3.77.1]\n" + dump, "");
+        }
+
+        private const string Create = "(0010,0010) PN [Doe^John]\n(0010,0020) LO [P77]\n(0040,0252) CS [IN PROGRESS]\n(0040,0253) SH [PPS77]\n" +
+            "(0040,0270) SQ (Sequence with explicit length #=1)\n(fffe,e000) na (Item with explicit length #=1)\n(0040,1001) SH [RP77]\n" +
+            "(fffe,e00d) na (ItemDelimitationItem)\n(fffe,e0dd) na (SequenceDelimitationItem)\n";
+
+        /// <summary>Runs the MPPS job against the MPPS SCP stand-in for one association; returns the job's and the SCP's output.</summary>
+        private string Mpps(string kept, string status, string file, int expected)
+        {
+            int port = Peer.FreePort();
+            Environment.SetEnvironmentVariable("MPPSSCP_PORT", port.ToString());
+            var scp = new Server("service", "mpps-scp", port.ToString(), kept);
+            string output;
+            Assert.Equal(expected, HostRun.Run(out output, "service", "mpps", "MPPSSCP", status, file));
+            // After a refusal the performer keeps its association (for a retry); the SCP's answer is in its output.
+            return output + scp.WaitFor(expected == 0 ? "released" : " status 0x");
+        }
+
+        [Fact]
+        public void MppsCreateThenSetKeepsTheStepAtTheScp()
+        {
+            string kept = Path.Combine(folder, "kept");
+            string output = Mpps(kept, "IN PROGRESS", MppsFile("create", Create), 0);
+            Assert.Contains("request 0x0140 1.2.3.77.1 status 0x0000", output);
+            Assert.Contains("(0040,1001) SH [RP77]", Dcmtk.Run("dcmdump", Path.Combine(kept, "1.2.3.77.1.dcm")));
+            output = Mpps(kept, "COMPLETED", MppsFile("set", "(0040,0250) DA [20260101]\n(0040,0252) CS [COMPLETED]\n"), 0);
+            Assert.Contains("request 0x0120 1.2.3.77.1 status 0x0000", output);
+            string stored = Dcmtk.Run("dcmdump", Path.Combine(kept, "1.2.3.77.1.dcm"));
+            Assert.Contains("(0040,0252) CS [COMPLETED]", stored);
+            Assert.Contains("(0010,0020) LO [P77]", stored);
+        }
+
+        [Fact]
+        public void TheMppsScpRefusesACreateOfAKeptStepAndASetOfAnUnknownOrEndedStep()
+        {
+            string kept = Path.Combine(folder, "kept");
+            string create = MppsFile("create", Create), set = MppsFile("set", "(0040,0252) CS [DISCONTINUED]\n");
+            Assert.Contains("status 0x0112", Mpps(kept, "DISCONTINUED", set, 1));   // no such instance
+            Mpps(kept, "IN PROGRESS", create, 0);
+            Assert.Contains("status 0x0111", Mpps(kept, "IN PROGRESS", create, 1));   // duplicate instance
+            Mpps(kept, "DISCONTINUED", set, 0);
+            Assert.Contains("status 0x0110", Mpps(kept, "COMPLETED", set, 1));   // the step has ended
+        }
+    }
+}
