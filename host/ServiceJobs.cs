@@ -8,6 +8,7 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
 
@@ -18,7 +19,10 @@ namespace ConnectivityHost
     ///   service mpps PEER STATUS FILE      the MPPS performer (PMSDICOMMppsPerformer) sends the MPPS attributes of the DICOM file
     ///                                      to the peer repository: N-CREATE for "IN PROGRESS" with the scheduled step attributes
     ///                                      sequence, else N-SET ("COMPLETED", "DISCONTINUED" end the step)
-    ///   service mpps-scp PORT FOLDER       the MPPS SCP stand-in for one association (stubs/MppsScp)
+    ///   service mpps-scp PORT FOLDER       the MPPS SCP stand-in for one association (stubs/Services.Mpps)
+    ///   service print PRINTER FILE...      prints one grayscale page (DICOMPrintSCU) with one image box per DICOM image file: printer
+    ///                                      status (N-GET), film session, presentation LUT, film box (N-CREATE), image boxes (N-SET),
+    ///                                      print (N-ACTION), then the page is deleted (N-DELETE)
     /// </summary>
     public static class ServiceJobs
     {
@@ -33,6 +37,8 @@ namespace ConnectivityHost
                     return Mpps(config, args, output);
                 case "mpps-scp":
                     return new Zentevik.EvvaVex.Services.Mpps.MppsScp(Path.GetFullPath(args[3]), output).Serve(int.Parse(args[2]));
+                case "print":
+                    return Print(config, args, output);
                 default:
                     throw new ArgumentException("unknown service action " + args[1]);
             }
@@ -63,6 +69,76 @@ namespace ConnectivityHost
             bool success = ended.Status == PerformerStatus.Success;
             output.WriteLine("mpps " + args[3] + " " + mpps.SOPInstanceUID + " " + (success ? "Success" : "Failure"));
             return success ? 0 : 1;
+        }
+
+        private const uint NumberOfCopiesKey = 0x91011010u, PrintPriorityKey = 0x91011030u, FilmSizeIdKey = 0x91011110u, ImageDisplayFormatKey = 0x91011140u;
+        private const uint PolarityKey = 0x910111D0u, PixelDataKey = 0x910112A0u, ImageBoxPositionKey = 0x910112C0u;
+        private const uint PhotometricInterpretationKey = 0x91011220u;
+        /// <summary>Image pixel module tags and the page keys the print SCU reads them from.</summary>
+        private static readonly uint[,] pixelModuleKeys =
+        {
+            { 0x00280002u, 0x91011210u }, { 0x00280010u, 0x91011230u }, { 0x00280011u, 0x91011240u }, { 0x00280100u, 0x91011260u },
+            { 0x00280101u, 0x91011270u }, { 0x00280102u, 0x91011280u }, { 0x00280103u, 0x91011290u },
+        };
+
+        /// <summary>
+        /// A page of one film box in a one-row standard format, its image boxes taken from the image files; the association
+        /// configuration is composed from this node and the printer (grayscale print and presentation LUT SOP classes).
+        /// </summary>
+        private static int Print(HostConfig config, List<string> args, TextWriter output)
+        {
+            var compose = (Zentevik.EvvaVex.Private.Interfaces.Config.Setting.IComposeConfigSettings)Factory.CreateInstance("IComposeConfigSettings");
+            compose.Init(DAIDictionaryUtil.ConfigDictionary);
+            IDataObject printer = compose.ComposeDICOMNetworkSCURepositories(config.Repository("System"), config.Repository(args[2]),
+                new[] { "1.2.840.10008.5.1.1.9", "1.2.840.10008.5.1.1.23" });
+            var page = NewNode("PrintPage");
+            page.SetInt32(NumberOfCopiesKey, 6, -1, new[] { 1 });
+            page.SetString(PrintPriorityKey, 0, 0, new[] { "MED" });
+            var filmBox = NewNode("PrintFilmBox");
+            filmBox.SetString(ImageDisplayFormatKey, 0, 0, new[] { "STANDARD\\" + (args.Count - 3) + ",1" });
+            filmBox.SetString(FilmSizeIdKey, 0, 0, new[] { "8INX10IN" });
+            page.AddChild(filmBox);
+            for (int i = 3; i < args.Count; i++)
+            {
+                IDataObject image = ReadFile(args[i]);
+                var box = NewNode("PrintImageBox");
+                DAIUtil.SetUInt16Value(box, ImageBoxPositionKey, (ushort)(i - 2));
+                box.SetString(PolarityKey, 0, 0, new[] { "NORMAL" });
+                box.SetString(PhotometricInterpretationKey, 0, 0, new[] { DAIUtil.GetStringValue(image, 0x00280004u) });
+                for (int k = 0; k < pixelModuleKeys.GetLength(0); k++)
+                    DAIUtil.SetUInt16Value(box, pixelModuleKeys[k, 1], DAIUtil.GetUInt16Value(image, pixelModuleKeys[k, 0]));
+                DAIUtil.SetBulkDataValue(box, PixelDataKey, DAIUtil.GetBulkDataValue(image, 0x7FE00010u), DAIUtil.GetDicomValueRepresentation(image, 0x7FE00010u));
+                filmBox.AddChild(box);
+            }
+            var scu = new DICOMPrintSCU();
+            scu.Initialize(printer, DAIDictionaryUtil.DICOMDictionary, true, "IDENTITY");
+            scu.Page = page;
+            try
+            {
+                scu.Associate();
+            }
+            catch (Zentevik.EvvaVex.Public.Exceptions.FailException e)
+            {
+                output.WriteLine("association refused: error 0x" + e.ErrorCode.ToString("X4") + " sub-error 0x" + e.SubErrorCode.ToString("X4"));
+                return 1;
+            }
+            bool ready = scu.ReportPrinterStatus();
+            output.WriteLine("printer status " + scu.PrinterStatus + (scu.PrinterStatusInfo != null ? " " + scu.PrinterStatusInfo : ""));
+            if (ready)
+            {
+                scu.CreateAndPrintPage();
+                scu.DeletePageAfterPrint();
+                output.WriteLine("printed " + (args.Count - 3) + " image(s)");
+            }
+            scu.Release();
+            return ready ? 0 : 1;
+        }
+
+        private static HierarchicalDataObject NewNode(string type)
+        {
+            var node = new HierarchicalDataObject();
+            node.Init(type, DAIDictionaryUtil.PIMDictionary);
+            return node;
         }
 
         /// <summary>Starts the performer with its in-params and waits for its end, as the job scheduler does.</summary>

@@ -89,5 +89,67 @@ namespace Tests
             Mpps(kept, "DISCONTINUED", set, 0);
             Assert.Contains("status 0x0110", Mpps(kept, "COMPLETED", set, 1));   // the step has ended
         }
+
+        private string Image(string name, string uid)
+        {
+            return Dcmtk.Make(folder, name, "(0008,0016) UI =SecondaryCaptureImageStorage\n(0008,0018) UI [" + uid + "]\n(0028,0002) US 1\n" +
+                "(0028,0004) CS [MONOCHROME2]\n(0028,0010) US 2\n(0028,0011) US 2\n(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7\n" +
+                "(0028,0103) US 0\n(7fe0,0010) OB 00\\40\\80\\ff\n", "");
+        }
+
+        /// <summary>dcmprscp with one implicit-VR printer PRINTSCP keeping what it prints in the database folder.</summary>
+        private Peer PrintScp(string database)
+        {
+            Directory.CreateDirectory(database);
+            string cfg = Path.Combine(folder, "print.cfg");
+            var peer = new Peer("dcmprscp", port =>
+            {
+                File.WriteAllText(cfg, "[[GENERAL]]\n[DATABASE]\nDirectory = " + database + "\n[[COMMUNICATION]]\n[PRINTSCP]\nAetitle = PRINTSCP\n" +
+                    "Hostname = localhost\nPort = " + port + "\nType = LOCALPRINTER\nDisplayFormat = 1,1\\2,1\nFilmSizeID = 8INX10IN\n" +
+                    "MediumType = PAPER\nMagnificationType = REPLICATE\nMaxDensity = 320\nMinDensity = 20\nMaxPDU = 16384\n" +
+                    "SupportsPresentationLUT = true\nSupports12Bit = true\nImplicitOnly = true\nDisableNewVRs = true\n");
+                return "-c " + cfg + " -p PRINTSCP";
+            }, folder);
+            Environment.SetEnvironmentVariable("PRINTSCP_PORT", peer.Port.ToString());
+            return peer;
+        }
+
+        [Fact]
+        public void PrintCreatesTheFilmSessionFilmBoxAndImageBoxesAndPrintsThePage()
+        {
+            string database = Path.Combine(folder, "db");
+            string first = Image("first", "1.2.3.88.1"), second = Image("second", "1.2.3.88.2");
+            using (PrintScp(database))
+            {
+                string output;
+                Assert.Equal(0, HostRun.Run(out output, "service", "print", "PrintSCP", first, second));
+                Assert.Contains("printer status 0", output);
+                Assert.Contains("printed 2 image(s)", output);
+            }
+            string[] storedPrint = Directory.GetFiles(database, "SP_*.dcm");
+            Assert.Single(storedPrint);
+            string dump = Dcmtk.Run("dcmdump", storedPrint[0]);
+            Assert.Contains("(2010,0010) ST [STANDARD\\2,1]", dump);
+            Assert.Contains("(2050,0020) CS [IDENTITY]", dump);
+            Assert.Equal(2, Directory.GetFiles(database, "HG_*.dcm").Length);
+        }
+
+        [Fact]
+        public void PrintIsRefusedByANodeWithoutPrintSopClassesAndWhereNoPrinterListens()
+        {
+            string image = Image("image", "1.2.3.88.1");
+            string output;
+            string received = Path.Combine(folder, "received");
+            Directory.CreateDirectory(received);
+            using (var storescp = new Peer("storescp", port => "-od " + received + " " + port, folder))
+            {
+                Environment.SetEnvironmentVariable("PRINTSCP_PORT", storescp.Port.ToString());
+                Assert.Equal(1, HostRun.Run(out output, "service", "print", "PrintSCP", image));
+                Assert.Contains("association refused: error 0x0004 sub-error 0x1012", output);   // no common SOP class
+            }
+            Environment.SetEnvironmentVariable("PRINTSCP_PORT", Peer.FreePort().ToString());
+            Assert.Equal(1, HostRun.Run(out output, "service", "print", "PrintSCP", image));
+            Assert.Contains("association refused: error 0x1000", output);   // printer not present
+        }
     }
 }

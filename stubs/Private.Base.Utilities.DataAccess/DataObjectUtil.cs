@@ -36,13 +36,15 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         /// <summary>Sets values of any element type through the typed setter.</summary>
         public static void SetValues(IDataObjectWriteAccess dataObject, uint tag, int d, int v, Array values)
         {
+            Type type = values == null ? null : values.GetType();
             if (values is IDataObject[]) dataObject.SetDataObject(tag, d, v, (IDataObject[])values);
             else if (values is IBulkData[]) dataObject.SetBulkData(tag, d, v, (IBulkData[])values);
             else if (values is byte[]) dataObject.SetByte(tag, d, v, (byte[])values);
-            else if (values is short[]) dataObject.SetInt16(tag, d, v, (short[])values);
-            else if (values is ushort[]) dataObject.SetUInt16(tag, d, v, (ushort[])values);
-            else if (values is int[]) dataObject.SetInt32(tag, d, v, (int[])values);
-            else if (values is uint[]) dataObject.SetUInt32(tag, d, v, (uint[])values);
+            // The runtime takes a uint[] for an int[] (and ushort[] for short[]) in an "is" test: the exact type decides.
+            else if (type == typeof(short[])) dataObject.SetInt16(tag, d, v, (short[])values);
+            else if (type == typeof(ushort[])) dataObject.SetUInt16(tag, d, v, (ushort[])values);
+            else if (type == typeof(int[])) dataObject.SetInt32(tag, d, v, (int[])values);
+            else if (type == typeof(uint[])) dataObject.SetUInt32(tag, d, v, (uint[])values);
             else if (values is long[]) dataObject.SetInt64(tag, d, v, (long[])values);
             else if (values is float[]) dataObject.SetSingle(tag, d, v, (float[])values);
             else if (values is double[]) dataObject.SetDouble(tag, d, v, (double[])values);
