@@ -144,7 +144,7 @@ namespace ConnectivityHost
         }
 
         /// <summary>The configuration access layer knows the nodes by AE title: the listener first, then the peers.</summary>
-        private static void KnowNodes(HostConfig config, IDataObject scpConfig)
+        internal static void KnowNodes(HostConfig config, IDataObject scpConfig)
         {
             var nodes = ConfigurationAccessLayer.Instance.DICOMNetworkRepositories;
             nodes.Clear();

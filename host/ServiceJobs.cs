@@ -9,6 +9,9 @@ using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network;
+using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
+using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
+using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
 
@@ -20,6 +23,11 @@ namespace ConnectivityHost
     ///                                      to the peer repository: N-CREATE for "IN PROGRESS" with the scheduled step attributes
     ///                                      sequence, else N-SET ("COMPLETED", "DISCONTINUED" end the step)
     ///   service mpps-scp PORT FOLDER       the MPPS SCP stand-in for one association (stubs/Services.Mpps)
+    ///   service commit PEER FILE...        storage commitment (IStorageCommit on the peer's repository connection): N-ACTION for the SOP
+    ///                                      instances of the files, then the N-EVENT-REPORT with the result on the same association
+    ///   service commit-scp REPOSITORY FOLDER   the SCP repository connection for one association: answers N-ACTION storage commitment
+    ///                                      and sends the N-EVENT-REPORT: committed are the instances kept as FOLDER/SOPINSTANCEUID.dcm
+    ///                                      (as network scp keeps them) with their SOP class, the others fail with 0x0112 (0x0122: other class)
     ///   service print PRINTER FILE...      prints one grayscale page (DICOMPrintSCU) with one image box per DICOM image file: printer
     ///                                      status (N-GET), film session, presentation LUT, film box (N-CREATE), image boxes (N-SET),
     ///                                      print (N-ACTION), then the page is deleted (N-DELETE)
@@ -37,6 +45,10 @@ namespace ConnectivityHost
                     return Mpps(config, args, output);
                 case "mpps-scp":
                     return new Zentevik.EvvaVex.Services.Mpps.MppsScp(Path.GetFullPath(args[3]), output).Serve(int.Parse(args[2]));
+                case "commit":
+                    return Commit(config, args, output);
+                case "commit-scp":
+                    return CommitScp(config, args, output);
                 case "print":
                     return Print(config, args, output);
                 default:
@@ -69,6 +81,97 @@ namespace ConnectivityHost
             bool success = ended.Status == PerformerStatus.Success;
             output.WriteLine("mpps " + args[3] + " " + mpps.SOPInstanceUID + " " + (success ? "Success" : "Failure"));
             return success ? 0 : 1;
+        }
+
+        private const string StorageCommitSopClass = "1.2.840.10008.1.20.1", StorageCommitInstance = "1.2.840.10008.1.20.1.1";
+        private const uint TransactionUidTag = 0x00081195u, ReferencedSopSequenceTag = 0x00081199u, FailedSopSequenceTag = 0x00081198u;
+        private const uint ReferencedClassTag = 0x00081150u, ReferencedInstanceTag = 0x00081155u, FailureReasonTag = 0x00081197u;
+
+        /// <summary>Asks the peer to commit the SOP instances of the files; prints the result and the committed and failed instances.</summary>
+        private static int Commit(HostConfig config, List<string> args, TextWriter output)
+        {
+            config.Repository(args[2]);
+            var request = new List<IDataObject>();
+            for (int i = 3; i < args.Count; i++)
+            {
+                IDataObject image = ReadFile(args[i]);
+                IDataObjectModify item = DicomJobs.NewObject();
+                DAIUtil.SetStringValue(item, ReferencedClassTag, DAIUtil.GetStringValue(image, 0x00080016u), 21);
+                DAIUtil.SetStringValue(item, ReferencedInstanceTag, DAIUtil.GetStringValue(image, 0x00080018u), 21);
+                request.Add(item);
+            }
+            var connection = Factory.CreateIDataRepository(args[2]).ConnectToRepository();
+            try
+            {
+                int result;
+                string transaction = Zentevik.EvvaVex.Private.Base.Utilities.DicomUIDGenerator.DicomUID;
+                IDataObject report = ((IStorageCommit)connection).Commit(request.ToArray(), transaction, out result);
+                output.WriteLine("commit result " + result + " transaction " + (report != null ? DAIUtil.GetStringValue(report, TransactionUidTag) : "-"));
+                foreach (uint tag in new[] { ReferencedSopSequenceTag, FailedSopSequenceTag })
+                    foreach (IDataObject item in DAIUtil.GetDataObjectArrayValue(report, tag) ?? new IDataObject[0])
+                        output.WriteLine((tag == ReferencedSopSequenceTag ? "committed " : "failed ") + DAIUtil.GetStringValue(item, ReferencedInstanceTag) +
+                            (item.HasAttribute(FailureReasonTag) ? " reason 0x" + DAIUtil.GetUInt16Value(item, FailureReasonTag).ToString("X4") : ""));
+                return result == 2 ? 0 : 1;   // 2: all committed (event type 1), 1: some failed or no answer, 0: the answer comes later
+            }
+            finally
+            {
+                connection.CloseRepositoryConnection();
+            }
+        }
+
+        /// <summary>The project's SCP side for one association on the repository's port, answering storage commitment requests.</summary>
+        private static int CommitScp(HostConfig config, List<string> args, TextWriter output)
+        {
+            IDataObject scpConfig = config.Repository(args[2]);
+            string folder = Path.GetFullPath(args[3]);
+            NetworkJobs.KnowNodes(config, scpConfig);
+            var repository = Factory.CreateIDataRepository(args[2]);
+            var network = new TCPIPNetwork("127.0.0.1", int.Parse(DAIUtil.GetStringRepresentationOfValue(scpConfig, 0x30011029u)));
+            output.WriteLine("listening");
+            output.Flush();
+            try
+            {
+                ((ISetTCPIPConnection)repository).TCPIPConnection = network.AcceptIncomingRequest();
+                var connection = repository.ConnectToRepository();
+                IDaemonCmd command;
+                while ((command = ((IRequestDataRepositoryConnection)connection).PullDICOMRequestCommand()) != null)
+                {
+                    if (command.CmdType != 0x0130 || DAIUtil.GetStringValue(command.RequestCommand, 0x00000003u) != StorageCommitSopClass)
+                    {
+                        output.WriteLine("request 0x" + command.CmdType.ToString("X4") + " refused");
+                        command.Response = 0x0211;   // unrecognized operation
+                        continue;
+                    }
+                    IDataObject action = ((IRequestDataRepositoryConnection)connection).PullDICOMRequestData();
+                    var committed = new List<IDataObject>();
+                    var failed = new List<IDataObject>();
+                    foreach (IDataObject item in DAIUtil.GetDataObjectArrayValue(action, ReferencedSopSequenceTag) ?? new IDataObject[0])
+                    {
+                        string instance = DAIUtil.GetStringValue(item, ReferencedInstanceTag);
+                        string path = Path.Combine(folder, instance + ".dcm");
+                        IDataObjectModify answer = DicomJobs.NewObject();
+                        DAIUtil.SetStringValue(answer, ReferencedClassTag, DAIUtil.GetStringValue(item, ReferencedClassTag), 21);
+                        DAIUtil.SetStringValue(answer, ReferencedInstanceTag, instance, 21);
+                        ushort reason = !File.Exists(path) ? (ushort)0x0112 : DAIUtil.GetStringValue(ReadFile(path), 0x00080016u) != DAIUtil.GetStringValue(item, ReferencedClassTag) ? (ushort)0x0122 : (ushort)0;
+                        if (reason != 0) DAIUtil.SetUInt16Value(answer, FailureReasonTag, reason);
+                        (reason == 0 ? committed : failed).Add(answer);
+                    }
+                    command.Response = 0;
+                    IDataObjectModify report = DicomJobs.NewObject();
+                    DAIUtil.SetStringValue(report, TransactionUidTag, DAIUtil.GetStringValue(action, TransactionUidTag), 21);
+                    if (committed.Count > 0) report.SetDataObject(ReferencedSopSequenceTag, 20, Zentevik.EvvaVex.Private.TypeCode.VR_Code.SQ, committed.ToArray());
+                    if (failed.Count > 0) report.SetDataObject(FailedSopSequenceTag, 20, Zentevik.EvvaVex.Private.TypeCode.VR_Code.SQ, failed.ToArray());
+                    ((IEventReport)connection).SendEventReportRequest(
+                        StorageCommitSopClass, StorageCommitInstance, failed.Count == 0 ? 1 : 2, report);
+                    output.WriteLine("commitment: " + committed.Count + " committed, " + failed.Count + " failed");
+                }
+                connection.CloseRepositoryConnection();
+                return 0;
+            }
+            finally
+            {
+                network.CloseListener();
+            }
         }
 
         private const uint NumberOfCopiesKey = 0x91011010u, PrintPriorityKey = 0x91011030u, FilmSizeIdKey = 0x91011110u, ImageDisplayFormatKey = 0x91011140u;

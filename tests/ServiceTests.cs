@@ -151,5 +151,45 @@ namespace Tests
             Assert.Equal(1, HostRun.Run(out output, "service", "print", "PrintSCP", image));
             Assert.Contains("association refused: error 0x1000", output);   // printer not present
         }
+    
+        /// <summary>Runs the commit job against the project's own SCP side (commit-scp) keeping the files given as network scp keeps them.</summary>
+        private string Commit(int expected, string[] kept, params string[] files)
+        {
+            string folder = Path.Combine(this.folder, "kept");
+            Directory.CreateDirectory(folder);
+            foreach (string file in kept)
+                File.Copy(file, Path.Combine(folder, Path.GetFileNameWithoutExtension(file) + ".dcm"), true);
+            int port = Peer.FreePort();
+            Environment.SetEnvironmentVariable("SCP_PORT", port.ToString());
+            var scp = new Server("service", "commit-scp", "SCP", folder);
+            var args = new System.Collections.Generic.List<string> { "service", "commit", "CommitSCP" };
+            args.AddRange(files);
+            string output;
+            Assert.Equal(expected, HostRun.Run(out output, args.ToArray()));
+            Assert.True(scp.Task.Wait(20000));
+            return output + scp.Output;
+        }
+
+        [Fact]
+        public void StorageCommitmentIsAnsweredByTheProjectsScpWithAnEventReport()
+        {
+            string image = Image("1.2.3.88.1", "1.2.3.88.1");
+            string output = Commit(0, new[] { image }, image);
+            Assert.Contains("commitment: 1 committed, 0 failed", output);
+            Assert.Contains("commit result 2 transaction 2.25.", output);
+            Assert.Contains("committed 1.2.3.88.1", output);
+        }
+
+        [Fact]
+        public void StorageCommitmentFailsTheInstancesTheScpDoesNotKeepWithTheirReason()
+        {
+            string kept = Image("1.2.3.88.1", "1.2.3.88.1"), unknown = Image("1.2.3.88.2", "1.2.3.88.2");
+            string otherClass = Dcmtk.Make(folder, "other", "(0008,0016) UI =CTImageStorage\n(0008,0018) UI [1.2.3.88.1]\n", "");
+            string output = Commit(1, new[] { kept }, kept, unknown, otherClass);
+            Assert.Contains("commitment: 1 committed, 2 failed", output);
+            Assert.Contains("commit result 1", output);
+            Assert.Contains("failed 1.2.3.88.2 reason 0x0112", output);   // no such object instance
+            Assert.Contains("failed 1.2.3.88.1 reason 0x0122", output);   // SOP class not supported
+        }
     }
 }
