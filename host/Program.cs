@@ -22,6 +22,7 @@ namespace ConnectivityHost
     ///   dicom print|write|decompress ...              the DICOM file jobs (see DicomJobs)
     ///   repo store|list|access|delete ...             the repository jobs (see RepositoryJobs)
     ///   network echo|store|find|move|scp|echo-scp ...  DICOM network jobs (see NetworkJobs)
+    ///   media store|generate|extend|... ...          the DICOM media jobs (see MediaJobs)
     ///   listen DAEMON [SECONDS]                       the DICOM listener daemons until standard input ends (see NetworkJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
@@ -70,6 +71,8 @@ namespace ConnectivityHost
                     return Convert(rest, output);
                 case "repo":
                     return RepositoryJobs.Run(config, rest, output);
+                case "media":
+                    return MediaJobs.Run(config, rest, output);
                 case "listen":
                     return NetworkJobs.Listen(config, rest, output);
                 case "network":

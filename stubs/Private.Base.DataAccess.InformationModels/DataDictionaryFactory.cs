@@ -35,9 +35,11 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
         /// <summary>The data translation items of the repository (from InitMedia).</summary>
         public Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject[] DataTranslationItems { get; private set; }
 
-        /// <summary>Takes the media profiles and data translations of a media repository; the standard dictionary serves every profile.</summary>
+        /// <summary>Takes the media profiles and data translations of a media repository; the media dictionary (with the
+        /// DICOMDIR record types) serves every profile.</summary>
         public void InitMedia(Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject[] supportedMedia, Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject[] dataTranslationItems)
         {
+            dictionary = StandardDataDictionary.MediaInstance;
             SupportedMedia = supportedMedia;
             DataTranslationItems = dataTranslationItems;
         }

@@ -59,6 +59,28 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
             }
         }
 
+        private static StandardDataDictionary mediaInstance;
+
+        /// <summary>The dictionary of DICOM media: the standard one whose patient, study, series and instance types are the
+        /// directory record types of a DICOMDIR (Data/dicomdirrecords.txt, read after objecttypes.txt).</summary>
+        public static StandardDataDictionary MediaInstance
+        {
+            get
+            {
+                lock (sync)
+                {
+                    if (mediaInstance == null)
+                    {
+                        string dir = Path.Combine(Path.GetDirectoryName(new Uri(typeof(StandardDataDictionary).Assembly.CodeBase).LocalPath), "Data");
+                        mediaInstance = new StandardDataDictionary(Path.Combine(dir, "dicom.dic"));
+                        mediaInstance.ReadObjectTypes(Path.Combine(dir, "objecttypes.txt"));
+                        mediaInstance.ReadObjectTypes(Path.Combine(dir, "dicomdirrecords.txt"));
+                    }
+                    return mediaInstance;
+                }
+            }
+        }
+
         public StandardDataDictionary(string path)
         {
             index = new DataAttributeDefinitionIndex(this);
