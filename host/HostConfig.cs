@@ -161,10 +161,24 @@ namespace ConnectivityHost
             return dataObject;
         }
 
-        /// <summary>Sets "TAG = A\\B" as strings, "TAG us = N" / "TAG ul = N" as one UInt16 / UInt32, "TAG int32 = A\\B" as Int32 values (hex or decimal), "TAG roid = A\\B" as object ids.</summary>
+        /// <summary>Sets "TAG = A\\B" as strings ("TAG/TAG = …" in a nested data object), "TAG us = N" / "TAG ul = N" as one UInt16 / UInt32, "TAG int32 = A\\B" as Int32 values (hex or decimal), "TAG roid = A\\B" as object ids.</summary>
         private static void SetValue(IDataObject dataObject, string key, string value, int lineNo)
         {
             string[] parts = key.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            // "TAG/TAG/... = VALUE": a value of nested data objects (each made on first use).
+            string[] path = parts[0].Split('/');
+            for (int i = 0; i < path.Length - 1; i++)
+            {
+                uint outer = ParseTag(path[i], lineNo);
+                IDataObject nested = DAIUtil.GetDataObjectValue(dataObject, outer);
+                if (nested == null)
+                {
+                    nested = new DataObject("DEFAULT");
+                    dataObject.SetDataObject(outer, 0, 0, new[] { nested });
+                }
+                dataObject = nested;
+            }
+            parts[0] = path[path.Length - 1];
             uint tag = ParseTag(parts[0], lineNo);
             string type = parts.Length > 1 ? parts[1] : "string";
             string[] values = value.Split('\\');

@@ -7,7 +7,21 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
     public static class SystemConstants
     {
         public static readonly string eol = Environment.NewLine;
-        public static readonly string fileSeparator = Path.DirectorySeparatorChar.ToString();
+        /// <summary>The path separator: this machine's, or on a thread that has set one with UseFileSeparator, that one
+        /// (the platform's own backslash, which MONO_IOMAP=all makes work in paths here).</summary>
+        public static string fileSeparator
+        {
+            get { return threadFileSeparator ?? Path.DirectorySeparatorChar.ToString(); }
+        }
+
+        [ThreadStatic]
+        private static string threadFileSeparator;
+
+        /// <summary>Sets the path separator of the calling thread (null: this machine's again).</summary>
+        public static void UseFileSeparator(string separator)
+        {
+            threadFileSeparator = separator;
+        }
         /// <summary>Whether DICOM that breaks the standard is read as far as possible by default (off: it is rejected).</summary>
         public static readonly bool AllowIllegalDICOM = false;
         public static readonly string tempPath = Path.Combine(Path.GetTempPath(), "EvvaVex") + Path.DirectorySeparatorChar;
