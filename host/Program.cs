@@ -22,7 +22,8 @@ namespace ConnectivityHost
     ///   dicom print|write|decompress ...              the DICOM file jobs (see DicomJobs)
     ///   repo store|list|access|delete ...             the repository jobs (see RepositoryJobs)
     ///   network echo|store|find|move|scp|echo-scp ...  DICOM network jobs (see NetworkJobs)
-    ///   media store|generate|extend|... ...          the DICOM media jobs (see MediaJobs)
+    ///   media store|generate|extend|vr ...            the DICOM media jobs (see MediaJobs)
+    ///   mpps load|initial|final|list|import ...      the MPPS jobs (see MppsJobs)
     ///   listen DAEMON [SECONDS]                       the DICOM listener daemons until standard input ends (see NetworkJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
@@ -73,6 +74,8 @@ namespace ConnectivityHost
                     return RepositoryJobs.Run(config, rest, output);
                 case "media":
                     return MediaJobs.Run(config, rest, output);
+                case "mpps":
+                    return MppsJobs.Run(config, rest, output);
                 case "listen":
                     return NetworkJobs.Listen(config, rest, output);
                 case "network":
