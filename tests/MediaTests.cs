@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Tests
@@ -34,6 +38,181 @@ namespace Tests
             Assert.Contains("type IMAGE", output);
             Assert.Contains("0x00100010 Doe^John", output);
             Assert.Contains("0x00280010 4", output);
+        }
+
+        /// <summary>A dump2dcm text of an instance of a SOP class (UIDs below 1.2.826.0.1.3680043.2.1125.7), with extra elements and size bytes of pixel data.</summary>
+        private static string Dump(string sopClass, string patient, int series, int instance, string extra, int size)
+        {
+            var dump = new StringBuilder("(0002,0010) UI =LittleEndianExplicit\n");
+            dump.Append("(0008,0016) UI [" + sopClass + "]\n(0008,0018) UI [1.2.826.0.1.3680043.2.1125.7." + patient.Length + "." + series + "." + instance + "]\n");
+            dump.Append("(0008,0020) DA [20240101]\n(0008,0030) TM [120000]\n(0008,0050) SH [ACC1]\n(0008,0023) DA [20240101]\n(0008,0033) TM [120000]\n(0008,0060) CS [OT]\n");
+            dump.Append("(0010,0010) PN [" + patient + "^Test]\n(0010,0020) LO [" + patient + "]\n(0020,000d) UI [1.2.826.0.1.3680043.2.1125.7." + patient.Length + "]\n");
+            dump.Append("(0020,000e) UI [1.2.826.0.1.3680043.2.1125.7." + patient.Length + "." + series + "]\n(0020,0010) SH [S1]\n(0020,0011) IS [" + series + "]\n(0020,0013) IS [" + instance + "]\n");
+            dump.Append(extra);
+            if (size > 0)
+                dump.Append("(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(0028,0010) US " + size / 64 + "\n(0028,0011) US 64\n(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7\n(0028,0103) US 0\n(7fe0,0010) OB "
+                    + string.Join("\\", Enumerable.Range(0, size).Select(i => (i % 256).ToString("x2"))) + "\n");
+            return dump.ToString();
+        }
+
+        private string Make(string folder, string name, string dump)
+        {
+            Directory.CreateDirectory(folder);
+            string file = Dcmtk.Make(folder, name, dump, "+l 40000");
+            File.Delete(Path.Combine(folder, name + ".txt"));
+            return file;
+        }
+
+        private const string SecondaryCapture = "1.2.840.10008.5.1.4.1.1.7";
+
+        [Fact]
+        public void StoredObjectsAreListedInTheRewrittenDicomdir()
+        {
+            string file = Make(HostRun.NewFolder(), "new", Dump(SecondaryCapture, "PID002", 1, 1, "", 64));
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "media", "store", "Media", file));
+            string dicomdir = Dcmtk.Run("dcmdump", Path.Combine(medium, "DICOMDIR"));
+            Assert.Contains("(0010,0020) LO [PID001]", dicomdir);
+            Assert.Contains("(0010,0020) LO [PID002]", dicomdir);
+            Assert.Contains("(0004,1500) CS [DICOM\\IM_0001]                          #  14, 2 ReferencedFileID", dicomdir);
+            Assert.True(File.Exists(Path.Combine(medium, "DICOM", "IM_0001")));
+            Assert.Equal(0, HostRun.Run(out output, "repo", "list", "Media"));
+            Assert.Contains("PATIENT <PATIENT>PID002", output);
+        }
+
+        /// <summary>After a rewrite, each offset of the DICOMDIR (root first and last, next record, lower level) is that of a record.</summary>
+        [Fact]
+        public void DicomdirOffsetsPointAtTheRecordsAfterARewrite()
+        {
+            string folder = HostRun.NewFolder();
+            string[] files = { Make(folder, "a", Dump(SecondaryCapture, "PID002", 1, 1, "", 64)), Make(folder, "b", Dump(SecondaryCapture, "PID002", 2, 1, "", 64)) };
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "media", "store", "Media", files[0], files[1]));
+            string dicomdir = Dcmtk.Run("dcmdump", Path.Combine(medium, "DICOMDIR"));
+            // The records (offset, type, text) as dcmdump lists them.
+            var records = Regex.Matches(dicomdir, @"Directory Record"" (\w+)[^\n]*\n\s+#  offset=\$(\d+)(.*?)\(fffe,e00d\)", RegexOptions.Singleline).Cast<Match>()
+                .Select(m => new { Type = m.Groups[1].Value, Offset = m.Groups[2].Value, Text = m.Groups[3].Value }).ToList();
+            Assert.Equal(10, records.Count);   // PID001: patient, study, series, image; PID002: patient, study, two series with an image each
+            MatchCollection offsets = Regex.Matches(dicomdir, @"\((0004,1200|0004,1202|0004,1400|0004,1420)\) up (\d+)");
+            Assert.Equal(2 + 2 * records.Count, offsets.Count);
+            foreach (Match offset in offsets)
+                Assert.True(offset.Groups[2].Value == "0" || records.Any(r => r.Offset == offset.Groups[2].Value), offset.Value);
+            // The second patient is the last record of the root and the next one after the first patient; its two
+            // series follow each other.
+            var second = records.Single(r => r.Type == "PATIENT" && r.Text.Contains("[PID002]"));
+            Assert.Contains("(0004,1202) up " + second.Offset + " ", dicomdir);
+            Assert.Contains("(0004,1400) up " + second.Offset + " ", records.Single(r => r.Type == "PATIENT" && r.Text.Contains("[PID001]")).Text);
+            var series = records.Where(r => r.Type == "SERIES" && r.Text.Contains(".7.6.")).ToList();
+            Assert.Equal(2, series.Count);
+            Assert.Contains("(0004,1400) up " + series[1].Offset + " ", series[0].Text);
+        }
+
+        [Fact]
+        public void ADicomdirIsGeneratedAndExtended()
+        {
+            string folder = HostRun.NewFolder();
+            Make(Path.Combine(folder, "A"), "IM1", Dump(SecondaryCapture, "PID003", 1, 1, "", 64));
+            Environment.SetEnvironmentVariable("DICOM_MEDIA_HOME", folder);
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "media", "generate", "Media"));
+            string dicomdir = Dcmtk.Run("dcmdump", Path.Combine(folder, "DICOMDIR"));
+            Assert.Contains("(0004,1500) CS [A\\IM1.dcm]", dicomdir);
+            Make(Path.Combine(folder, "B"), "IM2", Dump(SecondaryCapture, "PID003", 1, 2, "", 64));
+            Assert.Equal(0, HostRun.Run(out output, "media", "extend", "Media", Path.Combine(folder, "B")));
+            dicomdir = Dcmtk.Run("dcmdump", Path.Combine(folder, "DICOMDIR"));
+            Assert.Contains("(0004,1500) CS [A\\IM1.dcm]", dicomdir);
+            Assert.Contains("(0004,1500) CS [B\\IM2.dcm]", dicomdir);
+            Assert.Single(Regex.Matches(dicomdir, @"CS \[PATIENT\]").Cast<Match>());
+            Directory.Delete(folder, true);
+        }
+
+        /// <summary>The record type of an instance follows its SOP class; a SOP class without one is not stored.</summary>
+        [Fact]
+        public void RecordTypesFollowTheSopClass()
+        {
+            string folder = HostRun.NewFolder();
+            Make(folder, "IM", Dump(SecondaryCapture, "PID004", 1, 1, "", 64));
+            Make(folder, "PR", Dump("1.2.840.10008.5.1.4.1.1.11.1", "PID004", 2, 1, "(0070,0080) CS [LABEL]\n(0070,0082) DA [20240101]\n(0070,0083) TM [120000]\n", 0));
+            Make(folder, "SR", Dump("1.2.840.10008.5.1.4.1.1.88.11", "PID004", 3, 1, "(0040,a491) CS [COMPLETE]\n(0040,a493) CS [UNVERIFIED]\n"
+                + "(0040,a043) SQ (Sequence with explicit length #=1)\n(fffe,e000) na (Item with explicit length #=1)\n(0008,0100) SH [11528-7]\n(fffe,e00d) na (ItemDelimitationItem)\n(fffe,e0dd) na (SequenceDelimitationItem)\n", 0));
+            Make(folder, "PDF", Dump("1.2.840.10008.5.1.4.1.1.104.1", "PID004", 4, 1, "(0042,0012) LO [application/pdf]\n", 0));
+            Environment.SetEnvironmentVariable("DICOM_MEDIA_HOME", folder);
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "media", "generate", "Media"));
+            string dicomdir = Dcmtk.Run("dcmdump", Path.Combine(folder, "DICOMDIR"));
+            foreach (string record in new[] { "IMAGE\"  refFileID=\"IM.dcm", "PRESENTATION\"  refFileID=\"PR.dcm", "SR DOCUMENT\"  refFileID=\"SR.dcm", "ENCAP DOC\"  refFileID=\"PDF.dcm" })
+                Assert.Matches("Directory Record\" " + record.Split('"')[0] + @" #=\d+\s+# u/l, 1 Item\s+#  offset=\$\d+" + record.Substring(record.IndexOf('"') + 1), dicomdir);
+            Assert.Contains("(0070,0080) CS [LABEL]", dicomdir);
+            Assert.Contains("(0040,a491) CS [COMPLETE]", dicomdir);
+            Assert.Contains("(0042,0012) LO [application/pdf]", dicomdir);
+            string unknown = Make(HostRun.NewFolder(), "unknown", Dump("1.2.826.0.1.3680043.2.1125.99", "PID004", 5, 1, "", 0));
+            Exception error = Assert.ThrowsAny<Exception>(() => HostRun.Run(out output, "media", "store", "Media", unknown));
+            Assert.Contains("No DICOMDIR record info for SOPClass 1.2.826.0.1.3680043.2.1125.99", error.Message);
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void AMissingMediumIsNotWritten()
+        {
+            string file = Make(HostRun.NewFolder(), "new", Dump(SecondaryCapture, "PID002", 1, 1, "", 64));
+            Environment.SetEnvironmentVariable("DICOM_MEDIA_HOME", Path.Combine(medium, "absent"));
+            string output;
+            Exception error = Assert.ThrowsAny<Exception>(() => HostRun.Run(out output, "media", "store", "Media", file));
+            Assert.Contains("No readable media", error.Message);
+            Assert.False(Directory.Exists(Path.Combine(medium, "absent")));
+        }
+
+        /// <summary>
+        /// A CD image of the config's VR repository (limit 10250 KB, of which 10 MB are kept free: 10 KB of objects): the
+        /// second patient spans to the next medium; each medium has the viewer files and a DICOMDIR of its own patient.
+        /// </summary>
+        [Fact]
+        public void TheDiscImageSpansToTheNextMediumWhenFull()
+        {
+            string home = HostRun.NewFolder(), viewer = Path.Combine(home, "viewer"), discs = Path.Combine(home, "discs");
+            Directory.CreateDirectory(Path.Combine(home, "medium"));
+            Directory.CreateDirectory(viewer);
+            File.WriteAllText(Path.Combine(viewer, "index.htm"), "<html>viewer</html>");
+            Environment.SetEnvironmentVariable("VR_HOME", home);
+            Environment.SetEnvironmentVariable("VIEWER_DIR", viewer);
+            var args = new List<string> { "media", "vr", "VR", discs };
+            foreach (string patient in new[] { "PA", "PB" })
+                for (int i = 1; i <= 2; i++)
+                    args.Add(Make(Path.Combine(home, "in"), patient + i, Dump(SecondaryCapture, patient + "X", 1, i, "", 4096)));
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, args.ToArray()));
+            Assert.Contains("medium full: written " + Path.Combine(discs, "DISC1"), output);
+            Assert.Contains("last medium: written " + Path.Combine(discs, "DISC2"), output);
+            for (int disc = 1; disc <= 2; disc++)
+            {
+                string root = Path.Combine(discs, "DISC" + disc);
+                Assert.True(File.Exists(Path.Combine(root, "VIEWER", "index.htm")));
+                string dicomdir = Dcmtk.Run("dcmdump", Path.Combine(root, "DICOMDIR"));
+                Assert.Contains("(0010,0020) LO [" + (disc == 1 ? "PAX" : "PBX") + "]", dicomdir);
+                Assert.Single(Regex.Matches(dicomdir, @"CS \[PATIENT\]").Cast<Match>());
+                string folder = "DICOM\\PT00000" + disc + "\\ST000001\\SE000001\\";
+                Assert.Contains("(0004,1500) CS [" + folder + "IM_0001]", dicomdir);
+                Assert.Contains("(0004,1500) CS [" + folder + "IM_0002]", dicomdir);
+                Assert.True(File.Exists(Path.Combine(root, folder.Replace('\\', '/') + "IM_0002")));
+            }
+            Directory.Delete(home, true);
+        }
+
+        /// <summary>A full medium holding one series only cannot be split: the store fails.</summary>
+        [Fact]
+        public void AFullMediumWithOneSeriesIsNotSplit()
+        {
+            string home = HostRun.NewFolder();
+            Directory.CreateDirectory(Path.Combine(home, "medium"));
+            Environment.SetEnvironmentVariable("VR_HOME", home);
+            var args = new List<string> { "media", "vr", "VR", Path.Combine(home, "discs") };
+            for (int i = 1; i <= 3; i++)
+                args.Add(Make(Path.Combine(home, "in"), "IM" + i, Dump(SecondaryCapture, "PC", 1, i, "", 4096)));
+            string output;
+            Exception error = Assert.ThrowsAny<Exception>(() => HostRun.Run(out output, args.ToArray()));
+            Assert.Contains("Splitting below Series level is not supported", error.Message);
+            Assert.False(Directory.Exists(Path.Combine(home, "discs")));
+            Directory.Delete(home, true);
         }
     }
 }
