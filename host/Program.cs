@@ -25,6 +25,7 @@ namespace ConnectivityHost
     ///   listen DAEMON [SECONDS]                       the DICOM listener daemons until standard input ends (see NetworkJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
+    ///   sopconvert ALIAS IN OUTDIR [TAG=VALUE...]     run a SOP-class converter on a DICOM file (see ConversionJobs)
     ///   serve-files FOLDER PORT                      serve FOLDER with the stand-in file-transfer service on 127.0.0.1 until standard input ends
     /// </summary>
     public static class Program
@@ -84,6 +85,8 @@ namespace ConnectivityHost
                     return ExportJobs.Anonymize(rest, output);
                 case "dicom":
                     return DicomJobs.Run(rest, output);
+                case "sopconvert":
+                    return ConversionJobs.SopConvert(rest, output);
                 case "serve-files":
                     Zentevik.EvvaVex.Services.FileTransferService.Start(rest[1], int.Parse(rest[2]));
                     output.WriteLine("serving " + rest[1] + " on port " + rest[2]);

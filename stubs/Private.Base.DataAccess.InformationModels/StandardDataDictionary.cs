@@ -52,6 +52,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
                     {
                         string dir = Path.GetDirectoryName(new Uri(typeof(StandardDataDictionary).Assembly.CodeBase).LocalPath);
                         instance = new StandardDataDictionary(Path.Combine(Path.Combine(dir, "Data"), "dicom.dic"));
+                        instance.ReadPrivate(Path.Combine(Path.Combine(dir, "Data"), "private.dic"));
                         instance.ReadObjectTypes(Path.Combine(Path.Combine(dir, "Data"), "objecttypes.txt"));
                     }
                     return instance;
@@ -71,6 +72,28 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
                 if (e == null) continue;
                 if (e.GroupLow == e.GroupHigh && e.ElementLow == e.ElementHigh) entries[e.Tag] = e;
                 else ranges.Add(e);
+            }
+        }
+
+        /// <summary>The private creator string of each private block, by the tag of its creator element (gggg,00bb).</summary>
+        private readonly Dictionary<uint, string> privateCreators = new Dictionary<uint, string>();
+
+        /// <summary>Reads private attributes (dicom.dic lines) and "creator TAB (gggg,00bb) TAB NAME" lines of private creators.</summary>
+        public void ReadPrivate(string path)
+        {
+            if (!File.Exists(path)) return;
+            foreach (string line in File.ReadAllLines(path))
+            {
+                if (line.Length == 0 || line[0] == '#') continue;
+                string[] f = line.Split('\t');
+                if (f[0] == "creator" && f.Length >= 3)
+                {
+                    privateCreators[uint.Parse(f[1].Trim('(', ')').Replace(",", ""), NumberStyles.HexNumber, CultureInfo.InvariantCulture)] = f[2];
+                    continue;
+                }
+                if (f.Length < 4) continue;
+                Entry e = Parse(f[0], f[1], f[2], f[3]);
+                if (e != null) entries[e.Tag] = e;
             }
         }
 
@@ -235,11 +258,21 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 
         public virtual IList AllObjectTypeDefinitions { get { return new ArrayList(objectTypes.Values); } }
 
-        /// <summary>The standard dictionary knows no private creators: their blocks are placed by the caller.</summary>
-        public int GetReallocationElement(int group, int element, string recognitionCodeName) { return -1; }
+        /// <summary>The block (creator element) the dictionary gives a known private creator of the group, or -1 (the caller places the block).</summary>
+        public int GetReallocationElement(int group, int element, string recognitionCodeName)
+        {
+            foreach (KeyValuePair<uint, string> creator in privateCreators)
+                if ((int)(creator.Key >> 16) == group && creator.Value == (recognitionCodeName ?? "").Trim())
+                    return (int)(creator.Key & 0xFFu);
+            return -1;
+        }
 
-        /// <summary>No private creator strings are known.</summary>
-        public string GetRecognitionCodeString(uint groupSlot) { return null; }
+        /// <summary>The private creator string of the block whose creator element is groupSlot, or null.</summary>
+        public string GetRecognitionCodeString(uint groupSlot)
+        {
+            string name;
+            return privateCreators.TryGetValue(groupSlot, out name) ? name : null;
+        }
 
         /// <summary>
         /// The level object types of a query/retrieve model (PS3.4 C.6): patient root PATIENT to

@@ -30,8 +30,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             MoveAllAttributes(source, destination, true);
         }
 
+        /// <summary>As above; a null source (an absent nested object) moves nothing.</summary>
         public static void MoveAllAttributes(IDataObject source, IDataObject destination, bool overwrite)
         {
+            if (source == null) return;
             foreach (uint tag in source.AttributeTags)
             {
                 if (overwrite || !destination.HasAttribute(tag)) DataObjectUtil.CopyAttribute(source, destination, tag);

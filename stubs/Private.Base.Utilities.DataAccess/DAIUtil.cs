@@ -117,9 +117,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return values == null || values.Length == 0 ? null : values[0];
         }
 
+        /// <summary>Sets the items of a sequence, with the representations the attribute or its dictionary entry has; a tag neither knows (a private one) becomes a data-object array (20) of DICOM VR SQ (17).</summary>
         public static void SetDataObjectArrayValue(IDataObject dataObject, uint tag, IDataObject[] values)
         {
-            dataObject.SetDataObject(tag, DefaultRepresentation, DefaultRepresentation, values);
+            int dicomRepresentation = DicomRepresentation(dataObject, tag);
+            dataObject.SetDataObject(tag, Representation(dataObject, tag, 20), dicomRepresentation < 0 ? 17 : dicomRepresentation, values);
         }
 
         public static void SetDataObjectValue(IDataObject dataObject, uint tag, IDataObject value)

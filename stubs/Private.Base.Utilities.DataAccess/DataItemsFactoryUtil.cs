@@ -285,6 +285,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         /// <summary>Copies the attribute of the tag, when the source holds it, into the target with its representations.</summary>
         public static void CopyAttribute(IDataObjectReadAccess source, IDataObjectWriteAccess target, uint tag)
         {
+            if (source == null || !source.HasAttribute(tag)) return;
             DataObjectUtil.CopyAttribute((IDataObject)source, (IDataObject)target, tag);
         }
     

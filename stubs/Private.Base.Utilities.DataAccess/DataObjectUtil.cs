@@ -33,17 +33,18 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             return null;
         }
 
-        /// <summary>Sets values of any element type through the typed setter.</summary>
+        /// <summary>Sets values of any element type through the typed setter (the exact array type: the runtime lets a uint[] pass as an int[]).</summary>
         public static void SetValues(IDataObjectWriteAccess dataObject, uint tag, int d, int v, Array values)
         {
+            Type type = values == null ? null : values.GetType();
             if (values is IDataObject[]) dataObject.SetDataObject(tag, d, v, (IDataObject[])values);
             else if (values is IBulkData[]) dataObject.SetBulkData(tag, d, v, (IBulkData[])values);
-            else if (values is byte[]) dataObject.SetByte(tag, d, v, (byte[])values);
-            else if (values is short[]) dataObject.SetInt16(tag, d, v, (short[])values);
-            else if (values is ushort[]) dataObject.SetUInt16(tag, d, v, (ushort[])values);
-            else if (values is int[]) dataObject.SetInt32(tag, d, v, (int[])values);
-            else if (values is uint[]) dataObject.SetUInt32(tag, d, v, (uint[])values);
-            else if (values is long[]) dataObject.SetInt64(tag, d, v, (long[])values);
+            else if (type == typeof(byte[])) dataObject.SetByte(tag, d, v, (byte[])values);
+            else if (type == typeof(short[])) dataObject.SetInt16(tag, d, v, (short[])values);
+            else if (type == typeof(ushort[])) dataObject.SetUInt16(tag, d, v, (ushort[])values);
+            else if (type == typeof(int[])) dataObject.SetInt32(tag, d, v, (int[])values);
+            else if (type == typeof(uint[])) dataObject.SetUInt32(tag, d, v, (uint[])values);
+            else if (type == typeof(long[])) dataObject.SetInt64(tag, d, v, (long[])values);
             else if (values is float[]) dataObject.SetSingle(tag, d, v, (float[])values);
             else if (values is double[]) dataObject.SetDouble(tag, d, v, (double[])values);
             else dataObject.SetString(tag, d, v, (string[])values);
