@@ -40,6 +40,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         public virtual IDataObject[] Convert(IDataObject dataObjectIn)
         {
             string conversionInfo;
+            string inputSopClassUid = DAIUtil.GetStringValue(dataObjectIn, 0x00080016u);
 
             //Check for created at import and new at import
             if (dataObjectIn.HasAttribute(0x00700080u))
@@ -185,11 +186,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             if (string.IsNullOrEmpty(xSeriesNo))
             {
                 // With no value in the second tag, ".1" is appended to the first and the second is
-                // set from the input's SOP class, which at this point was already moved out of the
-                // input.
+                // set from the input's SOP class, read before the input's attributes were moved out.
                 xSopClassUid = xSopClassUid + ".1";
                 outObject.SetString(0x00080018u, 15, 21, new string[] { xSopClassUid });
-                string studyDescription = DAIUtil.GetStringValue(dataObjectIn, 0x00080016u);
+                string studyDescription = inputSopClassUid;
                 outObject.SetString(0x0008001Bu, 15, 21, new string[] { studyDescription });
             }
             else

@@ -47,10 +47,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
             lock (registrations) return registrations.ContainsKey(alias);
         }
 
-        /// <summary>Creates the class registered for alias in the broker context contextName.</summary>
+        /// <summary>Creates the class registered for alias in the context contextName (a null context is the default context).</summary>
         public static object CreateInstance(string alias, string contextName)
         {
-            return GetBroker(contextName).CreateInstance(alias);
+            return GetBroker(contextName ?? BROKER_DEFAULT).CreateInstance(alias);
         }
 
         public object CreateInstance(string alias)
