@@ -9,6 +9,8 @@ using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
+using Zentevik.EvvaVex.Private.Interfaces.Dicom;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 
 namespace ConnectivityHost
@@ -20,6 +22,13 @@ namespace ConnectivityHost
     /// class UID, a session id and the in-params TAG=VALUE, a TAG/TAG path naming a value in nested data objects,
     /// values split on '\'), reads the DICOM file IN, asks CanConvert, and writes each converted object as
     /// OUTDIR/SOPINSTANCEUID.dcm. Objects the converter skips are listed from the session store.
+    ///   cdhelpers REPOSITORY [TAG[/TAG...]=VALUE ...]
+    /// finishes a medium as a media export does: on the home folder of the media repository REPOSITORY it copies the
+    /// additional files (in-params 0x30011208 source folder, 0x30011209 file patterns, 0x3001120A target folder,
+    /// 0x30011452 write policy) through the repository connection, the DICOM viewer (in-param 0x300114A4 = true; where
+    /// from and which files: the local system's viewer settings), and, with in-param 0x300114B8 = true, writes the IHE
+    /// media files README.TXT and INDEX.HTM from the templates for the patients on the medium (in-param
+    /// 0x30011468 = true anonymizes the creating institute).
     /// </summary>
     public static class ConversionJobs
     {
@@ -36,7 +45,7 @@ namespace ConnectivityHost
             DAIUtil.SetStringValue(context, ImplementationClassUidTag,
                 DAIUtil.GetStringValue(ConfigurationAccessLayer.Instance.LocalSystem, ImplementationClassUidTag));
             DAIUtil.SetStringValue(context, SessionIdTag, sessionId);
-            for (int i = 4; i < args.Count; i++) SetPath(context, args[i]);
+            for (int i = 4; i < args.Count; i++) HostConfig.Assign(context, args[i]);
             var contextData = converter as IContextData;
             if (contextData != null) contextData.ContextData = context;
 
@@ -77,25 +86,61 @@ namespace ConnectivityHost
             return 0;
         }
 
-        /// <summary>TAG/TAG/.../TAG=A\B: the last tag's string values, in data objects made for the tags before it.</summary>
-        private static void SetPath(IDataObject context, string assignment)
+        private const uint AdditionalFilesSourceDirTag = 0x30011208u, AdditionalFilesTag = 0x30011209u, AdditionalFilesTargetDirTag = 0x3001120Au;
+        private const uint WritePolicyTag = 0x30011452u, DicomViewerRequiredTag = 0x300114A4u, IHEMediaRequiredTag = 0x300114B8u;
+
+        /// <summary>An in-param switched on, as the export reads it: the value "true" in any case.</summary>
+        private static bool IsTrue(IDataObject inParams, uint tag)
         {
-            int eq = assignment.IndexOf('=');
-            string[] tags = assignment.Substring(0, eq).Split('/');
-            IDataObject target = context;
-            for (int i = 0; i < tags.Length - 1; i++)
+            return string.Equals(DAIUtil.GetStringValue(inParams, tag), "true", StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static int CdHelpers(List<string> args, TextWriter output)
+        {
+            if (args.Count < 2) throw new ArgumentException("cdhelpers needs a media repository");
+            IDataObject inParams = DataItemsFactoryUtil.CreateIDataObject((Broker)null);
+            inParams.Init((string)null);
+            for (int i = 2; i < args.Count; i++) HostConfig.Assign(inParams, args[i]);
+            IDataRepository repository = Factory.CreateIDataRepository(args[1]);
+            IDataRepositoryConnection connection = repository.ConnectToRepository();
+            string homeDir = ((IDICOMHomeDir)repository).DICOMHomeDir;
+            if (!homeDir.EndsWith("/", StringComparison.Ordinal)) homeDir += "/";
+
+            string sourceDir = DAIUtil.GetStringValue(inParams, AdditionalFilesSourceDirTag);
+            IList fileNames;
+            long size;
+            FileCopyUtils.InitializeTransferAdditionalFiles(sourceDir, DAIUtil.GetStringArrayValue(inParams, AdditionalFilesTag), out fileNames, out size);
+            bool toCD = FileCopyUtils.InsertedMediaIsCD(connection);
+            // The names go on in the platform's Windows form (backslashes), which the medium's folder names are cut at.
+            foreach (string file in fileNames)
+                FileCopyUtils.TransferFile(connection, homeDir, sourceDir.Replace('/', '\\'), DAIUtil.GetStringValue(inParams, AdditionalFilesTargetDirTag),
+                    DAIUtil.GetStringValue(inParams, WritePolicyTag) ?? "DoNotOverwrite", file.Replace('/', '\\'), toCD);
+            output.WriteLine("additional files " + fileNames.Count + " (" + size + " bytes)");
+
+            if (IsTrue(inParams, DicomViewerRequiredTag))
             {
-                uint tag = HostConfig.ParseTag(tags[i], 0);
-                IDataObject inner = DAIUtil.GetDataObjectValue(target, tag);
-                if (inner == null)
-                {
-                    inner = DataItemsFactoryUtil.CreateIDataObject((Broker)null);
-                    inner.Init((string)null);
-                    DAIUtil.SetDataObjectValue(target, tag, inner);
-                }
-                target = inner;
+                FileCopyUtils.CopyDICOMViewer(homeDir);
+                output.WriteLine("viewer copied");
             }
-            target.SetString(HostConfig.ParseTag(tags[tags.Length - 1], 0), 0, 0, assignment.Substring(eq + 1).Split('\\'));
+
+            if (!IsTrue(inParams, IHEMediaRequiredTag))
+            {
+                connection.CloseRepositoryConnection();
+                return 0;
+            }
+            // The patients on the medium: the patient records of its DICOMDIR.
+            var patients = new List<string[]>();
+            IList children = connection.Root.Children;
+            for (int i = 0; children != null && i < children.Count; i++)
+            {
+                var patient = (IDataObject)children[i];
+                patients.Add(new[] { DAIUtil.GetStringValue(patient, 0x00100020u), DAIUtil.GetStringValue(patient, 0x00100010u) });
+            }
+            IHEMediaUtilities.CopyIHEInformation(homeDir);
+            IHEMediaUtilities.FillTemplates(false, inParams, homeDir, patients, IHEMediaUtilities.SplitConstants.LastDisc);
+            connection.CloseRepositoryConnection();
+            output.WriteLine("IHE media files written for " + patients.Count + " patient(s)");
+            return 0;
         }
     }
 }

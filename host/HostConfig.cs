@@ -20,6 +20,7 @@ namespace ConnectivityHost
     ///   repository NAME ... end                 a repository: a data object of "TAG = VALUE" lines
     ///                                           (hex tag, values split on '\'), and "plugin CONTEXT = ALIAS[, LOCATION]"
     ///                                           lines that become the items of its plug-in reference sequence.
+    ///                                           A "TAG/TAG... = VALUE" line sets a value in nested data objects.
     /// '#' starts a comment. ${VAR} or ${VAR:-DEFAULT} in a value is replaced by the environment variable VAR.
     /// </summary>
     public class HostConfig
@@ -72,6 +73,9 @@ namespace ConnectivityHost
                 if (line.StartsWith("repository ", StringComparison.Ordinal))
                 {
                     repository = new DataObject("DEFAULT");
+                    // A second block of a repository adds to the first.
+                    IDataObject earlier;
+                    if (config.Repositories.TryGetValue(line.Substring(11).Trim(), out earlier)) repository = (DataObject)earlier;
                     plugins = new List<IDataObject>();
                     config.Repositories[line.Substring(11).Trim()] = repository;
                     // The platform's configuration access layer knows each repository by its name.
@@ -164,6 +168,20 @@ namespace ConnectivityHost
         /// <summary>Sets "TAG = A\\B" as strings, "TAG us = N" / "TAG ul = N" as one UInt16 / UInt32, "TAG int32 = A\\B" as Int32 values (hex or decimal), "TAG roid = A\\B" as object ids.</summary>
         private static void SetValue(IDataObject dataObject, string key, string value, int lineNo)
         {
+            // "TAG/TAG... = VALUE": the value of a data object nested under the first tag (made when absent).
+            int slash = key.IndexOf('/');
+            if (slash > 0)
+            {
+                uint outer = ParseTag(key.Substring(0, slash), lineNo);
+                IDataObject nested = DAIUtil.GetDataObjectValue(dataObject, outer);
+                if (nested == null)
+                {
+                    nested = new DataObject("DEFAULT");
+                    DAIUtil.SetDataObjectValue(dataObject, outer, nested);
+                }
+                SetValue(nested, key.Substring(slash + 1), value, lineNo);
+                return;
+            }
             string[] parts = key.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             uint tag = ParseTag(parts[0], lineNo);
             string type = parts.Length > 1 ? parts[1] : "string";
@@ -178,6 +196,14 @@ namespace ConnectivityHost
                 dataObject.SetInt32(tag, 6, -1, Array.ConvertAll(values, v => (int)ParseNumber(v)));
             else
                 dataObject.SetString(tag, 0, 0, values);
+        }
+
+        /// <summary>Sets one "TAG[/TAG...] = VALUE" (as a repository line) on the data object: an in-param given on the command line.</summary>
+        public static void Assign(IDataObject dataObject, string assignment)
+        {
+            string key, value;
+            Split(assignment, 0, out key, out value);
+            SetValue(dataObject, key, value, 0);
         }
 
         private static long ParseNumber(string text)

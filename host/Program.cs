@@ -26,6 +26,7 @@ namespace ConnectivityHost
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
     ///   sopconvert ALIAS IN OUTDIR [TAG=VALUE...]     run a SOP-class converter on a DICOM file (see ConversionJobs)
+    ///   cdhelpers REPOSITORY [TAG=VALUE...]           copy additional files and the viewer, write the IHE media files (see ConversionJobs)
     ///   serve-files FOLDER PORT                      serve FOLDER with the stand-in file-transfer service on 127.0.0.1 until standard input ends
     /// </summary>
     public static class Program
@@ -87,6 +88,8 @@ namespace ConnectivityHost
                     return DicomJobs.Run(rest, output);
                 case "sopconvert":
                     return ConversionJobs.SopConvert(rest, output);
+                case "cdhelpers":
+                    return ConversionJobs.CdHelpers(rest, output);
                 case "serve-files":
                     Zentevik.EvvaVex.Services.FileTransferService.Start(rest[1], int.Parse(rest[2]));
                     output.WriteLine("serving " + rest[1] + " on port " + rest[2]);

@@ -124,3 +124,97 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    /// <summary>The CD export helpers run from the start (cdhelpers) on the Media repository: a medium folder with a DICOMDIR.</summary>
+    [Collection("DICOM media home")]
+    public class CdHelperTests : IDisposable
+    {
+        private readonly string folder = HostRun.NewFolder();
+        private readonly string medium, extras, viewer;
+
+        public CdHelperTests()
+        {
+            medium = Path.Combine(folder, "medium");
+            extras = Path.Combine(folder, "extras");
+            viewer = Path.Combine(folder, "viewer");
+            Directory.CreateDirectory(Path.Combine(medium, "IMAGES"));
+            Directory.CreateDirectory(Path.Combine(extras, "docs"));
+            Directory.CreateDirectory(Path.Combine(viewer, "lib"));
+            string dump = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "Data", "media-image.dump");
+            Dcmtk.Run("dump2dcm", dump + " " + Path.Combine(medium, "IMAGES", "IM000001"));
+            Dcmtk.Run("sh", "-c \"cd " + medium + " && dcmmkdir --general-purpose +r IMAGES/IM000001\"");
+            File.WriteAllText(Path.Combine(extras, "a.txt"), "new a");
+            File.WriteAllText(Path.Combine(extras, "docs", "b.txt"), "new b");
+            File.WriteAllText(Path.Combine(viewer, "VIEWER.EXE"), "viewer");
+            File.WriteAllText(Path.Combine(viewer, "lib", "core.dll"), "library");
+            Environment.SetEnvironmentVariable("DICOM_MEDIA_HOME", medium);
+            Environment.SetEnvironmentVariable("DICOM_VIEWER_DIR", viewer);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        private string Run(params string[] inParams)
+        {
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, new[] { "cdhelpers", "Media", "0x30011208=" + extras, "0x3001120A=EXTRA" }.Concat(inParams).ToArray()));
+            return output;
+        }
+
+        private bool OnMedium(string path)
+        {
+            return File.Exists(Path.Combine(medium, path));
+        }
+
+        [Fact]
+        public void TheExtrasAndTheViewerAreCopiedAndTheIHEFilesWritten()
+        {
+            string output = Run("0x30011209=*.txt", "0x300114A4=true", "0x300114B8=true");
+            Assert.Contains("additional files 2 (10 bytes)", output);
+            Assert.True(OnMedium("EXTRA/a.txt") && OnMedium("EXTRA/docs/b.txt"));
+            Assert.True(OnMedium("VIEWER/VIEWER.EXE") && OnMedium("VIEWER/lib/core.dll"));
+            Assert.True(OnMedium("IHE_PDI/STYLE.CSS"));
+            string readme = File.ReadAllText(Path.Combine(medium, "README.TXT"));
+            Assert.Contains("Created by: ConnectivityHost CONNHOST_1", readme);
+            Assert.Contains("Creating institution: Connectivity Test Site", readme);
+            Assert.Contains("PID001, Doe^John<br />", readme);
+            Assert.Contains("A DICOM viewer is included: start VIEWER\\VIEWER.EXE", readme);
+            Assert.DoesNotContain("<viewerpresent>", readme);
+            Assert.DoesNotContain("continues on another medium", readme);
+            string index = File.ReadAllText(Path.Combine(medium, "INDEX.HTM"));
+            Assert.Contains("<a href=\"VIEWER\\VIEWER.EXE\">", index);
+            Assert.DoesNotContain("%", index.Replace("140%", ""));
+        }
+
+        [Fact]
+        public void AnAnonymizedMediumWithoutViewerHidesTheSiteAndTheViewer()
+        {
+            Run("0x30011209=*.txt", "0x30011468=TRUE", "0x300114B8=true");
+            string readme = File.ReadAllText(Path.Combine(medium, "README.TXT"));
+            Assert.Contains("Creating institution: Name:Data Anonymized", readme);
+            Assert.Contains("Address:Data Anonymized", readme);
+            Assert.DoesNotContain("Connectivity Test Site", readme);
+            Assert.DoesNotContain("viewer is included", readme);
+            Assert.False(Directory.Exists(Path.Combine(medium, "VIEWER")));
+            Assert.DoesNotContain("viewer is included", File.ReadAllText(Path.Combine(medium, "INDEX.HTM")));
+        }
+
+        [Theory]
+        [InlineData("*.txt", "DoNotOverwrite", true)]   // a file the medium has is kept; a pattern reaches into sub-folders
+        [InlineData("*.txt", "NoSuchPolicy", true)]     // an unknown policy does not overwrite either
+        [InlineData("a.txt", "DoNotOverwrite", false)]  // a plain name is looked for in the source folder only
+        public void ExtraFilesFollowTheWritePolicyAndThePatterns(string pattern, string policy, bool subFolder)
+        {
+            Directory.CreateDirectory(Path.Combine(medium, "EXTRA"));
+            File.WriteAllText(Path.Combine(medium, "EXTRA", "a.txt"), "old a");
+            Run("0x30011209=" + pattern, "0x30011452=" + policy);
+            Assert.Equal("old a", File.ReadAllText(Path.Combine(medium, "EXTRA", "a.txt")));
+            Assert.Equal(subFolder, OnMedium("EXTRA/docs/b.txt"));
+            Assert.False(OnMedium("README.TXT"));   // no IHE media files unless asked for
+        }
+    }
+}

@@ -5,6 +5,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>The DICOM media repository of the start's config on a folder with a DICOMDIR made by dcmtk's dcmmkdir.</summary>
+    [Collection("DICOM media home")]   // shares DICOM_MEDIA_HOME with CdHelperTests: not run at the same time
     public class MediaTests : IDisposable
     {
         private readonly string medium = HostRun.NewFolder();
