@@ -67,14 +67,14 @@ namespace ConnectivityHost
             {
                 string sopClass = DAIUtil.GetStringValue(results[i], 0x00080016u);
                 string sopInstance = DAIUtil.GetStringValue(results[i], 0x00080018u);
-                IDataObjectModify resultMeta = meta;
-                DAIUtil.SetStringValue(resultMeta, 0x00020002u, sopClass);
-                DAIUtil.SetStringValue(resultMeta, 0x00020003u, sopInstance);
-                DAIUtil.SetStringValue(resultMeta, 0x00020010u, "1.2.840.10008.1.2.1");
+                // The input's meta header, naming the result.
+                DAIUtil.SetStringValue(meta, 0x00020002u, sopClass);
+                DAIUtil.SetStringValue(meta, 0x00020003u, sopInstance);
+                DAIUtil.SetStringValue(meta, 0x00020010u, "1.2.840.10008.1.2.1");
                 var written = results[i] as IDataObjectModify
                     ?? (IDataObjectModify)DataItemsFactoryUtil.CopyDataObject(results[i], DAIDictionaryUtil.DICOMDictionary, "DICOM");
                 string target = Path.Combine(outDir, sopInstance + ".dcm");
-                file.WriteDataObject(target, resultMeta, written);
+                file.WriteDataObject(target, meta, written);
                 output.WriteLine("written " + target + " " + sopClass);
             }
             if (results == null) output.WriteLine("no result");
@@ -106,16 +106,21 @@ namespace ConnectivityHost
             string homeDir = ((IDICOMHomeDir)repository).DICOMHomeDir;
             if (!homeDir.EndsWith("/", StringComparison.Ordinal)) homeDir += "/";
 
+            // Additional files only when both a source folder and file patterns are given, as the export does.
             string sourceDir = DAIUtil.GetStringValue(inParams, AdditionalFilesSourceDirTag);
-            IList fileNames;
-            long size;
-            FileCopyUtils.InitializeTransferAdditionalFiles(sourceDir, DAIUtil.GetStringArrayValue(inParams, AdditionalFilesTag), out fileNames, out size);
-            bool toCD = FileCopyUtils.InsertedMediaIsCD(connection);
-            // The names go on in the platform's Windows form (backslashes), which the medium's folder names are cut at.
-            foreach (string file in fileNames)
-                FileCopyUtils.TransferFile(connection, homeDir, sourceDir.Replace('/', '\\'), DAIUtil.GetStringValue(inParams, AdditionalFilesTargetDirTag),
-                    DAIUtil.GetStringValue(inParams, WritePolicyTag) ?? "DoNotOverwrite", file.Replace('/', '\\'), toCD);
-            output.WriteLine("additional files " + fileNames.Count + " (" + size + " bytes)");
+            string[] patterns = DAIUtil.GetStringArrayValue(inParams, AdditionalFilesTag);
+            if (sourceDir != null && patterns != null)
+            {
+                IList fileNames;
+                long size;
+                FileCopyUtils.InitializeTransferAdditionalFiles(sourceDir, patterns, out fileNames, out size);
+                bool toCD = FileCopyUtils.InsertedMediaIsCD(connection);
+                // The names go on in the platform's Windows form (backslashes), which the medium's folder names are cut at.
+                foreach (string file in fileNames)
+                    FileCopyUtils.TransferFile(connection, homeDir, sourceDir.Replace('/', '\\'), DAIUtil.GetStringValue(inParams, AdditionalFilesTargetDirTag),
+                        DAIUtil.GetStringValue(inParams, WritePolicyTag) ?? "DoNotOverwrite", file.Replace('/', '\\'), toCD);
+                output.WriteLine("additional files " + fileNames.Count + " (" + size + " bytes)");
+            }
 
             if (IsTrue(inParams, DicomViewerRequiredTag))
             {
