@@ -9,6 +9,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>The DICOM media repository of the start's config on a folder with a DICOMDIR made by dcmtk's dcmmkdir.</summary>
+    [Collection("DICOM media home")]   // shares DICOM_MEDIA_HOME with CdHelperTests: not run at the same time
     public class MediaTests : IDisposable
     {
         private readonly string medium = HostRun.NewFolder();
@@ -174,7 +175,7 @@ namespace Tests
             Directory.CreateDirectory(viewer);
             File.WriteAllText(Path.Combine(viewer, "index.htm"), "<html>viewer</html>");
             Environment.SetEnvironmentVariable("VR_HOME", home);
-            Environment.SetEnvironmentVariable("VIEWER_DIR", viewer);
+            Environment.SetEnvironmentVariable("DICOM_VIEWER_DIR", viewer);
             var args = new List<string> { "media", "vr", "VR", discs };
             foreach (string patient in new[] { "PA", "PB" })
                 for (int i = 1; i <= 2; i++)
