@@ -79,6 +79,9 @@ namespace Tests
             Assert.True(File.Exists(Path.Combine(medium, "DICOM", "IM_0001")));
             Assert.Equal(0, HostRun.Run(out output, "repo", "list", "Media"));
             Assert.Contains("PATIENT <PATIENT>PID002", output);
+            // dcmmkdir reads the rewritten DICOMDIR and finds the new file's record in it.
+            Assert.Contains("file DICOM/IM_0001: directory record for this SOP instance already exists",
+                Dcmtk.Run("sh", "-c \"cd " + medium + " && dcmmkdir +A --general-purpose DICOM/IM_0001\""));
         }
 
         /// <summary>After a rewrite, each offset of the DICOMDIR (root first and last, next record, lower level) is that of a record.</summary>
