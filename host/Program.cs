@@ -22,10 +22,14 @@ namespace ConnectivityHost
     ///   dicom print|write|decompress ...              the DICOM file jobs (see DicomJobs)
     ///   repo store|list|access|delete ...             the repository jobs (see RepositoryJobs)
     ///   network echo|store|find|move|scp|echo-scp ...  DICOM network jobs (see NetworkJobs)
+    ///   media store|generate|extend|vr ...            the DICOM media jobs (see MediaJobs)
+    ///   mpps load|initial|final|list|import ...      the MPPS jobs (see MppsJobs)
     ///   listen DAEMON [SECONDS]                       the DICOM listener daemons until standard input ends (see NetworkJobs)
     ///   service mpps|mpps-scp|commit|commit-scp|print ...  DICOM normalized-service jobs (see ServiceJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
+    ///   sopconvert ALIAS IN OUTDIR [TAG=VALUE...]     run a SOP-class converter on a DICOM file (see ConversionJobs)
+    ///   cdhelpers REPOSITORY [TAG=VALUE...]           copy additional files and the viewer, write the IHE media files (see ConversionJobs)
     ///   serve-files FOLDER PORT                      serve FOLDER with the stand-in file-transfer service on 127.0.0.1 until standard input ends
     /// </summary>
     public static class Program
@@ -71,6 +75,10 @@ namespace ConnectivityHost
                     return Convert(rest, output);
                 case "repo":
                     return RepositoryJobs.Run(config, rest, output);
+                case "media":
+                    return MediaJobs.Run(config, rest, output);
+                case "mpps":
+                    return MppsJobs.Run(config, rest, output);
                 case "listen":
                     return NetworkJobs.Listen(config, rest, output);
                 case "network":
@@ -87,6 +95,10 @@ namespace ConnectivityHost
                     return ExportJobs.Anonymize(rest, output);
                 case "dicom":
                     return DicomJobs.Run(rest, output);
+                case "sopconvert":
+                    return ConversionJobs.SopConvert(rest, output);
+                case "cdhelpers":
+                    return ConversionJobs.CdHelpers(rest, output);
                 case "serve-files":
                     Zentevik.EvvaVex.Services.FileTransferService.Start(rest[1], int.Parse(rest[2]));
                     output.WriteLine("serving " + rest[1] + " on port " + rest[2]);

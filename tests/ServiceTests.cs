@@ -160,8 +160,8 @@ namespace Tests
             foreach (string file in kept)
                 File.Copy(file, Path.Combine(folder, Path.GetFileNameWithoutExtension(file) + ".dcm"), true);
             int port = Peer.FreePort();
-            Environment.SetEnvironmentVariable("SCP_PORT", port.ToString());
-            var scp = new Server("service", "commit-scp", "SCP", folder);
+            Environment.SetEnvironmentVariable("COMMIT_PORT", port.ToString());
+            var scp = new Server("service", "commit-scp", "CommitPerformer", folder);
             var args = new System.Collections.Generic.List<string> { "service", "commit", "CommitSCP" };
             args.AddRange(files);
             string output;
