@@ -90,6 +90,18 @@ namespace Tests
             Assert.Contains("status 0x0110", Mpps(kept, "COMPLETED", set, 1));   // the step has ended
         }
 
+        [Fact]
+        public void TheMppsJobFailsAtANodeThatDoesNotAcceptTheMppsSopClass()
+        {
+            using (var storescp = new Peer("storescp", port => "-od " + folder + " " + port, folder))
+            {
+                Environment.SetEnvironmentVariable("MPPSSCP_PORT", storescp.Port.ToString());
+                string output;
+                Assert.Equal(1, HostRun.Run(out output, "service", "mpps", "MPPSSCP", "IN PROGRESS", MppsFile("create", Create)));
+                Assert.Contains("mpps IN PROGRESS 1.2.3.77.1 Failure", output);
+            }
+        }
+
         private string Image(string name, string uid)
         {
             return Dcmtk.Make(folder, name, "(0008,0016) UI =SecondaryCaptureImageStorage\n(0008,0018) UI [" + uid + "]\n(0028,0002) US 1\n" +
