@@ -136,6 +136,11 @@ namespace ConnectivityHost
                 IDaemonCmd command;
                 while ((command = ((IRequestDataRepositoryConnection)connection).PullDICOMRequestCommand()) != null)
                 {
+                    if (command.CmdType == 0x0030)
+                    {
+                        command.Response = 0;   // C-ECHO
+                        continue;
+                    }
                     if (command.CmdType != 0x0130 || DAIUtil.GetStringValue(command.RequestCommand, 0x00000003u) != StorageCommitSopClass)
                     {
                         output.WriteLine("request 0x" + command.CmdType.ToString("X4") + " refused");
