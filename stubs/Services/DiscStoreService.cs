@@ -42,6 +42,8 @@ namespace Zentevik.EvvaVex.Services
                 Hashtable settings = new Hashtable();
                 settings["name"] = "QStoreServer" + portName;
                 settings["portName"] = portName;
+                string socket = System.IO.Path.Combine("/tmp", portName);   // Mono's IPC channel is a Unix socket left behind by an earlier process
+                if (Type.GetType("Mono.Runtime") != null && System.IO.File.Exists(socket)) System.IO.File.Delete(socket);
                 IChannel channel = new IpcServerChannel(settings, null);
                 ChannelServices.RegisterChannel(channel, false);
                 RemotingServices.Marshal(service, ServiceName);
