@@ -4,8 +4,6 @@ using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Private.Base.Utilities.Collections;
 
 using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
-using Zentevik.EvvaVex.Private.InformationModels.DataAccess;
-using Zentevik.EvvaVex.Private.InformationModels.DataAccess.Utilities;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;

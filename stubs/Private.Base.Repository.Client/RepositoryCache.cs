@@ -5,7 +5,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.Repository.Client
 {
-    public class RepositoryCache
+    public class RepositoryCache : IRepositoryCache
     {
         private readonly Hashtable byRoid = new Hashtable();
         private readonly ArrayList entries = new ArrayList();

@@ -33,10 +33,19 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
 
         public IDataRepository DataRepository { get { return repository; } }
 
-        /// <summary>Connects to the repository, when not yet connected.</summary>
+        /// <summary>A client of the repository the definition names; for an in-memory definition (no repository) the
+        /// objects live only in the client's cache.</summary>
+        public RepositoryClient(IRepositoryDefinition definition)
+        {
+            if (definition == null)
+                throw new ArgumentNullException("definition");
+            this.repository = definition.DataRepository;
+        }
+
+        /// <summary>Connects to the repository, when not yet connected (an in-memory client has nothing to connect to).</summary>
         public void Open()
         {
-            if (connection == null)
+            if (connection == null && repository != null)
                 connection = repository.ConnectToRepository();
         }
 

@@ -33,11 +33,16 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
             }
         }
 
-        /// <summary>The cache entry of the parent object (null for a top object: the repository root is not cached).</summary>
+        private IStorableObjectKey parentKey;
+        private readonly System.Collections.ArrayList childKeys = new System.Collections.ArrayList();
+
+        /// <summary>The cache entry of the parent object: the one set, else the entry of the original's parent (null for a top object: the repository root is not cached).</summary>
         public IStorableObjectKey ParentKey
         {
+            set { parentKey = value; }
             get
             {
+                if (parentKey != null) return parentKey;
                 IHierarchicalDataObject hierarchical = original as IHierarchicalDataObject;
                 IPersistentDataObject parent = hierarchical == null ? null : hierarchical.Parent as IPersistentDataObject;
                 return parent == null ? null : cache.GetStorableObject(parent.ROID);
@@ -59,6 +64,16 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
             if (copied) return;
             InitFrom((IDataAttributeValue)original);
             copied = true;
+        }
+
+        public IStorableObjectKey Key { get { return this; } }
+
+        /// <summary>The keys of the child entries added, in the order added.</summary>
+        public System.Collections.IList ChildKeys { get { return System.Collections.ArrayList.ReadOnly(childKeys); } }
+
+        public void AddChildKey(IStorableObjectKey childKey)
+        {
+            childKeys.Add(childKey);
         }
 
         IStorableObject IStorableObjectKey.StorableObject { get { return this; } }

@@ -24,6 +24,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
             Init(window);
         }
 
+        /// <summary>No buffer of its own: reads go through in chunks of 32 KiB.</summary>
+        public int ReadBufferSize { get { return 32 * 1024; } }
+
         public virtual int ReadByte()
         {
             return position < data.Length ? data[position++] : -1;

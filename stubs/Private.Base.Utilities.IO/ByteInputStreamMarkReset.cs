@@ -49,6 +49,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
             return b;
         }
 
+        public int ReadBufferSize { get { return inner.ReadBufferSize; } }
+
         public virtual int ReadByte() { return Next(); }
 
         public virtual int ReadBytesExact(int count, int offset, byte[] returnBuffer)

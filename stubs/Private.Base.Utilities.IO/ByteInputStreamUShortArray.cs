@@ -41,6 +41,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
             return (index & 1) == 0 ? (byte)v : (byte)(v >> 8);
         }
 
+        /// <summary>No buffer of its own: reads go through in chunks of 32 KiB.</summary>
+        public int ReadBufferSize { get { return 32 * 1024; } }
+
         public virtual int ReadByte()
         {
             return position < Length ? At(position++) : -1;

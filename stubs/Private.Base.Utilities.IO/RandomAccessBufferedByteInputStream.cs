@@ -41,6 +41,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
             return bufferCount > 0;
         }
 
+        public int ReadBufferSize { get { return buffer.Length; } }
+
         public int ReadByte()
         {
             if (!Fill()) return -1;

@@ -29,6 +29,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
             get { return stream.Position >= stream.Length; }
         }
 
+        /// <summary>No buffer of its own: reads go through in chunks of 32 KiB.</summary>
+        public int ReadBufferSize { get { return 32 * 1024; } }
+
         public int ReadByte()
         {
             return stream.ReadByte();

@@ -22,6 +22,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.IO
             get { return stream is FileStream ? ((FileStream)stream).Name : null; }
         }
 
+        /// <summary>No buffer of its own: reads go through in chunks of 32 KiB.</summary>
+        public int ReadBufferSize { get { return 32 * 1024; } }
+
         public int ReadByte()
         {
             int b = endOfStream ? -1 : stream.ReadByte();

@@ -3,7 +3,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
 {
-    public interface IStorableObject
+    public interface IStorableObject : IDataObject
     {
         string ROID { get; }
 
@@ -14,7 +14,13 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
         bool IsLeaf { get; }
 
         /// <summary>The key of the parent's entry (the parent of a top object has no storable object).</summary>
-        IStorableObjectKey ParentKey { get; }
+        IStorableObjectKey ParentKey { get; set; }
+
+        /// <summary>The key of this entry.</summary>
+        IStorableObjectKey Key { get; }
+
+        /// <summary>Adds the key of a child entry.</summary>
+        void AddChildKey(IStorableObjectKey childKey);
 
         /// <summary>Whether the object was handed on by the pull client.</summary>
         bool IsPulled { get; set; }

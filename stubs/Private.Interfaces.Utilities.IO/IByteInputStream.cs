@@ -13,5 +13,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Utilities.IO
         int ReadBytesAvailable(int count, int offset, byte[] returnBuffer);
 
         bool EndOfStream { get; }
+
+        /// <summary>The size of the stream's read buffer: a good chunk size for reading through it.</summary>
+        int ReadBufferSize { get; }
     }
 }

@@ -123,6 +123,15 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
             return table;
         }
 
+        /// <summary>Whether instances of the SOP class are multi-frame images: the PIIM dictionary maps it to a type derived from "MFImage".</summary>
+        public static bool IsMultiFrameComposite(string sopClassUID)
+        {
+            Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels.StandardDataDictionary piim =
+                Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.DAIDictionaryUtil.PIIMDictionary as Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels.StandardDataDictionary;
+            string type = piim == null ? null : piim.SopClassUIDToDataObjectType(sopClassUID);
+            return type != null && Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.MultiFrameUtils.IsMultiFrameImage(type, piim);
+        }
+
         /// <summary>Object types of the platform's own (PIIM) information model by SOP class UID; this stand-in has none.</summary>
         public static readonly Hashtable sopToPIIMObjectHash = new Hashtable();
 

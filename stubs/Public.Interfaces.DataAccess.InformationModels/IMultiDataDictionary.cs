@@ -5,6 +5,8 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
 {
     public interface IMultiDataDictionary
     {
+        /// <summary>Sets the primary dictionary, consulted first.</summary>
+        void Init(IDataDictionary primary);
         IDataDictionary[] SecondaryDataDictionaries { get; }
         /// <summary>Whether look-ups use the primary dictionary.</summary>
         bool UsePrimary { get; set; }

@@ -130,6 +130,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access
 			return nRead;
 		} // ReadBytesAvailable
 
+		/// <summary>The device is read one block buffer at a time.</summary>
+		public virtual int ReadBufferSize
+		{
+			get
+			{
+				return buf == null ? 0 : buf.Length;
+			}
+		}
+
 		/// <summary>
 		/// Same contract as Java Stream.read() with the addition that this method throws an IOException
 		/// when the underlying native subsystem detects an problem, cannot get data, etc.

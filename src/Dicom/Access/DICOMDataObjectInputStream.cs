@@ -99,6 +99,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 		private int markedBytesRead;
 
 		/// <summary>
+		/// bytes read again after a reset (a stream passing on every byte it reads passed these on twice)
+		/// </summary>
+		private int bytesReadAgain;
+
+		/// <summary>
 		/// Per group: reallocation of private recognition codes.
 		/// </summary>
 		private Zentevik.EvvaVex.Private.Base.Utilities.Collections.UIntKeyDictionary<Zentevik.EvvaVex.Private.Base.Utilities.Collections.UIntKeyDictionary<Int32>> reallocationGroupTable;
@@ -2540,7 +2545,20 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 		private void Reset()
 		{
 			((IMarkReset)inputStream).Reset();
+			this.bytesReadAgain += this.bytesRead - this.markedBytesRead;
 			this.bytesRead = this.markedBytesRead;
+		}
+
+		/// <summary>
+		/// Fails when bytes were read again after a reset: a stream that passes every byte it reads on to a
+		/// destination has passed those on twice, so its positions (bytesRead) are no longer those of the
+		/// destination. The offset between source and destination must be zero where positions read here are
+		/// taken as positions in the destination.
+		/// </summary>
+		protected void CheckSourceDestinationOffsetNeedsToBeZero()
+		{
+			if (this.bytesReadAgain != 0)
+				Failure("source and destination offsets differ: " + this.bytesReadAgain + " bytes were read again after a reset", null);
 		}
 
 		private int GetmodifiedDicomVR(uint tag)

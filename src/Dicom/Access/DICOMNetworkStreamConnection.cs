@@ -1759,6 +1759,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 			}
 		}
 
+		/// <summary>The read buffer size of the connection the PDUs arrive on.</summary>
+		public virtual int ReadBufferSize
+		{
+			get
+			{
+				return inputStream.ReadBufferSize;
+			}
+		}
+
 		public virtual bool EndOfStream
 		{
 			get

@@ -310,6 +310,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
         /// Returns true if there are *NO* bytes available or we are at the EOF
         /// </summary>
         /// <returns>Boolean</returns>
+        /// <summary>The plug-in's stream is read in chunks of the default file read buffer size.</summary>
+        public virtual int ReadBufferSize
+        {
+            get
+            {
+                return 32 * 1024;
+            }
+        }
+
         public virtual bool EndOfStream 
         {
             get 

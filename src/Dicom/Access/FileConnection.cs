@@ -324,6 +324,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 		}
 		#endregion
 
+		/// <summary>The size of the buffer the file is read through.</summary>
+		public virtual int ReadBufferSize
+		{
+			get
+			{
+				return bufferSize;
+			}
+		}
+
 		public virtual bool EndOfStream
 		{
 			get

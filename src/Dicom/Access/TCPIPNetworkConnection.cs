@@ -355,6 +355,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
         }
 
 
+        /// <summary>The size of the buffer the socket is read through (the default one when the connection reads unbuffered).</summary>
+        public virtual int ReadBufferSize
+        {
+            get
+            {
+                return readBufferSize > 0 ? readBufferSize : defaultReadBufferSize;
+            }
+        }
+
         public virtual bool EndOfStream
         {
             get { return endOfStream; }
