@@ -25,6 +25,7 @@ namespace ConnectivityHost
     ///   listen DAEMON [SECONDS]                       the DICOM listener daemons until standard input ends (see NetworkJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
+    ///   convert-normalized FILE                      a DICOM file as the normalized tree, through DICOMConverter (see ConverterJobs)
     ///   serve-files FOLDER PORT                      serve FOLDER with the stand-in file-transfer service on 127.0.0.1 until standard input ends
     /// </summary>
     public static class Program
@@ -80,6 +81,8 @@ namespace ConnectivityHost
                     return ExportJobs.Export(config, rest, output);
                 case "extract":
                     return ExportJobs.Extract(rest, output);
+                case "convert-normalized":
+                    return ConverterJobs.ConvertNormalized(rest, output);
                 case "anonymize":
                     return ExportJobs.Anonymize(rest, output);
                 case "dicom":

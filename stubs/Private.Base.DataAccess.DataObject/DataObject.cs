@@ -89,7 +89,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
             Entry e;
             if (!attributes.TryGetValue(tag, out e)) return null;
             // One UInt32 comes as IUInt32, as the platform's typed values do.
-            if (e.Values is uint[] && e.Values.Length == 1) return new UInt32AttributeValue((uint)e.Values.GetValue(0));
+            // (An int[] passes "is uint[]" in the runtime, so the array type is compared.)
+            if (e.Values != null && e.Values.GetType() == typeof(uint[]) && e.Values.Length == 1) return new UInt32AttributeValue((uint)e.Values.GetValue(0));
             return new ArrayAttributeValue(e.Values);
         }
 

@@ -142,10 +142,35 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
             DataObjectUtil.SetValues(this, tag, dorlelioRepresentation, dicomRepresentation, new string[0]);
         }
 
+        /// <summary>The values of an attribute value: a plain array, or the elements of a typed value (as a DICOM data object's values are).</summary>
         private static System.Array ValuesOf(IDataAttributeValue value)
         {
             ArrayAttributeValue array = value as ArrayAttributeValue;
-            return array == null ? null : array.Values;
+            if (array != null) return array.Values;
+            if (value is IDataObjectArray) return Range(value, ((IDataObjectArray)value).GetElementsRange);
+            if (value is IDataObject) return new[] { (IDataObject)value };
+            if (value is Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData) return new[] { (Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData)value };
+            if (value is IStringArray) return Range(value, ((IStringArray)value).GetElementsRange);
+            if (value is IString) return new[] { ((IString)value).Value };
+            if (value is IUInt16Array) return Range(value, ((IUInt16Array)value).GetElementsRange);
+            if (value is IUInt16) return new[] { ((IUInt16)value).Value };
+            if (value is IInt16Array) return Range(value, ((IInt16Array)value).GetElementsRange);
+            if (value is IInt16) return new[] { ((IInt16)value).Value };
+            if (value is IUInt32Array) return Range(value, ((IUInt32Array)value).GetElementsRange);
+            if (value is IUInt32) return new[] { ((IUInt32)value).Value };
+            if (value is IInt32Array) return Range(value, ((IInt32Array)value).GetElementsRange);
+            if (value is IInt32) return new[] { ((IInt32)value).Value };
+            if (value is IInt64Array) return Range(value, ((IInt64Array)value).GetElementsRange);
+            if (value is IDoubleArray) return Range(value, ((IDoubleArray)value).GetElementsRange);
+            if (value is IDouble) return new[] { ((IDouble)value).Value };
+            if (value is ISingleArray) return Range(value, ((ISingleArray)value).GetElementsRange);
+            if (value is IByteArray) return Range(value, ((IByteArray)value).GetElementsRange);
+            return null;
+        }
+
+        private static T[] Range<T>(IDataAttributeValue value, System.Func<int, int, T[]> getElementsRange)
+        {
+            return value.NrOfElements > 0 ? getElementsRange(0, value.NrOfElements - 1) : new T[0];
         }
     }
 }

@@ -15,6 +15,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
     public class DICOMCodec
     {
         private const uint MediaStorageSOPClassUIDTag = 0x00020002u, MediaStorageSOPInstanceUIDTag = 0x00020003u, TransferSyntaxUIDTag = 0x00020010u;
+        private const int StringRepresentation = 15;
         private const string ExplicitLittleEndian = "1.2.840.10008.1.2.1";
 
         private readonly string url;
@@ -75,8 +76,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
             if (streaming is IImportContext) ((IImportContext)streaming).ImportContext = ImportContext;
             IDataObjectModify meta = NewObject(), dataSet = NewObject();
             streaming.ReadDataObject(byteInputStream, meta, dataSet);
+            // The meta header's strings (SOP class and instance, transfer syntax, implementation) go with the data set;
+            // its group length and version are written anew.
             foreach (uint tag in meta.AttributeTags)
-                DataItemsFactoryUtil.CopyAttribute(meta, dataSet, tag);
+                if (meta.GetDORLELIORepresentation(tag) == StringRepresentation)
+                    dataSet.SetString(tag, StringRepresentation, meta.GetDICOMRepresentation(tag), meta.GetString(tag));
             dataObject = dataSet;
             return dataSet;
         }
