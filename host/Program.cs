@@ -28,6 +28,7 @@ namespace ConnectivityHost
     ///   service mpps|mpps-scp|commit|commit-scp|print ...  DICOM normalized-service jobs (see ServiceJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
+    ///   convert-normalized FILE                      a DICOM file as the normalized tree, through DICOMConverter (see ConverterJobs)
     ///   sopconvert ALIAS IN OUTDIR [TAG=VALUE...]     run a SOP-class converter on a DICOM file (see ConversionJobs)
     ///   cdhelpers REPOSITORY [TAG=VALUE...]           copy additional files and the viewer, write the IHE media files (see ConversionJobs)
     ///   serve-files FOLDER PORT                      serve FOLDER with the stand-in file-transfer service on 127.0.0.1 until standard input ends
@@ -91,6 +92,8 @@ namespace ConnectivityHost
                     return ExportJobs.Export(config, rest, output);
                 case "extract":
                     return ExportJobs.Extract(rest, output);
+                case "convert-normalized":
+                    return ConverterJobs.ConvertNormalized(rest, output);
                 case "anonymize":
                     return ExportJobs.Anonymize(rest, output);
                 case "dicom":
