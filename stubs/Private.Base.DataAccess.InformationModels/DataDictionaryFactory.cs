@@ -7,8 +7,19 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 {
     public class DataDictionaryFactory : System.MarshalByRefObject, IGetDataDictionary, IDataDictionaryFactoryCtl, Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMDataDictionaryFactory,
-        Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMGetDataDictionary, Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMNetworkDataDictionaryFactory
+        Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMGetDataDictionary, Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess.IDICOMNetworkDataDictionaryFactory,
+        Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository.ISetUsageContext
     {
+        /// <summary>For an import into (or export to) another repository: the dictionary handed out from now on consults the target's dictionary after its own.</summary>
+        public void SetACPImportContext(IDataDictionary targetDataDictionary, Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject targetConfigData)
+        {
+            if (targetDataDictionary == null) return;
+            MultiDataDictionary multi = new MultiDataDictionary();
+            multi.Init(Dictionary);
+            multi.AddSecondaryDataDictionary(targetDataDictionary);
+            dictionary = multi;
+        }
+
         private IDataDictionary dictionary;
 
         public IDataDictionary Dictionary
