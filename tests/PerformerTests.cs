@@ -100,6 +100,27 @@ namespace Tests
             Assert.Contains("IMAGE " + Series + "<IMAGE>1.2.8.1.1.2", output);
         }
 
+        [Fact]
+        public void DicomCopySendsTheListedFilesToStorescp()
+        {
+            Directory.CreateDirectory(media);
+            File.Copy(Image("first", "1.2.8.1.1.5"), Path.Combine(media, "first.dcm"));
+            File.Copy(Image("second", "1.2.8.1.1.6"), Path.Combine(media, "second.dcm"));
+            // Not a DICOM file: the scan of the listed files leaves it out.
+            File.WriteAllText(Path.Combine(media, "notes.dcm"), "not DICOM");
+            string received = Path.Combine(folder, "received");
+            Directory.CreateDirectory(received);
+            using (var storescp = new Peer("storescp", port => "-od " + received + " " + port, folder))
+            {
+                Environment.SetEnvironmentVariable("STORESCP_PORT", storescp.Port.ToString());
+                string output;
+                Assert.True(HostRun.Run(out output, "perform", "DICOMCopy",
+                    InParams("copy", "0x30012005 = Media\n0x30012001 = StoreSCPNode\n0x3001201B = first.dcm\\notes.dcm\\second.dcm\n")) == 0, output);
+            }
+            Assert.True(File.Exists(Path.Combine(received, "SC.1.2.8.1.1.5")));
+            Assert.True(File.Exists(Path.Combine(received, "SC.1.2.8.1.1.6")));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
