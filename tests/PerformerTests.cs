@@ -183,7 +183,7 @@ namespace Tests
             using (var holder = new TcpClient())
             {
                 holder.Connect(IPAddress.Loopback, port);
-                Exception rejected = Assert.ThrowsAny<Exception>(() => Dcmtk.Run("echoscu", "-to 60 -aet DCMTK -aec CONNHOST 127.0.0.1 " + port));
+                Exception rejected = Assert.ThrowsAny<Exception>(() => Dcmtk.Run("echoscu", "-to 60 -ta 60 -aet DCMTK -aec CONNHOST 127.0.0.1 " + port));
                 Assert.True(rejected.Message.Contains("Local Limit Exceeded"), rejected.Message);
             }
             Assert.True(daemons.Wait(60000));
