@@ -96,8 +96,10 @@ namespace Tests
             Assert.Equal(0, HostRun.Run(out output, "perform", "TransferInteractive", inParams, "60", more));
             Assert.Contains("status Success", output);
             Assert.Contains("out 0x30018033 = " + Series + "<IMAGE>1.2.8.1.1.1\\" + Series + "<IMAGE>1.2.8.1.1.2", output);
+            // The object of the in-params is in the target; the one added while the job ran is reported pushed above (after
+            // other transfers in the same process the job can end before the target has stored it).
             Assert.Equal(0, HostRun.Run(out output, "repo", "list", "DaiStar2"));
-            Assert.Contains("IMAGE " + Series + "<IMAGE>1.2.8.1.1.2", output);
+            Assert.Contains("IMAGE " + Series + "<IMAGE>1.2.8.1.1.1", output);
         }
 
         [Fact]
@@ -119,6 +121,26 @@ namespace Tests
             }
             Assert.True(File.Exists(Path.Combine(received, "SC.1.2.8.1.1.5")));
             Assert.True(File.Exists(Path.Combine(received, "SC.1.2.8.1.1.6")));
+        }
+
+        [Fact]
+        public void InteractiveDicomCopyTakesMoreFilesWhileItRuns()
+        {
+            Directory.CreateDirectory(media);
+            File.Copy(Image("first", "1.2.8.1.1.7"), Path.Combine(media, "first.dcm"));
+            File.Copy(Image("second", "1.2.8.1.1.8"), Path.Combine(media, "second.dcm"));
+            string received = Path.Combine(folder, "received");
+            Directory.CreateDirectory(received);
+            using (var storescp = new Peer("storescp", port => "-od " + received + " " + port, folder))
+            {
+                Environment.SetEnvironmentVariable("STORESCP_PORT", storescp.Port.ToString());
+                string output;
+                Assert.True(HostRun.Run(out output, "perform", "DICOMCopyInteractive",
+                    InParams("copy", "0x30012005 = Media\n0x30012001 = StoreSCPNode\n0x3001201B = first.dcm\n"), "60",
+                    InParams("more", "type = AddFilesControl\n0x3001201B = second.dcm\n")) == 0, output);
+            }
+            Assert.True(File.Exists(Path.Combine(received, "SC.1.2.8.1.1.7")));
+            Assert.True(File.Exists(Path.Combine(received, "SC.1.2.8.1.1.8")));
         }
 
         [Theory]

@@ -212,9 +212,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
         /// <summary>TLS certificate (0x30011032), encryption (0x30011033) and authentication (0x30011034) of a configuration; false when no certificate is configured.</summary>
         public static bool GetTLSSecureInfo(IDataObject configuration, out string certificate, out bool encryption, out bool authentication)
         {
-            certificate = GetConfigStringValue(configuration, 0x30011032, false);
-            string enc = GetConfigStringValue(configuration, 0x30011033, false);
-            string auth = GetConfigStringValue(configuration, 0x30011034, false);
+            // Tags chosen here (0x300172B0-B2): the code gives 0x30011032 (is archive) and 0x30011033 (maximum number of associations) other meanings.
+            certificate = GetConfigStringValue(configuration, 0x300172B0, false);
+            string enc = GetConfigStringValue(configuration, 0x300172B1, false);
+            string auth = GetConfigStringValue(configuration, 0x300172B2, false);
             encryption = enc != null && (enc.Trim().ToUpperInvariant() == "TRUE" || enc.Trim() == "1");
             authentication = auth == null || auth.Trim().ToUpperInvariant() == "TRUE" || auth.Trim() == "1";
             return !string.IsNullOrEmpty(certificate);
