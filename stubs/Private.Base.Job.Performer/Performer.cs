@@ -31,7 +31,10 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         protected const int completionInternalError = StatusCode.ERR_INTERNAL;
         /// <summary>Failure code: the work cannot be done by this device and is given up as done.</summary>
         protected const int completionOfficiallyDone = StatusCode.ERR_OFFICIALLY_DONE;
-        /// <summary>In-param: id of the repository the job works on.</summary>
+        /// <summary>Default-value markers of single-value writes (the value is written as given, no default).</summary>
+        protected const int STRING_WITHOUT_DEFAULT_CHARACTER = 0;
+        protected const int INT32_WITHOUT_DEFAULT_VALUE = 0;
+                /// <summary>In-param: id of the repository the job works on.</summary>
         protected const uint REPOSITORY_ID = TagConstants.REPOSITORY_ID;
         /// <summary>In-param: label of the medium.</summary>
         protected const uint MEDIUM_LABEL = TagConstants.MEDIUM_LABEL;

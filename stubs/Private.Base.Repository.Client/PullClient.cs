@@ -12,7 +12,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 
 namespace Zentevik.EvvaVex.Private.Base.Repository.Client
 {
-    public class PullClient : IPullClient, IDataSourceConnection, IGetNrOfLeaves
+    public class PullClient : IPullClient, IDataSourceConnection, IGetNrOfLeaves, IGetHierarchySize
     {
         private readonly RepositoryClient client;
         // The run: the objects in pull order and, per object, the 1-based index of its parent in the run (0: top).
@@ -136,6 +136,36 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
         public void CloseSourceConnection()
         {
             Close();
+        }
+
+        /// <summary>The objects of the run under the object of the ROID (null: the top ones), each with the bulk-data bytes of it and its descendants.</summary>
+        public RoidVsSize[] GetChildrenSizesOfRoid(string roid)
+        {
+            lock (run)
+            {
+                int parentIndex = roid == null ? 0 : indexByRoid.ContainsKey(roid) ? (int)indexByRoid[roid] : -1;
+                ArrayList result = new ArrayList();
+                for (int i = 0; i < run.Count; i++)
+                    if ((int)parents[i] == parentIndex)
+                        result.Add(new RoidVsSize(((IPersistentDataObject)run[i]).ROID, SizeBelow(i)));
+                return (RoidVsSize[])result.ToArray(typeof(RoidVsSize));
+            }
+        }
+
+        private long SizeBelow(int index)
+        {
+            long size = 0;
+            IDataObject dataObject = (IDataObject)run[index];
+            foreach (uint tag in dataObject.AttributeTags)
+            {
+                IBulkData[] bulk = dataObject.GetDORLELIORepresentation(tag) == 21 ? dataObject.GetBulkData(tag) : null;
+                if (bulk != null)
+                    foreach (IBulkData b in bulk)
+                        if (b != null) size += b.Size;
+            }
+            for (int i = index + 1; i < run.Count; i++)
+                if ((int)parents[i] == index + 1) size += SizeBelow(i);
+            return size;
         }
 
         public void GetPulledStatus(string objectType, ISet completedObjects, ISet failedObjects)

@@ -25,11 +25,15 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Public.Interfaces.Job;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Piim;
 using Zentevik.EvvaVex.Private.Interfaces.Job.Performer;
+using Zentevik.EvvaVex.Private.Interfaces.Logging;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing;
 using Zentevik.EvvaVex.Public.Connectivity.Foundation.DicomObjectToolKit;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.Types;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Streamer;
+using Zentevik.EvvaVex.Public.Interfaces.Log.Service;
+using Zentevik.EvvaVex.Public.Services.ServiceToolkit.Logging;
 using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
 
 
@@ -38,6 +42,8 @@ using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 {
+    using ISet = Zentevik.EvvaVex.Private.Base.Utilities.Collections.ISet;
+
 	/// <summary>
 	/// This class is derived from DORLELIOTransferPerformer and transfers the job's data to a DICOM virtual
 	/// repository (removable media). It estimates the number of media required, waits for the user
