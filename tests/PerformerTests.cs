@@ -123,6 +123,33 @@ namespace Tests
             Assert.True(File.Exists(Path.Combine(received, "SC.1.2.8.1.1.6")));
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void DicomCopyStopsAtAnObjectTheTargetRefusesUnlessToldToSkipIt(bool skip)
+        {
+            Directory.CreateDirectory(media);
+            File.Copy(Image("first", "1.2.8.1.1.9"), Path.Combine(media, "first.dcm"));
+            File.Copy(Dcmtk.Make(folder, "odd", "(0008,0016) UI [1.2.826.0.1.3680043.9.9999.1]\n(0008,0018) UI [1.2.8.1.1.10]\n", ""), Path.Combine(media, "odd.dcm"));
+            File.Copy(Image("second", "1.2.8.1.1.11"), Path.Combine(media, "second.dcm"));
+            string received = Path.Combine(folder, "received");
+            Directory.CreateDirectory(received);
+            string output;
+            using (var storescp = new Peer("storescp", port => "-od " + received + " " + port, folder))
+            {
+                Environment.SetEnvironmentVariable("STORESCP_PORT", storescp.Port.ToString());
+                // Without a scan first (0x30012030 = FALSE) the odd SOP class is only found when its file is sent.
+                Assert.Equal(1, HostRun.Run(out output, "perform", "DICOMCopy", InParams("copy",
+                    "0x30012005 = Media\n0x30012001 = StoreSCPNode\n0x3001201B = first.dcm\\odd.dcm\\second.dcm\n0x30012030 = FALSE\n" +
+                    (skip ? "0x30012033 = TRUE\n" : ""))));
+            }
+            Assert.Contains("status Failure", output);
+            Assert.True(File.Exists(Path.Combine(received, "SC.1.2.8.1.1.9")));
+            Assert.Equal(skip, File.Exists(Path.Combine(received, "SC.1.2.8.1.1.11")));
+            // Skipped objects are listed in the out-params (0x30012034).
+            Assert.Equal(skip, output.Contains("out 0x30012034 = FailedObjects"));
+        }
+
         [Fact]
         public void InteractiveDicomCopyTakesMoreFilesWhileItRuns()
         {
