@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Collections;
 using Zentevik.EvvaVex.Private.Base.Repository.Query;
+using Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
@@ -23,12 +24,15 @@ namespace ConnectivityHost
     /// config's "System" repository (AE title 0x30011028, implementation class UID and version 0x00020012/13).
     ///   network echo PEER               C-ECHO, prints the status
     ///   network store PEER FILE...      C-STORE of each DICOM file
-    ///   network find PEER LEVEL TAG=PATTERN...   C-FIND through the peer's network repository (ConnectToRepository,
-    ///                                   query expression, Evaluate); prints each result's attributes
+    ///   network find PEER LEVEL TAG=VALUE...   C-FIND through the peer's network repository (ConnectToRepository,
+    ///                                   query expression, Evaluate) at PATIENT, STUDY, SERIES or IMAGE level, the levels
+    ///                                   above queried first; prints each result's attributes
     ///   network scp REPOSITORY [FOLDER] the SCP repository connection for one association on the repository's port: answers
     ///                                   C-ECHO, keeps each C-STORE object as a DICOM file in FOLDER, answers C-FIND with
     ///                                   the kept objects whose keys match
     ///   network move PEER ROID DESTINATION-AE   C-MOVE through the peer's network repository
+    ///   network retrieve PEER FOLDER ROID...   C-MOVE of each object to this node, received by the network repository's own
+    ///                                   store SCP on the port of the peer's callback repository; kept in FOLDER
     ///   network echo-scp PORT           the SCP side for one association on 127.0.0.1:PORT: answers its C-ECHO requests
     /// </summary>
     public static class NetworkJobs
@@ -44,6 +48,7 @@ namespace ConnectivityHost
             if (args[1] == "find") return Find(config, args, output);
             if (args[1] == "scp") return Scp(config, args, output);
             if (args[1] == "move") return Move(config, args, output);
+            if (args[1] == "retrieve") return Retrieve(config, args, output);
             IDataObject peer = config.Repository(args[2]);
             if (args[1] == "echo")
             {
@@ -244,6 +249,38 @@ namespace ConnectivityHost
             }
         }
 
+        private static readonly string[] Levels = { "PATIENT", "STUDY", "SERIES", "IMAGE" };
+        private static readonly List<string> TextVRs = new List<string> { "AE", "CS", "LO", "LT", "PN", "SH", "ST", "UT" };
+
+        /// <summary>
+        /// C-MOVE of each object (an IMAGE ROID as find prints it) to this node: the peer's network repository moves it to the
+        /// callback repository its config names (0x3001105A) and receives it there on its own store SCP
+        /// (DICOMMoveSCUStoreSCPController); each object is kept as a DICOM file in FOLDER.
+        /// </summary>
+        private static int Retrieve(HostConfig config, List<string> args, TextWriter output)
+        {
+            IDataObject peer = config.Repository(args[2]);
+            KnowNodes(config, config.Repository(DAIUtil.GetStringValue(peer, 0x3001105Au)));
+            string folder = Path.GetFullPath(args[3]);
+            Directory.CreateDirectory(folder);
+            IDataRepositoryConnection connection = Factory.CreateIDataRepository(args[2]).ConnectToRepository();
+            try
+            {
+                for (int i = 4; i < args.Count; i++)
+                {
+                    IDataObject received = ((IDataAccess)connection).AccessObject("<ref>" + args[i]);
+                    string uid = DAIUtil.GetStringValue(received, 0x00080018u);
+                    WriteFile(received, Path.Combine(folder, uid + ".dcm"));
+                    output.WriteLine("retrieved " + uid);
+                }
+                return 0;
+            }
+            finally
+            {
+                connection.CloseRepositoryConnection();
+            }
+        }
+
         private static int Find(HostConfig config, List<string> args, TextWriter output)
         {
             config.Repository(args[2]);
@@ -256,10 +293,27 @@ namespace ConnectivityHost
                 for (int i = 4; i < args.Count; i++)
                 {
                     int eq = args[i].IndexOf('=');
-                    IDataQueryExpression match = factory.Matches(HostConfig.ParseTag(args[i].Substring(0, eq), 0), args[i].Substring(eq + 1));
+                    uint tag = HostConfig.ParseTag(args[i].Substring(0, eq), 0);
+                    string value = args[i].Substring(eq + 1);
+                    // Text keys match with wildcards; other keys (UI, DA, IS ...) match by value.
+                    IDataQueryExpression match = TextVRs.Contains(StandardDataDictionary.Instance.Find(tag).VR) ? factory.Matches(tag, value)
+                        : factory.Equals(tag, new Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject.DICOMStringAttributeValue { Value = value });
                     expression = expression == null ? match : factory.And(expression, match);
                 }
-                IList results = ((IDataQueryEvaluate)connection).Evaluate(new DataQuery(args[3], expression ?? factory.AlwaysTrue()));
+                var query = new DataQuery(args[3], expression ?? factory.AlwaysTrue());
+                IList results = ((IDataQueryEvaluate)connection).Evaluate(query);
+                // The query starts at the top level of the peer's root model (PATIENT, or STUDY in the study root model);
+                // each level below is queried per result of the level above, restricted to it.
+                int level = Array.IndexOf(Levels, args[3]);
+                while (level >= 0 && results.Count > 0 && Array.IndexOf(Levels, ((IDataObject)results[0]).Type) < level)
+                {
+                    var below = new ArrayList();
+                    foreach (IDataObject parent in results)
+                        below.AddRange(((IDataQueryEvaluate)connection).EvaluateRestrictedDomain(query, new ArrayList { parent }));
+                    results = below;
+                }
+                if (level >= 0 && results.Count > 0 && ((IDataObject)results[0]).Type != args[3])
+                    throw new ArgumentException("the peer's query model starts below the " + args[3] + " level");
                 output.WriteLine("found " + results.Count);
                 foreach (IDataObject result in results)
                 {

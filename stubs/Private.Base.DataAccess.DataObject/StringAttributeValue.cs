@@ -7,6 +7,9 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 
         public StringAttributeValue(string value) : base(new[] { value }) { }
 
+        /// <summary>A copy that is a single string value too.</summary>
+        public override Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataAttributeValue Copy() { return new StringAttributeValue(Value); }
+
         public string Value
         {
             get { return (string)Values.GetValue(0); }

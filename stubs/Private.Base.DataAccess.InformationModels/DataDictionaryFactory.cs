@@ -23,8 +23,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
         /// <summary>The DICOM dictionary (the one the factory gives).</summary>
         public IDataDictionary DICOMDictionary { get { return Dictionary; } }
 
-        /// <summary>The dictionary of the query/retrieve root models: the factory's dictionary, whose PATIENT, STUDY, SERIES and IMAGE types the models map to.</summary>
-        public IDataDictionary RootModelDictionary { get { return Dictionary; } }
+        /// <summary>The dictionary of the query/retrieve root models, whose PATIENT, STUDY, SERIES and IMAGE types the models map to (the configured one, else the standard root-model dictionary).</summary>
+        public IDataDictionary RootModelDictionary { get { return dictionary ?? StandardDataDictionary.RootModels; } }
 
         /// <summary>The SOP classes negotiated with the network peer (set by the SCU connection once associated).</summary>
         public System.Collections.IList SupportedSOPs { get; set; }

@@ -59,6 +59,34 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
             }
         }
 
+        private static StandardDataDictionary rootModels;
+
+        /// <summary>
+        /// The dictionary of the query/retrieve root models: the standard one, with the additions of Data/querymodels.txt
+        /// (the patient keys that the study root model queries at study level, PS3.4 C.6.2.1), its levels' text keys held as string arrays.
+        /// </summary>
+        public static StandardDataDictionary RootModels
+        {
+            get
+            {
+                lock (sync)
+                {
+                    if (rootModels == null)
+                    {
+                        string dir = Path.Combine(Path.GetDirectoryName(new Uri(typeof(StandardDataDictionary).Assembly.CodeBase).LocalPath), "Data");
+                        rootModels = new StandardDataDictionary(Path.Combine(dir, "dicom.dic"));
+                        rootModels.ReadObjectTypes(Path.Combine(dir, "objecttypes.txt"));
+                        rootModels.ReadObjectTypes(Path.Combine(dir, "querymodels.txt"));
+                        // The text keys of the levels are held as string arrays: a key may be a wildcard pattern or a list of values.
+                        foreach (string level in new[] { "PATIENT", "STUDY", "SERIES", "IMAGE" })
+                            foreach (Entry entry in rootModels.GetObjectTypeDefinition(level).AttributeDefinitions)
+                                if (Array.IndexOf(new[] { "AE", "CS", "LO", "PN", "SH" }, entry.VR) >= 0) entry.Representation = 16;
+                    }
+                    return rootModels;
+                }
+            }
+        }
+
         public StandardDataDictionary(string path)
         {
             index = new DataAttributeDefinitionIndex(this);
@@ -99,6 +127,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
                     if (current != null && entry != null) current.Add(entry, f.Length > 1 ? int.Parse(f[1], CultureInfo.InvariantCulture) : 4);
                     continue;
                 }
+                // "Type +" names more attributes of a type defined before.
+                if (line.EndsWith(" +") && objectTypes.TryGetValue(line.TrimEnd('+', ' '), out current)) continue;
                 string[] parts = line.Split(':');
                 string[] nameAndParent = parts[0].Split(new[] { " in " }, StringSplitOptions.None);
                 current = new DataObjectTypeDefinition(nameAndParent[0].Trim());

@@ -5,8 +5,8 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess
     {
         public const int AE = 0, CS = 3, DA = 4, DT = 6, LO = 10, LT = 11, PN = 14, SH = 15, ST = 19, TM = 20, UT = 25;
 
-        /// <summary>Platform representation of a text value, held as a string array (StandardDataDictionary.PlatformRepresentation of a single-valued text VR).</summary>
-        public const int STRINGARRAY = 15;
+        /// <summary>Platform representation of several strings (the text keys of the query models' dictionary, StandardDataDictionary.RootModels).</summary>
+        public const int STRINGARRAY = 16;
         /// <summary>Platform representation of a date/time range (two strings: from, to).</summary>
         public const int DATETIMERANGE = 17;
         /// <summary>Platform representation of one nested data object.</summary>

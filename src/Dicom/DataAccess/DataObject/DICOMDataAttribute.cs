@@ -217,7 +217,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                     {
                         throw new FailException("The value of " + Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess.Tag.ToString(tag) + " cannot be DICOM encoded");
                     }
-                    dicomValue = codec.Encode(dataDictionary, offsetInStream, EffectiveTransferSyntax(), dicomRepresentation);
+                    // A string array without elements (no value) is a value of zero length.
+                    dicomValue = value is IStringArray && value.NrOfElements == 0 ? new byte[0] : codec.Encode(dataDictionary, offsetInStream, EffectiveTransferSyntax(), dicomRepresentation);
                 }
                 return dicomValue;
             }
@@ -342,6 +343,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             if (value is DICOMByteArrayAttributeValue)
             {
                 ((DICOMByteArrayAttributeValue)value).Init(0);
+            }
+            else if (value is IStringArray)
+            {
+                ((IStringArray)value).Init(0);
+            }
+            else if (value is IInt16 || value is IUInt16 || value is IInt32 || value is IUInt32 || value is IInt64 || value is ISingle || value is IDouble)
+            {
+                // A single number has no empty form: no value is a value of length zero.
+                Value = null;
             }
         }
 
