@@ -5,7 +5,8 @@ namespace Zentevik.EvvaVex.Public.InformationModels.Dicom
     {
         /// <summary>AE title of the node (0x30011028).</summary>
         public const uint AETitle = 0x30011028u;
-        /// <summary>Seconds an SCP waits for an association request (0x300110AB, the SCP association timeout).</summary>
-        public const uint ConnectTimeout = 0x300110ABu;
+        /// <summary>Seconds an SCP waits for an association request: the node's ARTIM value (0x30011026, an unsigned value as the
+        /// association reads it; 0x300110AB is the signed SCP association idle timeout).</summary>
+        public const uint ConnectTimeout = 0x30011026u;
     }
 }
