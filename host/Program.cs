@@ -21,7 +21,7 @@ namespace ConnectivityHost
     ///   convert ALIAS INPARAMS-FILE                  run a conversion plug-in (e.g. MovePlugIn) on an in-params data object
     ///   dicom print|write|decompress ...              the DICOM file jobs (see DicomJobs)
     ///   repo store|list|access|delete ...             the repository jobs (see RepositoryJobs)
-    ///   network echo|store|find|move|scp|echo-scp ...  DICOM network jobs (see NetworkJobs)
+    ///   network echo|store|find|move|retrieve|scp|echo-scp ...  DICOM network jobs (see NetworkJobs)
     ///   media store|generate|extend|vr ...            the DICOM media jobs (see MediaJobs)
     ///   mpps load|initial|final|list|import ...      the MPPS jobs (see MppsJobs)
     ///   listen DAEMON [SECONDS]                       the DICOM listener daemons until standard input ends (see NetworkJobs)
