@@ -11,6 +11,8 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network;
+using Zentevik.EvvaVex.Private.Connectivity.Utilities;
+using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Utilities;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
@@ -80,16 +82,32 @@ namespace ConnectivityHost
                     if (!sopClasses.Contains(sop)) sopClasses.Add(sop);
                 }
                 DICOMNetworkConnection connection = Associate(peer, sopClasses.ToArray());
+                // The store SCU keeps the status of each response in the connection's session table (DICOMResponseMemory:
+                // null for success, else a DICOMResponse).
+                connection.SessionID = Guid.NewGuid().ToString("N");
                 var store = new DICOMStoreSCU();
                 store.Connection = connection;
                 store.Dictionary = DAIDictionaryUtil.DICOMDictionary;
+                int failed = 0, kept = 0;
                 foreach (IDataObject dataSet in dataSets)
                 {
                     store.WriteDataObject(dataSet);
-                    output.WriteLine("stored " + DAIUtil.GetStringValue(dataSet, 0x00080018u));
+                    object memory = null;
+                    Dictionary<int, object> table = SessionStore.Instance[connection.SessionID];
+                    if (table != null) table.TryGetValue(SessionTableEntries.DICOMResponseMemory, out memory);
+                    var responses = (ArrayList)memory;
+                    // A response without the affected SOP instance UID is not kept: taken as success.
+                    var response = responses != null && responses.Count > kept ? (DICOMResponse)responses[responses.Count - 1] : null;
+                    kept = responses == null ? 0 : responses.Count;
+                    int status = response == null ? 0 : response.ResponseStatus;
+                    // A warning (0xBxxx) still stores the object; any other status other than success is a failure.
+                    bool stored = status == 0 || (status & 0xF000) == 0xB000;
+                    if (!stored) failed++;
+                    output.WriteLine((stored ? "stored " : "not stored ") + DAIUtil.GetStringValue(dataSet, 0x00080018u) + (status != 0 ? " status 0x" + status.ToString("X4") : ""));
                 }
                 connection.Release();
-                return 0;
+                SessionStore.Instance.RemoveSessionTable(connection.SessionID);
+                return failed == 0 ? 0 : 1;
             }
             throw new ArgumentException("unknown network action " + args[1]);
         }

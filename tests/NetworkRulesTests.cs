@@ -215,7 +215,14 @@ namespace Tests
             {
                 Environment.SetEnvironmentVariable("STORESCP_PORT", peer.Port.ToString());
                 Assert.Equal(0, Job(out output, "network", "store", "StoreSCP", file));
-                Assert.Contains("stored 1.2.3.9.1", output);
+                Assert.Contains("stored 1.2.3.9.1 status 0xB000", output);
+            }
+            // C-STORE failure A700 (out of resources): the object is not stored and the job fails.
+            using (var peer = new ScriptedPeer(0xA700))
+            {
+                Environment.SetEnvironmentVariable("STORESCP_PORT", peer.Port.ToString());
+                Assert.Equal(1, Job(out output, "network", "store", "StoreSCP", file));
+                Assert.Contains("not stored 1.2.3.9.1 status 0xA700", output);
             }
             // C-ECHO failure 0211 (unrecognized operation): the node is not verified.
             using (var peer = new ScriptedPeer(0x0211))
