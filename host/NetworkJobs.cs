@@ -100,7 +100,7 @@ namespace ConnectivityHost
                     var response = responses != null && responses.Count > kept ? (DICOMResponse)responses[responses.Count - 1] : null;
                     kept = responses == null ? 0 : responses.Count;
                     int status = response == null ? 0 : response.ResponseStatus;
-                    // A warning (0xBxxx) still stores the object; any other status other than success is a failure.
+                    // A warning (0xBxxx) still stores the object; any other status but success is a failure.
                     bool stored = status == 0 || (status & 0xF000) == 0xB000;
                     if (!stored) failed++;
                     output.WriteLine((stored ? "stored " : "not stored ") + DAIUtil.GetStringValue(dataSet, 0x00080018u) + (status != 0 ? " status 0x" + status.ToString("X4") : ""));
