@@ -15,8 +15,8 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         public const uint MEDIUM_LABEL = 805380110u;
         /// <summary>Out-param: sub status code of a failed job (0x30018015).</summary>
         public const uint SUB_ERR_CODE = 805380117u;
-        /// <summary>Repository configuration: aliases of the connection plug-ins (IConnectionPlugin) to attach (0x30011030).</summary>
-        public const uint CONNECTION_PLUGINS = 805376048u;
+        /// <summary>Repository configuration: aliases of the connection plug-ins (IConnectionPlugin) to attach (0x300110F0; 0x30011030 is the peer host of a network repository).</summary>
+        public const uint CONNECTION_PLUGINS = 805376240u;
         /// <summary>Connection context handed to the connection plug-ins of a delete.</summary>
         public const string DELETE = "Delete";
     }

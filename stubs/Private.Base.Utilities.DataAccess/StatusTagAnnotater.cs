@@ -37,8 +37,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             if (connection == null || connection.Root == null) return null;
             IGetDataDictionary holder = connection as IGetDataDictionary;
             IDataDictionary dictionary = holder != null ? holder.Dictionary : null;
-            if (dictionary == null || !dictionary.HasObjectTypeDefinition(connection.Root.Type)) return null;
-            return Find(dictionary.GetObjectTypeDefinition(connection.Root.Type), statusTag);
+            if (dictionary == null) return null;
+            if (dictionary.HasObjectTypeDefinition(connection.Root.Type))
+                return Find(dictionary.GetObjectTypeDefinition(connection.Root.Type), statusTag);
+            // A root the dictionary does not define (ROOT of a DICOM hierarchy) stands above the types without parent.
+            foreach (IDataObjectTypeDefinition top in dictionary.AllObjectTypeDefinitions)
+            {
+                string found = top.Parent == null ? Find(top, statusTag) : null;
+                if (found != null) return found;
+            }
+            return null;
         }
 
         /// <summary>As GetAnnotationLevel(statusTag, connection, configuration), with the configuration of the repository of the id.</summary>

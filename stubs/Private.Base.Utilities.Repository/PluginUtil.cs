@@ -1,4 +1,4 @@
-// Stand-in for the platform's connection plug-in helper: creates the plug-ins a repository definition lists (0x30011030, aliases in the default broker context), initialises them on a connection and disposes them at its end.
+// Stand-in for the platform's connection plug-in helper: creates the plug-ins a repository definition lists (0x300110F0, aliases in the default broker context), initialises them on a connection and disposes them at its end.
 using System;
 using System.Collections;
 using Zentevik.EvvaVex.Private.Base.Job.Performer;

@@ -9,6 +9,7 @@ using Zentevik.EvvaVex.Public.Types.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Public.Interfaces.DeviceAccess.Repository;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess;
 using Zentevik.EvvaVex.Private.Interfaces;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities;
@@ -28,7 +29,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic
     /// DicomObjectToPDO wrappers and allows store and delete only when the device reported those
     /// capabilities at construction.
     /// </summary>
-    public class DAIStarRepositoryConnection : IDataRepositoryConnection, IDataAccess, IDataStore, IDataDelete, IDICOMDataRepositoryConnection, IConfiguration, IGetDataDictionary, IDataObjectFactory
+    public class DAIStarRepositoryConnection : IDataRepositoryConnection, IDataAccess, IDataStore, IDataDelete, IDICOMDataRepositoryConnection, IConfiguration, IGetDataDictionary, IDataObjectFactory, IDataTransactionUIDToROID
     {
         IDataObject configurationData;
         IDeviceAccess deviceAccess;
@@ -493,6 +494,44 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic
         public virtual IDataDictionary Dictionary
         {
             get{ return dataDictionary;}
+        }
+
+        #endregion
+
+        #region IDataTransactionUIDToROID Members
+
+        /// <summary>
+        /// The storage-commit transaction of a study, series or image is named by that object's own
+        /// UID (the last level of its ROID), so the device's index finds the object again from it.
+        /// A missing object throws NotPresentException; a patient has no UID to name it by.
+        /// </summary>
+        public virtual string ComputeTransactionUidFromROID(string roid)
+        {
+            string objectRoid = roid.Substring(Math.Max(roid.IndexOf('<'), 0));
+            AccessObject(objectRoid);
+            int level = objectRoid.LastIndexOf('>');
+            if (level < 0 || objectRoid.StartsWith("<PATIENT>", StringComparison.OrdinalIgnoreCase) && objectRoid.IndexOf('<', 1) < 0)
+                throw new FailException("No transaction UID for the object '" + PatientAnonymization.AnonymizePatientInfoForDeployment(roid) + "'");
+            return objectRoid.Substring(level + 1);
+        }
+
+        /// <summary>
+        /// The ROID of the study, series or image whose UID is the transaction UID; NotPresentException
+        /// when the device holds none.
+        /// </summary>
+        public virtual string ComputeROIDFromTransactionUid(string transactionUid)
+        {
+            foreach (string level in new string[] { "<STUDY>", "<SERIES>", "<IMAGE>" })
+            {
+                try
+                {
+                    return AccessObject(level + transactionUid).ROID;
+                }
+                catch (NotPresentException)
+                {
+                }
+            }
+            throw new NotPresentException("No object of transaction UID '" + transactionUid + "' in data repository.");
         }
 
         #endregion
