@@ -12,6 +12,9 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Repository
         /// <summary>Alias of the repository class in the repository's native broker context.</summary>
         public const string RepositoryAlias = "IDataRepository";
 
+        /// <summary>Repository definition: the repository type (e.g. DICOMNetwork).</summary>
+        public const uint RepositoryTypeTag = 0x30011060u;
+
         public IDataRepository CreateDataRepository(string repositoryId)
         {
             IDataObject definition = Factory.ConfigurationAccessLayer.GetRepositoryDefinition(repositoryId);
@@ -20,6 +23,10 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.Repository
             string context = ConfigUtil.DetermineNativeBrokerContext(definition);
             if (context == null)
                 throw new FailException("Repository definition of '" + repositoryId + "' names no broker context");
+            // A definition that names its repository type (0x30011060) gets the platform-level (DORLELIO) class where one is registered.
+            string platformContext = ConfigUtil.DetermineDORLELIOBrokerContext(definition);
+            if (definition.HasAttribute(RepositoryTypeTag) && Broker.GetBroker(platformContext).IsRegistered(RepositoryAlias))
+                context = platformContext;
             IDataRepository repository = Broker.GetBroker(context).CreateInstance(RepositoryAlias) as IDataRepository;
             if (repository == null)
                 throw new FailException("Class registered as " + RepositoryAlias + " in context " + context + " is not a repository");
