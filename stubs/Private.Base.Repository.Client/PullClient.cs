@@ -122,8 +122,11 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
                 else
                     transferControl = TransferControlConstants.CONTINUE;
                 next++;
-                client.RepositoryCache.GetStorableObject(((IPersistentDataObject)dataObject).ROID).IsPulled = true;
-                return dataObject;
+                // The object is handed on as its cache entry, holding the original's attributes and its place in the run.
+                StorableObject entry = (StorableObject)client.RepositoryCache.GetStorableObject(((IPersistentDataObject)dataObject).ROID);
+                entry.IsPulled = true;
+                entry.ForceCopyNow();
+                return entry;
             }
         }
 
