@@ -122,11 +122,8 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
                 else
                     transferControl = TransferControlConstants.CONTINUE;
                 next++;
-                // The object is handed on as its cache entry, holding the original's attributes and its place in the run.
-                StorableObject entry = (StorableObject)client.RepositoryCache.GetStorableObject(((IPersistentDataObject)dataObject).ROID);
-                entry.IsPulled = true;
-                entry.ForceCopyNow();
-                return entry;
+                client.RepositoryCache.GetStorableObject(((IPersistentDataObject)dataObject).ROID).IsPulled = true;
+                return dataObject;
             }
         }
 

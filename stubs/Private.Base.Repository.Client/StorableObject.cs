@@ -5,7 +5,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.Repository.Client
 {
-    public class StorableObject : DataObject, IStorableObject, IStorableObjectKey, IPersistentDataObject
+    public class StorableObject : DataObject, IStorableObject, IStorableObjectKey
     {
         private readonly RepositoryCache cache;
         private readonly IDataObject original;
@@ -81,23 +81,5 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
         }
 
         IStorableObject IStorableObjectKey.StorableObject { get { return this; } }
-
-        // The entry stands for its original in the hierarchy and in the repository it was read from.
-        private IPersistentDataObject Persistent { get { return original as IPersistentDataObject; } }
-
-        public string ParentROID { get { return Persistent != null ? Persistent.ParentROID : null; } }
-        public void Load() { if (Persistent != null) Persistent.Load(); }
-        public void ForceLoad() { if (Persistent != null) Persistent.ForceLoad(); }
-        public void Save() { if (Persistent != null) Persistent.Save(); }
-
-        public IHierarchicalDataObject Parent
-        {
-            get { IHierarchicalDataObject h = original as IHierarchicalDataObject; return h != null ? h.Parent : null; }
-            set { IHierarchicalDataObject h = original as IHierarchicalDataObject; if (h != null) h.Parent = value; }
-        }
-        public int NumberOfChildren { get { IHierarchicalDataObject h = original as IHierarchicalDataObject; return h != null ? h.NumberOfChildren : 0; } }
-        public int GetNumberOfChildrenOfType(string dataObjectType) { IHierarchicalDataObject h = original as IHierarchicalDataObject; return h != null ? h.GetNumberOfChildrenOfType(dataObjectType) : 0; }
-        public System.Collections.IList Children { get { IHierarchicalDataObject h = original as IHierarchicalDataObject; return h != null ? h.Children : null; } }
-        public System.Collections.IList GetChildrenOfType(string dataObjectType) { IHierarchicalDataObject h = original as IHierarchicalDataObject; return h != null ? h.GetChildrenOfType(dataObjectType) : null; }
     }
 }
