@@ -521,16 +521,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic
         /// </summary>
         public virtual string ComputeROIDFromTransactionUid(string transactionUid)
         {
-            foreach (string level in new string[] { "<STUDY>", "<SERIES>", "<IMAGE>" })
-            {
-                try
-                {
-                    return AccessObject(level + transactionUid).ROID;
-                }
-                catch (NotPresentException)
-                {
-                }
-            }
+            string type = null;
+            DicomObject filter = DicomObjectConversionUtils.GetFilter("<SERIES>" + transactionUid, ref type);
+            IList<IndexDicomObject> found = deviceAccess.GetSeries(filter);
+            if (found == null || found.Count == 0)
+                found = deviceAccess.GetStudy(DicomObjectConversionUtils.GetFilter("<STUDY>" + transactionUid, ref type));
+            if (found == null || found.Count == 0)
+                found = deviceAccess.GetLeaf(DicomObjectConversionUtils.GetFilter("<IMAGE>" + transactionUid, ref type));
+            if (found != null && found.Count > 0)
+                return new DicomObjectToPDO(found[0].Result, deviceAccess, type, found[0].IndexURI).ROID;
             throw new NotPresentException("No object of transaction UID '" + transactionUid + "' in data repository.");
         }
 
