@@ -7,6 +7,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Caching
     {
         private static readonly Dictionary<string, string> cache = new Dictionary<string, string>();
 
+        private static readonly object cleaner = new object();
+
+        /// <summary>The cleaner of the cache; connections hold it while they are open.</summary>
+        public static object StringCacheCleaner
+        {
+            get { return cleaner; }
+        }
+
         /// <summary>Returns the cached instance equal to value, adding value when there is none.</summary>
         public static string Cache(string value)
         {

@@ -25,7 +25,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
 	using Zentevik.EvvaVex.Private.Interfaces.Dicom.Piim;
 	using Zentevik.EvvaVex.Private.Interfaces.Utilities;
 	using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
-	using Zentevik.EvvaVex.Private.Interfaces.Viewer.Support;
 	using Zentevik.EvvaVex.Private.Interfaces.Job.Performer;
 	using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 	using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
@@ -34,7 +33,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
 	using Zentevik.EvvaVex.Public.Interfaces.Job;
 	using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 	using MemoryFactory = Zentevik.EvvaVex.Public.Interfaces.Services.MemoryManager;
-	using Zentevik.EvvaVex.Public.Interfaces.Plugin;
 	using Zentevik.EvvaVex.Public.Interfaces.Services.ComponentControl;
 	using Zentevik.EvvaVex.Public.Types;
 	using Zentevik.EvvaVex.Public.Exceptions;
@@ -242,7 +240,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                     // view mode, so it keeps whatever defaults it was created with.
                     if (!limitedViewOnly)
                     {
-                        ((IRootDataObject)root).FullAccessProvider = readImportController;
+                        ((IRootDataObject)root).FullAccessProvider = (IDataAccess)readImportController;
                         ((IViewMode)root).ModeFullAccess = ModeFullAccess;
                     }
 
@@ -305,7 +303,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             // read/import controller. The comparison is culture-sensitive. A null ROID throws.
             if (roid.StartsWith("ROOT"))
             {
-                return Root;
+                return (IPersistentDataObject)Root;
             }
             // The result can be null when no broker is available to create a controller.
             if (readImportController == null)
@@ -567,7 +565,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 {
                     SetupQueryController();
                 }
-                return queryController.DataQueryExpressionFactory;
+                return ((IGetDataQueryExpressionFactory)queryController).DataQueryExpressionFactory;
             }
         }
 
@@ -1405,7 +1403,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                     {
                         // must call since relies on GetDataAttribute to be called for query keys for SOP objects.
                         SetupReadImportController();
-                        ((PMSDICOMQueryController)queryController).FullAccessProvider = readImportController;
+                        ((PMSDICOMQueryController)queryController).FullAccessProvider = (IDataAccess)readImportController;
                     }
                 }
             }
@@ -1510,6 +1508,16 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             {
                 this[tag] = value;
             }
+        }
+
+        object IContextAccess.get_ContextObject(uint tag)
+        {
+            return this[tag];
+        }
+
+        void IContextAccess.set_ContextObject(uint tag, object value)
+        {
+            this[tag] = value;
         }
 
         /// <summary>
