@@ -8,5 +8,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Dicom
     {
         IDataObject AcceptedAssociation { get; }
         IList AssociatedSOPs { get; }
+        /// <summary>The SOP classes the peer rejected.</summary>
+        IList RejectedSOPs { get; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the platform's constants of its own (DORLELIO) information model: tags of the attributes of a service request (print, reconstruction ...) handed to a service session (private group 3004).
+// Stand-in for the platform's constants of its own (DORLELIO) information model: tags of the attributes of a service request (print, reconstruction ...) handed to a service session (private group 3004), and tags of repository configuration (group 3001).
 namespace Zentevik.EvvaVex.Public.Types
 {
     public enum DORLELIOConstant : uint
@@ -13,6 +13,12 @@ namespace Zentevik.EvvaVex.Public.Types
         /// <summary>Sequence of the objects the service works on.</summary>
         DORLELIO_PIM_SERVICE_DATA_SEQUENCE = 0x30041007,
         DORLELIO_PIM_SERVICE_SOP_CLASS_UID = 0x30041008,
-        DORLELIO_PIM_SERVICE_SOP_INSTANCE_UID = 0x30041009
+        DORLELIO_PIM_SERVICE_SOP_INSTANCE_UID = 0x30041009,
+        /// <summary>Repository configuration: the definitions of the queryable (organ) attributes.</summary>
+        DORLELIO_DATADEF_QUERYABLE_ORGAN = 0x30011100,
+        /// <summary>Repository configuration: where the data-definition (dictionary) file set lies.</summary>
+        DORLELIO_DATADEFINITION_FILE_SET_LOCATION = 0x30011101,
+        /// <summary>System configuration: the RIS AE titles.</summary>
+        DORLELIO_SYSTEM_RIS_AETITLE = 0x30011102
     }
 }

@@ -1,13 +1,11 @@
 using System;
 using System.Collections;
 using System.Net.Sockets;
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.AssociationManagement;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities;
 using Zentevik.EvvaVex.Public.Exceptions;
-using Zentevik.EvvaVex.Public.Interfaces.Connectivity.Foundation.DicomObjectToolKit;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
@@ -21,8 +19,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.Threading;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 
-using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Cliente;
-using DicomFactory;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
 {

@@ -9,9 +9,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 using Zentevik.EvvaVex.Public.Types;
 
-using Zentevik.EvvaVex.Private.Interfaces.Dicom.Northbound;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.DataAccess;
-using Zentevik.EvvaVex.Private.Interfaces.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
