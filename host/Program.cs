@@ -22,6 +22,7 @@ namespace ConnectivityHost
     ///   dicom print|write|decompress ...              the DICOM file jobs (see DicomJobs)
     ///   repo store|list|access|delete ...             the repository jobs (see RepositoryJobs)
     ///   network echo|store|find|move|scp|echo-scp ...  DICOM network jobs (see NetworkJobs)
+    ///   piim query|retrieve|export|delete|worklist ...  the PIIM (normalized) view of DICOM nodes (see PiimJobs)
     ///   listen DAEMON [SECONDS]                       the DICOM listener daemons until standard input ends (see NetworkJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
@@ -74,6 +75,8 @@ namespace ConnectivityHost
                     return NetworkJobs.Listen(config, rest, output);
                 case "network":
                     return NetworkJobs.Run(config, rest, output);
+                case "piim":
+                    return PiimJobs.Run(config, rest, output);
                 case "perform":
                     return PerformerJobs.Run(rest, output);
                 case "export":

@@ -15,6 +15,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Collections
             set { this[unchecked((uint)key)] = value; }
         }
 
+        /// <summary>The value under the key, or the default (null) when there is none.</summary>
+        public new T this[uint key]
+        {
+            get { T value; return TryGetValue(key, out value) ? value : default(T); }
+            set { base[key] = value; }
+        }
+
         public bool TryGetValue(int key, out T value) { return TryGetValue(unchecked((uint)key), out value); }
         public bool ContainsKey(int key) { return ContainsKey(unchecked((uint)key)); }
         public void Add(int key, T value) { Add(unchecked((uint)key), value); }

@@ -338,7 +338,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 
         public virtual void SetNoValue()
         {
-            Value = CreateValue(dorlelioRepresentation, dicomRepresentation);
+            // A single number always holds one value; without a value it takes its array form with
+            // no elements, so it is encoded with length 0 (an empty C-FIND key).
+            bool single = dorlelioRepresentation >= 1 && dorlelioRepresentation <= 13 && dorlelioRepresentation % 2 == 1;
+            Value = CreateValue(single ? dorlelioRepresentation + 1 : dorlelioRepresentation, dicomRepresentation);
+            if (single)
+            {
+                FillArray(value, new byte[0]);
+            }
             if (value is DICOMByteArrayAttributeValue)
             {
                 ((DICOMByteArrayAttributeValue)value).Init(0);
