@@ -22,6 +22,7 @@ namespace ConnectivityHost
         public static int Run(HostConfig config, List<string> args, TextWriter output)
         {
             if (args.Count < 3) throw new ArgumentException("piim needs an action and a repository");
+            KnowNodes(config, args[2]);
             IDataRepository repository = Open(config, args[2]);
             IDataRepositoryConnection connection = repository.ConnectToRepository();
             try
@@ -53,6 +54,20 @@ namespace ConnectivityHost
             {
                 connection.CloseRepositoryConnection();
             }
+        }
+
+        /// <summary>
+        /// The configuration access layer knows the DICOM nodes by AE title: first the node where this one listens for
+        /// what a retrieve sends back (the repository's callback repository, 0x3001105A), then the other nodes.
+        /// </summary>
+        private static void KnowNodes(HostConfig config, string name)
+        {
+            var nodes = ConfigurationAccessLayer.Instance.DICOMNetworkRepositories;
+            nodes.Clear();
+            string callback = DAIUtil.GetStringValue(config.Repository(name), 0x3001105Au);
+            if (callback != null) nodes.Add(config.Repository(callback));
+            foreach (KeyValuePair<string, IDataObject> node in config.Repositories)
+                if (node.Key != callback && node.Key != "System" && node.Value.HasAttribute(0x30011028u)) nodes.Add(node.Value);
         }
 
         /// <summary>The PIIM repository of a repository definition, created and initialised as the platform does.</summary>

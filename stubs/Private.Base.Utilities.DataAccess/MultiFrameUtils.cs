@@ -65,7 +65,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         /// <summary>Whether the object is a multi-frame image: of a type derived from "MFImage", or with more than one frame.</summary>
         public static bool IsMultiFrameImage(IDataObject dataObject)
         {
-            return dataObject.IsKindOfType("MFImage") || dataObject.HasAttribute(NumberOfFramesTag) && GetNrOfFrames(dataObject, false) > 1;
+            return dataObject.IsKindOfType("MFImage") || Holds(dataObject, NumberOfFramesTag) && GetNrOfFrames(dataObject, false) > 1;
+        }
+
+        /// <summary>Whether the object holds the attribute; an object with cheap access is asked for the attributes it holds already, so the question loads nothing more.</summary>
+        private static bool Holds(IDataObject dataObject, uint tag)
+        {
+            Zentevik.EvvaVex.Private.Interfaces.Dicom.Piim.IDataObjectCheapAccess cheap = dataObject as Zentevik.EvvaVex.Private.Interfaces.Dicom.Piim.IDataObjectCheapAccess;
+            if (cheap == null) return dataObject.HasAttribute(tag);
+            uint[] tags = cheap.AttributeTagsCheap;
+            return tags != null && System.Array.IndexOf(tags, tag) >= 0;
         }
 
         /// <summary>Whether the object type derives from "MFImage" in the dictionary.</summary>
@@ -77,7 +86,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         /// <summary>Whether the object is an (enhanced) MR spectroscopy object: of a type derived from "EnhancedSpectroscopy", or of the MR Spectroscopy Storage SOP class.</summary>
         public static bool IsEnhancedSpectroscopy(IDataObject dataObject)
         {
-            return dataObject.IsKindOfType("EnhancedSpectroscopy") || DAIUtil.GetStringValue(dataObject, 0x00080016u) == "1.2.840.10008.5.1.4.1.1.4.2";
+            return dataObject.IsKindOfType("EnhancedSpectroscopy") || Holds(dataObject, 0x00080016u) && DAIUtil.GetStringValue(dataObject, 0x00080016u) == "1.2.840.10008.5.1.4.1.1.4.2";
         }
 
         public static bool IsEnhancedSpectroscopy(string objectType, Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataDictionary dictionary)
