@@ -41,6 +41,23 @@ namespace ConnectivityHost
                         Print(found, "", output);
                         return 0;
                     }
+                    case "export":
+                    {
+                        // The objects below the source's root (those of the ROID and the levels above them, or all)
+                        // are stored level by level in the target; its write/export controller makes a composite
+                        // object of each leaf and stores it in the native (DICOM) repository below.
+                        IDataRepositoryConnection target = Open(config, args[3]).ConnectToRepository();
+                        try
+                        {
+                            int exported = Export(connection.Root, null, (IDataStore)target, args.Count > 4 ? args[4] : null, output);
+                            output.WriteLine("exported " + exported);
+                            return exported > 0 ? 0 : 1;
+                        }
+                        finally
+                        {
+                            target.CloseRepositoryConnection();
+                        }
+                    }
                     default:
                         throw new ArgumentException("unknown piim action " + args[1]);
                 }
@@ -90,6 +107,32 @@ namespace ConnectivityHost
                 output.WriteLine(indent + child.Type + " " + ((IPersistentDataObject)child).ROID + Keys(child));
                 List(child, indent + "  ", output);
             }
+        }
+
+        /// <summary>Stores the children of parent (under storedParent) and what lies below them; returns the number of leaves stored.</summary>
+        private static int Export(IHierarchicalDataObject parent, IPersistentDataObject storedParent, IDataStore target, string roid, TextWriter output)
+        {
+            IList children = parent.Children;
+            int exported = 0;
+            for (int i = 0; children != null && i < children.Count; i++)
+            {
+                var child = (IPersistentDataObject)children[i];
+                bool leaf = child.Children == null || child.Children.Count == 0;
+                if (roid != null && !(leaf ? child.ROID == roid : roid.Contains(child.ROID.Substring(child.ROID.IndexOf('+') + 1)))) continue;
+                if (leaf) child.Load();   // the whole object, with its pixel data
+                IPersistentDataObject stored;
+                target.StoreObject(child, storedParent, out stored);
+                if (leaf)
+                {
+                    output.WriteLine("exported " + child.Type + " " + child.ROID);
+                    exported++;
+                }
+                else
+                {
+                    exported += Export(child, stored, target, roid, output);
+                }
+            }
+            return exported;
         }
 
         private static void Print(IHierarchicalDataObject dataObject, string indent, TextWriter output)

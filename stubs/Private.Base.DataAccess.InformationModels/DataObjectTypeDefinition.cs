@@ -23,7 +23,18 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 
         private readonly ArrayList children = new ArrayList();
 
-        public virtual IList Children { get { return ArrayList.ReadOnly(children); } }
+        /// <summary>The child types of the type, then those of its super types (a sub type holds what its super type holds).</summary>
+        public virtual IList Children
+        {
+            get
+            {
+                if (Super == null || Super.Children.Count == 0) return ArrayList.ReadOnly(children);
+                ArrayList all = new ArrayList(children);
+                foreach (object child in Super.Children)
+                    if (!all.Contains(child)) all.Add(child);
+                return ArrayList.ReadOnly(all);
+            }
+        }
 
         internal void AddChild(IDataObjectTypeDefinition child) { children.Add(child); }
 

@@ -62,7 +62,11 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
         public StandardDataDictionary(string path)
         {
             index = new DataAttributeDefinitionIndex(this);
-            foreach (string line in File.ReadAllLines(path))
+            // The platform's own attributes (its private group) follow the standard ones, from platform.dic beside them.
+            string platform = Path.Combine(Path.GetDirectoryName(path), "platform.dic");
+            List<string> lines = new List<string>(File.ReadAllLines(path));
+            if (File.Exists(platform)) lines.AddRange(File.ReadAllLines(platform));
+            foreach (string line in lines)
             {
                 if (line.Length == 0 || line[0] == '#') continue;
                 string[] f = line.Split('\t');
