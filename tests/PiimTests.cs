@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The PIIM (normalized) view of DICOM nodes, run from the start: dcmqrscp as the archive, storescp as a node.</summary>
+    public class PiimTests : IDisposable
+    {
+        private const string Image1 = "IMAGE+<PATIENT><STUDY>1.2.3.9<SERIES>1.2.3.9.0<IMAGE>1.2.3.9.1";
+        private readonly string folder = HostRun.NewFolder();
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        /// <summary>A CT image of 4 x 4 pixels of 12 bits in study 1.2.3.9, series 1.2.3.9.0.</summary>
+        private string MakeImage(string name, string instance, string number)
+        {
+            return Dcmtk.Make(folder, name, "(0008,0016) UI =CTImageStorage\n(0008,0018) UI [" + instance + "]\n(0008,0060) CS [CT]\n" +
+                "(0010,0010) PN [Doe^John]\n(0010,0020) LO [P1]\n(0020,000d) UI [1.2.3.9]\n(0020,000e) UI [1.2.3.9.0]\n(0020,0013) IS [" + number + "]\n" +
+                "(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(0028,0010) US 4\n(0028,0011) US 4\n(0028,0100) US 16\n(0028,0101) US 12\n" +
+                "(0028,0102) US 11\n(0028,0103) US 0\n(7fe0,0010) OW 0000\\0100\\0200\\0300\\0400\\0500\\0600\\0700\\0800\\0900\\0a00\\0b00\\0c00\\0d00\\0e00\\0f00\n", "");
+        }
+
+        /// <summary>dcmqrscp as QRSCP holding two images; a retrieve sends back to this node's callback port, a move to storescp.</summary>
+        private Peer Archive(int storePort)
+        {
+            string db = Path.Combine(folder, "db");
+            Directory.CreateDirectory(db);
+            string cfg = Path.Combine(folder, "qr.cfg");
+            int callback = Peer.FreePort();
+            Environment.SetEnvironmentVariable("PIIM_CALLBACK_PORT", callback.ToString());
+            var archive = new Peer("dcmqrscp", port =>
+            {
+                File.WriteAllText(cfg, "NetworkTCPPort = " + port + "\nMaxPDUSize = 16384\nMaxAssociations = 16\nHostTable BEGIN\n" +
+                    "conn = (CONNHOST, 127.0.0.1, " + callback + ")\nstore = (STORESCP, 127.0.0.1, " + storePort + ")\nHostTable END\n" +
+                    "VendorTable BEGIN\nVendorTable END\nAETable BEGIN\nQRSCP " + db + " RW (200, 1024mb) ANY\nAETable END\n");
+                return "-c " + cfg;
+            }, folder);
+            Dcmtk.Run("storescu", "-aec QRSCP 127.0.0.1 " + archive.Port + " " + MakeImage("first", "1.2.3.9.1", "1") + " " + MakeImage("second", "1.2.3.9.2", "2"));
+            Environment.SetEnvironmentVariable("PIIM_QR_PORT", archive.Port.ToString());
+            return archive;
+        }
+
+        [Fact]
+        public void QueryListsThePatientStudySeriesAndImageObjectsOfTheArchive()
+        {
+            using (Archive(Peer.FreePort()))
+            {
+                string output;
+                Assert.Equal(0, HostRun.Run(out output, "piim", "query", "PiimQR"));
+                string[] lines = output.Replace("\r", "").Split('\n');
+                Assert.StartsWith("Patient PATIENT+<PATIENT><STUDY>1.2.3.9", lines[0]);
+                Assert.StartsWith("  Study STUDY+<PATIENT><STUDY>1.2.3.9", lines[1]);
+                Assert.StartsWith("    Examination EXAMINATION+", lines[2]);
+                Assert.StartsWith("      GeneralSeries SERIES+<PATIENT><STUDY>1.2.3.9<SERIES>1.2.3.9.0 0x00080060=CT", lines[3]);
+                Assert.StartsWith("        Image " + Image1, lines[4]);
+                Assert.StartsWith("        Image IMAGE+<PATIENT><STUDY>1.2.3.9<SERIES>1.2.3.9.0<IMAGE>1.2.3.9.2", lines[5]);
+            }
+        }
+
+        [Fact]
+        public void RetrieveImportsTheImageAsANormalizedCTImage()
+        {
+            using (Archive(Peer.FreePort()))
+            {
+                string output;
+                Assert.Equal(0, HostRun.Run(out output, "piim", "retrieve", "PiimQR", Image1));
+                output = output.Replace("\r", "");
+                Assert.Contains("type CTImage " + Image1 + "\n", output);
+                Assert.Contains("  0x00080018 1.2.3.9.1\n", output);
+                Assert.Contains("  0x00280101 12\n", output);
+                Assert.Contains("  0x7FE00010", output);
+                // Study and patient attributes belong to the levels above the normalized image.
+                Assert.DoesNotContain("0x0020000D", output);
+            }
+        }
+
+        [Fact]
+        public void ExportStoresTheNormalizedImageAsACompositeAtTheNode()
+        {
+            string received = Path.Combine(folder, "received");
+            Directory.CreateDirectory(received);
+            using (var node = new Peer("storescp", port => "-od " + received + " " + port, folder))
+            using (Archive(node.Port))
+            {
+                Environment.SetEnvironmentVariable("PIIM_STORE_PORT", node.Port.ToString());
+                string output;
+                Assert.Equal(0, HostRun.Run(out output, "piim", "export", "PiimQR", "PiimStore", Image1));
+                Assert.Contains("exported 1", output);
+            }
+            string file = Path.Combine(received, "CT.1.2.3.9.1");
+            string dump = Dcmtk.Run("dcmdump", file);
+            Assert.Contains("(0020,000d) UI [1.2.3.9]", dump);
+            Assert.Contains("(0020,000e) UI [1.2.3.9.0]", dump);
+            Assert.Contains("(0028,0101) US 12", dump);
+            Assert.Equal(Dcmtk.Tail(Path.Combine(folder, "first.dcm"), 32), Dcmtk.Tail(file, 32));
+        }
+    }
+}
