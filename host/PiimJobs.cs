@@ -6,7 +6,9 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
+using Zentevik.EvvaVex.Private.Base.Repository.Query;
 
 namespace ConnectivityHost
 {
@@ -57,6 +59,23 @@ namespace ConnectivityHost
                         {
                             target.CloseRepositoryConnection();
                         }
+                    }
+                    case "worklist":
+                    {
+                        // A FindWorklist query through the PIIM worklist query controller; TAG=VALUE keys match.
+                        IDataQueryExpressionFactory factory = ((IGetDataQueryExpressionFactory)connection).DataQueryExpressionFactory;
+                        IDataQueryExpression expression = null;
+                        for (int i = 3; i < args.Count; i++)
+                        {
+                            int eq = args[i].IndexOf('=');
+                            IDataQueryExpression match = factory.Matches(HostConfig.ParseTag(args[i].Substring(0, eq), 0), args[i].Substring(eq + 1));
+                            expression = expression == null ? match : factory.And(expression, match);
+                        }
+                        IList results = ((IDataQueryEvaluate)connection).Evaluate(new DataQuery("FindWorklist", expression ?? factory.AlwaysTrue())) ?? new ArrayList();
+                        output.WriteLine("found " + results.Count);
+                        foreach (IHierarchicalDataObject result in results)
+                            Print(result, "", output);
+                        return 0;
                     }
                     default:
                         throw new ArgumentException("unknown piim action " + args[1]);

@@ -98,5 +98,23 @@ namespace Tests
             Assert.Contains("(0028,0101) US 12", dump);
             Assert.Equal(Dcmtk.Tail(Path.Combine(folder, "first.dcm"), 32), Dcmtk.Tail(file, 32));
         }
+
+        [Fact]
+        public void WorklistQueryPresentsTheScheduledPatient()
+        {
+            string worklists = Path.Combine(folder, "worklists");
+            Directory.CreateDirectory(Path.Combine(worklists, "WLMSCP"));
+            File.WriteAllText(Path.Combine(worklists, "WLMSCP", "lockfile"), "");
+            Dcmtk.Run("dump2dcm", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "Data", "worklist.dump") + " " + Path.Combine(worklists, "WLMSCP", "item.wl"));
+            using (var worklist = new Peer("wlmscpfs", port => "-dfp " + worklists + " " + port, folder))
+            {
+                Environment.SetEnvironmentVariable("PIIM_WLM_PORT", worklist.Port.ToString());
+                string output;
+                Assert.Equal(0, HostRun.Run(out output, "piim", "worklist", "PiimWorklist"));
+                output = output.Replace("\r", "");
+                Assert.Contains("found 1\ntype Patient PATIENT+<PATIENT>PID001\n", output);
+                Assert.Contains("  0x00100010 Doe^John\n", output);
+            }
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the platform's generic query controller: evaluates queries on a connection that cannot, by walking its hierarchy from the root.
+// Stand-in for the platform's generic query controller: hands a query to a connection that evaluates queries (its expression converted to the connection's factory), and evaluates queries on a connection that cannot (or when told to evaluate itself) by walking its hierarchy from the root.
 using System.Collections;
 using System.Threading;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
@@ -25,9 +25,12 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
         /// <summary>1 while an evaluation runs, 0 when none does (or it was given up).</summary>
         protected int status;
 
+        private bool evaluateItself;
+
         public void Init(IDataRepositoryConnection connection)
         {
             this.connection = connection;
+            evaluateItself = false;
             IDICOMGetDataDictionary dictionaryHolder = connection as IDICOMGetDataDictionary;
             dictionary = dictionaryHolder != null && dictionaryHolder.DICOMDictionary != null ? dictionaryHolder.DICOMDictionary : DAIDictionaryUtil.DICOMDictionary;
             IGetDataQueryExpressionFactory factoryHolder = connection as IGetDataQueryExpressionFactory;
@@ -38,6 +41,7 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
         public void Init(IDataRepositoryConnection connection, bool evaluateItself)
         {
             Init(connection);
+            this.evaluateItself = evaluateItself;
         }
 
         public IDataQuery CreateDataQuery()
@@ -71,7 +75,16 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
                 {
                     IList domain = InitEvaluate(query, restrictedDomain);
                     IList found = Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Factory.CreateIOrderedCollection();
-                    if (domain == null)
+                    IDataQueryEvaluate evaluating = evaluateItself ? null : connection as IDataQueryEvaluate;
+                    if (evaluating != null)
+                    {
+                        QueryExpression expression = query.Expression as QueryExpression;
+                        IDataQuery nativeQuery = new DataQuery(query.ObjectType, expression != null ? expression.Convert(nativeQueryExpressionFactory) : query.Expression);
+                        IList results = domain == null ? evaluating.Evaluate(nativeQuery) : evaluating.EvaluateRestrictedDomain(nativeQuery, domain);
+                        if (results != null)
+                            foreach (object each in results) found.Add(each);
+                    }
+                    else if (domain == null)
                         Collect(connection.Root, query, found);
                     else
                         foreach (object domainObject in domain)
