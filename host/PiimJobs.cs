@@ -8,6 +8,11 @@ using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
+using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
+using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim;
+using Zentevik.EvvaVex.Private.Interfaces.Dicom;
 using Zentevik.EvvaVex.Private.Base.Repository.Query;
 
 namespace ConnectivityHost
@@ -24,6 +29,7 @@ namespace ConnectivityHost
         public static int Run(HostConfig config, List<string> args, TextWriter output)
         {
             if (args.Count < 3) throw new ArgumentException("piim needs an action and a repository");
+            if (args[1] == "scp") return Scp(config, args, output);
             KnowNodes(config, args[2]);
             IDataRepository repository = Open(config, args[2]);
             IDataRepositoryConnection connection = repository.ConnectToRepository();
@@ -98,9 +104,13 @@ namespace ConnectivityHost
         /// </summary>
         private static void KnowNodes(HostConfig config, string name)
         {
+            KnowNodes(config, name, DAIUtil.GetStringValue(config.Repository(name), 0x3001105Au));
+        }
+
+        private static void KnowNodes(HostConfig config, string name, string callback)
+        {
             var nodes = ConfigurationAccessLayer.Instance.DICOMNetworkRepositories;
             nodes.Clear();
-            string callback = DAIUtil.GetStringValue(config.Repository(name), 0x3001105Au);
             if (callback != null) nodes.Add(config.Repository(callback));
             foreach (KeyValuePair<string, IDataObject> node in config.Repositories)
                 if (node.Key != callback && node.Key != "System" && node.Value.HasAttribute(0x30011028u)) nodes.Add(node.Value);
@@ -125,6 +135,76 @@ namespace ConnectivityHost
                 var child = (IHierarchicalDataObject)children[i];
                 output.WriteLine(indent + child.Type + " " + ((IPersistentDataObject)child).ROID + Keys(child));
                 List(child, indent + "  ", output);
+            }
+        }
+
+        private const int CStore = 0x0001, CFind = 0x0020, CMove = 0x0021, Success = 0x0000;
+
+        /// <summary>
+        /// The PIIM SCP for one association on the SCP repository's port: C-STORE objects come normalized through the import
+        /// SCP controller; a C-FIND identifier becomes PIIM queries (query SCP controller with its hierarchical cache) that
+        /// the target PIIM repository evaluates, and the matches go back as responses; a C-MOVE identifier becomes the
+        /// ROIDs of the objects (move SCP controller), which the target moves to the destination AE title.
+        /// </summary>
+        private static int Scp(HostConfig config, List<string> args, TextWriter output)
+        {
+            IDataObject scpConfig = config.Repository(args[2]);
+            KnowNodes(config, args[2], args[2]);
+            var network = new Zentevik.EvvaVex.Private.Connectivity.Dicom.Access.TCPIPNetwork("127.0.0.1", int.Parse(DAIUtil.GetStringRepresentationOfValue(scpConfig, 0x30011029u)));
+            output.WriteLine("listening");
+            output.Flush();
+            IDataRepositoryConnection connection = null, target = null;
+            try
+            {
+                IDataRepository repository = Open(config, args[2]);
+                ((ISetTCPIPConnection)repository).TCPIPConnection = network.AcceptIncomingRequest();
+                connection = repository.ConnectToRepository();
+                while (true)
+                {
+                    IDaemonCmd command = ((IRequestDataRepositoryConnection)connection).PullDICOMRequestCommand();
+                    if (command == null) break;   // the peer released the association
+                    int parent, control;
+                    if (command.CmdType == CStore)
+                    {
+                        IDataObject imported = ((IDataSourceConnection)connection).PullObject(out parent, out control);
+                        output.WriteLine("stored " + imported.Type + " " + DAIUtil.GetStringValue(imported, 0x00080018u));
+                    }
+                    else if (command.CmdType == CFind || command.CmdType == CMove)
+                    {
+                        if (target == null) target = Open(config, args[3]).ConnectToRepository();
+                        IDataQueryExpressionFactory factory = ((IGetDataQueryExpressionFactory)target).DataQueryExpressionFactory;
+                        if (command.CmdType == CFind)
+                        {
+                            IList domain;
+                            IList queries = ((IQuerySCP)connection).GetDataQuery(factory, (IDataQueryItemsFactory)target, (IDataQueryEvaluate)target, false, out domain);
+                            foreach (IDataQuery query in queries)
+                            {
+                                IList matches = ((IDataQueryEvaluate)target).Evaluate(query) ?? new ArrayList();
+                                output.WriteLine("find " + query.ObjectType + ": " + matches.Count + " match(es)");
+                                if (matches.Count > 0) ((IQuerySCP)connection).SendQueryResponse(matches);
+                            }
+                        }
+                        else
+                        {
+                            IDataROIDArray roids = ((IMoveSCP)connection).GetROIDS(factory, (IDataQueryItemsFactory)target, (IDataQueryEvaluate)target);
+                            string destination = DAIUtil.GetStringValue(command.RequestCommand, 0x00000600u);
+                            for (int i = 0; roids != null && i < roids.NrOfElements; i++)
+                            {
+                                string roid = roids.GetElementsRange(i, i)[0];
+                                bool moved = ((IDICOMMove)target).Move(roid, new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.StringAttributeValue(destination));
+                                output.WriteLine("move " + roid + " to " + destination + ": " + moved);
+                            }
+                        }
+                    }
+                    command.Response = Success;
+                }
+                return 0;
+            }
+            finally
+            {
+                if (target != null) target.CloseRepositoryConnection();
+                if (connection != null) connection.CloseRepositoryConnection();
+                network.CloseListener();
             }
         }
 

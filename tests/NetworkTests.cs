@@ -109,7 +109,7 @@ namespace Tests
                 Assert.Contains("found 2", output);
                 Assert.Contains("0x0020000D 1.2.3.9\n", output.Replace("\r", ""));
                 Assert.Contains("0x0020000D 1.2.3.8\n", output.Replace("\r", ""));
-                Assert.Contains("result STUDY <PATIENT><STUDY>1.2.3.9", output);
+                Assert.Contains("result STUDY <PATIENT>P1<STUDY>1.2.3.9", output);
                 Assert.Equal(0, HostRun.Run(out output, "network", "move", "QRSCP", "<PATIENT><STUDY>1.2.3.9", "STORESCP"));
                 Assert.Contains("moved True", output);
             }

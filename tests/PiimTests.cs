@@ -7,7 +7,7 @@ namespace Tests
     /// <summary>The PIIM (normalized) view of DICOM nodes, run from the start: dcmqrscp as the archive, storescp as a node.</summary>
     public class PiimTests : IDisposable
     {
-        private const string Image1 = "IMAGE+<PATIENT><STUDY>1.2.3.9<SERIES>1.2.3.9.0<IMAGE>1.2.3.9.1";
+        private const string Image1 = "IMAGE+<PATIENT>P1<STUDY>1.2.3.9<SERIES>1.2.3.9.0<IMAGE>1.2.3.9.1";
         private readonly string folder = HostRun.NewFolder();
 
         public void Dispose()
@@ -52,12 +52,12 @@ namespace Tests
                 string output;
                 Assert.Equal(0, HostRun.Run(out output, "piim", "query", "PiimQR"));
                 string[] lines = output.Replace("\r", "").Split('\n');
-                Assert.StartsWith("Patient PATIENT+<PATIENT><STUDY>1.2.3.9", lines[0]);
-                Assert.StartsWith("  Study STUDY+<PATIENT><STUDY>1.2.3.9", lines[1]);
+                Assert.Equal("Patient PATIENT+<PATIENT>P1<STUDY>1.2.3.9 0x00100010=Doe^John 0x00100020=P1", lines[0]);
+                Assert.StartsWith("  Study STUDY+<PATIENT>P1<STUDY>1.2.3.9", lines[1]);
                 Assert.StartsWith("    Examination EXAMINATION+", lines[2]);
-                Assert.StartsWith("      GeneralSeries SERIES+<PATIENT><STUDY>1.2.3.9<SERIES>1.2.3.9.0 0x00080060=CT", lines[3]);
+                Assert.StartsWith("      GeneralSeries SERIES+<PATIENT>P1<STUDY>1.2.3.9<SERIES>1.2.3.9.0 0x00080060=CT", lines[3]);
                 Assert.StartsWith("        Image " + Image1, lines[4]);
-                Assert.StartsWith("        Image IMAGE+<PATIENT><STUDY>1.2.3.9<SERIES>1.2.3.9.0<IMAGE>1.2.3.9.2", lines[5]);
+                Assert.StartsWith("        Image IMAGE+<PATIENT>P1<STUDY>1.2.3.9<SERIES>1.2.3.9.0<IMAGE>1.2.3.9.2", lines[5]);
             }
         }
 
@@ -114,6 +114,36 @@ namespace Tests
                 output = output.Replace("\r", "");
                 Assert.Contains("found 1\ntype Patient PATIENT+<PATIENT>PID001\n", output);
                 Assert.Contains("  0x00100010 Doe^John\n", output);
+            }
+        }
+
+        /// <summary>Runs the start's PIIM SCP for one association while the client (a dcmtk tool) talks to it.</summary>
+        private string ServeOneAssociation(string target, Func<int, string> client)
+        {
+            int port = Peer.FreePort();
+            Environment.SetEnvironmentVariable("PIIM_SCP_PORT", port.ToString());
+            string scpOutput = null;
+            var scp = System.Threading.Tasks.Task.Run(() => HostRun.Run(out scpOutput, "piim", "scp", "PiimSCP", target));
+            string clientOutput = null;
+            for (int i = 0; i < 50 && clientOutput == null; i++)
+            {
+                try { clientOutput = Dcmtk.Run(client(port).Split(new[] { ' ' }, 2)[0], client(port).Split(new[] { ' ' }, 2)[1]); }
+                catch (Exception e) when (e.Message.Contains("Association Request Failed") && !scp.IsCompleted) { System.Threading.Thread.Sleep(200); }
+            }
+            Assert.True(scp.Wait(30000));
+            Assert.Equal(0, scp.Result);
+            return scpOutput + clientOutput;
+        }
+
+        [Fact]
+        public void TheScpAnswersFindscuWithTheMatchesOfThePiimArchive()
+        {
+            using (Archive(Peer.FreePort()))
+            {
+                string output = ServeOneAssociation("PiimQR", port => "findscu -v -P -aet DCMTK -aec CONNHOST -k QueryRetrieveLevel=STUDY -k StudyInstanceUID -k PatientID=P1 127.0.0.1 " + port);
+                Assert.Contains("find STUDY: 1 match(es)", output);
+                Assert.Contains("Find Response: 1 (Pending)", output);
+                Assert.DoesNotContain("Find Response: 2", output);
             }
         }
     }
