@@ -166,8 +166,16 @@ namespace ConnectivityHost
                     int parent, control;
                     if (command.CmdType == CStore)
                     {
-                        IDataObject imported = ((IDataSourceConnection)connection).PullObject(out parent, out control);
-                        output.WriteLine("stored " + imported.Type + " " + DAIUtil.GetStringValue(imported, 0x00080018u));
+                        // The import SCP controller gives the stored object normalized, one object a pull from its patient
+                        // level down to the leaf (an object of a type with no child types).
+                        var dictionary = ((Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IGetDataDictionary)connection).Dictionary;
+                        IDataObject imported;
+                        do
+                        {
+                            imported = ((IDataSourceConnection)connection).PullObject(out parent, out control);
+                            output.WriteLine("stored " + imported.Type + " (parent " + parent + ")" + Keys(imported));
+                        }
+                        while (dictionary.GetObjectTypeDefinition(imported.Type).Children.Count > 0);
                     }
                     else if (command.CmdType == CFind || command.CmdType == CMove)
                     {

@@ -146,5 +146,18 @@ namespace Tests
                 Assert.DoesNotContain("Find Response: 2", output);
             }
         }
+
+        [Fact]
+        public void TheScpImportsWhatStorescuSendsAsNormalizedObjects()
+        {
+            string image = MakeImage("stored", "1.2.3.9.7", "7");
+            string output = ServeOneAssociation("PiimQR", port => "storescu -aet DCMTK -aec CONNHOST 127.0.0.1 " + port + " " + image);
+            output = output.Replace("\r", "");
+            Assert.Contains("stored Patient (parent 0) 0x00100010=Doe^John 0x00100020=P1\n", output);
+            Assert.Contains("stored Study (parent 1) 0x0020000D=1.2.3.9\n", output);
+            Assert.Contains("stored Examination (parent 2)\n", output);
+            Assert.Contains("stored Series (parent 3) 0x00080060=CT 0x0020000E=1.2.3.9.0\n", output);
+            Assert.Contains("stored CTImage (parent 4) 0x00080018=1.2.3.9.7\n", output);
+        }
     }
 }
