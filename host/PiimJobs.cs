@@ -8,7 +8,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim;
@@ -23,6 +22,10 @@ namespace ConnectivityHost
     /// front, e.g. DORLELIO_DICOM_SCU → PMSDICOMNetworkDataRepository), initialises it with the repository's data
     /// object and connects; the PIIM repository makes the native (DICOM) repository below it.
     ///   piim query REPOSITORY            list the Patient / Study / Series / Image objects below the root, with their ROIDs
+    ///   piim retrieve REPOSITORY ROID    read the object (a retrieve of its composite) and print it normalized
+    ///   piim export SOURCE TARGET [ROID] store the objects below the source's root (those of ROID) level by level in the target
+    ///   piim worklist REPOSITORY [TAG=VALUE...]   a FindWorklist query through the PIIM worklist query controller
+    ///   piim scp SCP-REPOSITORY TARGET   the PIIM SCP for one association (C-STORE imported, C-FIND and C-MOVE answered from TARGET)
     /// </summary>
     public static class PiimJobs
     {
@@ -86,11 +89,6 @@ namespace ConnectivityHost
                     default:
                         throw new ArgumentException("unknown piim action " + args[1]);
                 }
-            }
-            catch (Exception e) when (Environment.GetEnvironmentVariable("E1TRACE") != null)
-            {
-                Console.Error.WriteLine(e.ToString());
-                throw;
             }
             finally
             {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Xunit;
+using Zentevik.EvvaVex.Public.Exceptions;
 
 namespace Tests
 {
@@ -158,6 +159,22 @@ namespace Tests
             Assert.Contains("stored Examination (parent 2)\n", output);
             Assert.Contains("stored Series (parent 3) 0x00080060=CT 0x0020000E=1.2.3.9.0\n", output);
             Assert.Contains("stored CTImage (parent 4) 0x00080018=1.2.3.9.7\n", output);
+        }
+
+        [Fact]
+        public void RoidFormsNameTheLevelAndRefuseVoxelsAndBareIds()
+        {
+            using (Archive(Peer.FreePort()))
+            {
+                string output;
+                Assert.Equal(0, HostRun.Run(out output, "piim", "retrieve", "PiimQR", "Series+<PATIENT>P1<STUDY>1.2.3.9<SERIES>1.2.3.9.0"));
+                Assert.Contains("type Series SERIES+<PATIENT>P1<STUDY>1.2.3.9<SERIES>1.2.3.9.0", output);
+                Assert.Throws<NotPresentException>(() => HostRun.Run(out output, "piim", "retrieve", "PiimQR", "<PATIENT>P1"));
+                Assert.Throws<FailException>(() => HostRun.Run(out output, "piim", "retrieve", "PiimQR", "VOXEL+1"));
+                // A frame of a single-frame image: the image is read, and it has no frames.
+                var frame = Assert.Throws<FailException>(() => HostRun.Run(out output, "piim", "retrieve", "PiimQR", "FRAME+1+" + Image1.Substring(6)));
+                Assert.Contains("nrOfFrames:0", frame.Message);
+            }
         }
     }
 }
