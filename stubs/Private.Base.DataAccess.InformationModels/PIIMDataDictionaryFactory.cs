@@ -14,7 +14,11 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
             get
             {
                 if (dictionary == null)
-                    dictionary = DataDictionaryFactory.CreateDataDictionary(new MultiDataDictionary(), indexFile, typeof(StandardDataDictionary).Assembly);
+                {
+                    MultiDataDictionary multi = new MultiDataDictionary();
+                    multi.Init(DataDictionaryFactory.CreateDataDictionary(null, indexFile, typeof(StandardDataDictionary).Assembly));
+                    dictionary = multi;
+                }
                 return dictionary;
             }
         }
