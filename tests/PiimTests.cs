@@ -176,5 +176,20 @@ namespace Tests
                 Assert.Contains("nrOfFrames:0", frame.Message);
             }
         }
+
+        [Fact]
+        public void TheScpMovesWhatMovescuAsksForFromThePiimArchive()
+        {
+            string received = Path.Combine(folder, "received");
+            Directory.CreateDirectory(received);
+            using (var node = new Peer("storescp", port => "-od " + received + " " + port, folder))
+            using (Archive(node.Port))
+            {
+                string output = ServeOneAssociation("PiimQR", port => "movescu -P -aet DCMTK -aec CONNHOST -aem STORESCP -k QueryRetrieveLevel=STUDY -k PatientID=P1 -k StudyInstanceUID=1.2.3.9 127.0.0.1 " + port);
+                Assert.Contains("move STUDY+<PATIENT>P1<STUDY>1.2.3.9 to STORESCP: True", output);
+            }
+            Assert.True(File.Exists(Path.Combine(received, "CT.1.2.3.9.1")));
+            Assert.True(File.Exists(Path.Combine(received, "CT.1.2.3.9.2")));
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the platform's generic query controller: hands a query to a connection that evaluates queries (its expression converted to the connection's factory), and evaluates queries on a connection that cannot (or when told to evaluate itself) by walking its hierarchy from the root.
+// Stand-in for the platform's generic query controller: hands a query without a domain to a connection that evaluates queries (its expression converted to the connection's factory); walks the domain, or the hierarchy from the root of a connection that cannot evaluate (or when told to evaluate itself).
 using System.Collections;
 using System.Threading;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
@@ -75,12 +75,13 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
                 {
                     IList domain = InitEvaluate(query, restrictedDomain);
                     IList found = Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Factory.CreateIOrderedCollection();
-                    IDataQueryEvaluate evaluating = evaluateItself ? null : connection as IDataQueryEvaluate;
+                    // A domain is searched by walking it: its objects themselves may be what the query asks for.
+                    IDataQueryEvaluate evaluating = evaluateItself || domain != null ? null : connection as IDataQueryEvaluate;
                     if (evaluating != null)
                     {
                         QueryExpression expression = query.Expression as QueryExpression;
                         IDataQuery nativeQuery = new DataQuery(query.ObjectType, expression != null ? expression.Convert(nativeQueryExpressionFactory) : query.Expression);
-                        IList results = domain == null ? evaluating.Evaluate(nativeQuery) : evaluating.EvaluateRestrictedDomain(nativeQuery, domain);
+                        IList results = evaluating.Evaluate(nativeQuery);
                         if (results != null)
                             foreach (object each in results) found.Add(each);
                     }
