@@ -24,6 +24,7 @@ namespace ConnectivityHost
     ///   piim query REPOSITORY            list the Patient / Study / Series / Image objects below the root, with their ROIDs
     ///   piim retrieve REPOSITORY ROID    read the object (a retrieve of its composite) and print it normalized
     ///   piim export SOURCE TARGET [ROID] store the objects below the source's root (those of ROID) level by level in the target
+    ///   piim delete REPOSITORY ROID      delete the object (PMSDICOMDeleteController of a PIIM connection that deletes)
     ///   piim worklist REPOSITORY [TAG=VALUE...]   a FindWorklist query through the PIIM worklist query controller
     ///   piim scp SCP-REPOSITORY TARGET   the PIIM SCP for one association (C-STORE imported, C-FIND and C-MOVE answered from TARGET)
     /// </summary>
@@ -68,6 +69,19 @@ namespace ConnectivityHost
                         {
                             target.CloseRepositoryConnection();
                         }
+                    }
+                    case "delete":
+                    {
+                        // The object of the ROID is deleted through the connection's delete controller.
+                        IDataDelete delete = connection as IDataDelete;
+                        if (delete == null)
+                        {
+                            output.WriteLine("the PIIM connection of " + args[2] + " deletes nothing");
+                            return 1;
+                        }
+                        delete.DeleteObject(((IDataAccess)connection).AccessObject(args[3]));
+                        output.WriteLine("deleted " + args[3]);
+                        return 0;
                     }
                     case "worklist":
                     {
