@@ -25,6 +25,7 @@ namespace ConnectivityHost
     ///   piim retrieve REPOSITORY ROID    read the object (a retrieve of its composite) and print it normalized
     ///   piim export SOURCE TARGET [ROID] store the objects below the source's root (those of ROID) level by level in the target
     ///   piim delete REPOSITORY ROID      delete the object (PMSDICOMDeleteController of a PIIM connection that deletes)
+    ///   piim mpps REPOSITORY create|set FILE   an MPPS N-CREATE / N-SET through the PIIM MPPS controllers
     ///   piim worklist REPOSITORY [TAG=VALUE...]   a FindWorklist query through the PIIM worklist query controller
     ///   piim scp SCP-REPOSITORY TARGET   the PIIM SCP for one association (C-STORE imported, C-FIND and C-MOVE answered from TARGET)
     /// </summary>
@@ -82,6 +83,29 @@ namespace ConnectivityHost
                         delete.DeleteObject(((IDataAccess)connection).AccessObject(args[3]));
                         output.WriteLine("deleted " + args[3]);
                         return 0;
+                    }
+                    case "mpps":
+                    {
+                        // An MPPS (the data set of a DICOM file) created or set through the PIIM MPPS controllers.
+                        string input = Path.GetFullPath(args[4]);
+                        var file = new Zentevik.EvvaVex.Private.Connectivity.Dicom.Access.DICOMFileConnection();
+                        file.DICOMHomeDir = Path.GetDirectoryName(input);
+                        IDataObjectModify meta = DicomJobs.NewObject(), dataSet = DicomJobs.NewObject();
+                        file.ReadDataObject(input, meta, dataSet);
+                        ushort status;
+                        if (args[3] == "create")
+                        {
+                            ((IDICOMNCreate)connection).Create(dataSet);
+                            status = ((IDICOMNCreate)connection).NCreateResponseStatus;
+                        }
+                        else
+                        {
+                            string step = DAIUtil.GetStringValue(dataSet, 0x00400252u);
+                            ((IDICOMNSet)connection).Set(dataSet, step == "COMPLETED" || step == "DISCONTINUED");
+                            status = ((IDICOMNSet)connection).NSetResponseStatus;
+                        }
+                        output.WriteLine(args[3] + " status 0x" + status.ToString("X4"));
+                        return status == 0 ? 0 : 1;
                     }
                     case "worklist":
                     {

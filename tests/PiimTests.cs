@@ -191,5 +191,31 @@ namespace Tests
             Assert.True(File.Exists(Path.Combine(received, "CT.1.2.3.9.1")));
             Assert.True(File.Exists(Path.Combine(received, "CT.1.2.3.9.2")));
         }
+
+        [Fact]
+        public void MppsCreateAndSetGoThroughThePiimMppsControllers()
+        {
+            string kept = Path.Combine(folder, "mpps");
+            Directory.CreateDirectory(kept);
+            const string head = "(0008,0016) UI [1.2.840.10008.3.1.2.3.3]\n(0008,0018) UI [1.2.3.77.1]\n";
+            string create = Dcmtk.Make(folder, "create", head + "(0010,0010) PN [Doe^John]\n(0010,0020) LO [P77]\n(0040,0252) CS [IN PROGRESS]\n(0040,0253) SH [PPS77]\n", "");
+            string set = Dcmtk.Make(folder, "set", head + "(0040,0250) DA [20260101]\n(0040,0252) CS [COMPLETED]\n", "");
+            foreach (string[] step in new[] { new[] { "create", create }, new[] { "set", set } })
+            {
+                int port = Peer.FreePort();
+                Environment.SetEnvironmentVariable("PIIM_MPPS_PORT", port.ToString());
+                var text = new StringWriter();
+                TextWriter writer = TextWriter.Synchronized(text);
+                var scp = System.Threading.Tasks.Task.Run(() => ConnectivityHost.Program.Run(new[] { "service", "mpps-scp", port.ToString(), kept }, writer));
+                for (int i = 0; i < 100 && !scp.IsCompleted && !text.ToString().Contains("listening"); i++) System.Threading.Thread.Sleep(100);
+                string output;
+                Assert.Equal(0, HostRun.Run(out output, "piim", "mpps", "PiimMpps", step[0], step[1]));
+                Assert.Contains(step[0] + " status 0x0000", output);
+                Assert.True(scp.Wait(20000));
+            }
+            string dump = Dcmtk.Run("dcmdump", Path.Combine(kept, "1.2.3.77.1.dcm"));
+            Assert.Contains("(0040,0252) CS [COMPLETED]", dump);
+            Assert.Contains("(0010,0010) PN [Doe^John]", dump);
+        }
     }
 }
