@@ -171,7 +171,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 
         /// <summary>
         /// The decoded value, decoded from the encoded bytes on first use. Setting a value drops
-        /// the encoded bytes.
+        /// the encoded bytes; a single string given to an attribute held as a string array (a
+        /// query model's key) is held as a string.
         /// </summary>
         public virtual IDataAttributeValue Value
         {
@@ -185,6 +186,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             }
             set
             {
+                if (value is IString && dorlelioRepresentation == 16)
+                {
+                    dorlelioRepresentation = 15;
+                }
                 this.value = value;
                 dicomValue = null;
                 dicomLength = -1;
@@ -339,7 +344,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 
         public virtual void SetNoValue()
         {
-            Value = CreateValue(dorlelioRepresentation, dicomRepresentation);
+            // A single number always holds one value; without a value it takes its array form with
+            // no elements, so it is encoded with length 0 (an empty C-FIND key).
+            bool single = dorlelioRepresentation >= 1 && dorlelioRepresentation <= 13 && dorlelioRepresentation % 2 == 1;
+            Value = CreateValue(single ? dorlelioRepresentation + 1 : dorlelioRepresentation, dicomRepresentation);
+            if (single)
+            {
+                FillArray(value, new byte[0]);
+            }
             if (value is DICOMByteArrayAttributeValue)
             {
                 ((DICOMByteArrayAttributeValue)value).Init(0);
