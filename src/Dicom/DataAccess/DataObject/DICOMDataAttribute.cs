@@ -188,6 +188,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 this.value = value;
                 dicomValue = null;
                 dicomLength = -1;
+                // A text value's form decides the representation: one string (15) or several (16).
+                if (value is IStringArray && dorlelioRepresentation == 15)
+                {
+                    dorlelioRepresentation = 16;
+                }
+                else if (value is IString && !(value is IStringArray) && dorlelioRepresentation == 16)
+                {
+                    dorlelioRepresentation = 15;
+                }
             }
         }
 
@@ -217,7 +226,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                     {
                         throw new FailException("The value of " + Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess.Tag.ToString(tag) + " cannot be DICOM encoded");
                     }
-                    dicomValue = codec.Encode(dataDictionary, offsetInStream, EffectiveTransferSyntax(), dicomRepresentation);
+                    // A string array without elements (no value) is a value of zero length.
+                    dicomValue = value is IStringArray && value.NrOfElements == 0 ? new byte[0] : codec.Encode(dataDictionary, offsetInStream, EffectiveTransferSyntax(), dicomRepresentation);
                 }
                 return dicomValue;
             }
@@ -349,6 +359,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             if (value is DICOMByteArrayAttributeValue)
             {
                 ((DICOMByteArrayAttributeValue)value).Init(0);
+            }
+            else if (value is IStringArray)
+            {
+                ((IStringArray)value).Init(0);
+            }
+            else if (value is IInt16 || value is IUInt16 || value is IInt32 || value is IUInt32 || value is IInt64 || value is ISingle || value is IDouble)
+            {
+                // A single number has no empty form: no value is a value of length zero.
+                Value = null;
             }
         }
 
@@ -517,7 +536,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             {
                 return new T[] { (T)(object)v };
             }
-            object scalar = ScalarOf(v);
+            // A string array is also a single string (its first); read as the array it is.
+            object scalar = v is IStringArray ? null : ScalarOf(v);
             if (scalar is T)
             {
                 return new T[] { (T)scalar };

@@ -28,6 +28,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
     public class DICOMStringArrayAttributeValue
         : MarshalByRefObject,
           IStringArray,
+          IString,
           IDICOMDataAttributeValue
     {
         #region private and protected fields and properties ------
@@ -223,6 +224,23 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
         /// <exception cref="DorlelioNullPointerException">If the value to be set is null.</exception>
         /// <exception cref="DorlelioFailException"> When the data attribute value is not initialized or the <paramref name="beginIndex"/>/<paramref name="endIndex"/> values are invalid.</exception>
         /// <exception cref="DorlelioIllegalArgumentException">If the implementation does not support the string number of attributes.</exception>
+        /// <summary>
+        /// IString: the first string. A text key held as a list of values (a query model's keys) is read and
+        /// written as one value by code that expects a single string.
+        /// </summary>
+        string IString.Value
+        {
+            get { return this.initialized && this.nrOfElements > 0 ? this.elementData[0] : null; }
+            set
+            {
+                if (!this.initialized)
+                {
+                    Init(1);
+                }
+                this[0] = value;
+            }
+        }
+
         public virtual string this[int index]
         {
             get
