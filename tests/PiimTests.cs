@@ -115,6 +115,10 @@ namespace Tests
                 output = output.Replace("\r", "");
                 Assert.Contains("found 1\ntype Patient PATIENT+<PATIENT>PID001\n", output);
                 Assert.Contains("  0x00100010 Doe^John\n", output);
+                Assert.Equal(0, HostRun.Run(out output, "piim", "worklist", "PiimWorklist", "0x00100020=PID001"));
+                Assert.Contains("found 1", output);
+                Assert.Equal(0, HostRun.Run(out output, "piim", "worklist", "PiimWorklist", "0x00100020=XYZ"));
+                Assert.Contains("found 0", output);
             }
         }
 
