@@ -193,6 +193,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 this.value = value;
                 dicomValue = null;
                 dicomLength = -1;
+                // A text value's form decides the representation: one string (15) or several (16).
+                if (value is IStringArray && dorlelioRepresentation == 15)
+                {
+                    dorlelioRepresentation = 16;
+                }
+                else if (value is IString && !(value is IStringArray) && dorlelioRepresentation == 16)
+                {
+                    dorlelioRepresentation = 15;
+                }
             }
         }
 
@@ -532,7 +541,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             {
                 return new T[] { (T)(object)v };
             }
-            object scalar = ScalarOf(v);
+            // A string array is also a single string (its first); read as the array it is.
+            object scalar = v is IStringArray ? null : ScalarOf(v);
             if (scalar is T)
             {
                 return new T[] { (T)scalar };
