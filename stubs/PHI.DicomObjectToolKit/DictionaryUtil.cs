@@ -15,12 +15,10 @@ namespace PHI.DicomObjectToolKit
         /// <summary>
         /// The platform representation for a value read with dicomVR: the dictionary's representation
         /// when the VRs agree (or the dictionary holds it as bulk data and it came as OB/OW/OF/UN),
-        /// else the one that holds values of the VR read. A single-valued element that the dictionary
-        /// holds as a string array (a query model's key: a pattern or a list of values) is read as one string.
+        /// else the one that holds values of the VR read.
         /// </summary>
         public static int MatchingDorlelioVR(uint tag, int dicomVR, int dictionaryDicomVR, int dictionaryRepresentation, bool singleValued)
         {
-            if (dicomVR == dictionaryDicomVR && dictionaryRepresentation == 16 && singleValued) return 15;
             if (dicomVR == dictionaryDicomVR) return dictionaryRepresentation;
             bool binary = dicomVR == 12 || dicomVR == 13 || dicomVR == 23 || dicomVR == 26;
             if (dictionaryRepresentation == 21 && binary) return dictionaryRepresentation;

@@ -171,8 +171,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 
         /// <summary>
         /// The decoded value, decoded from the encoded bytes on first use. Setting a value drops
-        /// the encoded bytes; a single string given to an attribute held as a string array (a
-        /// query model's key) is held as a string.
+        /// the encoded bytes.
         /// </summary>
         public virtual IDataAttributeValue Value
         {
@@ -186,10 +185,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             }
             set
             {
-                if (value is IString && dorlelioRepresentation == 16)
-                {
-                    dorlelioRepresentation = 15;
-                }
                 this.value = value;
                 dicomValue = null;
                 dicomLength = -1;
