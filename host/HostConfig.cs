@@ -20,7 +20,8 @@ namespace ConnectivityHost
     ///   repository NAME ... end                 a repository: a data object of "TAG = VALUE" lines
     ///                                           (hex tag, values split on '\'), and "plugin CONTEXT = ALIAS[, LOCATION]"
     ///                                           lines that become the items of its plug-in reference sequence.
-    ///                                           A "TAG/TAG... = VALUE" line sets a value in nested data objects.
+    ///                                           A "TAG/TAG... = VALUE" line sets a value in nested data objects;
+    ///                                           a first line "type = NAME" gives it a type.
     /// '#' starts a comment. ${VAR} or ${VAR:-DEFAULT} in a value is replaced by the environment variable VAR.
     /// </summary>
     public class HostConfig
@@ -63,6 +64,11 @@ namespace ConnectivityHost
                         item.SetString(PluginAliasNameTag, 0, 0, new[] { (comma < 0 ? value : value.Substring(0, comma)).Trim() });
                         if (comma >= 0) item.SetString(ObjectLocationTag, 0, 0, new[] { value.Substring(comma + 1).Trim() });
                         plugins.Add(item);
+                    }
+                    else if (key == "type")
+                    {
+                        // "type = NAME" (first in the block) gives the repository definition its type.
+                        repository.Init(value);
                     }
                     else
                     {

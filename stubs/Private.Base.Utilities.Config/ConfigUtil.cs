@@ -120,6 +120,53 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             return sops.Count == 0 ? null : (string[])sops.ToArray(typeof(string));
         }
 
+        /// <summary>The SOP class and transfer syntax lists of the items of the sequence under listTag (one entry per item); when there are none, one entry of the default SOP classes with the default transfer syntaxes.</summary>
+        public static void SopTxExtract(IDataObject configuration, uint listTag, uint sopTag, uint txTag, out string[][] sops, out string[][] txs,
+            System.Collections.IList defaultSops, string[] defaultTxs, bool mandatory)
+        {
+            IDataObject[] items = DAIUtil.GetDataObjectArrayValue(configuration, listTag);
+            System.Collections.Generic.List<string[]> sopList = new System.Collections.Generic.List<string[]>();
+            System.Collections.Generic.List<string[]> txList = new System.Collections.Generic.List<string[]>();
+            if (items != null)
+                foreach (IDataObject item in items)
+                {
+                    string[] itemSops = DAIUtil.GetStringArrayValue(item, sopTag);
+                    if (itemSops == null) continue;
+                    string[] itemTxs = DAIUtil.GetStringArrayValue(item, txTag);
+                    sopList.Add(itemSops);
+                    txList.Add(itemTxs ?? defaultTxs);
+                }
+            if (sopList.Count == 0)
+            {
+                if (mandatory)
+                    throw new Zentevik.EvvaVex.Public.Exceptions.FailException("No SOP classes configured under 0x" + listTag.ToString("X8"));
+                string[] all = new string[defaultSops == null ? 0 : defaultSops.Count];
+                if (defaultSops != null) defaultSops.CopyTo(all, 0);
+                sopList.Add(all);
+                txList.Add(defaultTxs);
+            }
+            sops = sopList.ToArray();
+            txs = txList.ToArray();
+        }
+
+        /// <summary>Per SOP class, the transfer syntax lists it is paired with (entry i of sops with entry i of txs).</summary>
+        public static System.Collections.Generic.Dictionary<string, System.Collections.Generic.IList<string[]>> BuildSopToTxsMap(string[][] sops, string[][] txs)
+        {
+            System.Collections.Generic.Dictionary<string, System.Collections.Generic.IList<string[]>> map = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.IList<string[]>>();
+            for (int i = 0; sops != null && i < sops.Length; i++)
+            {
+                if (sops[i] == null) continue;
+                foreach (string sop in sops[i])
+                {
+                    if (string.IsNullOrEmpty(sop)) continue;
+                    System.Collections.Generic.IList<string[]> list;
+                    if (!map.TryGetValue(sop.Trim(), out list)) map[sop.Trim()] = list = new System.Collections.Generic.List<string[]>();
+                    if (txs != null && i < txs.Length && txs[i] != null) list.Add(txs[i]);
+                }
+            }
+            return map;
+        }
+
         /// <summary>The local node's definition held by a composed configuration (0x30011079).</summary>
         public const uint LocalRepositoryDescriptorTag = 0x30011079;
 
@@ -165,9 +212,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
         /// <summary>TLS certificate (0x30011032), encryption (0x30011033) and authentication (0x30011034) of a configuration; false when no certificate is configured.</summary>
         public static bool GetTLSSecureInfo(IDataObject configuration, out string certificate, out bool encryption, out bool authentication)
         {
-            certificate = GetConfigStringValue(configuration, 0x30011032, false);
-            string enc = GetConfigStringValue(configuration, 0x30011033, false);
-            string auth = GetConfigStringValue(configuration, 0x30011034, false);
+            // Tags chosen here (0x300172B0-B2): the code gives 0x30011032 (is archive) and 0x30011033 (maximum number of associations) other meanings.
+            certificate = GetConfigStringValue(configuration, 0x300172B0, false);
+            string enc = GetConfigStringValue(configuration, 0x300172B1, false);
+            string auth = GetConfigStringValue(configuration, 0x300172B2, false);
             encryption = enc != null && (enc.Trim().ToUpperInvariant() == "TRUE" || enc.Trim() == "1");
             authentication = auth == null || auth.Trim().ToUpperInvariant() == "TRUE" || auth.Trim() == "1";
             return !string.IsNullOrEmpty(certificate);

@@ -61,6 +61,25 @@ namespace Zentevik.EvvaVex.Services
             return storageId != null && folders.ContainsKey(storageId) ? new[] { storageId } : new string[0];
         }
 
+        /// <summary>A new store of the storage id (a folder below the temporary folder); a storage id that has one already is refused.</summary>
+        public string CreateStore(string storageId, string userName)
+        {
+            lock (folders)
+            {
+                if (folders.ContainsKey(storageId)) throw new StoreAlreadyExistsException("A store of " + storageId + " is there already");
+                string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "qstore-" + storageId);
+                System.IO.Directory.CreateDirectory(folder);
+                folders[storageId] = folder;
+                return storageId;
+            }
+        }
+
+        /// <summary>Stores here are never frozen; an unknown store is refused.</summary>
+        public void UnfreezeStore(string storeId)
+        {
+            if (storeId == null || !folders.ContainsKey(storeId)) throw new ArgumentException("No store " + storeId);
+        }
+
         public QStoreStoreInfo GetStoreInfo(string storeId)
         {
             string folder;

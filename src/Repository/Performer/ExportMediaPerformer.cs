@@ -8,10 +8,7 @@ using System.Collections;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
 
-using Zentevik.EvvaVex.Private.Interfaces.Connectivity.Repository;
 
-using Zentevik.EvvaVex.Private.Interfaces.Service.RemovableMediaService;
-using Zentevik.EvvaVex.Private.Connectivity.Compress;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Media;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Performer;
@@ -32,12 +29,9 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Public.Interfaces.Job;
 using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
-using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous._91;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Streamer;
 using Zentevik.EvvaVex.Public.Interfaces.Services.ComponentControl;
-using Zentevik.EvvaVex.Public.Interfaces.Services.ServiceToolkit.Logging;
 
-using Zentevik.EvvaVex.Public.Services.Foundation.ServiceToolkit.ServiceUtilities;
 using Zentevik.EvvaVex.Public.Services.Foundation.Access;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Brokering = Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
@@ -47,6 +41,8 @@ using Log = Zentevik.EvvaVex.Private.Base.Utilities.Logging.Log;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 {
+    using ISet = Zentevik.EvvaVex.Private.Base.Utilities.Collections.ISet;
+
     public class ExportMediaPerformer : Private.Base.Job.Performer.Performer, IResume, ISubtaskProgressEvent
     {
         #region enums

@@ -12,18 +12,12 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.IO;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
-using Zentevik.EvvaVex.Private.Base.Utilities.Streamer;
 using Zentevik.EvvaVex.Private.Base.Job.Performer;
-using Zentevik.EvvaVex.Private.Connectivity.Dicom.DicomFactory.Loader;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim;
-using Zentevik.EvvaVex.Private.Connectivity.Foundation;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Performer;
-using Zentevik.EvvaVex.Private.Connectivity.Repository.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Repository.Performer;
-using Zentevik.EvvaVex.Private.Connectivity.Repository.Performer.ARDelegateFactory;
-using Zentevik.EvvaVex.Private.Connectivity.RemovableMediaEvents.Interfaces;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
@@ -40,7 +34,6 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.Types;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Streamer;
 using Zentevik.EvvaVex.Public.Interfaces.Log.Service;
 using Zentevik.EvvaVex.Public.Services.ServiceToolkit.Logging;
-using Zentevik.EvvaVex.Public.Types.InformationModels;
 using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
 
 
@@ -49,6 +42,8 @@ using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
 
 namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 {
+    using ISet = Zentevik.EvvaVex.Private.Base.Utilities.Collections.ISet;
+
 	/// <summary>
 	/// This class is derived from DORLELIOTransferPerformer and transfers the job's data to a DICOM virtual
 	/// repository (removable media). It estimates the number of media required, waits for the user
