@@ -22,6 +22,7 @@ namespace ConnectivityHost
     ///   dicom print|write|decompress ...              the DICOM file jobs (see DicomJobs)
     ///   repo store|list|access|delete ...             the repository jobs (see RepositoryJobs)
     ///   network echo|store|find|move|retrieve|scp|echo-scp ...  DICOM network jobs (see NetworkJobs)
+    ///   piim query|retrieve|export|delete|worklist ...  the PIIM (normalized) view of DICOM nodes (see PiimJobs)
     ///   media store|generate|extend|vr ...            the DICOM media jobs (see MediaJobs)
     ///   mpps load|initial|final|list|import ...      the MPPS jobs (see MppsJobs)
     ///   listen DAEMON [SECONDS]                       the DICOM listener daemons until standard input ends (see NetworkJobs)
@@ -84,6 +85,8 @@ namespace ConnectivityHost
                     return NetworkJobs.Listen(config, rest, output);
                 case "network":
                     return NetworkJobs.Run(config, rest, output);
+                case "piim":
+                    return PiimJobs.Run(config, rest, output);
                 case "service":
                     return ServiceJobs.Run(config, rest, output);
                 case "perform":

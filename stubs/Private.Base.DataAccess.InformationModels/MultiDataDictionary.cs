@@ -7,7 +7,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 {
-    public class MultiDataDictionary : IDataDictionary, IMultiDataDictionary, IDICOMDataDictionary
+    public class MultiDataDictionary : IDataDictionary, IMultiDataDictionary, IDICOMDataDictionary, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISopTypeMapping
     {
         private IDataDictionary primary;
         private readonly List<IDataDictionary> secondaries = new List<IDataDictionary>();
@@ -97,6 +97,30 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
             {
                 IList types = d.GetObjectTypesForSOP(sopClassUID);
                 if (types != null) return types;
+            }
+            return null;
+        }
+
+        /// <summary>The object type of the SOP class in the first dictionary in use that maps it.</summary>
+        public string SopClassUIDToDataObjectType(string sopClassUID)
+        {
+            foreach (IDataDictionary d in InUse())
+            {
+                Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISopTypeMapping mapping = d as Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISopTypeMapping;
+                string type = mapping == null ? null : mapping.SopClassUIDToDataObjectType(sopClassUID);
+                if (type != null) return type;
+            }
+            return null;
+        }
+
+        /// <summary>The SOP classes of the object type in the first dictionary in use that maps it.</summary>
+        public string[] DataObjectTypeToSopClassUID(string dataObjectType)
+        {
+            foreach (IDataDictionary d in InUse())
+            {
+                Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISopTypeMapping mapping = d as Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISopTypeMapping;
+                string[] uids = mapping == null ? null : mapping.DataObjectTypeToSopClassUID(dataObjectType);
+                if (uids != null) return uids;
             }
             return null;
         }

@@ -188,6 +188,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 this.value = value;
                 dicomValue = null;
                 dicomLength = -1;
+                // A text value's form decides the representation: one string (15) or several (16).
+                if (value is IStringArray && dorlelioRepresentation == 15)
+                {
+                    dorlelioRepresentation = 16;
+                }
+                else if (value is IString && !(value is IStringArray) && dorlelioRepresentation == 16)
+                {
+                    dorlelioRepresentation = 15;
+                }
             }
         }
 
@@ -339,7 +348,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 
         public virtual void SetNoValue()
         {
-            Value = CreateValue(dorlelioRepresentation, dicomRepresentation);
+            // A single number always holds one value; without a value it takes its array form with
+            // no elements, so it is encoded with length 0 (an empty C-FIND key).
+            bool single = dorlelioRepresentation >= 1 && dorlelioRepresentation <= 13 && dorlelioRepresentation % 2 == 1;
+            Value = CreateValue(single ? dorlelioRepresentation + 1 : dorlelioRepresentation, dicomRepresentation);
+            if (single)
+            {
+                FillArray(value, new byte[0]);
+            }
             if (value is DICOMByteArrayAttributeValue)
             {
                 ((DICOMByteArrayAttributeValue)value).Init(0);
@@ -520,7 +536,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             {
                 return new T[] { (T)(object)v };
             }
-            object scalar = ScalarOf(v);
+            // A string array is also a single string (its first); read as the array it is.
+            object scalar = v is IStringArray ? null : ScalarOf(v);
             if (scalar is T)
             {
                 return new T[] { (T)scalar };
