@@ -232,6 +232,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             dataObject.SetInt32(tag, Representation(dataObject, tag, 5), DicomRepresentation(dataObject, tag), new[] { value });
         }
 
+        public static void SetInt64Value(IDataObject dataObject, uint tag, long value)
+        {
+            dataObject.SetInt64(tag, Representation(dataObject, tag, 9), DicomRepresentation(dataObject, tag), new[] { value });
+        }
+
         public static void SetUInt16Value(IDataObject dataObject, uint tag, ushort value)
         {
             dataObject.SetUInt16(tag, Representation(dataObject, tag, 3), DicomRepresentation(dataObject, tag), new[] { value });

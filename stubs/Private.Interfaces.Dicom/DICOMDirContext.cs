@@ -1,9 +1,21 @@
-// Stand-in for the platform's DICOMDIR open modes: Explicit starts a new DICOMDIR, build writes one for the files present; an unset mode (0) reads the DICOMDIR that is there.
+// Stand-in for the platform's DICOMDIR open modes: Explicit starts a new DICOMDIR, build writes one for the files present; no mode (null) reads the DICOMDIR that is there.
 namespace Zentevik.EvvaVex.Private.Interfaces.Dicom
 {
-    public enum DICOMDirContext
+    public sealed class DICOMDirContext
     {
-        Explicit = 1,
-        build = 2,
+        public static readonly DICOMDirContext Explicit = new DICOMDirContext("Explicit");
+        public static readonly DICOMDirContext build = new DICOMDirContext("build");
+
+        private readonly string name;
+
+        private DICOMDirContext(string name)
+        {
+            this.name = name;
+        }
+
+        public override string ToString()
+        {
+            return name;
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the platform's constants of its own (DORLELIO) information model: tags of the attributes of a service request (print, reconstruction ...) handed to a service session (private group 3004).
+// Stand-in for the platform's constants of its own (DORLELIO) information model: tags of the attributes of a service request (print, reconstruction ...) handed to a service session (private group 3004), and of repository configuration and repository information.
 namespace Zentevik.EvvaVex.Public.Types
 {
     public enum DORLELIOConstant : uint
@@ -13,6 +13,16 @@ namespace Zentevik.EvvaVex.Public.Types
         /// <summary>Sequence of the objects the service works on.</summary>
         DORLELIO_PIM_SERVICE_DATA_SEQUENCE = 0x30041007,
         DORLELIO_PIM_SERVICE_SOP_CLASS_UID = 0x30041008,
-        DORLELIO_PIM_SERVICE_SOP_INSTANCE_UID = 0x30041009
+        DORLELIO_PIM_SERVICE_SOP_INSTANCE_UID = 0x30041009,
+        /// <summary>Repository configuration: its home folder (or drive) and its id.</summary>
+        DORLELIO_REPOSITORY_HOME_DIR = 0x30011024,
+        DORLELIO_REPOSITORY_ID = 0x30011059,
+        /// <summary>Repository information: presence of the medium (MediaPresent/NoMediaPresent), its label, total and free bytes, drive type and file system.</summary>
+        DORLELIO_REPOSITORY_STATUS = 0x40016007,
+        DORLELIO_REPOSITORY_LABEL = 0x40016001,
+        DORLELIO_REPOSITORY_SPACE_TOTAL = 0x40016003,
+        DORLELIO_REPOSITORY_SPACE_FREE = 0x40016004,
+        DORLELIO_REPOSITORY_TYPE = 0x40016005,
+        DORLELIO_REPOSITORY_FILE_SYSTEM = 0x40016006
     }
 }

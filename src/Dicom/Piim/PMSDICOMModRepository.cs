@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Zentevik.EvvaVex.Private.Base.Utilities;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
-using Zentevik.EvvaVex.Private.Connectivity.Media;
-using Zentevik.MilaLin.Services.DORLELIOLogging;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;

@@ -12,13 +12,10 @@ using Zentevik.EvvaVex.Private.Interfaces.Dicom.Piim;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom;
 
 using Zentevik.EvvaVex.Private.Connectivity.Dicom;
-using Zentevik.EvvaVex.Private.Connectivity.Media;
 using Zentevik.EvvaVex.Private.Connectivity.RemovableMediaEvents;
-using Zentevik.EvvaVex.Private.Connectivity.Tools.ConsoleCommand.Foundation;
 
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Types;
-using Zentevik.MilaLin.Services.DORLELIOLogging;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;

@@ -9,7 +9,6 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
-using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Interfaces.Connectivity.Media;
 
 using Zentevik.EvvaVex.Public.Types;

@@ -14,5 +14,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Media
 		/// Whether this machine may read removable media.
 		/// </summary>
 		bool IsReadAllowed(string machineName);
+
+		/// <summary>
+		/// The volume label of the medium in the drive of the repository.
+		/// </summary>
+		string GetVolumeLabel(string repositoryId);
+
+		/// <summary>
+		/// Waits until the drive of the home folder is ready (its medium can be read).
+		/// </summary>
+		void WaitForDriveReady(string homeDir);
 	}
 }
