@@ -1,4 +1,4 @@
-// Stand-in for the platform's constants of its own (DORLELIO) information model: tags of the attributes of a service request (print, reconstruction ...) handed to a service session (private group 3004), and of repository configuration and repository information.
+// Stand-in for the platform's constants of its own (DORLELIO) information model: tags of the attributes of a service request (print, reconstruction ...) handed to a service session (private group 3004), tags of repository configuration (group 3001) and of repository information.
 namespace Zentevik.EvvaVex.Public.Types
 {
     public enum DORLELIOConstant : uint
@@ -23,6 +23,12 @@ namespace Zentevik.EvvaVex.Public.Types
         DORLELIO_REPOSITORY_SPACE_TOTAL = 0x40016003,
         DORLELIO_REPOSITORY_SPACE_FREE = 0x40016004,
         DORLELIO_REPOSITORY_TYPE = 0x40016005,
-        DORLELIO_REPOSITORY_FILE_SYSTEM = 0x40016006
+        DORLELIO_REPOSITORY_FILE_SYSTEM = 0x40016006,
+        /// <summary>Repository configuration: the definitions of the queryable (organ) attributes.</summary>
+        DORLELIO_DATADEF_QUERYABLE_ORGAN = 0x30011100,
+        /// <summary>Repository configuration: where the data-definition (dictionary) file set lies.</summary>
+        DORLELIO_DATADEFINITION_FILE_SET_LOCATION = 0x30011101,
+        /// <summary>System configuration: the RIS AE titles.</summary>
+        DORLELIO_SYSTEM_RIS_AETITLE = 0x30011102
     }
 }
