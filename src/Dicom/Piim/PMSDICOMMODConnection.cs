@@ -7,13 +7,9 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Threading;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 
-using Zentevik.EvvaVex.Private.Interfaces.Connectivity.Template;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
 
-using Zentevik.EvvaVex.Private.Connectivity.Exceptions;
-using Zentevik.EvvaVex.Private.Connectivity.Media;
 
-using Zentevik.MilaLin.Services.DORLELIOLogging;
 
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;

@@ -9,46 +9,30 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Threading;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 
-using Zentevik.EvvaVex.Private.Interfaces.Connectivity.Template;
-using Zentevik.EvvaVex.Private.Interfaces.Connectivity.Template.Import;
-using Zentevik.EvvaVex.Private.Interfaces.Connectivity.Template.Export;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Piim;
-using Zentevik.EvvaVex.Private.Interfaces.DicomObjectToolKit;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities;
 
-using Zentevik.EvvaVex.Private.Connectivity.Compress.FileBasedIO;
-using Zentevik.EvvaVex.Private.Connectivity.Compress;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom;
-using Zentevik.EvvaVex.Private.Connectivity.Dicom.Managers;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim;
-using Zentevik.EvvaVex.Private.Connectivity.Exceptions;
-using Zentevik.EvvaVex.Private.Connectivity.Exceptions.ReadViewExport;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Media;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Media;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Performer;
-using Zentevik.EvvaVex.Private.Connectivity.Media;
-using Zentevik.EvvaVex.Private.Connectivity.Tools;
-using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter;
 
-using Zentevik.EvvaVex.Public.Base.Foundation.Toolkit;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Services.Foundation.Access;
 using Zentevik.EvvaVex.Public.Types;
 
-using Zentevik.MilaLin.Services.DORLELIOLogging;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.QueryRetrieve;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Connection;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing;
 

@@ -9,28 +9,21 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 
 using Zentevik.EvvaVex.Private.Interfaces.Connectivity.Media;
-using Zentevik.EvvaVex.Private.Interfaces.Connectivity.Template;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Bulk;
-using Zentevik.EvvaVex.Private.Interfaces.DataAccess.GeometricDataAccessOperations;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
 
-using Zentevik.EvvaVex.Private.Connectivity.Exceptions.ReadViewExport;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom;
 using Zentevik.EvvaVex.Private.Connectivity.RemovableMediaEvents;
 
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Services.Foundation.Access;
 using Zentevik.EvvaVex.Public.Types;
-using Zentevik.EvvaVex.Public.Types.Miscellaneous.DirectionalOrientation;
-using Zentevik.MilaLin.Services.DORLELIOLogging;
 
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.QueryRetrieve;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Connection;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing;
 

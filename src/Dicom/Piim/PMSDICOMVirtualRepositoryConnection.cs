@@ -6,7 +6,6 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query; 
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
-using Zentevik.EvvaVex.Public.Services.ServiceToolkit.ChangeNotification;
 using Zentevik.EvvaVex.Public.Types;
 
 using Zentevik.EvvaVex.Private.Interfaces.Dicom;

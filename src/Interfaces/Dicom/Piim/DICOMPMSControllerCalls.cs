@@ -11,7 +11,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim
     /// <summary>
     /// The work a PIIM connection hands to its controllers, called on the controller as the connection holds it
     /// (an IDICOMPMSController): each call goes to the data-access interface the controller implements for that
-    /// work (read/import: IDataAccess, IDataSourceConnection; write/export: IDataStore, IDataSinkConnection,
+    /// work (read/import: IDataAccess, IDataSourceConnection; delete: IDataDelete, IPkgDataDelete; write/export: IDataStore, IDataSinkConnection,
     /// IConverterController; query: IDataQueryEvaluate, IAsynchronousDataQueryEvaluate). A controller without
     /// that interface does not do that work: the call fails.
     /// </summary>
@@ -108,6 +108,26 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim
         public static void ConversionRequired(this IDICOMPMSController controller, bool isRequired)
         {
             As<IConverterController>(controller).ConversionRequired(isRequired);
+        }
+
+        public static void DeleteObject(this IDICOMPMSController controller, IPersistentDataObject dataObject)
+        {
+            As<IDataDelete>(controller).DeleteObject(dataObject);
+        }
+
+        public static void DeleteObjects(this IDICOMPMSController controller, IList dataObjectCltn, out IList deletedObjectCltn)
+        {
+            As<IDataDelete>(controller).DeleteObjects(dataObjectCltn, out deletedObjectCltn);
+        }
+
+        public static void DeleteObjectByRoid(this IDICOMPMSController controller, string roid)
+        {
+            As<Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository.IPkgDataDelete>(controller).DeleteObjectByRoid(roid);
+        }
+
+        public static void DeleteObjectsByRoid(this IDICOMPMSController controller, IList roidCltn, out IList deletedRoidCltn)
+        {
+            As<Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository.IPkgDataDelete>(controller).DeleteObjectsByRoid(roidCltn, out deletedRoidCltn);
         }
     }
 }
