@@ -23,6 +23,7 @@ namespace ConnectivityHost
     ///   repo store|list|access|delete ...             the repository jobs (see RepositoryJobs)
     ///   network echo|store|find|move|scp|echo-scp ...  DICOM network jobs (see NetworkJobs)
     ///   piim query|retrieve|export|delete|worklist ...  the PIIM (normalized) view of DICOM nodes (see PiimJobs)
+    ///   piim-media list|read|watch|eject REPOSITORY ...  the PIIM media repositories (see PiimMediaJobs)
     ///   listen DAEMON [SECONDS]                       the DICOM listener daemons until standard input ends (see NetworkJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
@@ -71,6 +72,8 @@ namespace ConnectivityHost
                     return Convert(rest, output);
                 case "repo":
                     return RepositoryJobs.Run(config, rest, output);
+                case "piim-media":
+                    return PiimMediaJobs.Run(config, rest, output);
                 case "listen":
                     return NetworkJobs.Listen(config, rest, output);
                 case "network":
