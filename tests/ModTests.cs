@@ -33,7 +33,7 @@ namespace Tests
             Assert.Contains("Doe^John", output);
             Assert.Equal(0, HostRun.Run(out output, "repo", "access", "MOD", "30:1:<OKey>0+<PKey>0"));
             Assert.Contains("type CompositeDataObject", output);
-            Assert.Contains("0x00080001 126", output);
+            Assert.Contains("0x00080001 128", output);
             Assert.Contains("0x7FE00010 ", output);
         }
     }

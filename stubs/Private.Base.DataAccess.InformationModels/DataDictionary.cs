@@ -1,6 +1,6 @@
 // Stand-in for the platform's data dictionary read from a dictionary index file: the index gives the dictionary's
 // id (version, issuer, modality), its object types and the object type of each SOP class it names; the attribute
-// definitions are the standard ones (Data/dicom.dic).
+// definitions are the standard ones (Data/dicom.dic) unless the index defines the attribute itself.
 using System.Collections.Generic;
 using System.IO;
 
@@ -12,6 +12,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
         private string issuer;
         private string modality;
         private readonly Dictionary<string, string> sopTypes = new Dictionary<string, string>();
+        private readonly Dictionary<uint, Entry> ownDefinitions = new Dictionary<uint, Entry>();
 
         public DataDictionary()
             : base(Path.Combine(Path.Combine(Path.GetDirectoryName(typeof(StandardDataDictionary).Assembly.Location), "Data"), "dicom.dic"))
@@ -23,7 +24,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
         public override string DataDictionaryIdModality { get { return modality; } }
 
         /// <summary>
-        /// Reads the index file: "Version = ...", "Issuer = ...", "Modality = ..." lines give the id; the other lines
+        /// Reads the index file: "Version = ...", "Issuer = ...", "Modality = ..." lines give the id, "Attribute = ..."
+        /// lines attribute definitions of this dictionary, "SopClass = UID TYPE" lines a SOP class's type; the other lines
         /// are object types as in Data/objecttypes.txt.
         /// </summary>
         public virtual void LoadIndexFile(string path)
@@ -42,6 +44,13 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
                 if (key == "Version") version = value;
                 else if (key == "Issuer") issuer = value;
                 else if (key == "Modality") modality = value;
+                else if (key == "Attribute")
+                {
+                    // "Attribute = (gggg,eeee) VR VM NAME": the dictionary's own definition of the attribute.
+                    string[] f = value.Split(new[] { ' ', '\t' }, 4, System.StringSplitOptions.RemoveEmptyEntries);
+                    Entry entry = f.Length == 4 ? ParseDefinition(f[0], f[1], f[3], f[2]) : null;
+                    if (entry != null) ownDefinitions[entry.Tag] = entry;
+                }
                 else if (key == "SopClass")
                 {
                     string[] uidAndType = value.Split(new[] { ' ', '\t' }, System.StringSplitOptions.RemoveEmptyEntries);
@@ -49,6 +58,12 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
                 }
             }
             ReadObjectTypes(typeLines);
+        }
+
+        public override Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IDataAttributeDefinition get_AttributeDefinition(uint tag)
+        {
+            Entry entry;
+            return ownDefinitions.TryGetValue(tag, out entry) ? entry : base.get_AttributeDefinition(tag);
         }
 
         /// <summary>The type the index maps the SOP class to; without "SopClass" lines, the standard dictionary's answer.</summary>

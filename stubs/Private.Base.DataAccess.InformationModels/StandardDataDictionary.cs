@@ -120,6 +120,12 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
             }
         }
 
+        /// <summary>An attribute definition from its dictionary line's fields ("(gggg,eeee)", VR, name, VM); null when the tag does not parse.</summary>
+        protected static Entry ParseDefinition(string tag, string vr, string name, string vm)
+        {
+            return Parse(tag, vr, name, vm);
+        }
+
         private static Entry Parse(string tag, string vr, string name, string vm)
         {
             string[] ge = tag.Trim('(', ')').Split(',');
