@@ -60,7 +60,7 @@ namespace ConnectivityHost
             }
         }
 
-        /// <summary>Listens to the insert and eject events for the time given (an eject ends it), doing the action first.</summary>
+        /// <summary>Listens to the insert and eject events for the time given; with an action (an eject), until its eject event.</summary>
         private static int Watch(IMediaEvents events, int milliseconds, Action action, TextWriter output)
         {
             var ejected = new ManualResetEvent(false);
@@ -72,9 +72,13 @@ namespace ConnectivityHost
             {
                 lock (output) output.WriteLine("watching");
                 output.Flush();
-                if (action != null) action();
-                bool seen = ejected.WaitOne(milliseconds);
-                return action == null || seen ? 0 : 1;
+                if (action == null)
+                {
+                    Thread.Sleep(milliseconds);
+                    return 0;
+                }
+                action();
+                return ejected.WaitOne(milliseconds) ? 0 : 1;
             }
             finally
             {
