@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Media;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
@@ -13,7 +14,8 @@ namespace ConnectivityHost
 {
     /// <summary>
     /// The PIIM media jobs: a PIIM media repository (removable, USB, mountable, virtual, MOD) created as the platform
-    /// does (see PiimJobs.Open), on a folder or disk image standing for the mounted medium.
+    /// does (see PiimJobs.Open), on a folder or disk image standing for the mounted medium (a drive X: is the folder
+    /// "X:" in the working directory, its root "X:\" a link to it).
     ///   piim-media list REPOSITORY           the objects below the root, level by level, with their ROIDs
     ///   piim-media read REPOSITORY ROID      read an object, print its type, attributes and the objects below it
     ///   piim-media watch REPOSITORY SECONDS  print the insert and eject events of the repository's drive meanwhile
@@ -24,6 +26,19 @@ namespace ConnectivityHost
         public static int Run(HostConfig config, List<string> args, TextWriter output)
         {
             if (args.Count < 3) throw new ArgumentException("piim-media needs an action and a repository");
+            IDataObject definition = config.Repository(args[2]);
+            string home = DAIUtil.GetStringValue(definition, DAI.RepositoryPath), storageId = DAIUtil.GetStringValue(definition, DAI.StorageId);
+            if (storageId != null)
+            {
+                // A virtual repository: the disc-store service (its stand-in, on the repository's IPC port) knows the
+                // folder of its storage id (setting QStore.ID).
+                home = Wall.RootGetString("QStore", storageId, null);
+                var folders = new Dictionary<string, string>();
+                folders[storageId] = home;
+                Zentevik.EvvaVex.Services.DiscStoreService.Start(DAIUtil.GetUInt32Value(definition, DAI.ListeningPort).ToString(), folders);
+            }
+            // The DICOM file access level works on the repository's medium.
+            if (home != null) Wall.Set("DICOMFileAccessLevelBundle", "dicomHomeDir", home);
             IDataRepository repository = PiimJobs.Open(config, args[2]);
             switch (args[1])
             {

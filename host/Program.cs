@@ -27,7 +27,6 @@ namespace ConnectivityHost
     ///   listen DAEMON [SECONDS]                       the DICOM listener daemons until standard input ends (see NetworkJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
-    ///   serve-qstore FOLDER PORT                     serve the stores below FOLDER (disc-store service stand-in) on IPC port PORT until standard input ends
     ///   serve-files FOLDER PORT                      serve FOLDER with the stand-in file-transfer service on 127.0.0.1 until standard input ends
     /// </summary>
     public static class Program
@@ -97,12 +96,6 @@ namespace ConnectivityHost
                     output.Flush();
                     while (Console.In.ReadLine() != null) { }
                     Zentevik.EvvaVex.Services.FileTransferService.Stop();
-                    return 0;
-                case "serve-qstore":
-                    Zentevik.EvvaVex.Services.QStoreStoreService.Start(rest[1], int.Parse(rest[2]));
-                    output.WriteLine("serving stores of " + rest[1] + " on IPC port " + rest[2]);
-                    output.Flush();
-                    while (Console.In.ReadLine() != null) { }
                     return 0;
                 default:
                     output.WriteLine("unknown command " + rest[0]);
