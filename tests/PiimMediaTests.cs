@@ -9,7 +9,9 @@ namespace Tests
     /// <summary>
     /// The PIIM media repositories of the start's config (piim-media): USB and mountable on the drive folders U: and M:
     /// of the working directory, removable and virtual on folders, MOD on a disk image made by tests/Data/make_mod_image.py.
+    /// They run alone: the jobs set the DICOM file access level's home folder, a setting of the whole process.
     /// </summary>
+    [Collection("PiimMedia")]
     public class PiimMediaTests : IDisposable
     {
         private const string Image = "IMAGE+<PATIENT>PID001<STUDY>1.2.826.0.1.3680043.2.1125.1.2<SERIES>1.2.826.0.1.3680043.2.1125.1.3<IMAGE>1.2.826.0.1.3680043.2.1125.1.1.1";
@@ -123,5 +125,10 @@ namespace Tests
             Exception removed = Assert.ThrowsAny<Exception>(() => HostRun.Run(out output, "piim-media", "list", "PiimRemovable"));
             Assert.Contains("No readable media on '" + removable + "'", removed.Message);
         }
+    }
+
+    [CollectionDefinition("PiimMedia", DisableParallelization = true)]
+    public class PiimMediaCollection
+    {
     }
 }
