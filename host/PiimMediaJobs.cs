@@ -16,7 +16,7 @@ namespace ConnectivityHost
     /// The PIIM media jobs: a PIIM media repository (removable, USB, mountable, virtual, MOD) created as the platform
     /// does (see PiimJobs.Open), on a folder or disk image standing for the mounted medium (a drive X: is the folder
     /// "X:" in the working directory, its root "X:\" a link to it).
-    ///   piim-media list REPOSITORY           the objects below the root, level by level, with their ROIDs
+    ///   piim-media list REPOSITORY           the medium's volume label, the objects below the root level by level with their ROIDs
     ///   piim-media read REPOSITORY ROID      read an object, print its type, attributes and the objects below it
     ///   piim-media watch REPOSITORY SECONDS  print the insert and eject events of the repository's drive meanwhile
     ///   piim-media eject REPOSITORY          eject the medium through the removable media service, print the eject event
@@ -49,7 +49,10 @@ namespace ConnectivityHost
                     try
                     {
                         if (args[1] == "list")
+                        {
+                            output.WriteLine("volume " + ((IGetVolumeLabel)connection).VolumeLabel);
                             List(connection.Root, "", output);
+                        }
                         else
                         {
                             IPersistentDataObject found = ((IDataAccess)connection).AccessObject(args[3]);

@@ -70,6 +70,7 @@ namespace Tests
         {
             string output;
             Assert.Equal(0, HostRun.Run(out output, "piim-media", "list", "PiimMOD"));
+            Assert.Contains("volume TESTMOD1", output);
             Assert.Contains("Patient PATIENT+<PKey>9", output);
             Assert.Contains("      GeneralSeries SERIES+<OKey>1+<PKey>0\n        Image IMAGE+<OKey>1+<PKey>0\n", output.Replace("\r", ""));
             Assert.Equal(0, HostRun.Run(out output, "piim-media", "read", "PiimMOD", "IMAGE+<OKey>1+<PKey>0"));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 using Zentevik.EvvaVex.Private.Base.Utilities.Threading;
 using Zentevik.EvvaVex.Private.Interfaces.Connectivity.Media;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
@@ -9,8 +10,8 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 namespace Zentevik.EvvaVex.Private.Connectivity.RemovableMediaEvents
 {
     /// <summary>
-    /// The insert and eject events of drives, by drive letter. The drive X holds a medium while its folder
-    /// "X:" (in the working directory) exists and is not empty; a watcher thread looks at the folders of the
+    /// The insert and eject events of drives, by drive letter. The drive X holds a medium while its folder (setting
+    /// Devices.X, else the folder "X:" in the working directory) exists and is not empty; a watcher thread looks at the folders of the
     /// subscribed drives and calls their insert listeners when a medium comes and their eject listeners when it
     /// goes (event types DEVICE_EVENT_ARRIVED and DEVICE_EVENT_REMOVED).
     /// </summary>
@@ -62,7 +63,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.RemovableMediaEvents
 
         private static bool HasMedium(char driveLetter)
         {
-            string folder = driveLetter + ":";
+            string folder = Wall.RootGetString("Devices", driveLetter.ToString(), driveLetter + ":");
             return Directory.Exists(folder) && Directory.GetFileSystemEntries(folder).Length > 0;
         }
 
