@@ -6,7 +6,13 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
+using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
+using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
+using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim;
+using Zentevik.EvvaVex.Private.Interfaces.Dicom;
+using Zentevik.EvvaVex.Private.Base.Repository.Query;
 
 namespace ConnectivityHost
 {
@@ -16,12 +22,17 @@ namespace ConnectivityHost
     /// front, e.g. DORLELIO_DICOM_SCU → PMSDICOMNetworkDataRepository), initialises it with the repository's data
     /// object and connects; the PIIM repository makes the native (DICOM) repository below it.
     ///   piim query REPOSITORY            list the Patient / Study / Series / Image objects below the root, with their ROIDs
+    ///   piim retrieve REPOSITORY ROID    read the object (a retrieve of its composite) and print it normalized
+    ///   piim export SOURCE TARGET [ROID] store the objects below the source's root (those of ROID) level by level in the target
+    ///   piim worklist REPOSITORY [TAG=VALUE...]   a FindWorklist query through the PIIM worklist query controller
+    ///   piim scp SCP-REPOSITORY TARGET   the PIIM SCP for one association (C-STORE imported, C-FIND and C-MOVE answered from TARGET)
     /// </summary>
     public static class PiimJobs
     {
         public static int Run(HostConfig config, List<string> args, TextWriter output)
         {
             if (args.Count < 3) throw new ArgumentException("piim needs an action and a repository");
+            if (args[1] == "scp") return Scp(config, args, output);
             KnowNodes(config, args[2]);
             IDataRepository repository = Open(config, args[2]);
             IDataRepositoryConnection connection = repository.ConnectToRepository();
@@ -41,14 +52,43 @@ namespace ConnectivityHost
                         Print(found, "", output);
                         return 0;
                     }
+                    case "export":
+                    {
+                        // The objects below the source's root (those of the ROID and the levels above them, or all)
+                        // are stored level by level in the target; its write/export controller makes a composite
+                        // object of each leaf and stores it in the native (DICOM) repository below.
+                        IDataRepositoryConnection target = Open(config, args[3]).ConnectToRepository();
+                        try
+                        {
+                            int exported = Export(connection.Root, null, (IDataStore)target, args.Count > 4 ? args[4] : null, output);
+                            output.WriteLine("exported " + exported);
+                            return exported > 0 ? 0 : 1;
+                        }
+                        finally
+                        {
+                            target.CloseRepositoryConnection();
+                        }
+                    }
+                    case "worklist":
+                    {
+                        // A FindWorklist query through the PIIM worklist query controller; TAG=VALUE keys match.
+                        IDataQueryExpressionFactory factory = ((IGetDataQueryExpressionFactory)connection).DataQueryExpressionFactory;
+                        IDataQueryExpression expression = null;
+                        for (int i = 3; i < args.Count; i++)
+                        {
+                            int eq = args[i].IndexOf('=');
+                            IDataQueryExpression match = factory.Matches(HostConfig.ParseTag(args[i].Substring(0, eq), 0), args[i].Substring(eq + 1));
+                            expression = expression == null ? match : factory.And(expression, match);
+                        }
+                        IList results = ((IDataQueryEvaluate)connection).Evaluate(new DataQuery("FindWorklist", expression ?? factory.AlwaysTrue())) ?? new ArrayList();
+                        output.WriteLine("found " + results.Count);
+                        foreach (IHierarchicalDataObject result in results)
+                            Print(result, "", output);
+                        return 0;
+                    }
                     default:
                         throw new ArgumentException("unknown piim action " + args[1]);
                 }
-            }
-            catch (Exception e) when (Environment.GetEnvironmentVariable("E1TRACE") != null)
-            {
-                Console.Error.WriteLine(e.ToString());
-                throw;
             }
             finally
             {
@@ -62,9 +102,13 @@ namespace ConnectivityHost
         /// </summary>
         private static void KnowNodes(HostConfig config, string name)
         {
+            KnowNodes(config, name, DAIUtil.GetStringValue(config.Repository(name), 0x3001105Au));
+        }
+
+        private static void KnowNodes(HostConfig config, string name, string callback)
+        {
             var nodes = ConfigurationAccessLayer.Instance.DICOMNetworkRepositories;
             nodes.Clear();
-            string callback = DAIUtil.GetStringValue(config.Repository(name), 0x3001105Au);
             if (callback != null) nodes.Add(config.Repository(callback));
             foreach (KeyValuePair<string, IDataObject> node in config.Repositories)
                 if (node.Key != callback && node.Key != "System" && node.Value.HasAttribute(0x30011028u)) nodes.Add(node.Value);
@@ -90,6 +134,110 @@ namespace ConnectivityHost
                 output.WriteLine(indent + child.Type + " " + ((IPersistentDataObject)child).ROID + Keys(child));
                 List(child, indent + "  ", output);
             }
+        }
+
+        private const int CStore = 0x0001, CFind = 0x0020, CMove = 0x0021, Success = 0x0000;
+
+        /// <summary>
+        /// The PIIM SCP for one association on the SCP repository's port: C-STORE objects come normalized through the import
+        /// SCP controller; a C-FIND identifier becomes PIIM queries (query SCP controller with its hierarchical cache) that
+        /// the target PIIM repository evaluates, and the matches go back as responses; a C-MOVE identifier becomes the
+        /// ROIDs of the objects (move SCP controller), which the target moves to the destination AE title.
+        /// </summary>
+        private static int Scp(HostConfig config, List<string> args, TextWriter output)
+        {
+            IDataObject scpConfig = config.Repository(args[2]);
+            KnowNodes(config, args[2], args[2]);
+            var network = new Zentevik.EvvaVex.Private.Connectivity.Dicom.Access.TCPIPNetwork("127.0.0.1", int.Parse(DAIUtil.GetStringRepresentationOfValue(scpConfig, 0x30011029u)));
+            output.WriteLine("listening");
+            output.Flush();
+            IDataRepositoryConnection connection = null, target = null;
+            try
+            {
+                IDataRepository repository = Open(config, args[2]);
+                ((ISetTCPIPConnection)repository).TCPIPConnection = network.AcceptIncomingRequest();
+                connection = repository.ConnectToRepository();
+                while (true)
+                {
+                    IDaemonCmd command = ((IRequestDataRepositoryConnection)connection).PullDICOMRequestCommand();
+                    if (command == null) break;   // the peer released the association
+                    int parent, control;
+                    if (command.CmdType == CStore)
+                    {
+                        // The import SCP controller gives the stored object normalized, one object a pull from its patient
+                        // level down to the leaf (an object of a type with no child types).
+                        var dictionary = ((Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels.IGetDataDictionary)connection).Dictionary;
+                        IDataObject imported;
+                        do
+                        {
+                            imported = ((IDataSourceConnection)connection).PullObject(out parent, out control);
+                            output.WriteLine("stored " + imported.Type + " (parent " + parent + ")" + Keys(imported));
+                        }
+                        while (dictionary.GetObjectTypeDefinition(imported.Type).Children.Count > 0);
+                    }
+                    else if (command.CmdType == CFind || command.CmdType == CMove)
+                    {
+                        if (target == null) target = Open(config, args[3]).ConnectToRepository();
+                        IDataQueryExpressionFactory factory = ((IGetDataQueryExpressionFactory)target).DataQueryExpressionFactory;
+                        if (command.CmdType == CFind)
+                        {
+                            IList domain;
+                            IList queries = ((IQuerySCP)connection).GetDataQuery(factory, (IDataQueryItemsFactory)target, (IDataQueryEvaluate)target, false, out domain);
+                            foreach (IDataQuery query in queries)
+                            {
+                                IList matches = ((IDataQueryEvaluate)target).Evaluate(query) ?? new ArrayList();
+                                output.WriteLine("find " + query.ObjectType + ": " + matches.Count + " match(es)");
+                                if (matches.Count > 0) ((IQuerySCP)connection).SendQueryResponse(matches);
+                            }
+                        }
+                        else
+                        {
+                            IDataROIDArray roids = ((IMoveSCP)connection).GetROIDS(factory, (IDataQueryItemsFactory)target, (IDataQueryEvaluate)target);
+                            string destination = DAIUtil.GetStringValue(command.RequestCommand, 0x00000600u);
+                            for (int i = 0; roids != null && i < roids.NrOfElements; i++)
+                            {
+                                string roid = roids.GetElementsRange(i, i)[0];
+                                bool moved = ((IDICOMMove)target).Move(roid, new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.StringAttributeValue(destination));
+                                output.WriteLine("move " + roid + " to " + destination + ": " + moved);
+                            }
+                        }
+                    }
+                    command.Response = Success;
+                }
+                return 0;
+            }
+            finally
+            {
+                if (target != null) target.CloseRepositoryConnection();
+                if (connection != null) connection.CloseRepositoryConnection();
+                network.CloseListener();
+            }
+        }
+
+        /// <summary>Stores the children of parent (under storedParent) and what lies below them; returns the number of leaves stored.</summary>
+        private static int Export(IHierarchicalDataObject parent, IPersistentDataObject storedParent, IDataStore target, string roid, TextWriter output)
+        {
+            IList children = parent.Children;
+            int exported = 0;
+            for (int i = 0; children != null && i < children.Count; i++)
+            {
+                var child = (IPersistentDataObject)children[i];
+                bool leaf = child.Children == null || child.Children.Count == 0;
+                if (roid != null && !(leaf ? child.ROID == roid : roid.Contains(child.ROID.Substring(child.ROID.IndexOf('+') + 1)))) continue;
+                if (leaf) child.Load();   // the whole object, with its pixel data
+                IPersistentDataObject stored;
+                target.StoreObject(child, storedParent, out stored);
+                if (leaf)
+                {
+                    output.WriteLine("exported " + child.Type + " " + child.ROID);
+                    exported++;
+                }
+                else
+                {
+                    exported += Export(child, stored, target, roid, output);
+                }
+            }
+            return exported;
         }
 
         private static void Print(IHierarchicalDataObject dataObject, string indent, TextWriter output)

@@ -23,10 +23,16 @@ namespace ConnectivityHost
     ///   repo store|list|access|delete ...             the repository jobs (see RepositoryJobs)
     ///   network echo|store|find|move|scp|echo-scp ...  DICOM network jobs (see NetworkJobs)
     ///   piim query|retrieve|export|delete|worklist ...  the PIIM (normalized) view of DICOM nodes (see PiimJobs)
+    ///   media store|generate|extend|vr ...            the DICOM media jobs (see MediaJobs)
+    ///   mpps load|initial|final|list|import ...      the MPPS jobs (see MppsJobs)
     ///   piim-media list|read|watch|eject REPOSITORY ...  the PIIM media repositories (see PiimMediaJobs)
     ///   listen DAEMON [SECONDS]                       the DICOM listener daemons until standard input ends (see NetworkJobs)
+    ///   service mpps|mpps-scp|commit|commit-scp|print ...  DICOM normalized-service jobs (see ServiceJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
+    ///   convert-normalized FILE                      a DICOM file as the normalized tree, through DICOMConverter (see ConverterJobs)
+    ///   sopconvert ALIAS IN OUTDIR [TAG=VALUE...]     run a SOP-class converter on a DICOM file (see ConversionJobs)
+    ///   cdhelpers REPOSITORY [TAG=VALUE...]           copy additional files and the viewer, write the IHE media files (see ConversionJobs)
     ///   serve-files FOLDER PORT                      serve FOLDER with the stand-in file-transfer service on 127.0.0.1 until standard input ends
     /// </summary>
     public static class Program
@@ -72,6 +78,10 @@ namespace ConnectivityHost
                     return Convert(rest, output);
                 case "repo":
                     return RepositoryJobs.Run(config, rest, output);
+                case "media":
+                    return MediaJobs.Run(config, rest, output);
+                case "mpps":
+                    return MppsJobs.Run(config, rest, output);
                 case "piim-media":
                     return PiimMediaJobs.Run(config, rest, output);
                 case "listen":
@@ -80,16 +90,24 @@ namespace ConnectivityHost
                     return NetworkJobs.Run(config, rest, output);
                 case "piim":
                     return PiimJobs.Run(config, rest, output);
+                case "service":
+                    return ServiceJobs.Run(config, rest, output);
                 case "perform":
                     return PerformerJobs.Run(rest, output);
                 case "export":
                     return ExportJobs.Export(config, rest, output);
                 case "extract":
                     return ExportJobs.Extract(rest, output);
+                case "convert-normalized":
+                    return ConverterJobs.ConvertNormalized(rest, output);
                 case "anonymize":
                     return ExportJobs.Anonymize(rest, output);
                 case "dicom":
                     return DicomJobs.Run(rest, output);
+                case "sopconvert":
+                    return ConversionJobs.SopConvert(rest, output);
+                case "cdhelpers":
+                    return ConversionJobs.CdHelpers(rest, output);
                 case "serve-files":
                     Zentevik.EvvaVex.Services.FileTransferService.Start(rest[1], int.Parse(rest[2]));
                     output.WriteLine("serving " + rest[1] + " on port " + rest[2]);
