@@ -18,6 +18,7 @@ namespace ConnectivityHost
     /// "X:" in the working directory, its root "X:\" a link to it).
     ///   piim-media list REPOSITORY           the medium's volume label, the objects below the root level by level with their ROIDs
     ///   piim-media read REPOSITORY ROID      read an object, print its type, attributes and the objects below it
+    ///   piim-media store REPOSITORY SOURCE [ROID]  write the objects of another PIIM repository onto the medium
     ///   piim-media watch REPOSITORY SECONDS  print the insert and eject events of the repository's drive meanwhile
     ///   piim-media eject REPOSITORY          eject the medium through the removable media service, print the eject event
     /// </summary>
@@ -65,6 +66,13 @@ namespace ConnectivityHost
                         connection.CloseRepositoryConnection();
                     }
                     return 0;
+                }
+                case "store":
+                {
+                    // The objects of the source (all, or those of the ROID) are exported onto this medium (piim export).
+                    var export = new List<string> { "piim", "export", args[3], args[2] };
+                    if (args.Count > 4) export.Add(args[4]);
+                    return PiimJobs.Run(config, export, output);
                 }
                 case "watch":
                     return Watch((IMediaEvents)repository, int.Parse(args[3]) * 1000, null, output);

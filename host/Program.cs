@@ -25,7 +25,7 @@ namespace ConnectivityHost
     ///   piim query|retrieve|export|delete|worklist ...  the PIIM (normalized) view of DICOM nodes (see PiimJobs)
     ///   media store|generate|extend|vr ...            the DICOM media jobs (see MediaJobs)
     ///   mpps load|initial|final|list|import ...      the MPPS jobs (see MppsJobs)
-    ///   piim-media list|read|watch|eject REPOSITORY ...  the PIIM media repositories (see PiimMediaJobs)
+    ///   piim-media list|read|store|watch|eject REPOSITORY ...  the PIIM media repositories (see PiimMediaJobs)
     ///   listen DAEMON [SECONDS]                       the DICOM listener daemons until standard input ends (see NetworkJobs)
     ///   service mpps|mpps-scp|commit|commit-scp|print ...  DICOM normalized-service jobs (see ServiceJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)

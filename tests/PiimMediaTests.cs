@@ -63,6 +63,13 @@ namespace Tests
             Assert.Equal(0, HostRun.Run(out output, "piim-media", "read", "PiimUSB", Image));
             Assert.Contains("0x00080016 1.2.840.10008.5.1.4.1.1.7", output);
             Assert.Contains("0x00280010 4", output);
+            // Written onto an empty removable medium, the image is a DICOM file there, in its DICOMDIR.
+            Directory.Delete(removable, true);
+            Directory.CreateDirectory(removable);
+            Assert.Equal(0, HostRun.Run(out output, "piim-media", "store", "PiimRemovable", "PiimUSB"));
+            Assert.Contains("exported 1", output);
+            Assert.Contains("1.2.826.0.1.3680043.2.1125.1.1.1", Dcmtk.Run("dcmdump", Path.Combine(removable, "DICOM", "IM_0001")));
+            Assert.Contains("IM_0001", Dcmtk.Run("dcmdump", Path.Combine(removable, "DICOMDIR")));
         }
 
         [Fact]
