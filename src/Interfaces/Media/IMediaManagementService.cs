@@ -19,5 +19,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.Media
 		/// The medium type (e.g. CD, DVD) the repository's drive may write, or null when any.
 		/// </summary>
 		string GetWriteMediaRestriction(string repositoryId);
+
+		/// <summary>
+		/// The volume label of the medium in the drive of the repository.
+		/// </summary>
+		string GetVolumeLabel(string repositoryId);
+
+		/// <summary>
+		/// Waits until the drive of the home folder is ready (its medium can be read).
+		/// </summary>
+		void WaitForDriveReady(string homeDir);
 	}
 }
