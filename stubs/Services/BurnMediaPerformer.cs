@@ -13,15 +13,15 @@ using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 namespace Zentevik.EvvaVex.Services
 {
     /// <summary>
-    /// In-params: the removable-media repository (TARGETREPOSITORY), the virtual repository whose home folder holds the
-    /// composed image (VIRTUALREPOSITORYID), the disc label (BURNMEDIALABEL). The image's files are copied into the
+    /// In-params: the removable-media repository (TARGETREPOSITORY), the virtual repository whose store (or home folder)
+    /// holds the composed image (VIRTUALREPOSITORYID), the disc label (BURNMEDIALABEL). The image's files are copied into the
     /// drive's folder (its home dir; a drive name "E:" is the folder of the setting Devices.E), the label is kept
     /// beside it (FOLDER.label). One subtask per file; the out-params give the sub-status IsCompleted, or on failure
     /// the status and reason.
     /// </summary>
     public class BurnMediaPerformer : Performer, ISubtaskProgressEvent
     {
-        private const uint HomeDirTag = 0x30011024u;
+        private const uint HomeDirTag = 0x30011024u, StorageIdTag = 0x30011E03u;
         private const int BurnFailed = 1;
 
         private string[] files;
@@ -36,7 +36,9 @@ namespace Zentevik.EvvaVex.Services
             ConfigurationAccessLayer cal = Factory.ConfigurationAccessLayer;
             IDataObject target = cal.GetRepositoryDefinition(DAIUtil.GetStringValue(InParameters, DataDictionaryTags.TARGETREPOSITORY));
             IDataObject composed = cal.GetRepositoryDefinition(DAIUtil.GetStringValue(InParameters, DataDictionaryTags.VIRTUALREPOSITORYID));
-            image = composed != null ? DAIUtil.GetStringValue(composed, HomeDirTag) : null;
+            // The composed image is the store of the virtual repository's storage id (setting QStore.ID), else its home dir.
+            string storageId = composed != null ? DAIUtil.GetStringValue(composed, StorageIdTag) : null;
+            image = storageId != null ? Wall.RootGetString("QStore", storageId, null) : composed != null ? DAIUtil.GetStringValue(composed, HomeDirTag) : null;
             drive = target != null ? FolderOf(DAIUtil.GetStringValue(target, HomeDirTag)) : null;
             if (image == null || drive == null || !Directory.Exists(image))
             {
