@@ -58,10 +58,10 @@ namespace ConnectivityHost
             return true;
         }
 
-        /// <summary>A folder takes any medium type.</summary>
+        /// <summary>A folder takes any medium type: "None" (no restriction; the export then takes the CD or DVD asked for).</summary>
         public string GetWriteMediaRestriction(string repositoryId)
         {
-            return null;
+            return "None";
         }
 
         public string GetVolumeLabel(string repositoryId)

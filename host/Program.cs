@@ -29,6 +29,7 @@ namespace ConnectivityHost
     ///   listen DAEMON [SECONDS]                       the DICOM listener daemons until standard input ends (see NetworkJobs)
     ///   service mpps|mpps-scp|commit|commit-scp|print ...  DICOM normalized-service jobs (see ServiceJobs)
     ///   disc-store REPOSITORY [SECONDS]              serve the disc-store service of a virtual repository (see DiscJobs)
+    ///   media-export INPARAMS-FILE [TIMEOUT]          export to a disc: compose the image, burn it (see DiscJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
     ///   convert-normalized FILE                      a DICOM file as the normalized tree, through DICOMConverter (see ConverterJobs)
@@ -93,6 +94,8 @@ namespace ConnectivityHost
                     return PiimJobs.Run(config, rest, output);
                 case "service":
                     return ServiceJobs.Run(config, rest, output);
+                case "media-export":
+                    return DiscJobs.MediaExport(config, rest, output);
                 case "disc-store":
                     return DiscJobs.Run(config, rest, output);
                 case "perform":
