@@ -81,8 +81,15 @@ namespace ConnectivityHost
                             return 1;
                         }
                         delete.DeleteObject(((IDataAccess)connection).AccessObject(args[3]));
-                        output.WriteLine("deleted " + args[3]);
-                        return 0;
+                        // The medium is rewritten (DICOMDIR) when the connection closes; a new connection shows
+                        // whether the object is really gone (the media level only warns of a file it cannot find).
+                        connection.CloseRepositoryConnection();
+                        connection = repository.ConnectToRepository();
+                        bool gone = false;
+                        try { ((IDataAccess)connection).AccessObject(args[3]).Load(); }
+                        catch (Exception) { gone = true; }
+                        output.WriteLine((gone ? "deleted " : "not deleted, still present: ") + args[3]);
+                        return gone ? 0 : 1;
                     }
                     case "mpps":
                     {
