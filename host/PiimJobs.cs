@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
@@ -36,6 +37,9 @@ namespace ConnectivityHost
             if (args.Count < 3) throw new ArgumentException("piim needs an action and a repository");
             if (args[1] == "scp") return Scp(config, args, output);
             KnowNodes(config, args[2]);
+            // A delete works on a medium: its DICOM file access level on the repository's home, as in piim-media.
+            string home = DAIUtil.GetStringValue(config.Repository(args[2]), DAI.RepositoryPath);
+            if (args[1] == "delete" && home != null) Wall.Set("DICOMFileAccessLevelBundle", "dicomHomeDir", home);
             IDataRepository repository = Open(config, args[2]);
             IDataRepositoryConnection connection = repository.ConnectToRepository();
             try

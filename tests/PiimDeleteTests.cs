@@ -33,7 +33,8 @@ namespace Tests
             Assert.DoesNotContain("IMAGES\\IM000001", Dcmtk.Run("dcmdump", Path.Combine("U:", "DICOMDIR")));
             Assert.Equal(0, HostRun.Run(out output, "piim-media", "list", "PiimUSB"));
             Assert.DoesNotContain(Image, output);
-            Assert.ThrowsAny<Exception>(() => HostRun.Run(out output, "piim", "delete", "PiimUSB", Image));
+            Exception unknown = Assert.ThrowsAny<Exception>(() => HostRun.Run(out output, "piim", "delete", "PiimUSB", Image));
+            Assert.Contains("No such object", unknown.Message);
         }
     }
 }
