@@ -91,6 +91,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
             // One UInt32 comes as IUInt32, as the platform's typed values do.
             // (An int[] passes "is uint[]" in the runtime, so the array type is compared.)
             if (e.Values != null && e.Values.GetType() == typeof(uint[]) && e.Values.Length == 1) return new UInt32AttributeValue((uint)e.Values.GetValue(0));
+            // One string comes as IString likewise.
+            if (e.Values != null && e.Values.GetType() == typeof(string[]) && e.Values.Length == 1) return new StringAttributeValue((string)e.Values.GetValue(0));
             return new ArrayAttributeValue(e.Values);
         }
 
