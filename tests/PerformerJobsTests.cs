@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>More performer jobs of the start program (perform ALIAS INPARAMS): C-MOVE and N-EVENT-REPORT.</summary>
+    /// <summary>More performer jobs of the start program (perform ALIAS INPARAMS): C-MOVE, DICOMDIR.</summary>
     public class PerformerJobsTests : IDisposable
     {
         private readonly string folder = HostRun.NewFolder();
@@ -24,7 +24,7 @@ namespace Tests
         private string Image(string name, string instance)
         {
             return Dcmtk.Make(folder, name, "(0008,0016) UI =CTImageStorage\n(0008,0018) UI [" + instance + "]\n(0008,0060) CS [CT]\n" +
-                "(0010,0010) PN [Doe^John]\n(0010,0020) LO [P7]\n(0020,000d) UI [1.2.7.9]\n(0020,000e) UI [1.2.7.9.0]\n(0020,0013) IS [1]\n" +
+                "(0008,0020) DA [20260101]\n(0008,0030) TM [120000]\n(0008,0050) SH [A1]\n(0010,0010) PN [Doe^John]\n(0010,0020) LO [P7]\n(0020,0010) SH [S1]\n(0020,0011) IS [1]\n(0020,000d) UI [1.2.7.9]\n(0020,000e) UI [1.2.7.9.0]\n(0020,0013) IS [1]\n" +
                 "(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(0028,0010) US 2\n(0028,0011) US 2\n(0028,0100) US 16\n(0028,0101) US 12\n" +
                 "(0028,0102) US 11\n(0028,0103) US 0\n(7fe0,0010) OW 0000\\0100\\0200\\0300\n", "");
         }
@@ -62,6 +62,22 @@ namespace Tests
             }
             Assert.True(File.Exists(Path.Combine(received, "CT.1.2.7.9.1")));
             Assert.True(File.Exists(Path.Combine(received, "CT.1.2.7.9.2")));
+        }
+        [Fact]
+        public void DicomdirGeneratePerformerWritesTheDicomdirOfTheMediaFolder()
+        {
+            string media = Path.Combine(folder, "medium");
+            Directory.CreateDirectory(Path.Combine(media, "IMG"));
+            File.Copy(Image("first", "1.2.7.9.1"), Path.Combine(media, "IMG", "IM1"));
+            File.Copy(Image("second", "1.2.7.9.2"), Path.Combine(media, "IMG", "IM2"));
+            Environment.SetEnvironmentVariable("DICOM_MEDIA_HOME", media);
+            string output;
+            Assert.True(HostRun.Run(out output, "perform", "DICOMDIRGenerate", InParams("dicomdir", "0x30012005 = Media\n")) == 0, output);
+            string dump = Dcmtk.Run("dcmdump", Path.Combine(media, "DICOMDIR"));
+            Assert.Contains("[PATIENT]", dump);
+            Assert.Contains("(0010,0020) LO [P7]", dump);
+            Assert.Contains("(0004,1511) UI [1.2.7.9.1]", dump);
+            Assert.Contains("(0004,1511) UI [1.2.7.9.2]", dump);
         }
     }
 }
