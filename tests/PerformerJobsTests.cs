@@ -63,6 +63,17 @@ namespace Tests
             Assert.True(File.Exists(Path.Combine(received, "CT.1.2.7.9.1")));
             Assert.True(File.Exists(Path.Combine(received, "CT.1.2.7.9.2")));
         }
+        [Theory]
+        [InlineData("0x30012005 = QRSCP\n0x30012004 roid = <PATIENT>P7\n", "4103")]                               // no target
+        [InlineData("0x30012005 = QRSCP\n0x30012001 = LocalFiles\n0x30012004 roid = <PATIENT>P7\n", "4102")]    // target without an AE title
+        public void MoveWithIncompleteInParamsFailsWithItsSubStatus(string inParams, string subStatus)
+        {
+            string output;
+            Assert.Equal(1, HostRun.Run(out output, "perform", "Move", InParams("move", inParams)));
+            Assert.Contains("out 0x3001144D = 8", output);
+            Assert.Contains("out 0x30012015 = " + subStatus, output);
+        }
+
         [Fact]
         public void DicomdirGeneratePerformerWritesTheDicomdirOfTheMediaFolder()
         {
