@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
@@ -36,6 +37,9 @@ namespace ConnectivityHost
             if (args.Count < 3) throw new ArgumentException("piim needs an action and a repository");
             if (args[1] == "scp") return Scp(config, args, output);
             KnowNodes(config, args[2]);
+            // A delete works on a medium: its DICOM file access level on the repository's home, as in piim-media.
+            string home = DAIUtil.GetStringValue(config.Repository(args[2]), DAI.RepositoryPath);
+            if (args[1] == "delete" && home != null) Wall.Set("DICOMFileAccessLevelBundle", "dicomHomeDir", home);
             IDataRepository repository = Open(config, args[2]);
             IDataRepositoryConnection connection = repository.ConnectToRepository();
             try
@@ -81,8 +85,15 @@ namespace ConnectivityHost
                             return 1;
                         }
                         delete.DeleteObject(((IDataAccess)connection).AccessObject(args[3]));
-                        output.WriteLine("deleted " + args[3]);
-                        return 0;
+                        // The medium is rewritten (DICOMDIR) when the connection closes; a new connection shows
+                        // whether the object is really gone (the media level only warns of a file it cannot find).
+                        connection.CloseRepositoryConnection();
+                        connection = repository.ConnectToRepository();
+                        bool gone = false;
+                        try { ((IDataAccess)connection).AccessObject(args[3]).Load(); }
+                        catch (Exception) { gone = true; }
+                        output.WriteLine((gone ? "deleted " : "not deleted, still present: ") + args[3]);
+                        return gone ? 0 : 1;
                     }
                     case "mpps":
                     {
