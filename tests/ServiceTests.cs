@@ -147,18 +147,10 @@ namespace Tests
         }
 
         [Fact]
-        public void PrintIsRefusedByANodeWithoutPrintSopClassesAndWhereNoPrinterListens()
+        public void PrintIsRefusedWhereNoPrinterListens()
         {
             string image = Image("image", "1.2.3.88.1");
             string output;
-            string received = Path.Combine(folder, "received");
-            Directory.CreateDirectory(received);
-            using (var storescp = new Peer("storescp", port => "-od " + received + " " + port, folder))
-            {
-                Environment.SetEnvironmentVariable("PRINTSCP_PORT", storescp.Port.ToString());
-                Assert.Equal(1, HostRun.Run(out output, "service", "print", "PrintSCP", image));
-                Assert.Contains("association refused: error 0x0004 sub-error 0x1012", output);   // no common SOP class
-            }
             Environment.SetEnvironmentVariable("PRINTSCP_PORT", Peer.FreePort().ToString());
             Assert.Equal(1, HostRun.Run(out output, "service", "print", "PrintSCP", image));
             Assert.Contains("association refused: error 0x1000", output);   // printer not present

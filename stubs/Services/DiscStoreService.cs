@@ -27,7 +27,7 @@ namespace Zentevik.EvvaVex.Services
             folders = new Dictionary<string, string>(storageFolders, StringComparer.OrdinalIgnoreCase);
         }
 
-        /// <summary>Serves the storage folders (storage id to folder) on the IPC port name (the port number as text); on a port already served, the folders replace the ones served.</summary>
+        /// <summary>Serves the storage folders (storage id to folder) on the IPC port name (the port number as text); on a port already served, the folders are added to the ones served (a storage id given again gets the new folder).</summary>
         public static void Start(string portName, IDictionary<string, string> storageFolders)
         {
             lock (hostLock)
@@ -35,7 +35,7 @@ namespace Zentevik.EvvaVex.Services
                 DiscStoreService service;
                 if (served.TryGetValue(portName, out service))
                 {
-                    service.folders = new Dictionary<string, string>(storageFolders, StringComparer.OrdinalIgnoreCase);
+                    foreach (KeyValuePair<string, string> storage in storageFolders) service.folders[storage.Key] = storage.Value;
                     return;
                 }
                 service = new DiscStoreService(storageFolders);
