@@ -289,7 +289,7 @@ namespace ConnectivityHost
             return exported;
         }
 
-        private static void Print(IHierarchicalDataObject dataObject, string indent, TextWriter output)
+        internal static void Print(IHierarchicalDataObject dataObject, string indent, TextWriter output)
         {
             IPersistentDataObject persistent = dataObject as IPersistentDataObject;
             output.WriteLine(indent + "type " + dataObject.Type + (persistent != null ? " " + persistent.ROID : ""));

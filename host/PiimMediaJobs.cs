@@ -58,7 +58,7 @@ namespace ConnectivityHost
                         {
                             IPersistentDataObject found = ((IDataAccess)connection).AccessObject(args[3]);
                             found.Load();
-                            Print(found, "", output);
+                            PiimJobs.Print(found, "", output);
                         }
                     }
                     finally
@@ -123,18 +123,6 @@ namespace ConnectivityHost
                 output.WriteLine(indent + child.Type + " " + ((IPersistentDataObject)child).ROID);
                 List(child, indent + "  ", output);
             }
-        }
-
-        private static void Print(IHierarchicalDataObject dataObject, string indent, TextWriter output)
-        {
-            IPersistentDataObject persistent = dataObject as IPersistentDataObject;
-            output.WriteLine(indent + "type " + dataObject.Type + (persistent != null ? " " + persistent.ROID : ""));
-            foreach (uint tag in dataObject.AttributeTags)
-                output.WriteLine(indent + "  0x" + tag.ToString("X8") + " " + DAIUtil.GetStringRepresentationOfValue(dataObject, tag));
-            IList children = dataObject.Children;
-            if (children != null)
-                for (int i = 0; i < children.Count; i++)
-                    Print((IHierarchicalDataObject)children[i], indent + "  ", output);
         }
     }
 }

@@ -63,7 +63,7 @@ namespace ConnectivityHost
         private static int Mpps(HostConfig config, List<string> args, TextWriter output)
         {
             config.Repository(args[2]);
-            IDataObject fileData = ReadFile(args[4]);
+            IDataObject fileData = MediaJobs.ReadFile(args[4]);
             var mpps = new DICOMNServiceDataObject();
             mpps.Init("MPPS", DAIDictionaryUtil.DICOMDictionary);
             mpps.SOPClassUID = MppsSopClass;
@@ -94,7 +94,7 @@ namespace ConnectivityHost
             var request = new List<IDataObject>();
             for (int i = 3; i < args.Count; i++)
             {
-                IDataObject image = ReadFile(args[i]);
+                IDataObject image = MediaJobs.ReadFile(args[i]);
                 IDataObjectModify item = DicomJobs.NewObject();
                 DAIUtil.SetStringValue(item, ReferencedClassTag, DAIUtil.GetStringValue(image, 0x00080016u), 21);
                 DAIUtil.SetStringValue(item, ReferencedInstanceTag, DAIUtil.GetStringValue(image, 0x00080018u), 21);
@@ -157,7 +157,7 @@ namespace ConnectivityHost
                         IDataObjectModify answer = DicomJobs.NewObject();
                         DAIUtil.SetStringValue(answer, ReferencedClassTag, DAIUtil.GetStringValue(item, ReferencedClassTag), 21);
                         DAIUtil.SetStringValue(answer, ReferencedInstanceTag, instance, 21);
-                        ushort reason = !File.Exists(path) ? (ushort)0x0112 : DAIUtil.GetStringValue(ReadFile(path), 0x00080016u) != DAIUtil.GetStringValue(item, ReferencedClassTag) ? (ushort)0x0122 : (ushort)0;
+                        ushort reason = !File.Exists(path) ? (ushort)0x0112 : DAIUtil.GetStringValue(MediaJobs.ReadFile(path), 0x00080016u) != DAIUtil.GetStringValue(item, ReferencedClassTag) ? (ushort)0x0122 : (ushort)0;
                         if (reason != 0) DAIUtil.SetUInt16Value(answer, FailureReasonTag, reason);
                         (reason == 0 ? committed : failed).Add(answer);
                     }
@@ -208,7 +208,7 @@ namespace ConnectivityHost
             page.AddChild(filmBox);
             for (int i = 3; i < args.Count; i++)
             {
-                IDataObject image = ReadFile(args[i]);
+                IDataObject image = MediaJobs.ReadFile(args[i]);
                 var box = NewNode("PrintImageBox");
                 DAIUtil.SetUInt16Value(box, ImageBoxPositionKey, (ushort)(i - 2));
                 box.SetString(PolarityKey, 0, 0, new[] { "NORMAL" });
@@ -265,18 +265,6 @@ namespace ConnectivityHost
                 performer.PerformerChanged -= onChanged;
             }
             return performer;
-        }
-
-        /// <summary>The data set of a DICOM file.</summary>
-        internal static IDataObject ReadFile(string path)
-        {
-            string input = Path.GetFullPath(path);
-            var file = new DICOMFileConnection();
-            file.DICOMHomeDir = Path.GetDirectoryName(input);
-            file.LazyBulkData = false;
-            IDataObjectModify meta = DicomJobs.NewObject(), dataSet = DicomJobs.NewObject();
-            file.ReadDataObject(input, meta, dataSet);
-            return dataSet;
         }
     }
 }
