@@ -179,13 +179,20 @@ namespace ConnectivityHost
         /// <summary>
         /// Starts the DICOM listener daemons as the platform does (PMSDICOMSCPPerformer: a connection accepter per daemon,
         /// an SCP performer per association) for the daemon definitions named, and stops them when standard input ends
-        /// or after the seconds given.
+        /// or after the seconds given. With --no-nodes the configuration knows no node but this one, so every caller is
+        /// an unconfigured one (attack throttling).
         /// </summary>
         public static int Listen(HostConfig config, List<string> args, TextWriter output)
         {
+            bool noNodes = args.Remove("--no-nodes");
             IDataObject daemon = config.Repository(args[1]);
             IDataObject scpConfig = config.Repository(DAIUtil.GetStringValue(daemon, 0x30011086u));
             KnowNodes(config, scpConfig);
+            if (noNodes)
+            {
+                ConfigurationAccessLayer.Instance.DICOMNetworkRepositories.Clear();
+                ConfigurationAccessLayer.Instance.DICOMNetworkRepositories.Add(scpConfig);
+            }
             ConfigurationAccessLayer.Instance.LocalDICOMNetworkRepository = scpConfig;
             ConfigurationAccessLayer.Instance.DICOMSCPPerformers.Clear();
             ConfigurationAccessLayer.Instance.DICOMSCPPerformers.Add(daemon);

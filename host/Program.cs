@@ -26,7 +26,7 @@ namespace ConnectivityHost
     ///   media store|generate|extend|vr ...            the DICOM media jobs (see MediaJobs)
     ///   mpps load|initial|final|list|import ...      the MPPS jobs (see MppsJobs)
     ///   piim-media list|read|store|watch|eject REPOSITORY ...  the PIIM media repositories (see PiimMediaJobs)
-    ///   listen DAEMON [SECONDS]                       the DICOM listener daemons until standard input ends (see NetworkJobs)
+    ///   listen DAEMON [SECONDS] [--no-nodes]          the DICOM listener daemons until standard input ends (see NetworkJobs)
     ///   service mpps|mpps-scp|commit|commit-scp|print ...  DICOM normalized-service jobs (see ServiceJobs)
     ///   disc-store REPOSITORY [SECONDS]              serve the disc-store service of a virtual repository (see DiscJobs)
     ///   media-export INPARAMS-FILE [TIMEOUT]          export to a disc: compose the image, burn it (see DiscJobs)

@@ -45,6 +45,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
         {
             if (source == null) return null;
             if (source is IPkgDataAttributeValue) return ((IPkgDataAttributeValue)source).Copy();
+            // Bulk data of a stored object (read on demand from its store) is shared by the copy.
+            if (source is Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData) return source;
             IDataAttributeValue copy = (IDataAttributeValue)Activator.CreateInstance(source.GetType());
             copy.InitFrom(source);
             return copy;

@@ -1,4 +1,4 @@
-// Stand-in for the platform's DICOM-to-PIIM import processor: each pull reads the next object the source connection received (one composite per C-STORE) and hands it on whole, as one leaf (transfer control START_STOP); the target repositories here store composites themselves.
+// Stand-in for the platform's DICOM-to-PIIM import processor: each pull reads the next object the source connection (a normalized one: its native connection) received (one composite per C-STORE) and hands it on whole, as one leaf (transfer control START_STOP); the target repositories here store composites themselves.
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Piim;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
@@ -13,7 +13,9 @@ namespace Zentevik.EvvaVex.Private.Base.Process
 
         public void Init(IDataSourceConnection sourceConnection, ITransferSettings transferSettings)
         {
-            source = sourceConnection;
+            // A normalized (PIIM) source gives the DICOM objects it received through its native connection.
+            IGetNativeRepositoryConnection normalized = sourceConnection as IGetNativeRepositoryConnection;
+            source = normalized != null ? (IDataSourceConnection)normalized.NativeRepositoryConnection : sourceConnection;
             stopped = false;
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for the platform's generic query controller: hands a query without a domain to a connection that evaluates queries (its expression converted to the connection's factory); walks the domain, or the hierarchy from the root of a connection that cannot evaluate (or when told to evaluate itself).
+// Stand-in for the platform's generic query controller: hands a query without a domain to a connection that evaluates queries (its expression converted to the connection's factory); walks the domain, or the hierarchy from the root of a connection that cannot evaluate (or when told to evaluate itself); gives the connection's dictionary.
 using System.Collections;
 using System.Threading;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
@@ -10,7 +10,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 
 namespace Zentevik.EvvaVex.Private.Base.Repository.Query
 {
-    public class QueryController : IGetDataQueryExpressionFactory, IDataQueryEvaluate, IDataQueryItemsFactory, IAsynchronousDataQueryEvaluate
+    public class QueryController : IGetDataQueryExpressionFactory, IDataQueryEvaluate, IDataQueryItemsFactory, IAsynchronousDataQueryEvaluate, IGetDataDictionary
     {
         private IDataRepositoryConnection connection;
         private readonly QueryExpressionFactory expressionFactory = new QueryExpressionFactory();
@@ -43,6 +43,16 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
             Init(connection);
             this.evaluateItself = evaluateItself;
         }
+
+        /// <summary>The dictionary of the connection's objects, which the queries it evaluates name.</summary>
+        public IDataDictionary Dictionary
+        {
+            get { return dictionary; }
+        }
+
+        public string DataDictionaryIdIssuer { get { return null; } }
+        public string DataDictionaryIdModality { get { return null; } }
+        public string DataDictionaryIdVersion { get { return null; } }
 
         public IDataQuery CreateDataQuery()
         {

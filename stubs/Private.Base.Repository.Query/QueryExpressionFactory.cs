@@ -1,4 +1,4 @@
-// Stand-in for the platform's query-expression factory: handed to the RQL parser, and the factory of its generic query controller (expressions tested on each data object).
+// Stand-in for the platform's query-expression factory: handed to the RQL parser, and the factory of its generic query controller (expressions tested on each data object; values of two kinds compared by their text).
 using System.Collections;
 using System.Text.RegularExpressions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
@@ -99,8 +99,16 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
             return new QueryExpression(o =>
             {
                 IDataAttributeValue value = o.HasAttribute(tag) ? o.GetAttributeValue(tag) : null;
-                return value != null && val != null && accept(value.Compare(val));
+                return value != null && val != null && accept(value.GetType() == val.GetType() ? value.Compare(val) : CompareText(value, val));
             });
+        }
+
+        /// <summary>Values of two kinds (a stored object's and a request's) compared by their text.</summary>
+        private static CompareResult CompareText(IDataAttributeValue value, IDataAttributeValue val)
+        {
+            int c = string.CompareOrdinal((Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.DAIUtil.GetStringRepresentationOfValue(value) ?? "").Trim(),
+                (Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.DAIUtil.GetStringRepresentationOfValue(val) ?? "").Trim());
+            return c == 0 ? CompareResult.Equal : c < 0 ? CompareResult.IsSmaller : CompareResult.GreaterThan;
         }
     }
 }

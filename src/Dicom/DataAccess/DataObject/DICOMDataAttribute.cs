@@ -418,8 +418,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 }
             }
             IDataAttributeValue source = dataAttribute.Value;
-            value = Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataAttribute.CopyOf(source);
             dicomValue = null;
+            if (SetPlainValues(source))
+            {
+                return;
+            }
+            value = Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataAttribute.CopyOf(source);
         }
 
         /// <summary>
@@ -437,7 +441,32 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 dicomRepresentation = dataAttribute.DICOMRepresentation;
             }
             IDataAttributeValue source = dataAttribute.Value;
+            if (SetPlainValues(source))
+            {
+                return;
+            }
             Value = Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataAttribute.CopyOf(source);
+        }
+
+        /// <summary>
+        /// A value of the platform's generic kind (an attribute of an object from another repository holds its values as
+        /// a plain array) becomes the DICOM value of this attribute's representation; false for any other value.
+        /// </summary>
+        private bool SetPlainValues(IDataAttributeValue source)
+        {
+            var generic = source as Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.ArrayAttributeValue;
+            Array plain = generic == null ? null : generic.Values;
+            if (plain is string[]) String = (string[])plain;
+            else if (plain is ushort[]) UInt16 = (ushort[])plain;
+            else if (plain is short[]) Int16 = (short[])plain;
+            else if (plain is uint[]) UInt32 = (uint[])plain;
+            else if (plain is int[]) Int32 = (int[])plain;
+            else if (plain is long[]) Int64 = (long[])plain;
+            else if (plain is float[]) Single = (float[])plain;
+            else if (plain is double[]) Double = (double[])plain;
+            else if (plain is byte[]) Byte = (byte[])plain;
+            else return false;
+            return true;
         }
 
         #endregion

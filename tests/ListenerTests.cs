@@ -1,0 +1,149 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The DICOM listener daemons (listen DAEMON) answering findscu and movescu, and their attack throttling.</summary>
+    public class ListenerTests : IDisposable
+    {
+        private readonly string folder = HostRun.NewFolder();
+        private readonly int port = Peer.FreePort();
+
+        public ListenerTests()
+        {
+            Environment.SetEnvironmentVariable("DAISTAR_ROOT", Path.Combine(folder, "device"));
+            Environment.SetEnvironmentVariable("SCP_PORT", port.ToString());
+            string image = Dcmtk.Make(folder, "image",
+                "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.6.1.1.1]\n(0010,0020) LO [PID6]\n" +
+                "(0020,000d) UI [1.2.6.1]\n(0020,000e) UI [1.2.6.1.1]\n(0028,0010) US 2\n(0028,0011) US 2\n(0028,0100) US 8\n" +
+                "(0028,0101) US 8\n(0028,0102) US 7\n(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(7fe0,0010) OB 01\\02\\03\\04\n", "");
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", image));
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        /// <summary>Runs a dcmtk tool against the listener, again while the daemons are not yet listening.</summary>
+        private string Call(string tool, string arguments)
+        {
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    return Dcmtk.Run(tool, "-v -aet DCMTK -aec CONNHOST " + arguments + " 127.0.0.1 " + port);
+                }
+                catch (Exception e) when (attempt < 40 && e.Message.Contains("refused"))
+                {
+                    Thread.Sleep(200);
+                }
+            }
+        }
+
+        [Fact]
+        public void FindscuIsAnsweredFromTheListenersRepository()
+        {
+            string daemonOutput;
+            Task<int> daemons = Task.Run(() => HostRun.Run(out daemonOutput, "listen", "Listener1", "6"));
+            string found = Call("findscu", "-P -k QueryRetrieveLevel=STUDY -k StudyInstanceUID -k PatientID=PID6");
+            string none = Call("findscu", "-P -k QueryRetrieveLevel=STUDY -k StudyInstanceUID -k PatientID=OTHER");
+            Assert.True(daemons.Wait(20000));
+            Assert.Contains("(0020,000d) UI [1.2.6.1", found);
+            Assert.Contains("Received Final Find Response (Success)", found);
+            Assert.DoesNotContain("(0020,000d)", none.Substring(none.IndexOf("Find Response", StringComparison.Ordinal)));
+        }
+
+        [Fact]
+        public void MovescuHasTheListenerSendTheStudyToTheDestination()
+        {
+            string received = Path.Combine(folder, "received");
+            Directory.CreateDirectory(received);
+            using (var storescp = new Peer("storescp", p => "-od " + received + " " + p, folder))
+            {
+                Environment.SetEnvironmentVariable("STORESCP_PORT", storescp.Port.ToString());
+                string daemonOutput;
+                Task<int> daemons = Task.Run(() => HostRun.Run(out daemonOutput, "listen", "Listener1", "6"));
+                string moved = Call("movescu", "-P -aem STORESCP -k QueryRetrieveLevel=STUDY -k PatientID=PID6 -k StudyInstanceUID=1.2.6.1");
+                Assert.True(daemons.Wait(20000));
+                Assert.Contains("Received Final Move Response (Success)", moved);
+            }
+            Assert.True(File.Exists(Path.Combine(received, "SC.1.2.6.1.1.1")));
+        }
+
+        /// <summary>An association from echoscu that waits 3 s for the answer; its output, whether it succeeded or not.</summary>
+        private string Echo()
+        {
+            var start = new ProcessStartInfo("echoscu", "-to 3 -ta 3 -aet DCMTK -aec CONNHOST 127.0.0.1 " + port)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
+        [Fact]
+        public void QuickConnectionsOfAnUnconfiguredCallerAreDelayedThenDroppedUntilTheAttackDataIsReset()
+        {
+            // The start as its own process: the throttling settings are read once per process. Knowing no other node, the
+            // listener takes 127.0.0.1 for an unconfigured caller: 2 connections pass, up to 3 are delayed, up to 4 wait
+            // and switch safe mode on; later ones are dropped until 3.6 s (0.001 h) pass without one.
+            var start = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ConnectivityHost.exe") + " listen Listener1 --no-nodes")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            start.EnvironmentVariables["DOS_ALLOW_CONNECTIONS"] = "2";
+            start.EnvironmentVariables["DOS_DELAYED_CONNECTIONS"] = "3";
+            start.EnvironmentVariables["DOS_SAFE_MODE_LIMIT"] = "4";
+            start.EnvironmentVariables["DOS_SAFE_MODE_MINUTES"] = "0.05";
+            start.EnvironmentVariables["DOS_RESET_HOURS"] = "0.001";
+            start.EnvironmentVariables["DOS_LIST_RESET_HOURS"] = "0.001";
+            start.EnvironmentVariables["LISTENER_LOG"] = "on";
+            var log = new StringBuilder();
+            using (Process listener = Process.Start(start))
+            {
+                listener.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.AppendLine(e.Data); };
+                listener.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (log) log.AppendLine(e.Data); };
+                listener.BeginOutputReadLine();
+                listener.BeginErrorReadLine();
+                for (int i = 0; i < 100 && !Text(log).Contains("listening"); i++) Thread.Sleep(100);
+                // Each association is answered (rejected: the calling AE title is no configured node) until the limit.
+                for (int i = 1; i <= 4; i++)
+                    Assert.Contains("Calling AE Title Not Recognized", Echo());
+                // The fifth gets no answer at all.
+                Assert.Contains("DUL network read timeout", Echo());
+                Thread.Sleep(1000);
+                Assert.Contains("Calling AE Title Not Recognized", Echo());
+                listener.StandardInput.Close();
+                Assert.True(listener.WaitForExit(20000));
+            }
+            string text = Text(log);
+            Assert.Contains("numberOfAttackAttempts : 1 avgAttackTimeGap : 0 timeOut : 0", text);
+            Assert.NotEqual("0", Regex.Match(text, "numberOfAttackAttempts : 2 .* timeOut : (\\d+)").Groups[1].Value);
+            Assert.Contains("SafeMode tunred ON", text);
+            // After the reset the count starts again.
+            Assert.Equal(2, Regex.Matches(text, "numberOfAttackAttempts : 1 ").Count);
+        }
+
+        private static string Text(StringBuilder log)
+        {
+            lock (log) return log.ToString();
+        }
+    }
+}
