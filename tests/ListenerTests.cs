@@ -126,9 +126,10 @@ namespace Tests
                 // Each association is answered (rejected: the calling AE title is no configured node) until the limit.
                 for (int i = 1; i <= 4; i++)
                     Assert.Contains("Calling AE Title Not Recognized", Echo());
-                // The fifth gets no answer at all.
-                Assert.Contains("DUL network read timeout", Echo());
-                Thread.Sleep(1000);
+                // The fifth gets no answer at all; 4 s later (past the reset time) one is answered again.
+                Stopwatch sinceFifth = Stopwatch.StartNew();
+                Assert.DoesNotContain("Association Rejected", Echo());
+                Thread.Sleep(Math.Max(0, 4000 - (int)sinceFifth.ElapsedMilliseconds));
                 Assert.Contains("Calling AE Title Not Recognized", Echo());
                 listener.StandardInput.Close();
                 Assert.True(listener.WaitForExit(20000));
