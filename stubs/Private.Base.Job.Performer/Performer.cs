@@ -393,7 +393,8 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
             if (performerEvent.isOn)
                 Log.LogInfo(performerEvent, name + " failed by " + exception.GetType().Name + ": " + exception.Message);
             FailException failException = exception as FailException;
-            Fail(failException != null && failException.ErrorCode != 0 ? failException.ErrorCode : ExceptionErrorCode, -1);
+            Fail(failException != null && failException.ErrorCode != 0 ? failException.ErrorCode : ExceptionErrorCode,
+                failException != null && failException.SubErrorCode != 0 ? failException.SubErrorCode : -1);
         }
 
         private void Fail(int code, int subCode)
