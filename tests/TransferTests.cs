@@ -13,6 +13,8 @@ namespace Tests
         {
             Environment.SetEnvironmentVariable("DAISTAR_ROOT", Path.Combine(folder, "device"));
             Environment.SetEnvironmentVariable("REMOVABLE_HOME", Path.Combine(folder, "medium"));
+            // The home of the DICOM file access level (the medium's files are read below it): a folder that is there.
+            Environment.SetEnvironmentVariable("DICOM_MEDIA_HOME", folder);
         }
 
         public void Dispose()
