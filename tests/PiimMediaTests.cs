@@ -32,6 +32,7 @@ namespace Tests
             Environment.SetEnvironmentVariable("REMOVABLE_HOME", removable);
             Environment.SetEnvironmentVariable("PIIM_VR_HOME", virtualMedium);
             Environment.SetEnvironmentVariable("PIIM_MOD_HOME", work);
+            Environment.SetEnvironmentVariable("DICOM_MEDIA_HOME", work);   // an earlier test may leave it on a deleted folder
         }
 
         /// <summary>A folder with one DICOM image and its DICOMDIR (dcmmkdir).</summary>
