@@ -11,7 +11,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 
 namespace Zentevik.EvvaVex.Private.Base.FileRepository
 {
-    public class FileDataRepository : IDataRepository, IBrokerContext
+    public class FileDataRepository : IDataRepository, IBrokerContext, IDataObjectFactory
     {
         /// <summary>Configuration tags: the folder of the cache and the name of its file.</summary>
         public const uint DirectoryTag = 0x30011024u;
@@ -58,6 +58,14 @@ namespace Zentevik.EvvaVex.Private.Base.FileRepository
             if (!string.IsNullOrEmpty(dir)) directory = dir;
             if (!string.IsNullOrEmpty(file)) fileName = file;
             if (verifier == null) SetupVerifier();
+        }
+
+        /// <summary>An empty object of the type in the repository's cache form, on its dictionary.</summary>
+        public virtual IDataObject CreateDataObject(string type)
+        {
+            FileRepositoryDataObject dataObject = new FileRepositoryDataObject();
+            dataObject.Init(type, Dictionary);
+            return dataObject;
         }
 
         /// <summary>Makes the connection registered as "IDataRepositoryConnection" in the broker context and loads the cache into it.</summary>

@@ -10,7 +10,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Private.Base.FileRepository
 {
-    public class FileRepositoryDataObject : Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataObject, IPersistentDataObject, IPkgDataObject
+    public class FileRepositoryDataObject : Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataObject, IPersistentDataObject, IPkgDataObject, IPersistentDataObjectInit, IGetDataDictionary
     {
         private readonly ArrayList children = new ArrayList();
         private IHierarchicalDataObject parent;
@@ -53,6 +53,12 @@ namespace Zentevik.EvvaVex.Private.Base.FileRepository
         }
 
         public virtual IDataDictionary Dictionary { get { return dictionary; } }
+        public virtual string DataDictionaryIdIssuer { get { return dictionary == null ? null : dictionary.DataDictionaryIdIssuer; } }
+        public virtual string DataDictionaryIdModality { get { return dictionary == null ? null : dictionary.DataDictionaryIdModality; } }
+        public virtual string DataDictionaryIdVersion { get { return dictionary == null ? null : dictionary.DataDictionaryIdVersion; } }
+
+        public virtual void Init(string dataObjectType, string roid) { Init(dataObjectType); ROID = roid; }
+        public virtual void Init(string dataObjectType, IDataDictionary dataDictionary, string roid) { Init(dataObjectType, dataDictionary); ROID = roid; }
 
         public virtual void InitFrom(IDataObject dataObject)
         {

@@ -76,6 +76,10 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Scheduler
         public IPerformer Run(string performerType, IDataObject inParameters, int timeoutMs, Action<IPerformer> started)
         {
             IPerformer performer = performerFactory.CreatePerformerOfType(performerType);
+            // The performer's definition: the configuration's entry of its performer type, when there is one.
+            Zentevik.EvvaVex.Private.Base.Job.Performer.Performer configurable = performer as Zentevik.EvvaVex.Private.Base.Job.Performer.Performer;
+            if (configurable != null && configurable.ConfigData == null)
+                configurable.ConfigData = Zentevik.EvvaVex.Private.Base.Utilities.Config.ConfigurationAccessLayer.Instance.GetRepositoryDefinition(performerType);
             performer.SetStartValues(inParameters, 0, PerformerRunMode.Normal);
             using (ManualResetEvent ended = new ManualResetEvent(false))
             {

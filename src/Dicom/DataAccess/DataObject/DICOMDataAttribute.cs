@@ -437,7 +437,17 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 dicomRepresentation = dataAttribute.DICOMRepresentation;
             }
             IDataAttributeValue source = dataAttribute.Value;
-            Value = Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataAttribute.CopyOf(source);
+            // A generic object's value (a plain array) goes through the typed setters, so it gets the
+            // DICOM value class of its representation (and its nested objects become DICOM objects).
+            Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.ArrayAttributeValue plain = source as Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.ArrayAttributeValue;
+            Array values = plain == null ? null : plain.Values;
+            if (values is IDataObject[]) DataObject = (IDataObject[])values;
+            else if (values is string[]) String = (string[])values;
+            else if (values != null && values.GetType() == typeof(ushort[])) UInt16 = (ushort[])values;
+            else if (values != null && values.GetType() == typeof(uint[])) UInt32 = (uint[])values;
+            else if (values != null && values.GetType() == typeof(int[])) Int32 = (int[])values;
+            else if (values != null && values.GetType() == typeof(short[])) Int16 = (short[])values;
+            else Value = Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataAttribute.CopyOf(source);
         }
 
         #endregion
@@ -591,6 +601,18 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             get { return GetValues<IDataObject>(); }
             set
             {
+                // Items of a generic data object are copied into DICOM objects, which the DICOM writer can encode.
+                IDataObject[] items = value;
+                for (int i = 0; value != null && i < value.Length; i++)
+                {
+                    if (value[i] == null || value[i] is IDICOMDataObject) continue;
+                    IDataObject item = CreateIDataObject();
+                    ((IPkgDataObject)item).Init(value[i].Type, dataDictionary ?? DAIDictionaryUtil.DICOMDictionary);
+                    ((IPkgDataObject)item).CopyFrom(value[i]);
+                    if (items == value) items = (IDataObject[])value.Clone();
+                    items[i] = item;
+                }
+                value = items;
                 if (value != null && value.Length == 1 && dorlelioRepresentation == 19)
                 {
                     Value = (IDataAttributeValue)value[0];
