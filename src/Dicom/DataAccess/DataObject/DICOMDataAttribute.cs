@@ -446,7 +446,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             else if (values != null && values.GetType() == typeof(ushort[])) UInt16 = (ushort[])values;
             else if (values != null && values.GetType() == typeof(uint[])) UInt32 = (uint[])values;
             else if (values != null && values.GetType() == typeof(int[])) Int32 = (int[])values;
-            else if (values != null && values.GetType() == typeof(short[])) Int16 = (short[])values;
             else Value = Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataAttribute.CopyOf(source);
         }
 
