@@ -457,6 +457,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             var generic = source as Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.ArrayAttributeValue;
             Array plain = generic == null ? null : generic.Values;
             if (plain is string[]) String = (string[])plain;
+            else if (plain is IDataObject[]) DataObject = (IDataObject[])plain;
             else if (plain is ushort[]) UInt16 = (ushort[])plain;
             else if (plain is short[]) Int16 = (short[])plain;
             else if (plain is uint[]) UInt32 = (uint[])plain;
@@ -620,6 +621,18 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             get { return GetValues<IDataObject>(); }
             set
             {
+                // Items of a generic data object are copied into DICOM objects, which the DICOM writer can encode.
+                IDataObject[] items = value;
+                for (int i = 0; value != null && i < value.Length; i++)
+                {
+                    if (value[i] == null || value[i] is IDICOMDataObject) continue;
+                    IDataObject item = CreateIDataObject();
+                    ((IPkgDataObject)item).Init(value[i].Type, dataDictionary ?? DAIDictionaryUtil.DICOMDictionary);
+                    ((IPkgDataObject)item).CopyFrom(value[i]);
+                    if (items == value) items = (IDataObject[])value.Clone();
+                    items[i] = item;
+                }
+                value = items;
                 if (value != null && value.Length == 1 && dorlelioRepresentation == 19)
                 {
                     Value = (IDataAttributeValue)value[0];
