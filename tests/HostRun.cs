@@ -6,6 +6,14 @@ namespace Tests
     /// <summary>Runs the start program's own entry with its shipped config and captures what it prints.</summary>
     internal static class HostRun
     {
+        // The disc-store stand-in's IPC port (VR_PORT): one for the whole test process (Mono serves one IPC port a
+        // process), free, so that concurrent test runs do not meet on the default port.
+        static HostRun()
+        {
+            if (Environment.GetEnvironmentVariable("VR_PORT") == null)
+                Environment.SetEnvironmentVariable("VR_PORT", Peer.FreePort().ToString());
+        }
+
         public static int Run(out string output, params string[] args)
         {
             var writer = new StringWriter();

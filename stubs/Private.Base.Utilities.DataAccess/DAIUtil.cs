@@ -163,7 +163,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         /// <summary>All values of the attribute, or null when it is absent.</summary>
         public static int[] GetInt32ArrayValue(IDataObject dataObject, uint tag) { return dataObject.HasAttribute(tag) ? new System.Collections.Generic.List<int>(dataObject.GetInt32(tag)).ToArray() : null; }
 
-        public static int GetInt32Value(IDataObject dataObject, uint tag) { return First(dataObject.HasAttribute(tag) ? dataObject.GetInt32(tag) : null, tag); }
+        /// <summary>The first Int32 value of the attribute, 0 when it is absent (callers test a missing sub-status or frame count as 0).</summary>
+        public static int GetInt32Value(IDataObject dataObject, uint tag) { bool found = false; return GetInt32Value(dataObject, tag, ref found); }
         /// <summary>The first Int32 value of the attribute; success tells whether there was one (0 when not).</summary>
         public static int GetInt32Value(IDataObject dataObject, uint tag, ref bool success)
         {
