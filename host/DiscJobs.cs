@@ -18,7 +18,9 @@ namespace ConnectivityHost
     ///   have passed; within this process the service stays served.
     ///   media-export INPARAMS-FILE [TIMEOUT-SECONDS]   the media export (ExportMedia) as the platform runs it: the disc-store
     ///   and disc-drive services on the IPC port of the target removable-media repository (0x30012001) serve the stores of
-    ///   its virtual repository (0x30011E02) and its drive (its home folder), the drive is registered, then the job runs.
+    ///   its virtual repository (0x30011E02) and its drive (its home folder), the drive is registered, then the job runs;
+    ///   media-export INPARAMS-FILE TIMEOUT ANSWER-FILE   as above, each wait of the job (hanging) is answered: Resume with the
+    ///   answer (its resume action 0x30012056 a UserAction), or a cancel for an answer of type Cancel.
     /// </summary>
     public static class DiscJobs
     {
@@ -49,12 +51,39 @@ namespace ConnectivityHost
             IDataObject read = HostConfig.LoadDataObject(args[1]);
             IDataObject inParams = DataItemsFactoryUtil.CreateDataObject(read.Type, null, "DEFAULT");
             inParams.InitFrom(read);
-            IPerformer performer = new JobScheduler().Run("ExportMedia", inParams, args.Count > 2 ? int.Parse(args[2]) * 1000 : 600000, null);
+            IDataObject answer = args.Count > 3 ? HostConfig.LoadDataObject(args[3]) : null;
+            IPerformer performer = new JobScheduler().Run("ExportMedia", inParams, args.Count > 2 ? int.Parse(args[2]) * 1000 : 600000, delegate(IPerformer started)
+            {
+                // The user's side of a hang (e.g. the next medium of a spanned export): the answer resumes the job (IResume), "type = Cancel" cancels it.
+                bool[] answered = { false };   // this hang has had its answer
+                started.PerformerChanged += delegate(IPerformer p, PerformerStatus status, bool hanging)
+                {
+                    if (hanging)
+                        ThreadPool.QueueUserWorkItem(delegate { Answer(p, answer, answered, output); });
+                    else
+                        lock (answered) answered[0] = false;
+                };
+            });
             output.WriteLine("status " + (performer.Status == PerformerStatus.Success ? "Success" : performer.Status == PerformerStatus.Cancelled ? "Cancelled" : "Failure"));
             if (performer.OutParameters != null)
                 foreach (uint tag in performer.OutParameters.AttributeTags)
                     output.WriteLine("out 0x" + tag.ToString("X8") + " = " + performer.OutParameters.GetAttribute(tag).Value);
             return performer.Status == PerformerStatus.Success ? 0 : 1;
+        }
+
+        private static void Answer(IPerformer performer, IDataObject answer, bool[] answered, TextWriter output)
+        {
+            Thread.Sleep(100);
+            lock (answered)
+            {
+                if (answered[0] || !performer.IsHanging) return;   // answered, or not a wait: the job only passed through a hang
+                answered[0] = true;
+            }
+            output.WriteLine("hanging, sub-status " + DAIUtil.GetInt32Value(performer.OutParameters, 0x30011456u) + (answer == null ? "" : ": " + (answer.Type == "Cancel" ? "cancelled" : "resumed")));
+            if (answer != null && answer.Type == "Cancel")
+                performer.CancelRequest();
+            else if (answer != null)
+                ((IResume)performer).Resume(answer);
         }
 
         public static int Run(HostConfig config, List<string> args, TextWriter output)

@@ -60,21 +60,66 @@ namespace Tests
             Assert.True(HostRun.Run(out output, "perform", "ExportToVR", inParams, "60") == 0, output);
             Assert.Contains("status Success", output);
             Assert.True(File.Exists(Path.Combine(image, "DICOMDIR")));
-            Assert.Contains("1.2.9.1.1.1", Dcmtk.Run("dcmdump", Path.Combine(image, "DICOM", "IM_0001")));
+            Assert.Contains("1.2.9.1.1.1", Dcmtk.Run("dcmdump", Path.Combine(image, "DICOM", "PT000001", "ST000001", "SE000001", "IM_0001")));
+        }
+
+        /// <summary>Runs media-export of the patients PID1.. labelled DISC (with the answer file of that type to a hang, if any).</summary>
+        private int MediaExport(int patients, string answerType, out string output)
+        {
+            string inParams = Path.Combine(folder, "media.txt"), answer = Path.Combine(folder, "answer.txt");
+            string roids = "PATIENT+<PATIENT>PID1" + (patients > 1 ? "\\PATIENT+<PATIENT>PID2" : "");
+            File.WriteAllText(inParams, "0x30012005 = PiimRemovable\n0x30012001 = Burner\n0x30012045 = DISC\n0x30012004 roid = " + roids + "\n");
+            File.WriteAllText(answer, "type = " + answerType + "\n0x30012056 int32 = 1\n");
+            return HostRun.Run(out output, "media-export", inParams, "60", answer);
+        }
+
+        private static string Dicomdir(string disc)
+        {
+            return File.ReadAllText(Path.Combine(disc, "DICOMDIR"));
         }
 
         [Fact]
         public void MediaExportComposesThenBurnsTheImageWithItsLabel()
         {
             MakeMedium(1, 4);
-            string inParams = Path.Combine(folder, "media.txt");
-            File.WriteAllText(inParams, "0x30012005 = PiimRemovable\n0x30012001 = Burner\n0x30012045 = DISC1\n0x30012004 roid = PATIENT+<PATIENT>PID1\n");
             string output;
-            Assert.True(HostRun.Run(out output, "media-export", inParams, "60") == 0, output);
+            Assert.True(MediaExport(1, "ResumeAction", out output) == 0, output);
             Assert.Contains("status Success", output);
-            Assert.Contains("1.2.9.1.1.1", Dcmtk.Run("dcmdump", Path.Combine(burner, "DICOM", "IM_0001")));
-            Assert.Contains("PID1", Dcmtk.Run("dcmdump", Path.Combine(burner, "DICOMDIR")));
-            Assert.Equal("DISC1", File.ReadAllText(burner + ".label"));
+            Assert.DoesNotContain("hanging", output);
+            Assert.Contains("1.2.9.1.1.1", Dcmtk.Run("dcmdump", Path.Combine(burner, "DICOM", "PT000001", "ST000001", "SE000001", "IM_0001")));
+            Assert.Contains("PID1", Dicomdir(burner));
+            Assert.Equal("DISC", File.ReadAllText(burner + ".label"));
+        }
+
+        // Two patients overflow one disc (DICOMVRAdministration.maxSizeAllowedinKB 10250, 10 MB of it kept free): the second spans
+        // to the next disc; the drive holds the first then, the burn hangs (sub-status Swiching) for the next medium.
+        [Fact]
+        public void ASpannedExportHangsForTheNextMediumAndGoesOnWhenResumed()
+        {
+            MakeMedium(2, 6000);
+            string output;
+            Assert.True(MediaExport(2, "ResumeAction", out output) == 0, output);
+            Assert.Contains("hanging, sub-status 5: resumed", output);
+            Assert.Contains("status Success", output);
+            string first = burner + "-DISC_1";   // the first disc, taken out of the drive
+            Assert.Contains("PID1", Dicomdir(first));
+            Assert.DoesNotContain("PID2", Dicomdir(first));
+            Assert.Contains("PID2", Dicomdir(burner));
+            Assert.DoesNotContain("PID1", Dicomdir(burner));
+            Assert.Equal("DISC_2", File.ReadAllText(burner + ".label"));
+        }
+
+        [Fact]
+        public void ACancelOfTheHangingExportEndsItWithTheFirstDiscOnly()
+        {
+            MakeMedium(2, 6000);
+            string output;
+            Assert.Equal(1, MediaExport(2, "Cancel", out output));
+            Assert.Contains("hanging, sub-status 5: cancelled", output);
+            Assert.Contains("status Failure", output);
+            Assert.Contains("PID1", Dicomdir(burner));
+            Assert.False(Directory.Exists(Path.Combine(burner, "DICOM", "PT000002")));
+            Assert.Equal("DISC_1", File.ReadAllText(burner + ".label"));
         }
     }
 }

@@ -1,6 +1,7 @@
-// Stand-in for the platform's disc burner (the BurnMedia performer of the removable-media service): "burns" by copying the composed image folder to the drive's folder.
+// Stand-in for the platform's disc burner (the BurnMedia performer of the removable-media service): "burns" by copying the composed image folder to the drive's folder; a drive that holds a written medium waits (hangs) for the next one until resumed.
 using System;
 using System.IO;
+using System.Threading;
 using Zentevik.EvvaVex.Private.Base.Job.Performer;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
@@ -17,15 +18,18 @@ namespace Zentevik.EvvaVex.Services
     /// holds the composed image (VIRTUALREPOSITORYID), the disc label (BURNMEDIALABEL). The image's files are copied into the
     /// drive's folder (its home dir; a drive name "E:" is the folder of the setting Devices.E), the label is kept
     /// beside it (FOLDER.label). One subtask per file; the out-params give the sub-status IsCompleted, or on failure
-    /// the status and reason.
+    /// the status and reason. A drive that holds a written medium (files in its folder, e.g. the first disc of a spanned
+    /// export) hangs, sub-status Swiching, for the next medium until Resume: the written medium is taken out (its folder
+    /// kept as FOLDER-LABEL) and a blank one put in; a cancel or abort of the hanging burn ends it Cancelled.
     /// </summary>
-    public class BurnMediaPerformer : Performer, ISubtaskProgressEvent
+    public class BurnMediaPerformer : Performer, ISubtaskProgressEvent, Zentevik.EvvaVex.Public.Interfaces.Job.IResume
     {
         private const uint HomeDirTag = 0x30011024u, StorageIdTag = 0x30011E03u;
         private const int BurnFailed = 1;
 
         private string[] files;
         private string image, drive;
+        private bool resumed;
 
         public event SubtaskProgressEventHandler SubtaskProgressChanged;
 
@@ -47,6 +51,44 @@ namespace Zentevik.EvvaVex.Services
             }
             files = Directory.GetFiles(image, "*", SearchOption.AllDirectories);
             SetCompletion(files.Length);
+            if (Directory.Exists(drive) && Directory.GetFileSystemEntries(drive).Length > 0)
+                WaitForNextMedium();
+        }
+
+        private void WaitForNextMedium()
+        {
+            if (OutParameters == null) OutParameters = new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataObject("PerformerOutParameters");
+            DAIUtil.SetInt32Value(OutParameters, DataDictionaryTags.SUBSTATUS, (int)ProgressIndicationMessages.Swiching);
+            lock (this)
+            {
+                resumed = false;
+                StartHanging();
+                while (!resumed && !CancelFlag && !AbortFlag) Monitor.Wait(this);
+            }
+            if (resumed)
+            {
+                string disc = drive.TrimEnd('/', '\\'), label = disc + ".label";
+                Directory.Move(drive, disc + "-" + (File.Exists(label) ? File.ReadAllText(label) : "written"));
+                Directory.CreateDirectory(drive);
+            }
+            StopHanging();
+        }
+
+        /// <summary>The user's answer to the hang: the next medium is in.</summary>
+        public void Resume(IDataObject actionToTake)
+        {
+            lock (this) { resumed = true; Monitor.PulseAll(this); }
+        }
+
+        public override void CancelRequest()
+        {
+            base.CancelRequest();
+            lock (this) Monitor.PulseAll(this);
+        }
+
+        protected override void ExecuteAbort()
+        {
+            lock (this) Monitor.PulseAll(this);
         }
 
         /// <summary>Writes one file of the image onto the disc.</summary>

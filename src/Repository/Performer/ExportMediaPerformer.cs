@@ -331,6 +331,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                 exportToVRPerformer.Start();
             }
 
+            // A disc burned while composing hangs: the composer may end during that burn, its last disc is then still to burn.
+            bool spannedDiscBurned = false;
             do
             {
                 if(exportToVRPerformer != null)
@@ -344,7 +346,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                             // Woken by OnExportToVRPerformerChanged only when
                             // CanComposeTriggerBurn allows it, or by the tray watch thread or
                             // Destroy, so waking here does not by itself mean composing has
-                            // finished.
+                            // finished. A composer that ended, or hangs ready to burn, before this wait pulsed already.
+                            if(exportToVRPerformer.Status == PerformerStatus.Running && !(exportToVRPerformer.IsHanging && CanComposeTriggerBurn()))
                             Monitor.Wait(this);
                         }
                         catch(ThreadInterruptedException)
@@ -364,15 +367,17 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                         {
                             StartHanging();
                             StopHanging();
+                            spannedDiscBurned = exportToVRPerformer.IsHanging;
                             StartBurnPerformer();
                             // The loop condition ends the loop only once composing reports Success
                             // or Cancelled, so a compose that hangs across several media burns one
-                            // disc per pass.
+                            // disc per pass (and one more pass after a spanned disc, for the last one).
                             continue;
                         }
                     }
 
                     // Composing was either cancelled or failed
+                    spannedDiscBurned = false;
                     currentPerformerState = PerformerState.Failed;
                     IDataObject exportToVROutParam = exportToVRPerformer.OutParameters;
 
@@ -412,7 +417,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                         FailExecution(statusCode, compReason);
                     }
             }
-            while(exportToVRPerformer != null && (exportToVRPerformer.Status != PerformerStatus.Success) && (exportToVRPerformer.Status != PerformerStatus.Cancelled));
+            while(exportToVRPerformer != null && (spannedDiscBurned || ((exportToVRPerformer.Status != PerformerStatus.Success) && (exportToVRPerformer.Status != PerformerStatus.Cancelled))));
 
             if (exportToVRPerformer != null)
             {
@@ -538,11 +543,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
             burnMediaPerformer.Start();
 
             // Released by OnBurnMediaPerformerChanged on Success or Cancelled, by the tray watch
-            // thread on error, or by Destroy.
+            // thread on error, or by Destroy. (A burn that ended before this wait pulsed already; a pulse of the composer goes by.)
             lock(this)
             {
                 try
                 {
+                    while(threadWatch && burnMediaPerformer.Status == PerformerStatus.Running)
                     Monitor.Wait(this);
                 }
                 catch(ThreadInterruptedException)

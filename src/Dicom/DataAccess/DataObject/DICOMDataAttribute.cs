@@ -313,7 +313,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 
         /// <summary>
         /// A new, empty value object for the platform representation; an unknown representation
-        /// is taken from the DICOM VR (a sequence as an array of items, anything else as bytes).
+        /// is taken from the DICOM VR (a sequence as an array of items, text as strings, anything else as bytes).
         /// </summary>
         protected virtual IDataAttributeValue CreateValue(int dorlelioRepresentation, int dicomRepresentation)
         {
@@ -342,6 +342,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 case 21: return new DICOMBulkData();
                 case 0:
                 case 22: return new DICOMByteArrayAttributeValue();
+            }
+            switch (dicomRepresentation)
+            {
+                // A text VR: AE AS CS DA DS DT IS LO PN SH TM UI (e.g. a private attribute the dictionary does not know).
+                case 0: case 1: case 3: case 4: case 5: case 6: case 9: case 10: case 14: case 15: case 20: case 21:
+                    return new DICOMStringArrayAttributeValue();
             }
             return dicomRepresentation == SQRepresentation ? (IDataAttributeValue)new DICOMDataObjectArray() : new DICOMByteArrayAttributeValue();
         }

@@ -234,6 +234,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                 if (this.mediaFull)
                 {
                     this.MoveFromPingPong();
+                    this.dicomAdministration.DicomDirObjectIsUptoDate = false;
                 }
 
                 timeBefore = Environment.TickCount;
