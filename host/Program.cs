@@ -29,7 +29,7 @@ namespace ConnectivityHost
     ///   listen DAEMON [SECONDS] [--no-nodes]          the DICOM listener daemons until standard input ends (see NetworkJobs)
     ///   service mpps|mpps-scp|commit|commit-scp|print ...  DICOM normalized-service jobs (see ServiceJobs)
     ///   disc-store REPOSITORY [SECONDS]              serve the disc-store service of a virtual repository (see DiscJobs)
-    ///   media-export INPARAMS-FILE [TIMEOUT]          export to a disc: compose the image, burn it (see DiscJobs)
+    ///   media-export INPARAMS-FILE [TIMEOUT [ANSWER]] export to a disc: compose the image, burn it (see DiscJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
     ///   convert-normalized FILE                      a DICOM file as the normalized tree, through DICOMConverter (see ConverterJobs)
