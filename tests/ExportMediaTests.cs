@@ -4,20 +4,22 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Export to a disc image (perform ExportToVR) from a PIIM removable medium, with the disc-store service of the start (disc-store).</summary>
+    /// <summary>Export to a disc image (perform ExportToVR) from a PIIM removable medium, with the disc-store service of the start (disc-store), and the media export that burns it (media-export).</summary>
     [Collection("DICOM media home")]   // shares DICOM_MEDIA_HOME and the disc-store service with MediaTests
     public class ExportMediaTests : IDisposable
     {
         private readonly string folder = HostRun.NewFolder();
-        private readonly string medium, image;
+        private readonly string medium, image, burner;
 
         public ExportMediaTests()
         {
             medium = Path.Combine(folder, "medium");
             image = Path.Combine(folder, "image");
+            burner = Path.Combine(folder, "burner");
             Environment.SetEnvironmentVariable("REMOVABLE_HOME", medium);
             Environment.SetEnvironmentVariable("DICOM_MEDIA_HOME", image);
             Environment.SetEnvironmentVariable("EXPORT_VR_HOME", Path.Combine(folder, "vr"));
+            Environment.SetEnvironmentVariable("BURN_HOME", burner);
         }
 
         public void Dispose()
@@ -25,27 +27,99 @@ namespace Tests
             Directory.Delete(folder, true);
         }
 
+        /// <summary>The removable medium with one image (pixel bytes of the size given) of each patient PIDn, n = 1.., and its DICOMDIR.</summary>
+        private void MakeMedium(int patients, int pixelBytes)
+        {
+            Directory.CreateDirectory(Path.Combine(medium, "DICOM"));
+            string pixels = Path.Combine(folder, "pixels.raw");
+            File.WriteAllBytes(pixels, new byte[pixelBytes]);
+            string files = "";
+            for (int n = 1; n <= patients; n++)
+            {
+                Dcmtk.Make(medium, "DICOM/IM" + n,
+                    "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.9." + n + ".1.1]\n(0008,0020) DA [20240101]\n" +
+                    "(0008,0030) TM [120000]\n(0008,0050) SH [ACC7]\n(0008,0060) CS [OT]\n(0008,0064) CS [WSD]\n(0010,0010) PN [Test^P" + n + "]\n" +
+                    "(0010,0020) LO [PID" + n + "]\n(0020,000d) UI [1.2.9." + n + "]\n(0020,000e) UI [1.2.9." + n + ".1]\n(0020,0010) SH [1]\n(0020,0011) IS [1]\n" +
+                    "(0020,0013) IS [1]\n(0028,0010) US " + pixelBytes / 2 + "\n(0028,0011) US 2\n(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7\n" +
+                    "(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(0028,0103) US 0\n(7fe0,0010) OB =" + pixels + "\n", "+te");
+                File.Move(Path.Combine(medium, "DICOM", "IM" + n + ".dcm"), Path.Combine(medium, "DICOM", "IM" + n));
+                files += " DICOM/IM" + n;
+            }
+            Dcmtk.Run("sh", "-c \"cd " + medium + " && dcmmkdir --general-purpose +r" + files + "\"");
+        }
+
         [Fact]
         public void ExportToVRComposesTheDiscImageWithItsDicomdir()
         {
-            Directory.CreateDirectory(Path.Combine(medium, "DICOM"));
-            Dcmtk.Make(medium, "DICOM/IM1",
-                "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.9.7.1.1]\n(0008,0020) DA [20240101]\n" +
-                "(0008,0030) TM [120000]\n(0008,0050) SH [ACC7]\n(0008,0060) CS [OT]\n(0008,0064) CS [WSD]\n(0010,0010) PN [Test^Seven]\n" +
-                "(0010,0020) LO [PID7]\n(0020,000d) UI [1.2.9.7]\n(0020,000e) UI [1.2.9.7.1]\n(0020,0010) SH [1]\n(0020,0011) IS [1]\n" +
-                "(0020,0013) IS [1]\n(0028,0010) US 2\n(0028,0011) US 2\n(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7\n" +
-                "(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(0028,0103) US 0\n(7fe0,0010) OB 01\\02\\03\\04\n", "+te");
-            File.Move(Path.Combine(medium, "DICOM", "IM1.dcm"), Path.Combine(medium, "DICOM", "IM1"));
-            Dcmtk.Run("sh", "-c \"cd " + medium + " && dcmmkdir --general-purpose +r DICOM/IM1\"");
+            MakeMedium(1, 4);
             string output;
             Assert.Equal(0, HostRun.Run(out output, "disc-store", "ExportVR", "0"));
 
             string inParams = Path.Combine(folder, "export.txt");
-            File.WriteAllText(inParams, "type = ExportToVRInParams\n0x30012005 = PiimRemovable\n0x30012001 = ExportVR\n0x30012004 roid = PATIENT+<PATIENT>PID7\n");
+            File.WriteAllText(inParams, "type = ExportToVRInParams\n0x30012005 = PiimRemovable\n0x30012001 = ExportVR\n0x30012004 roid = PATIENT+<PATIENT>PID1\n");
             Assert.True(HostRun.Run(out output, "perform", "ExportToVR", inParams, "60") == 0, output);
             Assert.Contains("status Success", output);
             Assert.True(File.Exists(Path.Combine(image, "DICOMDIR")));
-            Assert.Contains("1.2.9.7.1.1", Dcmtk.Run("dcmdump", Path.Combine(image, "DICOM", "IM_0001")));
+            Assert.Contains("1.2.9.1.1.1", Dcmtk.Run("dcmdump", Path.Combine(image, "DICOM", "PT000001", "ST000001", "SE000001", "IM_0001")));
+        }
+
+        /// <summary>Runs media-export of the patients PID1.. labelled DISC (with the answer file of that type to a hang, if any).</summary>
+        private int MediaExport(int patients, string answerType, out string output)
+        {
+            string inParams = Path.Combine(folder, "media.txt"), answer = Path.Combine(folder, "answer.txt");
+            string roids = "PATIENT+<PATIENT>PID1" + (patients > 1 ? "\\PATIENT+<PATIENT>PID2" : "");
+            File.WriteAllText(inParams, "0x30012005 = PiimRemovable\n0x30012001 = Burner\n0x30012045 = DISC\n0x30012004 roid = " + roids + "\n");
+            File.WriteAllText(answer, "type = " + answerType + "\n0x30012056 int32 = 1\n");
+            return HostRun.Run(out output, "media-export", inParams, "60", answer);
+        }
+
+        private static string Dicomdir(string disc)
+        {
+            return File.ReadAllText(Path.Combine(disc, "DICOMDIR"));
+        }
+
+        [Fact]
+        public void MediaExportComposesThenBurnsTheImageWithItsLabel()
+        {
+            MakeMedium(1, 4);
+            string output;
+            Assert.True(MediaExport(1, "ResumeAction", out output) == 0, output);
+            Assert.Contains("status Success", output);
+            Assert.DoesNotContain("hanging", output);
+            Assert.Contains("1.2.9.1.1.1", Dcmtk.Run("dcmdump", Path.Combine(burner, "DICOM", "PT000001", "ST000001", "SE000001", "IM_0001")));
+            Assert.Contains("PID1", Dicomdir(burner));
+            Assert.Equal("DISC", File.ReadAllText(burner + ".label"));
+        }
+
+        // Two patients overflow one disc (DICOMVRAdministration.maxSizeAllowedinKB 10250, 10 MB of it kept free): the second spans
+        // to the next disc; the drive holds the first then, the burn hangs (sub-status Swiching) for the next medium.
+        [Fact]
+        public void ASpannedExportHangsForTheNextMediumAndGoesOnWhenResumed()
+        {
+            MakeMedium(2, 6000);
+            string output;
+            Assert.True(MediaExport(2, "ResumeAction", out output) == 0, output);
+            Assert.Contains("hanging, sub-status 5: resumed", output);
+            Assert.Contains("status Success", output);
+            string first = burner + "-DISC_1";   // the first disc, taken out of the drive
+            Assert.Contains("PID1", Dicomdir(first));
+            Assert.DoesNotContain("PID2", Dicomdir(first));
+            Assert.Contains("PID2", Dicomdir(burner));
+            Assert.DoesNotContain("PID1", Dicomdir(burner));
+            Assert.Equal("DISC_2", File.ReadAllText(burner + ".label"));
+        }
+
+        [Fact]
+        public void ACancelOfTheHangingExportEndsItWithTheFirstDiscOnly()
+        {
+            MakeMedium(2, 6000);
+            string output;
+            Assert.Equal(1, MediaExport(2, "Cancel", out output));
+            Assert.Contains("hanging, sub-status 5: cancelled", output);
+            Assert.Contains("status Failure", output);
+            Assert.Contains("PID1", Dicomdir(burner));
+            Assert.False(Directory.Exists(Path.Combine(burner, "DICOM", "PT000002")));
+            Assert.Equal("DISC_1", File.ReadAllText(burner + ".label"));
         }
     }
 }
