@@ -6,7 +6,8 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Storage commitment of archived objects (perform StorageCommit) against the project's commit SCP (service commit-scp).</summary>
+    /// <summary>Export of DAIStar objects to DICOM network nodes (perform Transfer, perform ArchiveNetwork) and storage commitment of
+    /// archived objects (perform StorageCommit) against the project's commit SCP (service commit-scp).</summary>
     public class ArchiveTests : IDisposable
     {
         private readonly string folder = HostRun.NewFolder();
@@ -46,6 +47,76 @@ namespace Tests
             Assert.Contains("out 0x30011503 = StorageCommitResponse", output);
             Assert.True(scp.Wait(20000));
             Assert.Contains("commitment: 1 committed, 0 failed", Text(scpOutput, scpText));
+        }
+
+        private const string Image =
+            "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.9.2.1.1]\n(0010,0020) LO [PID8]\n(0020,000d) UI [1.2.9.2]\n" +
+            "(0020,000e) UI [1.2.9.2.1]\n(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(0028,0010) US 2\n(0028,0011) US 2\n" +
+            "(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7\n(7fe0,0010) OB 01\\02\\03\\04\n";
+
+        /// <summary>Stores the image in DaiStar and writes the in-params of a transfer of it to the target.</summary>
+        private string StoreAndSelect(string target)
+        {
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", Dcmtk.Make(folder, "image", Image, "")));
+            string inParams = Path.Combine(folder, "transfer.txt");
+            File.WriteAllText(inParams, "type = DORLELIOTransferInParams\n0x30012005 = DaiStar\n0x30012001 = " + target + "\n" +
+                "0x30012004 roid = DEV1:<PATIENT>PID8<STUDY>1.2.9.2<SERIES>1.2.9.2.1<IMAGE>1.2.9.2.1.1\n");
+            return inParams;
+        }
+
+        [Fact]
+        public void TransferSendsTheDaiStarImageToStorescpAsACompositeObject()
+        {
+            string inParams = StoreAndSelect("PiimStore"), received = Path.Combine(folder, "received"), output;
+            Directory.CreateDirectory(received);
+            using (var peer = new Peer("storescp", port => "-od " + received + " " + port, folder))
+            {
+                Environment.SetEnvironmentVariable("PIIM_STORE_PORT", peer.Port.ToString());
+                Assert.True(HostRun.Run(out output, "perform", "Transfer", inParams, "60") == 0, output);
+            }
+            Assert.Contains("status Success", output);
+            string file = Path.Combine(received, "SC.1.2.9.2.1.1");
+            Assert.Contains("(0008,0016) UI =SecondaryCaptureImageStorage", Dcmtk.Run("dcmdump", file));
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, Dcmtk.Tail(file, 4));
+        }
+
+        [Fact]
+        public void ArchiveNetworkStoresTheImageInTheArchiveAndHasItCommitted()
+        {
+            string inParams = StoreAndSelect("ArchiveSCP"), kept = Path.Combine(folder, "kept"), output;
+            Environment.SetEnvironmentVariable("SCP_PORT", Peer.FreePort().ToString());
+            // The archive (this node's SCP) keeps what it receives where the commit SCP looks for what it commits.
+            var archiveText = new StringWriter();
+            TextWriter archiveOutput = TextWriter.Synchronized(archiveText);
+            Task<int> archive = Task.Run(() => ConnectivityHost.Program.Run(new[] { "network", "scp", "SCP", kept }, archiveOutput));
+            var scpText = new StringWriter();
+            TextWriter scpOutput = TextWriter.Synchronized(scpText);
+            Task<int> scp = Task.Run(() => ConnectivityHost.Program.Run(new[] { "service", "commit-scp", "CommitPerformer", kept }, scpOutput));
+            for (int i = 0; i < 200 && !(Text(scpOutput, scpText).Contains("listening") && Text(archiveOutput, archiveText).Contains("listening")); i++) Thread.Sleep(100);
+
+            Assert.True(HostRun.Run(out output, "perform", "ArchiveNetwork", inParams, "60") == 0, output);
+            Assert.Contains("status Success", output);
+            Assert.True(archive.Wait(20000));
+            Assert.Contains("stored 1.2.9.2.1.1", Text(archiveOutput, archiveText));
+            Assert.True(scp.Wait(20000));
+            Assert.Contains("commitment: 1 committed, 0 failed", Text(scpOutput, scpText));
+        }
+
+        [Fact]
+        public void ANodeThatRefusesTheObjectFailsTheTransfer()
+        {
+            string inParams = StoreAndSelect("PiimStore"), output;
+            // C-STORE failure A700 (out of resources).
+            using (var peer = new ScriptedPeer(0xA700))
+            {
+                Environment.SetEnvironmentVariable("PIIM_STORE_PORT", peer.Port.ToString());
+                Assert.True(HostRun.Run(out output, "perform", "Transfer", inParams, "60") == 1, output);
+            }
+            // The node's failure response is kept for the session: the image is listed as failed (0008,0058), error 0x3001.
+            Assert.Contains("status Failure", output);
+            Assert.Contains("out 0x00080058 = 1.2.9.2.1.1", output);
+            Assert.Contains("out 0x3001144D = 12289", output);
         }
 
         private static string Text(TextWriter writer, StringWriter text)

@@ -21,9 +21,12 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
         public virtual int NrOfElements { get { return values == null ? 0 : values.Length; } }
         public virtual int Size { get { return NrOfElements; } }
 
+        /// <summary>A copy with the typed value class of its element type (strings as IString ...), so that other data
+        /// objects (DICOM ones) read it as typed values; values of other element types stay a plain array.</summary>
         public virtual IDataAttributeValue Copy()
         {
-            return new ArrayAttributeValue(values == null ? null : (Array)values.Clone());
+            Array copy = values == null ? null : (Array)values.Clone();
+            return TypedAttributeValues.For(copy) as ArrayAttributeValue ?? new ArrayAttributeValue(copy);
         }
 
         public virtual CompareResult Compare(IDataAttributeValue compareValue)

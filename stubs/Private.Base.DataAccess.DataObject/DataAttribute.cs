@@ -40,11 +40,25 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
             value = CopyOf(dataAttribute.Value);
         }
 
-        /// <summary>A deep copy of the value: its own Copy when it has one, else a new value of its type initialised from it.</summary>
+        /// <summary>A deep copy of the value: its own Copy when it has one, the bytes of bulk data read from a store, else a new value of its type initialised from it.</summary>
         public static IDataAttributeValue CopyOf(IDataAttributeValue source)
         {
             if (source == null) return null;
+            // The values of a bulk attribute: its one bulk data.
+            ArrayAttributeValue array = source as ArrayAttributeValue;
+            if (array != null && array.Values is IBulkData[] && array.Values.Length == 1 && array.Values.GetValue(0) != null)
+                source = (IBulkData)array.Values.GetValue(0);
             if (source is IPkgDataAttributeValue) return ((IPkgDataAttributeValue)source).Copy();
+            // Bulk data read from a store (no copy of its own): its bytes, in memory.
+            IBulkDataRandomAccess stored = source as IBulkDataRandomAccess;
+            if (stored != null)
+            {
+                byte[] bytes = new byte[stored.Size];
+                stored.GetBulkSegment(0, stored.Size, ref bytes, 0);
+                Zentevik.EvvaVex.Private.Base.DataAccess.Bulk.BulkData inMemory = new Zentevik.EvvaVex.Private.Base.DataAccess.Bulk.BulkData();
+                inMemory.Init(bytes);
+                return inMemory;
+            }
             IDataAttributeValue copy = (IDataAttributeValue)Activator.CreateInstance(source.GetType());
             copy.InitFrom(source);
             return copy;
@@ -52,9 +66,10 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 
         public virtual void SetNoValue() { value = new ArrayAttributeValue(null); }
 
-        /// <summary>The stored array when it has the element type T, else null.</summary>
+        /// <summary>The stored array when it has the element type T (a single value of type T as one), else null.</summary>
         private T[] Get<T>()
         {
+            if (value is T) return new T[] { (T)(object)value };
             ArrayAttributeValue a = value as ArrayAttributeValue;
             return a == null ? null : a.Values as T[];
         }

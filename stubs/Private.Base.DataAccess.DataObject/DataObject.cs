@@ -93,7 +93,10 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
             if (e.Values != null && e.Values.GetType() == typeof(uint[]) && e.Values.Length == 1) return new UInt32AttributeValue((uint)e.Values.GetValue(0));
             // One string comes as IString likewise.
             if (e.Values != null && e.Values.GetType() == typeof(string[]) && e.Values.Length == 1) return new StringAttributeValue((string)e.Values.GetValue(0));
-            return new ArrayAttributeValue(e.Values);
+            // Bulk data and one nested object come as the value itself, other values typed by their element type.
+            if (e.Values is IBulkData[] && e.Values.Length == 1) return (IBulkData)e.Values.GetValue(0);
+            if (e.DorlelioRepresentation == 19 && e.Values is IDataObject[] && e.Values.Length == 1) return (IDataAttributeValue)e.Values.GetValue(0);
+            return TypedAttributeValues.For(e.Values) as ArrayAttributeValue ?? new ArrayAttributeValue(e.Values);
         }
 
         /// <summary>Only the object's own type is known to the generic object, compared ignoring case.</summary>

@@ -9,12 +9,14 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
         /// <summary>The typed value of the values by their element type (data objects as a data-object array); an untyped one for other types.</summary>
         public static IDataAttributeValue For(Array values)
         {
+            // By the exact array type: the runtime takes a short[] for a ushort[] (int[] for uint[]) too.
+            Type type = values == null ? null : values.GetType();
             if (values is string[]) return new StringValues((string[])values);
-            if (values is byte[]) return new ByteValues((byte[])values);
-            if (values is ushort[]) return new UInt16Values((ushort[])values);
-            if (values is short[]) return new Int16Values((short[])values);
-            if (values is uint[]) return new UInt32Values((uint[])values);
-            if (values is int[]) return new Int32Values((int[])values);
+            if (type == typeof(byte[])) return new ByteValues((byte[])values);
+            if (type == typeof(ushort[])) return new UInt16Values((ushort[])values);
+            if (type == typeof(short[])) return new Int16Values((short[])values);
+            if (type == typeof(uint[])) return new UInt32Values((uint[])values);
+            if (type == typeof(int[])) return new Int32Values((int[])values);
             if (values is long[]) return new Int64Values((long[])values);
             if (values is float[]) return new SingleValues((float[])values);
             if (values is double[]) return new DoubleValues((double[])values);

@@ -1,4 +1,4 @@
-// Stand-in for the platform's pull client: reads the selected objects with their parents and children from the source connection and hands them out one by one, each with the sequence number of its parent in the run (0: top).
+// Stand-in for the platform's pull client: reads the selected objects with their parents and children from the source connection and hands out their cache entries one by one (a copy of each object), each with the sequence number of its parent in the run (0: top).
 using System;
 using System.Collections;
 using System.Text;
@@ -100,7 +100,7 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
                 AddWithChildren((IHierarchicalDataObject)child, index);
         }
 
-        /// <summary>The next object of the run; null when the run is done: transferControl STOP after a run pulled to its end, START when there was nothing to pull.</summary>
+        /// <summary>The cache entry of the next object of the run (holding its own copy of the object); null when the run is done: transferControl STOP after a run pulled to its end, START when there was nothing to pull.</summary>
         public IDataObject PullObject(out int parentSequenceNumber, out int transferControl)
         {
             lock (run)
@@ -122,8 +122,10 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
                 else
                     transferControl = TransferControlConstants.CONTINUE;
                 next++;
-                client.RepositoryCache.GetStorableObject(((IPersistentDataObject)dataObject).ROID).IsPulled = true;
-                return dataObject;
+                StorableObject entry = client.RepositoryCache.GetStorableObject(((IPersistentDataObject)dataObject).ROID);
+                entry.IsPulled = true;
+                entry.ForceCopyNow();
+                return entry;
             }
         }
 

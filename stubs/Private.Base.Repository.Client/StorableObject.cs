@@ -1,11 +1,11 @@
-// Stand-in for the platform's repository client: the cache entry of an object read from a source connection (a data object of the same type, so it can be handed on as one).
+// Stand-in for the platform's repository client: the cache entry of an object read from a source connection (a data object of the same type, so it can be handed on as one; a stored object's place in its hierarchy is the original's).
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.Repository.Client
 {
-    public class StorableObject : DataObject, IStorableObject, IStorableObjectKey
+    public class StorableObject : DataObject, IStorableObject, IStorableObjectKey, IPersistentDataObject
     {
         private readonly RepositoryCache cache;
         private readonly IDataObject original;
@@ -81,5 +81,27 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
         }
 
         IStorableObject IStorableObjectKey.StorableObject { get { return this; } }
+
+        private IHierarchicalDataObject Hierarchical { get { return original as IHierarchicalDataObject; } }
+
+        public string ParentROID { get { IPersistentDataObject p = original as IPersistentDataObject; return p == null ? null : p.ParentROID; } }
+
+        /// <summary>The original's parent (a parent set here replaces it).</summary>
+        public IHierarchicalDataObject Parent
+        {
+            get { return parent ?? (Hierarchical == null ? null : Hierarchical.Parent); }
+            set { parent = value; }
+        }
+        private IHierarchicalDataObject parent;
+
+        public int NumberOfChildren { get { return Hierarchical == null ? 0 : Hierarchical.NumberOfChildren; } }
+        public int GetNumberOfChildrenOfType(string dataObjectType) { return Hierarchical == null ? 0 : Hierarchical.GetNumberOfChildrenOfType(dataObjectType); }
+        public System.Collections.IList Children { get { return Hierarchical == null ? new System.Collections.ArrayList() : Hierarchical.Children; } }
+        public System.Collections.IList GetChildrenOfType(string dataObjectType) { return Hierarchical == null ? new System.Collections.ArrayList() : Hierarchical.GetChildrenOfType(dataObjectType); }
+
+        /// <summary>Loading and saving act on the original as read (an annotation is written to the original).</summary>
+        public void Load() { IPersistentDataObject p = original as IPersistentDataObject; if (p != null) p.Load(); }
+        public void ForceLoad() { IPersistentDataObject p = original as IPersistentDataObject; if (p != null) p.ForceLoad(); }
+        public void Save() { IPersistentDataObject p = original as IPersistentDataObject; if (p != null) p.Save(); }
     }
 }

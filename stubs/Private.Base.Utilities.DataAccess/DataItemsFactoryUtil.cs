@@ -9,10 +9,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 {
     public static class DataItemsFactoryUtil
     {
-        /// <summary>A new data attribute of the family the broker context registers under "IDataAttribute".</summary>
+        /// <summary>A new data attribute of the family the broker context (the default one when null) registers under "IDataAttribute".</summary>
         public static IDataAttribute CreateIDataAttribute(IBroker broker)
         {
-            return (IDataAttribute)broker.CreateInstance("IDataAttribute");
+            return (IDataAttribute)(broker ?? Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Broker.GetBroker(Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Factory.DefaultContext)).CreateInstance("IDataAttribute");
         }
 
         /// <summary>A new string value: of the family the broker context registers under "IString", a plain one when no context is given.</summary>
@@ -320,11 +320,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         /// <summary>The DICOM representation code of UI (DICOMVR.UI).</summary>
         public const int VR_UI = 21;
 
-        /// <summary>A new, empty value of the platform representation, made by the broker's registration for it.</summary>
+        /// <summary>A new, empty value of the platform representation, made by the broker's registration for it; without a
+        /// broker the platform's generic value (an array value that takes the values it is initialised from).</summary>
         public static IDataAttributeValue CreateIDataAttributeValue(int dorlelioRepresentation, IBroker broker)
         {
             if (dorlelioRepresentation <= 0 || dorlelioRepresentation >= valueAliases.Length)
                 throw new Zentevik.EvvaVex.Public.Exceptions.FailException("No value class for representation " + dorlelioRepresentation);
+            if (broker == null) return new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.ArrayAttributeValue();
             return (IDataAttributeValue)broker.CreateInstance(valueAliases[dorlelioRepresentation]);
         }
 

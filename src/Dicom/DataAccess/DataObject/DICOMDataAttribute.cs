@@ -438,6 +438,26 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             }
             IDataAttributeValue source = dataAttribute.Value;
             Value = Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataAttribute.CopyOf(source);
+            // A value of another kind of data object (the platform's typed values) is held in this
+            // attribute's DICOM value class, so that it can be encoded.
+            if (value != null && !(value is IDICOMDataAttributeValue) && !(value is IBulkData) && !(value is IDataObject))
+            {
+                object scalar = value is IStringArray ? null : ScalarOf(value);
+                Array values = scalar == null ? ArrayOf(value) : Array.CreateInstance(scalar.GetType(), 1);
+                if (scalar != null) values.SetValue(scalar, 0);
+                // By the exact element type: the runtime takes a ushort[] for a short[] too.
+                Type element = values == null ? null : values.GetType().GetElementType();
+                if (element == typeof(string)) String = (string[])values;
+                else if (element == typeof(byte)) Byte = (byte[])values;
+                else if (element == typeof(short)) Int16 = (short[])values;
+                else if (element == typeof(ushort)) UInt16 = (ushort[])values;
+                else if (element == typeof(int)) Int32 = (int[])values;
+                else if (element == typeof(uint)) UInt32 = (uint[])values;
+                else if (element == typeof(long)) Int64 = (long[])values;
+                else if (element == typeof(float)) Single = (float[])values;
+                else if (element == typeof(double)) Double = (double[])values;
+                else if (values is IDataObject[]) DataObject = (IDataObject[])values;
+            }
         }
 
         #endregion
