@@ -40,7 +40,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
             value = CopyOf(dataAttribute.Value);
         }
 
-        /// <summary>A deep copy of the value: its own Copy when it has one, the bytes of bulk data read from a store, else a new value of its type initialised from it.</summary>
+        /// <summary>A deep copy of the value: its own Copy when it has one, bulk data of a stored object shared, else a new value of its type initialised from it.</summary>
         public static IDataAttributeValue CopyOf(IDataAttributeValue source)
         {
             if (source == null) return null;
@@ -49,16 +49,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
             if (array != null && array.Values is IBulkData[] && array.Values.Length == 1 && array.Values.GetValue(0) != null)
                 source = (IBulkData)array.Values.GetValue(0);
             if (source is IPkgDataAttributeValue) return ((IPkgDataAttributeValue)source).Copy();
-            // Bulk data read from a store (no copy of its own): its bytes, in memory.
-            IBulkDataRandomAccess stored = source as IBulkDataRandomAccess;
-            if (stored != null)
-            {
-                byte[] bytes = new byte[stored.Size];
-                stored.GetBulkSegment(0, stored.Size, ref bytes, 0);
-                Zentevik.EvvaVex.Private.Base.DataAccess.Bulk.BulkData inMemory = new Zentevik.EvvaVex.Private.Base.DataAccess.Bulk.BulkData();
-                inMemory.Init(bytes);
-                return inMemory;
-            }
+            // Bulk data of a stored object (read on demand from its store) is shared by the copy.
+            if (source is Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData) return source;
             IDataAttributeValue copy = (IDataAttributeValue)Activator.CreateInstance(source.GetType());
             copy.InitFrom(source);
             return copy;

@@ -418,8 +418,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 }
             }
             IDataAttributeValue source = dataAttribute.Value;
-            value = Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataAttribute.CopyOf(source);
             dicomValue = null;
+            if (SetPlainValues(source))
+            {
+                return;
+            }
+            value = Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataAttribute.CopyOf(source);
         }
 
         /// <summary>
@@ -437,27 +441,34 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 dicomRepresentation = dataAttribute.DICOMRepresentation;
             }
             IDataAttributeValue source = dataAttribute.Value;
-            Value = Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataAttribute.CopyOf(source);
-            // A value of another kind of data object (the platform's typed values) is held in this
-            // attribute's DICOM value class, so that it can be encoded.
-            if (value != null && !(value is IDICOMDataAttributeValue) && !(value is IBulkData) && !(value is IDataObject))
+            if (SetPlainValues(source))
             {
-                object scalar = value is IStringArray ? null : ScalarOf(value);
-                Array values = scalar == null ? ArrayOf(value) : Array.CreateInstance(scalar.GetType(), 1);
-                if (scalar != null) values.SetValue(scalar, 0);
-                // By the exact element type: the runtime takes a ushort[] for a short[] too.
-                Type element = values == null ? null : values.GetType().GetElementType();
-                if (element == typeof(string)) String = (string[])values;
-                else if (element == typeof(byte)) Byte = (byte[])values;
-                else if (element == typeof(short)) Int16 = (short[])values;
-                else if (element == typeof(ushort)) UInt16 = (ushort[])values;
-                else if (element == typeof(int)) Int32 = (int[])values;
-                else if (element == typeof(uint)) UInt32 = (uint[])values;
-                else if (element == typeof(long)) Int64 = (long[])values;
-                else if (element == typeof(float)) Single = (float[])values;
-                else if (element == typeof(double)) Double = (double[])values;
-                else if (values is IDataObject[]) DataObject = (IDataObject[])values;
+                return;
             }
+            Value = Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataAttribute.CopyOf(source);
+        }
+
+        /// <summary>
+        /// A value of the platform's generic kind (an attribute of an object from another repository holds its values as
+        /// a plain array) becomes the DICOM value of this attribute's representation; false for any other value.
+        /// </summary>
+        private bool SetPlainValues(IDataAttributeValue source)
+        {
+            var generic = source as Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.ArrayAttributeValue;
+            Array plain = generic == null ? null : generic.Values;
+            // By the exact element type: the runtime takes an int[] for a uint[] (short[] for ushort[]) too.
+            Type element = plain == null ? null : plain.GetType().GetElementType();
+            if (element == typeof(string)) String = (string[])plain;
+            else if (element == typeof(ushort)) UInt16 = (ushort[])plain;
+            else if (element == typeof(short)) Int16 = (short[])plain;
+            else if (element == typeof(uint)) UInt32 = (uint[])plain;
+            else if (element == typeof(int)) Int32 = (int[])plain;
+            else if (element == typeof(long)) Int64 = (long[])plain;
+            else if (element == typeof(float)) Single = (float[])plain;
+            else if (element == typeof(double)) Double = (double[])plain;
+            else if (element == typeof(byte)) Byte = (byte[])plain;
+            else return false;
+            return true;
         }
 
         #endregion
