@@ -62,6 +62,18 @@ namespace Tests
         }
 
         [Fact]
+        public void StudyRootFindscuIsAnsweredWithoutAPatientKey()
+        {
+            string daemonOutput;
+            Task<int> daemons = Task.Run(() => HostRun.Run(out daemonOutput, "listen", "Listener1", "6"));
+            string found = Call("findscu", "-S -k QueryRetrieveLevel=STUDY -k StudyInstanceUID -k PatientID");
+            Assert.True(daemons.Wait(20000));
+            Assert.Contains("(0010,0020) LO [PID6]", found);
+            Assert.Contains("(0020,000d) UI [1.2.6.1", found);
+            Assert.Contains("Received Final Find Response (Success)", found);
+        }
+
+        [Fact]
         public void MovescuHasTheListenerSendTheStudyToTheDestination()
         {
             string received = Path.Combine(folder, "received");

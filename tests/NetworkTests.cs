@@ -169,9 +169,9 @@ namespace Tests
             Assert.Contains("stored 1.2.3.7.1", output);
             Assert.Contains("(0010,0020) LO [P7]", Dcmtk.Run("dcmdump", Path.Combine(kept, "1.2.3.7.1.dcm")));
             output = ServeOneAssociation(kept, port => Dcmtk.Run("findscu", "-S -aet DCMTK -aec CONNHOST -k QueryRetrieveLevel=STUDY -k PatientID=P7 -k StudyInstanceUID 127.0.0.1 " + port));
-            Assert.Contains("find STUDY: 1 match(es)", output);
+            Assert.Contains("find FindStudyRoot_STUDY: 1 match(es)", output);
             output = ServeOneAssociation(kept, port => Dcmtk.Run("findscu", "-S -aet DCMTK -aec CONNHOST -k QueryRetrieveLevel=STUDY -k PatientID=OTHER 127.0.0.1 " + port));
-            Assert.Contains("find STUDY: 0 match(es)", output);
+            Assert.Contains("find FindStudyRoot_STUDY: 0 match(es)", output);
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
@@ -358,6 +359,21 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
             foreach (string level in levels)
                 if (HasObjectTypeDefinition(level))
                     types.Add(new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.StringAttributeValue(level));
+            return types;
+        }
+
+        /// <summary>
+        /// The types a received C-FIND request of the SOP class is read as (DICOMFindSCP): the level types, but the study
+        /// root model's levels as its own types where the dictionary has them (FindStudyRoot_STUDY ... of Data/querymodels.txt,
+        /// the names the query SCP controller takes for a study-root query). The SCU and the move SCP map a model to the level
+        /// types through IObjectMapping.
+        /// </summary>
+        IList IDataDictionary.GetObjectTypesForSOP(string sopClassUID)
+        {
+            IList types = GetObjectTypesForSOP(sopClassUID);
+            for (int i = 0; i < types.Count && sopClassUID.StartsWith("1.2.840.10008.5.1.4.1.2.2."); i++)
+                if (HasObjectTypeDefinition("FindStudyRoot_" + ((IString)types[i]).Value))
+                    types[i] = new Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.StringAttributeValue("FindStudyRoot_" + ((IString)types[i]).Value);
             return types;
         }
 
