@@ -313,7 +313,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 
         /// <summary>
         /// A new, empty value object for the platform representation; an unknown representation
-        /// is taken from the DICOM VR (a sequence as an array of items, anything else as bytes).
+        /// is taken from the DICOM VR (a sequence as an array of items, text as strings, anything else as bytes).
         /// </summary>
         protected virtual IDataAttributeValue CreateValue(int dorlelioRepresentation, int dicomRepresentation)
         {
@@ -342,6 +342,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 case 21: return new DICOMBulkData();
                 case 0:
                 case 22: return new DICOMByteArrayAttributeValue();
+            }
+            switch (dicomRepresentation)
+            {
+                // A text VR: AE AS CS DA DS DT IS LO PN SH TM UI (e.g. a private attribute the dictionary does not know).
+                case 0: case 1: case 3: case 4: case 5: case 6: case 9: case 10: case 14: case 15: case 20: case 21:
+                    return new DICOMStringArrayAttributeValue();
             }
             return dicomRepresentation == SQRepresentation ? (IDataAttributeValue)new DICOMDataObjectArray() : new DICOMByteArrayAttributeValue();
         }
@@ -457,6 +463,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             var generic = source as Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.ArrayAttributeValue;
             Array plain = generic == null ? null : generic.Values;
             if (plain is string[]) String = (string[])plain;
+            else if (plain is IDataObject[]) DataObject = (IDataObject[])plain;
             else if (plain is ushort[]) UInt16 = (ushort[])plain;
             else if (plain is short[]) Int16 = (short[])plain;
             else if (plain is uint[]) UInt32 = (uint[])plain;
@@ -620,6 +627,18 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             get { return GetValues<IDataObject>(); }
             set
             {
+                // Items of a generic data object are copied into DICOM objects, which the DICOM writer can encode.
+                IDataObject[] items = value;
+                for (int i = 0; value != null && i < value.Length; i++)
+                {
+                    if (value[i] == null || value[i] is IDICOMDataObject) continue;
+                    IDataObject item = CreateIDataObject();
+                    ((IPkgDataObject)item).Init(value[i].Type, dataDictionary ?? DAIDictionaryUtil.DICOMDictionary);
+                    ((IPkgDataObject)item).CopyFrom(value[i]);
+                    if (items == value) items = (IDataObject[])value.Clone();
+                    items[i] = item;
+                }
+                value = items;
                 if (value != null && value.Length == 1 && dorlelioRepresentation == 19)
                 {
                     Value = (IDataAttributeValue)value[0];
