@@ -59,7 +59,7 @@ namespace ConnectivityHost
                 started.PerformerChanged += delegate(IPerformer p, PerformerStatus status, bool hanging)
                 {
                     if (hanging)
-                        ThreadPool.QueueUserWorkItem(delegate { Answer(p, answer, answered, output); });
+                        new Thread(delegate() { Answer(p, answer, answered, output); }) { IsBackground = true }.Start();   // not the pool: it may be busy with other jobs' waits
                     else
                         lock (answered) answered[0] = false;
                 };
