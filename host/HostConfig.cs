@@ -20,7 +20,8 @@ namespace ConnectivityHost
     ///   repository NAME ... end                 a repository: a data object of "TAG = VALUE" lines
     ///                                           (hex tag, values split on '\'), and "plugin CONTEXT = ALIAS[, LOCATION]"
     ///                                           lines that become the items of its plug-in reference sequence.
-    ///                                           A "TAG/TAG... = VALUE" line sets a value in nested data objects;
+    ///                                           A "TAG/TAG... = VALUE" line sets a value in nested data objects,
+    ///                                           "TAG[TYPE]/TAG... = VALUE" one in the item of that type of a data-object array;
     ///                                           a first line "type = NAME" gives it a type.
     /// '#' starts a comment. ${VAR} or ${VAR:-DEFAULT} in a value is replaced by the environment variable VAR.
     /// </summary>
@@ -176,6 +177,23 @@ namespace ConnectivityHost
         {
             // "TAG/TAG... = VALUE": the value of a data object nested under the first tag (made when absent).
             int slash = key.IndexOf('/');
+            int bracket = key.IndexOf('[');
+            if (slash > 0 && bracket > 0 && bracket < slash)
+            {
+                // "TAG[TYPE]/TAG... = VALUE": the value of the item of that type in the data-object array under TAG (made when absent).
+                uint arrayTag = ParseTag(key.Substring(0, bracket), lineNo);
+                string itemType = key.Substring(bracket + 1, key.IndexOf(']') - bracket - 1);
+                var items = new List<IDataObject>(DAIUtil.GetDataObjectArrayValue(dataObject, arrayTag) ?? new IDataObject[0]);
+                IDataObject item = items.Find(i => i.Type == itemType);
+                if (item == null)
+                {
+                    items.Add(item = new DataObject("DEFAULT"));
+                    item.Init(itemType);
+                    DAIUtil.SetDataObjectArrayValue(dataObject, arrayTag, items.ToArray());
+                }
+                SetValue(item, key.Substring(slash + 1), value, lineNo);
+                return;
+            }
             if (slash > 0)
             {
                 uint outer = ParseTag(key.Substring(0, slash), lineNo);

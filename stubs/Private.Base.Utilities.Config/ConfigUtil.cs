@@ -10,10 +10,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
         /// <summary>Repository configuration: the broker context of its classes, e.g. "DORLELIO_DICOM" (0x30011004).</summary>
         public const uint BrokerContextTag = 805376004u;
 
-        /// <summary>The broker context of the repository's native (device-level) classes: its configured context without a leading "DORLELIO_"; null when none is configured.</summary>
+        /// <summary>Image file format repository configuration: the broker context of its format, e.g. "MULTIFORMAT_PNG" (0x30071006).</summary>
+        public const uint ImageFileFormatContextTag = 0x30071006u;
+
+        /// <summary>The broker context of the repository's native (device-level) classes: its configured context (else an image file format repository's format context) without a leading "DORLELIO_"; null when none is configured.</summary>
         public static string DetermineNativeBrokerContext(IDataObject configuration)
         {
-            string context = GetConfigStringValue(configuration, BrokerContextTag, false);
+            string context = GetConfigStringValue(configuration, BrokerContextTag, false) ?? GetConfigStringValue(configuration, ImageFileFormatContextTag, false);
             if (context != null && context.StartsWith("DORLELIO_"))
                 context = context.Substring("DORLELIO_".Length);
             return context;

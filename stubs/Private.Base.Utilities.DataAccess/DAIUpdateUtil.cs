@@ -30,13 +30,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
             MoveAllAttributes(source, destination, true);
         }
 
-        /// <summary>As above; a null source (an absent nested object) moves nothing.</summary>
+        /// <summary>As above; a null source (an absent nested object) moves nothing; an attribute of destination without a value counts as absent.</summary>
         public static void MoveAllAttributes(IDataObject source, IDataObject destination, bool overwrite)
         {
             if (source == null) return;
             foreach (uint tag in source.AttributeTags)
             {
-                if (overwrite || !destination.HasAttribute(tag)) DataObjectUtil.CopyAttribute(source, destination, tag);
+                var stored = destination as Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.DataObject;
+                System.Array present = stored == null ? null : stored.GetValues(tag);
+                if (overwrite || !destination.HasAttribute(tag) || (stored != null && (present == null || present.Length == 0)))
+                    DataObjectUtil.CopyAttribute(source, destination, tag);
                 source.RemoveTag(tag);
             }
         }

@@ -10,10 +10,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.MultiFormat
 {
 	/// <summary>
 	/// A connection to a multi-format sink: data objects stored or pushed into it are exported as
-	/// files of one format (TIFF, PNG, JPEG, GIF, BMP, text, XML, AVI, embedded documents ...).
+	/// files of one format (TIFF, PNG, JPEG, GIF, BMP, text, XML, AVI, embedded documents ...); its in-params
+	/// (IInParamsConfiguration) are those of the performer using it (file name, compression factor ...).
 	/// </summary>
 	public interface IMultiFormatConnection : IDataRepositoryConnection, IDataSinkConnection, IDataStore, IDataObjectFactory,
-		IDataAttributeFactory, IDataAttributeValueFactory, IGetDataDictionary, IConfiguration, IGetVolumeLabel, IInitialize
+		IDataAttributeFactory, IDataAttributeValueFactory, IGetDataDictionary, IConfiguration, IGetVolumeLabel, IInitialize,
+		IInParamsConfiguration
 	{
 		/// <summary>
 		/// Binds the connection to its sink, the dictionary factory, the access-level connection, the broker context and the configuration.
@@ -24,10 +26,5 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Interfaces.MultiFormat
 		/// The file-name objects of the files written so far; null before anything was written.
 		/// </summary>
 		IList FileNameObjectCollection { get; }
-
-		/// <summary>
-		/// The in-parameters of the performer using the connection (file name, compression factor ...).
-		/// </summary>
-		IDataObject InParamsData { get; set; }
 	}
 }
