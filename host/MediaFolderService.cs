@@ -6,7 +6,10 @@ using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Media;
 using Zentevik.EvvaVex.Private.Interfaces.Connectivity.Media;
+using Zentevik.EvvaVex.Private.Interfaces.Dicom;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
+using Zentevik.EvvaVex.Public.Types.DataAccess.DataObject;
 
 namespace ConnectivityHost
 {
@@ -15,9 +18,9 @@ namespace ConnectivityHost
     /// media repository is its home folder (0x30011024 of its definition); a medium is in the drive while that folder
     /// exists and is not empty. A watcher thread reports insert and eject to the handlers registered for the
     /// repository id, and a changed content to the listeners of the folder; eject moves the folder aside
-    /// (to FOLDER.ejected), as a tray that opens.
+    /// (to FOLDER.ejected), as a tray that opens. It answers the state of a repository's medium (IMediaRepositoryInfo).
     /// </summary>
-    public class MediaFolderService : IMediaManagementService, IMediaManagementServiceEvents, IRepositoryServiceEvents
+    public class MediaFolderService : IMediaManagementService, IMediaManagementServiceEvents, IRepositoryServiceEvents, IMediaRepositoryInfo
     {
         private readonly Dictionary<string, List<RemovableMediaEventHandler>> insertHandlers = new Dictionary<string, List<RemovableMediaEventHandler>>();
         private readonly Dictionary<string, List<RemovableMediaEventHandler>> ejectHandlers = new Dictionary<string, List<RemovableMediaEventHandler>>();
@@ -69,6 +72,26 @@ namespace ConnectivityHost
             string folder = Folder(repositoryId);
             return Content(folder) == null ? null : Path.GetFileName(folder.TrimEnd('/'));
         }
+
+        /// <summary>The state of the repository's medium: present or not (0x40016007); when present, writable or only readable
+        /// (0x40016000, as the folder is) and the free space of its file system in bytes (0x40016004).</summary>
+        public BinaryDataObject GetRepositoryInfo(string repositoryId)
+        {
+            string folder = Folder(repositoryId);
+            IDataObject info = DataItemsFactoryUtil.CreateDataObject(null, null, "DEFAULT");
+            bool present = Content(folder) != null;
+            DAIUtil.SetStringValue(info, DAI.ProviderPhysicalRepositoryMediaPresence, present ? "MediaPresent" : "NoMediaPresent");
+            if (present)
+            {
+                bool readOnly = (new DirectoryInfo(folder).Attributes & FileAttributes.ReadOnly) != 0;
+                DAIUtil.SetStringArrayValue(info, DAI.ProviderPhysicalRepositoryMediaState, new[] { readOnly ? "Readable" : "Writable" });
+                DAIUtil.SetInt64Value(info, FreeSpaceTag, new DriveInfo(Path.GetFullPath(folder)).AvailableFreeSpace);
+            }
+            return DAIStreamUtil.GetBinaryData(info);
+        }
+
+        /// <summary>Repository information: free space on the medium in bytes.</summary>
+        private const uint FreeSpaceTag = 0x40016004u;
 
         /// <summary>Waits up to two seconds for a medium in the folder.</summary>
         public void WaitForDriveReady(string homeDir)
