@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Export to several image formats (perform MultipleFormats) from a PIIM removable medium, and the copy of additional
+    /// files to a medium (perform FileCopy).
+    /// </summary>
+    public class FormatsTests : IDisposable
+    {
+        private const string ImageRoid = "IMAGE+<PATIENT>PID8<STUDY>1.2.9.8<SERIES>1.2.9.8.1<IMAGE>1.2.9.8.1.1";
+        private readonly string folder = HostRun.NewFolder();
+        private readonly string medium, export, target, extra;
+
+        public FormatsTests()
+        {
+            medium = Path.Combine(folder, "medium");
+            export = Path.Combine(folder, "export");
+            target = Path.Combine(folder, "target");
+            extra = Path.Combine(folder, "extra");
+            Directory.CreateDirectory(export);
+            Directory.CreateDirectory(target);
+            Directory.CreateDirectory(extra);
+            Environment.SetEnvironmentVariable("REMOVABLE_HOME", medium);
+            Environment.SetEnvironmentVariable("EXPORT_DIR", export);
+            Environment.SetEnvironmentVariable("MEDIUM_HOME", target);
+            // The DICOM file access level of the media connections starts at this folder (a setting of the whole process).
+            Environment.SetEnvironmentVariable("DICOM_MEDIA_HOME", folder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        /// <summary>A PIIM removable medium with one secondary capture image and its DICOMDIR.</summary>
+        private void MakeMedium()
+        {
+            Directory.CreateDirectory(Path.Combine(medium, "DICOM"));
+            Dcmtk.Make(medium, "DICOM/IM1",
+                "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.9.8.1.1]\n(0008,0020) DA [20240101]\n" +
+                "(0008,0030) TM [120000]\n(0008,0050) SH [ACC8]\n(0008,0060) CS [OT]\n(0008,0064) CS [WSD]\n(0010,0010) PN [Test^Eight]\n" +
+                "(0010,0020) LO [PID8]\n(0020,000d) UI [1.2.9.8]\n(0020,000e) UI [1.2.9.8.1]\n(0020,0010) SH [1]\n(0020,0011) IS [1]\n" +
+                "(0020,0013) IS [1]\n(0028,0010) US 2\n(0028,0011) US 2\n(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7\n" +
+                "(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(0028,0103) US 0\n(7fe0,0010) OB 00\\40\\80\\ff\n", "+te");
+            File.Move(Path.Combine(medium, "DICOM", "IM1.dcm"), Path.Combine(medium, "DICOM", "IM1"));
+            Dcmtk.Run("sh", "-c \"cd " + medium + " && dcmmkdir --general-purpose +r DICOM/IM1\"");
+        }
+
+        private string InParams(string name, string text)
+        {
+            string file = Path.Combine(folder, name);
+            File.WriteAllText(file, text);
+            return file;
+        }
+
+        [Fact]
+        public void MultipleFormatsExportsTheImageInEachFormatAsked()
+        {
+            MakeMedium();
+            string inParams = InParams("formats.txt", "0x30012005 = PiimRemovable\n0x30012001 = ExportFormats\n0x30012004 roid = " + ImageRoid + "\n" +
+                "0x300114A8[PNG]/0x3001148A = PNG\n0x300114A8[JPEG]/0x3001148A = JPEG\n");
+            string output;
+            Assert.True(HostRun.Run(out output, "perform", "MultipleFormats", inParams, "60") == 0, output);
+            Assert.Contains("status Success", output);
+            string[] png = Directory.GetFiles(export, "*.png"), jpeg = Directory.GetFiles(export, "*.jpg");
+            Assert.Single(png);
+            Assert.Single(jpeg);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Head(png[0], 4));
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, Head(jpeg[0], 2));
+        }
+
+        [Fact]
+        public void MultipleFormatsRules()
+        {
+            MakeMedium();
+            string output;
+            // Without per-format settings the objects are sorted by kind: the single-frame image goes to the default
+            // format (0x300114A9); an accessed object of another kind (the patient) is skipped: sub-status 17.
+            string byKind = InParams("kind.txt", "0x30012005 = PiimRemovable\n0x30012001 = ExportFormats\n0x30012004 roid = PATIENT+<PATIENT>PID8\n0x300114A9 = PNG\n");
+            Assert.True(HostRun.Run(out output, "perform", "MultipleFormats", byKind, "60") == 0, output);
+            Assert.Contains("out 0x30011456 = 17", output);
+            Assert.Single(Directory.GetFiles(export, "*.png"));
+
+            // A format without a sink fails that export and with it the job (code 8).
+            string unknown = InParams("unknown.txt", "0x30012005 = PiimRemovable\n0x30012001 = ExportFormats\n0x30012004 roid = " + ImageRoid + "\n0x300114A8[WEBP]/0x3001148A = WEBP\n");
+            Assert.Equal(1, HostRun.Run(out output, "perform", "MultipleFormats", unknown, "60"));
+            Assert.Contains("status Failure", output);
+            Assert.Contains("out 0x3001144D = 8", output);
+        }
+
+        [Fact]
+        public void FileCopyCopiesTheAdditionalFilesToTheMedium()
+        {
+            File.WriteAllText(Path.Combine(target, "LABEL.TXT"), "DISC1");
+            File.WriteAllText(Path.Combine(extra, "readme.txt"), "read me");
+            File.WriteAllText(Path.Combine(extra, "index.htm"), "<html/>");
+            string inParams = InParams("copy.txt", "0x30012001 = Medium\n0x30011208 = " + extra + "\n0x30011209 = *.txt\n0x3001120A = EXTRA\n");
+            string output;
+            Assert.True(HostRun.Run(out output, "perform", "FileCopy", inParams) == 0, output);
+            Assert.Contains("status Success", output);
+            Assert.Equal("read me", File.ReadAllText(Path.Combine(target, "EXTRA", "readme.txt")));
+            Assert.False(File.Exists(Path.Combine(target, "EXTRA", "index.htm")));
+        }
+
+        [Fact]
+        public void FileCopyFailsWithoutFilesOrWithoutMedium()
+        {
+            File.WriteAllText(Path.Combine(extra, "readme.txt"), "read me");
+            string output;
+            // An empty drive holds no medium: NO_MEDIA (21).
+            string copy = InParams("copy.txt", "0x30012001 = Medium\n0x30011208 = " + extra + "\n0x30011209 = *.txt\n");
+            Assert.Equal(1, HostRun.Run(out output, "perform", "FileCopy", copy));
+            Assert.Contains("out 0x3001144D = 21", output);
+
+            // A source folder that is not there gives no files: OBJECT_NOT_TRANSFERRED (20), sub-status INTERNAL_ERROR (4103).
+            File.WriteAllText(Path.Combine(target, "LABEL.TXT"), "DISC1");
+            string missing = InParams("missing.txt", "0x30012001 = Medium\n0x30011208 = " + Path.Combine(folder, "nothere") + "\n0x30011209 = *.txt\n");
+            Assert.Equal(1, HostRun.Run(out output, "perform", "FileCopy", missing));
+            Assert.Contains("out 0x3001144D = 20", output);
+            Assert.Contains("out 0x30012015 = 4103", output);
+            Assert.Single(Directory.GetFileSystemEntries(target));
+        }
+
+        private static byte[] Head(string file, int count)
+        {
+            var head = new byte[count];
+            using (FileStream stream = File.OpenRead(file)) stream.Read(head, 0, count);
+            return head;
+        }
+    }
+}
