@@ -34,9 +34,6 @@ namespace ConnectivityHost
 
         public readonly Dictionary<string, IDataObject> Repositories = new Dictionary<string, IDataObject>(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>The repository definitions of all loads in this process, by name.</summary>
-        private static readonly Dictionary<string, DataObject> Loaded = new Dictionary<string, DataObject>(StringComparer.OrdinalIgnoreCase);
-
         public static HostConfig Load(string path)
         {
             var config = new HostConfig();
@@ -85,17 +82,7 @@ namespace ConnectivityHost
                     repository = new DataObject("DEFAULT");
                     // A second block of a repository adds to the first.
                     IDataObject earlier;
-                    DataObject loaded;
                     if (config.Repositories.TryGetValue(line.Substring(11).Trim(), out earlier)) repository = (DataObject)earlier;
-                    else if (Loaded.TryGetValue(line.Substring(11).Trim(), out loaded))
-                    {
-                        repository = loaded;
-                        // A definition of an earlier load (in this process) is renewed in place: components keep the
-                        // definitions they were given (the media utilities cache them by repository id).
-                        foreach (uint tag in repository.AttributeTags) repository.RemoveTag(tag);
-                        repository.Init("DEFAULT");
-                    }
-                    Loaded[line.Substring(11).Trim()] = repository;
                     plugins = new List<IDataObject>();
                     config.Repositories[line.Substring(11).Trim()] = repository;
                     // The platform's configuration access layer knows each repository by its name.

@@ -5,27 +5,28 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Export to several image formats (perform MultipleFormats) from a PIIM removable medium, and the copy of additional
-    /// files to a medium (perform FileCopy).
+    /// Export to several image formats (perform MultipleFormats) from a medium, and the copy of additional files to a
+    /// medium (perform FileCopy): the writable removable medium Medium, in one folder for all tests, as the media
+    /// utilities keep a removable medium's definition for the process.
     /// </summary>
     public class FormatsTests : IDisposable
     {
         private const string ImageRoid = "IMAGE+<PATIENT>PID8<STUDY>1.2.9.8<SERIES>1.2.9.8.1<IMAGE>1.2.9.8.1.1";
+        private static readonly string medium = Path.Combine(Path.GetTempPath(), "conn-tests-formats-medium");
         private readonly string folder = HostRun.NewFolder();
-        private readonly string medium, export, target, extra;
+        private readonly string export, target, extra;
 
         public FormatsTests()
         {
-            medium = Path.Combine(folder, "medium");
+            target = medium;
             export = Path.Combine(folder, "export");
-            target = Path.Combine(folder, "target");
             extra = Path.Combine(folder, "extra");
+            if (Directory.Exists(medium)) Directory.Delete(medium, true);
+            Directory.CreateDirectory(medium);
             Directory.CreateDirectory(export);
-            Directory.CreateDirectory(target);
             Directory.CreateDirectory(extra);
-            Environment.SetEnvironmentVariable("REMOVABLE_HOME", medium);
             Environment.SetEnvironmentVariable("EXPORT_DIR", export);
-            Environment.SetEnvironmentVariable("MEDIUM_HOME", target);
+            Environment.SetEnvironmentVariable("MEDIUM_HOME", medium);
             // The DICOM file access level of the media connections starts at this folder (a setting of the whole process).
             Environment.SetEnvironmentVariable("DICOM_MEDIA_HOME", folder);
         }
@@ -33,9 +34,10 @@ namespace Tests
         public void Dispose()
         {
             Directory.Delete(folder, true);
+            Directory.Delete(medium, true);
         }
 
-        /// <summary>A PIIM removable medium with one secondary capture image and its DICOMDIR.</summary>
+        /// <summary>The medium with one secondary capture image and its DICOMDIR.</summary>
         private void MakeMedium()
         {
             Directory.CreateDirectory(Path.Combine(medium, "DICOM"));
@@ -60,7 +62,7 @@ namespace Tests
         public void MultipleFormatsExportsTheImageInEachFormatAsked()
         {
             MakeMedium();
-            string inParams = InParams("formats.txt", "0x30012005 = PiimRemovable\n0x30012001 = ExportFormats\n0x30012004 roid = " + ImageRoid + "\n" +
+            string inParams = InParams("formats.txt", "0x30012005 = Medium\n0x30012001 = ExportFormats\n0x30012004 roid = " + ImageRoid + "\n" +
                 "0x300114A8[PNG]/0x3001148A = PNG\n0x300114A8[JPEG]/0x3001148A = JPEG\n");
             string output;
             Assert.True(HostRun.Run(out output, "perform", "MultipleFormats", inParams, "60") == 0, output);
@@ -79,13 +81,13 @@ namespace Tests
             string output;
             // Without per-format settings the objects are sorted by kind: the single-frame image goes to the default
             // format (0x300114A9); an accessed object of another kind (the patient) is skipped: sub-status 17.
-            string byKind = InParams("kind.txt", "0x30012005 = PiimRemovable\n0x30012001 = ExportFormats\n0x30012004 roid = PATIENT+<PATIENT>PID8\n0x300114A9 = PNG\n");
+            string byKind = InParams("kind.txt", "0x30012005 = Medium\n0x30012001 = ExportFormats\n0x30012004 roid = PATIENT+<PATIENT>PID8\n0x300114A9 = PNG\n");
             Assert.True(HostRun.Run(out output, "perform", "MultipleFormats", byKind, "60") == 0, output);
             Assert.Contains("out 0x30011456 = 17", output);
             Assert.Single(Directory.GetFiles(export, "*.png"));
 
             // A format without a sink fails that export and with it the job (code 8).
-            string unknown = InParams("unknown.txt", "0x30012005 = PiimRemovable\n0x30012001 = ExportFormats\n0x30012004 roid = " + ImageRoid + "\n0x300114A8[WEBP]/0x3001148A = WEBP\n");
+            string unknown = InParams("unknown.txt", "0x30012005 = Medium\n0x30012001 = ExportFormats\n0x30012004 roid = " + ImageRoid + "\n0x300114A8[WEBP]/0x3001148A = WEBP\n");
             Assert.Equal(1, HostRun.Run(out output, "perform", "MultipleFormats", unknown, "60"));
             Assert.Contains("status Failure", output);
             Assert.Contains("out 0x3001144D = 8", output);
