@@ -462,16 +462,18 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
         {
             var generic = source as Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.ArrayAttributeValue;
             Array plain = generic == null ? null : generic.Values;
-            if (plain is string[]) String = (string[])plain;
+            // By the exact element type: the runtime takes an int[] for a uint[] (short[] for ushort[]) too.
+            Type element = plain == null ? null : plain.GetType().GetElementType();
+            if (element == typeof(string)) String = (string[])plain;
             else if (plain is IDataObject[]) DataObject = (IDataObject[])plain;
-            else if (plain is ushort[]) UInt16 = (ushort[])plain;
-            else if (plain is short[]) Int16 = (short[])plain;
-            else if (plain is uint[]) UInt32 = (uint[])plain;
-            else if (plain is int[]) Int32 = (int[])plain;
-            else if (plain is long[]) Int64 = (long[])plain;
-            else if (plain is float[]) Single = (float[])plain;
-            else if (plain is double[]) Double = (double[])plain;
-            else if (plain is byte[]) Byte = (byte[])plain;
+            else if (element == typeof(ushort)) UInt16 = (ushort[])plain;
+            else if (element == typeof(short)) Int16 = (short[])plain;
+            else if (element == typeof(uint)) UInt32 = (uint[])plain;
+            else if (element == typeof(int)) Int32 = (int[])plain;
+            else if (element == typeof(long)) Int64 = (long[])plain;
+            else if (element == typeof(float)) Single = (float[])plain;
+            else if (element == typeof(double)) Double = (double[])plain;
+            else if (element == typeof(byte)) Byte = (byte[])plain;
             else return false;
             return true;
         }
