@@ -1,3 +1,4 @@
+// Stand-in for the platform's removable media service: the drive of each registered repository is its home folder.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,3 +1,4 @@
+// Stand-in for the drive of a writable removable medium (a disc in a burner): a plain folder.
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
