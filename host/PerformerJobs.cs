@@ -12,7 +12,7 @@ namespace ConnectivityHost
     /// <summary>
     /// A performer job, submitted the way the platform does it: the job scheduler creates the performer by its alias
     /// (broker context Performer), hands it the in-params data object and starts it.
-    ///   perform ALIAS INPARAMS-FILE [TIMEOUT-SECONDS [DATA-FILE...]]    prints the end status, the error code and the out-params;
+    ///   perform ALIAS INPARAMS-FILE [TIMEOUT-SECONDS [DATA-FILE...]]    prints its progress (steps done/steps), the end status, the error code and the out-params;
     ///   an interactive performer gets each data file through SetData (the file's type names the control), then SetInteractiveDone
     /// </summary>
     public static class PerformerJobs
@@ -24,6 +24,10 @@ namespace ConnectivityHost
             int timeout = args.Count > 3 ? int.Parse(args[3]) * 1000 : 600000;
             IPerformer performer = new JobScheduler().Run(args[1], inParams, timeout, delegate(IPerformer started)
             {
+                started.PerformerProgressChanged += delegate(IPerformer p, int progress, int completion, IDataObject outParameters)
+                {
+                    lock (output) output.WriteLine("progress " + progress + "/" + completion);
+                };
                 // An interactive performer takes each data file (its type names the control, e.g. AddROIDsControl), then the end of input.
                 IInteractive interactive = started as IInteractive;
                 if (interactive == null) return;
@@ -35,7 +39,7 @@ namespace ConnectivityHost
                 interactive.SetInteractiveDone();
             });
             bool success = performer.Status == PerformerStatus.Success;
-            output.WriteLine("status " + (success ? "Success" : performer.Status == PerformerStatus.Cancelled ? "Cancelled" : "Failure"));
+            lock (output) output.WriteLine("status " + (success ? "Success" : performer.Status == PerformerStatus.Cancelled ? "Cancelled" : "Failure"));
             IDataObject outParams = performer.OutParameters;
             if (outParams != null)
             {

@@ -70,6 +70,7 @@ namespace Tests
             File.WriteAllText(inParams, "type = DORLELIOTransferInParams\n0x30012005 = DaiStar\n0x30012001 = DaiStar2\n" +
                 "0x30012004 roid = DEV1:<PATIENT>PID3<STUDY>1.2.3.3<SERIES>1.2.3.3.1<IMAGE>1.2.3.4.8\n");
             Assert.Equal(0, HostRun.Run(out output, "perform", "Transfer", inParams));
+            Assert.Contains("progress 1/1", output);
             Assert.Contains("status Success", output);
             Assert.Equal(0, HostRun.Run(out output, "repo", "list", "DaiStar2"));
             Assert.Contains("IMAGE <PATIENT>PID3<STUDY>1.2.3.3<SERIES>1.2.3.3.1<IMAGE>1.2.3.4.8", output);
