@@ -93,18 +93,8 @@ namespace Tests
         /// <summary>An association from echoscu that waits 3 s for the answer; its output, whether it succeeded or not.</summary>
         private string Echo()
         {
-            var start = new ProcessStartInfo("echoscu", "-to 3 -ta 3 -aet DCMTK -aec CONNHOST 127.0.0.1 " + port)
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            using (Process process = Process.Start(start))
-            {
-                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                return output;
-            }
+            try { return Dcmtk.Run("echoscu", "-to 3 -ta 3 -aet DCMTK -aec CONNHOST 127.0.0.1 " + port); }
+            catch (Exception failed) { return failed.Message; }   // its message holds the tool's output
         }
 
         [Fact]
