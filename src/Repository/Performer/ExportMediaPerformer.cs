@@ -117,6 +117,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 
         private PerformerStatus burnPerfStatus;
 
+        private bool composerEnded;
+
         private readonly string burnPerformerCookieData = "Writing";
 
         private readonly string exportToVRPerformerCookieData = "Composing";
@@ -347,7 +349,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                             // CanComposeTriggerBurn allows it, or by the tray watch thread or
                             // Destroy, so waking here does not by itself mean composing has
                             // finished. A composer that ended, or hangs ready to burn, before this wait pulsed already.
-                            if(exportToVRPerformer.Status == PerformerStatus.Running && !(exportToVRPerformer.IsHanging && CanComposeTriggerBurn()))
+                            if(!composerEnded && !(exportToVRPerformer.IsHanging && CanComposeTriggerBurn()))
                             Monitor.Wait(this);
                         }
                         catch(ThreadInterruptedException)
@@ -728,6 +730,16 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                     {
                         Monitor.PulseAll(this);
                     }
+                }
+            }
+
+            // The composer has ended only now: its Status is final already before it releases its resources (writes the DICOMDIR) and tells this.
+            if(status != PerformerStatus.Running)
+            {
+                lock(this)
+                {
+                    composerEnded = true;
+                    Monitor.PulseAll(this);
                 }
             }
         }
