@@ -219,7 +219,7 @@ namespace ConnectivityHost
             else if (type == "int32")
                 dataObject.SetInt32(tag, 6, -1, Array.ConvertAll(values, v => (int)ParseNumber(v)));
             else
-                dataObject.SetString(tag, 0, 0, values);
+                dataObject.SetString(tag, 15, -1, values);
         }
 
         /// <summary>Sets one "TAG[/TAG...] = VALUE" (as a repository line) on the data object: an in-param given on the command line.</summary>

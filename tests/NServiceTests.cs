@@ -125,6 +125,7 @@ namespace Tests
         {
             string exam = Exam(), kept = Path.Combine(folder, "kept");
             Assert.Contains("request 0x0140 1.2.3.100.9 status 0x0000", Mpps(exam, "IN PROGRESS", kept));
+            Assert.Contains("(0010,0010) PN [Doe^Jane]", Dcmtk.Run("dcmdump", Path.Combine(kept, "1.2.3.100.9.dcm")));
             Assert.Contains("status Success", Accumulate(exam, "1.2.3.100.1.1", 0));
             Assert.Contains("request 0x0120 1.2.3.100.9 status 0x0000", Mpps(exam, "COMPLETED", kept));
             Assert.Matches(@"\(0040,0340\) SQ[^\n]*\n[^\n]*Item[\s\S]*\(0008,1140\) SQ[\s\S]*\(0008,1155\) UI \[1.2.3.100.1.1\][\s\S]*\(0020,000e\) \w\w \[1.2.3.100.1\]",

@@ -87,7 +87,10 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                     for (int i = 0; i < items.Length; i++)
                     {
                         filtered[i] = (IDataObject)broker.CreateInstance("IDataObject");
-                        filtered[i].Init(items[i].Type);
+                        // An item takes the dictionary of the object it goes into, so its representations left unknown (-1) are the dictionary's.
+                        var item = filtered[i] as Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject.IPkgDataObject;
+                        if (item != null && holder != null && holder.Dictionary != null) item.Init(items[i].Type, holder.Dictionary);
+                        else filtered[i].Init(items[i].Type);
                         FilterObject(filtered[i], items[i], filterUnknownTags, overwrite, depth - 1, broker);
                     }
                     values = filtered;
