@@ -51,18 +51,11 @@ namespace Tests
             Dcmtk.Run("sh", "-c \"cd " + medium + " && dcmmkdir --general-purpose +r DICOM/IM1\"");
         }
 
-        private string InParams(string name, string text)
-        {
-            string file = Path.Combine(folder, name);
-            File.WriteAllText(file, text);
-            return file;
-        }
-
         [Fact]
         public void MultipleFormatsExportsTheImageInEachFormatAsked()
         {
             MakeMedium();
-            string inParams = InParams("formats.txt", "0x30012005 = Medium\n0x30012001 = ExportFormats\n0x30012004 roid = " + ImageRoid + "\n" +
+            string inParams = HostRun.WriteFile(folder, "formats.txt", "0x30012005 = Medium\n0x30012001 = ExportFormats\n0x30012004 roid = " + ImageRoid + "\n" +
                 "0x300114A8[PNG]/0x3001148A = PNG\n0x300114A8[JPEG]/0x3001148A = JPEG\n");
             string output;
             Assert.True(HostRun.Run(out output, "perform", "MultipleFormats", inParams, "60") == 0, output);
@@ -81,13 +74,13 @@ namespace Tests
             string output;
             // Without per-format settings the objects are sorted by kind: the single-frame image goes to the default
             // format (0x300114A9); an accessed object of another kind (the patient) is skipped: sub-status 17.
-            string byKind = InParams("kind.txt", "0x30012005 = Medium\n0x30012001 = ExportFormats\n0x30012004 roid = PATIENT+<PATIENT>PID8\n0x300114A9 = PNG\n");
+            string byKind = HostRun.WriteFile(folder, "kind.txt", "0x30012005 = Medium\n0x30012001 = ExportFormats\n0x30012004 roid = PATIENT+<PATIENT>PID8\n0x300114A9 = PNG\n");
             Assert.True(HostRun.Run(out output, "perform", "MultipleFormats", byKind, "60") == 0, output);
             Assert.Contains("out 0x30011456 = 17", output);
             Assert.Single(Directory.GetFiles(export, "*.png"));
 
             // A format without a sink fails that export and with it the job (code 8).
-            string unknown = InParams("unknown.txt", "0x30012005 = Medium\n0x30012001 = ExportFormats\n0x30012004 roid = " + ImageRoid + "\n0x300114A8[WEBP]/0x3001148A = WEBP\n");
+            string unknown = HostRun.WriteFile(folder, "unknown.txt", "0x30012005 = Medium\n0x30012001 = ExportFormats\n0x30012004 roid = " + ImageRoid + "\n0x300114A8[WEBP]/0x3001148A = WEBP\n");
             Assert.Equal(1, HostRun.Run(out output, "perform", "MultipleFormats", unknown, "60"));
             Assert.Contains("status Failure", output);
             Assert.Contains("out 0x3001144D = 8", output);
@@ -99,7 +92,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(target, "LABEL.TXT"), "DISC1");
             File.WriteAllText(Path.Combine(extra, "readme.txt"), "read me");
             File.WriteAllText(Path.Combine(extra, "index.htm"), "<html/>");
-            string inParams = InParams("copy.txt", "0x30012001 = Medium\n0x30011208 = " + extra + "\n0x30011209 = *.txt\n0x3001120A = EXTRA\n");
+            string inParams = HostRun.WriteFile(folder, "copy.txt", "0x30012001 = Medium\n0x30011208 = " + extra + "\n0x30011209 = *.txt\n0x3001120A = EXTRA\n");
             string output;
             Assert.True(HostRun.Run(out output, "perform", "FileCopy", inParams) == 0, output);
             Assert.Contains("status Success", output);
@@ -113,13 +106,13 @@ namespace Tests
             File.WriteAllText(Path.Combine(extra, "readme.txt"), "read me");
             string output;
             // An empty drive holds no medium: NO_MEDIA (21).
-            string copy = InParams("copy.txt", "0x30012001 = Medium\n0x30011208 = " + extra + "\n0x30011209 = *.txt\n");
+            string copy = HostRun.WriteFile(folder, "copy.txt", "0x30012001 = Medium\n0x30011208 = " + extra + "\n0x30011209 = *.txt\n");
             Assert.Equal(1, HostRun.Run(out output, "perform", "FileCopy", copy));
             Assert.Contains("out 0x3001144D = 21", output);
 
             // A source folder that is not there gives no files: OBJECT_NOT_TRANSFERRED (20), sub-status INTERNAL_ERROR (4103).
             File.WriteAllText(Path.Combine(target, "LABEL.TXT"), "DISC1");
-            string missing = InParams("missing.txt", "0x30012001 = Medium\n0x30011208 = " + Path.Combine(folder, "nothere") + "\n0x30011209 = *.txt\n");
+            string missing = HostRun.WriteFile(folder, "missing.txt", "0x30012001 = Medium\n0x30011208 = " + Path.Combine(folder, "nothere") + "\n0x30011209 = *.txt\n");
             Assert.Equal(1, HostRun.Run(out output, "perform", "FileCopy", missing));
             Assert.Contains("out 0x3001144D = 20", output);
             Assert.Contains("out 0x30012015 = 4103", output);

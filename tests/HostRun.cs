@@ -22,6 +22,14 @@ namespace Tests
             return rc;
         }
 
+        /// <summary>Writes a file (in-params, a data file) into the folder; its path.</summary>
+        public static string WriteFile(string folder, string name, string text)
+        {
+            string path = Path.Combine(folder, name);
+            File.WriteAllText(path, text);
+            return path;
+        }
+
         public static string NewFolder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "conn-tests-" + Guid.NewGuid().ToString("N"));

@@ -14,13 +14,6 @@ namespace Tests
             Directory.Delete(folder, true);
         }
 
-        private string InParams(string name, string text)
-        {
-            string path = Path.Combine(folder, name + ".txt");
-            File.WriteAllText(path, text);
-            return path;
-        }
-
         private string Image(string name, string instance)
         {
             return Dcmtk.Make(folder, name, "(0008,0016) UI =CTImageStorage\n(0008,0018) UI [" + instance + "]\n(0008,0060) CS [CT]\n" +
@@ -58,7 +51,7 @@ namespace Tests
                 Environment.SetEnvironmentVariable("STORESCP_PORT", node.Port.ToString());
                 string output;
                 Assert.True(HostRun.Run(out output, "perform", "Move",
-                    InParams("move", "0x30012005 = QRSCP\n0x30012001 = StoreSCPNode\n0x30012004 roid = <PATIENT>P7<STUDY>1.2.7.9\n")) == 0, output);
+                    HostRun.WriteFile(folder, "move.txt", "0x30012005 = QRSCP\n0x30012001 = StoreSCPNode\n0x30012004 roid = <PATIENT>P7<STUDY>1.2.7.9\n")) == 0, output);
             }
             Assert.True(File.Exists(Path.Combine(received, "CT.1.2.7.9.1")));
             Assert.True(File.Exists(Path.Combine(received, "CT.1.2.7.9.2")));
@@ -69,7 +62,7 @@ namespace Tests
         public void MoveWithIncompleteInParamsFailsWithItsSubStatus(string inParams, string subStatus)
         {
             string output;
-            Assert.Equal(1, HostRun.Run(out output, "perform", "Move", InParams("move", inParams)));
+            Assert.Equal(1, HostRun.Run(out output, "perform", "Move", HostRun.WriteFile(folder, "move.txt", inParams)));
             Assert.Contains("out 0x3001144D = 8", output);
             Assert.Contains("out 0x30012015 = " + subStatus, output);
         }
@@ -83,7 +76,7 @@ namespace Tests
             File.Copy(Image("second", "1.2.7.9.2"), Path.Combine(media, "IMG", "IM2"));
             Environment.SetEnvironmentVariable("DICOM_MEDIA_HOME", media);
             string output;
-            Assert.True(HostRun.Run(out output, "perform", "DICOMDIRGenerate", InParams("dicomdir", "0x30012005 = Media\n")) == 0, output);
+            Assert.True(HostRun.Run(out output, "perform", "DICOMDIRGenerate", HostRun.WriteFile(folder, "dicomdir.txt", "0x30012005 = Media\n")) == 0, output);
             string dump = Dcmtk.Run("dcmdump", Path.Combine(media, "DICOMDIR"));
             Assert.Contains("[PATIENT]", dump);
             Assert.Contains("(0010,0020) LO [P7]", dump);

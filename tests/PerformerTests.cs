@@ -32,13 +32,6 @@ namespace Tests
             Directory.Delete(folder, true);
         }
 
-        private string InParams(string name, string text)
-        {
-            string path = Path.Combine(folder, name + ".txt");
-            File.WriteAllText(path, text);
-            return path;
-        }
-
         private string Image(string name, string sopInstance)
         {
             return Dcmtk.Make(folder, name,
@@ -55,12 +48,12 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(media, "DICOM"));
             File.WriteAllText(Path.Combine(media, "DICOM", "IM1"), "x");
             string output;
-            Assert.True(HostRun.Run(out output, "perform", "Format", InParams("format", "0x30012005 = Removable\n0x3001200E = VOL8\n")) == 0, output);
+            Assert.True(HostRun.Run(out output, "perform", "Format", HostRun.WriteFile(folder, "format.txt", "0x30012005 = Removable\n0x3001200E = VOL8\n")) == 0, output);
             Assert.Empty(Directory.GetFileSystemEntries(media));
             Assert.Equal("VOL8", File.ReadAllText(media + ".label"));
 
             File.WriteAllText(Path.Combine(media, "IM2"), "x");
-            string medium = InParams("medium", "0x30012005 = Removable\n");
+            string medium = HostRun.WriteFile(folder, "medium.txt", "0x30012005 = Removable\n");
             Assert.Equal(0, HostRun.Run(out output, "perform", "Erase", medium));
             Assert.Empty(Directory.GetFileSystemEntries(media));
             Assert.Equal(0, HostRun.Run(out output, "perform", "Eject", medium));
@@ -72,7 +65,7 @@ namespace Tests
         {
             string output;
             // No repository id: bad in-params (8); eject adds the sub-status internal error (4103).
-            string none = InParams("none", "0x3001200E = VOL8\n");
+            string none = HostRun.WriteFile(folder, "none.txt", "0x3001200E = VOL8\n");
             Assert.Equal(1, HostRun.Run(out output, "perform", "Format", none));
             Assert.Contains("status Failure", output);
             Assert.Contains("out 0x3001144D = 8", output);
@@ -80,7 +73,7 @@ namespace Tests
             Assert.Contains("out 0x3001144D = 8", output);
             Assert.Contains("out 0x30012015 = 4103", output);
             // The medium's folder is not there: path not found (10).
-            Assert.Equal(1, HostRun.Run(out output, "perform", "Eject", InParams("medium", "0x30012005 = Removable\n")));
+            Assert.Equal(1, HostRun.Run(out output, "perform", "Eject", HostRun.WriteFile(folder, "medium.txt", "0x30012005 = Removable\n")));
             Assert.Contains("out 0x3001144D = 10", output);
         }
 
@@ -90,9 +83,9 @@ namespace Tests
             string output;
             Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", Image("first", "1.2.8.1.1.1")));
             Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", Image("second", "1.2.8.1.1.2")));
-            string inParams = InParams("transfer", "type = DORLELIOTransferInParams\n0x30012005 = DaiStar\n0x30012001 = DaiStar2\n" +
+            string inParams = HostRun.WriteFile(folder, "transfer.txt", "type = DORLELIOTransferInParams\n0x30012005 = DaiStar\n0x30012001 = DaiStar2\n" +
                 "0x30012004 roid = DEV1:" + Series + "<IMAGE>1.2.8.1.1.1\n");
-            string more = InParams("more", "type = AddROIDsControl\n0x30012005 = DaiStar\n0x30012004 roid = DEV1:" + Series + "<IMAGE>1.2.8.1.1.2\n");
+            string more = HostRun.WriteFile(folder, "more.txt", "type = AddROIDsControl\n0x30012005 = DaiStar\n0x30012004 roid = DEV1:" + Series + "<IMAGE>1.2.8.1.1.2\n");
             Assert.Equal(0, HostRun.Run(out output, "perform", "TransferInteractive", inParams, "60", more));
             Assert.Contains("status Success", output);
             Assert.Contains("out 0x30018033 = " + Series + "<IMAGE>1.2.8.1.1.1\\" + Series + "<IMAGE>1.2.8.1.1.2", output);
@@ -117,7 +110,7 @@ namespace Tests
                 Environment.SetEnvironmentVariable("STORESCP_PORT", storescp.Port.ToString());
                 string output;
                 Assert.True(HostRun.Run(out output, "perform", "DICOMCopy",
-                    InParams("copy", "0x30012005 = Media\n0x30012001 = StoreSCPNode\n0x3001201B = first.dcm\\notes.dcm\\second.dcm\n")) == 0, output);
+                    HostRun.WriteFile(folder, "copy.txt", "0x30012005 = Media\n0x30012001 = StoreSCPNode\n0x3001201B = first.dcm\\notes.dcm\\second.dcm\n")) == 0, output);
             }
             Assert.True(File.Exists(Path.Combine(received, "SC.1.2.8.1.1.5")));
             Assert.True(File.Exists(Path.Combine(received, "SC.1.2.8.1.1.6")));
@@ -139,7 +132,7 @@ namespace Tests
             {
                 Environment.SetEnvironmentVariable("STORESCP_PORT", storescp.Port.ToString());
                 // Without a scan first (0x30012030 = FALSE) the odd SOP class is only found when its file is sent.
-                Assert.Equal(1, HostRun.Run(out output, "perform", "DICOMCopy", InParams("copy",
+                Assert.Equal(1, HostRun.Run(out output, "perform", "DICOMCopy", HostRun.WriteFile(folder, "copy.txt",
                     "0x30012005 = Media\n0x30012001 = StoreSCPNode\n0x3001201B = first.dcm\\odd.dcm\\second.dcm\n0x30012030 = FALSE\n" +
                     (skip ? "0x30012033 = TRUE\n" : ""))));
             }
@@ -163,8 +156,8 @@ namespace Tests
                 Environment.SetEnvironmentVariable("STORESCP_PORT", storescp.Port.ToString());
                 string output;
                 Assert.True(HostRun.Run(out output, "perform", "DICOMCopyInteractive",
-                    InParams("copy", "0x30012005 = Media\n0x30012001 = StoreSCPNode\n0x3001201B = first.dcm\n"), "60",
-                    InParams("more", "type = AddFilesControl\n0x3001201B = second.dcm\n")) == 0, output);
+                    HostRun.WriteFile(folder, "copy.txt", "0x30012005 = Media\n0x30012001 = StoreSCPNode\n0x3001201B = first.dcm\n"), "60",
+                    HostRun.WriteFile(folder, "more.txt", "type = AddFilesControl\n0x3001201B = second.dcm\n")) == 0, output);
             }
             Assert.True(File.Exists(Path.Combine(received, "SC.1.2.8.1.1.7")));
             Assert.True(File.Exists(Path.Combine(received, "SC.1.2.8.1.1.8")));
@@ -176,7 +169,7 @@ namespace Tests
         public void AnInteractiveJobWaitsForInputUntilCancelledOrAborted(bool abort)
         {
             ConnectivityHost.HostConfig.Load(ConnectivityHost.Program.DefaultConfigPath);
-            var inParams = ConnectivityHost.HostConfig.LoadDataObject(InParams("empty", "type = DORLELIOTransferInParams\n0x30012005 = DaiStar\n0x30012001 = DaiStar2\n"));
+            var inParams = ConnectivityHost.HostConfig.LoadDataObject(HostRun.WriteFile(folder, "empty.txt", "type = DORLELIOTransferInParams\n0x30012005 = DaiStar\n0x30012001 = DaiStar2\n"));
             PerformerStatus whileWaiting = PerformerStatus.JobIdle;
             IPerformer performer = new JobScheduler().Run("TransferInteractive", inParams, 20000, started =>
             {
