@@ -58,8 +58,9 @@ namespace ConnectivityHost
                         for (int i = 3; i < args.Count; i++)
                         {
                             IPersistentDataObject stored;
-                            ((IDataStore)connection).StoreObject(ReadFile(args[i]), null, out stored);
-                            output.WriteLine("stored " + (stored != null ? stored.ROID : args[i]));
+                            IDataObject dataSet = ReadFile(args[i]);
+                            ((IDataStore)connection).StoreObject(dataSet, null, out stored);
+                            output.WriteLine("stored " + RepositoryJobs.Listed(connection.Root, DAIUtil.GetStringValue(dataSet, 0x00080018u)));
                         }
                         return 0;
                     case "generate":

@@ -143,8 +143,8 @@ namespace ConnectivityHost
                 var info = new Dictionary<int, string>();
                 info[524310] = args.Count > 4 ? args[4] : null;
                 device.FileInfo = info;
+                byte[] bytes = File.ReadAllBytes(args[3]);   // before the target is opened: a missing input leaves no file
                 var target = (ExtensibleFileConnection)device.OpenFileWrite(Path.GetFileName(args[3]));
-                byte[] bytes = File.ReadAllBytes(args[3]);
                 target.WriteFinalBytes(bytes.Length, 0, bytes);
                 target.Close();
                 output.WriteLine("stored " + target.FileName);

@@ -38,8 +38,7 @@ namespace ConnectivityHost
                     file.ReadDataObject(input, meta, dataSet);
                     IPersistentDataObject stored;
                     ((IDataStore)connection).StoreObject(dataSet, null, out stored);
-                    // A data object that is not persistent itself comes back without a persistent form.
-                    output.WriteLine("stored " + (stored != null ? stored.ROID : DAIUtil.GetStringValue(dataSet, 0x00080018u)));
+                    output.WriteLine("stored " + Listed(connection.Root, DAIUtil.GetStringValue(dataSet, 0x00080018u)));
                     return 0;
                 }
                 case "list":
@@ -63,6 +62,24 @@ namespace ConnectivityHost
                 default:
                     throw new ArgumentException("unknown repo action " + args[1]);
             }
+        }
+
+        /// <summary>
+        /// The ROID the repository lists the object of a SOP instance UID under (as "repo list" shows it): the stored
+        /// object comes back as the data object given, without one. The UID itself when none is listed.
+        /// </summary>
+        internal static string Listed(IHierarchicalDataObject parent, string sopInstanceUid)
+        {
+            System.Collections.IList children = parent.Children;
+            for (int i = 0; children != null && i < children.Count; i++)
+            {
+                var child = (IHierarchicalDataObject)children[i];
+                string roid = ((IPersistentDataObject)child).ROID;
+                if (roid.EndsWith(">" + sopInstanceUid)) return roid;
+                string below = Listed(child, sopInstanceUid);
+                if (below != sopInstanceUid) return below;
+            }
+            return sopInstanceUid;
         }
 
         private static void List(IHierarchicalDataObject parent, string indent, TextWriter output)

@@ -83,6 +83,10 @@ namespace Tests
             Assert.Contains("(0008,001b) UI [1.3.46.670589.2.11.1.1]", xaDump);
             Assert.Contains("(0028,0008) IS [3]", xaDump);
             Assert.Contains("(0020,0032) DS [0\\0\\5]", xaDump);   // third frame: two spacings along z
+            // The shared functional groups' pixel measures: slice thickness (the volume's spacing) and pixel spacing.
+            Assert.Contains("(0028,9110) SQ", xaDump);
+            Assert.Contains("(0018,0050) DS [2.5]", xaDump);
+            Assert.Contains("(0028,0030) DS [0.5\\0.5]", xaDump);
 
             string[] volume = Convert("XA3D2VolumeConverter", xa.Single(), out output);
             string volumeDump = Dcmtk.Run("dcmdump", volume.Single());
@@ -90,6 +94,7 @@ namespace Tests
             Assert.Contains("(0008,0018) UI [1.2.3.4.9.1]", volumeDump);
             Assert.DoesNotContain("(0008,001b)", volumeDump);
             Assert.Contains("(2001,70a6) US 3", volumeDump);   // slices of reconstruction 1
+            Assert.Contains("(2001,70a3) FD 1\\0\\0\\0\\1\\0\\0\\0\\1 ", volumeDump);   // the same axes: one spacing a slice
         }
 
         [Theory]

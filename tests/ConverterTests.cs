@@ -70,14 +70,16 @@ namespace Tests
             Assert.True(lines.First(l => l.Trim() == "CTImage").IndexOf('C') > lines.First(l => l.Trim() == "Series").IndexOf('S'));
         }
 
-        [Fact]
-        public void AMultiFrameImageGetsOneFrameNodePerFrameBelowIt()
+        [Theory]
+        [InlineData("1.2.840.10008.5.1.4.1.1.12.1", "XRayMFImage")]
+        [InlineData("1.2.840.10008.5.1.4.1.1.7.2", "MFImage")]   // multi-frame grayscale byte secondary capture
+        public void AMultiFrameImageGetsOneFrameNodePerFrameBelowIt(string sopClass, string type)
         {
-            string[] lines = ConvertNormalized(Dcmtk.Make(folder, "xa", XA, ""));
-            int image = Array.FindIndex(lines, l => l.Trim() == "XRayMFImage");
+            string[] lines = ConvertNormalized(Dcmtk.Make(folder, "mf", XA.Replace("1.2.840.10008.5.1.4.1.1.12.1", sopClass), ""));
+            int image = Array.FindIndex(lines, l => l.Trim() == type);
             Assert.True(image > 0);
             Assert.Equal(3, lines.Skip(image).Count(l => l.Trim() == "Frame"));
-            Assert.True(lines.First(l => l.Trim() == "Frame").IndexOf('F') > lines[image].IndexOf('X'));
+            Assert.True(lines.First(l => l.Trim() == "Frame").IndexOf('F') > lines[image].IndexOf(type[0]));
         }
 
         /// <summary>The data set of a DICOM file made by dump2dcm (preamble and meta header skipped) and where it starts.</summary>

@@ -28,6 +28,7 @@ namespace Tests
             string output;
             Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", file));
             const string image = "<PATIENT>PID1<STUDY>1.2.3.1<SERIES>1.2.3.1.1<IMAGE>1.2.3.4.5";
+            Assert.Equal("stored " + image, output.Trim());
             Assert.Equal(0, HostRun.Run(out output, "repo", "list", "DaiStar"));
             Assert.Contains("SERIES <PATIENT>PID1<STUDY>1.2.3.1<SERIES>1.2.3.1.1", output);
             Assert.Contains("IMAGE " + image, output);

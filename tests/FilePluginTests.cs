@@ -54,6 +54,18 @@ namespace Tests
         }
 
         [Fact]
+        public void EachStoreKeepsItsOwnFileAcrossRunsAndAMissingInputStoresNone()
+        {
+            // Two runs of the start as processes of their own: each begins numbering from the files already stored.
+            string start = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ConnectivityHost.exe") + " plugin store LocalFiles ";
+            Assert.Contains("stored DICOM\\IM_0001", Dcmtk.Run("mono", start + source + " 1.2.840.10008.5.1.4.1.1.7"));
+            Assert.Contains("stored DICOM\\IM_0002", Dcmtk.Run("mono", start + source + " 1.2.840.10008.5.1.4.1.1.7"));
+            string output;
+            Assert.Throws<FileNotFoundException>(() => HostRun.Run(out output, "plugin", "store", "LocalFiles", source + ".absent"));
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(home, "DICOM")).Length);
+        }
+
+        [Fact]
         public void ReadOutsideTheHomeDirectoryIsRefused()
         {
             File.WriteAllText(home + ".secret", "x");

@@ -72,6 +72,7 @@ namespace Tests
             string file = Make(HostRun.NewFolder(), "new", Dump(SecondaryCapture, "PID002", 1, 1, "", 64));
             string output;
             Assert.Equal(0, HostRun.Run(out output, "media", "store", "Media", file));
+            Assert.Equal("stored <PATIENT>PID002<STUDY>1.2.826.0.1.3680043.2.1125.7.6<SERIES>1.2.826.0.1.3680043.2.1125.7.6.1<IMAGE>1.2.826.0.1.3680043.2.1125.7.6.1.1", output.Trim());
             string dicomdir = Dcmtk.Run("dcmdump", Path.Combine(medium, "DICOMDIR"));
             Assert.Contains("(0010,0020) LO [PID001]", dicomdir);
             Assert.Contains("(0010,0020) LO [PID002]", dicomdir);

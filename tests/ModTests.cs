@@ -29,6 +29,9 @@ namespace Tests
             // The patient key directory spans two sectors: ten patients, the last ones read across the boundary.
             Assert.Contains("PKey <PKey>9", output);
             Assert.Contains("OKey <OKey>1+<PKey>0 ref ", output);
+            // The key fields are text: the image keys read as numbers.
+            Assert.Equal(0, HostRun.Run(out output, "repo", "access", "MOD", "<OKey>1+<PKey>0"));
+            Assert.Contains("0x00280010 4\n0x00280011 4\n0x00280100 16\n", output.Replace("\r", ""));
             Assert.Equal(0, HostRun.Run(out output, "repo", "access", "MOD", "<PKey>0"));
             Assert.Contains("Doe^John", output);
             Assert.Equal(0, HostRun.Run(out output, "repo", "access", "MOD", "30:1:<OKey>0+<PKey>0"));

@@ -133,10 +133,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
             {
                 if (resetCurFileNum)
                 {
-                    // The counter restarts from the number of files at the top level of the home
-                    // directory. Files written into the DICOM subfolder are not counted. Any
+                    // The counter restarts from the number of files in the home directory and its
+                    // subfolders, the DICOM subfolder the files are written into among them. Any
                     // unrelated file there still moves the starting number.
-                    string[] listing = Directory.GetFiles(homeDir, "*", SearchOption.TopDirectoryOnly);
+                    string[] listing = Directory.GetFiles(homeDir, "*", SearchOption.AllDirectories);
                     int fileCount = 0;
                     if (listing != null)
                         fileCount = listing.Length;

@@ -166,10 +166,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             DAIUpdateUtil.MoveAllAttributes(dataObjectIn, outObject, false);
 
             // Spatial Positioning Information
-            IDataObjectArray sharedArr = FindAndReplace(volumeImage, 0x200170A5u, 0x00289110u, 0x00180050u, false, null, xA3dRequestAttributeSequence);
+            IDataObjectArray sharedArr = FindAndReplace(volumeDefinitionSequenceArray[totalImages - 1], 0x200170A5u, 0x00289110u, 0x00180050u, false, null, xA3dRequestAttributeSequence);
             // Adds pixel spacing into the same item that holds slice thickness instead of creating
             // a second sequence item.
-            FindAndReplace(volumeImage, 0x200170A4u, 0x00289110u, 0x00280030u, true, sharedArr, xA3dRequestAttributeSequence);
+            FindAndReplace(volumeDefinitionSequenceArray[totalImages - 1], 0x200170A4u, 0x00289110u, 0x00280030u, true, sharedArr, xA3dRequestAttributeSequence);
 
             DAIUtil.SetDataObjectArrayValue(outObject, 0x52009230u, perFrameFunctionalGroupSequence);
             DAIUtil.SetDataObjectArrayValue(outObject, 0x00189530u, volumeDefinitionSequenceArray);

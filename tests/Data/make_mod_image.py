@@ -11,7 +11,7 @@ Block addresses count 512-byte blocks; every structure fills whole 1024-byte sec
   20 PKEY directory (10 patients over two sectors; the last 8 share the DOBJ directory of the second),
   24/26 DOBJ directories, 30/32/34 ACR-NEMA objects (each led by (0008,0001) Length to End).
 All numbers are little endian (an object's image number (0020,0013) a 32-bit binary number, as the object decoder
-reads an integer attribute); strings are space padded.
+reads an integer attribute); strings are space padded. Key fields are text, numbers too: the key decoder reads each as one.
 """
 import struct
 import sys
@@ -91,7 +91,7 @@ def acr_object(modality, number, name, pixels, uid=None):
 def okey(modality, number, uid):
     return [s("1.2.840.10008.5.1.4.1.1.7", 26), s(uid, 26), "20261213", "100000", modality, "",
             s("1.2.3.4", 26), s("1.2.3.4.1", 26), "1", s(str(number), 4), s(str(number), 4),
-            struct.pack("<H", 4), struct.pack("<H", 4), struct.pack("<H", 16), struct.pack("<H", 0)]
+            "4", "4", "16", "0"]
 
 
 def main(path, uids=False):
