@@ -24,6 +24,7 @@ namespace ConnectivityHost
     /// object and connects; the PIIM repository makes the native (DICOM) repository below it.
     ///   piim query REPOSITORY            list the Patient / Study / Series / Image objects below the root, with their ROIDs
     ///   piim retrieve REPOSITORY ROID    read the object (a retrieve of its composite) and print it normalized
+    ///   piim transform REPOSITORY ROID OUTDIR   read the object as retrieve does, transform it to DICOM (IPIIMToDICOMTransform), write it
     ///   piim export SOURCE TARGET [ROID] store the objects below the source's root (those of ROID) level by level in the target
     ///   piim delete REPOSITORY ROID      delete the object (PMSDICOMDeleteController of a PIIM connection that deletes)
     ///   piim mpps REPOSITORY create|set FILE   an MPPS N-CREATE / N-SET through the PIIM MPPS controllers
@@ -37,9 +38,9 @@ namespace ConnectivityHost
             if (args.Count < 3) throw new ArgumentException("piim needs an action and a repository");
             if (args[1] == "scp") return Scp(config, args, output);
             KnowNodes(config, args[2]);
-            // A delete works on a medium: its DICOM file access level on the repository's home, as in piim-media.
+            // A delete or transform works on a medium: its DICOM file access level on the repository's home, as in piim-media.
             string home = DAIUtil.GetStringValue(config.Repository(args[2]), DAI.RepositoryPath);
-            if (args[1] == "delete" && home != null) Wall.Set("DICOMFileAccessLevelBundle", "dicomHomeDir", home);
+            if ((args[1] == "delete" || args[1] == "transform") && home != null) Wall.Set("DICOMFileAccessLevelBundle", "dicomHomeDir", home);
             IDataRepository repository = Open(config, args[2]);
             IDataRepositoryConnection connection = repository.ConnectToRepository();
             try
@@ -56,6 +57,31 @@ namespace ConnectivityHost
                         IPersistentDataObject found = ((IDataAccess)connection).AccessObject(args[3]);
                         found.Load();
                         Print(found, "", output);
+                        return 0;
+                    }
+                    case "transform":
+                    {
+                        // The object, read as retrieve reads it, through the platform's PIIM to DICOM transform (its
+                        // attribute converter and presentation-state utilities); each result written through
+                        // DICOMFileConnection as OUTDIR/SOPINSTANCEUID.dcm (explicit little endian).
+                        IPersistentDataObject found = ((IDataAccess)connection).AccessObject(args[3]);
+                        found.Load();
+                        var transform = (IPIIMToDICOMTransform)Broker.GetBroker("DORLELIO_DICOM").CreateInstance("IPIIMToDICOMTransform");
+                        var file = new Zentevik.EvvaVex.Private.Connectivity.Dicom.Access.DICOMFileConnection();
+                        file.DICOMHomeDir = Directory.CreateDirectory(args[4]).FullName;
+                        foreach (IDataObject result in transform.Transform(found, null, default(PIIM2DICOMProcessingMode)))
+                        {
+                            IDataObjectModify meta = DicomJobs.NewObject();
+                            DAIUtil.SetStringValue(meta, 0x00020002u, DAIUtil.GetStringValue(result, 0x00080016u));
+                            DAIUtil.SetStringValue(meta, 0x00020003u, DAIUtil.GetStringValue(result, 0x00080018u));
+                            DAIUtil.SetStringValue(meta, 0x00020010u, "1.2.840.10008.1.2.1");
+                            string target = Path.Combine(file.DICOMHomeDir, DAIUtil.GetStringValue(result, 0x00080018u) + ".dcm");
+                            // The file writer takes DICOM attributes: the result (a generic data object) copied into a DICOM one.
+                            var dicom = new Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject.DICOMDataObject();
+                            dicom.InitFrom(result);
+                            file.WriteDataObject(target, meta, dicom);
+                            output.WriteLine("written " + target + " " + result.Type);
+                        }
                         return 0;
                     }
                     case "export":

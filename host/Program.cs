@@ -22,7 +22,7 @@ namespace ConnectivityHost
     ///   dicom print|write|decompress ...              the DICOM file jobs (see DicomJobs)
     ///   repo store|list|access|delete ...             the repository jobs (see RepositoryJobs)
     ///   network echo|store|find|move|retrieve|scp|echo-scp ...  DICOM network jobs (see NetworkJobs)
-    ///   piim query|retrieve|export|delete|worklist ...  the PIIM (normalized) view of DICOM nodes (see PiimJobs)
+    ///   piim query|retrieve|transform|export|delete|worklist ...  the PIIM (normalized) view of DICOM nodes (see PiimJobs)
     ///   media store|generate|extend|vr ...            the DICOM media jobs (see MediaJobs)
     ///   mpps load|initial|final|list|import ...      the MPPS jobs (see MppsJobs)
     ///   piim-media list|read|store|watch|eject REPOSITORY ...  the PIIM media repositories (see PiimMediaJobs)
@@ -32,7 +32,7 @@ namespace ConnectivityHost
     ///   media-export INPARAMS-FILE [TIMEOUT [ANSWER]] export to a disc: compose the image, burn it (see DiscJobs)
     ///   perform ALIAS INPARAMS-FILE [TIMEOUT]          run a performer job through the job scheduler (see PerformerJobs)
     ///   export SINK FILE... | anonymize IN OUT [INPARAMS]   export to image and text formats, anonymization (see ExportJobs)
-    ///   convert-normalized FILE                      a DICOM file as the normalized tree, through DICOMConverter (see ConverterJobs)
+    ///   convert-normalized FILE [--extract COPY]     a DICOM file as the normalized tree, through DICOMConverter or the DICOM extractor (see ConverterJobs)
     ///   sopconvert ALIAS IN OUTDIR [TAG=VALUE...]     run a SOP-class converter on a DICOM file (see ConversionJobs)
     ///   cdhelpers REPOSITORY [TAG=VALUE...]           copy additional files and the viewer, write the IHE media files (see ConversionJobs)
     ///   serve-files FOLDER PORT                      serve FOLDER with the stand-in file-transfer service on 127.0.0.1 until standard input ends

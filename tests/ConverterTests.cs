@@ -13,8 +13,8 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 namespace Tests
 {
     /// <summary>
-    /// The DICOM converter job of the start program (convert-normalized), and the rules of the read-write stream the
-    /// DICOM extractor reads with (every byte read is copied on; bulk data is placed by its position in the copy).
+    /// The DICOM converter job of the start program (convert-normalized, also through the DICOM extractor), and the rules of
+    /// the read-write stream the DICOM extractor reads with (every byte read is copied on; bulk data is placed by its position in the copy).
     /// </summary>
     public class ConverterTests : IDisposable
     {
@@ -34,7 +34,7 @@ namespace Tests
             "(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7\n(0028,0103) US 0\n(7fe0,0010) OB 1\\2\\3\\4\\5\\6\\7\\8\\9\\10\\11\\12\n";
 
         private const uint PixelDataTag = 0x7FE00010u;
-        private const string ExplicitLittleEndian = "1.2.840.10008.1.2.1", RLE = "1.2.840.10008.1.2.5";
+        private const string RLE = "1.2.840.10008.1.2.5";
 
         private readonly string folder = HostRun.NewFolder();
 
@@ -49,10 +49,10 @@ namespace Tests
             Directory.Delete(folder, true);
         }
 
-        private static string[] ConvertNormalized(string file)
+        private static string[] ConvertNormalized(params string[] fileAndMode)
         {
             string output;
-            Assert.Equal(0, HostRun.Run(out output, "convert-normalized", file));
+            Assert.Equal(0, HostRun.Run(out output, new[] { "convert-normalized" }.Concat(fileAndMode).ToArray()));
             return output.Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
         }
 
@@ -105,18 +105,15 @@ namespace Tests
         }
 
         [Fact]
-        public void EveryByteReadIsCopiedAndThePixelDataIsPlacedAtItsOffsetInTheFile()
+        public void TheExtractorCopiesEveryByteOfTheDataSetAndPrintsTheNormalizedLevelsWithThePixelDataInTheCopy()
         {
-            string file = Dcmtk.Make(folder, "ct", CT, "");
-            int start;
-            byte[] dataSet = DataSet(file, out start);
-            var copy = new ByteOutputStreamByteArray();
-            IDataObject composite = BuildComposite(dataSet, ExplicitLittleEndian, start, copy);
-            Assert.Equal(dataSet, copy.ByteArray);
-            Assert.Equal("PID1", DAIUtil.GetStringValue(composite, 0x00100020u));
-            var pixels = (IFileMappedBulkData)composite.GetAttributeValue(PixelDataTag);
-            Assert.Equal(8, pixels.Length);
-            Assert.Equal(new FileInfo(file).Length - 8, pixels.OffSet);
+            string file = Dcmtk.Make(folder, "ct", CT, ""), copy = Path.Combine(folder, "copy.dcm");
+            string[] lines = ConvertNormalized(file, "--extract", copy);
+            Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(copy));
+            string[] levels = lines.Where(l => l.Trim().Length > 0 && !l.Trim().StartsWith("0x")).Select(l => l.Trim()).ToArray();
+            Assert.Equal(new[] { "Root", "Patient", "Study", "Examination", "Series", "CTImage" }, levels);
+            Assert.Contains(lines, l => l.Trim() == "0x00100020 PID1");
+            Assert.Contains(lines, l => l.Trim() == "0x7FE00010 (bulk data, 8 bytes at " + (new FileInfo(copy).Length - 8) + ")");
         }
 
         [Fact]

@@ -59,6 +59,15 @@ namespace Tests
         }
 
         [Fact]
+        public void TheIBHSinkTakesTheImageAndWritesNoFile()
+        {
+            string text;
+            Assert.Equal(0, HostRun.Run(out text, "export", "ExportIBH", Dcmtk.Make(folder, "ct", CT, "")));
+            Assert.DoesNotContain("written", text);
+            Assert.Empty(Directory.GetFiles(output));
+        }
+
+        [Fact]
         public void TextExportListsTheAttributesAndANameInUseGetsACounter()
         {
             string ct = Dcmtk.Make(folder, "ct", CT, "");

@@ -74,6 +74,20 @@ namespace Tests
         }
 
         [Fact]
+        public void TheTransformToDicomWritesTheImageWithTheLevelsAboveIt()
+        {
+            string output, written = Path.Combine(work, "dicom");
+            Assert.Equal(0, HostRun.Run(out output, "piim", "transform", "PiimUSB", Image, written));
+            string dump = Dcmtk.Run("dcmdump", Path.Combine(written, "1.2.826.0.1.3680043.2.1125.1.1.1.dcm"));
+            Assert.Contains("(0008,0016) UI =SecondaryCaptureImageStorage", dump);
+            Assert.Contains("(0028,0010) US 4", dump);
+            Assert.Contains("(7fe0,0010) OB 00\\10\\20\\30\\40\\50\\60\\70\\80\\90\\a0\\b0\\c0\\d0\\e0\\f0", dump);
+            // The attribute converter's DICOM form: the patient, study and series levels in the image.
+            Assert.Contains("(0010,0020) LO [PID001]", dump);
+            Assert.Contains("(0020,000e) UI [1.2.826.0.1.3680043.2.1125.1.3]", dump);
+        }
+
+        [Fact]
         public void TheAcrNemaObjectsOfTheModDiskImageArePiimObjects()
         {
             string output;
