@@ -196,6 +196,8 @@ namespace ConnectivityHost
             ConfigurationAccessLayer.Instance.LocalDICOMNetworkRepository = scpConfig;
             ConfigurationAccessLayer.Instance.DICOMSCPPerformers.Clear();
             ConfigurationAccessLayer.Instance.DICOMSCPPerformers.Add(daemon);
+            // The daemon only logs a port it cannot listen on (another program's): the job fails then, before it starts.
+            new TCPIPNetwork(DAIUtil.GetStringValue(scpConfig, HostTag), int.Parse(DAIUtil.GetStringRepresentationOfValue(scpConfig, PortTag))).CloseListener();
             var daemons = new Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer.PMSDICOMSCPPerformer(true, null);
             output.WriteLine("listening");
             output.Flush();
@@ -309,6 +311,8 @@ namespace ConnectivityHost
         private static int Find(HostConfig config, List<string> args, TextWriter output)
         {
             config.Repository(args[2]);
+            if (Array.IndexOf(Levels, args[3]) < 0 && args[3] != "FindWorklist")
+                throw new ArgumentException("unknown query level " + args[3] + " (PATIENT, STUDY, SERIES, IMAGE or FindWorklist)");
             IDataRepository repository = Factory.CreateIDataRepository(args[2]);
             IDataRepositoryConnection connection = repository.ConnectToRepository();
             try
@@ -344,14 +348,24 @@ namespace ConnectivityHost
                 {
                     IPersistentDataObject persistent = result as IPersistentDataObject;
                     output.WriteLine("result " + result.Type + (persistent != null ? " " + persistent.ROID : ""));
-                    foreach (uint tag in result.AttributeTags)
-                        output.WriteLine("  0x" + tag.ToString("X8") + " " + DAIUtil.GetStringRepresentationOfValue(result, tag));
+                    PrintAttributes(result, "  ", output);
                 }
                 return 0;
             }
             finally
             {
                 connection.CloseRepositoryConnection();
+            }
+        }
+
+        /// <summary>Prints each attribute's value; a sequence's items below it, indented.</summary>
+        private static void PrintAttributes(IDataObject dataObject, string indent, TextWriter output)
+        {
+            foreach (uint tag in dataObject.AttributeTags)
+            {
+                IDataObject[] items = DAIUtil.GetDataObjectArrayValue(dataObject, tag);
+                output.WriteLine(indent + "0x" + tag.ToString("X8") + " " + (items != null ? items.Length + " item(s)" : DAIUtil.GetStringRepresentationOfValue(dataObject, tag)));
+                foreach (IDataObject item in items ?? new IDataObject[0]) PrintAttributes(item, indent + "  ", output);
             }
         }
 
@@ -367,6 +381,13 @@ namespace ConnectivityHost
                 var connection = new DICOMNetworkConnection();
                 connection.Init();
                 IDICOMAssociateDescriptor request = connection.WaitForAssociate(network.AcceptIncomingRequest(), 30);
+                if (request.CalledAETitle != DAIUtil.GetStringValue(local, AETitleTag))
+                {
+                    // As the SCP: rejected permanent, by the service user, called AE title not recognized.
+                    connection.RejectAssociate(1, 1, 7);
+                    output.WriteLine("association to " + request.CalledAETitle + " rejected: called AE title not recognized");
+                    return 1;
+                }
                 var accepted = new Zentevik.EvvaVex.Private.Connectivity.Dicom.Access.DICOMAssociateDescriptor();
                 accepted.CalledAETitle = DAIUtil.GetStringValue(local, AETitleTag);
                 accepted.CallingAETitle = request.CallingAETitle;

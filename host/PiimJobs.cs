@@ -220,6 +220,12 @@ namespace ConnectivityHost
                         do
                         {
                             imported = ((IDataSourceConnection)connection).PullObject(out parent, out control);
+                            if (imported == null)
+                            {
+                                // Transfer control STOP: the object is of a new patient, whose transfer starts with the next pull.
+                                output.WriteLine("new patient: transfer control " + control);
+                                imported = ((IDataSourceConnection)connection).PullObject(out parent, out control);
+                            }
                             output.WriteLine("stored " + imported.Type + " (parent " + parent + ")" + Keys(imported));
                         }
                         while (dictionary.GetObjectTypeDefinition(imported.Type).Children.Count > 0);
@@ -231,10 +237,10 @@ namespace ConnectivityHost
                         if (command.CmdType == CFind)
                         {
                             IList domain;
-                            IList queries = ((IQuerySCP)connection).GetDataQuery(factory, (IDataQueryItemsFactory)target, (IDataQueryEvaluate)target, false, out domain);
+                            IList queries = ((IQuerySCP)connection).GetDataQuery(factory, (IDataQueryItemsFactory)target, (IDataQueryEvaluate)target, false, out domain) ?? new ArrayList();   // null: no domain above, no match
                             foreach (IDataQuery query in queries)
                             {
-                                IList matches = ((IDataQueryEvaluate)target).Evaluate(query) ?? new ArrayList();
+                                IList matches = (domain == null ? ((IDataQueryEvaluate)target).Evaluate(query) : ((IDataQueryEvaluate)target).EvaluateRestrictedDomain(query, domain)) ?? new ArrayList();
                                 output.WriteLine("find " + query.ObjectType + ": " + matches.Count + " match(es)");
                                 if (matches.Count > 0) ((IQuerySCP)connection).SendQueryResponse(matches);
                             }

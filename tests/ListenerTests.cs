@@ -97,34 +97,78 @@ namespace Tests
             catch (Exception failed) { return failed.Message; }   // its message holds the tool's output
         }
 
-        [Fact]
-        public void QuickConnectionsOfAnUnconfiguredCallerAreDelayedThenDroppedUntilTheAttackDataIsReset()
+        /// <summary>The start as its own process listening with Listener1 (its arguments after it), its output into log.</summary>
+        private static Process StartListener(string arguments, StringBuilder log, Action<ProcessStartInfo> settings)
         {
-            // The start as its own process: the throttling settings are read once per process. Knowing no other node, the
-            // listener takes 127.0.0.1 for an unconfigured caller: 2 connections pass, up to 3 are delayed, up to 4 wait
-            // and switch safe mode on; later ones are dropped until 3.6 s (0.001 h) pass without one.
-            var start = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ConnectivityHost.exe") + " listen Listener1 --no-nodes")
+            var start = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ConnectivityHost.exe") + " listen Listener1" + arguments)
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            start.EnvironmentVariables["DOS_ALLOW_CONNECTIONS"] = "2";
-            start.EnvironmentVariables["DOS_DELAYED_CONNECTIONS"] = "3";
-            start.EnvironmentVariables["DOS_SAFE_MODE_LIMIT"] = "4";
-            start.EnvironmentVariables["DOS_SAFE_MODE_MINUTES"] = "0.05";
-            start.EnvironmentVariables["DOS_RESET_HOURS"] = "0.001";
-            start.EnvironmentVariables["DOS_LIST_RESET_HOURS"] = "0.001";
-            start.EnvironmentVariables["LISTENER_LOG"] = "on";
+            settings(start);
+            Process listener = Process.Start(start);
+            listener.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.AppendLine(e.Data); };
+            listener.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (log) log.AppendLine(e.Data); };
+            listener.BeginOutputReadLine();
+            listener.BeginErrorReadLine();
+            for (int i = 0; i < 100 && !Text(log).Contains("listening"); i++) Thread.Sleep(100);
+            return listener;
+        }
+
+        [Fact]
+        public void AConnectionDroppedWithoutAReleaseLeavesTheListenerAnsweringTheNextEcho()
+        {
+            // Its own process: an exception that escapes a thread ends the process.
             var log = new StringBuilder();
-            using (Process listener = Process.Start(start))
+            using (Process listener = StartListener("", log, start => { }))
             {
-                listener.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.AppendLine(e.Data); };
-                listener.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (log) log.AppendLine(e.Data); };
-                listener.BeginOutputReadLine();
-                listener.BeginErrorReadLine();
-                for (int i = 0; i < 100 && !Text(log).Contains("listening"); i++) Thread.Sleep(100);
+                // echoscu ended (SIGTERM) while it repeats its echoes drops the connection without a release.
+                try { Dcmtk.Run("timeout", "2 echoscu --repeat 100000 -aet DCMTK -aec CONNHOST 127.0.0.1 " + port); }
+                catch (Exception) { }
+                Assert.Contains("Received Echo Response (Success)", Call("echoscu", ""));
+                listener.StandardInput.Close();
+                Assert.True(listener.WaitForExit(20000));
+                Assert.Equal(0, listener.ExitCode);
+            }
+            Assert.DoesNotContain("FATAL", Text(log));
+        }
+
+        [Fact]
+        public void ListenFailsOnAPortThatAnotherProgramListensOn()
+        {
+            var other = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+            other.Start();
+            try
+            {
+                string output;
+                Assert.ThrowsAny<IOException>(() => HostRun.Run(out output, "listen", "Listener1", "1"));
+            }
+            finally
+            {
+                other.Stop();
+            }
+        }
+
+        [Fact]
+        public void QuickConnectionsOfAnUnconfiguredCallerAreDelayedThenDroppedUntilTheAttackDataIsReset()
+        {
+            // The start as its own process: the throttling settings are read once per process. Knowing no other node, the
+            // listener takes 127.0.0.1 for an unconfigured caller: 2 connections pass, up to 3 are delayed, up to 4 wait
+            // and switch safe mode on; later ones are dropped until 3.6 s (0.001 h) pass without one.
+            var log = new StringBuilder();
+            using (Process listener = StartListener(" --no-nodes", log, start =>
+            {
+                start.EnvironmentVariables["DOS_ALLOW_CONNECTIONS"] = "2";
+                start.EnvironmentVariables["DOS_DELAYED_CONNECTIONS"] = "3";
+                start.EnvironmentVariables["DOS_SAFE_MODE_LIMIT"] = "4";
+                start.EnvironmentVariables["DOS_SAFE_MODE_MINUTES"] = "0.05";
+                start.EnvironmentVariables["DOS_RESET_HOURS"] = "0.001";
+                start.EnvironmentVariables["DOS_LIST_RESET_HOURS"] = "0.001";
+                start.EnvironmentVariables["LISTENER_LOG"] = "on";
+            }))
+            {
                 // Each association is answered (rejected: the calling AE title is no configured node) until the limit.
                 for (int i = 1; i <= 4; i++)
                     Assert.Contains("Calling AE Title Not Recognized", Echo());

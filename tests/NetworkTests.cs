@@ -83,6 +83,18 @@ namespace Tests
                 Assert.Equal(0, scp.Result);
                 Assert.Contains("answered 1 C-ECHO request(s)", scpOutput);
             }
+            // Another called AE title is rejected, as this node's SCP rejects it.
+            int otherPort = Peer.FreePort();
+            string otherOutput = null, rejected = "";
+            var other = System.Threading.Tasks.Task.Run(() => HostRun.Run(out otherOutput, "network", "echo-scp", otherPort.ToString()));
+            for (int attempt = 0; attempt < 50 && !other.IsCompleted && !rejected.Contains("Rejected"); attempt++)
+            {
+                try { Dcmtk.Run("echoscu", "-aec OTHER 127.0.0.1 " + otherPort); }
+                catch (Exception e) { rejected = e.Message; System.Threading.Thread.Sleep(200); }
+            }
+            Assert.True(other.Wait(20000));
+            Assert.Equal(1, other.Result);
+            Assert.Contains("Called AE Title Not Recognized", rejected);
         }
 
         [Fact]
@@ -110,6 +122,7 @@ namespace Tests
                 Assert.Contains("0x0020000D 1.2.3.9\n", output.Replace("\r", ""));
                 Assert.Contains("0x0020000D 1.2.3.8\n", output.Replace("\r", ""));
                 Assert.Contains("result STUDY <PATIENT>P1<STUDY>1.2.3.9", output);
+                Assert.Throws<ArgumentException>(() => HostRun.Run(out output, "network", "find", "QRSCP", "BOGUS"));
                 Assert.Equal(0, HostRun.Run(out output, "network", "move", "QRSCP", "<PATIENT>P1<STUDY>1.2.3.9", "STORESCP"));
                 Assert.Contains("moved True", output);
             }
@@ -133,6 +146,9 @@ namespace Tests
                 Assert.Contains("found 1", output);
                 Assert.Contains("0x00100010 Doe^John", output);
                 Assert.Contains("0x00401001 RP001", output);
+                // The Scheduled Procedure Step Sequence's item, below it.
+                Assert.Contains("  0x00400100 1 item(s)\n    0x00080060 CT\n", output.Replace("\r", ""));
+                Assert.Contains("    0x00400009 SPS001\n", output.Replace("\r", ""));
             }
         }
 
@@ -186,14 +202,15 @@ namespace Tests
             {
                 try
                 {
-                    echo = Dcmtk.Run("echoscu", "-v -aet DCMTK -aec CONNHOST 127.0.0.1 " + port);
+                    echo = Dcmtk.Run("echoscu", "-v --repeat 2 -aet DCMTK -aec CONNHOST 127.0.0.1 " + port);
                 }
                 catch (Exception e) when (attempt < 40 && e.Message.Contains("refused"))
                 {
                     System.Threading.Thread.Sleep(200);
                 }
             }
-            Assert.Contains("Received Echo Response (Success)", echo);
+            // Both echoes of the one association are answered.
+            Assert.Equal(2, echo.Split(new[] { "Received Echo Response (Success)" }, StringSplitOptions.None).Length - 1);
             Assert.True(daemons.Wait(20000));
             Assert.Contains("stopped", daemonOutput);
         }

@@ -25,6 +25,14 @@ namespace Tests
                 "(0028,0102) US 11\n(0028,0103) US 0\n(7fe0,0010) OW 0000\\0100\\0200\\0300\\0400\\0500\\0600\\0700\\0800\\0900\\0a00\\0b00\\0c00\\0d00\\0e00\\0f00\n", "");
         }
 
+        /// <summary>An image of a second patient (Roe^Jane, P2) in study 1.2.3.8, series 1.2.3.8.0.</summary>
+        private string MakeOtherPatientsImage(string name, string instance)
+        {
+            string file = MakeImage(name, instance, "1");
+            Dcmtk.Run("dcmodify", "-nb -m (0010,0010)=Roe^Jane -m (0010,0020)=P2 -m (0020,000d)=1.2.3.8 -m (0020,000e)=1.2.3.8.0 " + file);
+            return file;
+        }
+
         /// <summary>dcmqrscp as QRSCP holding two images; a retrieve sends back to this node's callback port, a move to storescp.</summary>
         private Peer Archive(int storePort)
         {
@@ -143,8 +151,10 @@ namespace Tests
         [Fact]
         public void TheScpAnswersFindscuWithTheMatchesOfThePiimArchive()
         {
-            using (Archive(Peer.FreePort()))
+            using (var archive = Archive(Peer.FreePort()))
             {
+                // A second patient's study in the archive: the patient key restricts the studies to P1's.
+                Dcmtk.Run("storescu", "-aec QRSCP 127.0.0.1 " + archive.Port + " " + MakeOtherPatientsImage("other", "1.2.3.8.1"));
                 string output = ServeOneAssociation("PiimQR", port => "findscu -v -P -aet DCMTK -aec CONNHOST -k QueryRetrieveLevel=STUDY -k StudyInstanceUID -k PatientID=P1 127.0.0.1 " + port);
                 Assert.Contains("find STUDY: 1 match(es)", output);
                 Assert.Contains("Find Response: 1 (Pending)", output);
@@ -155,14 +165,17 @@ namespace Tests
         [Fact]
         public void TheScpImportsWhatStorescuSendsAsNormalizedObjects()
         {
-            string image = MakeImage("stored", "1.2.3.9.7", "7");
-            string output = ServeOneAssociation("PiimQR", port => "storescu -aet DCMTK -aec CONNHOST 127.0.0.1 " + port + " " + image);
+            string image = MakeImage("stored", "1.2.3.9.7", "7"), other = MakeOtherPatientsImage("other", "1.2.3.8.7");
+            string output = ServeOneAssociation("PiimQR", port => "storescu -aet DCMTK -aec CONNHOST 127.0.0.1 " + port + " " + image + " " + other);
             output = output.Replace("\r", "");
             Assert.Contains("stored Patient (parent 0) 0x00100010=Doe^John 0x00100020=P1\n", output);
             Assert.Contains("stored Study (parent 1) 0x0020000D=1.2.3.9\n", output);
             Assert.Contains("stored Examination (parent 2)\n", output);
             Assert.Contains("stored Series (parent 3) 0x00080060=CT 0x0020000E=1.2.3.9.0\n", output);
             Assert.Contains("stored CTImage (parent 4) 0x00080018=1.2.3.9.7\n", output);
+            // The second patient in the same association: a new transfer from its patient level down.
+            Assert.Contains("stored Patient (parent 0) 0x00100010=Roe^Jane 0x00100020=P2\n", output);
+            Assert.Contains("stored CTImage (parent 4) 0x00080018=1.2.3.8.7\n", output);
         }
 
         [Fact]

@@ -1,10 +1,10 @@
-// Stand-in for the platform's base exception: a failure with an error code, and the application error codes a FailException can carry.
+// Stand-in for the platform's base exception (an application exception): a failure with an error code, and the application error codes a FailException can carry.
 using System;
 
 namespace Zentevik.EvvaVex.Public.Exceptions
 {
     [Serializable]
-    public class McsException : Exception
+    public class McsException : ApplicationException
     {
         public enum ApplicationErrorCode
         {

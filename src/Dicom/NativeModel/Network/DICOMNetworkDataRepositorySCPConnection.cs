@@ -514,14 +514,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                     {
                         Log.LogInfo(LogEvent.dicomRequest, formatClassName + " Creating DICOMEchoSCP");
                     }
-                    // Unlike the other cases, the completion handler is added only when a new Echo
-                    // controller is built. A reused Echo controller does not get the handler for
-                    // later commands.
                     if (controller == null || !(controller is DICOMEchoSCP))
                     {
                         controller = InitializeEchoSCP();
-                        newCommand.RequestCompleted += ((DICOMEchoSCP) controller).OnRequestCompleted;
                     }
+                    newCommand.RequestCompleted += ((DICOMEchoSCP) controller).OnRequestCompleted;
                     ((ISCPController) controller).RequestCommand = newCommand.RequestCommand;
                     // An invalid Echo aborts the association. Store, Find and Move instead answer
                     // with a failure response and go on reading.
