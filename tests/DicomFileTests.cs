@@ -79,6 +79,7 @@ namespace Tests
             string target = Path.Combine(folder, "plain.dcm");
             Host("dicom", "decompress", compressed, target);
             Assert.Equal(Dcmtk.Tail(file, 32), Dcmtk.Tail(target, 32));
+            Assert.Contains("(7fe0,0010) OW", Dcmtk.Run("dcmdump", target));
         }
 
         [Fact]

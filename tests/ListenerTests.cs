@@ -21,8 +21,8 @@ namespace Tests
             Environment.SetEnvironmentVariable("SCP_PORT", port.ToString());
             string image = Dcmtk.Make(folder, "image",
                 "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.6.1.1.1]\n(0010,0020) LO [PID6]\n" +
-                "(0020,000d) UI [1.2.6.1]\n(0020,000e) UI [1.2.6.1.1]\n(0028,0010) US 2\n(0028,0011) US 2\n(0028,0100) US 8\n" +
-                "(0028,0101) US 8\n(0028,0102) US 7\n(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(7fe0,0010) OB 01\\02\\03\\04\n", "");
+                "(0020,000d) UI [1.2.6.1]\n(0020,000e) UI [1.2.6.1.1]\n(0028,0010) US 2\n(0028,0011) US 2\n(0028,0100) US 16\n" +
+                "(0028,0101) US 12\n(0028,0102) US 11\n(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(7fe0,0010) OW 0001\\0102\\0203\\0304\n", "");
             string output;
             Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", image));
         }
@@ -87,7 +87,8 @@ namespace Tests
                 Assert.True(daemons.Wait(20000));
                 Assert.Contains("Received Final Move Response (Success)", moved);
             }
-            Assert.True(File.Exists(Path.Combine(received, "SC.1.2.6.1.1.1")));
+            // The stored pixel data, as OW (16 bits allocated).
+            Assert.Contains("(7fe0,0010) OW 0001\\0102\\0203\\0304", Dcmtk.Run("dcmdump", Path.Combine(received, "SC.1.2.6.1.1.1")));
         }
 
         /// <summary>An association from echoscu that waits 3 s for the answer; its output, whether it succeeded or not.</summary>

@@ -32,7 +32,7 @@ namespace Tests
         /// <summary>Stores an image of the patient's series in DaiStar.</summary>
         private void Store(string patient, string series, string instance)
         {
-            string file = Dcmtk.Make(folder, instance,
+            string file = Dcmtk.Make(folder, instance, "(0008,0005) CS [ISO_IR 100]\n" +
                 "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [" + instance + "]\n(0010,0020) LO [" + patient + "]\n" +
                 "(0020,000d) UI [" + series + ".0]\n(0020,000e) UI [" + series + "]\n(0028,0010) US 2\n(0028,0011) US 2\n(0028,0100) US 8\n" +
                 "(0028,0101) US 8\n(0028,0102) US 7\n(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(7fe0,0010) OB 01\\02\\03\\04\n", "");

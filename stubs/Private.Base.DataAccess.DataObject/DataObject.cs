@@ -91,8 +91,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
             // One UInt32 comes as IUInt32, as the platform's typed values do.
             // (An int[] passes "is uint[]" in the runtime, so the array type is compared.)
             if (e.Values != null && e.Values.GetType() == typeof(uint[]) && e.Values.Length == 1) return new UInt32AttributeValue((uint)e.Values.GetValue(0));
-            // One string comes as IString likewise.
-            if (e.Values != null && e.Values.GetType() == typeof(string[]) && e.Values.Length == 1) return new StringAttributeValue((string)e.Values.GetValue(0));
+            // One string of a single-valued text attribute comes as IString likewise (a StringList, 16, as IStringArray).
+            if (e.Values != null && e.Values.GetType() == typeof(string[]) && e.Values.Length == 1 && e.DorlelioRepresentation != 16) return new StringAttributeValue((string)e.Values.GetValue(0));
             // Bulk data and one nested object come as the value itself, other values typed by their element type.
             if (e.Values is IBulkData[] && e.Values.Length == 1) return (IBulkData)e.Values.GetValue(0);
             if (e.DorlelioRepresentation == 19 && e.Values is IDataObject[] && e.Values.Length == 1) return (IDataAttributeValue)e.Values.GetValue(0);

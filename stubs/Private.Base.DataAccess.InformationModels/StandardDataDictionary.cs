@@ -252,8 +252,9 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
             switch (vr)
             {
                 case "xs": return "US";
-                case "ox": case "px": case "OF": case "OD": case "OL": case "OV": case "SV": case "UV": return "OB";
-                case "lt": return "OW";
+                case "ox": case "OF": case "OD": case "OL": case "OV": case "SV": case "UV": return "OB";
+                // Pixel data as OW: its VR in implicit VR (PS3.5 A.1), and native data of more than 8 bits allocated is OW.
+                case "lt": case "px": return "OW";
                 case "up": return "UL";
                 case "na": return "UN";
                 case "UC": return "LO";

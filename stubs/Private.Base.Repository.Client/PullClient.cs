@@ -125,6 +125,13 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
                 StorableObject entry = client.RepositoryCache.GetStorableObject(((IPersistentDataObject)dataObject).ROID);
                 entry.IsPulled = true;
                 entry.ForceCopyNow();
+                // A leaf that refers to another object (an index object of DAIStar) has its bulk data in that one: its copy is that object's, of the leaf's type.
+                IRefObjectROID reference = dataObject as IRefObjectROID;
+                if (((IHierarchicalDataObject)dataObject).NumberOfChildren == 0 && reference != null && reference.RefObjectROID != null && reference.RefObjectROID != entry.ROID)
+                {
+                    entry.InitFrom((IDataAttributeValue)((IDataAccess)client.Connection).AccessObject(reference.RefObjectROID));
+                    entry.Init(dataObject.Type);
+                }
                 return entry;
             }
         }
@@ -181,7 +188,7 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
             }
         }
 
-        /// <summary>No object of the source refers to another here, so none is associated.</summary>
+        /// <summary>No object of the source has an associated object here (a leaf's referred object is copied into its entry when pulled).</summary>
         public object GetAssociatedObject(IDataObject dataObject)
         {
             return null;

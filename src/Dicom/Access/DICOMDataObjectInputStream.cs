@@ -827,6 +827,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 					if (dicomLength == -1)
 					{
 						attr.Value = ReadCompressedPixelDataAsBulk(tag);
+						// Decompressed, the pixel data is native: OW for more than 8 bits allocated, not the OB of its encapsulated form.
+						if (bitsAllocated > 8) attr.DICOMRepresentation = (Int32)DorlelioValueRepresentation.vrOtherWordString;
 					}
 					else
 					{
