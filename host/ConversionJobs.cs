@@ -115,10 +115,9 @@ namespace ConnectivityHost
                 long size;
                 FileCopyUtils.InitializeTransferAdditionalFiles(sourceDir, patterns, out fileNames, out size);
                 bool toCD = FileCopyUtils.InsertedMediaIsCD(connection);
-                // The names go on in the platform's Windows form (backslashes), which the medium's folder names are cut at.
                 foreach (string file in fileNames)
-                    FileCopyUtils.TransferFile(connection, homeDir, sourceDir.Replace('/', '\\'), DAIUtil.GetStringValue(inParams, AdditionalFilesTargetDirTag),
-                        DAIUtil.GetStringValue(inParams, WritePolicyTag) ?? "DoNotOverwrite", file.Replace('/', '\\'), toCD);
+                    FileCopyUtils.TransferFile(connection, homeDir, sourceDir, DAIUtil.GetStringValue(inParams, AdditionalFilesTargetDirTag),
+                        DAIUtil.GetStringValue(inParams, WritePolicyTag) ?? "DoNotOverwrite", file, toCD);
                 output.WriteLine("additional files " + fileNames.Count + " (" + size + " bytes)");
             }
 

@@ -22,7 +22,8 @@ namespace ConnectivityHost
     ///                                           lines that become the items of its plug-in reference sequence.
     ///                                           A "TAG/TAG... = VALUE" line sets a value in nested data objects,
     ///                                           "TAG[TYPE]/TAG... = VALUE" one in the item of that type of a data-object array;
-    ///                                           a first line "type = NAME" gives it a type.
+    ///                                           a first line "type = NAME" gives it a type; a "broker CONTEXT ALIAS = CLASS"
+    ///                                           line is registered when a job takes the repository (Repository).
     /// '#' starts a comment. ${VAR} or ${VAR:-DEFAULT} in a value is replaced by the environment variable VAR.
     /// </summary>
     public class HostConfig
@@ -33,11 +34,13 @@ namespace ConnectivityHost
         public const uint ObjectLocationTag = 805377263u;
 
         public readonly Dictionary<string, IDataObject> Repositories = new Dictionary<string, IDataObject>(StringComparer.OrdinalIgnoreCase);
+        private readonly List<string[]> repositoryBrokerLines = new List<string[]>();
 
         public static HostConfig Load(string path)
         {
             var config = new HostConfig();
             DataObject repository = null;
+            string repositoryName = null;
             List<IDataObject> plugins = null;
             int lineNo = 0;
             foreach (string raw in File.ReadAllLines(path))
@@ -66,6 +69,11 @@ namespace ConnectivityHost
                         if (comma >= 0) item.SetString(ObjectLocationTag, 0, 0, new[] { value.Substring(comma + 1).Trim() });
                         plugins.Add(item);
                     }
+                    else if (key.StartsWith("broker ", StringComparison.Ordinal))
+                    {
+                        string[] parts = key.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        config.repositoryBrokerLines.Add(new[] { repositoryName, parts[1], parts[2], value });
+                    }
                     else if (key == "type")
                     {
                         // "type = NAME" (first in the block) gives the repository definition its type.
@@ -80,6 +88,7 @@ namespace ConnectivityHost
                 if (line.StartsWith("repository ", StringComparison.Ordinal))
                 {
                     repository = new DataObject("DEFAULT");
+                    repositoryName = line.Substring(11).Trim();
                     // A second block of a repository adds to the first.
                     IDataObject earlier;
                     if (config.Repositories.TryGetValue(line.Substring(11).Trim(), out earlier)) repository = (DataObject)earlier;
@@ -242,6 +251,8 @@ namespace ConnectivityHost
         {
             IDataObject repository;
             if (!Repositories.TryGetValue(name, out repository)) throw new ArgumentException("No repository '" + name + "' in the config");
+            foreach (string[] line in repositoryBrokerLines)
+                if (string.Equals(line[0], name, StringComparison.OrdinalIgnoreCase)) Broker.Register(line[1], line[2], line[3]);
             return repository;
         }
     }

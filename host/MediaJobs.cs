@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
-using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim;
@@ -32,17 +31,7 @@ namespace ConnectivityHost
         {
             if (args.Count < 3) throw new ArgumentException("media needs an action and a repository");
             IDataObject definition = config.Repository(args[2]);
-            // File IDs on a medium are made as on the platform: components joined by a backslash, which DICOM reads as
-            // the components of the multi-valued ReferencedFileID (MONO_IOMAP=all makes such paths work here).
-            SystemConstants.UseFileSeparator("\\");
-            try
-            {
-                return Run(definition, args, output);
-            }
-            finally
-            {
-                SystemConstants.UseFileSeparator(null);
-            }
+            return Run(definition, args, output);
         }
 
         private static int Run(IDataObject definition, List<string> args, TextWriter output)

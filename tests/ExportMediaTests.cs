@@ -59,7 +59,7 @@ namespace Tests
             File.WriteAllText(inParams, "type = ExportToVRInParams\n0x30012005 = PiimRemovable\n0x30012001 = ExportVR\n0x30012004 roid = PATIENT+<PATIENT>PID1\n");
             Assert.True(HostRun.Run(out output, "perform", "ExportToVR", inParams, "60") == 0, output);
             Assert.Contains("status Success", output);
-            Assert.True(File.Exists(Path.Combine(image, "DICOMDIR")));
+            Assert.Contains("(0004,1500) CS [DICOM\\PT000001\\ST000001\\SE000001\\IM_0001]", Dicomdir(image));
             Assert.Contains("1.2.9.1.1.1", Dcmtk.Run("dcmdump", Path.Combine(image, "DICOM", "PT000001", "ST000001", "SE000001", "IM_0001")));
         }
 
@@ -73,9 +73,10 @@ namespace Tests
             return HostRun.Run(out output, "media-export", inParams, "60", answer);
         }
 
+        /// <summary>The DICOMDIR of a disc as dcmdump reads it (its file IDs as backslash-separated components).</summary>
         private static string Dicomdir(string disc)
         {
-            return File.ReadAllText(Path.Combine(disc, "DICOMDIR"));
+            return Dcmtk.Run("dcmdump", Path.Combine(disc, "DICOMDIR"));
         }
 
         [Fact]

@@ -92,11 +92,14 @@ namespace Tests
             File.WriteAllText(Path.Combine(target, "LABEL.TXT"), "DISC1");
             File.WriteAllText(Path.Combine(extra, "readme.txt"), "read me");
             File.WriteAllText(Path.Combine(extra, "index.htm"), "<html/>");
+            Directory.CreateDirectory(Path.Combine(extra, "deep"));
+            File.WriteAllText(Path.Combine(extra, "deep", "two.txt"), "two");
             string inParams = HostRun.WriteFile(folder, "copy.txt", "0x30012001 = Medium\n0x30011208 = " + extra + "\n0x30011209 = *.txt\n0x3001120A = EXTRA\n");
             string output;
             Assert.True(HostRun.Run(out output, "perform", "FileCopy", inParams) == 0, output);
             Assert.Contains("status Success", output);
             Assert.Equal("read me", File.ReadAllText(Path.Combine(target, "EXTRA", "readme.txt")));
+            Assert.Equal("two", File.ReadAllText(Path.Combine(target, "EXTRA", "deep", "two.txt")));
             Assert.False(File.Exists(Path.Combine(target, "EXTRA", "index.htm")));
         }
 

@@ -34,7 +34,7 @@ namespace Tests
             string output;
             Assert.Equal(0, HostRun.Run(out output, "repo", "list", "Media"));
             Assert.Contains("PATIENT <PATIENT>PID001", output);
-            Assert.Contains("<SERIES>1.2.826.0.1.3680043.2.1125.1.3<IMAGE>1.2.826.0.1.3680043.2.1125.1.1.1 ref IMAGES/IM000001", output);
+            Assert.Contains("<SERIES>1.2.826.0.1.3680043.2.1125.1.3<IMAGE>1.2.826.0.1.3680043.2.1125.1.1.1 ref IMAGES\\IM000001", output);
             Assert.Equal(0, HostRun.Run(out output, "repo", "access", "Media", Path.Combine(medium, "IMAGES", "IM000001")));
             Assert.Contains("type IMAGE", output);
             Assert.Contains("0x00100010 Doe^John", output);
@@ -164,6 +164,35 @@ namespace Tests
             Exception error = Assert.ThrowsAny<Exception>(() => HostRun.Run(out output, "media", "store", "Media", file));
             Assert.Contains("No readable media", error.Message);
             Assert.False(Directory.Exists(Path.Combine(medium, "absent")));
+        }
+
+        /// <summary>
+        /// The read-only medium Mirror (device MediaDevice): its DICOMDIR lies in the mirror folder, its files below the
+        /// home folder; the repository jobs read through the device, which refuses a store (4100).
+        /// </summary>
+        [Fact]
+        public void TheMirroredMediumIsReadAndNotWritten()
+        {
+            string home = HostRun.NewFolder(), mirror = HostRun.NewFolder();
+            File.Move(Make(Path.Combine(home, "A"), "IM1", Dump(SecondaryCapture, "PID006", 1, 1, "", 64)), Path.Combine(home, "A", "IM1"));
+            File.Move(Make(Path.Combine(home, "B"), "IM2", Dump(SecondaryCapture, "PID0007", 1, 1, "", 64)), Path.Combine(home, "B", "IM2"));
+            Dcmtk.Run("sh", "-c \"cd " + home + " && dcmmkdir --general-purpose +r A/IM1 B/IM2 && mv DICOMDIR " + mirror + "\"");
+            Environment.SetEnvironmentVariable("MIRROR_HOME", home);
+            Environment.SetEnvironmentVariable("MIRROR_DIR", mirror);
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "repo", "list", "Mirror"));
+            Assert.Contains("PATIENT <PATIENT>PID006", output);
+            Assert.Contains("<SERIES>1.2.826.0.1.3680043.2.1125.7.7.1<IMAGE>1.2.826.0.1.3680043.2.1125.7.7.1.1 ref B\\IM2", output);
+            Assert.Equal(0, HostRun.Run(out output, "repo", "access", "Mirror", "B\\IM2"));
+            Assert.Contains("0x00100020 PID0007", output);
+            string file = Make(HostRun.NewFolder(), "new", Dump(SecondaryCapture, "PID08", 1, 1, "", 64));
+            Exception error = Assert.ThrowsAny<Exception>(() => HostRun.Run(out output, "media", "store", "Mirror", file));
+            while (!(error is Zentevik.EvvaVex.Public.Exceptions.FailException) || ((Zentevik.EvvaVex.Public.Exceptions.FailException)error).ErrorCode != 4100)
+                error = error.InnerException;
+            Assert.Equal("Write not supported on this media", error.Message);
+            Assert.Equal(4, Directory.GetFileSystemEntries(home, "*", SearchOption.AllDirectories).Length);   // A, A/IM1, B, B/IM2
+            Directory.Delete(home, true);
+            Directory.Delete(mirror, true);
         }
 
         /// <summary>

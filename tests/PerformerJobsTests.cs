@@ -67,13 +67,16 @@ namespace Tests
             Assert.Contains("out 0x30012015 = " + subStatus, output);
         }
 
+        /// <summary>The DICOMDIR of the media folder, then (0x30011024 in the in-params) of another folder, each listing its files by their file IDs.</summary>
         [Fact]
         public void DicomdirGeneratePerformerWritesTheDicomdirOfTheMediaFolder()
         {
-            string media = Path.Combine(folder, "medium");
+            string media = Path.Combine(folder, "medium"), other = Path.Combine(folder, "other");
             Directory.CreateDirectory(Path.Combine(media, "IMG"));
+            Directory.CreateDirectory(Path.Combine(other, "B"));
             File.Copy(Image("first", "1.2.7.9.1"), Path.Combine(media, "IMG", "IM1"));
             File.Copy(Image("second", "1.2.7.9.2"), Path.Combine(media, "IMG", "IM2"));
+            File.Copy(Image("third", "1.2.7.9.3"), Path.Combine(other, "B", "IM3"));
             Environment.SetEnvironmentVariable("DICOM_MEDIA_HOME", media);
             string output;
             Assert.True(HostRun.Run(out output, "perform", "DICOMDIRGenerate", HostRun.WriteFile(folder, "dicomdir.txt", "0x30012005 = Media\n")) == 0, output);
@@ -82,6 +85,12 @@ namespace Tests
             Assert.Contains("(0010,0020) LO [P7]", dump);
             Assert.Contains("(0004,1511) UI [1.2.7.9.1]", dump);
             Assert.Contains("(0004,1511) UI [1.2.7.9.2]", dump);
+            Assert.Contains("(0004,1500) CS [IMG\\IM1]", dump);
+
+            Assert.True(HostRun.Run(out output, "perform", "DICOMDIRGenerate", HostRun.WriteFile(folder, "other.txt", "0x30012005 = Media\n0x30011024 = " + other + "\n")) == 0, output);
+            dump = Dcmtk.Run("dcmdump", Path.Combine(other, "DICOMDIR"));
+            Assert.Contains("(0004,1511) UI [1.2.7.9.3]", dump);
+            Assert.Contains("(0004,1500) CS [B\\IM3]", dump);
         }
     }
 }

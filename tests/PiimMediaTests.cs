@@ -70,7 +70,7 @@ namespace Tests
             Assert.Equal(0, HostRun.Run(out output, "piim-media", "store", "PiimRemovable", "PiimUSB"));
             Assert.Contains("exported 1", output);
             Assert.Contains("1.2.826.0.1.3680043.2.1125.1.1.1", Dcmtk.Run("dcmdump", Path.Combine(removable, "DICOM", "IM_0001")));
-            Assert.Contains("IM_0001", Dcmtk.Run("dcmdump", Path.Combine(removable, "DICOMDIR")));
+            Assert.Contains("(0004,1500) CS [DICOM\\IM_0001]", Dcmtk.Run("dcmdump", Path.Combine(removable, "DICOMDIR")));
         }
 
         [Fact]

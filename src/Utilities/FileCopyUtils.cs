@@ -218,7 +218,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             // This relies on fileName starting with sourceDir; the source prefix is cut off by
             // length, so a file outside sourceDir gives a wrong relative name or throws. On the CD
             // path both values were shortened the same way, which keeps their prefixes comparable.
-            fileName = fileName.Substring(sourceDir.Length);
+            fileName = fileName.Substring(sourceDir.Length).Replace('/', '\\');
             String destFileName = null;
             string irmURLData = null;
 

@@ -7,21 +7,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
     public static class SystemConstants
     {
         public static readonly string eol = Environment.NewLine;
-        /// <summary>The path separator: this machine's, or on a thread that has set one with UseFileSeparator, that one
-        /// (the platform's own backslash, which MONO_IOMAP=all makes work in paths here).</summary>
-        public static string fileSeparator
-        {
-            get { return threadFileSeparator ?? Path.DirectorySeparatorChar.ToString(); }
-        }
-
-        [ThreadStatic]
-        private static string threadFileSeparator;
-
-        /// <summary>Sets the path separator of the calling thread (null: this machine's again).</summary>
-        public static void UseFileSeparator(string separator)
-        {
-            threadFileSeparator = separator;
-        }
+        /// <summary>The path separator: the platform's own backslash on every thread (MONO_IOMAP=all makes it work in paths
+        /// here), so that file IDs on a medium are its components, the values of the multi-valued ReferencedFileID.</summary>
+        public static readonly string fileSeparator = "\\";
         /// <summary>Whether DICOM that breaks the standard is read as far as possible by default (off: it is rejected).</summary>
         public static readonly bool AllowIllegalDICOM = false;
         public static readonly string tempPath = Path.Combine(Path.GetTempPath(), "EvvaVex") + Path.DirectorySeparatorChar;

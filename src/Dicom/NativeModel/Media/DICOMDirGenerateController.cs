@@ -242,11 +242,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 
 			ISopTypeMapping sopTypeMapping = this.dataDictionary as ISopTypeMapping;
 
-			String dicomHomeDir = DAIUtil.GetStringValue(this.ConfigurationData, TagDICOMHomeDir);
+			String dicomHomeDir = (this.dicomConnection as IDICOMHomeDir).DICOMHomeDir;
 
 			if (dicomHomeDir == null)
 			{
-				dicomHomeDir = (this.dicomConnection as IDICOMHomeDir).DICOMHomeDir;
+				dicomHomeDir = DAIUtil.GetStringValue(this.ConfigurationData, TagDICOMHomeDir);
 			}
 
 			// The path is normalised so that the prefix comparison below matches absolute file
