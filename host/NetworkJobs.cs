@@ -245,7 +245,7 @@ namespace ConnectivityHost
             return answer;
         }
 
-        private static void WriteFile(IDataObject dataSet, string path)
+        internal static void WriteFile(IDataObject dataSet, string path)
         {
             IDataObjectModify meta = DicomJobs.NewObject();
             DAIUtil.SetStringValue(meta, 0x00020010u, "1.2.840.10008.1.2.1");

@@ -13,6 +13,7 @@ using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
 
 namespace ConnectivityHost
@@ -28,6 +29,9 @@ namespace ConnectivityHost
     ///   service commit-scp REPOSITORY FOLDER   the SCP repository connection for one association: answers N-ACTION storage commitment
     ///                                      and sends the N-EVENT-REPORT: committed are the instances kept as FOLDER/SOPINSTANCEUID.dcm
     ///                                      (as network scp keeps them) with their SOP class, the others fail with 0x0112 (0x0122: other class)
+    ///   service session-scp REPOSITORY FOLDER  the SCP repository connection as the node of a transfer's service session: one
+    ///                                      association after the other until one brought the service-session N-ACTION; keeps the
+    ///                                      stored objects and the request as FOLDER/SOPINSTANCEUID.dcm
     ///   service print PRINTER FILE...      prints one grayscale page (DICOMPrintSCU) with one image box per DICOM image file: printer
     ///                                      status (N-GET), film session, presentation LUT, film box (N-CREATE), image boxes (N-SET),
     ///                                      print (N-ACTION), then the page is deleted (N-DELETE)
@@ -49,6 +53,8 @@ namespace ConnectivityHost
                     return Commit(config, args, output);
                 case "commit-scp":
                     return CommitScp(config, args, output);
+                case "session-scp":
+                    return SessionScp(config, args, output);
                 case "print":
                     return Print(config, args, output);
                 default:
@@ -171,6 +177,67 @@ namespace ConnectivityHost
                     output.WriteLine("commitment: " + committed.Count + " committed, " + failed.Count + " failed");
                 }
                 connection.CloseRepositoryConnection();
+                return 0;
+            }
+            finally
+            {
+                network.CloseListener();
+            }
+        }
+
+        private const string ServiceSessionSopClass = "1.3.46.670589.2.1.1.1";
+
+        /// <summary>
+        /// The project's SCP side as a service node (print, reconstruction) on the repository's port: the transfer stores its
+        /// images on one association and asks for the service on the next (N-ACTION, action type 1, of the service-session
+        /// SOP class); the request is kept as a DICOM object of that class and the action's instance.
+        /// </summary>
+        private static int SessionScp(HostConfig config, List<string> args, TextWriter output)
+        {
+            IDataObject scpConfig = config.Repository(args[2]);
+            string folder = Path.GetFullPath(args[3]);
+            Directory.CreateDirectory(folder);
+            NetworkJobs.KnowNodes(config, scpConfig);
+            var network = new TCPIPNetwork("127.0.0.1", int.Parse(DAIUtil.GetStringRepresentationOfValue(scpConfig, 0x30011029u)));
+            output.WriteLine("listening");
+            output.Flush();
+            try
+            {
+                for (bool served = false; !served; )
+                {
+                    var repository = Factory.CreateIDataRepository(args[2]);
+                    ((ISetTCPIPConnection)repository).TCPIPConnection = network.AcceptIncomingRequest();
+                    var connection = repository.ConnectToRepository();
+                    IDaemonCmd command;
+                    while ((command = ((IRequestDataRepositoryConnection)connection).PullDICOMRequestCommand()) != null)
+                    {
+                        int parent, control;
+                        if (command.CmdType == 0x0001)
+                        {
+                            IDataObject image = ((IDataSourceConnection)connection).PullObject(out parent, out control);
+                            NetworkJobs.WriteFile(image, Path.Combine(folder, DAIUtil.GetStringValue(image, 0x00080018u) + ".dcm"));
+                            output.WriteLine("stored " + DAIUtil.GetStringValue(image, 0x00080018u));
+                        }
+                        else if (command.CmdType == 0x0130 && DAIUtil.GetStringValue(command.RequestCommand, 0x00000003u) == ServiceSessionSopClass)
+                        {
+                            IDataObject request = ((IRequestDataRepositoryConnection)connection).PullDICOMRequestData();
+                            string instance = DAIUtil.GetStringValue(command.RequestCommand, 0x00001001u);
+                            DAIUtil.SetStringValue(request, 0x00080016u, ServiceSessionSopClass, 21);
+                            DAIUtil.SetStringValue(request, 0x00080018u, instance, 21);
+                            NetworkJobs.WriteFile(request, Path.Combine(folder, instance + ".dcm"));
+                            output.WriteLine("service session " + instance);
+                            served = true;
+                        }
+                        else if (command.CmdType != 0x0030)
+                        {
+                            output.WriteLine("request 0x" + command.CmdType.ToString("X4") + " refused");
+                            command.Response = 0x0211;   // unrecognized operation
+                            continue;
+                        }
+                        command.Response = 0;
+                    }
+                    connection.CloseRepositoryConnection();
+                }
                 return 0;
             }
             finally

@@ -6,8 +6,8 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Export of DAIStar objects to DICOM network nodes (perform Transfer, perform ArchiveNetwork) and storage commitment of
-    /// archived objects (perform StorageCommit) against the project's commit SCP (service commit-scp).</summary>
+    /// <summary>Export of DAIStar objects to DICOM network nodes (perform Transfer, perform ArchiveNetwork, a transfer's service session)
+    /// and storage commitment of archived objects (perform StorageCommit) against the project's commit SCP (service commit-scp).</summary>
     public class ArchiveTests : IDisposable
     {
         private readonly string folder = HostRun.NewFolder();
@@ -117,6 +117,45 @@ namespace Tests
             Assert.Contains("status Failure", output);
             Assert.Contains("out 0x00080058 = 1.2.9.2.1.1", output);
             Assert.Contains("out 0x3001144D = 12289", output);
+        }
+
+        /// <summary>A service sequence (0x30017001): one print request.</summary>
+        private const string ServiceRequest = "0x30017001[Service]/0x30017002 = REQ1\n0x30017001[Service]/0x30017003 = PRINT\n";
+
+        [Fact]
+        public void TransferWithAServiceSequenceAsksTheNodeForTheServiceOnItsImages()
+        {
+            string inParams = StoreAndSelect("ServiceSCP"), kept = Path.Combine(folder, "kept"), output;
+            File.AppendAllText(inParams, ServiceRequest);
+            Environment.SetEnvironmentVariable("SERVICE_PORT", Peer.FreePort().ToString());
+            var nodeText = new StringWriter();
+            TextWriter nodeOutput = TextWriter.Synchronized(nodeText);
+            Task<int> node = Task.Run(() => ConnectivityHost.Program.Run(new[] { "service", "session-scp", "ServicePerformer", kept }, nodeOutput));
+            for (int i = 0; i < 200 && !Text(nodeOutput, nodeText).Contains("listening"); i++) Thread.Sleep(100);
+
+            Assert.True(HostRun.Run(out output, "perform", "Transfer", inParams, "60") == 0, output);
+            Assert.Contains("out 0x3001201C = 0", output);
+            Assert.True(node.Wait(20000));
+            string session = Text(nodeOutput, nodeText).Split(new[] { "service session " }, StringSplitOptions.None)[1].Trim();
+            // The node keeps the N-ACTION's request: the print service on the transferred image.
+            string request = Dcmtk.Run("dcmdump", Path.Combine(kept, session + ".dcm"));
+            Assert.Contains("(3005,1001) CS [PRINT]", request);
+            Assert.Contains("(0008,1155) UI [1.2.9.2.1.1]", request);
+        }
+
+        [Fact]
+        public void ANodeThatRefusesTheServiceSessionFailsTheTransfer()
+        {
+            string inParams = StoreAndSelect("PiimStore"), output;
+            File.AppendAllText(inParams, ServiceRequest);
+            // storescp takes the image, but not the service-session SOP class.
+            using (var peer = new Peer("storescp", port => "-od " + folder + " " + port, folder))
+            {
+                Environment.SetEnvironmentVariable("PIIM_STORE_PORT", peer.Port.ToString());
+                Assert.True(HostRun.Run(out output, "perform", "Transfer", inParams, "60") == 1, output);
+            }
+            Assert.Contains("status Failure", output);
+            Assert.Contains("out 0x3001201C = 4", output);
         }
 
         private static string Text(TextWriter writer, StringWriter text)

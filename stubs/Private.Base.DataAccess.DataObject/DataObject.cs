@@ -7,7 +7,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 {
-    public class DataObject : MarshalByRefObject, IDataObject, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISetDictionary
+    public class DataObject : MarshalByRefObject, IDataObject, IDataObjectAttributeModify, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISetDictionary
     {
         private sealed class Entry
         {
@@ -45,6 +45,18 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
         private void Set(uint tag, int dorlelioRepresentation, int dicomRepresentation, Array values)
         {
             attributes[tag] = new Entry { DorlelioRepresentation = dorlelioRepresentation, DicomRepresentation = dicomRepresentation, Values = values == null ? null : (Array)values.Clone() };
+        }
+
+        /// <summary>Sets a value object: the items of a data-object array, else the elements of an array value.</summary>
+        void IDataObjectAttributeModify.SetAttributeValue(uint tag, int dorlelioRepresentation, int dicomRepresentation, IDataAttributeValue newAttributeValue)
+        {
+            IDataObjectArray items = newAttributeValue as IDataObjectArray;
+            Set(tag, dorlelioRepresentation, dicomRepresentation, items != null ? items.GetElementsRange(0, items.NrOfElements - 1) : ((ArrayAttributeValue)newAttributeValue).Values);
+        }
+
+        void IDataObjectAttributeModify.SetAttributeNoValue(uint tag, int dorlelioRepresentation, int dicomRepresentation)
+        {
+            Set(tag, dorlelioRepresentation, dicomRepresentation, new string[0]);
         }
 
         /// <summary>The stored values of the attribute as they were set, or null.</summary>
@@ -96,7 +108,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
             // Bulk data and one nested object come as the value itself, other values typed by their element type.
             if (e.Values is IBulkData[] && e.Values.Length == 1) return (IBulkData)e.Values.GetValue(0);
             if (e.DorlelioRepresentation == 19 && e.Values is IDataObject[] && e.Values.Length == 1) return (IDataAttributeValue)e.Values.GetValue(0);
-            return TypedAttributeValues.For(e.Values) as ArrayAttributeValue ?? new ArrayAttributeValue(e.Values);
+            return TypedAttributeValues.For(e.Values);
         }
 
         /// <summary>Only the object's own type is known to the generic object, compared ignoring case.</summary>

@@ -77,6 +77,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
                     {
                         string dir = Path.Combine(Path.GetDirectoryName(new Uri(typeof(StandardDataDictionary).Assembly.CodeBase).LocalPath), "Data");
                         rootModels = new StandardDataDictionary(Path.Combine(dir, "dicom.dic"));
+                        rootModels.ReadPrivate(Path.Combine(dir, "private.dic"));
                         rootModels.ReadObjectTypes(Path.Combine(dir, "objecttypes.txt"));
                         rootModels.ReadObjectTypes(Path.Combine(dir, "querymodels.txt"));
                         // The text keys of the levels are held as string arrays: a key may be a wildcard pattern or a list of values.

@@ -3,16 +3,18 @@ using System;
 using System.Threading;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.Audit;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Base.Utilities.Threading;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Public.Interfaces.Job;
 using Zentevik.EvvaVex.Public.Interfaces.Job.Performer;
 
 namespace Zentevik.EvvaVex.Private.Base.Job.Performer
 {
-    public abstract class Performer : IPerformer, Zentevik.EvvaVex.Private.Base.Utilities.ICancel
+    public abstract class Performer : IPerformer, Zentevik.EvvaVex.Private.Base.Utilities.ICancel, IGetDataDictionary
     {
         /// <summary>Out-param: the failure code given to FailExecution, 0 when the job succeeded.</summary>
         public const uint ErrorCodeTag = 805377101u;
@@ -97,6 +99,20 @@ namespace Zentevik.EvvaVex.Private.Base.Job.Performer
         public PerformerStatus Status { get { lock (sync) return status; } }
 
         public IDataObject InParameters { get { return inParameters; } }
+
+        /// <summary>The dictionary of the in-params; the patient information model's when they carry none.</summary>
+        public virtual IDataDictionary Dictionary
+        {
+            get
+            {
+                DataObject data = inParameters as DataObject;
+                return data != null && data.Dictionary != null ? data.Dictionary : DAIDictionaryUtil.PIMDictionary;
+            }
+        }
+
+        public virtual string DataDictionaryIdIssuer { get { return Dictionary.DataDictionaryIdIssuer; } }
+        public virtual string DataDictionaryIdModality { get { return Dictionary.DataDictionaryIdModality; } }
+        public virtual string DataDictionaryIdVersion { get { return Dictionary.DataDictionaryIdVersion; } }
 
         public IDataObject OutParameters
         {

@@ -10,9 +10,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
         private const string StoragePrefix = "1.2.840.10008.5.1.4.1.1.";
         private const string QueryRetrievePrefix = "1.2.840.10008.5.1.4.1.2.";
         private const string PrintPrefix = "1.2.840.10008.5.1.1.";
+        private const string ServiceSession = "1.3.46.670589.2.1.1.1";
 
         /// <summary>
-        /// True when the SOP class belongs to the use: "Store" storage SOP classes, "QueryRetrieve"
+        /// True when the SOP class belongs to the use: "Store" storage SOP classes and the service session (a transfer asks
+        /// for its service with the proposal it stored with), "QueryRetrieve"
         /// the query/retrieve models, "StorageCommit" storage commitment, "Print" the print
         /// management classes; verification always; any other (or no) use takes every SOP class.
         /// </summary>
@@ -25,7 +27,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Config
             switch (associationContext)
             {
                 case "Store":
-                    return sopClassUID.StartsWith(StoragePrefix, StringComparison.Ordinal);
+                    return sopClassUID.StartsWith(StoragePrefix, StringComparison.Ordinal) || sopClassUID == ServiceSession;
                 case "QueryRetrieve":
                     return sopClassUID.StartsWith(QueryRetrievePrefix, StringComparison.Ordinal);
                 case "StorageCommit":

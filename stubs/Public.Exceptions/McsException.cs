@@ -4,7 +4,7 @@ using System;
 namespace Zentevik.EvvaVex.Public.Exceptions
 {
     [Serializable]
-    public class McsException : Exception
+    public class McsException : ApplicationException
     {
         public enum ApplicationErrorCode
         {

@@ -22,8 +22,8 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
         public const uint RequestSelectedObjects = 0x30017004;
         public const uint ReconstructionType = 0x30017005;
         public const uint ImageSequenceTo = 0x30017006;
-        public const uint SubFailureType = 0x30017007;
-        public const uint RelatedSOPInstanceUid = 0x30017008;
+        public const uint SubFailureType = 0x3001201C;
+        public const uint RelatedSOPInstanceUid = 0x00080018;
         public const uint SOPClassUID = 0x00080016;
 
         // The request types a service session serves.

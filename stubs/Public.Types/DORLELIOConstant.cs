@@ -1,19 +1,19 @@
-// Stand-in for the platform's constants of its own (DORLELIO) information model: tags of the attributes of a service request (print, reconstruction ...) handed to a service session (private group 3004), tags of repository configuration (group 3001) and of repository information.
+// Stand-in for the platform's constants of its own (DORLELIO) information model: tags of the attributes of a service request (print, reconstruction ...) handed to a service session (private group 3004; the request type, reconstruction and images with their SOP class and instance are those of PIMConstants), tags of repository configuration (group 3001) and of repository information.
 namespace Zentevik.EvvaVex.Public.Types
 {
     public enum DORLELIOConstant : uint
     {
         /// <summary>The kind of service asked for.</summary>
-        DORLELIO_PIM_SERVICE_REQUEST_TYPE = 0x30041001,
+        DORLELIO_PIM_SERVICE_REQUEST_TYPE = 0x30017003,
         DORLELIO_PIM_SERVICE_NR_OF_COPIES = 0x30041002,
-        DORLELIO_PIM_SERVICE_RECONSTRUCTION_METHOD = 0x30041003,
+        DORLELIO_PIM_SERVICE_RECONSTRUCTION_METHOD = 0x30017005,
         DORLELIO_SERVICE_FILM_SIZE_ID = 0x30041004,
         DORLELIO_PIM_SERVICE_FILM_ORIENTATION = 0x30041005,
         DORLELIO_PIM_SERVICE_FILM_DESTINATION = 0x30041006,
         /// <summary>Sequence of the objects the service works on.</summary>
-        DORLELIO_PIM_SERVICE_DATA_SEQUENCE = 0x30041007,
-        DORLELIO_PIM_SERVICE_SOP_CLASS_UID = 0x30041008,
-        DORLELIO_PIM_SERVICE_SOP_INSTANCE_UID = 0x30041009,
+        DORLELIO_PIM_SERVICE_DATA_SEQUENCE = 0x30017006,
+        DORLELIO_PIM_SERVICE_SOP_CLASS_UID = 0x00080016,
+        DORLELIO_PIM_SERVICE_SOP_INSTANCE_UID = 0x00080018,
         /// <summary>Repository configuration: its home folder (or drive) and its id.</summary>
         DORLELIO_REPOSITORY_HOME_DIR = 0x30011024,
         DORLELIO_REPOSITORY_ID = 0x30011059,

@@ -2296,12 +2296,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 			}
 
 			/// <summary>
-			/// A Thread object cannot be started twice. Run sets timerThread to null on exit, so a
-			/// later start creates a new thread.
+			/// A Thread object cannot be started twice. A start creates a new thread when there is
+			/// none or the stopped one has not ended yet (a new association right after a release).
 			/// </summary>
 			public virtual void StartTimerThread()
 			{
-				if (timerThread == null)
+				if (timerThread == null || (!running && timerThread.IsAlive))
 				{
 					if (associationTimerThreadName == null)
 					{
@@ -2345,7 +2345,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 
 			public virtual void Run()
 			{
-				while (running)
+				while (running && timerThread == Thread.CurrentThread)
 				{
 					lock (this)
 					{
@@ -2362,7 +2362,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 					}
 					streamConnection.HandleAssociationTimerEvent();
 				}
-				timerThread = null;
+				if (timerThread == Thread.CurrentThread) timerThread = null;
 			}
 		}
 
