@@ -27,23 +27,24 @@ namespace Tests
             Directory.Delete(folder, true);
         }
 
-        /// <summary>The removable medium with one image (pixel bytes of the size given) of each patient PIDn, n = 1.., and its DICOMDIR.</summary>
-        private void MakeMedium(int patients, int pixelBytes)
+        /// <summary>The removable medium with images (pixel bytes of the size given, one unless told) in one series of each patient PIDn, n = 1.., and its DICOMDIR.</summary>
+        private void MakeMedium(int patients, int pixelBytes, int images = 1)
         {
             Directory.CreateDirectory(Path.Combine(medium, "DICOM"));
             string pixels = Path.Combine(folder, "pixels.raw");
             File.WriteAllBytes(pixels, new byte[pixelBytes]);
             string files = "";
             for (int n = 1; n <= patients; n++)
+            for (int i = 1; i <= images; i++)
             {
-                Dcmtk.Make(medium, "DICOM/IM" + n,
-                    "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.9." + n + ".1.1]\n(0008,0020) DA [20240101]\n" +
+                Dcmtk.Make(medium, "DICOM/IM" + n + i,
+                    "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.9." + n + ".1." + i + "]\n(0008,0020) DA [20240101]\n" +
                     "(0008,0030) TM [120000]\n(0008,0050) SH [ACC7]\n(0008,0060) CS [OT]\n(0008,0064) CS [WSD]\n(0010,0010) PN [Test^P" + n + "]\n" +
                     "(0010,0020) LO [PID" + n + "]\n(0020,000d) UI [1.2.9." + n + "]\n(0020,000e) UI [1.2.9." + n + ".1]\n(0020,0010) SH [1]\n(0020,0011) IS [1]\n" +
-                    "(0020,0013) IS [1]\n(0028,0010) US " + pixelBytes / 2 + "\n(0028,0011) US 2\n(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7\n" +
+                    "(0020,0013) IS [" + i + "]\n(0028,0010) US " + pixelBytes / 2 + "\n(0028,0011) US 2\n(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7\n" +
                     "(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(0028,0103) US 0\n(7fe0,0010) OB =" + pixels + "\n", "+te");
-                File.Move(Path.Combine(medium, "DICOM", "IM" + n + ".dcm"), Path.Combine(medium, "DICOM", "IM" + n));
-                files += " DICOM/IM" + n;
+                File.Move(Path.Combine(medium, "DICOM", "IM" + n + i + ".dcm"), Path.Combine(medium, "DICOM", "IM" + n + i));
+                files += " DICOM/IM" + n + i;
             }
             Dcmtk.Run("sh", "-c \"cd " + medium + " && dcmmkdir --general-purpose +r" + files + "\"");
         }
@@ -51,7 +52,7 @@ namespace Tests
         [Fact]
         public void ExportToVRComposesTheDiscImageWithItsDicomdir()
         {
-            MakeMedium(1, 4);
+            MakeMedium(1, 4, 2);
             string output;
             Assert.Equal(0, HostRun.Run(out output, "disc-store", "ExportVR", "0"));
 
@@ -61,6 +62,9 @@ namespace Tests
             Assert.Contains("status Success", output);
             Assert.Contains("(0004,1500) CS [DICOM\\PT000001\\ST000001\\SE000001\\IM_0001]", Dicomdir(image));
             Assert.Contains("1.2.9.1.1.1", Dcmtk.Run("dcmdump", Path.Combine(image, "DICOM", "PT000001", "ST000001", "SE000001", "IM_0001")));
+            // The second image of the series keeps its patient, study and series (the codec's cached parents are not emptied).
+            Assert.Contains("(0004,1500) CS [DICOM\\PT000001\\ST000001\\SE000001\\IM_0002]", Dicomdir(image));
+            Assert.Contains("[PID1]", Dcmtk.Run("dcmdump", Path.Combine(image, "DICOM", "PT000001", "ST000001", "SE000001", "IM_0002")));
         }
 
         /// <summary>Runs media-export of the patients PID1.. labelled DISC (with the answer file of that type to a hang, if any).</summary>

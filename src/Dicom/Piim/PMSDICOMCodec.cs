@@ -401,10 +401,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
                         if (LogEvent.dorlelioDicomCodec.isOn) {
                             Log.LogInfo(LogEvent.dorlelioDicomCodec, "Copying N-" + normalizedObject.Type + " into Composite.");
                         }
-                        IDataObject cachedCompositeObject = GetCachedCompositeObject(i, normalizedObject, dataObjectFactory);
-                        // MoveAllAttributes moves rather than copies, so each cached composite is
-                        // emptied into the leaf. A cache hit on the next call reuses an object
-                        // whose attributes have already been moved out.
+                        IDataObject cachedCompositeObject = dataObjectFactory.CreateDataObject(null);
+                        // MoveAllAttributes empties what it moves, so a copy of the cached composite is moved into the
+                        // leaf: the cache keeps its attributes for the next leaf below the same parents.
+                        ((IPkgDataObject) cachedCompositeObject).CopyFrom(GetCachedCompositeObject(i, normalizedObject, dataObjectFactory));
                         DAIUpdateUtil.MoveAllAttributes(cachedCompositeObject, lNormalizedLeafObject, false);
                     } else if (nestedArray) {
                         isPSOrSROnlyTransfer = false;
