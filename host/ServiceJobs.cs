@@ -9,6 +9,7 @@ using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network;
+using Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.NativeModel.Network;
 using Zentevik.EvvaVex.Private.Interfaces.Dicom.Access;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities.IO;
@@ -32,6 +33,10 @@ namespace ConnectivityHost
     ///   service session-scp REPOSITORY FOLDER  the SCP repository connection as the node of a transfer's service session: one
     ///                                      association after the other until one brought the service-session N-ACTION; keeps the
     ///                                      stored objects and the request as FOLDER/SOPINSTANCEUID.dcm
+    ///   service session REPOSITORY INPARAMS-FILE   the service session of a transfer (DORLELIOServiceSessionPerformerDelegate) to
+    ///                                      the native network repository: the transfer performer's in-params, the objects of the
+    ///                                      selection (0x30012004) in the source (0x30012005) and below, then the N-ACTION
+    ///                                      (DICOMServiceSessionSCU); prints the session's status (out 0x3001201C)
     ///   service print PRINTER FILE...      prints one grayscale page (DICOMPrintSCU) with one image box per DICOM image file: printer
     ///                                      status (N-GET), film session, presentation LUT, film box (N-CREATE), image boxes (N-SET),
     ///                                      print (N-ACTION), then the page is deleted (N-DELETE)
@@ -55,6 +60,8 @@ namespace ConnectivityHost
                     return CommitScp(config, args, output);
                 case "session-scp":
                     return SessionScp(config, args, output);
+                case "session":
+                    return Session(config, args, output);
                 case "print":
                     return Print(config, args, output);
                 default:
@@ -244,6 +251,52 @@ namespace ConnectivityHost
             {
                 network.CloseListener();
             }
+        }
+
+        /// <summary>
+        /// The transfer's part for its service session delegate (TransferPerformerDelegate) on a native network repository's
+        /// SCU connection, which a transfer does not take as its target: the delegate is made for the transfer performer with
+        /// the in-params and its source, is handed each selected object and those below it, and sends the session at the end.
+        /// </summary>
+        private static int Session(HostConfig config, List<string> args, TextWriter output)
+        {
+            IDataObject inParams = HostConfig.LoadDataObject(args[3]);
+            IPerformer performer = new PerformerFactory().CreatePerformerOfType("Transfer");
+            performer.SetStartValues(inParams, 0, PerformerRunMode.Normal);
+            string sourceName = DAIUtil.GetStringValue(inParams, 0x30012005u);
+            config.Repository(sourceName);
+            config.Repository(args[2]);
+            IDataRepositoryConnection source = Factory.CreateIDataRepository(sourceName).ConnectToRepository();
+            IDataRepositoryConnection target = Factory.CreateIDataRepository(args[2]).ConnectToRepository();
+            try
+            {
+                var session = DORLELIOServiceSessionPerformerDelegate.CreateDelegatefor(performer, source, target);
+                if (session == null) throw new ArgumentException("the in-params ask for no service (0x30017001)");
+                session.InitializeSteps();
+                foreach (string roid in DAIUtil.GetDataROIDArrayValue(inParams, 0x30012004u))
+                    ProcessBelow(session, ((IDataAccess)source).AccessObject(roid));
+                short status = DAIUtil.GetInt16Value(session.FinalizeTransfer(), 0x3001201Cu);
+                output.WriteLine("out 0x3001201C = " + status);
+                return status == 0 ? 0 : 1;
+            }
+            catch (Zentevik.EvvaVex.Public.Exceptions.FailException e)
+            {
+                output.WriteLine("failure: " + e.Message);
+                return 1;
+            }
+            finally
+            {
+                target.CloseRepositoryConnection();
+                source.CloseRepositoryConnection();
+            }
+        }
+
+        private static void ProcessBelow(DORLELIOServiceSessionPerformerDelegate session, IDataObject dataObject)
+        {
+            session.ProcessDataObject(dataObject);
+            System.Collections.IList children = ((IHierarchicalDataObject)dataObject).Children;
+            for (int i = 0; children != null && i < children.Count; i++)
+                ProcessBelow(session, (IDataObject)children[i]);
         }
 
         private const uint NumberOfCopiesKey = 0x91011010u, PrintPriorityKey = 0x91011030u, FilmSizeIdKey = 0x91011110u, ImageDisplayFormatKey = 0x91011140u;

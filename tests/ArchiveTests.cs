@@ -144,6 +144,28 @@ namespace Tests
         }
 
         [Fact]
+        public void TheServiceSessionReachesTheNodeThroughTheNativeNetworkRepository()
+        {
+            string inParams = StoreAndSelect("ServiceSCPNative"), kept = Path.Combine(folder, "kept"), output;
+            File.AppendAllText(inParams, ServiceRequest);
+            Environment.SetEnvironmentVariable("SERVICE_PORT", Peer.FreePort().ToString());
+            var nodeText = new StringWriter();
+            TextWriter nodeOutput = TextWriter.Synchronized(nodeText);
+            Task<int> node = Task.Run(() => ConnectivityHost.Program.Run(new[] { "service", "session-scp", "ServicePerformer", kept }, nodeOutput));
+            for (int i = 0; i < 200 && !Text(nodeOutput, nodeText).Contains("listening"); i++) Thread.Sleep(100);
+
+            Assert.True(HostRun.Run(out output, "service", "session", "ServiceSCPNative", inParams) == 0, output);
+            Assert.Contains("out 0x3001201C = 0", output);
+            Assert.True(node.Wait(20000));
+            string session = Text(nodeOutput, nodeText).Split(new[] { "service session " }, StringSplitOptions.None)[1].Trim();
+            // The request (0041,1019) holds the in-params' service item with the image it received.
+            string request = Dcmtk.Run("dcmdump", Path.Combine(kept, session + ".dcm"));
+            Assert.Contains("[REQ1]", request);
+            Assert.Contains("[PRINT]", request);
+            Assert.Contains("(0008,0018) UI [1.2.9.2.1.1]", request);
+        }
+
+        [Fact]
         public void ANodeThatRefusesTheServiceSessionFailsTheTransfer()
         {
             string inParams = StoreAndSelect("PiimStore"), output;

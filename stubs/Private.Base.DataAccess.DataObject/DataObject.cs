@@ -93,7 +93,10 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
         public virtual IDataAttribute GetAttribute(uint tag)
         {
             Entry e;
-            return attributes.TryGetValue(tag, out e) ? new DataAttribute(tag, e.DorlelioRepresentation, e.DicomRepresentation, e.Values) : null;
+            if (!attributes.TryGetValue(tag, out e)) return null;
+            // A DICOM representation left open (-1) is the one the object's dictionary defines for the tag.
+            var definition = e.DicomRepresentation == -1 && Dictionary != null ? Dictionary.get_AttributeDefinition(tag) : null;
+            return new DataAttribute(tag, e.DorlelioRepresentation, definition != null ? definition.DICOMRepresentation : e.DicomRepresentation, e.Values);
         }
 
         public virtual IDataAttributeValue GetAttributeValue(uint tag)

@@ -7,7 +7,7 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
     {
         public const int UI_VR = (int)DorlelioVR.Type.CS;
         public const int SS_VR = (int)DorlelioVR.Type.SS;
-        public const int SQ_VR = (int)DorlelioVR.Type.SQ;
+        public const int SQ_VR = (int)DorlelioVR.Type.SQ_ARRAY;
 
         public const uint ReferencedImageSequenceEnt_IID = 0x00081140;
         public const uint ReferencedSOPClassUIDEnt_IID = 0x00081150;

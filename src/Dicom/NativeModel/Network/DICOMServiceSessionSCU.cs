@@ -137,6 +137,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
       ((IDataObjectWriteAccess)actionDataObject).SetInt32(0x00411013u, (int)DORLELIOValueRepresentations.US, 
                                                           (int)DICOMAttributeSubGroupIndex.Group0004Index, numberOfMediaInstances);
 
+      if (!(requestArray is DICOMDataObjectArray))
+      {
+        // Requests of other data objects (a transfer's service items) are copied into DICOM items, as only those encode.
+        DICOMDataObjectArray dicomRequests = new DICOMDataObjectArray();
+        dicomRequests.InitFrom(requestArray);
+        requestArray = dicomRequests;
+      }
       actionDataObject.SetAttributeValue(0x00411019u,
                                          (int)DORLELIOValueRepresentations.SQ,
                                          (int)DICOMAttributeSubGroupIndex.Group0004Index,
