@@ -122,6 +122,24 @@ namespace Tests
             Assert.Single(Directory.GetFileSystemEntries(target));
         }
 
+        /// <summary>The removable-media connection of Medium stores objects (piim-media store): the image of another medium.</summary>
+        [Fact]
+        public void TheMediumTakesTheObjectsOfAnotherMedium()
+        {
+            File.WriteAllText(Path.Combine(target, "LABEL.TXT"), "DISC1");
+            string source = Path.Combine(folder, "removable");
+            Directory.CreateDirectory(Path.Combine(source, "IMAGES"));
+            string dump = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "Data", "media-image.dump");
+            Dcmtk.Run("dump2dcm", dump + " " + Path.Combine(source, "IMAGES", "IM000001"));
+            Dcmtk.Run("sh", "-c \"cd " + source + " && dcmmkdir --general-purpose +r IMAGES/IM000001\"");
+            Environment.SetEnvironmentVariable("REMOVABLE_HOME", source);
+            string output;
+            Assert.True(HostRun.Run(out output, "piim-media", "store", "Medium", "PiimRemovable") == 0, output);
+            Assert.Contains("exported 1", output);
+            Assert.Contains("1.2.826.0.1.3680043.2.1125.1.1.1", Dcmtk.Run("dcmdump", Path.Combine(target, "DICOM", "IM_0001")));
+            Assert.Contains("(0004,1500) CS [DICOM\\IM_0001]", Dcmtk.Run("dcmdump", Path.Combine(target, "DICOMDIR")));
+        }
+
         private static byte[] Head(string file, int count)
         {
             var head = new byte[count];

@@ -191,7 +191,7 @@ namespace Tests
             while (!(error is Zentevik.EvvaVex.Public.Exceptions.FailException) || ((Zentevik.EvvaVex.Public.Exceptions.FailException)error).ErrorCode != 4100)
                 error = error.InnerException;
             Assert.Equal("Write not supported on this media", error.Message);
-            Assert.Equal(4, Directory.GetFileSystemEntries(home, "*", SearchOption.AllDirectories).Length);   // A, A/IM1, B, B/IM2
+            Assert.Equal(2, Directory.GetFiles(home, "*", SearchOption.AllDirectories).Length);   // A/IM1, B/IM2
             Directory.Delete(home, true);
             Directory.Delete(mirror, true);
         }

@@ -20,7 +20,7 @@ using Zentevik.EvvaVex.Public.Services.Foundation.Access;
 /// Default repository access level is:
 ///   DICOMRemovableMediaAccessLevelBundle
 /// </summary>
-public class DICOMRemovableMediaConnection : DICOMMediaConnection, IDataRepositoryConnection, IRepositoryInfo {
+public class DICOMRemovableMediaConnection : DICOMMediaConnection, IDataRepositoryConnection, IRepositoryInfo, IDICOMHomeDir {
     private string repositoryId;
 
     /// <summary>
@@ -76,6 +76,15 @@ public class DICOMRemovableMediaConnection : DICOMMediaConnection, IDataReposito
         }
         set {
             ((IDICOMHomeDir)mediaDevice).DICOMHomeDir = value;
+        }
+    }
+
+    /// <summary>
+    /// Set how the media device opens the DICOMDIR.
+    /// </summary>
+    public virtual DICOMDirContext DICOMDirOpenContext {
+        set {
+            ((IDICOMHomeDir)mediaDevice).DICOMDirOpenContext = value;
         }
     }
 
