@@ -69,7 +69,9 @@ namespace Tests
             Directory.CreateDirectory(removable);
             Assert.Equal(0, HostRun.Run(out output, "piim-media", "store", "PiimRemovable", "PiimUSB"));
             Assert.Contains("exported 1", output);
-            Assert.Contains("1.2.826.0.1.3680043.2.1125.1.1.1", Dcmtk.Run("dcmdump", Path.Combine(removable, "DICOM", "IM_0001")));
+            string written = Dcmtk.Run("dcmdump", Path.Combine(removable, "DICOM", "IM_0001"));
+            Assert.Contains("1.2.826.0.1.3680043.2.1125.1.1.1", written);
+            Assert.Contains("(2001,0010) LO [PLATFORM PRIVATE 2001 10]", written);   // the media dictionary's private creator
             Assert.Contains("(0004,1500) CS [DICOM\\IM_0001]", Dcmtk.Run("dcmdump", Path.Combine(removable, "DICOMDIR")));
         }
 

@@ -104,6 +104,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
                     {
                         string dir = Path.Combine(Path.GetDirectoryName(new Uri(typeof(StandardDataDictionary).Assembly.CodeBase).LocalPath), "Data");
                         mediaInstance = new StandardDataDictionary(Path.Combine(dir, "dicom.dic"));
+                        mediaInstance.ReadPrivate(Path.Combine(dir, "private.dic"));
                         mediaInstance.ReadObjectTypes(Path.Combine(dir, "objecttypes.txt"));
                         mediaInstance.ReadObjectTypes(Path.Combine(dir, "dicomdirrecords.txt"));
                     }
