@@ -136,6 +136,14 @@ namespace Tests
             Assert.DoesNotContain("FATAL", Text(log));
         }
 
+        /// <summary>Standard input already at its end: the daemons stop before their accept began, and the start ends cleanly.</summary>
+        [Fact]
+        public void ListenWithoutStandardInputStopsAtOnce()
+        {
+            string host = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ConnectivityHost.exe");
+            Assert.Contains("stopped", Dcmtk.Run("sh", "-c \"mono " + host + " listen Listener1 < /dev/null\""));
+        }
+
         [Fact]
         public void ListenFailsOnAPortThatAnotherProgramListensOn()
         {

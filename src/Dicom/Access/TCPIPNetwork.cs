@@ -504,6 +504,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
         {
           throw new IOException(e.Message, e);
         }
+        catch (InvalidOperationException e)
+        {
+          // the listener was stopped before or while the accept began (ObjectDisposedException on this runtime)
+          throw new IOException(e.Message, e);
+        }
       }
       else
       {
