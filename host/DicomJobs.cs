@@ -45,6 +45,14 @@ namespace ConnectivityHost
             string transferSyntax = decompress ? "1.2.840.10008.1.2.1" : null;
             if (args.Count > next && !args[next].Contains("="))
                 transferSyntax = args[next++];
+            if (transferSyntax != null && connection.LazyBulkData && transferSyntax != DAIUtil.GetStringValue(meta, TransferSyntaxUidTag))
+            {
+                // Lazily read pixel data stays in the file's transfer syntax: for another one it is read decompressed.
+                connection.LazyBulkData = false;
+                meta = NewObject();
+                dataSet = NewObject();
+                connection.ReadDataObject(input, meta, dataSet);
+            }
             if (transferSyntax != null)
                 meta.SetString(TransferSyntaxUidTag, StringRepresentation, UIRepresentation, new[] { transferSyntax });
             for (; next < args.Count; next++)

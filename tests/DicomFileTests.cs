@@ -82,6 +82,21 @@ namespace Tests
             Assert.Contains("(7fe0,0010) OW", Dcmtk.Run("dcmdump", target));
         }
 
+        [Theory]
+        [InlineData("1.2.840.10008.1.2.1", null)]
+        [InlineData("1.2.840.10008.1.2.5", "dcmdrle")]   // from one compressed transfer syntax to another
+        public void CompressedFileWrittenInAnotherTransferSyntaxKeepsItsPixels(string transferSyntax, string decoder)
+        {
+            string file = Dcmtk.Make(folder, "image", Image, "");
+            string compressed = Path.Combine(folder, "jpeg.dcm");
+            Dcmtk.Run("dcmcjpeg", file + " " + compressed);
+            string target = Path.Combine(folder, "written.dcm");
+            Host("dicom", "write", compressed, target, transferSyntax);
+            string plain = Path.Combine(folder, "plain.dcm");
+            if (decoder != null) Dcmtk.Run(decoder, target + " " + plain);
+            Assert.Equal(Dcmtk.Tail(file, 32), Dcmtk.Tail(decoder != null ? plain : target, 32));
+        }
+
         [Fact]
         public void JpegBaselineIsDecodedAsDcmtkDecodesIt()
         {
