@@ -34,6 +34,8 @@ namespace Tests
             Assert.Contains("IMAGE " + image, output);
             Assert.Equal(0, HostRun.Run(out output, "repo", "access", "DaiStar", image));
             Assert.Contains("0x00100010 Doe^John", output);
+            Assert.Equal(0, HostRun.Run(out output, "repo", "access", "DaiStar", "DEV1:" + image));   // through its composite
+            Assert.DoesNotContain("0x7FE00010", output);   // no pixel data in it
             Assert.Equal(0, HostRun.Run(out output, "repo", "delete", "DaiStar", image));
             Assert.Equal(0, HostRun.Run(out output, "repo", "list", "DaiStar"));
             Assert.DoesNotContain("IMAGE", output);
@@ -77,6 +79,7 @@ namespace Tests
             Assert.Contains("IMAGE <PATIENT>PID3<STUDY>1.2.3.3<SERIES>1.2.3.3.1<IMAGE>1.2.3.4.8", output);
             Assert.Equal(0, HostRun.Run(out output, "repo", "access", "DaiStar2", "DEV2:<PATIENT>PID3<STUDY>1.2.3.3<SERIES>1.2.3.3.1<IMAGE>1.2.3.4.8"));
             Assert.Contains("0x00100020 PID3", output);
+            Assert.Contains("0x7FE00010", output);
         }
     }
 }

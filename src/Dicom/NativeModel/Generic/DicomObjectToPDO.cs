@@ -688,7 +688,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic
                 {
 
                     IDataObjectTypeDefinition dataObject = piimDicomDictionary.GetObjectTypeDefinition(objectType);
-                    if (dataObject.HasAttributeDefinition(tagRoid))
+                    if (dataObject.HasAttributeDefinition(tagRoid) && MultiFrameUtils.GetFrameSize(this) > 0)
                     {
                         attributeTags.Add(tagRoid);
                     }
@@ -712,7 +712,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic
                 {
 
                     IDataObjectTypeDefinition dataObject = piimDicomDictionary.GetObjectTypeDefinition(objectType);
-                    if (dataObject.HasAttributeDefinition(tagRoid))
+                    if (dataObject.HasAttributeDefinition(tagRoid) && MultiFrameUtils.GetFrameSize(this) > 0)
                     {
                         hasAttribute = true;
                     }
