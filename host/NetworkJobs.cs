@@ -143,10 +143,13 @@ namespace ConnectivityHost
                     {
                         IDataObject query = ((IDataSourceConnection)connection).PullObject(out parent, out control);
                         int matches = 0;
+                        var answered = new HashSet<string>();   // one match per entity of the level (PS3.4 C.2.2), not per file
                         foreach (IDataObject candidate in Stored(folder))
                             if (Matches(query, candidate))
                             {
-                                ((IDICOMFindResult)connection).SendFindMatch(Answer(query, candidate), Pending);
+                                IDataObject answer = Answer(query, candidate);
+                                if (!answered.Add(string.Join("\\", Array.ConvertAll(answer.AttributeTags, tag => DAIUtil.GetStringRepresentationOfValue(answer, tag))))) continue;
+                                ((IDICOMFindResult)connection).SendFindMatch(answer, Pending);
                                 matches++;
                             }
                         output.WriteLine("find " + query.Type + ": " + matches + " match(es)");

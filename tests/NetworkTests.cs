@@ -181,11 +181,12 @@ namespace Tests
         {
             string kept = Path.Combine(folder, "kept");
             string file = Dcmtk.Make(folder, "image", "(0008,0016) UI =CTImageStorage\n(0008,0018) UI [1.2.3.7.1]\n(0010,0020) LO [P7]\n(0020,000d) UI [1.2.3.7]\n(0020,000e) UI [1.2.3.7.0]\n", "");
-            string output = ServeOneAssociation(kept, port => Dcmtk.Run("storescu", "-aet DCMTK -aec CONNHOST 127.0.0.1 " + port + " " + file));
+            string second = Dcmtk.Make(folder, "second", "(0008,0016) UI =CTImageStorage\n(0008,0018) UI [1.2.3.7.2]\n(0010,0020) LO [P7]\n(0020,000d) UI [1.2.3.7]\n(0020,000e) UI [1.2.3.7.0]\n", "");
+            string output = ServeOneAssociation(kept, port => Dcmtk.Run("storescu", "-aet DCMTK -aec CONNHOST 127.0.0.1 " + port + " " + file + " " + second));
             Assert.Contains("stored 1.2.3.7.1", output);
             Assert.Contains("(0010,0020) LO [P7]", Dcmtk.Run("dcmdump", Path.Combine(kept, "1.2.3.7.1.dcm")));
             output = ServeOneAssociation(kept, port => Dcmtk.Run("findscu", "-S -aet DCMTK -aec CONNHOST -k QueryRetrieveLevel=STUDY -k PatientID=P7 -k StudyInstanceUID 127.0.0.1 " + port));
-            Assert.Contains("find FindStudyRoot_STUDY: 1 match(es)", output);
+            Assert.Contains("find FindStudyRoot_STUDY: 1 match(es)", output);   // one study of two images
             output = ServeOneAssociation(kept, port => Dcmtk.Run("findscu", "-S -aet DCMTK -aec CONNHOST -k QueryRetrieveLevel=STUDY -k PatientID=OTHER 127.0.0.1 " + port));
             Assert.Contains("find FindStudyRoot_STUDY: 0 match(es)", output);
         }
