@@ -61,6 +61,9 @@ namespace Tests
             Assert.Contains("stored DICOM\\IM_0001", Dcmtk.Run("mono", start + source + " 1.2.840.10008.5.1.4.1.1.7"));
             Assert.Contains("stored DICOM\\IM_0002", Dcmtk.Run("mono", start + source + " 1.2.840.10008.5.1.4.1.1.7"));
             string output;
+            Assert.Equal(0, HostRun.Run(out output, "plugin", "delete", "LocalFiles", "DICOM\\IM_0001"));
+            // One file left to count: the next run passes over IM_0002, which is still there.
+            Assert.Contains("stored DICOM\\IM_0003", Dcmtk.Run("mono", start + source + " 1.2.840.10008.5.1.4.1.1.7"));
             Assert.Throws<FileNotFoundException>(() => HostRun.Run(out output, "plugin", "store", "LocalFiles", source + ".absent"));
             Assert.Equal(2, Directory.GetFiles(Path.Combine(home, "DICOM")).Length);
         }

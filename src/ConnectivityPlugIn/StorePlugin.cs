@@ -79,9 +79,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
            
             // Numbers are padded to four digits. Past 9999 the name simply grows longer, for
             // example 10000.
+            int numberAt = outputFilePath.Length;
             outputFilePath.Append((curFileNum + 1).ToString("0000"));       
            
             curFileNum++;
+            // A number whose file is there (a restart counts the files, and deleted ones leave gaps) is passed over.
+            while (File.Exists(outputFilePath.ToString()))
+                outputFilePath.Remove(numberAt, outputFilePath.Length - numberAt).Append((++curFileNum).ToString("0000"));
 
             string finalPath = outputFilePath.ToString();
             string dir = Path.GetDirectoryName(finalPath);
