@@ -29,6 +29,10 @@ namespace Tests
             Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", file));
             const string image = "<PATIENT>PID1<STUDY>1.2.3.1<SERIES>1.2.3.1.1<IMAGE>1.2.3.4.5";
             Assert.Equal("stored " + image, output.Trim());
+            string state = Dcmtk.Make(folder, "state",
+                "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.11.1]\n(0008,0018) UI [1.2.3.4.6]\n(0010,0020) LO [PID1]\n(0020,000d) UI [1.2.3.1]\n(0020,000e) UI [1.2.3.1.1]\n", "");
+            Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", state));   // no image: its directory record type
+            Assert.Equal("stored <PATIENT>PID1<STUDY>1.2.3.1<SERIES>1.2.3.1.1<PRESENTATION>1.2.3.4.6", output.Trim());
             Assert.Equal(0, HostRun.Run(out output, "repo", "list", "DaiStar"));
             Assert.Contains("SERIES <PATIENT>PID1<STUDY>1.2.3.1<SERIES>1.2.3.1.1", output);
             Assert.Contains("IMAGE " + image, output);
@@ -38,7 +42,8 @@ namespace Tests
             Assert.DoesNotContain("0x7FE00010", output);   // no pixel data in it
             Assert.Equal(0, HostRun.Run(out output, "repo", "delete", "DaiStar", image));
             Assert.Equal(0, HostRun.Run(out output, "repo", "list", "DaiStar"));
-            Assert.DoesNotContain("IMAGE", output);
+            Assert.DoesNotContain("IMAGE " + image, output);
+            Assert.Contains("<PRESENTATION>1.2.3.4.6", output);
         }
 
         [Fact]
