@@ -44,16 +44,22 @@ namespace Tests
         private const string Query = "0x30011406/0x30011407/0x30011408 = Image\n0x30011406/0x30011407/0x3001140A/0x3001140E = EQUALS\n" +
             "0x30011406/0x30011407/0x3001140A/0x3001140D int32 = 0x00100020\n";
 
-        [Theory]
-        [InlineData("Transfer")]
-        [InlineData("TransferInteractive")]
-        public void ImportFromARemovableMediumIntoDaiStar(string alias)
+        /// <summary>Writes the removable medium: one image of PID001 and its DICOMDIR.</summary>
+        private void MakeMedium()
         {
             string medium = Path.Combine(folder, "medium");
             Directory.CreateDirectory(Path.Combine(medium, "IMAGES"));
             string dump = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "Data", "media-image.dump");
             Dcmtk.Run("dump2dcm", dump + " " + Path.Combine(medium, "IMAGES", "IM000001"));
             Dcmtk.Run("sh", "-c \"cd " + medium + " && dcmmkdir --general-purpose +r IMAGES/IM000001\"");
+        }
+
+        [Theory]
+        [InlineData("Transfer")]
+        [InlineData("TransferInteractive")]
+        public void ImportFromARemovableMediumIntoDaiStar(string alias)
+        {
+            MakeMedium();
             string output;
             Assert.True(HostRun.Run(out output, "perform", alias,
                 InParams("0x30012005 = PiimRemovable\n0x30012001 = PiimDaiStar\n0x30012004 roid = PATIENT+<PATIENT>PID001\n"), "60") == 0, output);
@@ -63,6 +69,23 @@ namespace Tests
             Assert.Contains("0x00100020 PID001", output);
             Assert.Contains("0x0020000D 1.2.826.0.1.3680043.2.1125.1.2", output);
             Assert.Contains("0x00280010 4", output);
+        }
+
+        [Fact]
+        public void AnImportedImageGoesOnToANetworkNodeWithItsImportMark()
+        {
+            MakeMedium();
+            string output, received = Path.Combine(folder, "received");
+            Assert.True(HostRun.Run(out output, "perform", "Transfer",
+                InParams("0x30012005 = PiimRemovable\n0x30012001 = PiimDaiStar\n0x30012004 roid = PATIENT+<PATIENT>PID001\n"), "60") == 0, output);
+            Directory.CreateDirectory(received);
+            using (var peer = new Peer("storescp", port => "-od " + received + " " + port, folder))
+            {
+                Environment.SetEnvironmentVariable("PIIM_STORE_PORT", peer.Port.ToString());
+                Assert.True(HostRun.Run(out output, "perform", "Transfer", InParams("0x30012005 = DaiStar\n0x30012001 = PiimStore\n0x30012004 roid = " +
+                    "<PATIENT>PID001<STUDY>1.2.826.0.1.3680043.2.1125.1.2<SERIES>1.2.826.0.1.3680043.2.1125.1.3<IMAGE>1.2.826.0.1.3680043.2.1125.1.1.1\n"), "60") == 0, output);
+            }
+            Assert.Contains("(1001,101b) CS [RETRIEVED]", Dcmtk.Run("dcmdump", Directory.GetFiles(received)[0]));
         }
 
         [Theory]
