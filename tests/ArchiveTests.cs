@@ -82,6 +82,24 @@ namespace Tests
         }
 
         [Fact]
+        public void AnImageWithTwoPrivateBlocksGoesOutWithTheirValuesAndEachCreatorOnce()
+        {
+            string output, received = Path.Combine(folder, "received");
+            Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", Dcmtk.Make(folder, "private", Image.Replace("(7fe0",
+                "(0009,0010) LO [ACME 1]\n(0009,0011) LO [ACME 2]\n(0009,1001) LO [one]\n(0009,1101) LO [two]\n(7fe0"), "")));
+            Directory.CreateDirectory(received);
+            using (var peer = new Peer("storescp", port => "+B -od " + received + " " + port, folder))
+            {
+                Environment.SetEnvironmentVariable("PIIM_STORE_PORT", peer.Port.ToString());
+                Assert.True(HostRun.Run(out output, "perform", "Transfer", HostRun.WriteFile(folder, "transfer.txt", "type = DORLELIOTransferInParams\n" +
+                    "0x30012005 = DaiStar\n0x30012001 = PiimStore\n0x30012004 roid = <PATIENT>PID8<STUDY>1.2.9.2<SERIES>1.2.9.2.1<IMAGE>1.2.9.2.1.1\n"), "60") == 0, output);
+            }
+            string dump = Dcmtk.Run("dcmdump", Path.Combine(received, "SC.1.2.9.2.1.1"));
+            Assert.Contains("LO [two]", dump);
+            Assert.DoesNotContain("found twice", dump);
+        }
+
+        [Fact]
         public void ArchiveNetworkStoresTheImageInTheArchiveAndHasItCommitted()
         {
             string inParams = StoreAndSelect("ArchiveSCP"), kept = Path.Combine(folder, "kept"), output;

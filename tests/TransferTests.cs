@@ -85,7 +85,9 @@ namespace Tests
                 Assert.True(HostRun.Run(out output, "perform", "Transfer", InParams("0x30012005 = DaiStar\n0x30012001 = PiimStore\n0x30012004 roid = " +
                     "<PATIENT>PID001<STUDY>1.2.826.0.1.3680043.2.1125.1.2<SERIES>1.2.826.0.1.3680043.2.1125.1.3<IMAGE>1.2.826.0.1.3680043.2.1125.1.1.1\n"), "60") == 0, output);
             }
-            Assert.Contains("(1001,101b) CS [RETRIEVED]", Dcmtk.Run("dcmdump", Directory.GetFiles(received)[0]));
+            string dump = Dcmtk.Run("dcmdump", Directory.GetFiles(received)[0]);
+            Assert.Contains("(1001,0010) LO [PLATFORM PRIVATE 1001 10]", dump);
+            Assert.Contains("(1001,101b) CS [RETRIEVED]", dump);
         }
 
         [Theory]

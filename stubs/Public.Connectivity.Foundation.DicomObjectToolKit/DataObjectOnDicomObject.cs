@@ -1,4 +1,4 @@
-// Stand-in for the DICOM object toolkit's data object over a DICOM object: reads and writes go to the DICOM object, representations come from the standard dictionary.
+// Stand-in for the DICOM object toolkit's data object over a DICOM object: reads and writes go to the DICOM object, representations come from the standard dictionary (for a tag it does not know, the VR the object holds).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -83,7 +83,8 @@ namespace Zentevik.EvvaVex.Public.Connectivity.Foundation.DicomObjectToolKit
         {
             if (!HasAttribute(tag)) return -1;
             StandardDataDictionary.Entry entry = StandardDataDictionary.Instance.Find(tag);
-            return entry == null ? -1 : entry.DICOMRepresentation;
+            // A tag the dictionary does not know (a private attribute) keeps the VR it was stored with.
+            return entry == null ? Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess.DicomValueRepresentationStrings.IndexOf(dicomObject.GetVR(tag)) : entry.DICOMRepresentation;
         }
 
         /// <summary>The values as data-object values: items wrapped as data objects, bytes of OB/OW as bulk data.</summary>

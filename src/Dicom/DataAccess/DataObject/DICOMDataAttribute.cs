@@ -536,7 +536,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 
         /// <summary>
         /// The private creator element that reserves this element's block: (gggg,00xx) for
-        /// (gggg,xxyy); a creator element is its own.
+        /// (gggg,xxyy); a creator element points to none (0), so that the encoder does not take a
+        /// creator that comes before its block's elements for a missing one.
         /// </summary>
         public virtual uint RecognitionCodeTag
         {
@@ -544,7 +545,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             {
                 if (IsRecognitionCodeAttribute)
                 {
-                    return tag;
+                    return 0;
                 }
                 return (tag & 0xFFFF0000u) | (uint)(Element >> 8);
             }
