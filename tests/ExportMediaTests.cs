@@ -115,6 +115,18 @@ namespace Tests
         }
 
         [Fact]
+        public void AnExportWhoseSeriesCannotBeSplitFailsWithoutWaitingForTheTimeout()
+        {
+            // Each patient's series (two images) is more than a disc holds, and a series is not split.
+            MakeMedium(2, 6000, 2);
+            string output;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal(1, MediaExport(2, "ResumeAction", out output));
+            Assert.True(watch.Elapsed.TotalSeconds < 30, output);
+            Assert.Contains("status Failure", output);
+        }
+
+        [Fact]
         public void ACancelOfTheHangingExportEndsItWithTheFirstDiscOnly()
         {
             MakeMedium(2, 6000);

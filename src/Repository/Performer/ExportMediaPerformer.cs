@@ -418,6 +418,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                         int compReason = DAIUtil.GetInt32Value(exportToVROutParam, DataDictionaryTags.COMPREASON);
                         FailExecution(statusCode, compReason);
                     }
+                    // The job has failed: no further pass waits for a composer that has ended.
+                    break;
             }
             while(exportToVRPerformer != null && (spannedDiscBurned || ((exportToVRPerformer.Status != PerformerStatus.Success) && (exportToVRPerformer.Status != PerformerStatus.Cancelled))));
 
