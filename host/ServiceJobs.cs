@@ -26,7 +26,7 @@ namespace ConnectivityHost
     ///   service mpps-scp PORT FOLDER       the MPPS SCP stand-in for one association (stubs/Services.Mpps)
     ///   service commit PEER FILE...        storage commitment (IStorageCommit on the peer's repository connection): N-ACTION for the SOP
     ///                                      instances of the files, then the N-EVENT-REPORT with the result on the same association
-    ///   service commit-scp REPOSITORY FOLDER   the SCP repository connection for one association: answers N-ACTION storage commitment
+    ///   service commit-scp REPOSITORY FOLDER [N]   the SCP repository connection for one (or N) associations: answers N-ACTION storage commitment
     ///                                      and sends the N-EVENT-REPORT: committed are the instances kept as FOLDER/SOPINSTANCEUID.dcm
     ///                                      (as network scp keeps them) with their SOP class, the others fail with 0x0112 (0x0122: other class)
     ///   service session-scp REPOSITORY FOLDER  the SCP repository connection as the node of a transfer's service session: one
@@ -137,6 +137,8 @@ namespace ConnectivityHost
             output.Flush();
             try
             {
+                for (int association = 0; association < (args.Count > 4 ? int.Parse(args[4]) : 1); association++)
+                {
                 ((ISetTCPIPConnection)repository).TCPIPConnection = network.AcceptIncomingRequest();
                 var connection = repository.ConnectToRepository();
                 IDaemonCmd command;
@@ -177,6 +179,7 @@ namespace ConnectivityHost
                     output.WriteLine("commitment: " + committed.Count + " committed, " + failed.Count + " failed");
                 }
                 connection.CloseRepositoryConnection();
+                }
                 return 0;
             }
             finally

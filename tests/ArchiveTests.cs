@@ -31,22 +31,26 @@ namespace Tests
                 "(0020,000d) UI [1.2.9.1]\n(0020,000e) UI [1.2.9.1.1]\n", "");
             string output;
             Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", image));
-            // The commit SCP commits what it keeps: the image, under its SOP instance UID.
+            Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", Dcmtk.Make(folder, "other",
+                "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.9.3.1.1]\n(0010,0020) LO [PID10]\n" +
+                "(0020,000d) UI [1.2.9.3]\n(0020,000e) UI [1.2.9.3.1]\n", "")));
+            // The commit SCP commits what it keeps: the first image, under its SOP instance UID; one association per series.
             string kept = Path.Combine(folder, "kept");
             Directory.CreateDirectory(kept);
             File.Copy(image, Path.Combine(kept, "1.2.9.1.1.1.dcm"));
             var scpText = new StringWriter();
             TextWriter scpOutput = TextWriter.Synchronized(scpText);
-            Task<int> scp = Task.Run(() => ConnectivityHost.Program.Run(new[] { "service", "commit-scp", "CommitPerformer", kept }, scpOutput));
+            Task<int> scp = Task.Run(() => ConnectivityHost.Program.Run(new[] { "service", "commit-scp", "CommitPerformer", kept, "2" }, scpOutput));
             for (int i = 0; i < 200 && !Text(scpOutput, scpText).Contains("listening"); i++) Thread.Sleep(100);
 
             string inParams = Path.Combine(folder, "commit.txt");
-            File.WriteAllText(inParams, "0x30012005 = DaiStar\n0x30012001 = ArchiveSCP\n0x30012004 roid = <PATIENT>PID9<STUDY>1.2.9.1<SERIES>1.2.9.1.1\n");
+            File.WriteAllText(inParams, "0x30012005 = DaiStar\n0x30012001 = ArchiveSCP\n0x30012004 roid = <PATIENT>PID9<STUDY>1.2.9.1<SERIES>1.2.9.1.1\\<PATIENT>PID10<STUDY>1.2.9.3<SERIES>1.2.9.3.1\n");
             Assert.True(HostRun.Run(out output, "perform", "StorageCommit", inParams, "60") == 0, output);
             Assert.Contains("status Success", output);
             Assert.Contains("out 0x30011503 = StorageCommitResponse", output);
             Assert.True(scp.Wait(20000));
             Assert.Contains("commitment: 1 committed, 0 failed", Text(scpOutput, scpText));
+            Assert.Contains("commitment: 0 committed, 1 failed", Text(scpOutput, scpText));
         }
 
         private const string Image =
