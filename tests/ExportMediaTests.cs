@@ -61,7 +61,10 @@ namespace Tests
             Assert.True(HostRun.Run(out output, "perform", "ExportToVR", inParams, "60") == 0, output);
             Assert.Contains("status Success", output);
             Assert.Contains("(0004,1500) CS [DICOM\\PT000001\\ST000001\\SE000001\\IM_0001]", Dicomdir(image));
-            Assert.Contains("1.2.9.1.1.1", Dcmtk.Run("dcmdump", Path.Combine(image, "DICOM", "PT000001", "ST000001", "SE000001", "IM_0001")));
+            string first = Dcmtk.Run("dcmdump", Path.Combine(image, "DICOM", "PT000001", "ST000001", "SE000001", "IM_0001"));
+            Assert.Contains("1.2.9.1.1.1", first);
+            // The platform's attributes go with the creator of their private block, so that the disc is read back into them.
+            Assert.Contains("(2001,0010) LO [PLATFORM PRIVATE 2001 10]", first);
             // The second image of the series keeps its patient, study and series (the codec's cached parents are not emptied).
             Assert.Contains("(0004,1500) CS [DICOM\\PT000001\\ST000001\\SE000001\\IM_0002]", Dicomdir(image));
             Assert.Contains("[PID1]", Dcmtk.Run("dcmdump", Path.Combine(image, "DICOM", "PT000001", "ST000001", "SE000001", "IM_0002")));

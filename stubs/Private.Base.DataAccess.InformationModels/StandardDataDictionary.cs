@@ -92,7 +92,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 
         private static StandardDataDictionary mediaInstance;
 
-        /// <summary>The dictionary of DICOM media: the standard one whose patient, study, series and instance types are the
+        /// <summary>The dictionary of DICOM media: the standard one (with the private attributes) whose patient, study, series and instance types are the
         /// directory record types of a DICOMDIR (Data/dicomdirrecords.txt, read after objecttypes.txt).</summary>
         public static StandardDataDictionary MediaInstance
         {
@@ -104,6 +104,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
                     {
                         string dir = Path.Combine(Path.GetDirectoryName(new Uri(typeof(StandardDataDictionary).Assembly.CodeBase).LocalPath), "Data");
                         mediaInstance = new StandardDataDictionary(Path.Combine(dir, "dicom.dic"));
+                        mediaInstance.ReadPrivate(Path.Combine(dir, "private.dic"));
                         mediaInstance.ReadObjectTypes(Path.Combine(dir, "objecttypes.txt"));
                         mediaInstance.ReadObjectTypes(Path.Combine(dir, "dicomdirrecords.txt"));
                     }
