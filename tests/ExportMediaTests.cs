@@ -61,7 +61,10 @@ namespace Tests
             Assert.True(HostRun.Run(out output, "perform", "ExportToVR", inParams, "60") == 0, output);
             Assert.Contains("status Success", output);
             Assert.Contains("(0004,1500) CS [DICOM\\PT000001\\ST000001\\SE000001\\IM_0001]", Dicomdir(image));
-            Assert.Contains("1.2.9.1.1.1", Dcmtk.Run("dcmdump", Path.Combine(image, "DICOM", "PT000001", "ST000001", "SE000001", "IM_0001")));
+            string first = Dcmtk.Run("dcmdump", Path.Combine(image, "DICOM", "PT000001", "ST000001", "SE000001", "IM_0001"));
+            Assert.Contains("1.2.9.1.1.1", first);
+            // The platform's attributes go with the creator of their private block, so that the disc is read back into them.
+            Assert.Contains("(2001,0010) LO [PLATFORM PRIVATE 2001 10]", first);
             // The second image of the series keeps its patient, study and series (the codec's cached parents are not emptied).
             Assert.Contains("(0004,1500) CS [DICOM\\PT000001\\ST000001\\SE000001\\IM_0002]", Dicomdir(image));
             Assert.Contains("[PID1]", Dcmtk.Run("dcmdump", Path.Combine(image, "DICOM", "PT000001", "ST000001", "SE000001", "IM_0002")));
@@ -112,6 +115,18 @@ namespace Tests
             Assert.Contains("PID2", Dicomdir(burner));
             Assert.DoesNotContain("PID1", Dicomdir(burner));
             Assert.Equal("DISC_2", File.ReadAllText(burner + ".label"));
+        }
+
+        [Fact]
+        public void AnExportWhoseSeriesCannotBeSplitFailsWithoutWaitingForTheTimeout()
+        {
+            // Each patient's series (two images) is more than a disc holds, and a series is not split.
+            MakeMedium(2, 6000, 2);
+            string output;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal(1, MediaExport(2, "ResumeAction", out output));
+            Assert.True(watch.Elapsed.TotalSeconds < 30, output);
+            Assert.Contains("status Failure", output);
         }
 
         [Fact]
