@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Tests
@@ -48,7 +49,13 @@ namespace Tests
                 "(0020,0013) IS [1]\n(0028,0010) US 2\n(0028,0011) US 2\n(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7\n" +
                 "(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(0028,0103) US 0\n(7fe0,0010) OB 00\\40\\80\\ff\n", "+te");
             File.Move(Path.Combine(medium, "DICOM", "IM1.dcm"), Path.Combine(medium, "DICOM", "IM1"));
-            Dcmtk.Run("sh", "-c \"cd " + medium + " && dcmmkdir --general-purpose +r DICOM/IM1\"");
+            Dcmtk.Make(medium, "DICOM/DOC1",
+                "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.104.1]\n(0008,0018) UI [1.2.9.9.1.1]\n(0008,0020) DA [20240101]\n" +
+                "(0008,0023) DA [20240101]\n(0008,0030) TM [120000]\n(0008,0033) TM [120000]\n(0008,0050) SH [ACC9]\n(0008,0060) CS [DOC]\n" +
+                "(0010,0010) PN [Test^Nine]\n(0010,0020) LO [PID9]\n(0020,000d) UI [1.2.9.9]\n(0020,000e) UI [1.2.9.9.1]\n(0020,0010) SH [1]\n" +
+                "(0020,0011) IS [1]\n(0020,0013) IS [1]\n(0042,0010) ST [Report]\n(0042,0011) OB 25\\50\\44\\46\\2d\\31\n(0042,0012) LO [application/pdf]\n", "+te");
+            File.Move(Path.Combine(medium, "DICOM", "DOC1.dcm"), Path.Combine(medium, "DICOM", "DOC1"));
+            Dcmtk.Run("sh", "-c \"cd " + medium + " && dcmmkdir --general-purpose +r DICOM/IM1 DICOM/DOC1\"");
         }
 
         [Fact]
@@ -73,11 +80,13 @@ namespace Tests
             MakeMedium();
             string output;
             // Without per-format settings the objects are sorted by kind: the single-frame image goes to the default
-            // format (0x300114A9); an accessed object of another kind (the patient) is skipped: sub-status 17.
-            string byKind = HostRun.WriteFile(folder, "kind.txt", "0x30012005 = Medium\n0x30012001 = ExportFormats\n0x30012004 roid = PATIENT+<PATIENT>PID8\n0x300114A9 = PNG\n");
+            // format (0x300114A9), the encapsulated PDF to PDF; an accessed object of another kind (the patient) is
+            // skipped: sub-status 17.
+            string byKind = HostRun.WriteFile(folder, "kind.txt", "0x30012005 = Medium\n0x30012001 = ExportFormats\n0x30012004 roid = PATIENT+<PATIENT>PID8\\PATIENT+<PATIENT>PID9\n0x300114A9 = PNG\n");
             Assert.True(HostRun.Run(out output, "perform", "MultipleFormats", byKind, "60") == 0, output);
             Assert.Contains("out 0x30011456 = 17", output);
             Assert.Single(Directory.GetFiles(export, "*.png"));
+            Assert.Equal("%PDF-1", File.ReadAllText(Directory.GetFiles(export, "*.pdf").Single()));
 
             // A format without a sink fails that export and with it the job (code 8).
             string unknown = HostRun.WriteFile(folder, "unknown.txt", "0x30012005 = Medium\n0x30012001 = ExportFormats\n0x30012004 roid = " + ImageRoid + "\n0x300114A8[WEBP]/0x3001148A = WEBP\n");

@@ -303,9 +303,12 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
         public virtual dynamic AttributeDefinition { get { return index; } }
         public virtual bool HasObjectTypeDefinition(string dataObjectType) { return dataObjectType != null && objectTypes.ContainsKey(dataObjectType); }
 
-        /// <summary>Instances of the storage SOP classes (PS3.4 annex B, UIDs below 1.2.840.10008.5.1.4.1.1) are of type IMAGE; other SOP classes have no type here.</summary>
+        /// <summary>Instances of the storage SOP classes (PS3.4 annex B, UIDs below 1.2.840.10008.5.1.4.1.1) are of type IMAGE,
+        /// in the media dictionary an encapsulated document (1.2.840.10008.5.1.4.1.1.104.x) of its directory record type ENCAP DOC
+        /// (PS3.3 F.5.33); other SOP classes have no type here.</summary>
         public virtual string SopClassUIDToDataObjectType(string sopClassUID)
         {
+            if (this == mediaInstance && sopClassUID != null && sopClassUID.Trim().StartsWith("1.2.840.10008.5.1.4.1.1.104.", StringComparison.Ordinal)) return "ENCAP DOC";
             return sopClassUID != null && sopClassUID.Trim().StartsWith("1.2.840.10008.5.1.4.1.1.", StringComparison.Ordinal) ? "IMAGE" : null;
         }
 

@@ -16,7 +16,7 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
         private readonly QueryExpressionFactory expressionFactory = new QueryExpressionFactory();
         private IList queryResult;
 
-        /// <summary>The dictionary of the connection's objects (its DICOM dictionary, else the standard one).</summary>
+        /// <summary>The dictionary of the connection's objects (its DICOM dictionary, else its own dictionary, else the standard one).</summary>
         protected IDataDictionary dictionary;
 
         /// <summary>The factory of the expressions the connection itself evaluates.</summary>
@@ -32,7 +32,9 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Query
             this.connection = connection;
             evaluateItself = false;
             IDICOMGetDataDictionary dictionaryHolder = connection as IDICOMGetDataDictionary;
-            dictionary = dictionaryHolder != null && dictionaryHolder.DICOMDictionary != null ? dictionaryHolder.DICOMDictionary : DAIDictionaryUtil.DICOMDictionary;
+            IGetDataDictionary ownDictionary = connection as IGetDataDictionary;
+            dictionary = dictionaryHolder != null && dictionaryHolder.DICOMDictionary != null ? dictionaryHolder.DICOMDictionary
+                : ownDictionary != null && ownDictionary.Dictionary != null ? ownDictionary.Dictionary : DAIDictionaryUtil.DICOMDictionary;
             IGetDataQueryExpressionFactory factoryHolder = connection as IGetDataQueryExpressionFactory;
             nativeQueryExpressionFactory = factoryHolder != null && factoryHolder.DataQueryExpressionFactory != null ? factoryHolder.DataQueryExpressionFactory : expressionFactory;
         }
