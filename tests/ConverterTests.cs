@@ -116,6 +116,11 @@ namespace Tests
             Assert.Equal(new[] { "Root", "Patient", "Study", "Examination", "Series", "CTImage" }, levels);
             Assert.Contains(lines, l => l.Trim() == "0x00100020 PID1");
             Assert.Contains(lines, l => l.Trim() == "0x7FE00010 (bulk data, 8 bytes at " + (new FileInfo(copy).Length - 8) + ")");
+
+            // A data set that ends in an element other than the pixel data: the end of the file is copied as nothing.
+            string noPixels = Dcmtk.Make(folder, "nopixels", CT.Substring(0, CT.IndexOf("(7fe0", StringComparison.Ordinal)), "");
+            ConvertNormalized(noPixels, "--extract", copy + "2");
+            Assert.Equal(File.ReadAllBytes(noPixels), File.ReadAllBytes(copy + "2"));
         }
 
         [Fact]

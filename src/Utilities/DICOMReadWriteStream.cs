@@ -70,7 +70,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         protected override int ReadNoEOF()
         {
             int result = base.ReadNoEOF();
-            outPutStream.WriteByte((byte) result);
+            if (result != -1) outPutStream.WriteByte((byte) result);
             return result;
         }
 
