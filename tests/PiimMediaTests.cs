@@ -85,6 +85,7 @@ namespace Tests
             // The attribute converter's DICOM form: the patient, study and series levels in the image.
             Assert.Contains("(0010,0020) LO [PID001]", dump);
             Assert.Contains("(0020,000e) UI [1.2.826.0.1.3680043.2.1125.1.3]", dump);
+            Assert.Contains("(0008,0090) PN (no value available)", dump);   // the study's empty referring physician
         }
 
         [Fact]

@@ -456,12 +456,19 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 
         /// <summary>
         /// A value of the platform's generic kind (an attribute of an object from another repository holds its values as
-        /// a plain array) becomes the DICOM value of this attribute's representation; false for any other value.
+        /// a plain array) becomes the DICOM value of this attribute's representation (none when it holds no values); false
+        /// for any other value.
         /// </summary>
         private bool SetPlainValues(IDataAttributeValue source)
         {
             var generic = source as Zentevik.EvvaVex.Private.Base.DataAccess.DataObject.ArrayAttributeValue;
             Array plain = generic == null ? null : generic.Values;
+            // A generic value without values: the attribute has no value (an empty element).
+            if (generic != null && plain == null)
+            {
+                value = null;
+                return true;
+            }
             // By the exact element type: the runtime takes an int[] for a uint[] (short[] for ushort[]) too.
             Type element = plain == null ? null : plain.GetType().GetElementType();
             if (element == typeof(string)) String = (string[])plain;
