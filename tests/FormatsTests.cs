@@ -70,6 +70,8 @@ namespace Tests
             string[] png = Directory.GetFiles(export, "*.png"), jpeg = Directory.GetFiles(export, "*.jpg");
             Assert.Single(png);
             Assert.Single(jpeg);
+            // Named by the patient ID and SOP instance UID (the export formats' name tags): the patient level is pulled too.
+            Assert.Equal("PID8_129811.png", Path.GetFileName(png[0]));
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Head(png[0], 4));
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, Head(jpeg[0], 2));
         }

@@ -53,7 +53,8 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
                 // The parents first, top down, each once per run.
                 ArrayList ancestors = new ArrayList();
                 // The repository root (the object without a parent) is not pulled: the objects below it go under the target's root.
-                for (IHierarchicalDataObject p = selected.Parent; p != null && p.Parent != null && p is IPersistentDataObject; p = p.Parent)
+                // A patient is no root, also where it is the top of the objects reached (a PIIM object accessed by its ROID).
+                for (IHierarchicalDataObject p = selected.Parent; p != null && (p.Parent != null || ((IDataObject)p).IsKindOfType("Patient")) && p is IPersistentDataObject; p = p.Parent)
                     ancestors.Insert(0, p);
                 int parentIndex = 0;
                 foreach (IHierarchicalDataObject ancestor in ancestors)
