@@ -305,7 +305,7 @@ namespace ConnectivityHost
                 var child = (IPersistentDataObject)children[i];
                 bool leaf = child.Children == null || child.Children.Count == 0;
                 if (roid != null && !(leaf ? child.ROID == roid : roid.Contains(child.ROID.Substring(child.ROID.IndexOf('+') + 1)))) continue;
-                if (leaf) child.Load();   // the whole object, with its pixel data
+                child.Load();   // the whole object (a leaf with its pixel data), as the platform's transfer copies it
                 IPersistentDataObject stored;
                 target.StoreObject(child, storedParent, out stored);
                 if (leaf)

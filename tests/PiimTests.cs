@@ -20,7 +20,7 @@ namespace Tests
         private string MakeImage(string name, string instance, string number)
         {
             return Dcmtk.Make(folder, name, "(0008,0016) UI =CTImageStorage\n(0008,0018) UI [" + instance + "]\n(0008,0060) CS [CT]\n" +
-                "(0010,0010) PN [Doe^John]\n(0010,0020) LO [P1]\n(0020,000d) UI [1.2.3.9]\n(0020,000e) UI [1.2.3.9.0]\n(0020,0013) IS [" + number + "]\n" +
+                "(0010,0010) PN [Doe^John]\n(0010,0020) LO [P1]\n(0010,0030) DA [19700101]\n(0020,000d) UI [1.2.3.9]\n(0020,000e) UI [1.2.3.9.0]\n(0020,0013) IS [" + number + "]\n" +
                 "(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(0028,0010) US 4\n(0028,0011) US 4\n(0028,0100) US 16\n(0028,0101) US 12\n" +
                 "(0028,0102) US 11\n(0028,0103) US 0\n(7fe0,0010) OW 0000\\0100\\0200\\0300\\0400\\0500\\0600\\0700\\0800\\0900\\0a00\\0b00\\0c00\\0d00\\0e00\\0f00\n", "");
         }
@@ -105,6 +105,7 @@ namespace Tests
             Assert.Contains("(0020,000d) UI [1.2.3.9]", dump);
             Assert.Contains("(0020,000e) UI [1.2.3.9.0]", dump);
             Assert.Contains("(0028,0101) US 12", dump);
+            Assert.Contains("(0010,0030) DA [19700101]", dump);   // the patient level read whole, as the image
             Assert.Equal(Dcmtk.Tail(Path.Combine(folder, "first.dcm"), 32), Dcmtk.Tail(file, 32));
         }
 
