@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim;
 using Zentevik.EvvaVex.Private.Connectivity.Interfaces.MultiFormat;
 using Zentevik.EvvaVex.Private.Connectivity.MultiFormat;
 using Zentevik.EvvaVex.Private.Connectivity.Utilities;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 
@@ -14,7 +16,8 @@ namespace ConnectivityHost
     /// <summary>
     /// The export and anonymization jobs:
     ///   export SINK FILE...            write the DICOM files through the multi-format sink SINK (a repository of the config:
-    ///                                  its broker context names the format); a movie sink gets the files as one series
+    ///                                  its broker context names the format); a movie sink gets the files as one series,
+    ///                                  a multi-frame image with its frames below it (a movie of its own)
     ///   anonymize IN OUT [INPARAMS]    anonymize the data set of IN through AnonymizeController, write OUT
     ///   extract FILE [TAG...]          the given tags (all without any) of a DICOM file through DICOMTagExtractor
     /// </summary>
@@ -22,6 +25,7 @@ namespace ConnectivityHost
     {
         private const uint BrokerContextTag = 0x30011004u;
         private const uint FileNameTag = 0x30012023u;
+        private const uint PixelDataTag = 0x7FE00010u;
 
         public static int Export(HostConfig config, List<string> args, TextWriter output)
         {
@@ -34,8 +38,26 @@ namespace ConnectivityHost
                 IDataObject series = DataItemsFactoryUtil.CreateDataObject(null, null, "DEFAULT");
                 series.Init("Series");
                 connection.PushObject(series, 0, 0);
-                for (int i = 2; i < args.Count; i++)
-                    connection.PushObject(Load(args[i]), 1, 1);   // each image under the series, the first object pushed
+                for (int i = 2, pushed = 1; i < args.Count; i++)
+                {
+                    IDataObject image = Load(args[i]);
+                    int frames = MultiFrameUtils.GetNrOfFrames(image, false), imageIndex = ++pushed;
+                    IBulkData pixels = frames > 1 ? DAIUtil.GetBulkDataValue(image, PixelDataTag) : null;
+                    if (pixels != null)
+                    {
+                        // As a transfer hands a multi-frame image: the image without its pixel data, each frame below it.
+                        ((IPkgDataObject)image).Type = "MFImage";
+                        ((IDataObjectModify)image).RemoveAttribute(image.GetAttribute(PixelDataTag));
+                    }
+                    connection.PushObject(image, 1, 1);   // each image under the series, the first object pushed
+                    var frameCodec = new DORLELIOFrameCodec();
+                    for (uint frame = 1; pixels != null && frame <= frames; frame++, pushed++)
+                    {
+                        IDataObject frameObject = DataItemsFactoryUtil.CreateDataObject("Frame", null, "DEFAULT");
+                        frameCodec.SetFramePixelData(frameObject, MultiFrameUtils.GetFrameSize(image), frame, frames, pixels);
+                        connection.PushObject(frameObject, imageIndex, 1);
+                    }
+                }
                 connection.PushObject(null, 0, 2);
             }
             else

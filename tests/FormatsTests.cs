@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Xunit;
 
 namespace Tests
@@ -149,6 +150,31 @@ namespace Tests
             Assert.Contains("exported 1", output);
             Assert.Contains("1.2.826.0.1.3680043.2.1125.1.1.1", Dcmtk.Run("dcmdump", Path.Combine(target, "DICOM", "IM_0001")));
             Assert.Contains("(0004,1500) CS [DICOM\\IM_0001]", Dcmtk.Run("dcmdump", Path.Combine(target, "DICOMDIR")));
+        }
+
+        /// <summary>
+        /// Each multi-frame image (two patients, 3 and 2 frames of 4x4 8-bit grey) becomes a movie of its frames, one
+        /// '00db' chunk a frame with that frame's pixel values (the window 128/256 keeps them as they are).
+        /// </summary>
+        [Fact]
+        public void MultiFrameImagesBecomeMoviesOfTheirFrames()
+        {
+            Func<string, int, string> make = (patient, frames) => Dcmtk.Make(folder, patient, "(0008,0016) UI =XRayAngiographicImageStorage\n" +
+                "(0008,0018) UI [1.2.9." + frames + ".1]\n(0010,0020) LO [" + patient + "]\n(0020,000d) UI [1.2.9." + frames + "]\n(0028,0002) US 1\n" +
+                "(0028,0004) CS [MONOCHROME2]\n(0028,0008) IS [" + frames + "]\n(0028,0010) US 4\n(0028,0011) US 4\n(0028,0100) US 8\n(0028,0101) US 8\n" +
+                "(0028,0102) US 7\n(0028,0103) US 0\n(0028,1050) DS [128]\n(0028,1051) DS [256]\n(7fe0,0010) OB " +
+                string.Join("\\", Enumerable.Range(0, 16 * frames).Select(i => (i * 5 + frames).ToString("x2"))) + "\n", "");
+            string output;
+            Assert.True(HostRun.Run(out output, "export", "ExportAVI", make("PIDA", 3), make("PIDB", 2)) == 0, output);
+            foreach (int frames in new[] { 3, 2 })
+            {
+                byte[] movie = File.ReadAllBytes(Path.Combine(export, (frames == 3 ? "PIDA" : "PIDB") + "_129" + frames + "1.avi"));
+                var pixels = new System.Collections.Generic.List<byte>();
+                for (int at = Encoding.ASCII.GetString(movie).IndexOf("movi") + 4; Encoding.ASCII.GetString(movie, at, 4) == "00db"; at += 8 + BitConverter.ToInt32(movie, at + 4))
+                    for (int row = 3; row >= 0; row--)   // bottom-up rows of 24-bit pixels, grey: one byte of three
+                        for (int x = 0; x < 4; x++) pixels.Add(movie[at + 8 + row * 12 + x * 3]);
+                Assert.Equal(Enumerable.Range(0, 16 * frames).Select(i => (byte)(i * 5 + frames)), pixels);
+            }
         }
 
         private static byte[] Head(string file, int count)
