@@ -91,6 +91,25 @@ namespace Tests
             Assert.Contains("(7fe0,0010) OW 0001\\0102\\0203\\0304", Dcmtk.Run("dcmdump", Path.Combine(received, "SC.1.2.6.1.1.1")));
         }
 
+        [Fact]
+        public void StorescuOfAPrivateAttributeTheDictionariesDoNotKnowIsStoredWithIt()
+        {
+            string dump = "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.6.2.1.1]\n(0009,0010) LO [SOME VENDOR]\n" +
+                "(0009,1001) LO [x]\n(0010,0020) LO [PID7]\n(0020,000d) UI [1.2.6.2]\n(0020,000e) UI [1.2.6.2.1]\n";
+            string first = Dcmtk.Make(folder, "first", dump, ""), second = Dcmtk.Make(folder, "second", dump.Replace("1.2.6.2.1.1", "1.2.6.2.1.2"), "");
+            string daemonOutput, output;
+            Task<int> daemons = Task.Run(() => HostRun.Run(out daemonOutput, "listen", "Listener1", "6"));
+            Call("echoscu", "");
+            // In explicit VR it keeps its VR (LO); in implicit VR it comes as UN, held as bytes.
+            Assert.Contains("Store Response (Success)", Dcmtk.Run("storescu", "-v -aet DCMTK -aec CONNHOST 127.0.0.1 " + port + " " + first));
+            Assert.Contains("Store Response (Success)", Dcmtk.Run("storescu", "-v -xi -aet DCMTK -aec CONNHOST 127.0.0.1 " + port + " " + second));
+            Assert.True(daemons.Wait(20000));
+            Assert.Equal(0, HostRun.Run(out output, "repo", "access", "DaiStar", "<PATIENT>PID7<STUDY>1.2.6.2<SERIES>1.2.6.2.1<IMAGE>1.2.6.2.1.1"));
+            Assert.Contains("0x0009A001 x", output);
+            Assert.Equal(0, HostRun.Run(out output, "repo", "access", "DaiStar", "<PATIENT>PID7<STUDY>1.2.6.2<SERIES>1.2.6.2.1<IMAGE>1.2.6.2.1.2"));
+            Assert.Contains("0x0009A001 120", output);
+        }
+
         /// <summary>An association from echoscu that waits 3 s for the answer; its output, whether it succeeded or not.</summary>
         private string Echo()
         {

@@ -754,6 +754,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 			{
 				dorlelioRepresentation = dorlelioGroupLengthRepresentation;
 			}
+			// A tag the dictionary does not know (a private attribute) takes the representation of the VR it came with (UN: bytes).
+			if (dorlelioRepresentation == -1 && null == adef)
+				dorlelioRepresentation = DictionaryUtil.MatchingDorlelioVR(tag, dicomRepresentation, -1, -1, false);
 			attr.DICOMRepresentation = dicomRepresentation;
 			
 			if (dorlelioRepresentation != -1)
