@@ -17,9 +17,12 @@ namespace ConnectivityHost
     /// </summary>
     public static class PerformerJobs
     {
-        public static int Run(List<string> args, TextWriter output)
+        public static int Run(HostConfig config, List<string> args, TextWriter output)
         {
             if (args.Count < 3) throw new ArgumentException("perform needs an alias and an in-params file");
+            // The configuration access layer knows the DICOM nodes by AE title (a retrieve's callback answers their associations),
+            // unless a job of the process (a listener) has set them already.
+            if (Zentevik.EvvaVex.Private.Base.Utilities.Config.ConfigurationAccessLayer.Instance.DICOMNetworkRepositories.Count == 0) PiimJobs.KnowNodes(config, null, null);
             IDataObject inParams = HostConfig.LoadDataObject(args[2]);
             int timeout = args.Count > 3 ? int.Parse(args[3]) * 1000 : 600000;
             IPerformer performer = new JobScheduler().Run(args[1], inParams, timeout, delegate(IPerformer started)

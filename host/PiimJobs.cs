@@ -180,7 +180,7 @@ namespace ConnectivityHost
             KnowNodes(config, name, DAIUtil.GetStringValue(config.Repository(name), 0x3001105Au));
         }
 
-        private static void KnowNodes(HostConfig config, string name, string callback)
+        internal static void KnowNodes(HostConfig config, string name, string callback)
         {
             var nodes = ConfigurationAccessLayer.Instance.DICOMNetworkRepositories;
             nodes.Clear();

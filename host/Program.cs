@@ -99,7 +99,7 @@ namespace ConnectivityHost
                 case "disc-store":
                     return DiscJobs.Run(config, rest, output);
                 case "perform":
-                    return PerformerJobs.Run(rest, output);
+                    return PerformerJobs.Run(config, rest, output);
                 case "export":
                     return ExportJobs.Export(config, rest, output);
                 case "extract":

@@ -110,6 +110,27 @@ namespace Tests
         }
 
         [Fact]
+        public void TransferFromTheArchiveStoresTheImagesOfTwoPatientsAtTheNode()
+        {
+            string received = Path.Combine(folder, "received");
+            Directory.CreateDirectory(received);
+            using (var node = new Peer("storescp", port => "-od " + received + " " + port, folder))
+            using (var archive = Archive(node.Port))
+            {
+                Environment.SetEnvironmentVariable("PIIM_STORE_PORT", node.Port.ToString());
+                // An import needs the study ID, date and time (the performed procedure step's fall-backs).
+                string first = Path.Combine(folder, "first.dcm"), other = MakeOtherPatientsImage("other", "1.2.3.8.1");
+                Dcmtk.Run("dcmodify", "-nb -i (0020,0010)=S1 -i (0008,0020)=20260101 -i (0008,0030)=101010 " + first + " " + other);
+                Dcmtk.Run("storescu", "-aec QRSCP 127.0.0.1 " + archive.Port + " " + first + " " + other);
+                string output;
+                Assert.True(HostRun.Run(out output, "perform", "Transfer", HostRun.WriteFile(folder, "xfer.txt", "type = DORLELIOTransferInParams\n" +
+                    "0x30012005 = PiimQR\n0x30012001 = PiimStore\n0x30012004 roid = " + Image1 + "\\IMAGE+<PATIENT>P2<STUDY>1.2.3.8<SERIES>1.2.3.8.0<IMAGE>1.2.3.8.1\n"), "60") == 0, output);
+            }
+            Assert.Equal(Dcmtk.Tail(Path.Combine(folder, "first.dcm"), 32), Dcmtk.Tail(Path.Combine(received, "CT.1.2.3.9.1"), 32));
+            Assert.Equal(Dcmtk.Tail(Path.Combine(folder, "other.dcm"), 32), Dcmtk.Tail(Path.Combine(received, "CT.1.2.3.8.1"), 32));
+        }
+
+        [Fact]
         public void WorklistQueryPresentsTheScheduledPatient()
         {
             string worklists = Path.Combine(folder, "worklists");

@@ -17,10 +17,17 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
             MultiDataDictionary multi = new MultiDataDictionary();
             multi.Init(Dictionary);
             multi.AddSecondaryDataDictionary(targetDataDictionary);
+            MultiDataDictionary rootModels = new MultiDataDictionary();
+            rootModels.Init(RootModelDictionary);
+            rootModels.AddSecondaryDataDictionary(targetDataDictionary);
+            rootModelDictionary = rootModels;
             dictionary = multi;
         }
 
         private IDataDictionary dictionary;
+
+        /// <summary>The root models' dictionary with the import target's after it (from SetACPImportContext).</summary>
+        private IDataDictionary rootModelDictionary;
 
         public IDataDictionary Dictionary
         {
@@ -34,8 +41,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
         /// <summary>The DICOM dictionary (the one the factory gives).</summary>
         public IDataDictionary DICOMDictionary { get { return Dictionary; } }
 
-        /// <summary>The dictionary of the query/retrieve root models, whose PATIENT, STUDY, SERIES and IMAGE types the models map to (the configured one, else the standard root-model dictionary).</summary>
-        public IDataDictionary RootModelDictionary { get { return dictionary ?? StandardDataDictionary.RootModels; } }
+        /// <summary>The dictionary of the query/retrieve root models, whose PATIENT, STUDY, SERIES and IMAGE types the models map to (the configured one, else the standard root-model dictionary; in an import context with the target's after it).</summary>
+        public IDataDictionary RootModelDictionary { get { return rootModelDictionary ?? dictionary ?? StandardDataDictionary.RootModels; } }
 
         /// <summary>The SOP classes negotiated with the network peer (set by the SCU connection once associated).</summary>
         public System.Collections.IList SupportedSOPs { get; set; }

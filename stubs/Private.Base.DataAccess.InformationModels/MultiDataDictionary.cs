@@ -7,7 +7,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
 {
-    public class MultiDataDictionary : IDataDictionary, IMultiDataDictionary, IDICOMDataDictionary, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISopTypeMapping
+    public class MultiDataDictionary : IDataDictionary, IMultiDataDictionary, IDICOMDataDictionary, Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels.ISopTypeMapping, Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject.IObjectMapping
     {
         private IDataDictionary primary;
         private readonly List<IDataDictionary> secondaries = new List<IDataDictionary>();
@@ -96,6 +96,18 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.InformationModels
             foreach (IDataDictionary d in InUse())
             {
                 IList types = d.GetObjectTypesForSOP(sopClassUID);
+                if (types != null) return types;
+            }
+            return null;
+        }
+
+        /// <summary>The level types of the query/retrieve model in the first dictionary in use that maps it (IObjectMapping, as the SCU reads them).</summary>
+        IList Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject.IObjectMapping.GetObjectTypesForSOP(string sopClassUID)
+        {
+            foreach (IDataDictionary d in InUse())
+            {
+                Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject.IObjectMapping mapping = d as Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject.IObjectMapping;
+                IList types = mapping == null ? null : mapping.GetObjectTypesForSOP(sopClassUID);
                 if (types != null) return types;
             }
             return null;
