@@ -80,14 +80,22 @@ namespace Tests
         public void MultipleFormatsRules()
         {
             MakeMedium();
+            MakeXRayImage(medium, "XA1", "PID11", 3);
+            MakeXRayImage(medium, "XA2", "PID12", 1);
+            Dcmtk.Run("sh", "-c \"cd " + medium + " && dcmmkdir +A DICOM/XA1 DICOM/XA2\"");
             string output;
             // Without per-format settings the objects are sorted by kind: the single-frame image goes to the default
-            // format (0x300114A9), the encapsulated PDF to PDF; an accessed object of another kind (the patient) is
-            // skipped: sub-status 17.
-            string byKind = HostRun.WriteFile(folder, "kind.txt", "0x30012005 = Medium\n0x30012001 = ExportFormats\n0x30012004 roid = PATIENT+<PATIENT>PID8\\PATIENT+<PATIENT>PID9\n0x300114A9 = PNG\n");
+            // format (0x300114A9), a multi-frame image of more than one frame (its count read from the image, not from
+            // its DICOMDIR record) to AVI, one of one frame to JPEG, the encapsulated PDF to PDF; an accessed object of
+            // another kind (the patient) is skipped: sub-status 17.
+            string byKind = HostRun.WriteFile(folder, "kind.txt", "0x30012005 = Medium\n0x30012001 = ExportFormats\n0x30012004 roid = " +
+                "PATIENT+<PATIENT>PID8\\PATIENT+<PATIENT>PID9\\PATIENT+<PATIENT>PID11\\PATIENT+<PATIENT>PID12\n0x300114A9 = PNG\n");
             Assert.True(HostRun.Run(out output, "perform", "MultipleFormats", byKind, "60") == 0, output);
             Assert.Contains("out 0x30011456 = 17", output);
             Assert.Single(Directory.GetFiles(export, "*.png"));
+            Assert.Equal("PID11_1271111.avi", Path.GetFileName(Directory.GetFiles(export, "*.avi").Single()));
+            Assert.Equal(new byte[] { (byte)'R', (byte)'I', (byte)'F', (byte)'F' }, Head(Path.Combine(export, "PID11_1271111.avi"), 4));
+            Assert.Equal("PID12_1271211.jpg", Path.GetFileName(Directory.GetFiles(export, "*.jpg").Single()));
             Assert.Equal("%PDF-1", File.ReadAllText(Directory.GetFiles(export, "*.pdf").Single()));
 
             // A format without a sink fails that export and with it the job (code 8).
@@ -149,6 +157,21 @@ namespace Tests
             Assert.Contains("exported 1", output);
             Assert.Contains("1.2.826.0.1.3680043.2.1125.1.1.1", Dcmtk.Run("dcmdump", Path.Combine(target, "DICOM", "IM_0001")));
             Assert.Contains("(0004,1500) CS [DICOM\\IM_0001]", Dcmtk.Run("dcmdump", Path.Combine(target, "DICOMDIR")));
+        }
+
+        /// <summary>An X-ray angiographic image of the patient with the number of frames (4 x 4, 8 bit) as DICOM/NAME of the folder.</summary>
+        internal static void MakeXRayImage(string folder, string name, string patient, int frames)
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "DICOM"));
+            string uid = "1.2.7." + patient.Substring(3);
+            string pixels = string.Join("\\", Enumerable.Range(0, 16 * frames).Select(i => (i * 5 % 256).ToString("x2")).ToArray());
+            Dcmtk.Make(folder, "DICOM/" + name,
+                "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.12.1]\n(0008,0018) UI [" + uid + ".1.1]\n(0008,0020) DA [20240101]\n(0008,0030) TM [120000]\n" +
+                "(0008,0050) SH [ACC]\n(0008,0060) CS [XA]\n(0010,0010) PN [Test^" + patient + "]\n(0010,0020) LO [" + patient + "]\n(0020,000d) UI [" + uid + "]\n" +
+                "(0020,000e) UI [" + uid + ".1]\n(0020,0010) SH [1]\n(0020,0011) IS [1]\n(0020,0013) IS [1]\n(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n" +
+                "(0028,0008) IS [" + frames + "]\n(0028,0010) US 4\n(0028,0011) US 4\n(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7\n(0028,0103) US 0\n" +
+                "(7fe0,0010) OB " + pixels + "\n", "+te");
+            File.Move(Path.Combine(folder, "DICOM", name + ".dcm"), Path.Combine(folder, "DICOM", name));
         }
 
         private static byte[] Head(string file, int count)

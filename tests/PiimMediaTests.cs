@@ -140,6 +140,21 @@ namespace Tests
                 Assert.DoesNotContain("type ", lines[i]);
         }
 
+        /// <summary>The frames of a multi-frame image on a medium are listed below it, each with its number in its ROID.</summary>
+        [Fact]
+        public void TheFramesOfAMultiFrameImageAreListedWithTheirNumbers()
+        {
+            string medium = Path.Combine(work, "multiframe");
+            FormatsTests.MakeXRayImage(medium, "IM1", "PID11", 3);
+            FormatsTests.MakeXRayImage(medium, "IM2", "PID12", 1);
+            Dcmtk.Run("sh", "-c \"cd " + medium + " && dcmmkdir --general-purpose +r DICOM/IM1 DICOM/IM2\"");
+            Environment.SetEnvironmentVariable("REMOVABLE_HOME", medium);
+            string output;
+            Assert.True(HostRun.Run(out output, "piim", "query", "PiimRemovable") == 0, output);
+            foreach (string frame in new[] { "1+<PATIENT>PID11", "2+<PATIENT>PID11", "3+<PATIENT>PID11", "1+<PATIENT>PID12" })
+                Assert.Contains("Frame FRAME+" + frame + "<STUDY>", output);
+        }
+
         [Fact]
         public void AMissingMediumIsReported()
         {

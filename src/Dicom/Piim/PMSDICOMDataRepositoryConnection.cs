@@ -1404,6 +1404,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                         // must call since relies on GetDataAttribute to be called for query keys for SOP objects.
                         SetupReadImportController();
                         ((PMSDICOMQueryController)queryController).FullAccessProvider = (IDataAccess)readImportController;
+                        ((PMSDICOMQueryController)queryController).ModeFullAccess = modeFullAccess;
                     }
                 }
             }

@@ -390,8 +390,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                     compositesList = null;
                 }
 
-                // Each query is limited to the accessed objects, so a single object may land in
-                // more than one list.
+                // Each query is limited to the accessed objects.
                 IList singleImageCompositesList = RestrictedQuery(repositoryConnection, "SFImage", compositesList);
                 IList multiFrameImageCompositesList = RestrictedQuery(repositoryConnection, "MFImage", compositesList);
                 IList encapsulatedPDFCompositesList = RestrictedQuery(repositoryConnection, "EncapsulatedPDF", compositesList);

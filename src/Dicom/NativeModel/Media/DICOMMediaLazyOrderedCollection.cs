@@ -61,7 +61,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 		/// <summary>
 		/// Lock for read/write access.
 		/// </summary>
-		private object readWriteLock = null;
+		private object readWriteLock = new object();
 
 		/// <summary>
 		/// Current position of the enumerator.
@@ -108,8 +108,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 			{
 				int count = 0;
 
-				// The lock is null until ReadWriteLock is set, and lock(null) throws, so Init must
-				// have set the lock before any access.
+				// The lock is the parent's once ReadWriteLock is set (Init), its own until then.
 				lock (readWriteLock)
 				{
 					InitOffsetList(false);
