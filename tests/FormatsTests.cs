@@ -160,6 +160,25 @@ namespace Tests
             Assert.Contains("(0004,1500) CS [DICOM\\IM_0001]", Dcmtk.Run("dcmdump", Path.Combine(target, "DICOMDIR")));
         }
 
+        /// <summary>piim-media store of a multi-frame image (its frames, told apart by their frame numbers) and another patient's image.</summary>
+        [Fact]
+        public void TheMediumTakesTheFramesOfAMultiFrameImage()
+        {
+            File.WriteAllText(Path.Combine(target, "LABEL.TXT"), "DISC1");
+            string source = Path.Combine(folder, "removable");
+            MakeXRayImage(source, "XA1", "PID21", 3);
+            MakeXRayImage(source, "XA2", "PID22", 1);
+            Dcmtk.Run("sh", "-c \"cd " + source + " && dcmmkdir --general-purpose DICOM/XA1 DICOM/XA2\"");
+            Environment.SetEnvironmentVariable("REMOVABLE_HOME", source);
+            string output;
+            Assert.True(HostRun.Run(out output, "piim-media", "store", "Medium", "PiimRemovable") == 0, output);
+            Assert.Contains("(0028,0008) IS [3]", Dcmtk.Run("dcmdump", Path.Combine(target, "DICOM", "IM_0001")));
+            Assert.Equal(Dcmtk.Tail(Path.Combine(source, "DICOM", "XA1"), 48), Dcmtk.Tail(Path.Combine(target, "DICOM", "IM_0001"), 48));
+            string dicomdir = Dcmtk.Run("dcmdump", Path.Combine(target, "DICOMDIR"));
+            Assert.Contains("[PID21]", dicomdir);
+            Assert.Contains("[PID22]", dicomdir);
+        }
+
         /// <summary>
         /// Each multi-frame image (two patients, 3 and 2 frames of 4x4 8-bit grey) becomes a movie of its frames, one
         /// '00db' chunk a frame with that frame's pixel values (the window 128/256 keeps them as they are).

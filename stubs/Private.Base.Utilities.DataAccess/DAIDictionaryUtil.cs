@@ -60,7 +60,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         /// <summary>Another name of the platform's own information-model dictionary.</summary>
         public static IDataDictionary PIMDictionary { get { return PIIMDictionary; } }
 
-        /// <summary>The key (identifying) tags of an object type: the unique keys of the matching DICOM level, none for other types.</summary>
+        /// <summary>The key (identifying) tags of an object type: the unique keys of the matching DICOM level (a frame: its frame number), none for other types.</summary>
         public static uint[] GetKeyTags(IDataDictionary dataDictionary, string objectType)
         {
             switch (objectType)
@@ -68,7 +68,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
                 case "Patient": return new uint[] { 0x00100020 };
                 case "Study": return new uint[] { 0x0020000D };
                 case "Series": return new uint[] { 0x0020000E };
-                case "Image": case "MFImage": case "Frame": case "EncapsulatedPDF": case "EmbeddedDocument": return new uint[] { 0x00080018 };
+                case "Image": case "MFImage": case "EncapsulatedPDF": case "EmbeddedDocument": return new uint[] { 0x00080018 };
+                case "Frame": return new uint[] { 0x2001107C };
                 default: return new uint[0];
             }
         }
