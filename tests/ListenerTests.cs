@@ -110,6 +110,39 @@ namespace Tests
             Assert.Contains("0x0009A001 120", output);
         }
 
+        [Fact]
+        public void EachCStoreOfAnAssociationIsAnsweredOnceAndNothingIsSentAfterItsEnd()
+        {
+            var files = new string[4];
+            for (int i = 0; i < 4; i++)
+                files[i] = Dcmtk.Make(folder, "f" + i, "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.6.3." + i + "]\n" +
+                    "(0010,0020) LO [PIDS" + i % 2 + "]\n(0020,000d) UI [1.2.6.3." + i % 2 + "]\n(0020,000e) UI [1.2.6.3." + i % 2 + ".1]\n", "");
+            TextWriter error = Console.Error;
+            var log = new StringWriter();
+            Console.SetError(log);   // the log stand-in writes to standard error
+            try
+            {
+                string daemonOutput;
+                Task<int> daemons = Task.Run(() => HostRun.Run(out daemonOutput, "listen", "Listener1", "6"));
+                Call("echoscu", "");
+                for (int i = 0; i < 4; i += 2)
+                {
+                    string stored = Dcmtk.Run("storescu", "-v -aet DCMTK -aec CONNHOST 127.0.0.1 " + port + " " + files[i] + " " + files[i + 1]);
+                    Assert.Equal(2, Regex.Matches(stored, "Received Store Response").Count);
+                }
+                Assert.True(daemons.Wait(20000));
+            }
+            finally
+            {
+                Console.SetError(error);
+            }
+            Assert.DoesNotContain("Unable to send the Response", log.ToString());
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "repo", "list", "DaiStar"));
+            for (int i = 0; i < 4; i++)
+                Assert.Contains("<PATIENT>PIDS" + i % 2 + "<STUDY>1.2.6.3." + i % 2 + "<SERIES>1.2.6.3." + i % 2 + ".1<IMAGE>1.2.6.3." + i + " ", output);
+        }
+
         /// <summary>An association from echoscu that waits 3 s for the answer; its output, whether it succeeded or not.</summary>
         private string Echo()
         {

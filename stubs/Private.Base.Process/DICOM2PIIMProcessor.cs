@@ -19,10 +19,10 @@ namespace Zentevik.EvvaVex.Private.Base.Process
             stopped = false;
         }
 
-        /// <summary>The next received object (pullTag 0: under the target's root, pullStatus START_STOP, isLastObject true); null with pullStatus STOP when the source has no more.</summary>
+        /// <summary>The next received object (pullTag 0: under the target's root, pullStatus START_STOP, isLastObject true); null with pullStatus STOP and isLastObject false when the source has no more (no C-STORE to answer).</summary>
         public IDataObject PullObject(ref int pullTag, ref int pullStatus, ref bool isLastObject)
         {
-            isLastObject = true;
+            isLastObject = false;
             pullTag = 0;
             if (stopped || source == null)
             {
@@ -32,6 +32,7 @@ namespace Zentevik.EvvaVex.Private.Base.Process
             int parentSequenceNumber, transferControl;
             IDataObject received = source.PullObject(out parentSequenceNumber, out transferControl);
             pullStatus = received == null ? TransferControlConstants.STOP : TransferControlConstants.START_STOP;
+            isLastObject = received != null;
             return received;
         }
 
