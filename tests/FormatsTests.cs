@@ -95,7 +95,8 @@ namespace Tests
             Assert.Contains("out 0x30011456 = 17", output);
             Assert.Single(Directory.GetFiles(export, "*.png"));
             Assert.Equal("PID11_1271111.avi", Path.GetFileName(Directory.GetFiles(export, "*.avi").Single()));
-            Assert.Equal(new byte[] { (byte)'R', (byte)'I', (byte)'F', (byte)'F' }, Head(Path.Combine(export, "PID11_1271111.avi"), 4));
+            // The transfer pulls the image with its frames below it, each frame with its own pixel data: a movie of all three.
+            Assert.Equal(Enumerable.Range(0, 48).Select(i => (byte)(i * 5)), MoviePixels(Path.Combine(export, "PID11_1271111.avi")));
             Assert.Equal("PID12_1271211.jpg", Path.GetFileName(Directory.GetFiles(export, "*.jpg").Single()));
             Assert.Equal("%PDF-1", File.ReadAllText(Directory.GetFiles(export, "*.pdf").Single()));
 
@@ -175,17 +176,22 @@ namespace Tests
             string output;
             Assert.True(HostRun.Run(out output, "export", "ExportAVI", make("PIDA", 3), make("PIDB", 2)) == 0, output);
             foreach (int frames in new[] { 3, 2 })
-            {
-                byte[] movie = File.ReadAllBytes(Path.Combine(export, (frames == 3 ? "PIDA" : "PIDB") + "_129" + frames + "1.avi"));
-                var pixels = new System.Collections.Generic.List<byte>();
-                for (int at = Encoding.ASCII.GetString(movie).IndexOf("movi") + 4; Encoding.ASCII.GetString(movie, at, 4) == "00db"; at += 8 + BitConverter.ToInt32(movie, at + 4))
-                    for (int row = 3; row >= 0; row--)   // bottom-up rows of 24-bit pixels, grey: one byte of three
-                        for (int x = 0; x < 4; x++) pixels.Add(movie[at + 8 + row * 12 + x * 3]);
-                Assert.Equal(Enumerable.Range(0, 16 * frames).Select(i => (byte)(i * 5 + frames)), pixels);
-            }
+                Assert.Equal(Enumerable.Range(0, 16 * frames).Select(i => (byte)(i * 5 + frames)),
+                    MoviePixels(Path.Combine(export, (frames == 3 ? "PIDA" : "PIDB") + "_129" + frames + "1.avi")));
         }
 
-        /// <summary>An X-ray angiographic image of the patient with the number of frames (4 x 4, 8 bit) as DICOM/NAME of the folder.</summary>
+        /// <summary>The pixels of a movie of 4 x 4 grey frames, frame after frame: one '00db' chunk a frame.</summary>
+        private static System.Collections.Generic.List<byte> MoviePixels(string file)
+        {
+            byte[] movie = File.ReadAllBytes(file);
+            var pixels = new System.Collections.Generic.List<byte>();
+            for (int at = Encoding.ASCII.GetString(movie).IndexOf("movi") + 4; Encoding.ASCII.GetString(movie, at, 4) == "00db"; at += 8 + BitConverter.ToInt32(movie, at + 4))
+                for (int row = 3; row >= 0; row--)   // bottom-up rows of 24-bit pixels, grey: one byte of three
+                    for (int x = 0; x < 4; x++) pixels.Add(movie[at + 8 + row * 12 + x * 3]);
+            return pixels;
+        }
+
+        /// <summary>An X-ray angiographic image of the patient with the number of frames (4 x 4, 8 bit, the window 128/256 keeping the values) as DICOM/NAME of the folder.</summary>
         internal static void MakeXRayImage(string folder, string name, string patient, int frames)
         {
             Directory.CreateDirectory(Path.Combine(folder, "DICOM"));
@@ -196,7 +202,7 @@ namespace Tests
                 "(0008,0050) SH [ACC]\n(0008,0060) CS [XA]\n(0010,0010) PN [Test^" + patient + "]\n(0010,0020) LO [" + patient + "]\n(0020,000d) UI [" + uid + "]\n" +
                 "(0020,000e) UI [" + uid + ".1]\n(0020,0010) SH [1]\n(0020,0011) IS [1]\n(0020,0013) IS [1]\n(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n" +
                 "(0028,0008) IS [" + frames + "]\n(0028,0010) US 4\n(0028,0011) US 4\n(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7\n(0028,0103) US 0\n" +
-                "(7fe0,0010) OB " + pixels + "\n", "+te");
+                "(0028,1050) DS [128]\n(0028,1051) DS [256]\n(7fe0,0010) OB " + pixels + "\n", "+te");
             File.Move(Path.Combine(folder, "DICOM", name + ".dcm"), Path.Combine(folder, "DICOM", name));
         }
 

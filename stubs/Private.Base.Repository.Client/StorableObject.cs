@@ -60,6 +60,12 @@ namespace Zentevik.EvvaVex.Private.Base.Repository.Client
             return original.IsKindOfType(objectType);
         }
 
+        /// <summary>The entry is of the original's kind (its super types too, as the original's dictionary gives them).</summary>
+        public override bool IsKindOfType(string dataObjectType)
+        {
+            return original.IsKindOfType(dataObjectType);
+        }
+
         private bool copied;
 
         /// <summary>Copies the original's attributes into this entry once (later calls keep the entry's own changes).</summary>
