@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -144,10 +145,11 @@ namespace Tests
         /// <summary>A service sequence (0x30017001): one print request.</summary>
         private const string ServiceRequest = "0x30017001[Service]/0x30017002 = REQ1\n0x30017001[Service]/0x30017003 = PRINT\n";
 
-        [Fact]
-        public void TransferWithAServiceSequenceAsksTheNodeForTheServiceOnItsImages()
+        /// <summary>Runs the command (its in-params select the DaiStar image for the target, with the service request) against
+        /// the service-session node; returns the dcmdump of the request the node keeps.</summary>
+        private string ServiceSessionRequest(string target, params string[] command)
         {
-            string inParams = StoreAndSelect("ServiceSCP"), kept = Path.Combine(folder, "kept"), output;
+            string inParams = StoreAndSelect(target), kept = Path.Combine(folder, "kept"), output;
             File.AppendAllText(inParams, ServiceRequest);
             Environment.SetEnvironmentVariable("SERVICE_PORT", Peer.FreePort().ToString());
             var nodeText = new StringWriter();
@@ -155,12 +157,18 @@ namespace Tests
             Task<int> node = Task.Run(() => ConnectivityHost.Program.Run(new[] { "service", "session-scp", "ServicePerformer", kept }, nodeOutput));
             for (int i = 0; i < 200 && !Text(nodeOutput, nodeText).Contains("listening"); i++) Thread.Sleep(100);
 
-            Assert.True(HostRun.Run(out output, "perform", "Transfer", inParams, "60") == 0, output);
+            Assert.True(HostRun.Run(out output, command.Concat(new[] { inParams }).ToArray()) == 0, output);
             Assert.Contains("out 0x3001201C = 0", output);
             Assert.True(node.Wait(20000));
             string session = Text(nodeOutput, nodeText).Split(new[] { "service session " }, StringSplitOptions.None)[1].Trim();
+            return Dcmtk.Run("dcmdump", Path.Combine(kept, session + ".dcm"));
+        }
+
+        [Fact]
+        public void TransferWithAServiceSequenceAsksTheNodeForTheServiceOnItsImages()
+        {
             // The node keeps the N-ACTION's request: the print service on the transferred image.
-            string request = Dcmtk.Run("dcmdump", Path.Combine(kept, session + ".dcm"));
+            string request = ServiceSessionRequest("ServiceSCP", "perform", "Transfer");
             Assert.Contains("(3005,1001) CS [PRINT]", request);
             Assert.Contains("(0008,1155) UI [1.2.9.2.1.1]", request);
         }
@@ -168,20 +176,8 @@ namespace Tests
         [Fact]
         public void TheServiceSessionReachesTheNodeThroughTheNativeNetworkRepository()
         {
-            string inParams = StoreAndSelect("ServiceSCPNative"), kept = Path.Combine(folder, "kept"), output;
-            File.AppendAllText(inParams, ServiceRequest);
-            Environment.SetEnvironmentVariable("SERVICE_PORT", Peer.FreePort().ToString());
-            var nodeText = new StringWriter();
-            TextWriter nodeOutput = TextWriter.Synchronized(nodeText);
-            Task<int> node = Task.Run(() => ConnectivityHost.Program.Run(new[] { "service", "session-scp", "ServicePerformer", kept }, nodeOutput));
-            for (int i = 0; i < 200 && !Text(nodeOutput, nodeText).Contains("listening"); i++) Thread.Sleep(100);
-
-            Assert.True(HostRun.Run(out output, "service", "session", "ServiceSCPNative", inParams) == 0, output);
-            Assert.Contains("out 0x3001201C = 0", output);
-            Assert.True(node.Wait(20000));
-            string session = Text(nodeOutput, nodeText).Split(new[] { "service session " }, StringSplitOptions.None)[1].Trim();
             // The request (0041,1019) holds the in-params' service item with the image it received.
-            string request = Dcmtk.Run("dcmdump", Path.Combine(kept, session + ".dcm"));
+            string request = ServiceSessionRequest("ServiceSCPNative", "service", "session", "ServiceSCPNative");
             Assert.Contains("[REQ1]", request);
             Assert.Contains("[PRINT]", request);
             Assert.Contains("(0008,0018) UI [1.2.9.2.1.1]", request);
