@@ -90,6 +90,25 @@ namespace Tests
             Assert.Contains("(1001,101b) CS [RETRIEVED]", dump);
         }
 
+        [Fact]
+        public void AnImportThatFailsWhilePullingNamesTheFailedPatient()
+        {
+            MakeMedium();
+            // A second patient on the medium whose image file is not readable: its pull fails.
+            string medium = Path.Combine(folder, "medium"), dump = Path.Combine(folder, "second.dump"), image = Path.Combine(medium, "IMAGES", "IM000002");
+            File.WriteAllText(dump, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "Data", "media-image.dump"))
+                .Replace("1125.1.", "1125.2.").Replace("PID001", "PID002").Replace("Doe^John", "Doe^Jane"));
+            Dcmtk.Run("dump2dcm", dump + " " + image);
+            Dcmtk.Run("sh", "-c \"cd " + medium + " && dcmmkdir --general-purpose +A IMAGES/IM000002\"");
+            using (FileStream file = File.OpenWrite(image)) file.SetLength(200);
+            string output;
+            Assert.Equal(1, HostRun.Run(out output, "perform", "Transfer", InParams("0x30012005 = PiimRemovable\n0x30012001 = PiimDaiStar\n" +
+                "0x30012004 roid = PATIENT+<PATIENT>PID001\\PATIENT+<PATIENT>PID002\n"), "60"));
+            Assert.Contains("status Failure", output);
+            Assert.Contains("out 0x00100010 = Doe^Jane", output);
+            Assert.Contains("out 0x00100020 = PID002", output);
+        }
+
         [Theory]
         [InlineData("Transfer")]
         [InlineData("TransferInteractive")]
