@@ -30,9 +30,9 @@ namespace Tests
         }
 
         /// <summary>Stores an image of the patient's series in DaiStar.</summary>
-        private void Store(string patient, string series, string instance)
+        private void Store(string patient, string series, string instance, string more = "")
         {
-            string file = Dcmtk.Make(folder, instance, "(0008,0005) CS [ISO_IR 100]\n" +
+            string file = Dcmtk.Make(folder, instance, "(0008,0005) CS [ISO_IR 100]\n" + more +
                 "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [" + instance + "]\n(0010,0020) LO [" + patient + "]\n" +
                 "(0020,000d) UI [" + series + ".0]\n(0020,000e) UI [" + series + "]\n(0028,0010) US 2\n(0028,0011) US 2\n(0028,0100) US 8\n" +
                 "(0028,0101) US 8\n(0028,0102) US 7\n(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(7fe0,0010) OB 01\\02\\03\\04\n", "");
@@ -88,6 +88,21 @@ namespace Tests
             string dump = Dcmtk.Run("dcmdump", Directory.GetFiles(received)[0]);
             Assert.Contains("(1001,0010) LO [PLATFORM PRIVATE 1001 10]", dump);
             Assert.Contains("(1001,101b) CS [RETRIEVED]", dump);
+        }
+
+        [Fact]
+        public void APrivateAttributeGoesOnToANetworkNodeWithItsStoredVR()
+        {
+            Store("PID7", "1.2.7.1", "1.2.7.1.1", "(0009,0010) LO [ACME 1]\n(0009,1001) DS [1.5\\2.25]\n(0009,1002) US 7\n");
+            string output, received = Path.Combine(folder, "received");
+            Directory.CreateDirectory(received);
+            using (var peer = new Peer("storescp", port => "-od " + received + " " + port, folder))
+            {
+                Environment.SetEnvironmentVariable("PIIM_STORE_PORT", peer.Port.ToString());
+                Assert.True(HostRun.Run(out output, "perform", "Transfer", InParams("0x30012005 = DaiStar\n0x30012001 = PiimStore\n" +
+                    "0x30012004 roid = <PATIENT>PID7<STUDY>1.2.7.1.0<SERIES>1.2.7.1<IMAGE>1.2.7.1.1\n"), "60") == 0, output);
+            }
+            Assert.Contains(" DS [1.5\\2.25]", Dcmtk.Run("dcmdump", Directory.GetFiles(received)[0]));   // its block may move
         }
 
         [Theory]

@@ -143,21 +143,21 @@ namespace Zentevik.EvvaVex.Public.Connectivity.Foundation.DicomObjectToolKit
             return new IBulkData[] { bulk };
         }
 
-        private void Set(uint tag, Array values) { dicomObject.SetValues(tag, DicomObjectFromDataObject.VROf(tag, values), DicomObjectFromDataObject.ToDicomValues(values)); }
+        private void Set(uint tag, Array values, int v = -1) { dicomObject.SetValues(tag, DicomObjectFromDataObject.VROf(tag, values, v), DicomObjectFromDataObject.ToDicomValues(values)); }
 
         public virtual void RemoveTag(uint tag) { dicomObject.Remove(tag); }
-        public virtual void SetByte(uint tag, int d, int v, byte[] values) { Set(tag, values); }
-        public virtual void SetInt16(uint tag, int d, int v, short[] values) { Set(tag, values); }
-        public virtual void SetUInt16(uint tag, int d, int v, ushort[] values) { Set(tag, values); }
-        public virtual void SetInt32(uint tag, int d, int v, int[] values) { Set(tag, values); }
-        public virtual void SetUInt32(uint tag, int d, int v, uint[] values) { Set(tag, values); }
-        public virtual void SetInt64(uint tag, int d, int v, long[] values) { Set(tag, values); }
-        public virtual void SetSingle(uint tag, int d, int v, float[] values) { Set(tag, values); }
-        public virtual void SetDouble(uint tag, int d, int v, double[] values) { Set(tag, values); }
-        public virtual void SetString(uint tag, int d, int v, string[] values) { Set(tag, values); }
-        public virtual void SetDataROID(uint tag, int d, int v, string[] values) { Set(tag, values); }
-        public virtual void SetDataObject(uint tag, int d, int v, IDataObject[] values) { Set(tag, values); }
-        public virtual void SetBulkData(uint tag, int d, int v, IBulkData[] values) { Set(tag, values); }
+        public virtual void SetByte(uint tag, int d, int v, byte[] values) { Set(tag, values, v); }
+        public virtual void SetInt16(uint tag, int d, int v, short[] values) { Set(tag, values, v); }
+        public virtual void SetUInt16(uint tag, int d, int v, ushort[] values) { Set(tag, values, v); }
+        public virtual void SetInt32(uint tag, int d, int v, int[] values) { Set(tag, values, v); }
+        public virtual void SetUInt32(uint tag, int d, int v, uint[] values) { Set(tag, values, v); }
+        public virtual void SetInt64(uint tag, int d, int v, long[] values) { Set(tag, values, v); }
+        public virtual void SetSingle(uint tag, int d, int v, float[] values) { Set(tag, values, v); }
+        public virtual void SetDouble(uint tag, int d, int v, double[] values) { Set(tag, values, v); }
+        public virtual void SetString(uint tag, int d, int v, string[] values) { Set(tag, values, v); }
+        public virtual void SetDataROID(uint tag, int d, int v, string[] values) { Set(tag, values, v); }
+        public virtual void SetDataObject(uint tag, int d, int v, IDataObject[] values) { Set(tag, values, v); }
+        public virtual void SetBulkData(uint tag, int d, int v, IBulkData[] values) { Set(tag, values, v); }
 
         public virtual object this[uint tag]
         {
@@ -200,8 +200,8 @@ namespace Zentevik.EvvaVex.Public.Connectivity.Foundation.DicomObjectToolKit
         {
             ArrayAttributeValue array = newAttributeValue as ArrayAttributeValue;
             IBulkData bulk = newAttributeValue as IBulkData;
-            if (array != null && array.Values != null) Set(tag, array.Values);
-            else if (bulk != null) Set(tag, new IBulkData[] { bulk });
+            if (array != null && array.Values != null) Set(tag, array.Values, v);
+            else if (bulk != null) Set(tag, new IBulkData[] { bulk }, v);
             else SetAttributeNoValue(tag, d, v);
         }
 

@@ -36,7 +36,8 @@ namespace Zentevik.EvvaVex.Public.Connectivity.Foundation.DicomObjectToolKit
                 try { values = DataObjectUtil.GetValues(source, tag); }
                 catch (Exception) { continue; }
                 if (values == null) continue;
-                result.SetValues(tag, VROf(tag, values), ToDicomValues(values));
+                IDataAttribute attribute = source.GetAttribute(tag);
+                result.SetValues(tag, VROf(tag, values, attribute == null ? -1 : attribute.DICOMRepresentation), ToDicomValues(values));
             }
             return result;
         }
@@ -82,11 +83,13 @@ namespace Zentevik.EvvaVex.Public.Connectivity.Foundation.DicomObjectToolKit
             return bytes;
         }
 
-        /// <summary>The VR of the tag from the standard dictionary, else one that fits the values.</summary>
-        public static string VROf(uint tag, Array values)
+        /// <summary>The VR of the tag from the standard dictionary, else the DICOM representation given, else one that fits the values.</summary>
+        public static string VROf(uint tag, Array values, int dicomRepresentation = -1)
         {
             StandardDataDictionary.Entry entry = StandardDataDictionary.Instance.Find(tag);
             if (entry != null && entry.VR.Length == 2 && !entry.VR.Contains("or")) return entry.VR;
+            string[] names = Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess.DicomValueRepresentationStrings.dicomVRStrings;
+            if (entry == null && dicomRepresentation >= 0 && dicomRepresentation < names.Length) return names[dicomRepresentation];
             if (values is IDataObject[] || values is DicomObject[]) return "SQ";
             if (values is byte[] || values is IBulkData[]) return "OB";
             if (values is ushort[]) return "US";
