@@ -1,4 +1,4 @@
-// Stand-in for the platform's remoting helper: registers the described channel with .NET remoting (an IPC channel for IPCChannelProperties).
+// Stand-in for the platform's remoting helper: registers the described channel with .NET remoting (an IPC client channel: the calls to the platform's services go out on it).
 using System.Collections;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
@@ -11,11 +11,9 @@ namespace Zentevik.EvvaVex.Public.Services.Foundation.Remoting
         {
             Hashtable settings = new Hashtable();
             settings["name"] = properties.ChannelName;
-            IPCChannelProperties ipc = properties as IPCChannelProperties;
-            // The port carries the process id: several processes on this machine (the start, test runs) each keep their own.
-            if (ipc != null && ipc.PortName != null)
-                settings["portName"] = ipc.PortName + "_" + System.Diagnostics.Process.GetCurrentProcess().Id;
-            ChannelServices.RegisterChannel(new IpcChannel(settings, null, null), properties.IsSecured);
+            // Client side only: nothing is served on the port name, and a listening channel's thread (blocked in accept
+            // under Mono) is at times not ended when the process exits, so the process stays.
+            ChannelServices.RegisterChannel(new IpcClientChannel(settings, null), properties.IsSecured);
         }
     }
 }
