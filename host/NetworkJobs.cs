@@ -173,10 +173,14 @@ namespace ConnectivityHost
         internal static void KnowNodes(HostConfig config, IDataObject scpConfig)
         {
             var nodes = ConfigurationAccessLayer.Instance.DICOMNetworkRepositories;
-            nodes.Clear();
-            nodes.Add(scpConfig);
-            foreach (KeyValuePair<string, IDataObject> node in config.Repositories)
-                if (node.Value != scpConfig && node.Key != "System" && node.Value.HasAttribute(AETitleTag)) nodes.Add(node.Value);
+            // Under the lock its readers take: two listeners of one process (a test's) must not interleave their lists.
+            lock (nodes)
+            {
+                nodes.Clear();
+                nodes.Add(scpConfig);
+                foreach (KeyValuePair<string, IDataObject> node in config.Repositories)
+                    if (node.Value != scpConfig && node.Key != "System" && node.Value.HasAttribute(AETitleTag)) nodes.Add(node.Value);
+            }
         }
 
         /// <summary>
