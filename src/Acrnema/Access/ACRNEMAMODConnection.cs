@@ -244,6 +244,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access
 			{
 				this.addrLastDrtEntry = pos;
 				user2 = dev.OpenMODRead(pos, 1);
+				if (lastDrtEntry == null)
+				{
+					lastDrtEntry = new DrtEntry();
+				}
 				lastDrtEntry.Init(user2);
 			}
 			else
