@@ -178,9 +178,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access
 					vr = (int) AttributeCodecConstant.VR.OT;
 					if (length > 0)
 					{
-						// The whole reused buffer is passed in, not just the first length bytes,
+						// Only the first length bytes of the reused buffer are passed in,
 						// and zero-length unknown fields are skipped.
-						write.SetByte(tag, vr, ui, buffer);
+						byte[] fieldBytes = new byte[length];
+						Array.Copy(buffer, fieldBytes, (int)length);
+						write.SetByte(tag, vr, ui, fieldBytes);
 					}
 				}
 			}	// loop on all Attributes
