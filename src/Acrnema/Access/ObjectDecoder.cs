@@ -157,8 +157,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access
                 Log.LogInfo(LogEvent.decodingAttr, "Decoding MOD Stream:");
             }
 
-            // knownLengthToEnd and lengthToEnd are never reset here, so they carry over to a later
-            // ReadDataObject call.
+            // knownLengthToEnd and lengthToEnd are reset here, so each ReadDataObject call starts
+            // without a length bound.
+            knownLengthToEnd = false;
+            lengthToEnd = 8;
             while (!((lazyBulkDataJustRead)
                   || (IsEndOfStream)
                   || ((knownLengthToEnd) && (lengthToEnd < 8))))
