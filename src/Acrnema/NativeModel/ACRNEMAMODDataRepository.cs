@@ -60,6 +60,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.NativeModel {
         /// Contains a list of media (removable device) event listeners for the "insert" event...
         /// </summary>
         private ArrayList mediaInsertEventListenerList = new ArrayList(5);
+
+        /// <summary>
+        /// Whether reading the volume label has already mounted the device...
+        /// </summary>
+        private bool volumeLabelMounted;
         #endregion
 
         /// <summary>
@@ -261,9 +266,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.NativeModel {
         public virtual String VolumeLabel {
             get {
                 // lazy model instantiation
-                if (acrnemaMODConnection == null) {
+                if (!volumeLabelMounted) {
                     // Reading the label mounts the device, whereas subscribing to events does not.
                     EnsureACRNEMAMODConnection(true);
+                    volumeLabelMounted = true;
                 }
 
                 // check whether connection behind repository provides a volume label...
