@@ -418,7 +418,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Piim
 					{
 						try
 						{
-							((IDataObjectReadAccess)fullAccessNormObjects[index]).GetString(Tag.TAG_DICOMSERIESINSTANCEUID);
+							mrId = ((IDataObjectReadAccess)fullAccessNormObjects[index]).GetString(Tag.TAG_DICOMSERIESINSTANCEUID) ?? mrId;
 						}
 						catch (NotPresentException)
 						{
@@ -644,6 +644,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Piim
 
 		private void EnsureAttribute(IList attr, uint requiredTag, IDataObject fallback, uint fallbackTag)
 		{
+			if (GetAttribute(requiredTag, attr) != null)
+				return;
+
 			IDataAttribute fallbackAttribute = null;
 			IDataAttribute missingAttribute = null;
 			bool success = false;
