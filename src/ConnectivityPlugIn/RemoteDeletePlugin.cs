@@ -188,6 +188,17 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
 
             try
             {
+                ICommunicationObject channel = remoteFileDelete as ICommunicationObject;
+                if (channel != null && channel.State == CommunicationState.Faulted)
+                {
+                    Log.LogWarning(LogEvent.remoteDeletePlugin, "WCF channel faulted, recreating connection");
+                    channel.Abort();
+                    proxy.Abort();
+                    proxy = null;
+                    remoteFileDelete = null;
+                    isInitialized = false;
+                }
+
                 // Init runs lazily on first use and is not locked here, so concurrent first calls
                 // may each build a channel factory.
                 if (!isInitialized)
