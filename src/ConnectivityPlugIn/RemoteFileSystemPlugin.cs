@@ -160,6 +160,25 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
             }
         }
 
+        /// <summary>
+        /// Drops a faulted channel so that the next call creates a new one
+        /// </summary>
+        /// <returns>True if the channel was faulted and has been dropped</returns>
+        private bool IsChannelFaulted()
+        {
+            ICommunicationObject channel = remoteFileSystem as ICommunicationObject;
+            if (channel == null || channel.State != CommunicationState.Faulted)
+                return false;
+
+            channel.Abort();
+            if (proxy != null)
+                proxy.Abort();
+            proxy = null;
+            remoteFileSystem = null;
+            isInitialized = false;
+            return true;
+        }
+
 
         #region IDICOMFileSystem Members
 
@@ -180,7 +199,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
                 {
                     // Init is not locked here, so concurrent first calls may each create a channel
                     // factory.
-                    if (!isInitialized)
+                    if (!isInitialized || IsChannelFaulted())
                         Init();
 
                     if (remoteFileSystem != null)
@@ -233,7 +252,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
 
                 try
                 {
-                    if (!isInitialized)
+                    if (!isInitialized || IsChannelFaulted())
                         Init();
 
                     if (remoteFileSystem != null)
@@ -285,7 +304,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
 
             try
             {
-                if (!isInitialized)
+                if (!isInitialized || IsChannelFaulted())
                     Init();
 
                 if (remoteFileSystem != null)
