@@ -69,6 +69,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
                 readBuffer = readBytes;
             }
             nReadFromStream = countRead;
+            endOfStream = (countRead < readBufferSize) || (countRead <= 0);
             firstReadDone = true;
         }
 
@@ -131,6 +132,19 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
         {
             Log.LogDebug(LogEvent.remoteAccessPlugin, "Start Seeking: " + fileName + " Offset: " + offset);
 
+            if (origin == SeekOrigin.Current)
+            {
+                offset += bufferBeginning + readOffset;
+            }
+            else if (origin == SeekOrigin.End)
+            {
+                offset += this.Length;
+            }
+            if (offset < 0)
+            {
+                throw new IOException("Seeking before beginning");
+            }
+
             if (offset != bufferBeginning + readOffset)
             {
 
@@ -144,7 +158,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
                 // Within the current chunk, only the offset moves. Otherwise the chunk is loaded
                 // at an aligned start: with 16384-byte chunks, offset 40000 loads from 32768 with
                 // readOffset 7232.
-                if (offset >= bufferBeginning && offset < bufferBeginning + readBufferSize)
+                if (readBuffer != null && offset >= bufferBeginning && offset < bufferBeginning + readBufferSize)
                 {
                     this.readOffset = offset - bufferBeginning;
                 }
@@ -310,8 +324,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
         long Decompress(long compressedSize)
         {
             Log.LogDebug(LogEvent.remoteAccessPlugin, "Start Decompress: " + fileName + " CompressedSize: " + compressedSize);
-            // Assumes the compressed chunk fits in readBufferSize bytes and that a single Read
-            // returns the whole decompressed chunk; anything beyond readBufferSize is not read.
+            // Assumes the compressed chunk fits in readBufferSize bytes; anything beyond
+            // readBufferSize decompressed bytes is not read.
             MemoryStream memStream = new MemoryStream(zipBuffer, 0, (int)compressedSize);
             System.IO.Compression.GZipStream decompressFilter = new System.IO.Compression.GZipStream(memStream, System.IO.Compression.CompressionMode.Decompress);
 
@@ -320,7 +334,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
                 readBuffer = new byte[readBufferSize];
             }
 
-            long decompressedSize = decompressFilter.Read(readBuffer, 0, (int)readBufferSize);
+            long decompressedSize = 0;
+            int piece;
+            while (decompressedSize < readBufferSize &&
+                   (piece = decompressFilter.Read(readBuffer, (int)decompressedSize, (int)(readBufferSize - decompressedSize))) > 0)
+            {
+                decompressedSize += piece;
+            }
             decompressFilter.Close();
 
             Log.LogDebug(LogEvent.remoteAccessPlugin, "End Decompress: " + fileName + " DecompressedSize: " + decompressedSize);
@@ -348,19 +368,21 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
                         // one chunk.
                         if (!firstReadDone)
                         {
-                            if (nReadFromStream > 0)
+                            if (nReadFromStream >= 0)
                             {
                                 bufferBeginning += readBufferSize;
                             }
                         }
                     }
                 }
-                // At the end of the stream the buffer state is reset, so a later read starts again
-                // from the beginning of the file.
+                // At the end of the stream the buffer is released and the position stays at the
+                // end of the file; a later seek loads the chunk it lands in.
                 if (endOfStream && (readOffset == nReadFromStream))
                 {
                     // reset state for reuse of stream
                     readBuffer = null;
+                    readOffset += bufferBeginning;
+                    nReadFromStream = readOffset;
                     bufferBeginning = 0;
                     break;
                 }
