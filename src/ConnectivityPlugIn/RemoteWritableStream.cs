@@ -117,9 +117,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
                     // The store may accept fewer bytes than asked. The loop then resends from the
                     // new offset until every byte is taken.
                     bytesWritten = remoteDataStore.WriteBytesToFile(fileName, buffer, currentOffset, byteChunkForWrite);                    
-                    // A return of 0 passes this check without moving the offset, so a store that
-                    // keeps returning 0 keeps this loop running.
-                    if (bytesWritten >= 0)
+                    // A return of 0 or less means the store took nothing, so the write fails
+                    // instead of looping without progress.
+                    if (bytesWritten > 0)
                     {
                         currentOffset += bytesWritten;
                         remainingBytes -= bytesWritten;
@@ -150,13 +150,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
         }
 
         /// <summary>
-        /// This hides Stream.Dispose instead of overriding it, and it does not flush. Buffered
-        /// bytes are sent only through Flush or Close.
+        /// This hides Stream.Dispose instead of overriding it. It flushes buffered bytes before
+        /// releasing the buffer.
         /// </summary>
         public void Dispose()
         {
             if (memStream != null)
             {                
+                Flush();
                 memStream.Dispose();
                 memStream = null;
             }
