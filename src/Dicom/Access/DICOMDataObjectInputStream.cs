@@ -2619,7 +2619,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 			String[] preferredCharSet = transferSyntax.PreferredCharacterSets;
 
 			String preferredCharset = null;
-			if (preferredCharSet != null && preferredCharSet.Length > 1)
+			if (preferredCharSet != null && preferredCharSet.Length > 0)
 			{
 				preferredCharset = preferredCharSet[0];
 			}
