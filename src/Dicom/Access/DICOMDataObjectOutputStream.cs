@@ -566,7 +566,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
             bool cantContinueWhileExpectingSize = false;   /* Handle exceptions ... */
             this.picSizeSoFar = 0;
 
-            if (this.IsColorConversionRequired())
+            if (bulkIsForPixelData && this.IsColorConversionRequired())
             {
                 // Conversion changes the byte count, for example one byte per pixel becomes three.
                 // The size is therefore read again from the converted bulk.
