@@ -1183,7 +1183,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
                         while (e.MoveNext())
                         {
                             IByteOutputStream stream = (IByteOutputStream)e.Current;
-                            ((IIOControl)stream).Close();
+                            try
+                            {
+                                ((IIOControl)stream).Close();
+                            }
+                            catch (IOException closeEx)
+                            {
+                                Log.LogNonRecoverableError(LogEvent.mediaAccess, "Could not Abort", closeEx);
+                            }
                         }
                         abortAlreadyExecuted = true;
                     }
