@@ -146,7 +146,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 				int oldOffset = (int) this.underlyingStream.Offset;
 				if (oldOffset == value)
 				{
-					// No need to set.
+					// The stream is already there; only the parser needs to follow.
+					this.dataObjectInStream.Offset = value;
 					return;
 				}
 				this.underlyingStream.Offset = (long) value;
