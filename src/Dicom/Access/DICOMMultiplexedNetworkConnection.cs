@@ -135,22 +135,25 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 
          if (isOk)
          {
-            if (reader == null)
+            lock (this)
             {
-               // The thread is started before the queues exist. A request read in that short
-               // window would push to a null queue, which ends the reader through its outer catch.
-               reader = new DICOMObjectReader(this);
-               reader.Start();
-            }
-            if (commandQueue == null)
-            {
-               // maximum 100 commands can be queued
-               commandQueue = new BoundedObjectQueue(100);
-            }
-            if (eventQueue == null)
-            {
-               // maximum 100 events can be queued
-               eventQueue = new BoundedObjectQueue(100);
+               if (commandQueue == null)
+               {
+                  // maximum 100 commands can be queued
+                  commandQueue = new BoundedObjectQueue(100);
+               }
+               if (eventQueue == null)
+               {
+                  // maximum 100 events can be queued
+                  eventQueue = new BoundedObjectQueue(100);
+               }
+               if (reader == null)
+               {
+                  // The thread is started after the queues exist, so every request read has a
+                  // queue to go to.
+                  reader = new DICOMObjectReader(this);
+                  reader.Start();
+               }
             }
          }
          return isOk;
@@ -433,8 +436,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
                // Every exit path stops the queues, so blocked readers get an exception instead of
                // waiting forever. Clearing the reader lets the next Associate start a fresh
                // thread.
-               multiplexConnection.StopReadingRequests();
-               multiplexConnection.reader = null;
+               lock (multiplexConnection)
+               {
+                  if (multiplexConnection.reader == null || multiplexConnection.reader == this)
+                  {
+                     multiplexConnection.StopReadingRequests();
+                     multiplexConnection.reader = null;
+                  }
+               }
             }
          }
       }
