@@ -31,7 +31,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
         // Logging stops once this configured time has passed (unless the back door is enabled).
         private DateTime dicomLoggingTimeout = DateTime.MinValue;
         // Log as long as the Log Level remains on, but only if BackDoors are enabled.
-        private bool dicomLogBackdoorEnabled = LogEvent.objectDump.isOn && SystemConstants.BackDoors;
+        private bool dicomLogBackdoorEnabled = LogEvent.objectDump.IsOn && SystemConstants.BackDoors;
 
         public bool DICOMLogEnabled
         {
