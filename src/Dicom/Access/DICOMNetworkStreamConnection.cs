@@ -1217,7 +1217,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 				outputStream = (IByteOutputStream)connection;
 				SetAssociationState(mStateAssociating, mSubStateAssociatingTransportConnected);
 				StartAssociationTimer();
-				SendAssociateRequest();
+				try
+				{
+					SendAssociateRequest();
+				}
+				catch (IOException)
+				{
+					SetAssociationState(mStateIdle, 10);
+					throw;
+				}
 			}
 			Associating();
 			return associationState == mStateAssociated;
