@@ -106,8 +106,8 @@ using Zentevik.EvvaVex.Private.Interfaces;
 			if (!Path.IsPathRooted(filePath) && !filePath.StartsWith(dicomHomeDir))
 			{ // rooting:
 				filePath = dicomHomeDir + @"\" + filePath;
-				this.CheckInsideHomeDir(filePath);
 			}
+			this.CheckInsideHomeDir(filePath);
       if (LogEvent.mediaAccess.isOn)
         Log.LogInfo(LogEvent.mediaAccess, "File - reading: " + filePath);
 			FileConnection res = new FileConnection(filePath, false);
@@ -305,7 +305,10 @@ using Zentevik.EvvaVex.Private.Interfaces;
 				newFilePath = this.DICOMHomeDir + @"\" + newFilePath;
 			}
 			this.CheckInsideHomeDir(newFilePath);
-			File.Move(oldFilePath, newFilePath);		
+			if (Directory.Exists(oldFilePath))
+				Directory.Move(oldFilePath, newFilePath);
+			else
+				File.Move(oldFilePath, newFilePath);		
 		}
 
 		public virtual long AvailableFreeSpace
