@@ -75,7 +75,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 				byte[] compareData = new byte[nrOfElementsInCompare];
 				if (nrOfElementsInCompare > 0)
 					compareData = compareArray.GetElementsRange(0, nrOfElementsInCompare - 1);
-				return CompareUtil.Compare(elementData, compareData);
+				byte[] thisData = elementData;
+				if (thisData != null && thisData.Length != nrOfElements)
+				{
+					thisData = new byte[nrOfElements];
+					Array.Copy(elementData, thisData, nrOfElements);
+				}
+				return CompareUtil.Compare(thisData, compareData);
 			}
 			catch (InvalidCastException exc)
 			{
