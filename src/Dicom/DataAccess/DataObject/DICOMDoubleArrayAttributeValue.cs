@@ -142,8 +142,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                     compareWithArray = compareWith.GetElementsRange(0, compareWithNrElements - 1);
                 }
 
+                double[] thisArray = this.elementData;
+                if (thisArray != null && thisArray.Length > this.nrOfElements)
+                {
+                    thisArray = new double[this.nrOfElements];
+                    System.Array.Copy(this.elementData, thisArray, this.nrOfElements);
+                }
+
                 // this code sequence should be identical to DoubleArray.Compare
-                return EvvaVex.Private.Base.Utilities.DataAccess.CompareUtil.Compare(this.elementData, compareWithArray);
+                return EvvaVex.Private.Base.Utilities.DataAccess.CompareUtil.Compare(thisArray, compareWithArray);
             }
             catch (InvalidCastException ice)
             {
@@ -168,8 +175,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 throw new EvvaVex.Public.Exceptions.FailException("Array is already initialized");
             }
 
-            // A null source leaves elementData null and skips allocation, so Capacity would then
-            // dereference null.
+            // A null source leaves elementData null and skips allocation, so Capacity then
+            // reports 0.
             if (dataAttributeValue == null)
             {
                 // prevent forever-loops: DoubleArray.Copy initializes to null and
@@ -188,13 +195,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 this.elementData = new double[otherCapacity];
                 this.nrOfElements = dataAttributeValue.NrOfElements;
 
-                // When the source has elements, the copy below replaces the capacity-sized array
-                // with one sized to NrOfElements, so spare capacity is dropped; e.g. capacity 10
-                // with 3 elements gives Capacity 3.
+                // When the source has elements, they are copied into the capacity-sized array, so
+                // spare capacity is kept; e.g. capacity 10 with 3 elements gives Capacity 10.
                 if (this.nrOfElements > 0)
                 {
                     //// Make a copy of that.
-                    this.elementData = doubleArrayAdr.GetElementsRange(0, this.nrOfElements - 1);
+                    System.Array.Copy(
+                        doubleArrayAdr.GetElementsRange(0, this.nrOfElements - 1),
+                        this.elementData,
+                        this.nrOfElements);
                 }
             }
             catch (InvalidCastException ice)
@@ -244,7 +253,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 }
 
                 // Capacity is the allocated length, which may exceed NrOfElements.
-                return this.elementData.Length;
+                return this.elementData == null ? 0 : this.elementData.Length;
             }
         }
 
@@ -891,7 +900,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
         {
             // Parsing the current-culture string as a long throws for any value with a fractional
             // part, NaN or infinity, so only whole numbers reach the length check.
-            long valueLong = long.Parse(valueDouble.ToString(), System.Globalization.CultureInfo.InvariantCulture);
+            long valueLong = long.Parse(valueDouble.ToString(System.Globalization.CultureInfo.InvariantCulture), System.Globalization.CultureInfo.InvariantCulture);
             int intLength = valueLong.ToString().Length;
 
             // as per DICOM it should be smaller or equal to 12 bytes
