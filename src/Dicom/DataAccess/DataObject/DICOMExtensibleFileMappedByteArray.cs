@@ -197,7 +197,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                     throw new FailException("Array is not yet initialized");
                 }
                 // Before loading, the count is the length from Init; after loading it is the
-                // buffer length, which is one byte more (length 7 gives 7, then 8).
+                // buffer length, which equals it (length 7 gives 7, then 7).
                 var nrOfElements = length;
                 if (elementData != null)
                 {
@@ -255,8 +255,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 {
                     Log.LogInfo(LogEvent.unknown, " Decoding triggered for bulky sequence of length " + length);
                 }
-                // One spare byte is allocated beyond length, and it is not filled from the stream.
-                elementData = new byte[length + 1];
+                // The buffer is allocated with exactly length bytes, all filled from the stream.
+                elementData = new byte[length];
                 var rvisInstance = byteInputStream as IRandomAccessByteInputStream;
                 if (rvisInstance != null)
                 {
