@@ -169,7 +169,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                     throw new FailException("Array is not yet initialized");
                 }
                 // The length from Init is reported until the data is loaded; after loading the
-                // value is one larger because of the spare byte.
+                // value is the length of the loaded data.
                 var nrOfElements = length;
                 if (elementData != null)
                 {
@@ -225,8 +225,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                     Log.LogInfo(LogEvent.unknown, " Decoding triggered for bulky sequence of length " + length);
                 }
 
-                // One spare byte is left beyond the data that is read.
-                elementData = new byte[length + 1];
+                // The buffer holds exactly the data that is read.
+                elementData = new byte[length];
 
                 System.IO.FileStream fs = null;
 
@@ -270,11 +270,20 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
         }
 
         /// <summary>
-        /// One Read call; a short read leaves the rest of the buffer as zero.
+        /// Reads until size bytes are filled; the end of the file before that throws.
         /// </summary>
         private void CopyInto(System.IO.FileStream fs, byte[] buffer, int size)
         {
-            fs.Read(buffer, 0, size);
+            var total = 0;
+            while (total < size)
+            {
+                var read = fs.Read(buffer, total, size - total);
+                if (read <= 0)
+                {
+                    throw new EndOfStreamException("Byte Array data is shorter than its length");
+                }
+                total += read;
+            }
         }
     }
 }
