@@ -290,6 +290,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                         return;
                     throw;
                 }
+                finally
+                {
+                    var closableStream = sqStream as IIOControl;
+                    if (null != closableStream)
+                    {
+                        closableStream.Close();
+                    }
+                }
             }
         }
 
