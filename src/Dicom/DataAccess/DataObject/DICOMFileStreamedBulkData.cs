@@ -229,6 +229,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             }
             
             int toRead = 0;
+            bool fileEnded = false;
             // Clamps the request to the bytes left, e.g. length 100 and position 90 with a maximum
             // of 50 reads 10; the cast to int assumes a single read stays below 2 GB.
             if (this.length - this.streamReadPosition < numToReadMaximum)
@@ -243,17 +244,29 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             // now read the amount
             if (toRead > 0)
             {
-                // Data always lands at index 0 of buffer: offsetInBuffer and numToReadMinimum are
-                // not used, and buffer must hold at least toRead bytes.
-                this.CopyInto(buffer, toRead);
-                // The position advances by the requested count, not by the count FileStream.Read
-                // returns.
+                // Data lands at offsetInBuffer in buffer; numToReadMinimum is not used, and buffer
+                // must hold at least offsetInBuffer plus toRead bytes.
+                int totalRead = 0;
+                while (totalRead < toRead)
+                {
+                    int n = this.fs.Read(buffer, (int)offsetInBuffer + totalRead, toRead - totalRead);
+                    if (n <= 0)
+                    {
+                        fileEnded = true;
+                        break;
+                    }
+
+                    totalRead += n;
+                }
+
+                // The position advances by the count FileStream.Read actually returned.
+                toRead = totalRead;
                 this.streamReadPosition += toRead;
             }
 
             // atEnd is computed even when nothing was read, so a read at or past the end closes
             // the stream and reports atEnd.
-            atEnd = this.streamReadPosition >= this.length;
+            atEnd = fileEnded || this.streamReadPosition >= this.length;
             if (atEnd && this.fs != null)
             {
                 this.fs.Close();
@@ -388,16 +401,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 this.fs = null;
                 throw new Exception("BulkData not initialized", e);                
             }
-        }
-
-        /// <summary>
-        /// Copies the bytes initially at the offset into memory.
-        /// </summary>
-        /// <param name="buffer"> the buffer</param>
-        /// <param name="size"> the amount to copy</param>
-        private void CopyInto(byte[] buffer, int size) 
-        {
-            this.fs.Read(buffer, 0, size);
         }
 
         /// <summary>
