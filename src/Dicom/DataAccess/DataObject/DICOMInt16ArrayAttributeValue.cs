@@ -110,7 +110,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                     compareData = compareArray.GetElementsRange(0, compareNrOfElements - 1);
                 }
 
-                return CompareUtil.Compare(this.elementData, compareData);
+                short[] thisData = this.elementData;
+                if (thisData != null && thisData.Length != this.nrOfElements)
+                {
+                    thisData = new short[this.nrOfElements];
+                    System.Array.Copy(this.elementData, thisData, this.nrOfElements);
+                }
+
+                return CompareUtil.Compare(thisData, compareData);
             }
             catch (InvalidCastException e)
             {
