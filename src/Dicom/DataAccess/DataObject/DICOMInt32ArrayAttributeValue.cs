@@ -102,8 +102,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 				{
 					compareObjectElementData = compareObject.GetElementsRange(0, compareObjectLength - 1);
 				}
-                // This side passes its whole backing array, spare capacity included.
-                return CompareUtil.Compare(elementData, compareObjectElementData);
+                // This side also passes only its filled elements, not its spare capacity.
+                int[] thisElementData = elementData;
+                if (elementData != null && elementData.Length > nrOfElements)
+                {
+                    thisElementData = new int[nrOfElements];
+                    Array.Copy(elementData, thisElementData, nrOfElements);
+                }
+                return CompareUtil.Compare(thisElementData, compareObjectElementData);
             }
             catch (InvalidCastException e)
             {
