@@ -88,7 +88,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 				{
 					elemArray = other.GetElementsRange(0, otherNrOfElements - 1);
 				}
-				return CompareUtil.Compare(elementData, elemArray);
+				long[] ownArray = elementData;
+				if (elementData != null && elementData.Length != nrOfElements)
+				{
+					ownArray = new long[nrOfElements];
+					System.Array.Copy(elementData, ownArray, nrOfElements);
+				}
+				return CompareUtil.Compare(ownArray, elemArray);
 			}
 			catch (System.InvalidCastException e)
 			{
