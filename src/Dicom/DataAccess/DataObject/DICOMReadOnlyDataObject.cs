@@ -560,6 +560,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 					if (dataAttributeDefinition == null || !VRStringUtil.CheckVR(tag, ((IDataAttribute)dataAttributeWriteAccess).DORLELIORepresentation, ((IDataAttribute)dataAttributeWriteAccess).DICOMRepresentation, dataDictionary))
 					{
 						dataAttributeWriteAccess = CreateAttribute(tag, dorlelioRepresentation, dicomRepresentation);
+						((IDataAttributeModifyValue)dataAttributeWriteAccess).Value = newAttributeValue;
+						AddAttribute((IDataAttribute)dataAttributeWriteAccess);
+						return;
 					}
 				}
 				((IDataAttributeModifyValue)dataAttributeWriteAccess).Value = newAttributeValue;
