@@ -131,10 +131,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                     value2 = value.GetElementsRange(0,nsize2-1);
                 }
 
-                // The whole backing array is compared, including any slots beyond nrOfElements
-                // left over from Init(length), so two values with equal elements but different
-                // capacity may not compare Equal.
-                return CompareUtil.Compare(this.elementData, value2);
+                // Only the first nrOfElements slots are compared, so unused capacity left over
+                // from Init(length) does not affect the result.
+                float[] value1 = this.elementData;
+                if (value1 != null && value1.Length != this.nrOfElements)
+                {
+                    value1 = new float[this.nrOfElements];
+                    Array.Copy(this.elementData, value1, this.nrOfElements);
+                }
+                return CompareUtil.Compare(value1, value2);
             }
             catch(System.InvalidCastException castException)
             {
