@@ -125,9 +125,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                     value2 = value.GetElementsRange(0,nsize2-1);
                 }
 
-                // The whole backing array is compared, including unused slots left by
-                // Init(length), so equal elements with different capacity may not compare Equal.
-                return CompareUtil.Compare(this.elementData, value2);
+                // Only the first nrOfElements entries are compared, so unused slots left by
+                // Init(length) do not take part in the comparison.
+                var value1 = this.elementData;
+                if(value1 != null && value1.Length != this.nrOfElements)
+                {
+                    value1 = new string[this.nrOfElements];
+                    Array.Copy(this.elementData, value1, this.nrOfElements);
+                }
+                return CompareUtil.Compare(value1, value2);
             }
             catch(System.InvalidCastException castException)
             {
