@@ -97,7 +97,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 			    }
 	
 			    // Compare is done with AttributeCompare of Utilities. (Null-values done separate).
-			    return CompareUtil.Compare(elementData, compareValueElementData);
+			    uint[] thisElementData = elementData;
+			    if ( elementData != null && elementData.Length != nrOfElements ) {
+				    thisElementData = new uint[nrOfElements];
+				    Array.Copy(elementData, thisElementData, nrOfElements);
+			    }
+			    return CompareUtil.Compare(thisElementData, compareValueElementData);
 	
 		    } catch ( InvalidCastException e ) {
 			    // The compareValue isn't of the same type as "this"
