@@ -118,10 +118,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Mpps
                                 else
                                 {
                                     //if there are no performedSeries then create a new Performed series
-                                    IDataObject performedSeries = sender.CreateDataObject("PerformedSeries");
-                                    // This new PerformedSeries carries no series UID, and
-                                    // needToAdd stays false, so the current series is not recorded
-                                    // for this step.
+                                    IDataObject performedSeries = CreatePerformedSeriesObject(sender, seriesInstanceUID);
+                                    // This new PerformedSeries carries the current series UID, so
+                                    // the current series is recorded for this step.
                                     DAIUtil.SetDataObjectArrayValue(mppsFromList, PerformedSeriesSequenceTag,
                                         new IDataObject[] { performedSeries }
                                         );
