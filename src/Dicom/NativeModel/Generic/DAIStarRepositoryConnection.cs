@@ -481,7 +481,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic
                 string IdVersion = null;
                 if (dataDictionary != null)
                 {
-                    IdVersion = dataDictionary.DataDictionaryIdModality;
+                    IdVersion = dataDictionary.DataDictionaryIdVersion;
                 }
                 else
                 {
