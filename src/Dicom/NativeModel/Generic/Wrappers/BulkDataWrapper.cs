@@ -307,9 +307,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic.Wrappe
         {
             if (!this.disposed)
             {
-                // The native object is disposed here only while references are outstanding. When
-                // the count is zero, the last release has already disposed it.
-                if (this.referenceCount!= 0)
+                // The native object is disposed here while references are outstanding or pixels are
+                // still loaded. Otherwise the last release has already disposed it.
+                if (this.referenceCount!= 0 || memPtr != IntPtr.Zero)
                 {
                         loadableDicomObject.Dispose();
                         memPtr = IntPtr.Zero;
