@@ -240,6 +240,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 		private void DicomDirAddFiles(String filePath, List<string[]> patientDetails)
 		{
 
+			this.abortAlreadyExecuted = false;
+
 			ISopTypeMapping sopTypeMapping = this.dataDictionary as ISopTypeMapping;
 
 			String dicomHomeDir = (this.dicomConnection as IDICOMHomeDir).DICOMHomeDir;
@@ -295,11 +297,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 				// The file list is fully absolute or relative to the DICOM home dir
 				String current = (String)fileNames[i];
 
-				// Absolute names under the home directory become relative. The +1 drops the
-				// separator, so "C:\Home\A\IM1" with home "C:\Home" gives "A\IM1".
+				// Absolute names under the home directory become relative. The separator is dropped
+				// too, so "C:\Home\A\IM1" with home "C:\Home" gives "A\IM1".
 				if (current.StartsWith(dicomHomeDir, true, System.Globalization.CultureInfo.InvariantCulture))
 				{
-					current = current.Substring(dicomHomeDir.Length + 1);
+					current = current.Substring(dicomHomeDir.Length + (dicomHomeDir.EndsWith(Path.DirectorySeparatorChar.ToString()) ? 0 : 1));
 				}
 
 				// Settings other than default continues as before.
