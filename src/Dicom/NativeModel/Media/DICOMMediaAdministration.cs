@@ -824,9 +824,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                 {
                     this.LoadSupplementaryInfo((DICOMMediaHierarchicalDataObject)this.root);
                 }
-            }
 
-            return GenerateROIDFromObject(null, objectType);
+                return GenerateROIDFromObject(null, objectType);
+            }
         }
 
         /// <summary>
@@ -2334,7 +2334,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                 {
                     if (mandatoriness == 0)
                     {
-                        missingAttributes = true;
+                        bool attributeMissing = true;
                         if (tag != DICOMConstants.SeriesModalityTag)
                         {
                             string dicomUIDNew = null;
@@ -2364,7 +2364,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                                         Log.LogInfo(LogEvent.dicomMedia, "Mandatory one attribute " + Tag.ToString(tag) + " is missing. Hence adding the attribute with dummy value.");
                                     }
                                     AddDummyDataAttribute((IDataObjectWriteAccess)dicomDirRecord, tag, (IDataAttributeDefinition)attrDefs[i]);
-                                    missingAttributes = false;
+                                    attributeMissing = false;
                                 }
                                 catch (Exception)
                                 {
@@ -2379,14 +2379,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                             {
                                 attribValue = GenerateModalityValue(sopClassUIDvalue);
                                 ((IDataObjectAttributeModify)dicomDirRecord).SetAttributeValue(tag, 15, 3, attribValue);
-                                missingAttributes = false;
+                                attributeMissing = false;
                             }
                             catch (Exception)
                             {
                             }
                         }
-                        if (missingAttributes)
+                        if (attributeMissing)
                         {
+                            missingAttributes = true;
                             Log.LogWarning(LogEvent.dicomdir, "'" + tagName + "' is a type 1 attribute in directory record '" + dataObjectType + "', but is not present.");
                         }
                     }
