@@ -665,10 +665,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 				((IImportContext)this.dicomConnection).ImportContext = this.importContext;
 				IDataDictionary tempDict = this.readWriteController.Dictionary;
 				this.readWriteController.Dictionary = this.dataDictionary;
-				IPersistentDataObject retval = ((IDataAccess)this.readWriteController).AccessObject(roid);
-				((IImportContext)this.dicomConnection).ImportContext = tempImportContext;
-				this.readWriteController.Dictionary = tempDict;
-				return retval;
+				try
+				{
+					return ((IDataAccess)this.readWriteController).AccessObject(roid);
+				}
+				finally
+				{
+					((IImportContext)this.dicomConnection).ImportContext = tempImportContext;
+					this.readWriteController.Dictionary = tempDict;
+				}
 			}
 		}
 
@@ -692,10 +697,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 				((IImportContext)this.dicomConnection).ImportContext = this.importContext;
 				IDataDictionary tempDict = this.readWriteController.Dictionary;
 				this.readWriteController.Dictionary = this.dataDictionary;
-				IList retval = ((IDataAccess)this.readWriteController).AccessObjects(roidCltn);
-				((IImportContext)this.dicomConnection).ImportContext = tempImportContext;
-				this.readWriteController.Dictionary = tempDict;
-				return retval;
+				try
+				{
+					return ((IDataAccess)this.readWriteController).AccessObjects(roidCltn);
+				}
+				finally
+				{
+					((IImportContext)this.dicomConnection).ImportContext = tempImportContext;
+					this.readWriteController.Dictionary = tempDict;
+				}
 			}
 		}
 
