@@ -137,6 +137,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
         private NativeEventHandler dicomDirEventHandler;
         // type of event from within our control
         private bool dicomDirEventFired;
+        // set when the own monitor has been pulsed after a write of this process
+        private bool dicomDirMonitorPulsed;
         private int dicomDirWriteEventIndex = -1;
         private int releaseResourceEventIndex = -1;
         private bool resourcesReleased;
@@ -499,9 +501,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                 IDataObject metaHeader = ConstructMetaHeader(dataObject);
 
                 // The object is registered in the administration before the file is written. On an
-                // IOException or a generic exception, DeleteObjectAfterException removes the
-                // registration and the file again. A DICOMException is rethrown as a FailException
-                // without that cleanup.
+                // IOException, a DICOMException or a generic exception, DeleteObjectAfterException
+                // removes the registration and the file again. A DICOMException is then rethrown as
+                // a FailException.
                 roid = dicomAdministration.AddObject(metaHeader, dataObject); // can throw AlreadyPresentException
 
                 try
@@ -568,6 +570,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                 }
                 catch (DICOMException exc)
                 {
+                    DeleteObjectAfterException(roid, "Cannot write ", "storeOneObject", exc);
                     if (exc.ErrorCode == 1)
                     {
                         // not present
@@ -1295,6 +1298,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                 // controller should be informed about this
                 lock (dicomDirEventHandler)
                 {
+                    dicomDirMonitorPulsed = true;
                     Monitor.PulseAll(dicomDirEventHandler);
                 }
             }
@@ -1539,10 +1543,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                 }
                 finally
                 {
-                    // This check relies on dicomDirFileWritten being false at this point on every
-                    // failed move. It is set true only by a successful Move, and stores and
-                    // deletes reset it to false.
-                    if (!dicomDirFileWritten)
+                    // moveException is cleared at the start of every attempt and set on every
+                    // failed move, so it marks a failed attempt here.
+                    if (moveException != null)
                     {
                         // Retries are counted before sleeping, so maxDICOMDIRDeleteRetries failed
                         // attempts give that many sleeps, and the next failure throws.
@@ -2292,26 +2295,30 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                                                  exc);
                                 }
                                 // maybe should do something, perform rollback
-                                // this will cause the other connections to stall in a wait state
+                                // the waiting connections are released in finally
 
                                 if (readWriteController.dicomdirMonitorStopped)
                                 {
                                     // stop the monitor thread
                                     readWriteController.dicomDirEventHandler.Dispose();
                                     readWriteController.dicomDirEventHandler = null;
-                                    // Any failed reread ends the monitor thread, whether or not it
-                                    // was stopped. After that, changes made by other processes are
-                                    // no longer picked up.
+                                    // A failed reread ends the monitor thread only when it was
+                                    // stopped. Otherwise changes made by other processes are
+                                    // still picked up.
                                     break;
                                 }
                                 else
                                 {
-                                    break;
+                                    continue;
                                 }
                             }
                             finally
                             {
-                                readWriteController.dicomDirReloading = false;
+                                lock (readWriteController.readWriteLock)
+                                {
+                                    readWriteController.dicomDirReloading = false;
+                                    Monitor.PulseAll(readWriteController.readWriteLock);
+                                }
                             }
                         }
                         else
@@ -2322,10 +2329,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                                 try
                                 {
                                     readWriteController.dicomDirEventFired = false; // lets make it false since this could be release
-                                    if (readWriteController.resourcesReleased == false)
+                                    if (readWriteController.resourcesReleased == false && readWriteController.dicomDirMonitorPulsed == false)
                                     {
                                         Monitor.Wait(readWriteController.dicomDirEventHandler);
                                     }
+                                    readWriteController.dicomDirMonitorPulsed = false;
                                 }
                                 catch (ThreadInterruptedException) { }
                             }
