@@ -250,7 +250,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                     this.maxSizeAllowedinBytes = QStoreServiceUtilities.DVDSpace;
                     // Any media type other than "CD", including DVD or an unknown value, keeps the
                     // DVD capacity.
-                    if (mediaType.Equals("CD", StringComparison.InvariantCultureIgnoreCase))
+                    if (string.Equals(mediaType, "CD", StringComparison.InvariantCultureIgnoreCase))
                     {
                         this.maxSizeAllowedinBytes = QStoreServiceUtilities.CDSpace;
                     }
@@ -394,6 +394,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
             }
 
             roid.Append(this.fileSeparator);
+            int roidBaseLength = roid.Length;
             string sHomeDirectory = this.DicomHomeDirectory;
             string sROID = "";
             bool bFileExists = false;
@@ -415,8 +416,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 
                 if (!string.IsNullOrEmpty(this.directoryPathToAppend))
                 {
-                    // This appends to the same builder on every pass of the loop, so each retry
-                    // after a name clash adds the subfolder again.
+                    // The builder is cut back to the series path first, so each retry after a
+                    // name clash holds the subfolder only once.
+                    roid.Length = roidBaseLength;
                     roid.Append(this.directoryPathToAppend).Append(this.fileSeparator);
                 }
 
