@@ -279,6 +279,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
             // release blocked thread ... from 'requestCommand'
             completedSubOperations = 0;
             failedSubOperations = 0;
+            failedSops = null;
             pendingSubOperations = 0;
             warningSubOperations = 0;
             // The state goes back to idle and waiting setters are woken only on a real change of
@@ -357,6 +358,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 responseCommand.SetString(
                     DICOMConstants.DICOM_SOP_FAILED_TAG, 16, -1, sops);
 
+            }
+            else
+            {
+                responseCommand.RemoveTag(DICOMConstants.DICOM_SOP_FAILED_TAG);
             }
 
             // Set Sub Operations Remaining 
