@@ -140,6 +140,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 
                         failed.Add(movableROID);
                     }
+
+                    break;
                 }
             }
 
@@ -305,12 +307,19 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                     cancelActive = false;
                     scpAETitle = null;
                     roidToMove = null;
+                    requestCommand = null;
+                    rootSOPClassUID = null;
+                    studyRootModel = false;
                 }
             }
             else
             {
                 // If connection is null, we don't need locking
                 base.Reset();
+
+                requestCommand = null;
+                rootSOPClassUID = null;
+                studyRootModel = false;
 
                 lastRequestCommand = null;
                 cancelActive = false;
@@ -407,9 +416,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 
         private void CreateRequestCommand(string scpAETitle)
         {
-            // The command object is built once and reused; only the message ID changes per
-            // request. The root model is also determined just once, from the negotiated
-            // presentation contexts.
+            // The command object is built once per ROID, since Reset drops it; only the message ID
+            // changes per request. The root model is also determined when it is built, from the
+            // ROID and the negotiated presentation contexts.
             if (requestCommand == null)
             {
                 if (rootSOPClassUID == null)
