@@ -156,6 +156,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
             
             // These flags must be set before either thread starts, or a thread that finishes
             // quickly could clear its flag before it is set here and the wait loop would hang.
+            compositeDataObject = null;
+            exceptionFromMoveThread = null;
+            exceptionFromStoreThread = null;
+            moveCompletedNormally = false;
+            moveResult = false;
             moveStateBusy = true;
             storeStateBusy = true;
             storeStateCompositeArrived = false;
@@ -454,6 +459,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                             }
                             catch(FailException)  // - The expected connection close by peer.
                             {
+                                daemoncmd = null;
                             }
 
                             if (daemoncmd != null)
