@@ -93,7 +93,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 // The UID the node reports in the response replaces the UID on the caller's
                 // object. This includes the case where none was sent and the node assigned one.
                 string resultSOPInstanceUID = DAIUtil.GetStringValue(responseCommand, (uint)DicomTagID.AFFECTED_SOP_INSTANCE_UID);
-                ((IDICOMNServiceDataObject)dataObject).SOPInstanceUID = resultSOPInstanceUID;
+                if (resultSOPInstanceUID != null)
+                {
+                    ((IDICOMNServiceDataObject)dataObject).SOPInstanceUID = resultSOPInstanceUID;
+                }
             }
             catch (System.Exception ex)
             {
