@@ -524,21 +524,25 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                     }
                     break;
                 case Vr.DT:
-                    // A DT value must be at least as long as the pattern string and must have its
-                    // '.' after index 13. That means the fractional part is mandatory here, and a
-                    // plain "YYYYMMDDHHMMSS" is rejected.
-                    if (dateTime.Length < "YYYYMMDDHHMMSS.F&ZZXX".Length || dateTime.IndexOf(".") <= 13)
+                    // A DT value may be partial and may omit the fraction and the zone offset.
+                    // When a '.' is present it must come after index 13.
+                    Int32 timeEnd = dateTime.IndexOfAny(new Char[] {'.', '+', '-'});
+                    if (timeEnd < 0)
+                    {
+                        timeEnd = dateTime.Length;
+                    }
+                    if (dateTime.IndexOf(".") >= 0 && dateTime.IndexOf(".") <= 13)
                     {
                         exceptionSpecifics = "Tag does not indicate this is a Date or Time";
                         break;
                     }
-                    // The first eight characters are checked as a date.
-                    String DAValue = dateTime.Substring(0, 8);
+                    // Up to the first eight characters are checked as a date.
+                    String DAValue = dateTime.Substring(0, Math.Min(8, timeEnd));
 
-                    // The characters from index 8 up to the '.' are checked as a time, so the
-                    // fraction is not passed to the time check.
-                    String TMValue = dateTime.Substring(8, dateTime.IndexOf(".") - 8);
-                    if (!DateTimeUtil.IsCorrectDate(DAValue) || !DateTimeUtil.IsCorrectTime(TMValue))
+                    // The characters from index 8 up to the '.' or zone offset are checked as a
+                    // time, so the fraction and offset are not passed to the time check.
+                    String TMValue = timeEnd > 8 ? dateTime.Substring(8, timeEnd - 8) : null;
+                    if (!DateTimeUtil.IsCorrectDate(DAValue) || (TMValue != null && !DateTimeUtil.IsCorrectTime(TMValue)))
                     {
                         exceptionSpecifics = "Tag does not indicate this is a Date or Time";
                     }
