@@ -423,8 +423,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 
         #region IDataRepository
         /// <summary>
-        /// Reading the label opens a new repository connection on every access and does not close
-        /// it here. A connection lacking IGetVolumeLabel yields "&lt;unknown&gt;".
+        /// Reading the label opens a new repository connection on every access and closes it
+        /// again before returning. A connection lacking IGetVolumeLabel yields "&lt;unknown&gt;".
         /// </summary>
         public virtual string VolumeLabel
         {
@@ -445,6 +445,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                     // IOExceptions are rewrapped with a generic message, and the original is kept
                     // as the inner exception.
                     throw new IOException("Connection to Repository failed", e);
+                }
+                finally
+                {
+                    if (repCon != null)
+                    {
+                        repCon.CloseRepositoryConnection();
+                    }
                 }
             }
         }
