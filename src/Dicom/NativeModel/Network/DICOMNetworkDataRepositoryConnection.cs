@@ -507,7 +507,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 			}
 			// Abort is sent only while the association state is exactly "associated". In every
 			// case the local state is reset afterwards.
-			if (connection != null && !IdleState)
+			if (connection != null && IdleState)
 			{
 				try
 				{
@@ -1598,14 +1598,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 							// For this reason the count can exceed the table size.
 							localSOPTRbyUID[sopUID] = localPresCon;
 							countLocalSOPClassUIDs++;
-							// presentationID is never incremented inside this loop, so every added
-							// context shares the same ID. This check only catches a starting ID
+							// Each added context takes the next odd ID. This check catches an ID
 							// above 255.
 							if (presentationID > 255) 
 							{
 								throw new FailException("Maximum number of presentation "+
 									"contexts (128) reached.");
 							}
+							presentationID += 2;
 
 						} // end if
 					} // end for k
