@@ -88,14 +88,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network {
                 // if ccp is coming null get only localparameters from local settings
                 IDataObject ccd = null;
                 try {
-                    // Without a local repository entry, ccd stays null and the configuration is
-                    // replaced by null. If composing throws, the configuration is left uncomposed,
+                    // Without a local repository entry, the configuration is kept as it is.
+                    // If composing throws, the configuration is left uncomposed,
                     // only a warning is logged, and connecting goes on with it.
                     IDataObject localRepositoryInCCD = configurationAccessLayer.LocalDICOMNetworkRepository;
                     if (localRepositoryInCCD != null) {
                         ccd = this.composeConfigSettings.ComposeDICOMNetworkSCURepositories(localRepositoryInCCD, this.configurationData, DICOMSOPConstants.dicomACPDefaultNetworkSCUSOPs);
+                        this.configurationData = ccd;
                     }
-                    this.configurationData = ccd;
                 } catch (ConfigComposeSettingsException e) {
                     Log.LogWarning(LogEvent.dicomConnection, "Could not compose config data!", e);
                 } catch (Exception e) {
@@ -926,9 +926,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network {
             {
                 this.controller = InitializeMoveSCU();
             }
-            // No retry happens here. An exception from the move leaves controllerInUse set.
-            bool retVal = ((IDICOMMove)this.controller).Move(movableROID, destinationAETitle);
-            this.controllerInUse = false;
+            // No retry happens here. controllerInUse is cleared even if the move throws.
+            bool retVal;
+            try {
+                retVal = ((IDICOMMove)this.controller).Move(movableROID, destinationAETitle);
+            }
+            finally {
+                this.controllerInUse = false;
+            }
             return retVal;
         }
 
