@@ -105,6 +105,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 						{
 							childrenCount = currentTypeChildren.Count;
 						}
+						OrderedCollection allChildren = new OrderedCollection();
 						//we need to issue a query per child object type
 						for (int i = 0; i<childrenCount; i++)
 						{
@@ -119,13 +120,21 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 							//only query children of us
 							restrictionDomain.Add(this);
 							//perform the restricted query
-							this.children = ((IDataQueryEvaluate)connection).EvaluateRestrictedDomain(childDataQuery,
+							IList childResults = ((IDataQueryEvaluate)connection).EvaluateRestrictedDomain(childDataQuery,
 								restrictionDomain);		
 							if(connection is IIntermediateQueryResult) // Only for MAX connection
 							{
-								this.children = AllResults;
+								childResults = AllResults;
+							}
+							if(childResults != null)
+							{
+								foreach(object child in childResults)
+								{
+									allChildren.Add(child);
+								}
 							}
 						}				
+						this.children = allChildren;
 					}
 					// Marked only after every query has finished; an exception thrown above leaves
 					// it false, so the next read retries.
