@@ -384,6 +384,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
             // print step skip.
             printerStatus = kStatusNormal;
             lastWarningMessage = null;
+            assocInfoInitialized = false;
+            supportedSOPs = null;
+            proposedSOPs = null;
+            rejectedSOPs = null;
             var associateDescr = CreateAssociateDescriptor();
             var baseConnection = ((IDICOMAssociate)connection);
             try
