@@ -90,13 +90,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
             throw new Public.Exceptions.FailException("The Unique Key attribute Patient_ID is empty for the current PatientRoot Move");
           }
 
-          // The Patient ID tag belongs to group 0010, and every deeper UID tag belongs to group
-          // 0020.
-          dataObjectWriteAccess.SetString(roidUniqueTags[index] , (int)DORLELIOValueRepresentations.LO , (index == 0) ? (int)DICOMAttributeSubGroupIndex.Group0010Index : (int)DICOMAttributeSubGroupIndex.Group0020Index , hierarchyKeysAndROIDS[0][index]);
+          // The Patient ID tag belongs to group 0010, the SOP Instance UID tag to group 0008, and
+          // the study and series UID tags to group 0020.
+          dataObjectWriteAccess.SetString(roidUniqueTags[index] , (int)DORLELIOValueRepresentations.LO , (index == 0) ? (int)DICOMAttributeSubGroupIndex.Group0010Index : (index == ImageLevel) ? (int)DICOMAttributeSubGroupIndex.Group0008Index : (int)DICOMAttributeSubGroupIndex.Group0020Index , hierarchyKeysAndROIDS[0][index]);
         }
         else 
         {
-          ((IDataObjectAttributeModify)dataObjectWriteAccess).SetAttributeNoValue(roidUniqueTags[index] , (int)DORLELIOValueRepresentations.LO , (index == 0) ? (int)DICOMAttributeSubGroupIndex.Group0010Index : (int)DICOMAttributeSubGroupIndex.Group0020Index);
+          ((IDataObjectAttributeModify)dataObjectWriteAccess).SetAttributeNoValue(roidUniqueTags[index] , (int)DORLELIOValueRepresentations.LO , (index == 0) ? (int)DICOMAttributeSubGroupIndex.Group0010Index : (index == ImageLevel) ? (int)DICOMAttributeSubGroupIndex.Group0008Index : (int)DICOMAttributeSubGroupIndex.Group0020Index);
         }
       }
       // Query/Retrieve Level (0008,0052)
