@@ -64,6 +64,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 				switch(eventTypeID)
 				{
 					case 2:
+						success.Init(0);
 						break;
 					case 1:
 						Log.LogNonRecoverableError(LogEvent.unknown, "N-EVENT_REPORT does not contain expected attribute(s)");
