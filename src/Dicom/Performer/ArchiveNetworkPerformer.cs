@@ -354,17 +354,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
 
                     int status = DAIUtil.GetInt32Value(
                         annotationStatusTagsDataObject, AnnotationStatusTag, ref hasStatus);
-                    // Without a status value the method returns here, and the base release and
-                    // delegate release below are skipped.
-                    if (!hasStatus)
+                    // Without a status value no status tags are annotated.
+                    if (hasStatus)
                     {
-                        return;
-                    }
-                    bool annotationStatus = transferDelegate.AnnotateStatusTags(status, newStatus);
+                        bool annotationStatus = transferDelegate.AnnotateStatusTags(status, newStatus);
 
-                    if (!annotationStatus)
-                    {
-                        FailExecution(AnnotationFailedExitCode);
+                        if (!annotationStatus)
+                        {
+                            FailExecution(AnnotationFailedExitCode);
+                        }
                     }
                 }
             }
