@@ -167,6 +167,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
             }
             return result;
         }
+
+        private static void CloseConnection(ITCPIPNetworkConnection connection)
+        {
+            try
+            {
+                ((IIOControl) connection).Close();
+            }
+            catch (IOException) { ;}
+        }
         #endregion
 
         /// <summary>
@@ -393,11 +402,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
                     string ipAdd = null;
                     if (incomingConnection.Socket != null)
                     {
-                        // The remote endpoint text is cut at the first colon to drop the port.
-                        // This assumes the address itself contains no colon.
-                        ipAdd = incomingConnection.Socket.RemoteEndPoint.ToString();
-                        // remove port number
-                        ipAdd = ipAdd.Substring(0, ipAdd.IndexOf(':'));
+                        // The address is taken from the remote endpoint, without the port.
+                        ipAdd = ((System.Net.IPEndPoint) incomingConnection.Socket.RemoteEndPoint).Address.ToString();
                     }
                     else
                     {
@@ -421,8 +427,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
                             if (timeout == -1)
                             {
                                 Log.LogWarning(LogEvent.connectionAcceptor, "Connection from IPAddress " + ipAdd + " is blocked as a Potential Attack");
-                                // The accepted connection is abandoned here without a claimed
+                                // The accepted connection is closed here without a claimed
                                 // resource. The loop goes back to listening.
+                                CloseConnection(incomingConnection);
                                 continue;
                             }
                             else
@@ -436,6 +443,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
                         {
                             // In safe mode, every suspect connection is dropped at once without a
                             // delay.
+                            CloseConnection(incomingConnection);
                             continue;
                         }
                     }
@@ -482,7 +490,17 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
 
                 // Queues are looked up again for every request because the scheduler may not exist
                 // yet at construction time. This throws if a configured queue name is not found.
-                GetSchedulerAndQueues();
+                try
+                {
+                    GetSchedulerAndQueues();
+                }
+                catch (FailException)
+                {
+                    if (doAccept)
+                        FreeScpResource();
+                    CloseConnection(incomingConnection);
+                    continue;
+                }
 
                 if (doAccept)
                 {
