@@ -483,7 +483,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
 			{
 				metaHeader = new DICOMDataObject();
 				((IPkgDataObject)metaHeader).Init(null, dictionary);
-				((IDICOMStreamInput)sourceConnection).ReadMetaHeader((string)fileList[i], metaHeader);
+				if (sourceConnection is IDICOMStreamInput)
+				{
+					((IDICOMStreamInput)sourceConnection).ReadMetaHeader((string)fileList[i], metaHeader);
+				}
+				else
+				{
+					DICOMCopyUtils.ReadMetaHeader((string)fileList[i], metaHeader);
+				}
 				if (metaHeader != null)
 				{
 					string sopClass = DAIUtil.GetStringValue(metaHeader, DICOMSOPConstants.SOP_CLASS_UID);
