@@ -62,7 +62,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
 					// When all scheduled objects are processed but the scheduler still holds
 					// submitted data, wait for ScheduleData to pulse so the next step has objects
 					// to copy.
-					if (dataScheduler != null && dataScheduler.HasData() && (dicomObjectsIndex >= dicomObjects.Count))
+					if (dataScheduler != null && dataScheduler.HasData() && (dicomObjects == null || dicomObjectsIndex >= dicomObjects.Count))
 					{
 					
 						try
@@ -421,6 +421,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
 				// terminate and makes later SetData calls throw.
 				interactiveDone = true;
 				dataScheduler = null;
+				lock (this)
+				{
+					// Wakes ExecuteStep if it is waiting for data in Monitor.Wait.
+					System.Threading.Monitor.Pulse(this);
+				}
 			}
 		}
 
