@@ -169,7 +169,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
 		
 		protected override void ReleaseResources (int newStatus)
 		{
-			if ( connection is ISessionID && sessionStoreID != null )
+			if ( connection is ISessionID && sessionStoreID != null && isSessionIdOwner )
 			{
 				// Session messages are logged and the table removed before base release, for every
 				// final status.
