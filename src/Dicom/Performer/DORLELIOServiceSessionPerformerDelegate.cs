@@ -626,8 +626,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
 
 			bool useSelectedImages = true;
 			
-			IDataObject[] selectedObjects = null;
-			selectedObjects = DAIUtil.GetDataObjectArrayValue(aService, PIMConstants.RequestSelectedObjects);
+			string[] selectedObjects = null;
+			selectedObjects = DAIUtil.GetDataROIDArrayValue(aService, PIMConstants.RequestSelectedObjects);
 			 
 			// Without selected objects, or without a container, every queued image is included.
 			if (selectedObjects == null || selectedObjects.Length == 0 || container == null)
