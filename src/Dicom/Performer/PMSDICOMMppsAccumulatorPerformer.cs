@@ -411,8 +411,16 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
             if (null != mppsSourceData)
             {
                 IDataObject[] sourceArray = DAIUtil.GetDataObjectArrayValue(mppsSourceData, 0x00081111u);
-                IDataObject referencedImageItem = sourceArray[0];
-                sopInstanceUID = DAIUtil.GetStringValue(referencedImageItem, 0x00080018u);
+                if ((null != sourceArray) && (sourceArray.Length > 0))
+                {
+                    IDataObject referencedImageItem = sourceArray[0];
+                    sopInstanceUID = DAIUtil.GetStringValue(referencedImageItem, 0x00080018u);
+                }
+                else
+                {
+                    Log.LogNonRecoverableError(LogEvent.mppsAccumulator, "Source data containing MPPS attributes is not present");
+                    FailExecution(5);
+                }
             }
             else
             {
