@@ -500,6 +500,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
                 Zentevik.EvvaVex.Private.Base.Utilities.Logging.Log.LogNonRecoverableError(LogEvent.mppsPerformer,
                     SystemConstants.eol + e + " (examRoid = " + PatientAnonymization.AnonymizePatientInfoForDeployment(examRoid) + ")", e);
                 FailExecution(2);
+                return null;
             }
 
             return workingMppsObject;
