@@ -194,9 +194,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
                             domain.Add(expandedValueList[queryListValueIndex]);
                             queryEvaluate.StartEvaluateRestrictedDomain(query, domain);
                             serviceStatus = SendQueryResponse(queryEvaluate, isMultipleValueMatchingNeeded);
+                            if (serviceStatus == 0xFE00)
+                                break;
                         }
                     }
 
+                    if (serviceStatus == 0xFE00)
+                        break;
                 }
             }
             catch (NotEnoughResourcesException)
