@@ -765,10 +765,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
                                         failedSubOperations++;
                                         break;
                                     default:
-                                        // An unknown status type skips the index without advancing
-                                        // previousProgressValue. The next call starts at the same
-                                        // index again.
-                                        continue;
+                                        // An unknown status type is not counted, but its index is
+                                        // still marked as processed.
+                                        break;
                                 }
                             }
                             else
