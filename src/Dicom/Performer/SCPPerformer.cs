@@ -339,8 +339,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
         protected override void ExecuteStep()
         {
             // InitializeSteps leaves sourceConnection null when the source or target ids are
-            // missing or the source repository cannot be created. The step therefore fails
-            // immediately.
+            // missing or the source or target repository cannot be created. The step therefore
+            // fails immediately.
             if (sourceConnection == null)
             {
                 Log.LogNonRecoverableError(LogEvent.performer, name + "No repository connection present!");
@@ -611,6 +611,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
                     // Any other command type ends the association. Clearing sourceConnection means
                     // a further ExecuteStep fails at once through the null check at the top, and
                     // ReleaseResources does not close the source connection a second time.
+                    sourceConnection.CloseSourceConnection();
                     sourceConnection = null;
                     SetCompletion(Progress + 1);
                     break;
@@ -828,10 +829,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
             if (sinkRepository == null)
             {
                 Log.LogNonRecoverableError(LogEvent.performer, name + "Could not create DataRepository");
-                // Only sinkConnection is cleared here. sourceConnection stays set and the read
-                // thread is not started, so ExecuteStep would wait for a command nobody reads
-                // unless cancelled.
+                // The source connection is closed and cleared here as well, because the read
+                // thread is not started and ExecuteStep must fail instead of waiting.
                 sinkConnection = null;
+                sourceConnection.CloseSourceConnection();
+                sourceConnection = null;
                 return;
             }
 
