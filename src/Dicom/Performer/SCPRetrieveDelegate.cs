@@ -435,7 +435,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
                         }
 
                         if (sinkConnection is IConverterController)
-                            ((IConverterController)sinkConnection).ConversionRequired(isIWPDSeries);
+                            ((IConverterController)sinkConnection).ConversionRequired(!isIWPDSeries);
                     }
 
                     // if it is a IWPD, in the piim metaheader
