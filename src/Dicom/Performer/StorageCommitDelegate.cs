@@ -216,7 +216,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
             //Release the repository connection.
             if (this.repositoryConnection != null)
             {
-                // Only the references are dropped; the response connection is not closed here.
+                // The response connection is closed and its reference dropped.
+                this.repositoryConnection.CloseRepositoryConnection();
                 this.repositoryConnection = null;
             }
             if (this.responseDataList != null)
