@@ -243,6 +243,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
             // runs from 0 to nrOfElements - 1 over storageCommitRequests.
             IDataObject commitRequest = this.storageCommitRequests[index];
             IDataObject[] sopArray = null;
+            if (commitRequest == null)
+            {
+                Log.LogInfo(LogEvent.storageCommit, "StorageCommitRequest is not available for this step");
+                return;
+            }
 
             string transactionUID = DAIUtil.GetStringValue(commitRequest, 528789u);
             // A request without a transaction UID or without a SOP sequence is skipped with an
@@ -417,9 +422,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
                 {
                     Log.LogWarning(LogEvent.storageCommit, "Repository does not contain Roid ("
                         + sopInstArray[i] + "), object NOT committed: " + e.Message, e);
-                    // The loop stops at the first ROID missing from the source, so that ROID and
-                    // every later one leave their slots null.
-                    break;
+                    // A ROID missing from the source leaves its slot null, and the loop goes on
+                    // with the next ROID.
+                    continue;
                 }
             }
         }
