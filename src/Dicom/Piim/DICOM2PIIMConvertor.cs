@@ -196,8 +196,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
 
                     // Exact, case-sensitive match. Sources marked LOCAL or RIS are treated as
                     // coming from elsewhere once imported.
-                    if (ima.Equals("LOCAL") ||
-                        ima.Equals("RIS"))
+                    if ("LOCAL".Equals(ima) ||
+                        "RIS".Equals(ima))
                     {
                         DataItemsFactoryUtil.SetIString((IDataObjectWriteAccess)dataObjectIn, Tag.ToTag(0x2001, 0x1063), "ELSEWHERE");
                     }
@@ -1377,9 +1377,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
 
                                     // Copies the existing layers and appends the new layer at the
                                     // end. If the attribute is present but yields null,
-                                    // numGraphicLayer stays 0 but CopyTo is still called on the
-                                    // null array.
-                                    gLayerObjects.CopyTo(graphicLayerObjects, 0);
+                                    // numGraphicLayer stays 0 and nothing is copied.
+                                    if (gLayerObjects != null)
+                                    {
+                                        gLayerObjects.CopyTo(graphicLayerObjects, 0);
+                                    }
 
                                     graphicLayerObjects[numGraphicLayer] = oneGroup;
 
@@ -1515,16 +1517,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
             if (ycount > 0)
             {
                 setIn = new IDataObject[ycount];
-                for (int index = 0; index < ycount; index++)
+                int filled = 0;
+                for (int index = 0; index <= 30 && filled < ycount; index++)
                 {
-                    // Slots are filled by group number in steps of two, starting at the base
-                    // group. An array slot stays null when its group is missing, so a gap like
-                    // groups base+0 and base+4 with no base+2 leaves a null entry and drops
-                    // base+4, because only Count slots are scanned.
+                    // Groups are scanned by group number in steps of two, starting at the base
+                    // group, and the present ones are packed in ascending group order.
                     uint key = (uint) (groupTag + (index << 1));
                     if (attributesGroup.ContainsKey(key))
                     {
-                        setIn[index] = (IDataObject) attributesGroup[key];
+                        setIn[filled++] = (IDataObject) attributesGroup[key];
                     }
                 }
             }
