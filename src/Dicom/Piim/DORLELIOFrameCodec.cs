@@ -226,7 +226,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
 
             // Spectro does not need a frame size, as the size is determined by analysing the number of attributes. 
             int frameSize = 0;
-            if (!frameObjectType.Equals("EnhancedSpectroscopy"))
+            if (String.Compare("SpectroscopyFrame", frameObjectType, true) != 0)
             {
                 frameSize = MultiFrameUtils.GetFrameSize(compositeObject);
             }
