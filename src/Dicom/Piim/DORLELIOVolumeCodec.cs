@@ -68,6 +68,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
         private IBulkDataWindowStream successor;
 
         /// <summary>
+        /// Index of the next vector element to hand out. Counts only volumes that carry pixel
+        /// data; reset at the first such volume.
+        /// </summary>
+        private int vectorElementIndex = 0;
+
+        /// <summary>
         /// When true, the preload branches in SetVolumePixelData are skipped and plain window or
         /// stream handling is used instead.
         /// </summary>
@@ -324,10 +330,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
             }
             // DORLELIO compatible writable bulk can only be Vector (not optimal)
             if (bulkData is IBulkDataVectorStream) {
-                // A vector already holds one element per volume, so the element is used directly,
-                // picked by the 1-based volume number, and the offset is ignored.
+                // A vector already holds one element per pixel-bearing volume, so the element is
+                // used directly, picked in order of such volumes, and the offset is ignored.
                 ArrayList bulkObjects = ((IBulkDataVectorStream)bulkData).BulkObjects;
-                ((IDataObjectAttributeModify)volumeDefObject).SetAttributeValue(VolumePixelDataTag, VR.OB, VM.VM_1, (IDataAttributeValue)bulkObjects[volumeDefNr - 1]);
+                if (firstVolumeWithBulk) {
+                    vectorElementIndex = 0;
+                }
+                ((IDataObjectAttributeModify)volumeDefObject).SetAttributeValue(VolumePixelDataTag, VR.OB, VM.VM_1, (IDataAttributeValue)bulkObjects[vectorElementIndex]);
+                vectorElementIndex++;
             }
             // must support RandomAccess & Streaming based - interleaved DORLELIO frames using bulkData Window.
             // Note: If preload is enabled and the IDataObject is not related to DORLELIO-level import, we will do the following:
