@@ -68,7 +68,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
                 currentVoxelLoc++;
                 // Restarts numbering at each new frame. With voxelsPerFrame 1, every voxel is
                 // numbered 1.
-                if (currentVoxelLoc % voxelsPerFrame == 1) {
+                if (voxelsPerFrame == 1 || currentVoxelLoc % voxelsPerFrame == 1) {
                     currentVoxelLoc = 1;
                 }
                 tempVoxelObj = CreateVoxelObject(dataDictForNormalized, objType, dataObjectFactory, brokerAliasForNormalized);
@@ -100,6 +100,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
                         // Location and values are handled as whole bulks, each split into equal
                         // voxel-sized windows.
                         SetSpectroscopyDataInVoxel(voxelList, sizeofVoxel, currAttrTag, DAIUtil.GetBulkDataValue(compositeObject, currAttrTag));
+                        attrTable.Remove(currAttrTag);
                     }
                 }
                 catch (FailException fEx) {
@@ -110,7 +111,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
                     Log.LogNonRecoverableError(LogEvent.dorlelioVoxelCodec, "FailException " + icfEx.StackTrace, icfEx);
                     throw;
                 }
-                attrTable.Remove(currAttrTag);
             }
             return voxelList;
 
