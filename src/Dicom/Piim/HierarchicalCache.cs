@@ -302,12 +302,17 @@ using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
 								                                        modality);
 						    if (nonImageLeafType != null)
 						    {
-							    // This changes the shared query object, so later series in this
-							    // loop reuse the changed object type unless a new query is
-							    // created.
-							    query.ObjectType = nonImageLeafType;
+							    // A separate query is created so the shared generic image query
+							    // keeps its object type for the other series in this loop.
+							    IDataQuery leafQuery = externalQueryItemsFactory.CreateDataQuery();
+							    leafQuery.Expression = queryExpression;
+							    leafQuery.ObjectType = nonImageLeafType;
+							    queryObjectCollection.Add(leafQuery);
 						    }
-						    queryObjectCollection.Add(query);
+						    else
+						    {
+							    queryObjectCollection.Add(query);
+						    }
 						}
 						else
 						{
