@@ -298,7 +298,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             lock (this)
             {
                 if (mediaInfoVsEjectEventHandler.Count == 0 &&
-                    mediaInfoVsInsertEventHandler.Count == 0)
+                    mediaInfoVsInsertEventHandler.Count == 0 &&
+                    watcher != null)
                 {
                     StopListening();
                 }
@@ -322,13 +323,27 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             ArrayList eventHandlerArray = null;
             if (forEject)
             {
-                // This read takes no lock, so it can run at the same time as Subscribe or
-                // Unsubscribe.
-                eventHandlerArray = (ArrayList)mediaInfoVsEjectEventHandler[key];
+                // The read takes the table lock and returns a copy, so callers can enumerate it
+                // while Subscribe or Unsubscribe run.
+                lock (mediaInfoVsEjectEventHandler)
+                {
+                    eventHandlerArray = (ArrayList)mediaInfoVsEjectEventHandler[key];
+                    if (eventHandlerArray != null)
+                    {
+                        eventHandlerArray = (ArrayList)eventHandlerArray.Clone();
+                    }
+                }
             }
             else
             {
-                eventHandlerArray = (ArrayList)mediaInfoVsInsertEventHandler[key];
+                lock (mediaInfoVsInsertEventHandler)
+                {
+                    eventHandlerArray = (ArrayList)mediaInfoVsInsertEventHandler[key];
+                    if (eventHandlerArray != null)
+                    {
+                        eventHandlerArray = (ArrayList)eventHandlerArray.Clone();
+                    }
+                }
             }
             return eventHandlerArray;
         }
