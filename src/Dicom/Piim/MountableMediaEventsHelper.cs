@@ -86,17 +86,26 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             {
                 if (eventType == 1)
                 {
-                    mediaEventHandlers = GetMediaEventHandler(deviceID[pos - 1].ToString(), false);
+                    lock (mediaInfoVsInsertEventHandler)
+                    {
+                        mediaEventHandlers = GetMediaEventHandler(deviceID[pos - 1].ToString(), false);
+                        if (mediaEventHandlers != null)
+                            mediaEventHandlers = (ArrayList)mediaEventHandlers.Clone();
+                    }
                 }
                 else
                 {
-                    mediaEventHandlers = GetMediaEventHandler(deviceID[pos - 1].ToString(), true);
+                    lock (mediaInfoVsEjectEventHandler)
+                    {
+                        mediaEventHandlers = GetMediaEventHandler(deviceID[pos - 1].ToString(), true);
+                        if (mediaEventHandlers != null)
+                            mediaEventHandlers = (ArrayList)mediaEventHandlers.Clone();
+                    }
                 }
                 if (mediaEventHandlers != null)
                 {
-                    // This walks the live list outside the subscription lock; a Subscribe or
-                    // Unsubscribe for the same letter during the loop can make the enumeration
-                    // throw.
+                    // This walks a copy taken under the subscription lock, so a Subscribe or
+                    // Unsubscribe for the same letter during the loop does not affect it.
                     foreach (MediaEventHandler eventHandler in mediaEventHandlers)
                     {
                         eventHandler(this, eventType);
@@ -136,11 +145,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             }
             if (cond1 != null)
             {
-                // Stays null when no drive has DriveType 5, so Initialize throws; init is still
-                // set, so drives added later are never picked up.
+                // Stays null when no drive has DriveType 5, so Initialize throws; init stays
+                // unset, so a later subscribe scans again.
                 wqlConditionString = "TargetInstance isa 'Win32_LogicalDisk' and TargetInstance.DriveType=5" + " AND ( " + cond1 + " )";
+                init = true;
             }
-            init = true;
         }
 
         /// <summary>
