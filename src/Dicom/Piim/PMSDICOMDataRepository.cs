@@ -721,8 +721,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
         /// </remarks>
         public virtual bool FullAccessCheap { 
             get {
-                if (asImportContext != null) {
-                    return asImportContext.ImportContext;
+                if (asImportContext != null && asImportContext.ImportContext) {
+                    return true;
                 }
                 if (fullAccessCheapDetermined) {
                     return fullAccessCheap;
