@@ -169,10 +169,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
                   IList newGog = AdditionalSeries( returnedSeriesDataObjects, (PMSDICOMHierarchicalDataObjectDecorator)delegatorStudy, delegator.Parent, ACPImportContext);
                   // Only the first created series is taken, because exactly one object class was
                   // passed in.
-                  parent = (IHierarchicalDataObject) newGog[0];
+                  Parent = (IHierarchicalDataObject) newGog[0];
                 }
                 else {
-                  parent = (IHierarchicalDataObject)delegatorStudyChildren[existingSeriesIndex];
+                  Parent = (IHierarchicalDataObject)delegatorStudyChildren[existingSeriesIndex];
+                }
+                if (functionalParent != null) {
+                  functionalParent.AddChild( this);
                 }
               }
             }
