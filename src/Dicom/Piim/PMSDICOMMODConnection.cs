@@ -176,10 +176,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             // thread waits until dispatch ends.
             lock (listenerList)
             {
-                int listenerCount = listenerList.Count;
+                object[] listenerSnapshot = listenerList.ToArray();
+                int listenerCount = listenerSnapshot.Length;
                 for (int listenIdx = 0; listenIdx < listenerCount; listenIdx++) //Using Step Size 1 we do not need the step command -> i=i+1
                 {
-                    MediaEventHandler listener = (MediaEventHandler) listenerList[listenIdx];
+                    MediaEventHandler listener = (MediaEventHandler) listenerSnapshot[listenIdx];
                     // No try/catch here, so an exception from one listener stops delivery to the
                     // rest and reaches the helper.
                     listener(this, eventType);
