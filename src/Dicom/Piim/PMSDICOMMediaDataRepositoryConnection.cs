@@ -54,9 +54,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
 
         #region Fields
         /// <summary>
-        /// Listeners that receive repository-updated notices. Guarded by a lock only in the
-        /// dispatch and removal-callback paths; the event add and remove accessors change it
-        /// without that lock.
+        /// Listeners that receive repository-updated notices. Guarded by a lock on the list in the
+        /// dispatch and removal-callback paths and in the event add and remove accessors.
         /// </summary>
         private readonly IList<RepositoryUpdatedEventHandler> repositoryUpdatedListenerList = new List<RepositoryUpdatedEventHandler>(5);
         /// <summary>
@@ -488,6 +487,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
         {
             add
             {
+                lock (repositoryUpdatedListenerList)
+                {
                 // Register with the file repository service only for the first listener, so one
                 // registration serves all subscribers for homeDir.
                 if (repositoryUpdatedListenerList.Count == 0)
@@ -503,9 +504,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 // A handler added twice is stored twice and receives each notice twice.
                 repositoryUpdatedListenerList.Add(value);
                 return;
+                }
             }
             remove
             {
+                lock (repositoryUpdatedListenerList)
+                {
                 // Remove drops only the first match. The service is unregistered once the list
                 // becomes empty.
                 repositoryUpdatedListenerList.Remove(value);
@@ -520,6 +524,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                         // compares that way.
                         service.UnregisterRepositoryUpdateEvent(new RepositoryUpdatedEventHandler(OnRepositoryUpdatedEvent), homeDir);
                     }
+                }
                 }
 
             }
