@@ -134,10 +134,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             // lock.
             lock (listenerList)
             {
-                int listenerCount = listenerList.Count;
+                object[] listeners = listenerList.ToArray();
+                int listenerCount = listeners.Length;
                 for (int listenIdx = 0; listenIdx < listenerCount; listenIdx++) //Using Step Size 1 we do not need the step command -> i=i+1
                 {
-                    MediaEventHandler listener = (MediaEventHandler)listenerList[listenIdx];
+                    MediaEventHandler listener = (MediaEventHandler)listeners[listenIdx];
                     try
                     {
                         // Each listener is wrapped separately, so one failing listener does not
