@@ -18,7 +18,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
 		/// <summary>The connection.</summary>
 		internal ITCPIPNetworkConnection networkConnection;
 		/// <summary>The SOP Class UID to which we want to indicate ScuScp Role Reversal.</summary>
-		private static string roleReversalSOPClassUID=null;
+		private string roleReversalSOPClassUID=null;
 
 	
 		/// <summary>Connect to this repository. Establish the connection between native level 
