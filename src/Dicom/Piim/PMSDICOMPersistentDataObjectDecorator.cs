@@ -40,9 +40,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
         private string roid = null;
         /// <summary>
         /// Static, so the fallback volume numbers are shared by every instance in the process and
-        /// never reset. It is changed inside lock(this), which guards only one instance.
+        /// never reset. It is changed only under volNumLock, which is shared by every instance.
         /// </summary>
         private static uint volNum = 0;
+        private static readonly object volNumLock = new object();
 
         #region // Constructor
 
@@ -236,7 +237,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
 	                            // Volumes without a volume number tag get increasing numbers in
 	                            // the order their ROIDs are first built, so the same volume can
 	                            // get a different ROID in another run.
-	                            actualVNO = volNum++;    
+	                            lock (volNumLock) { actualVNO = volNum++; }
 	                        }
 							newRoid += separator + actualVNO;	
 						}					
