@@ -720,8 +720,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             nextReadOnlyParent = null;
             try
             {
-                // Reading Parent can throw NotPresentException. It is logged, and the method goes
-                // on to create a decorator for the null parent.
+                // Reading Parent can throw NotPresentException. It is logged, and the method
+                // returns with nextParent set to null.
                 nextParent = child.Parent;
                 if (nextParent == null)
                 {
@@ -734,6 +734,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             catch (NotPresentException nexc)
             {
                 BaseLog.LogWarning(LogEvent.unknown, "DataObject is no longer in DataRepository: " + nexc.Message, nexc);
+                nextParent = null;
+                return;
             }
 
             nextReadOnlyParent = null;
@@ -1182,6 +1184,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                         {
                             modality2 = modality.Substring(0, index);
                             modality = modality.Substring(index + 1);
+                        }
+                        else
+                        {
+                            modality2 = modality;
                         }
                         IString str2 = DataItemsFactoryUtil.CreateIString(null);
                         str2.Value = modality2;
