@@ -120,6 +120,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 Log.LogInfo(LogEvent.queryController, "Fetching the query request from the native connection");
 
             domain = null;
+            this.performMultipleValueMatch = false;
+            this.attributesForMultipleValueMatch = null;
             this.suppressMetaAttributesForQuery = doSuppressMetaAttributesForQuery;
             queryExpressionFactory = theQueryExpressionFactory;
             // The root model is reset on every request and only switched to study root for the
@@ -711,8 +713,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             }
         }
         /// <summary>
-        /// These are set while keys are being built and are never cleared afterwards, so they build
-        /// up across requests on the same instance.
+        /// These are cleared at the start of each request and set while its keys are being built.
         /// </summary>
         internal bool performMultipleValueMatch = false;
         internal IList attributesForMultipleValueMatch = null;
@@ -922,6 +923,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             int nrOfAttributes = 0;
             IList attrsList = null;
 
+            val = attribute.Value;
             if (val != null)
             {
                 nrElems = val.NrOfElements;
@@ -934,16 +936,16 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 nrOfAttributes = currObj.NumberOfAttributes;
                 for (int attrId = 0; attrId < nrOfAttributes; attrId++)
                 {
-                    attribute = (IDataAttribute)attrsList[elemIndex];
+                    attribute = (IDataAttribute)attrsList[attrId];
                     expr = GetExpression(attribute, multiplicity);
-                }
 
-                if (expr != null)
-                {
-                    if (expression != null)
-                        expression = queryExpressionFactory.And(expr, expression);
-                    else
-                        expression = expr;
+                    if (expr != null)
+                    {
+                        if (expression != null)
+                            expression = queryExpressionFactory.And(expr, expression);
+                        else
+                            expression = expr;
+                    }
                 }
             }
             return expression;
