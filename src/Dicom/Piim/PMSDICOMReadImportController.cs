@@ -799,7 +799,9 @@ public class PMSDICOMReadImportController : IDICOMPMSController, ISetConnectionU
                     lock(task.taskLock) {
                         // The wait has no timeout. It ends only when DecodeDuringPreload pulses
                         // taskLock after setting taskCompleted.
-                        Monitor.Wait(task.taskLock);
+                        while(!task.taskCompleted) {
+                            Monitor.Wait(task.taskLock);
+                        }
                     }
                 }
             }
@@ -1311,7 +1313,7 @@ public class PMSDICOMReadImportController : IDICOMPMSController, ISetConnectionU
                     // recursively dive into this object to search for further preload opportunities
                     IList children = node.GetChildren();
                     foreach(object child in children) {
-                        Preload((IDataObject) (child as PMSDICOMHierarchicalDataObjectDecorator), memoryFactory);
+                        Preload(child as PMSDICOMHierarchicalDataObjectDecorator, memoryFactory, callback, callbackViaThreadPool);
                     }
                 }
             }
@@ -1866,16 +1868,22 @@ public class PMSDICOMReadImportController : IDICOMPMSController, ISetConnectionU
 
     private void DecodeDuringPreload(string refROID, IByteInputStream compositeStream) {
         PreloadTask task = (PreloadTask) preloadtasks[refROID];
-        IDataObjectDICOMStreaming dicomFileTag = (IDataObjectDICOMStreaming)((IDICOMMediaDataRepositoryConnection)nativeReposConnection).AccessLevel;
-        IDataObjectFactory df = nativeReposConnection as IDataObjectFactory;
-        IDataObject headerDataObject = df.CreateDataObject(null);
-        IDataObject remainingDataObject = df.CreateDataObject(null);
-        dicomFileTag.ReadDataObject(compositeStream, (IDataObjectModify) headerDataObject, (IDataObjectModify) remainingDataObject, task.pauseAtTag);
+        try {
+            IDataObjectDICOMStreaming dicomFileTag = (IDataObjectDICOMStreaming)((IDICOMMediaDataRepositoryConnection)nativeReposConnection).AccessLevel;
+            IDataObjectFactory df = nativeReposConnection as IDataObjectFactory;
+            IDataObject headerDataObject = df.CreateDataObject(null);
+            IDataObject remainingDataObject = df.CreateDataObject(null);
+            dicomFileTag.ReadDataObject(compositeStream, (IDataObjectModify) headerDataObject, (IDataObjectModify) remainingDataObject, task.pauseAtTag);
                 
-        task.normalizedObjects = NormalizeTheComposite(remainingDataObject as IPersistentDataObject);
-        task.taskCompleted = true;
+            task.normalizedObjects = NormalizeTheComposite(remainingDataObject as IPersistentDataObject);
+        }
+        catch(Exception e) {
+            Log.LogFailed(LogEvent.preLoadHeader, "Error while decoding during preload for URI " + refROID + ", Reason:" + e.Message, e);
+            task.pendingException = e;
+        }
 
         lock(task.taskLock) {
+            task.taskCompleted = true;
             Monitor.PulseAll(task.taskLock);
         }
     }
