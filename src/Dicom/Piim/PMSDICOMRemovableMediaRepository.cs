@@ -107,11 +107,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                     // Only the first listener registers this repository with the media service;
                     // later listeners just join the list, so the service holds one registration
                     // per repository id.
-                    if (mediaInsertEventListenerList.Count == 0)
+                    lock (mediaInsertEventListenerList)
                     {
-                        mediaService.RegisterInsertEvent(OnMediaEvent, this.repositoryId);
+                        if (mediaInsertEventListenerList.Count == 0)
+                        {
+                            mediaService.RegisterInsertEvent(OnMediaEvent, this.repositoryId);
+                        }
+                        mediaInsertEventListenerList.Add(value);
                     }
-                    mediaInsertEventListenerList.Add(value);
                 }
             }
 
@@ -120,12 +123,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 IMediaManagementServiceEvents mediaService = ServiceCreation.GetService(this.GetType().Name, MediaServiceId) as IMediaManagementServiceEvents;
                 if (mediaService != null)
                 {
-                    mediaInsertEventListenerList.Remove(value);
-                    // The service registration is dropped only when the last listener leaves;
-                    // removing a handler that was never added leaves the count unchanged.
-                    if (mediaInsertEventListenerList.Count == 0)
+                    lock (mediaInsertEventListenerList)
                     {
-                        mediaService.UnregisterInsertEvent(OnMediaEvent, this.repositoryId);
+                        mediaInsertEventListenerList.Remove(value);
+                        // The service registration is dropped only when the last listener leaves;
+                        // removing a handler that was never added leaves the count unchanged.
+                        if (mediaInsertEventListenerList.Count == 0)
+                        {
+                            mediaService.UnregisterInsertEvent(OnMediaEvent, this.repositoryId);
+                        }
                     }
                 }
             }
