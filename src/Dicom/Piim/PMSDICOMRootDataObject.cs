@@ -171,9 +171,16 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
 
         public virtual int NumberOfChildren
         {
-            // Counts the native root's children directly, which may differ from Children when the
-            // study root model regroups results.
-            get { return this.nativeConnection.Root.NumberOfChildren; }
+            // Counts the native root's children directly, except under the study root model, where
+            // the regrouped Children list is counted.
+            get
+            {
+                if (this.nativeConnection is IDICOMQueryModels && ((IDICOMQueryModels)this.nativeConnection).IsStudyRootModelActive)
+                {
+                    return this.Children.Count;
+                }
+                return this.nativeConnection.Root.NumberOfChildren;
+            }
         }
 
         public virtual int GetNumberOfChildrenOfType(String dataObjectType)
