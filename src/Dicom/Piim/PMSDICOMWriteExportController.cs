@@ -57,9 +57,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             dorlelioReposConnection = dorlelioConnection;
             nativeReposConnection = nativeConnection;
             dorlelioDataDictionary = dataDictionary;
-            // This cast requires the native connection to provide a dictionary. The check below
-            // only guards the value passed to the codec.
-            dicomDataDictionary = ((IGetDataDictionary)nativeReposConnection).Dictionary;
+            // The native dictionary is only available when the native connection provides one.
+            dicomDataDictionary = (nativeReposConnection is IGetDataDictionary)
+                                      ? ((IGetDataDictionary)nativeReposConnection).Dictionary
+                                      : null;
             configurationData = config;
             contextBroker = Broker.GetBroker(((IBrokerContext)dorlelioLevel).BrokerContext);
 
