@@ -36,6 +36,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
         /// </summary>
         private IDataObject configurationData;
         private IByteOutputStream outputStream;
+        private string outputFileName;
 
         #endregion
 
@@ -61,6 +62,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
             // The caller owns this stream. Nothing in this class closes it; WriteDataObject only
             // flushes it.
             outputStream = theOutputSteam;
+            outputFileName = null;
             configurationData = config;
         }
 
@@ -74,9 +76,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
             // Append mode means that calling Init again with the same file name adds to the
             // existing text instead of replacing it.
             System.IO.FileStream fileStream = FileUtil.GetFullAccessStreamForWrite(fileName, System.IO.FileMode.Append);
-            // The file stream is wrapped and kept as the output. This class never closes it, so
-            // the handle stays open after writing.
-            outputStream = new StreamToByteOutputStreamConverter(fileStream);
+            // The file is opened here only to create it; WriteDataObject reopens it for each
+            // write and closes it afterwards, so no handle stays open.
+            fileStream.Dispose();
+            outputFileName = fileName;
+            outputStream = null;
             configurationData = config;
         }
 
@@ -98,6 +102,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
             // A new print writer comes from the DEFAULT broker on every call, so no writer state
             // carries over from one object to the next.
             var printWriter = (IDICOMObjectPrintWriter)Broker.GetBroker("DEFAULT").CreateInstance(typeof(IDICOMObjectPrintWriter).Name);
+            System.IO.FileStream fileStream = null;
+            if (outputFileName != null)
+            {
+                fileStream = FileUtil.GetFullAccessStreamForWrite(outputFileName, System.IO.FileMode.Append);
+                outputStream = new StreamToByteOutputStreamConverter(fileStream);
+            }
+            try
+            {
             var byteOutputStreamToStreamConverter = new ByteOutputStreamToStreamConverter(outputStream);
 
             //No Need to convert the UTF-unicode string object into ASCII. Since, almost all the latin script charaters
@@ -117,6 +129,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
             // The flush makes the buffered text reach the output stream before the method returns,
             // so the caller can read or close it at once.
             byteOutputStreamToStreamConverter.Flush();
+            }
+            finally
+            {
+                if (fileStream != null)
+                {
+                    fileStream.Dispose();
+                }
+            }
         }
 
         #endregion
