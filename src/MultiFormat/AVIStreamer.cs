@@ -167,8 +167,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
                 throw;
             }
 
-            // Bitmap(Stream) reads from the stream's current position. It relies on that decoder
-            // accepting the stream after the BMP write.
+            // Bitmap(Stream) reads from the stream's current position, so the stream is rewound
+            // after the BMP write.
+            stream.Position = 0;
             using (Bitmap bmp = new Bitmap(stream))
             {
                 // DEV NOTE : This is used avoid "out of memory exception" and crashing of WAV utility.
