@@ -39,6 +39,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
 
         private IDataObject configurationData;
         private IByteOutputStream outputStream;
+        private FileStream ownedFileStream;
         /// <summary>
         /// Fixed broker context. Unlike EmbeddedStreamer, the codec here is never chosen by the
         /// configuration.
@@ -80,6 +81,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
             // Append mode makes repeated writes to the same file pile up after the existing
             // content.
             FileStream fileStream = FileUtil.GetFullAccessStreamForWrite(fileName, FileMode.Append);
+            ownedFileStream = fileStream;
             outputStream = new StreamToByteOutputStreamConverter(fileStream);
             configurationData = config;
         }
@@ -134,8 +136,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
                 }
             }
 
-            // Only the memory stream is closed. The output stream stays open for the caller.
+            // The memory stream is closed, and so is a file opened by Init. An output stream
+            // passed in by the caller stays open for the caller.
             ms.Close();
+            if (ownedFileStream != null)
+            {
+                ownedFileStream.Close();
+                ownedFileStream = null;
+            }
         }
 
         #endregion
