@@ -131,9 +131,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
         /// </value>
         public virtual string DataDictionaryIdVersion
         {
-            // These identity getters do not set up the dictionary, so they need a prior call that
-            // created it, such as Dictionary or a connect.
-            get { return dataDictionary.DataDictionaryIdVersion; }
+            // These identity getters set up the dictionary on demand through Dictionary.
+            get { return Dictionary.DataDictionaryIdVersion; }
         }
 
         /// <summary>
@@ -144,7 +143,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
         /// </value>
         public virtual string DataDictionaryIdIssuer
         {
-            get { return dataDictionary.DataDictionaryIdIssuer; }
+            get { return Dictionary.DataDictionaryIdIssuer; }
         }
 
         /// <summary>
@@ -155,7 +154,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
         /// </value>
         public virtual string DataDictionaryIdModality
         {
-            get { return dataDictionary.DataDictionaryIdModality; }
+            get { return Dictionary.DataDictionaryIdModality; }
         }
 
         /// <summary>
