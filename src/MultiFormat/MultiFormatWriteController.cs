@@ -633,7 +633,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
 			{
 				if (isEmbedded || fullHierarchyContext)
 				{
-					if (parentIndex != null)
+					if (pushIndex > 0 || hierarchicalParent == null)
 					{
 						PopulateNameValues(dataObject, parentIndex);
 					}
