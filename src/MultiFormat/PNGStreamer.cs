@@ -80,9 +80,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
         /// <param name="fileName">Name of file</param>
         public virtual void Init(string fileName, IDataObject config)
         {
-            // FileMode.Append keeps whatever is already in the file and adds the PNG after it.
+            // FileMode.Create replaces whatever is already in the file with the PNG.
             FileStream theWriteStream =
-                FileUtil.GetFullAccessStreamForWrite(fileName, FileMode.Append);
+                FileUtil.GetFullAccessStreamForWrite(fileName, FileMode.Create);
 
             outputStream = new StreamToByteOutputStreamConverter(theWriteStream);
 
