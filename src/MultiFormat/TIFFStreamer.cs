@@ -26,6 +26,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
         /// </summary>
         private IDataObject configurationData;
         private IByteOutputStream outputStream;
+        private FileStream fileWriteStream;
 
         /// <summary>
         /// Fixed, so the codec always comes from this context.
@@ -78,9 +79,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
         /// <param name="fileName">Name of file</param>
         public virtual void Init(string fileName, IDataObject config)
         {
-            // FileMode.Append adds the TIFF after any existing file content.
+            // FileMode.Create replaces any existing file content.
             FileStream theWriteStream =
-                FileUtil.GetFullAccessStreamForWrite(fileName, FileMode.Append);
+                FileUtil.GetFullAccessStreamForWrite(fileName, FileMode.Create);
+            fileWriteStream = theWriteStream;
 
             outputStream = new StreamToByteOutputStreamConverter(theWriteStream);
 
@@ -155,6 +157,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
             } while (nBytes > 0);
 
             stream.Close();
+
+            if (fileWriteStream != null)
+            {
+                fileWriteStream.Close();
+                fileWriteStream = null;
+            }
         }
     }
 }
