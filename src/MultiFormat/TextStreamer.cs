@@ -26,6 +26,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
         /// </summary>
         private IDataObject configurationData;
         private IByteOutputStream outputStream;
+        private FileStream writeStream;
+        private string outputFileName;
         
         /*
         ** -----------------------------------------------------------------------
@@ -54,6 +56,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
         /// </summary>
         public virtual void Init(IByteOutputStream theOutputSteam, IDataObject config)
         {
+            CloseWriteStream();
+            outputFileName = null;
+
             // The caller owns this stream; this class never closes it.
             outputStream = theOutputSteam;
 
@@ -71,10 +76,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
         /// </summary>
         public virtual void Init(string fileName, IDataObject config)
         {
+            CloseWriteStream();
+
             // FileMode.Append adds the text after any existing file content.
             FileStream theWriteStream =
                 FileUtil.GetFullAccessStreamForWrite(fileName, FileMode.Append);
 
+            writeStream = theWriteStream;
+            outputFileName = fileName;
             outputStream = new StreamToByteOutputStreamConverter(theWriteStream);
 
             configurationData = config;
@@ -139,7 +148,29 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
 
             outputStreamCtl.IsWritingDICOMRepresentation = true; 
             
-            streamer.WriteDataObject(new ByteOutputStreamToStreamConverter(outputStream), dataObject);
+            if (outputFileName != null && writeStream == null)
+            {
+                writeStream = FileUtil.GetFullAccessStreamForWrite(outputFileName, FileMode.Append);
+                outputStream = new StreamToByteOutputStreamConverter(writeStream);
+            }
+
+            try
+            {
+                streamer.WriteDataObject(new ByteOutputStreamToStreamConverter(outputStream), dataObject);
+            }
+            finally
+            {
+                CloseWriteStream();
+            }
+        }
+
+        private void CloseWriteStream()
+        {
+            if (writeStream != null)
+            {
+                writeStream.Close();
+                writeStream = null;
+            }
         }        
     }
 }
