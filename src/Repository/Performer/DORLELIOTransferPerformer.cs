@@ -178,8 +178,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 			// completed.
 			this.initFailed = true;
 
-			// Assumes the delegate exists; a failure before it is created would throw here.
-			transferDelegate.HandleInitError(exception, dataObject);
+			// The delegate is absent when the failure came before it was created.
+			if (transferDelegate != null)
+			{
+				transferDelegate.HandleInitError(exception, dataObject);
+			}
+			else
+			{
+				this.FailExecution(exception);
+			}
             SessionStoreUtils.AddMessageToSessionTable(this.sessionStoreID, LogEvent.initFailure, new string[] { exception.Message }, null, null, null, 101);
 		}
 
