@@ -200,9 +200,16 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 		protected virtual void HandleInitError(System.Exception e, IDataObject dataObject)
 		{
 			this.initFailed = true;
-			// This dereferences transferDelegate, so it assumes the failure happened after the
-			// delegate was created in InitializeSteps.
-			this.transferDelegate.HandleInitError(e, dataObject);
+			// The delegate is told only when it exists, since the failure may have happened
+			// before it was created in InitializeSteps.
+			if (this.transferDelegate != null)
+			{
+				this.transferDelegate.HandleInitError(e, dataObject);
+			}
+			else
+			{
+				FailExecution(e);
+			}
 
 			SessionStoreUtils.AddMessageToSessionTable(sessionStoreID, LogEvent.initFailure, new string[] { e.Message }, null,
 				101);
@@ -422,7 +429,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 			if (dataObject is IPersistentDataObject)
 			{
 				leafROID = ((IPersistentDataObject)dataObject).ROID;
-				this.roidsPushedSoFar.Add(leafROID);
+				lock (this)
+				{
+					this.roidsPushedSoFar.Add(leafROID);
+				}
 			}
 			else if (LogEvent.performer.isOn)
 			{
