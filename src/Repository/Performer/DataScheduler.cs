@@ -56,12 +56,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 			{
 				additionalData.Add(dataObject);
 			
-				// While the performer is idle no wake-up is sent; the item stays queued and is
-				// picked up on the next pass of Loop.
-				if (performer.Status != PerformerStatus.JobIdle) 
-				{
-					Monitor.Pulse(this);
-				}
+				// The loop is woken for every submitted item so it is picked up on the next pass
+				// of Loop.
+				Monitor.Pulse(this);
 			}
 		}
 
@@ -131,7 +128,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 					((IScheduleData)performer).ScheduleData(input);
 					// Removes index 0, the same item NextData just returned; this relies on Add
 					// only appending at the end.
-					additionalData.RemoveAt(0);
+					lock(this)
+					{
+						additionalData.RemoveAt(0);
+					}
 				}
 
 				// With InteractiveDone set, no further pulse is expected, so waiting here could
@@ -142,7 +142,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 					{
 						lock(this)
 						{
-							Monitor.Wait(this);
+							if (!performer.InteractiveDone && additionalData.Count == 0)
+							{
+								Monitor.Wait(this);
+							}
 						}
 					}
 					catch (ThreadInterruptedException) {}
