@@ -65,12 +65,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 			}
 
 			IDataObject repConfig = configurationAccessLayer.GetRepositoryDefinition(repositoryUID);
-			// FailExecution is followed by reads of repConfig below, so those reads also run when
-			// it is null.
+			// FailExecution is followed by a return, so the reads of repConfig below run only when
+			// it is set.
 			if (null == repConfig)
 			{
 				Log.LogNonRecoverableError(LogEvent.eject, "Failed to get configuration for Repository : " + repositoryUID + " ; ");
 				FailExecution(StatusCode.ERR_CONFIGURATION);
+				return;
 			}
 
 			String classname = DAIUtil.GetStringValue(repConfig, TagConstants.REPOSITORY_CLASS_NAME);
@@ -106,6 +107,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 			{
 				Log.LogNonRecoverableError(LogEvent.eject, "Can't obtain device context for repository" + repositoryUID);
 				FailExecution(ErrorCode.ERR_CONFIGURATION);
+				return;
 			}
 			
 			// The device is created from the repository's native broker context.
@@ -114,12 +116,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 			{
 				Log.LogNonRecoverableError(LogEvent.eject, "Can't obtain device obtect for repository " + repositoryUID);
 				FailExecution(ErrorCode.ERR_CONFIGURATION);
+				return;
 			}
 			
 			if (!(device is IEject))
 			{
 				Log.LogNonRecoverableError(LogEvent.eject, "Repositry " + repositoryUID + "does not support Eject.");
 				FailExecution(ErrorCode.ERR_CONFIGURATION);
+				return;
 			}
 			
 			string deviceName = this.GetDeviceName(repConfig);
