@@ -391,7 +391,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
             lock (this)
             {
                 transferInProgress = true;
-                if (mediaFull)
+                while (mediaFull && !AbortFlag && !CancelFlag)
                 {
                     Log.LogInfoAlways(LogEvent.performer, " Media is Full, So start hanging");
                     StartHanging();
@@ -551,19 +551,25 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                 }
             }
 
-            // Write the annotation Info if required            
-            ManageAnnotateInfo();
-            base.ReleaseResources(newStatus);
-            endTime = Environment.TickCount;
-            totalVRWriteTime += (endTime - startTime);
-            LogWriterInt.Statistical.Info(LogEvent.Statistics.OriginatorId, LogEvent.Statistics.EventId,
-                                EventType.CONNECTIVITY_VRFILECREATION_TIME, "Time taken to compose the Data (in ms): " + totalVRWriteTime);
-            // The event is closed only at release; Resume before this point can still Set it.
-            if (resumeEventObject != null && resumeEventObject[0] != null)
+            try
             {
-                resumeEventObject[0].Close();
-                resumeEventObject[0] = null;
-                resumeEventObject = null;
+                // Write the annotation Info if required            
+                ManageAnnotateInfo();
+            }
+            finally
+            {
+                base.ReleaseResources(newStatus);
+                endTime = Environment.TickCount;
+                totalVRWriteTime += (endTime - startTime);
+                LogWriterInt.Statistical.Info(LogEvent.Statistics.OriginatorId, LogEvent.Statistics.EventId,
+                                    EventType.CONNECTIVITY_VRFILECREATION_TIME, "Time taken to compose the Data (in ms): " + totalVRWriteTime);
+                // The event is closed only at release; Resume before this point can still Set it.
+                if (resumeEventObject != null && resumeEventObject[0] != null)
+                {
+                    resumeEventObject[0].Close();
+                    resumeEventObject[0] = null;
+                    resumeEventObject = null;
+                }
             }
         }
         /// <summary>
