@@ -114,6 +114,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                 Log.LogNonRecoverableError(LogEvent.format, "Repositry " + deviceName +
                                     "does not support Format.");
                 FailExecution(completionOfficiallyDone);
+                return;
             }
             
             IDataRepository deviceRepository = (IDataRepository)Broker.GetBroker(ConfigUtil.DetermineNativeBrokerContext(configData)).
@@ -136,6 +137,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                 // job as an internal error.
                 Log.LogNonRecoverableError(LogEvent.format, "Formatting failed", ex);
                 FailExecution(completionInternalError);
+                deviceRepositoryConnection.CloseRepositoryConnection();
+                return;
             }
 
             try
@@ -162,6 +165,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                 // user-recoverable and ends the step.
                 Log.LogUserRecoverableError(LogEvent.format, "Formatting failed", ex);
                 FailExecution(completionInternalError);
+                try
+                {
+                    deviceRepositoryConnection.CloseRepositoryConnection();
+                }
+                catch (Exception closeEx)
+                {
+                    Log.LogWarning(LogEvent.format, "Failed to close the repository connection", closeEx);
+                }
                 return;
             }
             finally
