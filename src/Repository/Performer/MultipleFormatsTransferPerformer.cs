@@ -84,6 +84,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
         /// A performer to handle the transfer
         /// </summary>
         private IPerformer transferPerformer;
+        /// <summary>
+        /// Set when the current transfer performer reaches a final state
+        /// </summary>
+        private bool transferPerformerStopped;
 	    /// <summary>
 	    /// A collection of input parameters
 	    /// </summary>
@@ -198,21 +202,27 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 
                     // Handlers are added before Start so that a child which completes at once can
                     // still signal completion.
+                    lock (this)
+                    {
+                        transferPerformerStopped = false;
+                    }
                     transferPerformer.PerformerChanged += OnTransferPerformerChanged;
                     transferPerformer.UserProgressChanged += OnTransferPerformerUserProgress;
 
                     transferPerformer.Start();
 
-                    // Blocks this thread until OnTransferPerformerChanged pulses with Success or
-                    // Failure. If the child signals before Wait is reached, the pulse is lost and
-                    // the wait does not return.
+                    // Blocks this thread until OnTransferPerformerChanged signals Success or
+                    // Failure. A signal given before the wait is reached is kept in a flag.
                     lock (this)
                     {
                         try
                         {
                             // An interrupt ends the wait quietly. The status check below then
                             // decides the outcome.
-                            Monitor.Wait(this);
+                            while (!transferPerformerStopped)
+                            {
+                                Monitor.Wait(this);
+                            }
                         }
                         catch (ThreadInterruptedException)
                         {
@@ -277,6 +287,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                 // it waiting.
                 lock (this)
                 {
+                    transferPerformerStopped = true;
                     Monitor.PulseAll(this);
                 }
             }
