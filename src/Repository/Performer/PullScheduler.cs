@@ -76,6 +76,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 		private bool cancelFlag;
 
 		/// <summary>
+		/// Indicates that RestartPull was called since the last pull began
+		/// </summary>
+		private bool restartPending;
+
+		/// <summary>
 		/// Default constructor for the class
 		/// </summary>
 		private PullScheduler()
@@ -122,6 +127,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 				{
 					Base.Utilities.Logging.Log.LogInfo(LogEvent.imageTransfer, "Attempting to Restart pull...");
 				}
+				this.restartPending = true;
 				if (PullScheduler.statusWaiting == this.status)
 				{
 					Monitor.PulseAll(this);
@@ -239,6 +245,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 				bool dataObjectOK = true;
 				VerificationException exceptionA = null;
 				AbsorbedException exceptionB = null;
+				lock (this)
+				{
+					this.restartPending = false;
+				}
 				try
 				{
 					try
@@ -383,11 +393,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 
 						try
 						{
-							Monitor.Wait(this);
+							if (!this.restartPending)
+							{
+								Monitor.Wait(this);
+							}
 						}
 						catch (System.Threading.ThreadInterruptedException)
 						{
 						}
+						this.restartPending = false;
 
 						// Waking without interactive-done means new ROIDs were added, so pulling
 						// resumes. Waking with it finishes the loop.
