@@ -455,7 +455,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                 IDataObject dataObject = (IDataObject) dataObjects[i];
 
                 linkType = transferControl;
-                if (i == 0 && i < listSize)
+                if (i == 0 && i < listSize - 1)
                 {
                     if (transferControl == TransferControlConstants.START_STOP)
                     {
