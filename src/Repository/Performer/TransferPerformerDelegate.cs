@@ -524,8 +524,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
             try
             {
                 // For the original ROIDs, the OriginalROIDs of every query pair are joined in pair
-                // order. For the selected ROIDs, the parents resolved by the last
-                // ObtainDomainForQuery call are used.
+                // order. For the selected ROIDs, the parents collected by ObtainDomainForQuery
+                // over all pairs are used.
                 if (getOriginal)
                 {
                     IDataObject[] queryPairs = GetROIDQueryPairs(inDataObject);
@@ -1563,7 +1563,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                 parentObjects = new OrderedCollection(parentROIDStrings.Length);
                 IPersistentDataObject parentDataObject = null;
 
-                parentROIDsForQueryDomain = new ArrayList();
+                if (parentROIDsForQueryDomain == null)
+                {
+                    parentROIDsForQueryDomain = new ArrayList();
+                }
 
                 for (int i = 0; i < parentROIDStrings.Length; i++)
                 {
@@ -1588,6 +1591,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 
                         parentObjects.Add(parentDataObject);
                         parentROIDsForQueryDomain.Add(parentDataObject.ROID);
+                    }
+                    else
+                    {
+                        parentROIDsForQueryDomain.Add(parentROIDStrings[i]);
                     }
 
                 }
@@ -1754,7 +1761,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 
             // MATCHES uses the raw string. The other comparisons use the value typed by
             // CreateDataAttribute.
-            IDataAttribute dataAttributeRef = CreateDataAttribute(attributeTag, attributeValue, objectType);
+            IDataAttribute dataAttributeRef = attributeValue == null ? null : CreateDataAttribute(attributeTag, attributeValue, objectType);
 
             if (expressionStr.ToUpper(CultureInfo.InvariantCulture).Equals("TRUE"))
             {
@@ -2333,7 +2340,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                 }
 
                 // For external and virtual media, we may need reserve space for for dicomdir.
-                if (isSizeEstimationRequired)
+                if (isSizeEstimationRequired && targetConnection is IDataRepositoryAdmin)
                 {
                     // The target config may replace the 1% DICOMDIR reserve.
                     if (targetConfig.HasAttribute(DicomDirSpaceReserveFactorTag))
