@@ -93,7 +93,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
             }
             
             // Resolving through the repository needs both this interface and the config flag.
-            // Without the interface, this block is skipped and the field keeps its initializer.
+            // Without the interface, this block is skipped and the field keeps the config flag.
+            this.resolveUIDsToROIDsEnabled = configEnabled;
             if (connectionToUse is IDataDICOMUIDToROID)
             {
                 if (configEnabled)
@@ -737,9 +738,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
             // SOPInstanceUID
             this.AddToUidToRoidMap(storedObject, 0x00080018); 
             // SeriesInstanceUID
-            this.AddToUidToRoidMap(storedObject, 0x0020000E); 
+            if (((IDataObject)storedObject).IsKindOfType("Series"))
+                this.AddToUidToRoidMap(storedObject, 0x0020000E); 
             // StudyInstanceUID
-            this.AddToUidToRoidMap(storedObject,0x0020000D);                      
+            if (((IDataObject)storedObject).IsKindOfType("Study"))
+                this.AddToUidToRoidMap(storedObject,0x0020000D);                      
         }
 
         /// <summary>
@@ -766,7 +769,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
             if (tmpRoid != null)
             {
                 // The indexer overwrites any existing entry. If two stored objects share a UID,
-                // for example the same series or study UID, the last one stored wins.
+                // the last one stored wins.
                 uidToRoidMap[uidSt] = tmpRoid;
             }
             else
