@@ -145,7 +145,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                             newValue = null;                            
                             if (deIdJob)
                                 newValue = DicomUIDGenerator.DicomUID;
-                            else
+                            else if (attrValue != null)
                                 newValue = GetNewValueFromCache(attrValue);
                             if ( newValue != null)
                                 DAIUtil.SetStringValue(obj, compositeKeyTags[i], newValue);
