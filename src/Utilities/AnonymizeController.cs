@@ -148,7 +148,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
 
             if (inParamsData != null)
             {
-                DAIUpdateUtil.MoveAllAttributes(inParamsData, configData, false);
+                DAIUpdateUtil.MoveAllAttributes(DataItemsFactoryUtil.CopyDataObject(inParamsData, null, null), configData, false);
             }
 
             return configData;
@@ -190,23 +190,23 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                     IConversion plugin = (IConversion)this.cacheAnonymizePlugIns[pluginClass];
                     if (plugin == null)
                     {
-                        // Instances are cached by class id across calls, so a plugin's context
-                        // data is only the configuration from its first creation. A SOP class that
-                        // shares the plugin sees that first configuration, not its own.
+                        // Instances are cached by class id across calls; the context data is set
+                        // to the current configuration before each use.
                         plugin = (IConversion)Factory.CreateInstance(pluginClass);
                         if (plugin != null)
                         {
                             this.cacheAnonymizePlugIns[pluginClass] = plugin;
-                            IContextData contextPlugin = plugin as IContextData;
-                            if (contextPlugin != null)
-                            {
-                                contextPlugin.ContextData = configData;
-                            }
                         }
                     }
 
                     if (plugin != null)
                     {
+                        IContextData contextPlugin = plugin as IContextData;
+                        if (contextPlugin != null)
+                        {
+                            contextPlugin.ContextData = configData;
+                        }
+
                         if (LogEvent.anonymizeController.isOn)
                         {
                             Log.LogInfo(LogEvent.anonymizeController, "Anonymizing Composite type " + composite.Type + " using Plugin CLSID: " + pluginClass);
