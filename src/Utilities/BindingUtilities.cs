@@ -122,7 +122,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         /// <summary>
         /// Builds the wanted TCP binding, based on the configured properties
         /// </summary>
-        /// <returns>The created NetTcpBinding.</returns>
+        /// <returns>The created binding, built from a NetTcpBinding.</returns>
         private static Binding CreateTcpBinding()
         {
             NetTcpBinding tcpBinding = new NetTcpBinding(SecurityMode.None);
@@ -138,21 +138,27 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             tcpBinding.ReceiveTimeout = timeout;
 
             tcpBinding.Security.Mode = SecurityMode.None;
-            // CreateBindingElements returns fresh element instances, so the buffer and delay
-            // values set on them below are not carried back into tcpBinding.
-            BindingElementCollection bindingElementCollection = tcpBinding.CreateBindingElements();
+            // The buffer and delay values are set on the elements of a custom binding built from
+            // tcpBinding, and that custom binding is returned.
+            CustomBinding customBinding = new CustomBinding(tcpBinding);
+            BindingElementCollection bindingElementCollection = customBinding.Elements;
             TcpTransportBindingElement tcpTransportBindingElement = bindingElementCollection.Find<TcpTransportBindingElement>();
             tcpTransportBindingElement.ConnectionBufferSize = connectionBufferSize;
-            tcpTransportBindingElement.MaxBufferSize = connectionBufferSize;
+            // A buffered transfer needs MaxBufferSize equal to MaxReceivedMessageSize, which the
+            // element keeps unless MaxBufferSize is set.
+            if (transferMode == TransferMode.Streamed)
+            {
+                tcpTransportBindingElement.MaxBufferSize = connectionBufferSize;
+            }
             tcpTransportBindingElement.MaxOutputDelay = new TimeSpan(0, 0, 0, maxOutputDelay);
 
-            return tcpBinding;
+            return customBinding;
         }
 
         /// <summary>
         /// Builds the wanted HTTP binding, based on the configured properties
         /// </summary>
-        /// <returns>The created WSHttpBinding.</returns>
+        /// <returns>The created binding, built from a WSHttpBinding.</returns>
         private static Binding CreateHttpBinding()
         {
             WSHttpBinding httpBinding = new WSHttpBinding(SecurityMode.None);
@@ -165,14 +171,18 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
 
             httpBinding.MaxReceivedMessageSize = maxMessageSize;
             httpBinding.ReaderQuotas = CreateReaderQuotas(maxMessageSize);
-            // As in the TCP case, these transport element changes apply to a new collection and do
-            // not alter the returned binding.
-            BindingElementCollection bindingElementCollection = httpBinding.CreateBindingElements();
+            // As in the TCP case, these transport element changes apply to the elements of a custom
+            // binding built from httpBinding, and that custom binding is returned.
+            CustomBinding customBinding = new CustomBinding(httpBinding);
+            BindingElementCollection bindingElementCollection = customBinding.Elements;
             HttpTransportBindingElement httpTransportBindingElement = bindingElementCollection.Find<HttpTransportBindingElement>();
-            httpTransportBindingElement.MaxBufferSize = connectionBufferSize;
+            if (transferMode == TransferMode.Streamed)
+            {
+                httpTransportBindingElement.MaxBufferSize = connectionBufferSize;
+            }
             httpTransportBindingElement.TransferMode = transferMode;
 
-            return httpBinding;
+            return customBinding;
         }
 
         /// <summary>
