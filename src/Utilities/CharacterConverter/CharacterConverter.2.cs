@@ -1190,8 +1190,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
                     // if the byteCode0-1 cannot be unicode decoded
                     // escape the decoding
                     outCharBuffer.Append(theChar);
-                    // This branch adds 2 per decoded char, while Decode and DecodeG1 add 1.
-                    nrOfItemsDecoded+= 2;      
+                    // This branch adds 1 per decoded char, as Decode and DecodeG1 do.
+                    nrOfItemsDecoded++;      
                 } 
                 else
                 {                    
