@@ -262,9 +262,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         /// </summary>
         public static bool IsDicomWarning(ushort status)
         {
-            // True when both bits of 0xB000 are set, for example 0xB000 or 0xB007, or for status
+            // True when the high nibble is 0xB, for example 0xB000 or 0xB007, or for status
             // 0x0001.
-            if ((status & 0xB000) >= 0xB000 || status == 0x0001)
+            if ((status & 0xF000) == 0xB000 || status == 0x0001)
                 return true;
             else return false;              
         }
@@ -274,10 +274,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         /// </summary>
         public static bool IsDicomFailure(ushort status)
         {
-            // Each test is true when all of its mask bits are set. For example, 0xA700 matches the
+            // Each test is true when the masked high bits equal its range. For example, 0xA700 matches the
             // 0xA000 test and 0xC000 matches the first.
-            if ((status & 0xC000) >= 0xC000 || (status & 0xA000) >= 0xA000 ||
-                (status & 0x100) >= 0x100 || (status & 0x200) >= 0x200)
+            if ((status & 0xF000) == 0xC000 || (status & 0xF000) == 0xA000 ||
+                (status & 0xFF00) == 0x0100 || (status & 0xFF00) == 0x0200)
                 return true;
             else return false;             
         }
