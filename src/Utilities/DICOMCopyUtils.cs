@@ -21,7 +21,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
     {
         /// <summary>
         /// Leaves the returned stream open, positioned after the meta header, so the caller can go
-        /// on reading the dataset and must close it. On failure the stream is not closed.
+        /// on reading the dataset and must close it. On failure the stream is closed here.
         /// </summary>
         public static IByteInputStream ReadMetaHeaderAndStream(string fileName, IDataObject metaHeader)
         {
@@ -39,6 +39,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                 {
                     Log.LogStackTrace(LogEvent.unknown,e);
                 }
+                CloseAfterFailure(byteInputStream);
                 throw new FailException(e.Message, e);
             }
             catch(Exception exception)
@@ -47,6 +48,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                 {
                     Log.LogStackTrace(LogEvent.unknown,exception);
                 }
+                CloseAfterFailure(byteInputStream);
                 // The file name is anonymized before it goes into the message.
                 throw new FailException("Unable to Open the File " + PatientAnonymization.AnonymizePatientInfoForDeployment(fileName) + " , Caught exception: " + exception.GetType().FullName, exception);      
             }
@@ -171,6 +173,28 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         {
             FileConnection byteInputStream = new FileConnection(fileName, false);
             return byteInputStream;
+        }
+
+        /// <summary>
+        /// Closes a stream that will not be returned; a failure on close is only logged.
+        /// </summary>
+        private static void CloseAfterFailure(IByteInputStream byteInputStream)
+        {
+            if (byteInputStream == null)
+            {
+                return;
+            }
+            try
+            {
+                ((IIOControl)byteInputStream).Close();
+            }
+            catch (Exception exception)
+            {
+                if (LogEvent.unknown.IsOn)
+                {
+                    Log.LogStackTrace(LogEvent.unknown, exception);
+                }
+            }
         }
     }
 }
