@@ -222,7 +222,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                 }
             }
 
-            if (isMultiFrameImage)
+            if (isMultiFrameImage || frames.Count > 1)
             {
                 IBulkDataVectorStream vector = (IBulkDataVectorStream)
                     Broker.CreateInstance("IBulkDataVectorStream", "DEFAULT");
