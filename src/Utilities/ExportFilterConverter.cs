@@ -42,6 +42,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             // Each selected SOP class is used as a filter criterion; an object
             // matching one of them is skipped.
         
+            if (criterion == null)
+            {
+                return new IDataObject[] { dataObjectIn };
+            }
             System.Collections.IEnumerator enumerator=criterion.GetEnumerator();
             bool match = false;
             while (!match && enumerator.MoveNext())
