@@ -279,7 +279,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                         IFileSystem fileSystemInfo = nativeConnection as IFileSystem;
 
                         if (fileSystemInfo != null)
-                            fileSystemInfo.Rm(fileName);
+                            fileSystemInfo.Rm(irmURLData);
                     }
 
                     try
@@ -300,6 +300,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                     LogUserRecoverableError(LogEvent.fileCopyUtils,
                                     "Transfer of additional(non-DICOM) files to CD or DVD repository failed, Caught exception: "
                                      + e.GetType().FullName, e);
+            }
+            finally
+            {
+                if (fileStream != null)
+                    fileStream.Close();
             }
         }
 
