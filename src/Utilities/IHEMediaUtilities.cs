@@ -312,11 +312,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
 					tempInstitute = (string)mappings["%creatinginstitute%"];
 					tempInstituteAddress = (string)mappings["%creatinginstituteaddress%"];
 
-					// If an exception occurs between this point and the restore below, the
-					// placeholder text stays in the shared table for later exports.
+					// The restore below runs in a finally block, so the placeholder text does not
+					// stay in the shared table for later exports.
 					mappings["%creatinginstitute%"] = "Name:Data Anonymized";
 					mappings["%creatinginstituteaddress%"] = "Address:Data Anonymized";
 				}
+				try
+				{
 				using (reader = new System.IO.StreamReader(templateDir + "README.TXT"))
 					FillTemplate(reader.ReadToEnd(), dicomViewerReq, out content, splitPatientPresent); 
 
@@ -330,11 +332,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
 					content = null;
 					FillTemplate(reader.ReadToEnd(), dicomViewerReq, out content, splitPatientPresent);
 				}
-
+				}
+				finally
+				{
 				if (anonymityReq)
 				{
 					mappings["%creatinginstitute%"] = tempInstitute;
 					mappings["%creatinginstituteaddress%"] = tempInstituteAddress;
+				}
 				}
 			}
 
