@@ -433,7 +433,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             IList queryResult = queryEvaluate.Evaluate(queryDataObject);
 
             string[] result = null;
-            if (queryResult != null)
+            if (queryResult != null && queryResult.Count > 0)
             {
                 result = new string[2];
                 result[0] = DAIUtil.GetStringValue((IDataObject)queryResult[0], PIMConstants.SERIES_MODALITY);
@@ -1070,8 +1070,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                 // searchable. The new ID is the trimmed old ID, "!" and a GUID, cut to 64
                 // characters. Example: a 40-character ID plus "!" plus a 36-character GUID is 77
                 // characters, which is cut to 64.
-                AddPatientIDToOtherPatientIDs(patient);
-                string newPatientID = DAIUtil.GetStringValue(patient, PIMConstants.PATIENT_ID).Trim() + "!" + Guid.NewGuid().ToString();
+                string oldPatientID = DAIUtil.GetStringValue(patient, PIMConstants.PATIENT_ID);
+                if (oldPatientID != null)
+                    AddPatientIDToOtherPatientIDs(patient);
+                string newPatientID = (oldPatientID ?? string.Empty).Trim() + "!" + Guid.NewGuid().ToString();
  
                 if (newPatientID.Length > 64)
                     newPatientID = newPatientID.Substring(0, 64);
