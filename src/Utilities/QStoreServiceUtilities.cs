@@ -35,13 +35,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         /// </summary>
         static QStoreServiceUtilities()
         {
-            // Channel registration and creation of both static caches happen only when no channel
-            // of this name is registered yet. If one already exists, the dictionaries stay null
-            // and every method that uses them fails.
+            // Both static caches are always created. Channel registration happens only when no
+            // channel of this name is registered yet.
+            mediaRepositories = new Dictionary<string, string>(3);
+            repIdVsConfig = new Dictionary<string, IDataObject>(3);
             if (System.Runtime.Remoting.Channels.ChannelServices.GetChannel("QStoreClientChannel") == null)
             {
-                mediaRepositories = new Dictionary<string, string>(3);
-                repIdVsConfig = new Dictionary<string, IDataObject>(3);
 				ChannelProperties channel = new IPCChannelProperties();
 				((IPCChannelProperties)channel).PortName = "QStoreClientChannel";
 				channel.ChannelName = "QStoreClientChannel";
@@ -287,9 +286,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                 // QStore Service does not know about virtual repository 
                 // so the alias repository is required for its API calls.
                 IDataObject config = GetMediaRepositoryConfig(repositoryId);
-                // A registered repository is swapped for its mapped virtual id. That id is null
-                // when no mapping is configured.
-                aliasRepId = GetVirtualRepositoryId(repositoryId);
+                // A registered repository is swapped for its mapped virtual id when a mapping is
+                // configured; otherwise its own id is kept.
+                string virtualRepId = GetVirtualRepositoryId(repositoryId);
+                if (virtualRepId != null)
+                {
+                    aliasRepId = virtualRepId;
+                }
             }
 
             ConfigurationAccessLayer cal = Factory.ConfigurationAccessLayer;
@@ -319,7 +322,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                 IDataObject config = GetMediaRepositoryConfig(repositoryId);
                 // The same aliasing as in GetStorageId applies, so both ids resolve through the
                 // same definition.
-                aliasRepId = GetVirtualRepositoryId(repositoryId);
+                string virtualRepId = GetVirtualRepositoryId(repositoryId);
+                if (virtualRepId != null)
+                {
+                    aliasRepId = virtualRepId;
+                }
             }
 
             ConfigurationAccessLayer cal = Factory.ConfigurationAccessLayer;
