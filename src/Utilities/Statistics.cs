@@ -74,17 +74,20 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             }
 
             /// <summary>
-            /// Creates the entry on first use. The shared dictionary is not locked, so concurrent
-            /// first calls can race.
+            /// Creates the entry on first use. The shared dictionary is locked while the entry
+            /// is looked up or added.
             /// </summary>
             internal static ObjectTypeStatistics Get(string objectType)
             {
                 ObjectTypeStatistics statistics;
-                if (!perObjectTypeStatistics
-                    .TryGetValue(objectType, out statistics))
+                lock (perObjectTypeStatistics)
                 {
-                    statistics = new ObjectTypeStatistics();
-                    perObjectTypeStatistics[objectType] = statistics;
+                    if (!perObjectTypeStatistics
+                        .TryGetValue(objectType, out statistics))
+                    {
+                        statistics = new ObjectTypeStatistics();
+                        perObjectTypeStatistics[objectType] = statistics;
+                    }
                 }
                 return statistics;
             }
@@ -199,13 +202,16 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                     keyTag = "<FOREIGN> " + new Tag(tag);
                 }
                 Int32 count;
-                if (accessedTags.TryGetValue(keyTag, out count))
+                lock (accessedTags)
                 {
-                    accessedTags[keyTag] = count + 1;
-                }
-                else
-                {
-                    accessedTags.Add(keyTag, 1);
+                    if (accessedTags.TryGetValue(keyTag, out count))
+                    {
+                        accessedTags[keyTag] = count + 1;
+                    }
+                    else
+                    {
+                        accessedTags.Add(keyTag, 1);
+                    }
                 }
 
                 IDataObjectTypeDefinition objectTypeDefinition = CompleteMultiDictionary.GetObjectTypeDefinition(objectType);
