@@ -82,6 +82,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                     result = new IDataObject[volumeDefinitionSize * compNrOfFrames];
                 }
 
+                var nextCtImage = (IDataObject)contextBroker.CreateInstance("IDataObject");
+                nextCtImage.InitFrom(ctImage);
+                ctImage = nextCtImage;
+
                 DataItemsFactoryUtil.CopyAttributesViaReadAccess((IDataObjectReadAccess)elementObject, (IDataObjectWriteAccess)ctImage, null, ctImageTags,
                     dicomDictionary, null);
 
@@ -115,7 +119,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
 
                     DAIUtil.SetInt32Value(resultCTImage, 0x200013, fullImageNumber);
 
-                    ConvertPlaneOrientionAndPosition(elementObject, resultCTImage, fullImageNumber - 1);
+                    ConvertPlaneOrientionAndPosition(elementObject, resultCTImage, i - 1);
 
                     string seriesConcat = seriesInstanceUID + "." + (comp_index + 1) + "." + fullImageNumber.ToString();
 
@@ -186,7 +190,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                 {
                     predecessor = null;
                     bulk = (IBulkDataWindowStream)Broker.GetBroker("DORLELIO_DICOM").CreateInstance("IBulkDataWindowStream");
-                    successor = (IBulkDataWindowStream)Broker.GetBroker("DORLELIO_DICOM").CreateInstance("IBulkDataWindowStream");
+                    successor = numberOfCTImages == 1 ? null : (IBulkDataWindowStream)Broker.GetBroker("DORLELIO_DICOM").CreateInstance("IBulkDataWindowStream");
                 }
                 else if (imageNumber == numberOfCTImages)
                 {
