@@ -398,14 +398,16 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             }
             else
             {
-                // Uses the volume index as a frame index, so it needs at least as many per-frame
-                // groups as volumes.
+                // Takes the first frame of each reconstruction, assuming frames are grouped per
+                // reconstruction in index order.
+                var frameInx = 0;
                 for (var volDefInx = 0; volDefInx < ((IDataAttributeValue)volumeDefns).NrOfElements; volDefInx++)
                 {
-                    if (perFrameFunctionalGrp[volDefInx].HasAttribute(sequenceTag))
+                    if (perFrameFunctionalGrp[frameInx].HasAttribute(sequenceTag))
                     {
-                        DAIUtil.SetDataObjectArrayValue(volumeDefns[volDefInx], sequenceTag, DAIUtil.GetDataObjectArrayValue(perFrameFunctionalGrp[volDefInx], sequenceTag));
+                        DAIUtil.SetDataObjectArrayValue(volumeDefns[volDefInx], sequenceTag, DAIUtil.GetDataObjectArrayValue(perFrameFunctionalGrp[frameInx], sequenceTag));
                     }
+                    frameInx += GetVolumeSlices(perFrameFunctionalGrp, volDefInx + 1);
                 }
             }
         }
