@@ -27,6 +27,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
         /// </summary>
         private IDataObject configurationData;
         private IByteOutputStream outputStream;
+        private FileStream fileWriteStream;
 
         /// <summary>
         /// Fixed, so the codec is always resolved from this context whatever context the calling
@@ -83,6 +84,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
             // FileMode.Create replaces whatever is already in the file with the PNG.
             FileStream theWriteStream =
                 FileUtil.GetFullAccessStreamForWrite(fileName, FileMode.Create);
+            fileWriteStream = theWriteStream;
 
             outputStream = new StreamToByteOutputStreamConverter(theWriteStream);
 
@@ -159,6 +161,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
             } while (nBytes > 0);
 
             stream.Close();
+
+            if (fileWriteStream != null)
+            {
+                fileWriteStream.Close();
+                fileWriteStream = null;
+            }
         }
     }
 }
