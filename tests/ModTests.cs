@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Tests
@@ -8,10 +9,10 @@ namespace Tests
     public class ModTests : IDisposable
     {
         private readonly string home = HostRun.NewFolder();
+        private readonly string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "Data", "make_mod_image.py");
 
         public ModTests()
         {
-            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "Data", "make_mod_image.py");
             Dcmtk.Run("python3", script + " " + Path.Combine(home, "PHYSICALDRIVE1.img"));
             Environment.SetEnvironmentVariable("MOD_HOME", home);
         }
@@ -38,6 +39,16 @@ namespace Tests
             Assert.Contains("type CompositeDataObject", output);
             Assert.Contains("0x00080001 128", output);
             Assert.Contains("0x7FE00010 ", output);
+        }
+
+        [Fact]
+        public void AKeyFieldTheDictionaryDoesNotKnowKeepsJustItsOwnBytes()
+        {
+            Dcmtk.Run("python3", script + " " + Path.Combine(home, "PHYSICALDRIVE1.img") + " --private");
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "repo", "access", "MOD", "<OKey>1+<PKey>0"));
+            // The private field's 16 spaces as bytes, no more.
+            Assert.Contains("0x00091001 " + string.Join("\\", Enumerable.Repeat("32", 16)) + "\n", output.Replace("\r", ""));
         }
     }
 }

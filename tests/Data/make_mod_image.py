@@ -1,10 +1,11 @@
 #!/usr/bin/env python3
 """Writes a small ACR-NEMA MOD disk image (512-byte blocks) in the layout the Acrnema/Access decoders read.
 
-Usage: python3 make_mod_image.py OUT.img [--uids]
+Usage: python3 make_mod_image.py OUT.img [--uids] [--private]
 (--uids: each object also carries the SOP class, SOP instance, study and series UIDs of its object key and the rest of
 the pixel module (bits stored, high bit, pixel representation), as objects written by a DICOM-aware system do; the
-PIIM view normalizes an object by its SOP class.)
+PIIM view normalizes an object by its SOP class.
+--private: the object key's 16-byte field (0018,0015) is described as the private (0009,1001), which no dictionary knows.)
 Block addresses count 512-byte blocks; every structure fills whole 1024-byte sectors (two blocks each):
   0 VOL1 volume label, 2 VOL2 user label 1 (key descriptors, directory table at 10), 4 VOL3 user label 2,
   10/12 directory table entries (the last one valid), 14 a slot with status byte 1 (end of the table),
@@ -50,9 +51,10 @@ def volume_label():
                   + struct.pack("<ii", 594000, 580000) + s("IMAGEFILE", 16) + s("MOD ", 4))
 
 
-def user_label1(dir_table):
+def user_label1(dir_table, private=False):
+    okeys = [((0x0009, 0x1001) if private and t == (0x0018, 0x0015) else t, n) for t, n in OKEY]
     return sector(s("VOL2", 4) + s("01", 2) + struct.pack("<hh", 2, dir_table)
-                  + descriptor(PKEY) + descriptor(OKEY) + struct.pack("<i", 40))
+                  + descriptor(PKEY) + descriptor(okeys) + struct.pack("<i", 40))
 
 
 def user_label2():
@@ -94,10 +96,10 @@ def okey(modality, number, uid):
             "4", "4", "16", "0"]
 
 
-def main(path, uids=False):
+def main(path, uids=False, private=False):
     blocks = {
         0: volume_label(),
-        2: user_label1(10),
+        2: user_label1(10, private),
         4: user_label2(),
         10: dir_entry("09:00:00", 20, 1, 30),
         12: dir_entry("10:00:00", 20, 2, 36),
@@ -119,4 +121,4 @@ def main(path, uids=False):
 
 
 if __name__ == "__main__":
-    main(sys.argv[1], "--uids" in sys.argv[2:])
+    main(sys.argv[1], "--uids" in sys.argv[2:], "--private" in sys.argv[2:])
