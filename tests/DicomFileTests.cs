@@ -161,6 +161,14 @@ namespace Tests
             Assert.True(Enumerable.Range(0, written.Length - expected.Length + 1).Any(i => written.Skip(i).Take(expected.Length).SequenceEqual(expected)));
         }
 
+        [Fact]
+        public void ALargeOBValueMappedFromTheFileHasNoSpareByte()
+        {
+            File.WriteAllBytes(Path.Combine(folder, "doc.bin"), Enumerable.Range(0, 40000).Select(i => (byte)(i * 7)).ToArray());
+            string file = Dcmtk.Make(folder, "doc", "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.104.1]\n(0042,0011) OB =" + Path.Combine(folder, "doc.bin") + "\n", "");
+            Assert.Contains("(0042,0011) OB ByteArray [40000] Length: 40000", Host("dicom", "print", file));
+        }
+
         private static byte[] NameDump(string characterSet, string hex)
         {
             var dump = new MemoryStream();
