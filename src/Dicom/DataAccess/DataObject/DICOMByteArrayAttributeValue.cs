@@ -104,12 +104,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 			{
 				IByteArray byteArrayAttributeValue = (IByteArray)dataAttributeValue;
 				int capacity = byteArrayAttributeValue.Capacity;
-				// Capacity is reserved first, but a non-empty source then replaces it with an
-				// exact-size copy, so capacity drops to the element count.
+				// Capacity is reserved first, and a non-empty source's elements are copied into
+				// it, so the copy keeps the capacity.
 				elementData = new byte[capacity];
 				nrOfElements = dataAttributeValue.NrOfElements;
 				if (nrOfElements > 0)
-					elementData = byteArrayAttributeValue.GetElementsRange(0, nrOfElements - 1);
+					Array.Copy(byteArrayAttributeValue.GetElementsRange(0, nrOfElements - 1), elementData, nrOfElements);
 			}
 			catch (InvalidCastException exc)
 			{
@@ -133,7 +133,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 			{
 				if (!initialized)
 					throw new FailException("Array is not yet initialized");
-				return elementData.Length;
+				return elementData == null ? 0 : elementData.Length;
 			}
 		}
 
