@@ -149,14 +149,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             {
                 IInt16Array int16Array = (IInt16Array)dataAttributeValue;
                 int capacity = int16Array.Capacity;
-                // Allocated at the source capacity, but replaced by an array of exactly
-                // nrOfElements when there is any data, so spare capacity is kept only for an empty
-                // source.
+                // Allocated at the source capacity, and the source's elements are copied into it,
+                // so spare capacity is kept.
                 this.elementData = new short[capacity];
                 this.nrOfElements = dataAttributeValue.NrOfElements;
                 if (this.nrOfElements > 0)
                 {
-                    this.elementData = int16Array.GetElementsRange(0, this.nrOfElements - 1);
+                    System.Array.Copy(int16Array.GetElementsRange(0, this.nrOfElements - 1), this.elementData, this.nrOfElements);
                 }
             }
             catch (InvalidCastException e)
@@ -202,7 +201,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 }
                 else
                 {
-                    return this.elementData.Length;
+                    return this.elementData == null ? 0 : this.elementData.Length;
                 }
             }
         }
