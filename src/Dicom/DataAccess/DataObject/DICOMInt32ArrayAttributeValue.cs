@@ -144,9 +144,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 				nrOfElements = dataAttributeValue.NrOfElements;
 				if (nrOfElements > 0)
 				{
-					// This replaces the capacity-sized array with one exactly nrOfElements long,
-					// so the result has no spare room.
-					elementData = sourceObject.GetElementsRange(0, nrOfElements - 1);
+					// The elements are copied into the capacity-sized array, so the result keeps
+					// its spare room.
+					Array.Copy(sourceObject.GetElementsRange(0, nrOfElements - 1), elementData, nrOfElements);
 				}
 			}
             catch (InvalidCastException e)
@@ -184,7 +184,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 					throw new FailException("Array is not yet initialized");
 				}
 
-				return elementData.Length;
+				return elementData == null ? 0 : elementData.Length;
 			}
 		}
 
