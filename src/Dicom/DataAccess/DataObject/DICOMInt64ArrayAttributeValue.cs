@@ -112,8 +112,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 			}
 			if (dataAttributeValue == null)
 			{
-				// Initializing from null leaves elementData null with zero elements; Capacity will
-				// then fail, and Encode rejects it.
+				// Initializing from null leaves elementData null with zero elements; Capacity then
+				// reports 0, and Encode rejects it.
 				initialized = true;
 				return;
 			}
@@ -121,14 +121,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 			{
 				IInt64Array from = (IInt64Array)dataAttributeValue;
 				int nr = from.Capacity;
-				// Capacity is copied first, but when the source holds elements the array is
-				// replaced by an exact-length copy, so extra capacity survives only for an empty
-				// source.
+				// Capacity is copied first, and the source's elements are copied into that array,
+				// so extra capacity is kept.
 				elementData = new long[nr];
 				nrOfElements = dataAttributeValue.NrOfElements;
 				if (nrOfElements > 0)
 				{
-					elementData = from.GetElementsRange(0, nrOfElements - 1);
+					System.Array.Copy(from.GetElementsRange(0, nrOfElements - 1), elementData, nrOfElements);
 				}
 			}
 			catch (System.InvalidCastException e)
@@ -163,7 +162,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 				{
 					throw new FailException("Array is not yet initialized");
 				}
-				return elementData.Length;
+				return elementData == null ? 0 : elementData.Length;
 			}
 		}
 
