@@ -56,8 +56,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             set
             {
                 // Setting true replaces the sentinel with null, so a value initialized with
-                // nothing becomes initialized yet holds no storage; later reads of Capacity or
-                // elements then reach a null array.
+                // nothing becomes initialized yet holds no storage; Capacity then reports 0.
                 if (value == true)
                 {
                     if (this.elementData == dummyElementData)
@@ -172,15 +171,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 ISingleArray dataValue = (ISingleArray) dataAttributeValue;
                 int nCapacity = dataValue.Capacity;
 
-                // This capacity-sized array is replaced below whenever the source has elements,
-                // because GetElementsRange returns exactly nrOfElements entries; capacity is then
-                // lost, e.g. source capacity 10 with 3 elements gives a copy of capacity 3.
+                // The source's elements are copied into this capacity-sized array, so capacity is
+                // kept, e.g. source capacity 10 with 3 elements gives a copy of capacity 10.
                 this.elementData = new float[nCapacity];
 
                 this.nrOfElements = dataAttributeValue.NrOfElements;
                 if(this.nrOfElements > 0)
                 {
-                    this.elementData = dataValue.GetElementsRange(0, this.nrOfElements-1);
+                    Array.Copy(dataValue.GetElementsRange(0, this.nrOfElements-1), this.elementData, this.nrOfElements);
                 }
             }
             catch (InvalidCastException castException)
@@ -224,8 +222,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                     throw new FailException("Array is not yet initialized");
                 }
 
-                // Throws through the null array if the value was initialized from null.
-                return this.elementData.Length;
+                // A value initialized from null has no array and reports 0.
+                return this.elementData == null ? 0 : this.elementData.Length;
             }
         }
 
