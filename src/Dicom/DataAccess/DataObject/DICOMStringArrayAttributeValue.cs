@@ -163,8 +163,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 IStringArray dataValue = (IStringArray) dataAttributeValue;
                 int nCapacity = dataValue.Capacity;
 
-                // This is replaced whenever the source has elements, because GetElementsRange
-                // returns only nrOfElements entries, so the source capacity is not kept.
+                // The source's elements are copied into this array, so the source capacity is
+                // kept.
                 this.elementData = new string[nCapacity];
 
                 this.nrOfElements = dataAttributeValue.NrOfElements;
@@ -172,7 +172,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 {
                     // The strings are copied by reference; since strings are immutable, the source
                     // and the copy do not affect each other.
-                    this.elementData = dataValue.GetElementsRange(0, this.nrOfElements-1);
+                    Array.Copy(dataValue.GetElementsRange(0, this.nrOfElements-1), this.elementData, this.nrOfElements);
                 }
             }
             catch (InvalidCastException castException)
@@ -215,7 +215,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                     throw new FailException("Array is not yet initialized");
                 }
 
-                return this.elementData.Length;
+                return this.elementData == null ? 0 : this.elementData.Length;
             }
         }
 
