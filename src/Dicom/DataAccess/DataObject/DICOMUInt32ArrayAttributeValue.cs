@@ -121,9 +121,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 
 			// If dataAttributeValue is null then initialize empty.
 			if ( dataAttributeValue == null ) {
-				// Leaves elementData null rather than the sentinel, so later Capacity or index
-				// access on this instance fails with a null reference and does not report "not
-				// initialized".
+				// Leaves elementData null rather than the sentinel, so later Capacity reports 0
+				// and index access is out of range; neither reports "not initialized".
 				initialized = true;
 				return;
 			}
@@ -140,10 +139,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 
 				nrOfElements = dataAttributeValue.NrOfElements;
 				if ( nrOfElements > 0 ) {
-					// This replaces the capacity-sized buffer with a copy of just the used
-					// elements, so when elements exist the capacity shrinks to nrOfElements. For
-					// example, a source with capacity 10 and 3 elements gives a capacity of 3.
-					elementData = aUInt32ArrayAttributeValue.GetElementsRange(0, (nrOfElements-1));
+					// The used elements are copied into the capacity-sized buffer, so the capacity
+					// is kept. For example, a source with capacity 10 and 3 elements gives a
+					// capacity of 10.
+					Array.Copy(aUInt32ArrayAttributeValue.GetElementsRange(0, (nrOfElements-1)), elementData, nrOfElements);
 				}
 
 			} catch ( InvalidCastException e ) {
@@ -173,7 +172,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 				if (!initialized) {
 					throw new FailException("Array is not yet initialized"); // InternalError not possible (public statement)
 				}
-				return elementData.Length;
+				return elementData == null ? 0 : elementData.Length;
 			}
 		}
 		
