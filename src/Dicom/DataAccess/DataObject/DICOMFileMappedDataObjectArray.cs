@@ -322,9 +322,17 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 
         private void CopyInto(System.IO.FileStream fs, byte[] buffer, int size)
         {
-            // The return value of Read is ignored, so a short read leaves trailing zeros in the
-            // buffer.
-            fs.Read(buffer, 0, size);
+            // Reads until size bytes are filled; the end of the file before that throws.
+            var total = 0;
+            while (total < size)
+            {
+                var read = fs.Read(buffer, total, size - total);
+                if (read <= 0)
+                {
+                    throw new EndOfStreamException("DataObject Array data is shorter than its length");
+                }
+                total += read;
+            }
         }
     }
 }
