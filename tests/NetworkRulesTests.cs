@@ -122,6 +122,18 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void RetrieveTakesTheRootModelThatFitsEachObject()
+        {
+            // The first ROID has no patient ID and goes by the study root model, the second (a patient) by the patient root.
+            using (Archive(""))
+            {
+                string got = Path.Combine(folder, "got"), output;
+                Assert.Equal(0, Job(out output, "network", "retrieve", "QRSCP", got, "<PATIENT><STUDY>1.2.3.9<SERIES>1.2.3.9.0<IMAGE>1.2.3.9.2", "<PATIENT>P2"));
+                Assert.Contains("retrieved 1.2.3.8.1", output);
+            }
+        }
+
         /// <summary>The start's SCP repository connection for one association while the client (a dcmtk tool) talks to it.</summary>
         private Task<int> Serve(Func<int, string> client, out string clientOutput)
         {
