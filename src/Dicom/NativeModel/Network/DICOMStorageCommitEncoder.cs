@@ -90,7 +90,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 					CopyUIDSequence(failed, f);
 				}
 				else
+				{
 					Log.LogNonRecoverableError(LogEvent.unknown, "N-EVENT_REPORT does not contain expected Values(s)");
+					failed.Init(0);
+				}
 			}
 			else
 				failed.Init(0);
