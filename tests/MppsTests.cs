@@ -86,5 +86,19 @@ namespace Tests
             Assert.Equal(0, HostRun.Run(out output, "mpps", "import", "Exams", exam, Write("s3", string.Format(series, 1))));
             Assert.Contains("0x00400340 2 item(s)", output);
         }
+
+        /// <summary>A series of a step whose MPPS has no performed series yet becomes that MPPS's first performed series.</summary>
+        [Fact]
+        public void ASeriesOfAStepWithoutPerformedSeriesBecomesItsFirst()
+        {
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "mpps", "load", "Exams", Write("p101", "type = Patient\n0x00100020 = P101\n"),
+                Write("s101", "type = Study\n0x0020000D = 1.2.3.101\n"), Write("e101", "type = Examination\n0x0020000D = 1.2.3.101\n"),
+                Write("pps101", "type = PPSSeries\n0x0020000E = 1.2.3.101.9\n"), Write("mpps101", "type = MPPS\n0x00400253 = PPS101\n")));
+            string exam101 = Regex.Match(output, "stored Examination (\\S+)").Groups[1].Value;
+            Assert.Equal(0, HostRun.Run(out output, "mpps", "import", "Exams", exam101,
+                Write("series101", "type = Series\n0x0020000E = 1.2.3.101.1\n0x1001101A/0x00400253 = PPS101\n")));
+            Assert.Matches(@"MPPS \S+\s+0x00400253 PPS101\s+0x00400340 1 item\(s\)\s+PerformedSeries\s+0x0020000E 1.2.3.101.1", output);
+        }
     }
 }
