@@ -512,10 +512,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
             try
             {
                 IDataObject[] performedSeriesSequence = DAIUtil.GetDataObjectArrayValue(mppsSourceObject, 0x00081111u);
-                // Only the first item is used. If the sequence is empty, indexing element zero
-                // throws an exception that this method does not catch.
-                IDataObject performedSeries = performedSeriesSequence[0];
-                mppsSopInstanceUid = DAIUtil.GetStringValue(performedSeries, 0x00080018u);
+                // Only the first item is used. Without an item no UID is found, and the caller
+                // fails the job.
+                if ((null != performedSeriesSequence) && (performedSeriesSequence.Length > 0))
+                {
+                    IDataObject performedSeries = performedSeriesSequence[0];
+                    mppsSopInstanceUid = DAIUtil.GetStringValue(performedSeries, 0x00080018u);
+                }
             }
             catch (NotPresentException npe)
             {
