@@ -54,6 +54,30 @@ namespace Tests
             Assert.Contains("commitment: 0 committed, 1 failed", Text(scpOutput, scpText));
         }
 
+        /// <summary>A selected series that the source does not hold is passed over: the series after it is still committed.</summary>
+        [Fact]
+        public void StorageCommitPassesOverASeriesTheSourceDoesNotHold()
+        {
+            string image = Dcmtk.Make(folder, "image",
+                "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.9.4.1.1]\n(0010,0020) LO [PID11]\n" +
+                "(0020,000d) UI [1.2.9.4]\n(0020,000e) UI [1.2.9.4.1]\n", "");
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "repo", "store", "DaiStar", image));
+            string kept = Path.Combine(folder, "kept");
+            Directory.CreateDirectory(kept);
+            File.Copy(image, Path.Combine(kept, "1.2.9.4.1.1.dcm"));
+            var scpText = new StringWriter();
+            TextWriter scpOutput = TextWriter.Synchronized(scpText);
+            Task<int> scp = Task.Run(() => ConnectivityHost.Program.Run(new[] { "service", "commit-scp", "CommitPerformer", kept, "1" }, scpOutput));
+            for (int i = 0; i < 200 && !Text(scpOutput, scpText).Contains("listening"); i++) Thread.Sleep(100);
+
+            string inParams = HostRun.WriteFile(folder, "commit.txt", "0x30012005 = DaiStar\n0x30012001 = ArchiveSCP\n" +
+                "0x30012004 roid = <PATIENT>PID12<STUDY>1.2.9.5<SERIES>1.2.9.5.1\\<PATIENT>PID11<STUDY>1.2.9.4<SERIES>1.2.9.4.1\n");
+            Assert.True(HostRun.Run(out output, "perform", "StorageCommit", inParams, "60") == 0, output);
+            Assert.True(scp.Wait(20000));
+            Assert.Contains("commitment: 1 committed, 0 failed", Text(scpOutput, scpText));
+        }
+
         private const string Image =
             "(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.9.2.1.1]\n(0010,0020) LO [PID8]\n(0020,000d) UI [1.2.9.2]\n" +
             "(0020,000e) UI [1.2.9.2.1]\n(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(0028,0010) US 2\n(0028,0011) US 2\n" +
