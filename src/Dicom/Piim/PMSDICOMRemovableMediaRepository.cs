@@ -150,11 +150,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 {
                     // Same single-registration rule as Inserted, kept separately for eject
                     // listeners.
-                    if (mediaEjectEventListenerList.Count == 0)
+                    lock (mediaEjectEventListenerList)
                     {
-                        mediaService.RegisterEjectEvent(OnMediaEvent, this.repositoryId);
+                        if (mediaEjectEventListenerList.Count == 0)
+                        {
+                            mediaService.RegisterEjectEvent(OnMediaEvent, this.repositoryId);
+                        }
+                        mediaEjectEventListenerList.Add(value);
                     }
-                    mediaEjectEventListenerList.Add(value);
                 }
             }
 
@@ -163,10 +166,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 IMediaManagementServiceEvents mediaService = ServiceCreation.GetService(this.GetType().Name, MediaServiceId) as IMediaManagementServiceEvents;
                 if (mediaService != null)
                 {
-                    mediaEjectEventListenerList.Remove(value);
-                    if (mediaEjectEventListenerList.Count == 0)
+                    lock (mediaEjectEventListenerList)
                     {
-                        mediaService.UnregisterEjectEvent(OnMediaEvent, this.repositoryId);
+                        mediaEjectEventListenerList.Remove(value);
+                        if (mediaEjectEventListenerList.Count == 0)
+                        {
+                            mediaService.UnregisterEjectEvent(OnMediaEvent, this.repositoryId);
+                        }
                     }
                 }
             }
@@ -432,30 +438,36 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             {
                 // Registration is keyed by the home directory rather than the repository id; the
                 // same value must be used to unregister.
-                if (repositoryUpdatedListenerList.Count == 0)
+                lock (repositoryUpdatedListenerList)
                 {
-                    IRepositoryServiceEvents mediaService = ServiceCreation.GetService(this.GetType().Name, MediaServiceId) as IRepositoryServiceEvents;
-                    if (mediaService != null)
+                    if (repositoryUpdatedListenerList.Count == 0)
                     {
-                        // If the service is missing when the first listener is added, no
-                        // registration is made and later additions will not retry it.
-                        mediaService.RegisterRepositoryUpdateEvent(OnRepositoryUpdatedEvent, this.DICOMHomeDir);
+                        IRepositoryServiceEvents mediaService = ServiceCreation.GetService(this.GetType().Name, MediaServiceId) as IRepositoryServiceEvents;
+                        if (mediaService != null)
+                        {
+                            // If the service is missing when the first listener is added, no
+                            // registration is made and later additions will not retry it.
+                            mediaService.RegisterRepositoryUpdateEvent(OnRepositoryUpdatedEvent, this.DICOMHomeDir);
+                        }
                     }
+                    repositoryUpdatedListenerList.Add(value);
                 }
-                repositoryUpdatedListenerList.Add(value);
             }
             remove
             {
-                repositoryUpdatedListenerList.Remove(value);
-                if (repositoryUpdatedListenerList.Count == 0)
+                lock (repositoryUpdatedListenerList)
                 {
-                    IRepositoryServiceEvents mediaService = ServiceCreation.GetService(this.GetType().Name, MediaServiceId) as IRepositoryServiceEvents;
-                    if (mediaService != null)
+                    repositoryUpdatedListenerList.Remove(value);
+                    if (repositoryUpdatedListenerList.Count == 0)
                     {
-                        // Unregistering uses the current DICOMHomeDir, so a change of home
-                        // directory while listeners exist leaves the original registration in
-                        // place.
-                        mediaService.UnregisterRepositoryUpdateEvent(OnRepositoryUpdatedEvent, this.DICOMHomeDir);
+                        IRepositoryServiceEvents mediaService = ServiceCreation.GetService(this.GetType().Name, MediaServiceId) as IRepositoryServiceEvents;
+                        if (mediaService != null)
+                        {
+                            // Unregistering uses the current DICOMHomeDir, so a change of home
+                            // directory while listeners exist leaves the original registration in
+                            // place.
+                            mediaService.UnregisterRepositoryUpdateEvent(OnRepositoryUpdatedEvent, this.DICOMHomeDir);
+                        }
                     }
                 }
             }
