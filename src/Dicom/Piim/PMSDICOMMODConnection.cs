@@ -97,31 +97,35 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
         {
             add
             {                
-                // Subscribe to the shared helper only when the first insert listener arrives. The
-                // false argument selects insert events.
-                if (mediaInsertEventListenerList.Count == 0)
+                lock (mediaInsertEventListenerList)
                 {
-                    MediaEventsHelperForMod MEDM = MediaEventsHelperForMod.Instance;
-                    MEDM.Subscribe(new MediaEventHandler(OnModMediaEvent), homeDir, false);
+                    // Subscribe to the shared helper only when the first insert listener arrives. The
+                    // false argument selects insert events.
+                    if (mediaInsertEventListenerList.Count == 0)
+                    {
+                        MediaEventsHelperForMod MEDM = MediaEventsHelperForMod.Instance;
+                        MEDM.Subscribe(new MediaEventHandler(OnModMediaEvent), homeDir, false);
+                    }
+                    // Added after subscribing, so the count check above sees the state before this
+                    // listener.
+                    mediaInsertEventListenerList.Add(value);
                 }
-                // Added after subscribing, so the count check above sees the state before this
-                // listener.
-                mediaInsertEventListenerList.Add(value);
-                
             }
             remove
             {
-            
-                // Removing a handler that was never added leaves the count unchanged and still
-                // triggers unsubscribe when the list is empty.
-                mediaInsertEventListenerList.Remove(value);
-
-                if (mediaInsertEventListenerList.Count == 0)
+                lock (mediaInsertEventListenerList)
                 {
-                    MediaEventsHelperForMod MEDM = MediaEventsHelperForMod.Instance;
-                    // Unsubscribe uses a new delegate for the same method, which must compare
-                    // equal to the one given at subscribe time.
-                    MEDM.Unsubscribe(new MediaEventHandler(OnModMediaEvent), homeDir, false);
+                    // Removing a handler that was never added leaves the count unchanged and still
+                    // triggers unsubscribe when the list is empty.
+                    mediaInsertEventListenerList.Remove(value);
+
+                    if (mediaInsertEventListenerList.Count == 0)
+                    {
+                        MediaEventsHelperForMod MEDM = MediaEventsHelperForMod.Instance;
+                        // Unsubscribe uses a new delegate for the same method, which must compare
+                        // equal to the one given at subscribe time.
+                        MEDM.Unsubscribe(new MediaEventHandler(OnModMediaEvent), homeDir, false);
+                    }
                 }
             }
         }
@@ -130,23 +134,29 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
         {
             add
             {
-                // The true argument selects eject events.
-                if (mediaEjectEventListenerList.Count == 0)
+                lock (mediaEjectEventListenerList)
                 {
-                    MediaEventsHelperForMod MEDM = MediaEventsHelperForMod.Instance;
-                    MEDM.Subscribe(new MediaEventHandler(OnModMediaEvent), homeDir, true);
+                    // The true argument selects eject events.
+                    if (mediaEjectEventListenerList.Count == 0)
+                    {
+                        MediaEventsHelperForMod MEDM = MediaEventsHelperForMod.Instance;
+                        MEDM.Subscribe(new MediaEventHandler(OnModMediaEvent), homeDir, true);
+                    }
+                    mediaEjectEventListenerList.Add(value);
                 }
-                mediaEjectEventListenerList.Add(value);
             }
             remove
             {
-                mediaEjectEventListenerList.Remove(value);
-
-                if (mediaEjectEventListenerList.Count == 0)
+                lock (mediaEjectEventListenerList)
                 {
-                    // Drops the eject subscription once no eject listeners remain.
-                    MediaEventsHelperForMod MEDM = MediaEventsHelperForMod.Instance;
-                    MEDM.Unsubscribe(new MediaEventHandler(OnModMediaEvent), homeDir, true);
+                    mediaEjectEventListenerList.Remove(value);
+
+                    if (mediaEjectEventListenerList.Count == 0)
+                    {
+                        // Drops the eject subscription once no eject listeners remain.
+                        MediaEventsHelperForMod MEDM = MediaEventsHelperForMod.Instance;
+                        MEDM.Unsubscribe(new MediaEventHandler(OnModMediaEvent), homeDir, true);
+                    }
                 }
             }
         }
