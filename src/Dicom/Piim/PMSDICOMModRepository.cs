@@ -54,28 +54,32 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
         {
             add
             {
-                if (mediaInsertEventListenerList.Count == 0)
+                lock (mediaInsertEventListenerList)
                 {
-                    MediaEventsHelperForMod MEDM = MediaEventsHelperForMod.Instance;
-                    // ModDeviceNumber is read again at each call, so a changed DICOMHomeDir
-                    // between subscribe and unsubscribe would give different keys.
-                    MEDM.Subscribe(new MediaEventHandler(OnModMediaEvent), ModDeviceNumber, false);
+                    if (mediaInsertEventListenerList.Count == 0)
+                    {
+                        MediaEventsHelperForMod MEDM = MediaEventsHelperForMod.Instance;
+                        // ModDeviceNumber is read again at each call, so a changed DICOMHomeDir
+                        // between subscribe and unsubscribe would give different keys.
+                        MEDM.Subscribe(new MediaEventHandler(OnModMediaEvent), ModDeviceNumber, false);
+                    }
+                    // Added after subscribing, so only the first listener triggers the subscription.
+                    mediaInsertEventListenerList.Add(value);
                 }
-                // Added after subscribing, so only the first listener triggers the subscription.
-                mediaInsertEventListenerList.Add(value);
-
             }
             remove
             {
-
-                // Remove drops the first matching entry only.
-                mediaInsertEventListenerList.Remove(value);
-
-                if (mediaInsertEventListenerList.Count == 0)
+                lock (mediaInsertEventListenerList)
                 {
-                    MediaEventsHelperForMod MEDM = MediaEventsHelperForMod.Instance;
-                    // Unsubscribe happens once the last insert listener has gone.
-                    MEDM.Unsubscribe(new MediaEventHandler(OnModMediaEvent), ModDeviceNumber, false);
+                    // Remove drops the first matching entry only.
+                    mediaInsertEventListenerList.Remove(value);
+
+                    if (mediaInsertEventListenerList.Count == 0)
+                    {
+                        MediaEventsHelperForMod MEDM = MediaEventsHelperForMod.Instance;
+                        // Unsubscribe happens once the last insert listener has gone.
+                        MEDM.Unsubscribe(new MediaEventHandler(OnModMediaEvent), ModDeviceNumber, false);
+                    }
                 }
             }
         }
@@ -87,23 +91,29 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
         {
             add
             {
-                if (mediaEjectEventListenerList.Count == 0)
+                lock (mediaEjectEventListenerList)
                 {
-                    MediaEventsHelperForMod MEDM = MediaEventsHelperForMod.Instance;
-                    // The true argument selects eject events.
-                    MEDM.Subscribe(new MediaEventHandler(OnModMediaEvent), ModDeviceNumber, true);
+                    if (mediaEjectEventListenerList.Count == 0)
+                    {
+                        MediaEventsHelperForMod MEDM = MediaEventsHelperForMod.Instance;
+                        // The true argument selects eject events.
+                        MEDM.Subscribe(new MediaEventHandler(OnModMediaEvent), ModDeviceNumber, true);
+                    }
+                    mediaEjectEventListenerList.Add(value);
                 }
-                mediaEjectEventListenerList.Add(value);
             }
             remove
             {
-                mediaEjectEventListenerList.Remove(value);
-
-                if (mediaEjectEventListenerList.Count == 0)
+                lock (mediaEjectEventListenerList)
                 {
-                    MediaEventsHelperForMod MEDM = MediaEventsHelperForMod.Instance;
-                    // Unsubscribe happens once the last eject listener has gone.
-                    MEDM.Unsubscribe(new MediaEventHandler(OnModMediaEvent), ModDeviceNumber, true);
+                    mediaEjectEventListenerList.Remove(value);
+
+                    if (mediaEjectEventListenerList.Count == 0)
+                    {
+                        MediaEventsHelperForMod MEDM = MediaEventsHelperForMod.Instance;
+                        // Unsubscribe happens once the last eject listener has gone.
+                        MEDM.Unsubscribe(new MediaEventHandler(OnModMediaEvent), ModDeviceNumber, true);
+                    }
                 }
             }
         }
