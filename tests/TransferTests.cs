@@ -91,6 +91,22 @@ namespace Tests
         }
 
         [Fact]
+        public void AnImageWhoseSourceMarkIsEmptyIsImported()
+        {
+            // The platform's source mark (2001,1063) present without a value.
+            string medium = Path.Combine(folder, "medium"), dump = Path.Combine(folder, "marked.dump");
+            Directory.CreateDirectory(Path.Combine(medium, "IMAGES"));
+            File.WriteAllText(dump, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "Data", "media-image.dump"))
+                .Replace("(7fe0,0010)", "(2001,0010) LO [PLATFORM PRIVATE 2001 10]\n(2001,1063) CS []\n(7fe0,0010)"));
+            Dcmtk.Run("dump2dcm", dump + " " + Path.Combine(medium, "IMAGES", "IM000001"));
+            Dcmtk.Run("sh", "-c \"cd " + medium + " && dcmmkdir --general-purpose +r IMAGES/IM000001\"");
+            string output;
+            Assert.True(HostRun.Run(out output, "perform", "Transfer",
+                InParams("0x30012005 = PiimRemovable\n0x30012001 = PiimDaiStar\n0x30012004 roid = PATIENT+<PATIENT>PID001\n"), "60") == 0, output);
+            Assert.Contains("status Success", output);
+        }
+
+        [Fact]
         public void AnImportThatFailsWhilePullingNamesTheFailedPatient()
         {
             MakeMedium();
