@@ -133,7 +133,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                                 newValue = null;
                                 if (deIdJob)
                                     newValue = DicomUIDGenerator.DicomUID;
-                                else
+                                else if (attrValue != null)
                                     newValue = GetNewValueFromCache(attrValue);
                                 if (newValue != null)                                
                                     DAIUtil.SetStringValue (obj, 0x0020000E, newValue);                                
@@ -163,8 +163,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         private string GetNewValueFromCache(string oldValue)
         {
             string newValue = null;
-            // A null oldValue would throw in TryGetValue. Callers in
-            // CacheAndRepairIdentifyingAttribute pass values unchecked.
+            // A null oldValue would throw in TryGetValue, so callers pass only non-null values.
             if (!oldValuesToNewValueMapping.TryGetValue(oldValue, out newValue))
             {
                 if (!oldValuesToNewValueMapping.ContainsValue(oldValue))
