@@ -357,6 +357,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         /// </summary>
         private void UpdateTagToValueMapping()
         {            
+            tagToValueMapping.Clear();
             IDataObject[] customAnomymizationValue = DAIUtil.GetDataObjectArrayValue(inParamsData, 0x3001146E); 
              if (customAnomymizationValue != null)
             {
