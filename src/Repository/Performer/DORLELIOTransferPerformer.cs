@@ -334,7 +334,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 		{
             // Out parameters are replaced, not merged, with tags copied from the hierarchy for the
             // progress attribute.
-            if (this.transferDelegate.ProgressAttribute != null)
+            if (this.transferDelegate != null && this.transferDelegate.ProgressAttribute != null)
             {
                 IDataObject outParams;
                 outParams = this.transferDelegate.CopyTagsFromHierachy(this.transferDelegate.ProgressAttribute);
