@@ -319,7 +319,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 		/// </summary>
 		protected override void AdjustOutParameters()
 		{
-			uint[] progressAttribute = this.transferDelegate.ProgressAttribute;
+			uint[] progressAttribute = this.transferDelegate == null ? null : this.transferDelegate.ProgressAttribute;
 			if (null != progressAttribute)
 			{
 				IDataObject outDataObject = this.transferDelegate.CopyTagsFromHierachy(progressAttribute);
