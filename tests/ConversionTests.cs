@@ -52,6 +52,25 @@ namespace Tests
         }
 
         [Fact]
+        public void EachVolumeDefinitionKeepsItsOwnOriginAndPixelSpacing()
+        {
+            // A second volume definition of 3 slices, at another origin and with another pixel spacing.
+            string dump = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "Data", "volume.dump"));
+            int start = dump.IndexOf("  (fffe,e000) na (Item with explicit length #=14)", StringComparison.Ordinal);
+            int end = dump.IndexOf("(fffe,e0dd)", start, StringComparison.Ordinal);
+            dump = dump.Insert(end, dump.Substring(start, end - start).Replace("[0\\0\\0]", "[10\\20\\30]").Replace("[0.5\\0.5]", "[0.7\\0.7]"));
+            dump = dump.TrimEnd('\n') + string.Concat(Enumerable.Range(0x300, 0x300).Where(v => (v & 0xF0) == 0).Select(v => "\\" + v.ToString("x"))) + "\n";
+            string output;
+            string[] slices = Convert("Volume2CTConverter", Dcmtk.Make(folder, "volumes", dump.Replace("MODALITY", "CT"), ""), out output, CTEnabled);
+            Assert.Equal(6, slices.Length);
+            string last = Dcmtk.Run("dcmdump", "+L " + slices[2]), first = Dcmtk.Run("dcmdump", "+L " + slices[3]);
+            Assert.Contains("(0020,0032) DS [0\\0\\5]", last);
+            Assert.Contains("(0028,0030) DS [0.5\\0.5]", last);
+            Assert.Contains("(0020,0032) DS [10\\20\\30]", first);
+            Assert.Contains("(0028,0030) DS [0.7\\0.7]", first);
+        }
+
+        [Fact]
         public void RawDataAndBackRestoresTheOriginalClassAndInstance()
         {
             string output;
