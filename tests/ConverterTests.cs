@@ -144,6 +144,22 @@ namespace Tests
         }
 
         [Fact]
+        public void ASingleFrameInSeveralFragmentsKeepsAllItsFragments()
+        {
+            // 32 x 32 pixels that hardly compress, in JPEG fragments of at most 1 KB after the offset table.
+            var random = new Random(1);
+            string pixels = string.Join("\\", Enumerable.Range(0, 1024).Select(i => random.Next(65536).ToString()));
+            string file = Dcmtk.Make(folder, "ct", CT.Replace("US 2\n(0028,0011) US 2", "US 32\n(0028,0011) US 32").Replace("1\\2\\3\\4", pixels), "+l 100000");
+            string jpeg = Path.Combine(folder, "jpeg.dcm");
+            Dcmtk.Run("dcmcjpeg", "+fs 1 " + file + " " + jpeg);
+            int[] items = Dcmtk.Run("dcmdump", jpeg).Split('\n').Where(l => l.Contains("(fffe,e000) pi"))
+                .Select(l => int.Parse(l.Substring(l.LastIndexOf('#') + 1).Split(',')[0].Trim())).ToArray();
+            Assert.True(items.Length > 2);
+            string[] lines = ConvertNormalized(jpeg, "--extract", Path.Combine(folder, "copy.dcm"));
+            Assert.Contains(lines, l => l.Trim() == "0x7FE00010 (bulk data, " + items.Skip(1).Sum() + " bytes)");
+        }
+
+        [Fact]
         public void CompressedPixelDataFailsOnceBytesWereReadAgainAfterAPause()
         {
             string file = Dcmtk.Make(folder, "ct", CT, "");
