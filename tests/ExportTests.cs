@@ -106,6 +106,16 @@ namespace Tests
         }
 
         [Fact]
+        public void AnImageWithAnEmptyStudyUidIsAnonymizedToo()
+        {
+            string ct = Dcmtk.Make(folder, "ct", CT.Replace("(0020,000d) UI [1.2.3.4.5.6.7]", "(0020,000d) UI []"), "");
+            string target = Path.Combine(folder, "anon.dcm");
+            string text;
+            Assert.Equal(0, HostRun.Run(out text, "anonymize", ct, target));
+            Assert.DoesNotContain("PID123", Dcmtk.Run("dcmdump", target));
+        }
+
+        [Fact]
         public void TagExtractionGivesJustTheRequestedTags()
         {
             string ct = Dcmtk.Make(folder, "ct", CT, "");
