@@ -158,6 +158,18 @@ namespace Tests
             Assert.DoesNotContain("PID6", output);
         }
 
+        [Fact]
+        public void AnExistsQueryOnANumericAttributeNeedsNoValue()
+        {
+            Store("PID5", "1.2.5.1", "1.2.5.1.1");
+            string output;
+            Assert.True(HostRun.Run(out output, "perform", "Transfer", InParams("0x30012005 = DaiStar\n0x30012001 = DaiStar2\n" +
+                "0x30011406/0x30012004 roid = <PATIENT>PID5<STUDY>1.2.5.1.0<SERIES>1.2.5.1\n0x30011406/0x30011407/0x30011408 = Image\n" +
+                "0x30011406/0x30011407/0x3001140A/0x3001140E = EXISTS\n0x30011406/0x30011407/0x3001140A/0x3001140D int32 = 0x00280010\n"), "60") == 0, output);
+            Assert.Equal(0, HostRun.Run(out output, "repo", "list", "DaiStar2"));
+            Assert.Contains("<IMAGE>1.2.5.1.1", output);
+        }
+
         [Theory]
         // The selected object is not in the source: the exception's code (1).
         [InlineData("Transfer", "0x30012004 roid = <PATIENT>PID5<STUDY>1.2.5.1.0<SERIES>1.2.5.1<IMAGE>1.2.5.9\n", "1", null)]
