@@ -405,7 +405,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
             // starts.
             lock (this)
             {
-                if (mediaFull)
+                while (mediaFull && !AbortFlag && !CancelFlag)
                 {
                     Log.LogInfoAlways(LogEvent.performer, " Media is Full, So start hanging");
                     StartHanging();
