@@ -157,6 +157,25 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
             }          
         }
 
+        /// <summary>
+        /// Drops a faulted channel so that the next call creates a new one
+        /// </summary>
+        /// <returns>True if the channel was faulted and has been dropped</returns>
+        private bool IsChannelFaulted()
+        {
+            ICommunicationObject channel = remoteDataAccess as ICommunicationObject;
+            if (channel == null || channel.State != CommunicationState.Faulted)
+                return false;
+
+            channel.Abort();
+            if (proxy != null)
+                proxy.Abort();
+            proxy = null;
+            remoteDataAccess = null;
+            isInitialized = false;
+            return true;
+        }
+
         #endregion
 
         #region IDICOMFileAccess Members
@@ -176,7 +195,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
                 // time.
                 lock (this)
                 {
-                    if (!isInitialized)
+                    if (!isInitialized || IsChannelFaulted())
                     {
                         Init();
                     }
@@ -239,7 +258,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
             {
                 lock (this)
                 {
-                    if (!isInitialized)
+                    if (!isInitialized || IsChannelFaulted())
                     {
                         Init();
                     }
