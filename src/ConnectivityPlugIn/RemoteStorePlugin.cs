@@ -233,6 +233,17 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
                 // acquire lock to avoid race condition in multi-threaded scenario
                 lock (this)
                 {
+                    ICommunicationObject channel = remoteDataStore as ICommunicationObject;
+                    if (channel != null && channel.State == CommunicationState.Faulted)
+                    {
+                        Log.LogWarning(LogEvent.remoteStorePlugin, "WCF channel faulted, recreating connection");
+                        channel.Abort();
+                        proxy.Abort();
+                        proxy = null;
+                        remoteDataStore = null;
+                        isInitialized = false;
+                    }
+
                     // The lock serialises lazy setup so that concurrent callers build only one
                     // channel factory.
                     if (!isInitialized)
