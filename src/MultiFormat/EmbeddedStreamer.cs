@@ -39,6 +39,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
 
         private IDataObject configurationData;
         private IByteOutputStream outputStream;
+        private FileStream ownedFileStream;
         /// <summary>
         /// Set by Init from the config. It decides whether the PDF mime check applies.
         /// </summary>
@@ -80,7 +81,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
         public virtual void Init(string fileName, IDataObject config)
         {
             FileStream fileStream = FileUtil.GetFullAccessStreamForWrite(fileName,
-                FileMode.Append);
+                FileMode.Create);
+            ownedFileStream = fileStream;
             outputStream = new StreamToByteOutputStreamConverter(fileStream);
             configurationData = config;
             brokerContext = ConfigUtil.DetermineNativeBrokerContext(configurationData);
@@ -163,6 +165,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
 
             // The whole document is written in one call, with no chunking.
             outputStream.WriteBytes(bytes.Length, 0, bytes);
+            if (ownedFileStream != null)
+            {
+                ownedFileStream.Close();
+                ownedFileStream = null;
+            }
         }
 
         #endregion
