@@ -21,6 +21,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
    {
       private IDataObject configurationData;
       private IByteOutputStream outputStream;
+      private string outputFileName;
       // --- constructor ---
       public XMLStreamer()
       {
@@ -35,6 +36,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
       public virtual void Init(IByteOutputStream theOutputSteam, IDataObject config)
       {
          outputStream = theOutputSteam;
+         outputFileName = null;
          configurationData = config;
       }
       // --- IMultiFormatStreamer members ---
@@ -42,8 +44,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
       {
          // Append to each file just in case there is more than one data object
          System.IO.FileStream fileStream = FileUtil.GetFullAccessStreamForWrite(fileName, System.IO.FileMode.Append);
-         // The file stream is wrapped and kept open here; this class never closes it.
-         outputStream = new StreamToByteOutputStreamConverter(fileStream);
+         // The file is opened here only to create it; WriteDataObject reopens it for each
+         // write and closes it afterwards, so no handle stays open.
+         fileStream.Dispose();
+         outputFileName = fileName;
+         outputStream = null;
          configurationData = config;
       }
 
@@ -84,7 +89,23 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
          dataObjectOutputStreamCtl.IsWritingDICOMRepresentation = true;
          // Each call appends one record to the same output stream, so repeated calls build up
          // several records in one file.
-         dataObjectOutputStream.WriteDataObject(new ByteOutputStreamToStreamConverter(outputStream), dataObject);
+         System.IO.FileStream fileStream = null;
+         if (outputFileName != null)
+         {
+            fileStream = FileUtil.GetFullAccessStreamForWrite(outputFileName, System.IO.FileMode.Append);
+            outputStream = new StreamToByteOutputStreamConverter(fileStream);
+         }
+         try
+         {
+            dataObjectOutputStream.WriteDataObject(new ByteOutputStreamToStreamConverter(outputStream), dataObject);
+         }
+         finally
+         {
+            if (fileStream != null)
+            {
+               fileStream.Dispose();
+            }
+         }
       }
    }
 }
