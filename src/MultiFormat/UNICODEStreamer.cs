@@ -24,6 +24,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
         /// </summary>
         private IDataObject configurationData;
         private IByteOutputStream outputStream;
+        private FileStream writeStream;
+        private string outputFileName;
 
 
         /*
@@ -53,6 +55,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
         /// </summary>
         public virtual void Init(IByteOutputStream theOutputSteam, IDataObject config)
         {
+            CloseWriteStream();
+            outputFileName = null;
+
             // The caller owns this stream; this class never closes it.
             outputStream = theOutputSteam;
 
@@ -70,10 +75,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
         /// </summary>
         public virtual void Init(string fileName, IDataObject config)
         {
+            CloseWriteStream();
+
             // FileMode.Append adds the dump after any existing file content.
             FileStream theWriteStream =
                 FileUtil.GetFullAccessStreamForWrite(fileName, FileMode.Append);
 
+            writeStream = theWriteStream;
+            outputFileName = fileName;
             outputStream = new StreamToByteOutputStreamConverter(theWriteStream);
 
             configurationData = config;
@@ -112,16 +121,38 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
                 (IDICOMObjectPrintWriter)
                 Broker.GetBroker("DEFAULT").CreateInstance("IDICOMObjectPrintWriter");
 
-            ByteOutputStreamToStreamConverter stream = new ByteOutputStreamToStreamConverter(outputStream);
+            if (outputFileName != null && writeStream == null)
+            {
+                writeStream = FileUtil.GetFullAccessStreamForWrite(outputFileName, FileMode.Append);
+                outputStream = new StreamToByteOutputStreamConverter(writeStream);
+            }
 
-            // Unicode mode and the output stream are set before printing, since both govern what
-            // is written.
-            printWriter.UnicodeMode = true;
-            printWriter.OutputStream = stream;
-            printWriter.PrintDataObject(dataObject);
-            // Flushed so the printed text reaches the underlying stream before returning; the
-            // stream itself stays open.
-            stream.Flush();
+            try
+            {
+                ByteOutputStreamToStreamConverter stream = new ByteOutputStreamToStreamConverter(outputStream);
+
+                // Unicode mode and the output stream are set before printing, since both govern what
+                // is written.
+                printWriter.UnicodeMode = true;
+                printWriter.OutputStream = stream;
+                printWriter.PrintDataObject(dataObject);
+                // Flushed so the printed text reaches the underlying stream before returning; a
+                // file opened by Init is closed below.
+                stream.Flush();
+            }
+            finally
+            {
+                CloseWriteStream();
+            }
+        }
+
+        private void CloseWriteStream()
+        {
+            if (writeStream != null)
+            {
+                writeStream.Close();
+                writeStream = null;
+            }
         }
     }
 }
