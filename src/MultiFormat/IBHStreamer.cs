@@ -64,7 +64,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
             // This still opens or creates the file in append mode, even though nothing is ever
             // written to it.
             FileStream fileStream = FileUtil.GetFullAccessStreamForWrite(fileName, FileMode.Append);
-            outputStream = new StreamToByteOutputStreamConverter(fileStream);
+            fileStream.Dispose();
+            outputStream = null;
             configurationData = config;
         }
 
