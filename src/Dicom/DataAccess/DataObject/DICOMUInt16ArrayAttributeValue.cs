@@ -64,7 +64,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 					{
 					rangeValues = argument.GetElementsRange(0, nrElements-1);
 					}
-				return CompareUtil.Compare(elementData, rangeValues);
+				ushort[] thisValues = elementData;
+				if (thisValues != null && thisValues.Length != nrOfElements)
+					{
+					thisValues = new ushort[nrOfElements];
+					System.Array.Copy(elementData, thisValues, nrOfElements);
+					}
+				return CompareUtil.Compare(thisValues, rangeValues);
 				}
 			catch(InvalidCastException e)
 				{
@@ -88,7 +94,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 			if (dataAttributeValue == null)
 				{
 				// Marks the instance as initialized with elementData set to null, so Capacity
-				// afterwards throws NullReferenceException.
+				// afterwards reports 0.
 				initialized = true; // do not initialize with values
 				return;
 				}
@@ -101,9 +107,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 				nrOfElements = dataAttributeValue.NrOfElements;
 				if (nrOfElements > 0)
 					{
-					// The array allocated just before is replaced by an exact-length copy, so
-					// spare capacity is lost whenever there is at least one element.
-					elementData = argument.GetElementsRange(0, nrOfElements-1);
+					// The elements are copied into the array allocated just before, so spare
+					// capacity is kept.
+					System.Array.Copy(argument.GetElementsRange(0, nrOfElements-1), elementData, nrOfElements);
 					}
 				}
 			catch(InvalidCastException e)
@@ -145,7 +151,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 					}
 				// Capacity can be larger than NrOfElements; only the first NrOfElements entries
 				// hold data.
-				return elementData.Length;
+				return elementData == null ? 0 : elementData.Length;
 				}
 			}
 
