@@ -225,7 +225,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 				{
 					throw new FailException("Object is not yet initialized");
 				}
-				return elementData.Length;
+				return elementData == null ? 0 : elementData.Length;
 			}
 		}
 
