@@ -504,7 +504,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
         {
             // Only whole values get past this parse; a fraction, NaN or infinity throws here
             // before any length check.
-            long valueLong = long.Parse(valueDouble.ToString(), CultureInfo.InvariantCulture);
+            long valueLong = long.Parse(valueDouble.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
             int intLength = valueLong.ToString().Length;
 
             // as per DICOM it should be smaller or equal to 12 bytes
