@@ -49,7 +49,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 		IGetAcceptedAssociation, ISetConnectionUsageContext, IGetVolumeLabel,
 		ISetProgressListener, IRequestRoleReversal, IEventReport, ISessionID, IThrottleConnection
 	{
-	private static string roleReversalSOPClassUID = null;
+	private string roleReversalSOPClassUID = null;
 	private static int timeoutForCancelRequest = Wall.RootGetInt ("TimeoutForCancelRequest", -1);
 
 	private static string DICOMNetworkSCURoleReversalSopClassUID = Wall.RootGetString("DICOMNetworkSCURoleReversalSopClassUID", null);
@@ -981,8 +981,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 		///the value is used for all SOP classes that has SCP role</param>
 		public void RequestScuScpRoleReversal(string affectedSOPClassUID)
 			{
-				// The UID is stored in a static field. It is shared by all connections until some
-				// instance calls Reset.
+				// The UID is kept for this connection until it calls Reset.
 				roleReversalSOPClassUID = affectedSOPClassUID;
 			}
 
@@ -1293,7 +1292,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 				else 
 				{
 					presentationContextArray = CreatePresentationContexts(
-						sopTxPairs, brokerContext, associationContext);
+						sopTxPairs, brokerContext, associationContext, roleReversalSOPClassUID);
 				}
 			}
 			dcDescriptor.PresentationContexts = presentationContextArray;
@@ -1312,7 +1311,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 		/// <param name="sopTxPairs">The sop-tx pairs.</param>
 		/// <returns>The presentations contexts..</returns>
 		protected internal static IPresentationContext[]CreatePresentationContexts(IDataObjectArray sopTxPairs,
-			string brokerContext, string associationContext) 
+			string brokerContext, string associationContext, string roleReversalSOPClassUID = null) 
 		{
 
 			int nrOfPairs = sopTxPairs.NrOfElements;
@@ -1760,8 +1759,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 		protected internal virtual void Reset()
 		{
 			connection = null;
-			// The role reversal UID is static, so this reset affects every instance. It also
-			// clears a pending request made by another connection.
+			// Clears only this connection's role reversal request.
 			roleReversalSOPClassUID = null;
 		}
 
