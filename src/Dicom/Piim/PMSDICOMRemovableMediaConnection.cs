@@ -134,6 +134,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
         {
             add
             {
+                lock (mediaInsertEventListenerList)
+                {
                 // Only the first subscriber causes a registration with the media service. Later
                 // subscribers are added to the list alone, so the service sees at most one insert
                 // registration from this connection.
@@ -151,9 +153,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 // The listener is added even when the service or id was missing. In that case the
                 // list becomes non-empty without any registration being made.
                 mediaInsertEventListenerList.Add(value);
+                }
             }
             remove
             {
+                lock (mediaInsertEventListenerList)
+                {
                 // Removing a handler that is not in the list leaves the count unchanged.
                 // Unregistering happens only when this removal leaves the list empty.
                 mediaInsertEventListenerList.Remove(value);
@@ -170,6 +175,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                     }
                    
                 }
+                }
             }
         }
 
@@ -181,6 +187,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
         {
             add
             {
+                lock (mediaEjectEventListenerList)
+                {
                 // The same first-subscriber rule as for Inserted applies, using the eject list and
                 // the eject registration.
                 if (mediaEjectEventListenerList.Count == 0)
@@ -193,9 +201,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                     }
                 }
                 mediaEjectEventListenerList.Add(value);
+                }
             }
             remove
             {
+                lock (mediaEjectEventListenerList)
+                {
                 // Unregistering happens only when this removal empties the list.
                 mediaEjectEventListenerList.Remove(value);
                 if (mediaEjectEventListenerList.Count == 0)
@@ -206,6 +217,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                     {
                         mediaService.UnregisterEjectEvent(new RemovableMediaEventHandler(OnMediaEvent), id);
                     }
+                }
                 }
             }
         }
@@ -390,6 +402,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
         {
             add
             {
+                lock (repositoryUpdatedListenerList)
+                {
                 if (repositoryUpdatedListenerList.Count == 0)
                 {
                   
@@ -402,9 +416,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                     }
                 }
                 repositoryUpdatedListenerList.Add(value);
+                }
             }
             remove
             {
+                lock (repositoryUpdatedListenerList)
+                {
                 repositoryUpdatedListenerList.Remove(value);
 
                 if (repositoryUpdatedListenerList.Count == 0)
@@ -417,6 +434,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                     }
                 }
 
+                }
             }
         }
 
