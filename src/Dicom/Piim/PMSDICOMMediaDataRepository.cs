@@ -78,6 +78,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
         {
             add
             {
+                lock (repositoryUpdatedListenerList)
+                {
                 // Registers with the file repository service once, for the first listener only.
                 // Later listeners share that single registration.
                 if (repositoryUpdatedListenerList.Count == 0)
@@ -93,9 +95,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                            new RepositoryUpdatedEventHandler(OnRepositoryUpdatedEvent), dicomHomeDir);
                 }
                 repositoryUpdatedListenerList.Add(value);
+                }
             }
             remove
             {
+                lock (repositoryUpdatedListenerList)
+                {
                 repositoryUpdatedListenerList.Remove(value);
 
                 // Unregisters when the last listener leaves. The service compares handlers by
@@ -109,6 +114,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                     if (repositoryServiceEvents != null)
 						repositoryServiceEvents.UnregisterRepositoryUpdateEvent(
 							new RepositoryUpdatedEventHandler(OnRepositoryUpdatedEvent), dicomHomeDir);
+                }
                 }
             }
         }
