@@ -819,8 +819,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
             if (pimSysID == null)
             {
                 Log.LogUserRecoverableError(LogEvent.performer, name + "Could not find pimTargetRepositoryId in Inparameters.");
-                // A missing target id also clears sourceConnection, so ExecuteStep fails even
-                // though the source has already been connected.
+                // A missing target id also closes and clears sourceConnection, so ExecuteStep
+                // fails even though the source has already been connected.
+                sourceConnection.CloseSourceConnection();
                 sourceConnection = null;
                 return;
             }
