@@ -951,6 +951,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
 				}
 			}
 
+			// Release the storage commit delegate and close its response connection.
+			if (this.storageCommitDelegate != null)
+			{
+				this.storageCommitDelegate.ReleaseDelegateResources();
+				this.storageCommitDelegate = null;
+			}
+
 			SessionStoreUtils.LogAllMessagesInSessionTableToService(this.sessionStoreID,newStatus);
 			// Only the instance that created the session table removes it; a shared table is left
 			// in place.
