@@ -506,11 +506,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
                 {
                     IDataObject inParams = CreateInParameters(incomingConnection);
 
-                    // Without the two repository ids no session can run. The slot is given back
-                    // and the accepter stops for good.
+                    // Without the two repository ids no session can run. The slot is given back,
+                    // the connection closed and the accepter stops for good.
                     if (inParams == null)
                     {
                         FreeScpResource(); // no SCP possible
+                        CloseConnection(incomingConnection);
                         break;
                     }
 
