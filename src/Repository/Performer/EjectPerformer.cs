@@ -143,6 +143,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 				Log.LogNonRecoverableError(LogEvent.eject, "Repositry " + repositoryUID + "does not exist.", e);
 				
 				FailExecution(StatusCode.ERR_PATH_NOT_FOUND);
+				return;
 			}
 
 			try
