@@ -70,7 +70,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
 
             internal static void Reset()
             {
-                perObjectTypeStatistics.Clear();
+                lock (perObjectTypeStatistics)
+                {
+                    perObjectTypeStatistics.Clear();
+                }
             }
 
             /// <summary>
