@@ -483,7 +483,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
 			{
 				metaHeader = new DICOMDataObject();
 				((IPkgDataObject)metaHeader).Init(null, dictionary);
-				((IDICOMStreamInput)sourceConnection).ReadMetaHeader((string)fileList[i], metaHeader);
+				if (sourceConnection is IDICOMStreamInput)
+				{
+					((IDICOMStreamInput)sourceConnection).ReadMetaHeader((string)fileList[i], metaHeader);
+				}
+				else
+				{
+					DICOMCopyUtils.ReadMetaHeader((string)fileList[i], metaHeader);
+				}
 				if (metaHeader != null)
 				{
 					string sopClass = DAIUtil.GetStringValue(metaHeader, DICOMSOPConstants.SOP_CLASS_UID);
@@ -942,6 +949,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
 					// status without sending a request.
 					CommitTransferredImages(newStatus != 4);
 				}
+			}
+
+			// Release the storage commit delegate and close its response connection.
+			if (this.storageCommitDelegate != null)
+			{
+				this.storageCommitDelegate.ReleaseDelegateResources();
+				this.storageCommitDelegate = null;
 			}
 
 			SessionStoreUtils.LogAllMessagesInSessionTableToService(this.sessionStoreID,newStatus);

@@ -75,7 +75,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 				byte[] compareData = new byte[nrOfElementsInCompare];
 				if (nrOfElementsInCompare > 0)
 					compareData = compareArray.GetElementsRange(0, nrOfElementsInCompare - 1);
-				return CompareUtil.Compare(elementData, compareData);
+				byte[] thisData = elementData;
+				if (thisData != null && thisData.Length != nrOfElements)
+				{
+					thisData = new byte[nrOfElements];
+					Array.Copy(elementData, thisData, nrOfElements);
+				}
+				return CompareUtil.Compare(thisData, compareData);
 			}
 			catch (InvalidCastException exc)
 			{
@@ -98,12 +104,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 			{
 				IByteArray byteArrayAttributeValue = (IByteArray)dataAttributeValue;
 				int capacity = byteArrayAttributeValue.Capacity;
-				// Capacity is reserved first, but a non-empty source then replaces it with an
-				// exact-size copy, so capacity drops to the element count.
+				// Capacity is reserved first, and a non-empty source's elements are copied into
+				// it, so the copy keeps the capacity.
 				elementData = new byte[capacity];
 				nrOfElements = dataAttributeValue.NrOfElements;
 				if (nrOfElements > 0)
-					elementData = byteArrayAttributeValue.GetElementsRange(0, nrOfElements - 1);
+					Array.Copy(byteArrayAttributeValue.GetElementsRange(0, nrOfElements - 1), elementData, nrOfElements);
 			}
 			catch (InvalidCastException exc)
 			{
@@ -127,7 +133,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 			{
 				if (!initialized)
 					throw new FailException("Array is not yet initialized");
-				return elementData.Length;
+				return elementData == null ? 0 : elementData.Length;
 			}
 		}
 

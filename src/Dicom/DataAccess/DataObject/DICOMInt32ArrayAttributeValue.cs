@@ -102,8 +102,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 				{
 					compareObjectElementData = compareObject.GetElementsRange(0, compareObjectLength - 1);
 				}
-                // This side passes its whole backing array, spare capacity included.
-                return CompareUtil.Compare(elementData, compareObjectElementData);
+                // This side also passes only its filled elements, not its spare capacity.
+                int[] thisElementData = elementData;
+                if (elementData != null && elementData.Length > nrOfElements)
+                {
+                    thisElementData = new int[nrOfElements];
+                    Array.Copy(elementData, thisElementData, nrOfElements);
+                }
+                return CompareUtil.Compare(thisElementData, compareObjectElementData);
             }
             catch (InvalidCastException e)
             {
@@ -138,9 +144,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 				nrOfElements = dataAttributeValue.NrOfElements;
 				if (nrOfElements > 0)
 				{
-					// This replaces the capacity-sized array with one exactly nrOfElements long,
-					// so the result has no spare room.
-					elementData = sourceObject.GetElementsRange(0, nrOfElements - 1);
+					// The elements are copied into the capacity-sized array, so the result keeps
+					// its spare room.
+					Array.Copy(sourceObject.GetElementsRange(0, nrOfElements - 1), elementData, nrOfElements);
 				}
 			}
             catch (InvalidCastException e)
@@ -178,7 +184,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 					throw new FailException("Array is not yet initialized");
 				}
 
-				return elementData.Length;
+				return elementData == null ? 0 : elementData.Length;
 			}
 		}
 

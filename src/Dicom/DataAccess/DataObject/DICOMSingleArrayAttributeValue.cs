@@ -56,8 +56,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             set
             {
                 // Setting true replaces the sentinel with null, so a value initialized with
-                // nothing becomes initialized yet holds no storage; later reads of Capacity or
-                // elements then reach a null array.
+                // nothing becomes initialized yet holds no storage; Capacity then reports 0.
                 if (value == true)
                 {
                     if (this.elementData == dummyElementData)
@@ -131,10 +130,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                     value2 = value.GetElementsRange(0,nsize2-1);
                 }
 
-                // The whole backing array is compared, including any slots beyond nrOfElements
-                // left over from Init(length), so two values with equal elements but different
-                // capacity may not compare Equal.
-                return CompareUtil.Compare(this.elementData, value2);
+                // Only the first nrOfElements slots are compared, so unused capacity left over
+                // from Init(length) does not affect the result.
+                float[] value1 = this.elementData;
+                if (value1 != null && value1.Length != this.nrOfElements)
+                {
+                    value1 = new float[this.nrOfElements];
+                    Array.Copy(this.elementData, value1, this.nrOfElements);
+                }
+                return CompareUtil.Compare(value1, value2);
             }
             catch(System.InvalidCastException castException)
             {
@@ -167,15 +171,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 ISingleArray dataValue = (ISingleArray) dataAttributeValue;
                 int nCapacity = dataValue.Capacity;
 
-                // This capacity-sized array is replaced below whenever the source has elements,
-                // because GetElementsRange returns exactly nrOfElements entries; capacity is then
-                // lost, e.g. source capacity 10 with 3 elements gives a copy of capacity 3.
+                // The source's elements are copied into this capacity-sized array, so capacity is
+                // kept, e.g. source capacity 10 with 3 elements gives a copy of capacity 10.
                 this.elementData = new float[nCapacity];
 
                 this.nrOfElements = dataAttributeValue.NrOfElements;
                 if(this.nrOfElements > 0)
                 {
-                    this.elementData = dataValue.GetElementsRange(0, this.nrOfElements-1);
+                    Array.Copy(dataValue.GetElementsRange(0, this.nrOfElements-1), this.elementData, this.nrOfElements);
                 }
             }
             catch (InvalidCastException castException)
@@ -219,8 +222,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                     throw new FailException("Array is not yet initialized");
                 }
 
-                // Throws through the null array if the value was initialized from null.
-                return this.elementData.Length;
+                // A value initialized from null has no array and reports 0.
+                return this.elementData == null ? 0 : this.elementData.Length;
             }
         }
 

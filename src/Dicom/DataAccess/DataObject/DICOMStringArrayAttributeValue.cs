@@ -125,9 +125,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                     value2 = value.GetElementsRange(0,nsize2-1);
                 }
 
-                // The whole backing array is compared, including unused slots left by
-                // Init(length), so equal elements with different capacity may not compare Equal.
-                return CompareUtil.Compare(this.elementData, value2);
+                // Only the first nrOfElements entries are compared, so unused slots left by
+                // Init(length) do not take part in the comparison.
+                var value1 = this.elementData;
+                if(value1 != null && value1.Length != this.nrOfElements)
+                {
+                    value1 = new string[this.nrOfElements];
+                    Array.Copy(this.elementData, value1, this.nrOfElements);
+                }
+                return CompareUtil.Compare(value1, value2);
             }
             catch(System.InvalidCastException castException)
             {
@@ -157,8 +163,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 IStringArray dataValue = (IStringArray) dataAttributeValue;
                 int nCapacity = dataValue.Capacity;
 
-                // This is replaced whenever the source has elements, because GetElementsRange
-                // returns only nrOfElements entries, so the source capacity is not kept.
+                // The source's elements are copied into this array, so the source capacity is
+                // kept.
                 this.elementData = new string[nCapacity];
 
                 this.nrOfElements = dataAttributeValue.NrOfElements;
@@ -166,7 +172,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 {
                     // The strings are copied by reference; since strings are immutable, the source
                     // and the copy do not affect each other.
-                    this.elementData = dataValue.GetElementsRange(0, this.nrOfElements-1);
+                    Array.Copy(dataValue.GetElementsRange(0, this.nrOfElements-1), this.elementData, this.nrOfElements);
                 }
             }
             catch (InvalidCastException castException)
@@ -209,7 +215,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                     throw new FailException("Array is not yet initialized");
                 }
 
-                return this.elementData.Length;
+                return this.elementData == null ? 0 : this.elementData.Length;
             }
         }
 

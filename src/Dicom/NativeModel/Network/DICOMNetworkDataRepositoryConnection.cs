@@ -49,7 +49,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 		IGetAcceptedAssociation, ISetConnectionUsageContext, IGetVolumeLabel,
 		ISetProgressListener, IRequestRoleReversal, IEventReport, ISessionID, IThrottleConnection
 	{
-	private static string roleReversalSOPClassUID = null;
+	private string roleReversalSOPClassUID = null;
 	private static int timeoutForCancelRequest = Wall.RootGetInt ("TimeoutForCancelRequest", -1);
 
 	private static string DICOMNetworkSCURoleReversalSopClassUID = Wall.RootGetString("DICOMNetworkSCURoleReversalSopClassUID", null);
@@ -507,7 +507,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 			}
 			// Abort is sent only while the association state is exactly "associated". In every
 			// case the local state is reset afterwards.
-			if (connection != null && !IdleState)
+			if (connection != null && IdleState)
 			{
 				try
 				{
@@ -981,8 +981,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 		///the value is used for all SOP classes that has SCP role</param>
 		public void RequestScuScpRoleReversal(string affectedSOPClassUID)
 			{
-				// The UID is stored in a static field. It is shared by all connections until some
-				// instance calls Reset.
+				// The UID is kept for this connection until it calls Reset.
 				roleReversalSOPClassUID = affectedSOPClassUID;
 			}
 
@@ -1293,7 +1292,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 				else 
 				{
 					presentationContextArray = CreatePresentationContexts(
-						sopTxPairs, brokerContext, associationContext);
+						sopTxPairs, brokerContext, associationContext, roleReversalSOPClassUID);
 				}
 			}
 			dcDescriptor.PresentationContexts = presentationContextArray;
@@ -1312,7 +1311,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 		/// <param name="sopTxPairs">The sop-tx pairs.</param>
 		/// <returns>The presentations contexts..</returns>
 		protected internal static IPresentationContext[]CreatePresentationContexts(IDataObjectArray sopTxPairs,
-			string brokerContext, string associationContext) 
+			string brokerContext, string associationContext, string roleReversalSOPClassUID = null) 
 		{
 
 			int nrOfPairs = sopTxPairs.NrOfElements;
@@ -1598,14 +1597,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 							// For this reason the count can exceed the table size.
 							localSOPTRbyUID[sopUID] = localPresCon;
 							countLocalSOPClassUIDs++;
-							// presentationID is never incremented inside this loop, so every added
-							// context shares the same ID. This check only catches a starting ID
+							// Each added context takes the next odd ID. This check catches an ID
 							// above 255.
 							if (presentationID > 255) 
 							{
 								throw new FailException("Maximum number of presentation "+
 									"contexts (128) reached.");
 							}
+							presentationID += 2;
 
 						} // end if
 					} // end for k
@@ -1760,8 +1759,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 		protected internal virtual void Reset()
 		{
 			connection = null;
-			// The role reversal UID is static, so this reset affects every instance. It also
-			// clears a pending request made by another connection.
+			// Clears only this connection's role reversal request.
 			roleReversalSOPClassUID = null;
 		}
 
