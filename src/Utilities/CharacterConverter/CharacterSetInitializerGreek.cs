@@ -26,7 +26,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
         private const bool supportsSeparator = true;
 
         private const int g0Id = 6;
-        private const int g1d = 126;
+        private const int g1Id = 126;
         private const string definedTerm = "ISO_IR 126";
         /// <summary>
         /// This term is used only when code extensions are active.
@@ -42,7 +42,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
                 mcsid,
                 supportsSeparator,
                 g0Escape, g1Escape,
-                g0Id, g1d,
+                g0Id, g1Id,
                 definedTerm,
                 definedTermCe);
             return theConverter;

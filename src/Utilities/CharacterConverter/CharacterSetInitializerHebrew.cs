@@ -25,7 +25,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
         private const bool supportsSeparator = true;
 
         private const int g0Id = 6;
-        private const int g1d = 138;
+        private const int g1Id = 138;
         private const string definedTerm = "ISO_IR 138";
         /// <summary>
         /// The plain term applies to a single set without code extensions.
@@ -41,7 +41,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
                 mcsid,
                 supportsSeparator,
                 g0Escape, g1Escape,
-                g0Id, g1d,
+                g0Id, g1Id,
                 definedTerm,
                 definedTermCe);
             return theConverter;

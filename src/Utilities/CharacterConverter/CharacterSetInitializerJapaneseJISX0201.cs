@@ -14,7 +14,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
         /// The G0 id here is 14, unlike the 6 used by the ISO 8859 initializers.
         /// </summary>
         private const int g0Id = 14;
-        private const int g1d = 13;
+        private const int g1Id = 13;
         private const string definedTerm = "ISO_IR 13";
         private const string definedTermCe = "ISO 2022 IR 13";
         
@@ -27,7 +27,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
                 mcsid,
                 supportsSeparator,
                 g0Escape, g1Escape, 
-                g0Id, g1d,
+                g0Id, g1Id,
                 definedTerm,
                 definedTermCe);
             return theConverter;

@@ -20,7 +20,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
         private static readonly byte[] g0Escape = new byte[] {0x1b, 0x24, 0x42}; // HEX: 1b 24 42 ASCII: $B
         private const byte[]  g1Escape = null; 
         private const int g0Id = 87;
-        private const int g1d = 0;
+        private const int g1Id = 0;
         /// <summary>
         /// There is no plain defined term, only the code-extension one, so this set is never
         /// selected without escapes.

@@ -21,7 +21,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
         private const byte[] g1Escape = null;
 
         private const int g0Id = 159;
-        private const int g1d = 0;
+        private const int g1Id = 0;
         /// <summary>
         /// Only the code-extension term exists, so this set always needs its escape.
         /// </summary>

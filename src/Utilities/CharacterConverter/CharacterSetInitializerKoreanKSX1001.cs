@@ -23,7 +23,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
         /// The G0 id is 0 because this converter does not handle ASCII itself.
         /// </summary>
         private const int g0Id = 0;
-        private const int g1d = 149;
+        private const int g1Id = 149;
         private const string definedTerm = null;
         private const string definedTermCe = "ISO 2022 IR 149";
         
@@ -36,7 +36,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
                 supportsSeparator,
                 null, g1Escape,
                 0 /*in ISO-IR-149 the g0Id is DS Ascii, not implemeted by decoding and encoding ASCII : g0Id = 6 */,
-                g1d,
+                g1Id,
                 null,
                 definedTermCe);
 

@@ -24,7 +24,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
         private const bool supportsSeparator = true;
 
         private const int g0Id = 6;
-        private const int g1d = 100;
+        private const int g1Id = 100;
         /// <summary>
         /// The plain term selects this set without escapes. The second term applies when code
         /// extensions are in use.
@@ -42,7 +42,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
                 mcsid,
                 supportsSeparator,
                 g0Escape, g1Escape,
-                g0Id, g1d,
+                g0Id, g1Id,
                 definedTerm,
                 definedTermCe);
             

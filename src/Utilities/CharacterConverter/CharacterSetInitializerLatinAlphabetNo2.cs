@@ -24,7 +24,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
         private const bool supportsSeparator = true;
 
         private const int g0Id = 6;
-        private const int g1d = 101;
+        private const int g1Id = 101;
         /// <summary>
         /// Keep the G1 id and both terms consistent with one another and with the G1 escape.
         /// </summary>
@@ -40,7 +40,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
                 mcsid,
                 supportsSeparator,
                 g0Escape, g1Escape,
-                g0Id, g1d,
+                g0Id, g1Id,
                 definedTerm,
                 definedTermCe);
             

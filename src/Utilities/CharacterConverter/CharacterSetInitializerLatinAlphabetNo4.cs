@@ -1,7 +1,7 @@
 namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter {
     /// <summary>
     /// Registers the ISO_IR 110 single-byte set. Its G0 escape is the same as the other single-byte
-    /// sets, so only the G1 escape, g1d and the two defined terms tell it apart.
+    /// sets, so only the G1 escape, g1Id and the two defined terms tell it apart.
     /// </summary>
     public sealed class CharacterSetInitializerLatinAlphabetNo4 : CharacterSetInitializer
     {
@@ -9,7 +9,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter {
         static readonly private byte[] g1Escape = new byte[] { 0x1b, 0x2d, 0x44 };
         private const bool supportsSeparator = true;
         private const int g0Id = 6;
-        private const int g1d = 110;
+        private const int g1Id = 110;
         private const string definedTerm = "ISO_IR 110";
         private const string definedTermCe = "ISO 2022 IR 110";
 
@@ -19,7 +19,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter {
         internal override CharacterConverter Create(int mcsid)
         {
             CharacterConverter converter = new CharacterConverterSingleByte(mcsid, supportsSeparator,
-                g0Escape, g1Escape, g0Id, g1d,
+                g0Escape, g1Escape, g0Id, g1Id,
                 definedTerm,
                 definedTermCe);
             return converter;

@@ -10,7 +10,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
         static readonly private byte[] g1Escape = new byte[] { 0x1b, 0x2d, 0x4d };
         private const bool supportsSeparator = true;
         private const int g0Id = 6;
-        private const int g1d = 148;
+        private const int g1Id = 148;
         private const string definedTerm = "ISO_IR 148";
         private const string definedTermCe = "ISO 2022 IR 148";
 
@@ -20,7 +20,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
         internal override CharacterConverter Create(int mcsid)
         {
             CharacterConverter converter = new CharacterConverterSingleByte(mcsid, supportsSeparator,
-                g0Escape, g1Escape, g0Id, g1d,
+                g0Escape, g1Escape, g0Id, g1Id,
                 definedTerm,
                 definedTermCe);
             return converter;
