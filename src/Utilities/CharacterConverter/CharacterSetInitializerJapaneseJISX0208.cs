@@ -37,7 +37,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
                 mcsid,
                 supportsSeparator,
                 g0Escape, null,
-                g0Id, 0,
+                g0Id, g1Id,
                 null,
                 definedTermCe);
 

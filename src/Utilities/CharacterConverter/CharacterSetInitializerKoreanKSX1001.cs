@@ -35,7 +35,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
                 mcsid,
                 supportsSeparator,
                 null, g1Escape,
-                0 /*in ISO-IR-149 the g0Id is DS Ascii, not implemeted by decoding and encoding ASCII : g0Id = 6 */,
+                g0Id /*in ISO-IR-149 the g0Id is DS Ascii, not implemeted by decoding and encoding ASCII : g0Id = 6 */,
                 g1Id,
                 null,
                 definedTermCe);
