@@ -72,12 +72,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         /// Sequences copied from the first shared functional group onto the volume set object
         /// itself, not onto each volume definition.
         /// </summary>
-        private readonly uint[] functionalGroupSequenceTags = { 0x00209071u, 0x00289132u };
+        private readonly uint[] functionalGroupSequenceTags = { 0x00209071u, FrameVoiLutSequenceTag };
         /// <summary>
         /// Sequences copied from per-frame groups, where per-frame entry N feeds volume definition
         /// N.
         /// </summary>
-        private readonly uint[] perFrameFunctionlGrpSequenceTags = { 0x00089124u, 0x00189341u, 0x00189504u };
+        private readonly uint[] perFrameFunctionlGrpSequenceTags = { 0x00089124u, 0x00189341u, XRay3DFrameTypeSequenceTag };
         private IBulkDataWindowStream predecessor;
         private IBulkDataWindowStream successor;
         /// <summary>
