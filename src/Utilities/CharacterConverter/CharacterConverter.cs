@@ -502,7 +502,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             definedTermWithCodeExtension = theDefinedTermWithCodeExtension;
             // One bit per converter id, so collections are int bit masks; ids must stay below 31
             // for the bit to fit a positive int, e.g. id 5 gives 0x20.
-            mcsIdAsBit = ((int)1) << theMcsId;
+            mcsIdAsBit = 1 << theMcsId;
         }
 
         /// <summary>

@@ -517,7 +517,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
                     messageBuf.Append("Escape sequence");
                     for (int i = 0; i < ce.escapeSequence.Length; i++)
                     {
-                        byte b = (byte)ce.escapeSequence[i];
+                        byte b = ce.escapeSequence[i];
 
                         messageBuf.Append(", 0x");
                         if ((b & 0xf0) == 0)
