@@ -177,18 +177,18 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             IDataObject rtxSeq = (IDataObject)Broker.GetBroker("DICOM").CreateInstance("IDataObject");
             rtxSeq.Init(null);
             DAIUtil.SetDataObjectArrayValue(outObject, 0x00400555u, new IDataObject[] {rtxSeq});
-            string[] hintType = { "1.2.840.10008.5.1.4.1.1.13.1.1" };
+            string[] sopClassUid = { "1.2.840.10008.5.1.4.1.1.13.1.1" };
 
-            outObject.SetString(0x00080016u, 15, 21, hintType);
+            outObject.SetString(0x00080016u, 15, 21, sopClassUid);
             // The value read here from the output feeds the two-way adjustment below.
-            string xSopClassUid = DAIUtil.GetStringValue(outObject, 0x00080018u);
-            string xSeriesNo = DAIUtil.GetStringValue(outObject, 0x0008001Bu);
-            if (string.IsNullOrEmpty(xSeriesNo))
+            string sopInstanceUid = DAIUtil.GetStringValue(outObject, 0x00080018u);
+            string originalSopClassUid = DAIUtil.GetStringValue(outObject, 0x0008001Bu);
+            if (string.IsNullOrEmpty(originalSopClassUid))
             {
                 // With no value in the second tag, ".1" is appended to the first and the second is
                 // set from the input's SOP class, read before the input's attributes were moved out.
-                xSopClassUid = xSopClassUid + ".1";
-                outObject.SetString(0x00080018u, 15, 21, new string[] { xSopClassUid });
+                sopInstanceUid = sopInstanceUid + ".1";
+                outObject.SetString(0x00080018u, 15, 21, new string[] { sopInstanceUid });
                 string studyDescription = inputSopClassUid;
                 outObject.SetString(0x0008001Bu, 15, 21, new string[] { studyDescription });
             }
@@ -196,7 +196,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             {
                 // Otherwise the last two characters are cut, undoing a ".1" suffix, and the second
                 // tag is dropped; a value shorter than two characters would throw.
-                outObject.SetString(0x00080018u, 15, 21, new string[] { xSopClassUid.Substring(0, xSopClassUid.Length - 2) });//sopClassUid
+                outObject.SetString(0x00080018u, 15, 21, new string[] { sopInstanceUid.Substring(0, sopInstanceUid.Length - 2) });
                 outObject.RemoveTag(0x0008001Bu);
             }
 
@@ -208,11 +208,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             // Frame count equals the number of per-frame entries built above.
             outObject.SetInt32(0x00280008u, 5, 9, new int[] { totalImages * framesPerDepth });
 
-            string referringPhysicianName = DateTimeUtil.NowInMilliSeconds();
+            string currentDateTime = DateTimeUtil.NowInMilliSeconds();
             // The current time string is split: its first eight characters go to content date and
             // the rest to content time.
-            outObject.SetString(0x00080023u, 15, 4, new string[] { referringPhysicianName.Substring(0, 8) });
-            outObject.SetString(0x00080033u, 15, 20, new string[] { referringPhysicianName.Substring(8) });
+            outObject.SetString(0x00080023u, 15, 4, new string[] { currentDateTime.Substring(0, 8) });
+            outObject.SetString(0x00080033u, 15, 20, new string[] { currentDateTime.Substring(8) });
 
             return new IDataObject[] { outObject };
         }
