@@ -189,8 +189,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                 // set from the input's SOP class, read before the input's attributes were moved out.
                 sopInstanceUid = sopInstanceUid + ".1";
                 outObject.SetString(0x00080018u, 15, 21, new string[] { sopInstanceUid });
-                string studyDescription = inputSopClassUid;
-                outObject.SetString(0x0008001Bu, 15, 21, new string[] { studyDescription });
+                outObject.SetString(0x0008001Bu, 15, 21, new string[] { inputSopClassUid });
             }
             else
             {
