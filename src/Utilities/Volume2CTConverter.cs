@@ -62,7 +62,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                 DataItemsFactoryUtil.CopyAttribute((IDataObjectReadAccess)dataObjectIn, (IDataObjectWriteAccess)ctImage, tag);
             }
 
-            var seriesInstanceUID = DAIUtil.GetStringValue(dataObjectIn, 0x80018);
+            var sopInstanceUID = DAIUtil.GetStringValue(dataObjectIn, 0x80018);
 
             var composite = (IDataObjectArray)dataObjectIn.GetAttributeValue(0x200170A7);
 
@@ -121,10 +121,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
 
                     ConvertPlaneOrientionAndPosition(elementObject, resultCTImage, i - 1);
 
-                    string seriesConcat = seriesInstanceUID + "." + (comp_index + 1) + "." + fullImageNumber.ToString();
+                    string seriesConcat = sopInstanceUID + "." + (comp_index + 1) + "." + fullImageNumber.ToString();
 
                     DAIUtil.SetStringValue(resultCTImage, 0x80018, seriesConcat);
-                    DAIUtil.SetStringValue(resultCTImage, 0x20000E, (seriesInstanceUID) + "." + (comp_index + 1));
+                    DAIUtil.SetStringValue(resultCTImage, 0x20000E, (sopInstanceUID) + "." + (comp_index + 1));
 
                     SetCTImagePixelData(resultCTImage, ctImageSize, i, FrameOffset,
                         compNrOfFrames, bulkData);
@@ -214,12 +214,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         {
             if (sourceObject.HasAttribute(findTag))
             {
-                var volSliceThickness = DAIUtil.GetDoubleArrayValue(sourceObject, findTag);
+                var findValue = DAIUtil.GetDoubleArrayValue(sourceObject, findTag);
                 if (replaceTag == 0x200037)
                 {
-                    Array.Resize(ref volSliceThickness, volSliceThickness.Length - 3);
+                    Array.Resize(ref findValue, findValue.Length - 3);
                 }
-                DAIUtil.SetDoubleStringArrayValue(targetObject, replaceTag, volSliceThickness);
+                DAIUtil.SetDoubleStringArrayValue(targetObject, replaceTag, findValue);
             }
         }
 
