@@ -71,20 +71,17 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             // access below throw.
             IDataObject[] normalizedObjects = Composite2Normalized(dicomDataObject, frames, voxels);
             IStorableObject[] storableObjects = new IStorableObject[normalizedObjects.Length];
-            // The names are swapped against content: storableFrames holds the voxel objects and
-            // storableVoxels holds the frame objects. The linking below follows the arrays, not
-            // the names.
-            IStorableObject[] storableFrames = new IStorableObject[voxels.Count];
+            IStorableObject[] storableVoxels = new IStorableObject[voxels.Count];
 
             for (int i = 0; i < voxels.Count; i++)
             {
-                storableFrames[i] = cache.AddStorableObject((IDataObject)voxels[i]);
+                storableVoxels[i] = cache.AddStorableObject((IDataObject)voxels[i]);
             }
 
-            IStorableObject[] storableVoxels = new IStorableObject[frames.Count];
+            IStorableObject[] storableFrames = new IStorableObject[frames.Count];
             for (int i = 0; i < frames.Count; i++)
             {
-                storableVoxels[i] = cache.AddStorableObject((IDataObject)frames[i]);
+                storableFrames[i] = cache.AddStorableObject((IDataObject)frames[i]);
             }
 
             for (int i = 0; i < normalizedObjects.Length; i++)
@@ -103,7 +100,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             }
 
             int voxelChildrenCount = 0;
-            int frameOffset = 0;
+            int voxelOffset = 0;
             // Each frame-array entry gets an equal share of the voxel-array entries, e.g. 12
             // voxels over 3 frames gives 4 children each; a remainder is left unlinked.
             if(voxels.Count>0)
@@ -111,23 +108,23 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                 voxelChildrenCount = voxels.Count / frames.Count;
             }
 
-            for (int i = 0; i < storableVoxels.Length; i++)
+            for (int i = 0; i < storableFrames.Length; i++)
             {
                 // Entries of the frame array hang under level 0, and each takes the next
                 // consecutive block of voxel-array entries as its children.
-                if (storableVoxels[i] != null && storableObjects[0]!=null)
+                if (storableFrames[i] != null && storableObjects[0]!=null)
                 {
-                    storableVoxels[i].ParentKey = storableObjects[0].Key;
-                    storableObjects[0].AddChildKey(storableVoxels[i].Key);
+                    storableFrames[i].ParentKey = storableObjects[0].Key;
+                    storableObjects[0].AddChildKey(storableFrames[i].Key);
 
                     if (voxelChildrenCount > 0)
                     {
-                        for (int frameCount = frameOffset; frameCount < (frameOffset + voxelChildrenCount); frameCount++)
+                        for (int voxelIndex = voxelOffset; voxelIndex < (voxelOffset + voxelChildrenCount); voxelIndex++)
                         {
-                            storableFrames[frameCount].ParentKey = storableVoxels[i].Key;
-                            storableVoxels[i].AddChildKey(storableFrames[frameCount].Key);
+                            storableVoxels[voxelIndex].ParentKey = storableFrames[i].Key;
+                            storableFrames[i].AddChildKey(storableVoxels[voxelIndex].Key);
                         }
-                        frameOffset = frameOffset + voxelChildrenCount;
+                        voxelOffset = voxelOffset + voxelChildrenCount;
                     }
                 }
             }
