@@ -494,12 +494,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                     if (!gotValue)
                         gotValue = tagToValueMapping.TryGetValue(tag, out newValue);
                     
-                    int dorlelioVR = -1;
                     int dicomVr = -1;
-                    AttributeInfoUtil.GetStoredVRInformation(composite, tag, out dicomVr, out dorlelioVR);
-                    // The arguments here are passed as (dorlelioVR, dicomVr), the reverse of the
-                    // parameter order of UpdateData.
-                    UpdateData(composite, tag, dorlelioVR, dicomVr, newValue);
+                    int dorlelioVR = -1;
+                    AttributeInfoUtil.GetStoredVRInformation(composite, tag, out dorlelioVR, out dicomVr);
+                    UpdateData(composite, tag, dicomVr, dorlelioVR, newValue);
                 }
             }
         }
