@@ -409,58 +409,55 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         public static String GeneratePatientId (IDataObject dataObject)
         {
             // Get values of interest
-            String patientId    = DAIUtil.
+            String patientName    = DAIUtil.
                                   GetStringValue (dataObject,
                                                   0x00100010u);
-            // The variable names do not match the tags read. This one reads the tag labelled as
-            // the family name, and patientId reads a different tag. The output is built only from
-            // the tags as coded.
-            String patientFamilyName = DAIUtil.
+            String patientBirthDate = DAIUtil.
                                        GetStringValue (dataObject,
                                                        0x00100030u);
 
             String patientId64char = null;
 
             // The fallback is used when either value is missing or empty. Its result is the two
-            // optional tag values joined, then "_", then the study UID. A null studyId is
+            // optional tag values joined, then "_", then the study UID. A null studyInstanceUid is
             // concatenated as an empty string.
-            if (patientId == null || patientId.Equals (String.Empty) ||
-                patientFamilyName == null || patientFamilyName.Equals (String.Empty))
+            if (patientName == null || patientName.Equals (String.Empty) ||
+                patientBirthDate == null || patientBirthDate.Equals (String.Empty))
             {
                 // Patient Id is empty, or cannot identify a unique patient with Patient ID and name.
 
-                String studyId = DAIUtil.
+                String studyInstanceUid = DAIUtil.
                                  GetStringValue (dataObject,
                                                  0x0020000Du);
           
                 patientId64char = "";
-                String patientFirstName = DAIUtil.
+                String studyDate = DAIUtil.
                                           GetStringValue (dataObject,
                                                           0x00080020u);
-                if (!String.IsNullOrEmpty (patientFirstName))
+                if (!String.IsNullOrEmpty (studyDate))
                 {
-                    patientId64char += patientFirstName;
+                    patientId64char += studyDate;
                 }
-                String patientMiddleName = DAIUtil.
+                String studyTime = DAIUtil.
                                            GetStringValue (dataObject,
                                                            0x00080030u);
-                if (!String.IsNullOrEmpty (patientMiddleName))
+                if (!String.IsNullOrEmpty (studyTime))
                 {
-                    patientId64char += patientMiddleName;
+                    patientId64char += studyTime;
                 }
 
                 patientId64char = patientId64char
                                 + "_"
-                                + studyId;
+                                + studyInstanceUid;
             }
             else
             {
                 // Example: the values "123" and "DOE" give "EMPTYPatientID_123_DOE", which is 22
                 // characters, so no truncation happens.
                 patientId64char = "EMPTYPatientID_"
-                                + patientId
+                                + patientName
                                 + "_"
-                                + patientFamilyName;
+                                + patientBirthDate;
 
             }
 
@@ -489,21 +486,21 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         public static String GeneratePatientId(IDataObject dataObject, String fileName)
         {
             // Get values of interest
-            String patientId = DAIUtil.
+            String patientName = DAIUtil.
                                   GetStringValue(dataObject,
                                                   0x00100010u);
-            String patientFamilyName = DAIUtil.
+            String patientBirthDate = DAIUtil.
                                        GetStringValue(dataObject,
                                                        0x00100030u);
 
             String patientId64char = null;
 
-            if (patientId == null || patientId.Equals(String.Empty) ||
-                patientFamilyName == null || patientFamilyName.Equals(String.Empty))
+            if (patientName == null || patientName.Equals(String.Empty) ||
+                patientBirthDate == null || patientBirthDate.Equals(String.Empty))
             {
                 // Patient Id is empty, or cannot identify a unique patient with Patient ID and name.
 
-                String studyId = DAIUtil.
+                String studyInstanceUid = DAIUtil.
                                  GetStringValue(dataObject,
                                                  0x0020000Du);
                 
@@ -515,33 +512,33 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                     patientId64char += GenerateMD5(fileName) + "_"; // MD5 to produces 32 char length string
                 }
 
-                String patientFirstName = DAIUtil.
+                String studyDate = DAIUtil.
                                           GetStringValue(dataObject,
                                                           0x00080020u);
-                if (!String.IsNullOrEmpty(patientFirstName))
+                if (!String.IsNullOrEmpty(studyDate))
                 {
-                    patientId64char += patientFirstName;
+                    patientId64char += studyDate;
                 }
-                String patientMiddleName = DAIUtil.
+                String studyTime = DAIUtil.
                                            GetStringValue(dataObject,
                                                            0x00080030u);
-                if (!String.IsNullOrEmpty(patientMiddleName))
+                if (!String.IsNullOrEmpty(studyTime))
                 {
-                    patientId64char += patientMiddleName;
+                    patientId64char += studyTime;
                 }
 
                 patientId64char = patientId64char
                                 + "_"
-                                + studyId;
+                                + studyInstanceUid;
             }
             else
             {
                 // The file name is used only in the fallback branch. This branch gives the same
                 // result as the one-argument overload.
                 patientId64char = "EMPTYPatientID_"
-                                + patientId
+                                + patientName
                                 + "_"
-                                + patientFamilyName;
+                                + patientBirthDate;
 
             }
 
