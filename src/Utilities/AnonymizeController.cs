@@ -75,11 +75,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                     // A settings entry without a SOP class becomes the fallback. When several
                     // entries share a SOP class, or several have none, the later entry overwrites
                     // the earlier one.
-                    int priority = anonymizeSettings.Length;
-                    this.anonymizePlugInPerSopClass = new Hashtable(priority);
-                    this.cacheAnonymizePlugIns = new Hashtable(priority);
+                    int settingsCount = anonymizeSettings.Length;
+                    this.anonymizePlugInPerSopClass = new Hashtable(settingsCount);
+                    this.cacheAnonymizePlugIns = new Hashtable(settingsCount);
 
-                    for (int i = 0; i < priority; i++)
+                    for (int i = 0; i < settingsCount; i++)
                     {
                         string sopClass = DAIUtil.GetStringValue(anonymizeSettings[i], 805376072u);
                         // This uses the InParamsData set before the first call. Values set after
