@@ -34,7 +34,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         /// <summary>
         /// Indicates if Initialize was called
         /// </summary>
-        private bool intialize;
+        private bool initialized;
 
         private IDataDictionary dictionaryForComposite;
 
@@ -49,7 +49,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         /// </summary>
         private void Initialize(IDataObject dicomAnonymizationSettings, IDataObject configurationData)
         {
-            if (!this.intialize)
+            if (!this.initialized)
             {
                 IDataObject[] anonymizeSettings = null;
                 if (dicomAnonymizationSettings != null)
@@ -67,7 +67,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
 
                 // The flag is set before the table is built, so an exception while composing
                 // settings leaves the controller initialized with a partial or null table.
-                this.intialize = true;
+                this.initialized = true;
 
                 // Create hash table from settings or take default.
                 if (anonymizeSettings != null)
