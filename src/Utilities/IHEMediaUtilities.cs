@@ -107,8 +107,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
 			// "Product Name, " becomes "Product Name".
 			if (nullValues.Length > 0)
 			{
-				char[] curlyBracesAndWhiteSpaceChars = {',', ' '};
-				string message = nullValues.ToString().Trim(curlyBracesAndWhiteSpaceChars);
+				char[] commaAndSpaceChars = {',', ' '};
+				string message = nullValues.ToString().Trim(commaAndSpaceChars);
 				throw new FailException(message);
 			}
 
