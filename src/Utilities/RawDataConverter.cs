@@ -42,9 +42,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             // always present.
             if (!rawData.HasAttribute(DAI.AcquisitionContextSequence))
             {
-                IDataObject MediaStorage = (IDataObject)contextBroker.CreateInstance("IDataObject");
-                MediaStorage.Init(null);
-                DAIUtil.SetDataObjectArrayValue(rawData, DAI.AcquisitionContextSequence, new IDataObject[1] { MediaStorage });
+                IDataObject acquisitionContextItem = (IDataObject)contextBroker.CreateInstance("IDataObject");
+                acquisitionContextItem.Init(null);
+                DAIUtil.SetDataObjectArrayValue(rawData, DAI.AcquisitionContextSequence, new IDataObject[1] { acquisitionContextItem });
             }
             
             string sopClassUID = DAIUtil.GetStringValue(rawData, DAI.SOPClassUID);
