@@ -78,9 +78,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                 DAIUtil.SetStringValue(rawData, DAI.CreatorVersionUID, creatorVersionUID);
             }
 
-            IDataObject[] convertedIds = new IDataObject[] { rawData };
-
-            return convertedIds;
+            return new IDataObject[] { rawData };
         }
 
         private IDataObject SetContentDateAndTime(IDataObject rawData)
