@@ -46,7 +46,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         /// <summary>
         /// Accepts every object, so it matches anything it is asked about.
         /// </summary>
-        public bool CanConvert(IDataObject sopClassUID)
+        public bool CanConvert(IDataObject dataObjectIn)
         {
             return true;
         }
