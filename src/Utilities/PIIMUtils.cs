@@ -687,7 +687,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             }
             else if (modalitySopSelected)
             {
-                Dictionary<string, int> quatitativeSer = new Dictionary<string, int>(10);
+                Dictionary<string, int> seriesTypeCounts = new Dictionary<string, int>(10);
                 foreach(KeyValuePair<string, int> kvp in sopVsCount)
                 {
                     string key = kvp.Key;
@@ -698,18 +698,18 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                         string seriesType = PIIMUtils.GetSeriesObjectType(dictionary, key);
                         if (seriesType != null)
                         {
-                            quatitativeSer.TryGetValue(seriesType, out int seriesTypeCount);
+                            seriesTypeCounts.TryGetValue(seriesType, out int seriesTypeCount);
                             seriesTypeCount += value;
-                            quatitativeSer[seriesType] = seriesTypeCount;
+                            seriesTypeCounts[seriesType] = seriesTypeCount;
                         }
                     }
                 }
-                if(quatitativeSer.Count>0)
+                if(seriesTypeCounts.Count>0)
                 {
                     modalitySopSelected = false;
                     frequentSopCount = 0;
                     string seriesType = null;;
-                    foreach (KeyValuePair<string, int> kvp in quatitativeSer)
+                    foreach (KeyValuePair<string, int> kvp in seriesTypeCounts)
                     {
                         string key = kvp.Key;
                         int value = kvp.Value;
