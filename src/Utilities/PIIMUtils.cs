@@ -1015,12 +1015,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         /// </summary>
         public static void ReplaceBulkTag(IDataObject inDataObject, uint fromTag, uint toTag)
         {
-            ArrayList uidValues = new ArrayList(10);
-            DAIUtil.FindTagInNestedDataObjects(inDataObject, fromTag, uidValues);
-            IEnumerator enumUidValues = uidValues.GetEnumerator();
-            while (enumUidValues.MoveNext())
+            ArrayList objectsWithTag = new ArrayList(10);
+            DAIUtil.FindTagInNestedDataObjects(inDataObject, fromTag, objectsWithTag);
+            IEnumerator objectEnumerator = objectsWithTag.GetEnumerator();
+            while (objectEnumerator.MoveNext())
             {
-                IDataObject dataObject = (IDataObject)enumUidValues.Current;
+                IDataObject dataObject = (IDataObject)objectEnumerator.Current;
                 IDataAttributeValue bulkData = DAIUtil.GetAttributeValue(dataObject, fromTag);
                 AttributeInfoUtil.GetStoredDicomVR(dataObject, fromTag, out int dicomVRValue);
                 ((IDataObjectWriteAccess)dataObject).RemoveTag(fromTag);
