@@ -793,8 +793,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                 int idx = dataObject1.NumberOfAttributes;
                 uint[] tags = new uint[idx];
                 tags = dataObject1.AttributeTags;
-                uint[] masterUID = new uint[idx];
-                int idxMUID = 0;
+                uint[] definedTags = new uint[idx];
+                int definedTagCount = 0;
                 IDataObjectTypeDefinition dot = null;
                 try
                 {
@@ -809,12 +809,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                     {
                         if (dot.HasAttributeDefinition(tags[x]))
                         {
-                            masterUID[idxMUID++] = tags[x];
+                            definedTags[definedTagCount++] = tags[x];
                         }
                     }
                 }
-                if (masterUID !=null && masterUID.Length>0)
-                    return CompareResult.Equal == CompareUtil.CompareObjectsOnTags(dataObject1, dataObject2, masterUID);
+                if (definedTags !=null && definedTags.Length>0)
+                    return CompareResult.Equal == CompareUtil.CompareObjectsOnTags(dataObject1, dataObject2, definedTags);
             }
 
             catch (NotPresentException x)
