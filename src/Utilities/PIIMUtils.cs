@@ -79,7 +79,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                     {
                         IDataAttributeValue givenValue = givenAttributes[x];
                         IDataAttributeValue value = dataObject.GetAttributeValue(identifyingTag[x]);
-                        if (identifyingTag[x] == 0x100010)
+                        if (identifyingTag[x] == PIMConstants.PATIENT_NAME)
                         {
                             isEqual = (value == null && givenValue == null) ||
                                       (value != null && givenValue != null && CompareUtil.ComparePatientName(givenValue, value));
