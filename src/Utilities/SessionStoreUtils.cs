@@ -63,11 +63,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             {
                 return;
             }
-            ArrayList successTypeArray = sessionTable[theKindOfTypeToLog] as ArrayList;
-            if (successTypeArray != null)
+            ArrayList messages = sessionTable[theKindOfTypeToLog] as ArrayList;
+            if (messages != null)
             {
 
-                foreach (MessageHolder messageHolder in successTypeArray)
+                foreach (MessageHolder messageHolder in messages)
                 {
                     if (messageHolder != null)
                     {
@@ -101,10 +101,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                 }
                 // If a non-ArrayList value is already stored under this kind, the cast gives null
                 // and the following Add throws.
-                ArrayList successTypeArray = sessionTable[theKindOfMessage] as ArrayList;
+                ArrayList messages = sessionTable[theKindOfMessage] as ArrayList;
                 MessageHolder messageHolder = new MessageHolder(originatorID, eventID, descriptionParams, resolutionParams, theUIMsg, theErrorTags);
-                successTypeArray.Add(messageHolder);
-                sessionTable[theKindOfMessage] = successTypeArray;
+                messages.Add(messageHolder);
+                sessionTable[theKindOfMessage] = messages;
             }
         }
 
