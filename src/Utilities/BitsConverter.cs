@@ -265,7 +265,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                 }
 
                 int bits;
-                double tmp = f;
+                double unnormalized = f;
                 int exponent = 0; //// 0 to 254
                 while (f >= 2)
                 {
@@ -287,10 +287,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
 
                 exponent <<= 23;
                 // Floats at or below 2^-126 use the subnormal encoding, which is f × 2^149.
-                if (tmp <= Math.Pow(2, -126))
+                if (unnormalized <= Math.Pow(2, -126))
                 {
-                    tmp *= Math.Pow(2, 149);
-                    bits = Convert.ToInt32(tmp);
+                    unnormalized *= Math.Pow(2, 149);
+                    bits = Convert.ToInt32(unnormalized);
                 }
                 else
                 {
