@@ -799,12 +799,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             if (byteWrapper.Size() > 1)
             {
                 // Remove one trailing spaces
-                byte temp = byteWrapper.Last();
-                byte nextbyte = byteWrapper.Previous();
+                byte last = byteWrapper.Last();
+                byte beforeLast = byteWrapper.Previous();
 
                 // Only a lone trailing space is removed, the usual pad byte. For example, "AB "
                 // becomes "AB", while "AB  " is kept as it is.
-                if (temp == (byte)' ' && nextbyte != (byte)' ')
+                if (last == (byte)' ' && beforeLast != (byte)' ')
                 {
                     byteWrapper.RemoveLast();
                 }
