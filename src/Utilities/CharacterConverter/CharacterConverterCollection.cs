@@ -182,7 +182,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
         /// </summary>
         internal class Enum : IEnumerator
         {
-            object tempAuxObj;
+            object current;
             internal int mcsid;
             internal int shiftBits;
 
@@ -191,7 +191,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
                 bool hasMoreElements = HasMoreElements();
                 if (hasMoreElements)
                 {
-                    tempAuxObj = NextElement();
+                    current = NextElement();
                 }
                 return hasMoreElements;
             }
@@ -200,14 +200,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities.CharacterConverter
             {
                 // Reset only clears Current; the remaining bits and the id counter are not
                 // rewound, so enumeration does not start over.
-                tempAuxObj = null;
+                current = null;
             }
 
             public Object Current
             {
                 get
                 {
-                    return tempAuxObj;
+                    return current;
                 }
             }
 
