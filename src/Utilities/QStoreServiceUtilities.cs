@@ -615,16 +615,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             string driveId = GetDriveId(repositoryId);
             // The drive id is null for an unregistered repository, and the result is then whatever
             // the service returns for null.
-            QStoreMediaInfo info = mediaService.GetMediaInfo(driveId);
-            return info;
+            return mediaService.GetMediaInfo(driveId);
         }
 
         public static QStoreDriveInfo GetQStoreDriveInfo(string repositoryId)
         {
             IMediaService mediaService = GetMediaService(repositoryId);
             string driveId = GetDriveId(repositoryId);
-            QStoreDriveInfo info = mediaService.GetDriveInfo(driveId);
-            return info;
+            return mediaService.GetDriveInfo(driveId);
         }
 
         public static BinaryDataObject GetRepositoryInfo(string repositoryId)
