@@ -171,8 +171,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
         /// </summary>
         private static IByteInputStream CreateByteInputStream(string fileName)
         {
-            FileConnection byteInputStream = new FileConnection(fileName, false);
-            return byteInputStream;
+            return new FileConnection(fileName, false);
         }
 
         /// <summary>
