@@ -64,8 +64,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
             }
             // An object that no criterion matches passes through unchanged, as a one-element
             // array.
-            IDataObject[] objectResults = new IDataObject[] { dataObjectIn };
-            return objectResults;
+            return new IDataObject[] { dataObjectIn };
         }
         /// <summary>
         /// Method to know if the IDataObject can be converted to IDataObject.
