@@ -79,7 +79,7 @@ using Zentevik.EvvaVex.Private.Interfaces;
 			{
 				deviceName = deviceName.Trim();
 
-				//CR 14020 : some times devicename may ends with \ followed by series of spaces symobol. so trim them and check the valid path
+				//some times devicename may ends with \ followed by series of spaces symobol. so trim them and check the valid path
 				char fileSeparatorChar = SystemConstants.fileSeparator[0];
 				for (int i = deviceName.Length - 1; i > 1; i--)
 				{
@@ -211,7 +211,7 @@ using Zentevik.EvvaVex.Private.Interfaces;
 			{
 				if ((File.GetAttributes(filePath) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
 				{
-					//(Defect#33735) Improved User Level messaging
+					//Improved User Level messaging
 					throw new FileNotWritableException
 						((Directory.Exists(dicomHomeDir) ? "directory: " : "file: ")
 						+ PatientAnonymization.AnonymizePatientInfoForDeployment(filePath)
