@@ -255,7 +255,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 			}
 		}
 
-		#region CR 14439
+		#region Reading bytes
 		public virtual int ReadByte()
 		{
 			if( deactivated )
