@@ -1003,7 +1003,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 			}
 			else
 			{
-				try // workaround for MDSPROL-5363
+				try
 				{
 					bd = bulkDataFactory.AllocBulkData(activeObject, tag, byteCnt);
 				}
@@ -1528,7 +1528,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 				}
 				else
 				{
-					try // workaround for MDSPROL-5363
+					try
 					{
 						bd = bulkDataFactory.AllocBulkData(activeObject, tag, length);
 					}
