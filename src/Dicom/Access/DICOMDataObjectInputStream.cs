@@ -1404,14 +1404,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 					sequenceDelimiterItemTagFound = true;
 					if (picSizeSoFar != (frameSize * this.numberOfFrames))
 					{
-						string erab = "Bulk data: total picture size differs from Bytes read sofar "
+						string message = "Bulk data: total picture size differs from Bytes read sofar "
 							+ " \n\t\t [ Expected bulk size :" + frameSize * this.numberOfFrames
 							+ "]\n\t\t [ Actual bulk supplied :" + picSizeSoFar
 							+ "]\n\t\t [ Expected number of frames :" + this.numberOfFrames
 							+ "]\n\t\t [Actual number of frames :" + framesSoFar
 							+ "]";
-						Log.LogNonRecoverableError(LogEvent.decompressor, erab);
-						Failure(erab, null);
+						Log.LogNonRecoverableError(LogEvent.decompressor, message);
+						Failure(message, null);
 					}
 
 					int itemLength = ReadInt();  // 32 bit uint, must be zero
