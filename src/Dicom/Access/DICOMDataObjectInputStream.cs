@@ -2216,7 +2216,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 
 		private bool ReadArrayDataObject(IDataObjectModify dataObject)
 		{
-			var saveMediaDosize = reallocationGroupTable;
+			var saveReallocationGroupTable = reallocationGroupTable;
 			reallocationGroupTable = null;
 
 			bool itemRead = false;
@@ -2309,7 +2309,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 				}
 			}
 
-			reallocationGroupTable = saveMediaDosize;
+			reallocationGroupTable = saveReallocationGroupTable;
 
 			return dhrDone;
 		}
