@@ -2064,10 +2064,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
                 // if we iterate through the list we reevaluate many times, we can do this faster
                 // through only setting the specific character sets attribute once after iterating
                 // with the proper characters set
-                DICOMSpecificCharacterSetCreator dcscq = new DICOMSpecificCharacterSetCreator(givenCharSets, forceReset);
-                dcscq.UpdateSets(dicomAttributes);
+                DICOMSpecificCharacterSetCreator charSetCreator = new DICOMSpecificCharacterSetCreator(givenCharSets, forceReset);
+                charSetCreator.UpdateSets(dicomAttributes);
                 // getting the character set created during the update which is needed for later dicom unicode codec creation.
-                givenCharSets = dcscq.SpecificCharacterSetArray;
+                givenCharSets = charSetCreator.SpecificCharacterSetArray;
             }
 
             if (givenCharSets != null)
