@@ -1655,7 +1655,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
             // stream. The result already includes the attribute header, the offset table item,
             // every fragment header and the padding. For multi-frame images this same pass fills
             // the offset table, and the following real write uses the filled table.
-            int nncb;
+            int compressedLength;
             //swapping the strings
             IByteOutputStream tmp = this.outputStream;
             this.outputStream = new ByteOutputStreamCountOnly();
@@ -1694,12 +1694,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
                 this.transferSyntax.EncodeForLengthOnly = tmpb;
                 this.botCalculation = false;
             }
-            nncb = ((ByteOutputStreamCountOnly)this.outputStream).NrWrittenBytes;
+            compressedLength = ((ByteOutputStreamCountOnly)this.outputStream).NrWrittenBytes;
             // The real output stream is put back only on the normal path. If Failure throws, the
             // instance stays bound to the counting stream.
             this.outputStream = tmp;
             tmp = null;
-            return nncb;
+            return compressedLength;
         }
 
         /// <summary>
