@@ -1657,9 +1657,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
             // the offset table, and the following real write uses the filled table.
             int compressedLength;
             //swapping the strings
-            IByteOutputStream tmp = this.outputStream;
+            IByteOutputStream savedOutputStream = this.outputStream;
             this.outputStream = new ByteOutputStreamCountOnly();
-            bool tmpb = this.transferSyntax.EncodeForLengthOnly;
+            bool savedEncodeForLengthOnly = this.transferSyntax.EncodeForLengthOnly;
 
             if (this.isMultiFrame)
             {
@@ -1691,14 +1691,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
             }
             finally
             {
-                this.transferSyntax.EncodeForLengthOnly = tmpb;
+                this.transferSyntax.EncodeForLengthOnly = savedEncodeForLengthOnly;
                 this.botCalculation = false;
             }
             compressedLength = ((ByteOutputStreamCountOnly)this.outputStream).NrWrittenBytes;
             // The real output stream is put back only on the normal path. If Failure throws, the
             // instance stays bound to the counting stream.
-            this.outputStream = tmp;
-            tmp = null;
+            this.outputStream = savedOutputStream;
+            savedOutputStream = null;
             return compressedLength;
         }
 
