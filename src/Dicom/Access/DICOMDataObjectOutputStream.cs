@@ -838,8 +838,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
             converter.Init(dataObject);
             converter.ConvertTo("RGB");
 
-            IBulkData[] updatePaletteType = ((IDataObjectReadAccess)dataObject).GetBulkData(0x7FE00010);
-            return updatePaletteType[0];
+            return ((IDataObjectReadAccess)dataObject).GetBulkData(0x7FE00010)[0];
         }
 
         /// <summary>
