@@ -757,17 +757,17 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 				attributeTable.EnsureCapacity(attributeTable.Count + num);
 				for (int i = 0; i < num; i++)
 				{
-					uint num2 = array[i];
+					uint tag = array[i];
 					try
 					{
-						IDataAttribute attribute = dataObject.GetAttribute(num2);
+						IDataAttribute attribute = dataObject.GetAttribute(tag);
 						IDataAttribute dataAttribute = CreateIDataAttribute();
 						// CopyFrom binds each new attribute to this object's dictionary before
 						// copying. InitFrom lets the attribute take its settings from the source
 						// attribute.
 						if (viaCopyFrom)
 						{
-							((IPkgDataAttribute)dataAttribute).Init(num2, dataDictionary);
+							((IPkgDataAttribute)dataAttribute).Init(tag, dataDictionary);
 							((IPkgDataAttribute)dataAttribute).CopyFrom(attribute);
 						}
 						else
