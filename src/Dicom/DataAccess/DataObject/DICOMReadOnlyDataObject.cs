@@ -792,15 +792,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 			// Type setter then turns null into "FOREIGN".
 			if (dataDictionary != null && dataDictionary is ISopTypeMapping)
 			{
-				string text2 = null;
+				string sopClassUID = null;
 				IDataAttributeValue attributeValue = GetAttributeValue(524310u);
 				if (attributeValue != null)
 				{
-					text2 = ((IString)attributeValue).Value;
+					sopClassUID = ((IString)attributeValue).Value;
 				}
-				if (text2 != null)
+				if (sopClassUID != null)
 				{
-					string text3 = ((ISopTypeMapping)dataDictionary).SopClassUIDToDataObjectType(text2);
+					string text3 = ((ISopTypeMapping)dataDictionary).SopClassUIDToDataObjectType(sopClassUID);
 					text = text3;
 				}
 			}
