@@ -870,11 +870,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 								{
 									Log.LogInfo(LogEvent.dataObject, "Not able to determine nested object type from multiple possibilities for attribute " + attributeDefinition.Name);
 								}
-								IDataObjectTypeDefinition dataObjectTypeDefinition2 = (IDataObjectTypeDefinition)list[0];
-								text = dataObjectTypeDefinition2.Name;
+								IDataObjectTypeDefinition dataObjectTypeDefinition = (IDataObjectTypeDefinition)list[0];
+								text = dataObjectTypeDefinition.Name;
 								// This walk ends at the outermost super type, so the most general
 								// type is used. For example, the chain A→B→C gives C.
-								for (IDataObjectTypeDefinition super = dataObjectTypeDefinition2.Super; super != null; super = super.Super)
+								for (IDataObjectTypeDefinition super = dataObjectTypeDefinition.Super; super != null; super = super.Super)
 								{
 									text = super.Name;
 								}
