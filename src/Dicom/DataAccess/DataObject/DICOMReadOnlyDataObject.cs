@@ -1462,11 +1462,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 				}
 				int count = contextObjects.Count;
 				uint[] array = new uint[count];
-				object[] array2 = new object[count];
-				contextObjects.Keys.CopyTo(array2, 0);
+				object[] keys = new object[count];
+				contextObjects.Keys.CopyTo(keys, 0);
 				for (int i = 0; i < count; i++)
 				{
-					array[i] = (uint)array2[i];
+					array[i] = (uint)keys[i];
 				}
 				return array;
 			}
