@@ -800,8 +800,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
 				}
 				if (sopClassUID != null)
 				{
-					string text3 = ((ISopTypeMapping)dataDictionary).SopClassUIDToDataObjectType(sopClassUID);
-					text = text3;
+					text = ((ISopTypeMapping)dataDictionary).SopClassUIDToDataObjectType(sopClassUID);
 				}
 			}
 			if (text == null)
