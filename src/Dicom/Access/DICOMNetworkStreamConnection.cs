@@ -613,9 +613,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 				ReadPDVHeader();
 				if (newMessageIncoming && LogEvent.timing.isOn)
 				{
-					var tmpFullFlag = isIncomingCmd ? "Cmd-message" : "Data-message";
+					var messageKind = isIncomingCmd ? "Cmd-message" : "Data-message";
 					startTimeIncoming = DateTime.UtcNow.Ticks;
-					Log.LogInfo(LogEvent.timing, "DUL-read:  start DICOM " + tmpFullFlag + " (" +
+					Log.LogInfo(LogEvent.timing, "DUL-read:  start DICOM " + messageKind + " (" +
 						(startTimeIncoming - endTimeOutgoing) + " msec since write)");
 					newMessageIncoming = false;
 				}
@@ -1825,9 +1825,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 		{
 			if (LogEvent.timing.isOn && !newMessageIncoming && IsAtEndOfUserData)
 			{
-				var tmpFullFlag = isIncomingCmd ? "Cmd-message" : "Data-message";
+				var messageKind = isIncomingCmd ? "Cmd-message" : "Data-message";
 				endTimeIncoming = DateTime.UtcNow.Ticks;
-				Log.LogInfo(LogEvent.timing, "DUL-read:    end DICOM " + tmpFullFlag + " (" +
+				Log.LogInfo(LogEvent.timing, "DUL-read:    end DICOM " + messageKind + " (" +
 					(endTimeIncoming - startTimeIncoming) + " msec)");
 				newMessageIncoming = true;
 			}
