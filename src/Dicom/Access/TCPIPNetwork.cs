@@ -33,17 +33,17 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
         tlsNegotiationTimeout = Wall.GetInt(tlsConfig, "tlsNegotiationTimeout", 30000);
         cipherAlgorithm = Wall.GetInt(tlsConfig, "tlsCipherAlgorithm", 4);
 
-        TLSConfig config2 = new TLSConfig();
-        config2.CertificateStore = Wall.GetInt(tlsConfig, "certificate_store", 1);
-        config2.CertificateStorePath = Wall.GetString(tlsConfig, "certificate_store_path", null);
+        TLSConfig certificateStoreConfig = new TLSConfig();
+        certificateStoreConfig.CertificateStore = Wall.GetInt(tlsConfig, "certificate_store", 1);
+        certificateStoreConfig.CertificateStorePath = Wall.GetString(tlsConfig, "certificate_store_path", null);
 
         tlsEnvironment = typeof(NativeTLS);
-        NativeTLS.TlsInit(config2);
+        NativeTLS.TlsInit(certificateStoreConfig);
 
         if (LogEvent.TLSTrace.isOn)
         {
-          Log.LogInfo(LogEvent.TLSTrace, "TLS environment setup: certificate_store=" + config2.CertificateStore +
-                                                " certificate_store_path='" + config2.CertificateStorePath + "'");
+          Log.LogInfo(LogEvent.TLSTrace, "TLS environment setup: certificate_store=" + certificateStoreConfig.CertificateStore +
+                                                " certificate_store_path='" + certificateStoreConfig.CertificateStorePath + "'");
         }
       }
     }
