@@ -332,8 +332,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
         }
         catch (AccessViolationException e)
         {
-          IPEndPoint remote1;
-          if (endPoints.TryGetValue(hostName + port, out remote1))
+          IPEndPoint cachedEndPoint;
+          if (endPoints.TryGetValue(hostName + port, out cachedEndPoint))
           {
             socket = TryPossibleReConnect(cachedHost, ref remote, mode, cipher);
           }
