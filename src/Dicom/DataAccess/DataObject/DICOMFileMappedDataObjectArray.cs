@@ -228,8 +228,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                     try
                     {
                         OpenForRead(out fs);
-                        var size = length;
-                        CopyInto(fs, rawData, size);
+                        CopyInto(fs, rawData, length);
                     }
                     finally
                     {
