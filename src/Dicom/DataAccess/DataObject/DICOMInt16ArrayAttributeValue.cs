@@ -511,8 +511,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             {
                 string item = arrayString[i];
                 int converted = Zentevik.EvvaVex.Private.Base.Utilities.Convert.StringToInt(item);
-                var convertedD = checked((short)converted);
-                decodeValue[i] = convertedD;
+                decodeValue[i] = checked((short)converted);
             }
 
             this.InitWith(decodeValue);
