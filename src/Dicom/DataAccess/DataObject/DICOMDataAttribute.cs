@@ -249,7 +249,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
             {
                 if (value == null && dicomValue == null)
                 {
-                    return dicomLength == -1 && tag != 0xFFFEE000u ? 0 : dicomLength;
+                    return dicomLength == -1 && tag != ItemTag ? 0 : dicomLength;
                 }
                 IBulkData bulk = value as IBulkData;
                 if (bulk != null && dicomValue == null)
@@ -339,7 +339,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.DataAccess.DataObject
                 case 18: return new DICOMStringArrayAttributeValue();
                 case 19: return (IDataAttributeValue)CreateIDataObject();
                 case 20: return new DICOMDataObjectArray();
-                case 21: return new DICOMBulkData();
+                case BulkDataRepresentation: return new DICOMBulkData();
                 case 0:
                 case 22: return new DICOMByteArrayAttributeValue();
             }
