@@ -131,7 +131,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
             acceptIllegalSCUSCPRoles = false;
             logAllIllegalDICOM = true;
 
-            artTim = (int) 0;               
+            artTim = 0;               
             associationTimeoutSCU = 0;
             associationTimeoutSCP = 0;
 
