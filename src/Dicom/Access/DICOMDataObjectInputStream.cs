@@ -407,7 +407,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 
 		protected uint GetTag(Int32 group, Int32 element)
 		{
-			return (uint)(((uint)group << 16) + (uint)(element & 0xffff));
+			return ((uint)group << 16) + (uint)(element & 0xffff);
 		}
 
 		private Int32 ReadValueRepresentation()
@@ -545,7 +545,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 		{
 			uint tagReadAsUint = GetTag(group, element);
 			Int32 pauseGroup = ((Int32)((ulong)pauseAfterAttribute >> 16) & 0xFFFF);
-			Int32 pauseElement = (Int32)pauseAfterAttribute & 0xFFFF;
+			Int32 pauseElement = pauseAfterAttribute & 0xFFFF;
 			bool retVal = false;
 
 			if (pauseCheckNowInsideGroup && pauseElement == 0xFFFF)
@@ -921,7 +921,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 			{
 				// determine type of stream to create best possible 'extension'
 				if (inputStream is IDICOMExtensible)
-					fileMapped = new DICOMExtensibleFileMappedByteArray((IByteInputStream)inputStream);
+					fileMapped = new DICOMExtensibleFileMappedByteArray(inputStream);
 				else
 					fileMapped = new DICOMFileMappedByteArray();
 			}
@@ -929,7 +929,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 			{
 				// determine type of stream to create best possible 'extension'
 				if (inputStream is IDICOMExtensible)
-					fileMapped = new DICOMExtensibleFileMappedObjectArray((IByteInputStream)inputStream);
+					fileMapped = new DICOMExtensibleFileMappedObjectArray(inputStream);
 				else
 					fileMapped = new DICOMFileMappedDataObjectArray(asIDICOMDataAttr.Tag);
 			}
@@ -1923,7 +1923,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 						&& ((frameSize & 1) == 0);
 
 					Type tip = hack16 ? typeof(UInt16) : typeof(Byte);
-					Int32 allocLength = (int)(frameSize / System.Runtime.InteropServices.Marshal.SizeOf(tip));
+					Int32 allocLength = frameSize / System.Runtime.InteropServices.Marshal.SizeOf(tip);
 
 					IPrimitiveArray pa = context.MemoryFactory.CreatePrimitiveArray(null, tip, allocLength);
 					Array paArray = null;
