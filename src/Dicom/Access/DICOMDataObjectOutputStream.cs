@@ -1773,7 +1773,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
                     groupLengthOffset = i;
                 }
 
-                if (groupIsTooSpecial && ((IDICOMDataAttribute)dicomAttribute).IsItemTagAttribute)
+                if (groupIsTooSpecial && dicomAttribute.IsItemTagAttribute)
                 {
                     // Directly after an item tag, no bytes may have been counted for the current
                     // group yet, because the group length then starts after the item tag.
