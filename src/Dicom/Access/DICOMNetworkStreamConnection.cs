@@ -356,7 +356,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 		private void SendAssociateReject(byte result, byte source, byte reason)
 		{
 			var buffer = new[]
-								  {(byte) 0x03, (byte) 0x00, (byte) 0x00, (byte) 0x00, (byte) 0x00, (byte) 0x04, (byte) 0x00, (byte) result, (byte) source, (byte) reason};
+								  {(byte) 0x03, (byte) 0x00, (byte) 0x00, (byte) 0x00, (byte) 0x00, (byte) 0x04, (byte) 0x00, result, source, reason};
 			associateDescriptor.OutgoingRejectResult = result;
 			associateDescriptor.OutgoingRejectSource = source;
 			associateDescriptor.OutgoingRejectReason = reason;
@@ -410,7 +410,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 		private void SendAbortRequest(byte source, byte reason)
 		{
 			var buffer = new[]
-								  {(byte) 0x07, (byte) 0x00, (byte) 0x00, (byte) 0x00, (byte) 0x00, (byte) 0x04, (byte) 0x00, (byte) 0x00, (byte) source, (byte) reason};
+								  {(byte) 0x07, (byte) 0x00, (byte) 0x00, (byte) 0x00, (byte) 0x00, (byte) 0x04, (byte) 0x00, (byte) 0x00, source, reason};
 			associateDescriptor.OutgoingAbortSource = source;
 			associateDescriptor.OutgoingAbortReason = reason;
 			if (LogEvent.dicomMessageTracking.isOn)
