@@ -78,7 +78,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access {
                 mediaEventlist = null;
 
                 // Only one digit is read, so drive numbers of 10 or more map to the wrong digit.
-                int driveNum = (int)(deviceID[index + 5] - '0');
+                int driveNum = deviceID[index + 5] - '0';
                 //driveLetter value can have multiple values seprated by comma
                 string driveLetter = DeviceInfoHelper.GetDriveLetter(driveNum);
                 // A merged disk can map to several letters separated by commas, such as "D,E";
