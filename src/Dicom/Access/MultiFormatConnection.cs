@@ -45,7 +45,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access {
         protected override void ReadPropertiesSpecific(PropertyBundle properties) {
             string readStr = (string)properties["homeDir"];
             if (readStr != null) {
-                ((IDICOMHomeDir)fileDevice).DICOMHomeDir = (string)readStr;
+                ((IDICOMHomeDir)fileDevice).DICOMHomeDir = readStr;
             }
         }
 
