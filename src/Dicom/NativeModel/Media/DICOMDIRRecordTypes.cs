@@ -81,7 +81,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 						new String[] {"1.2.840.10008.5.1.4.1.1.12.1.1", "IMAGE",null},	//Enhanced XA Image Storage
 						new String[] {"1.2.840.10008.5.1.4.1.1.13.1.1", "IMAGE",null},	//X-Ray 3D Angiographic Image Storage
 						new String[] {"1.2.840.10008.5.1.4.1.1.12.2.1", "IMAGE",null},	//Enhanced XRF Image Storage
-						new String[] {"1.2.840.10008.5.1.4.1.1.66.1","REGISTRATION",null}	//Spatial Registration Storage, see also Bug #2365 and #2364. Support for this object is implemented to prevent that patient data cannot be imported because the Raw storage composite do not contain the dataset that matches with the image header. It is unclear what information is required to read the registration allow us to read the image instance.
+						new String[] {"1.2.840.10008.5.1.4.1.1.66.1","REGISTRATION",null}	//Spatial Registration Storage. Support for this object is implemented to prevent that patient data cannot be imported because the Raw storage composite do not contain the dataset that matches with the image header. It is unclear what information is required to read the registration allow us to read the image instance.
 
 					};
 

@@ -348,7 +348,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 							progressListener.ReportProgress(progress / totalComposites);
 						}
 
-						// Bug fix IWS00007191
 						if (patientDetails != null)
 						{
 							String patientId = DAIUtil.GetStringValue(dataObject, TagPatientID);

@@ -129,7 +129,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 			if (!DICOMStatusHandling.DicomStatusClassIsSuccess(nEventReportResponse))
 			{
                 Log.LogNonRecoverableError(LogEvent.dicomResponse, "N-Event Report Response received is a Failure: ");
-				//PTS #1-34381
 				throw new DICOMPeerException("N-Event Report Response received is a Failure: ");
 			}
 			else

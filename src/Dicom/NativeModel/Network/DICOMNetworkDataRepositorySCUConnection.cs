@@ -1239,7 +1239,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network {
                     supportedSOP.Equals(DICOMSOPConstants.dicomFindStudyRootSOPClassUID) ||
                     supportedSOP.Equals(DICOMSOPConstants.dicomFindPatientStudyOnlySOPClassUID)) {
                     DICOMFindSCU findSCU = new DICOMFindSCU();
-                    // [MCS5113572]
                     findSCU.SessionID = this.sessionStoreID;
                     SetCommandSpecificTimeout(this.connection, this.configurationData, DICOMNetworkSCUDefaults.TimeoutFind);
                     // Connection includes setting the transfersyntax
@@ -1350,7 +1349,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network {
                                                 supportedSOP.Equals(DICOMSOPConstants.dicomMovePatientStudyOnlySOPClassUID))
                 {
                     DICOMMoveSCU moveSCU = new DICOMMoveSCU();
-                    // [MCS5506429]
                     // It will first check whether there is an on-going session table created during association establishment
                     // if connection can provide that session log Id only we pass to move it will be used during move scu;
                     // otherwise a new session log table will be created during move operation
@@ -1409,7 +1407,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network {
             // Unlike the other initializers, this one does not check the association or the agreed
             // SOP classes.
             DICOMStoreSCU storeSCU = new DICOMStoreSCU();
-            // [MCS5113572]
             SetCommandSpecificTimeout(this.connection, this.configurationData, DICOMNetworkSCUDefaults.TimeoutStore);
             storeSCU.Connection = this.connection;
             storeSCU.SessionID = this.sessionStoreID;
