@@ -88,7 +88,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
         /// <summary>
         /// The C-FIND request command, built once and reused for each query.
         /// </summary>
-        private IDataObject aa;
+        private IDataObject findCommand;
 
         protected internal IDataQuery dataQuery;
 
@@ -419,7 +419,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
         public virtual void CancelDataQueryEvaluate()
         {
             // ignore non-valid requests
-            if (scuState == SCU_STATE_IDLE || cancelling || aa == null)
+            if (scuState == SCU_STATE_IDLE || cancelling || findCommand == null)
             {
                 if (LogEvent.dicomFindSCU.isOn)
                 {
@@ -466,7 +466,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 Log.LogDebug(LogEvent.dicomFindSCU, "reset()");
             }
 
-            // Clears per-query state only. The cached command object aa, rootSOPClassUID and the
+            // Clears per-query state only. The cached command object findCommand, rootSOPClassUID and the
             // sequence number survive, so later queries keep counting message ids.
             dataQuery = null;
             domain = null;
@@ -515,7 +515,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 findObjectType = requestData.Type;
 
                 /* send FIND command and data */
-                WriteDataObject(aa, REQUEST_COMMAND);
+                WriteDataObject(findCommand, REQUEST_COMMAND);
 
                 WriteDataObject(requestData, REQUEST_DATA);
                 // From here on a cancel will send C-FIND-CANCEL instead of only raising the flag.
@@ -784,10 +784,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
         private void CreateFindCommand()
         {
             /* only create on first FIND */
-            if (aa == null)
+            if (findCommand == null)
             {
-                aa = DataItemsFactoryUtil.CreateDataObject(null, dictionary, scuBroker);
-                IDataObjectWriteAccess rootA = (IDataObjectWriteAccess)aa;
+                findCommand = DataItemsFactoryUtil.CreateDataObject(null, dictionary, scuBroker);
+                IDataObjectWriteAccess rootA = (IDataObjectWriteAccess)findCommand;
                 DataItemsFactoryUtil.SetIUInt16(rootA, TAG_COMMAND_FIELD, COMMAND_C_FIND_RQ);
 
                 // write field value always independently from dataQuery to override
@@ -803,11 +803,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 
                 if (LogEvent.dicomFindSCU.isOn)
                 {
-                    Log.LogInfo(LogEvent.dicomFindSCU, "Created FIND command: " + aa);
+                    Log.LogInfo(LogEvent.dicomFindSCU, "Created FIND command: " + findCommand);
                 }
             }
 
-            IDataObjectWriteAccess writeAccess = (IDataObjectWriteAccess)aa;
+            IDataObjectWriteAccess writeAccess = (IDataObjectWriteAccess)findCommand;
 
             // note that possible subclass value is overwritten
             DataItemsFactoryUtil.SetIString(writeAccess, TAG_AFFECTED_SOP_CLASS_UID, rootSOPClassUID);
@@ -1009,7 +1009,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 DataItemsFactoryUtil.SetIUInt16(rootCCanReq, TAG_COMMAND_FIELD, COMMAND_C_CANCEL_RQ);
 
                 /* the message id being responded to refers to the message id of the FIND request */
-                ushort messageId = DAIUtil.GetUInt16Value(aa, TAG_MESSAGE_ID);
+                ushort messageId = DAIUtil.GetUInt16Value(findCommand, TAG_MESSAGE_ID);
                 DataItemsFactoryUtil.SetIUInt16(rootCCanReq, TAG_MESSAGE_ID_BEING_RESPONDED_TO, messageId);
                 DataItemsFactoryUtil.SetIUInt16(rootCCanReq, TAG_COMMAND_DATA_SET_TYPE, DATA_SET_TYPE_NULL);
 
@@ -1051,7 +1051,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 
             }
 
-            String sopClassUID = DAIUtil.GetStringValue(aa, TAG_AFFECTED_SOP_CLASS_UID);
+            String sopClassUID = DAIUtil.GetStringValue(findCommand, TAG_AFFECTED_SOP_CLASS_UID);
             if (sopClassUID == null)
             {
                 //the sop class is not set in the request command
@@ -1069,7 +1069,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                     responseSopClassUID + " expected: " + sopClassUID);
             }
 
-            ushort messageId = DAIUtil.GetUInt16Value(aa, TAG_MESSAGE_ID);
+            ushort messageId = DAIUtil.GetUInt16Value(findCommand, TAG_MESSAGE_ID);
             ushort messageIdBeingRespondedTo = DAIUtil.GetUInt16Value(responseCommand,
                 TAG_MESSAGE_ID_BEING_RESPONDED_TO);
             // The response must answer the current request's message id. The exception text names
