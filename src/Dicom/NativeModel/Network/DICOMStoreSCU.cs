@@ -19,7 +19,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 		/// <summary>
 		/// The C-STORE request command, built once and reused for each request.
 		/// </summary>
-		private IDataObject aa = null;
+		private IDataObject storeCommand = null;
 
 		private IByteInputStream byteStream = null;
 
@@ -161,7 +161,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 
 				// The command always goes out before the data set or byte stream; the peer reads
 				// them in that order.
-				WriteDataObject(aa, REQUEST_COMMAND);
+				WriteDataObject(storeCommand, REQUEST_COMMAND);
 
 				if (isStream)
 				{
@@ -206,11 +206,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 			// The command object is built once and reused; only the SOP UIDs and message ID are
 			// rewritten for each request, while command field, priority and data set type stay
 			// fixed.
-			if (aa == null)
+			if (storeCommand == null)
 			{
 				// note that this instance should not be used after it has been released
-				aa = DataItemsFactoryUtil.CreateDataObject(null, dictionary, scuBroker);
-			 	IDataObjectWriteAccess ww = (IDataObjectWriteAccess) aa;
+				storeCommand = DataItemsFactoryUtil.CreateDataObject(null, dictionary, scuBroker);
+			 	IDataObjectWriteAccess ww = (IDataObjectWriteAccess) storeCommand;
 
 				DataItemsFactoryUtil.SetIUInt16(ww, DICOMObjectConstants.DICOM_COMMAND_FIELD, DICOMObjectConstants.C_STORE_REQUEST_COMMAND);
 				DataItemsFactoryUtil.SetIUInt16(ww, DICOMObjectConstants.DICOM_PRIORITY, DICOMObjectConstants.PRIORITY_MEDIUM_VALUE);
@@ -219,7 +219,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 			}
 
 			// 0000,0002 SCU ! Affected SOP Class UID,  UI-9
-			IDataObjectWriteAccess writeAccess = (IDataObjectWriteAccess) aa;
+			IDataObjectWriteAccess writeAccess = (IDataObjectWriteAccess) storeCommand;
 			string affectedSOPClassUID;
 			// A streamed object carries its identity in the media storage (file meta) attributes,
 			// a plain data object in its own SOP class and instance attributes.
@@ -413,7 +413,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 				ThrowIOException(null, "Holds invalid DICOM_COMMAND_FIELD", "[" + Zentevik.EvvaVex.Private.Base.Utilities.Convert.ToHexString(commandField, 4, true) + "]");
 			}
 
-			string abstractSyntax = DAIUtil.GetStringValue(aa, DICOMObjectConstants.DICOM_AFFECTED_SOP_CLASS_UID);
+			string abstractSyntax = DAIUtil.GetStringValue(storeCommand, DICOMObjectConstants.DICOM_AFFECTED_SOP_CLASS_UID);
 			if (abstractSyntax == null)
 			{
 				ThrowIOException(null, " C-STORE Request Holds no DICOM_AFFECTED_SOP_CLASS_UID.", null);
@@ -427,7 +427,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 				ThrowIOException(null, "Holds invalid DICOM_AFFECTED_SOP_CLASS_UID", checkAbstractSyntax + " expected: " + abstractSyntax);
 			}
 
-			string sopInstanceUID = DAIUtil.GetStringValue(aa, DICOMObjectConstants.DICOM_AFFECTED_SOP_INSTANCE_UID);
+			string sopInstanceUID = DAIUtil.GetStringValue(storeCommand, DICOMObjectConstants.DICOM_AFFECTED_SOP_INSTANCE_UID);
 			if (sopInstanceUID == null)
 			{
 				ThrowIOException(null, " C-STORE Request Holds no DICOM_AFFECTED_SOP_INSTANCE_UID.", null);
@@ -439,7 +439,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 				ThrowIOException(null, "Holds invalid DICOM_AFFECTED_SOP_INSTANCE_UID", checkSopInstanceUID + " expected: " + sopInstanceUID);
 			}
 
-			ushort messageID = DAIUtil.GetUInt16Value(aa, DICOMObjectConstants.DICOM_MESSAGE_ID);
+			ushort messageID = DAIUtil.GetUInt16Value(storeCommand, DICOMObjectConstants.DICOM_MESSAGE_ID);
 			ushort checkMessageID = DAIUtil.GetUInt16Value(responseCommand, DICOMObjectConstants.DICOM_MESSAGE_ID_BEING_RESPONDED_TO);
 			// The message ID being responded to is required to equal the request's ID; a missing
 			// value in the response is not treated specially here.
