@@ -210,12 +210,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 			{
 				// note that this instance should not be used after it has been released
 				storeCommand = DataItemsFactoryUtil.CreateDataObject(null, dictionary, scuBroker);
-			 	IDataObjectWriteAccess ww = (IDataObjectWriteAccess) storeCommand;
+			 	IDataObjectWriteAccess newCommand = (IDataObjectWriteAccess) storeCommand;
 
-				DataItemsFactoryUtil.SetIUInt16(ww, DICOMObjectConstants.DICOM_COMMAND_FIELD, DICOMObjectConstants.C_STORE_REQUEST_COMMAND);
-				DataItemsFactoryUtil.SetIUInt16(ww, DICOMObjectConstants.DICOM_PRIORITY, DICOMObjectConstants.PRIORITY_MEDIUM_VALUE);
+				DataItemsFactoryUtil.SetIUInt16(newCommand, DICOMObjectConstants.DICOM_COMMAND_FIELD, DICOMObjectConstants.C_STORE_REQUEST_COMMAND);
+				DataItemsFactoryUtil.SetIUInt16(newCommand, DICOMObjectConstants.DICOM_PRIORITY, DICOMObjectConstants.PRIORITY_MEDIUM_VALUE);
 				// This command data set type marks that a data set follows the command.
-				DataItemsFactoryUtil.SetIUInt16(ww, DICOMObjectConstants.DICOM_COMMAND_DATA_SET_TYPE, (ushort) 0x0102);
+				DataItemsFactoryUtil.SetIUInt16(newCommand, DICOMObjectConstants.DICOM_COMMAND_DATA_SET_TYPE, (ushort) 0x0102);
 			}
 
 			// 0000,0002 SCU ! Affected SOP Class UID,  UI-9
