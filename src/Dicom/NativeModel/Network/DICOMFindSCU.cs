@@ -953,8 +953,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 //this is to ensure that the most recent object is used to record the AuditRecords
                 associateDescriptor = ((IDICOMAssociate)connection).AssociateDescriptor;
                 keysForAuditRecord = "";
-                MemoryStream boc = new MemoryStream();
-                DICOMDataObjectOutputStream ddos = new DICOMDataObjectOutputStream(new StreamToByteOutputStreamConverter(boc), dictionary);
+                MemoryStream queryStream = new MemoryStream();
+                DICOMDataObjectOutputStream ddos = new DICOMDataObjectOutputStream(new StreamToByteOutputStreamConverter(queryStream), dictionary);
                 //the request data set is encoded with the transfer syntax of the read connection
                 //if available; the same transfer syntax is recorded in the Audit record
                 IDICOMTransferSyntax myTransferSyntax = null;
@@ -970,7 +970,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 }
                 ddos.TransferSyntax = myTransferSyntax;
                 ddos.WriteDataObject(requestData);
-                byte[] queryObject = boc.ToArray();
+                byte[] queryObject = queryStream.ToArray();
                 if (LogEvent.auditTrail.IsOn)
                 {
                     StringBuilder sb = new StringBuilder(queryObject.Length);
@@ -985,8 +985,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 // syntax UID and the SOP class from CreateFindCommand.
                 keysForAuditRecord = Convert.ToBase64String(queryObject);
                 syntaxUidforAuditRecord = myTransferSyntax.TransferSyntaxUID;
-                boc.Close();
-                boc.Dispose();
+                queryStream.Close();
+                queryStream.Dispose();
                 //setting the one time metdata required for constructing audit record..
                 if (!contextSet)
                 {
