@@ -465,8 +465,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 			if (mrdrOff != 0)//If childObject is a DIRR of type PATIENT determine ReferencedFileID from the corresponding MRDR
 			{
 				mrdrContainer = ((DICOMMediaDataObjectManager)dataObjectManager).GetMrdrContainer(mrdrOff);
-				IDataObject mdro = mrdrContainer.DirectoryRecord;
-				refRoidValue = GetRefFileID(mdro);
+				IDataObject mrdrRecord = mrdrContainer.DirectoryRecord;
+				refRoidValue = GetRefFileID(mrdrRecord);
 			}
 			else
 			{
