@@ -1171,11 +1171,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                 // If lazyCollection is null then there is nothing to do.
                 if (lazyCollection != null)
                 {
-                    List<int> ks = lazyCollection.AddedObjectIndexList;
-                    // If ks is null then there is nothing to do.
-                    if (ks != null)
+                    List<int> addedObjectIndexList = lazyCollection.AddedObjectIndexList;
+                    // If addedObjectIndexList is null then there is nothing to do.
+                    if (addedObjectIndexList != null)
                     {
-                        int size = ks.Count;
+                        int size = addedObjectIndexList.Count;
                         if (size > 0)
                         {
                             List<int> newOffsetKeys = new List<int>(size);
@@ -1185,7 +1185,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                                 // This reads recordsAdded, which must not be cleared before every
                                 // object has been adjusted. FinishOffsetAdjustments clears it, so
                                 // it must run last.
-                                int recordsAddedKeyValue = ks[counter];
+                                int recordsAddedKeyValue = addedObjectIndexList[counter];
                                 DICOMMediaHierarchicalDataObject recordOnCache =
                                     (DICOMMediaHierarchicalDataObject) recordsAdded[recordsAddedKeyValue];
                                 int offsetKeyValue = recordOnCache.DirectoryRecordOffset;
