@@ -263,11 +263,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic
             // The first entry is the write target. Attributes from each later entry are copied
             // onto it in order, so later entries overwrite earlier ones on shared tags.
             IDataObjectWriteAccess dObj = (IDataObjectWriteAccess)dataObjects[0];
-            IDataObjectReadAccess pObj_d = null;
+            IDataObjectReadAccess sourceObject = null;
             for (int i = 1; i < dataObjects.Count; i++)
             {
-                pObj_d = (IDataObjectReadAccess)dataObjects[i];
-                DataItemsFactoryUtil.CopyAttributesViaReadAccess(pObj_d, dObj, null, pObj_d.AttributeTags, piimDicomDictionary, null);
+                sourceObject = (IDataObjectReadAccess)dataObjects[i];
+                DataItemsFactoryUtil.CopyAttributesViaReadAccess(sourceObject, dObj, null, sourceObject.AttributeTags, piimDicomDictionary, null);
             }
 
             DicomObject dcmobj = DicomObjectFromDataObject.GetDicomObject(dObj);
