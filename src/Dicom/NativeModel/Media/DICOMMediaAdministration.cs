@@ -185,7 +185,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 
         private bool rootIsParent = true;
 
-        private Dictionary<string, int> htable = new Dictionary<string, int>();
+        private Dictionary<string, int> parsedDirectoryNumbers = new Dictionary<string, int>();
 
         protected int currFileNum;
 
@@ -1677,10 +1677,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                             nrOfIndexes++;
                             string numberStr = currSub.Substring(0, localFileSeparatorIndex);
                             int number = -1;
-                            if (!this.htable.TryGetValue(numberStr, out number))
+                            if (!this.parsedDirectoryNumbers.TryGetValue(numberStr, out number))
                             {
                                 number = ToInteger(numberStr);
-                                this.htable.Add(numberStr, number);
+                                this.parsedDirectoryNumbers.Add(numberStr, number);
                             }
                             // A directory name with non-digits makes the rest of this path
                             // unusable for numbering.
