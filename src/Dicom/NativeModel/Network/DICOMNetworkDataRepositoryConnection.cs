@@ -1189,7 +1189,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 			
 			//---------------------------------
 			// Accept illegal DICOM
-			bool tmpAIILDSCUSCP = SystemConstants.AllowIllegalDICOM;
+			bool acceptIllegalSCUSCPRoles = SystemConstants.AllowIllegalDICOM;
 
 			string temp =  ConfigUtil.GetConfigStringValue (configData,
 				enableIllegalDICOMTag, false);
@@ -1199,13 +1199,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 				// acceptance off. When the setting is absent, the system default is kept.
 				if (!temp.ToUpper(CultureInfo.InvariantCulture).Equals("TRUE")) 
 				{
-					tmpAIILDSCUSCP = false;
+					acceptIllegalSCUSCPRoles = false;
 				}
 			}
-			dcDescriptor.AcceptIllegalSCUSCPRoles = tmpAIILDSCUSCP;
+			dcDescriptor.AcceptIllegalSCUSCPRoles = acceptIllegalSCUSCPRoles;
 			//---------------------------------
 			// Log all illegal DICOM
-			bool tmpLAIDSCUSCP = true;
+			bool logAllIllegalDICOM = true;
 
 			temp =  ConfigUtil.GetConfigStringValue (configData,
 				enableIllegalDICOMLoggingTag, false);
@@ -1215,10 +1215,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 				// logging on.
 				if (temp.ToUpper(CultureInfo.InvariantCulture).Equals("FALSE")) 
 				{
-					tmpLAIDSCUSCP = false;
+					logAllIllegalDICOM = false;
 				}
 			}
-			dcDescriptor.LogAllIllegalDICOM = tmpLAIDSCUSCP;
+			dcDescriptor.LogAllIllegalDICOM = logAllIllegalDICOM;
 
 			//---------------------------------
 			// It may be secured
