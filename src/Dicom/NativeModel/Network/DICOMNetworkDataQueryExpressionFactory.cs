@@ -32,7 +32,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 
         protected internal Hashtable tagToQueryTable = null;
 
-        private Boolean logIsOnn = LogEvent.dicomDataQueryExpressionFactory.isOn;
+        private Boolean logIsOn = LogEvent.dicomDataQueryExpressionFactory.isOn;
 
         /// <summary>Public Constructor.</summary>
         public DICOMNetworkDataQueryExpressionFactory()
@@ -52,7 +52,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 String dictVersion = dictionary.DataDictionaryIdVersion;
                 String dictIssuer = dictionary.DataDictionaryIdIssuer;
                 String dictModality = dictionary.DataDictionaryIdModality;
-                if (logIsOnn)
+                if (logIsOn)
                 {
                     LogMessage("Data Dictionary " + dictVersion + " " + dictIssuer + " " + dictModality);
                 }
@@ -633,7 +633,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
             IList attributeDefinitions = typeDef.AttributeDefinitions;
             Int32 count = attributeDefinitions.Count;
             StringBuilder buffer = null;
-            if (logIsOnn)
+            if (logIsOn)
             {
                 buffer = new StringBuilder();
             }
@@ -645,7 +645,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 {
                     // The per-attribute listing is only built when the unknown event is off. When
                     // it is on, failures are logged as stack traces instead.
-                    if (logIsOnn && !LogEvent.unknown.isOn)
+                    if (logIsOn && !LogEvent.unknown.isOn)
                     {
                         buffer.Append(SystemConstants.eol);
                         buffer.Append("\t").Append(Tag.ToString(currentTag)).Append(" ").Append(typeDef.GetQueryable(currentTag)).Append(" ").Append(currentAttributeDefinition.Name);
@@ -661,7 +661,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                     else
                     {
                         Boolean prev = (Boolean) tagToQueryTable[currentTag];
-                        if (prev != currentTagQueryable && logIsOnn)
+                        if (prev != currentTagQueryable && logIsOn)
                         {
                             buffer.Append(SystemConstants.eol);
                             buffer.Append("Conflicting queryability ").Append("values for ").Append(Tag.ToString(currentTag)).Append(" ").Append(currentAttributeDefinition.Name).Append(" (").Append(typeDef.Name).Append(") initial value was: ").Append(prev).Append("; queryable set to true. ");
@@ -681,7 +681,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                             IList nestedTypeDefs = currentAttributeDefinition.NestedObjectTypeDefinitions;
                             if (nestedTypeDefs != null && nestedTypeDefs.Count >= 1)
                             {
-                                if (logIsOnn)
+                                if (logIsOn)
                                 {
                                     buffer.Append(SystemConstants.eol);
                                     buffer.Append("\t").Append(Tag.ToString(currentTag)).Append(" Nested Type(s): ");
@@ -692,13 +692,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                                 {
                                     IDataObjectTypeDefinition nestedDef = (IDataObjectTypeDefinition) nestedTypeDefs[nestedIndex];
 
-                                    if (logIsOnn)
+                                    if (logIsOn)
                                     {
                                         buffer.Append(SystemConstants.eol);
                                         buffer.Append("\t\t").Append(nestedDef.Name).Append(" {");
                                     }
                                     CheckAttributeQueryability(nestedDef);
-                                    if (logIsOnn)
+                                    if (logIsOn)
                                     {
                                         buffer.Append(SystemConstants.eol);
                                         buffer.Append("\t\t} ").Append(nestedDef.Name);
