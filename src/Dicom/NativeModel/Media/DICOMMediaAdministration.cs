@@ -2700,14 +2700,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
             //// then get corresponding modality for this piim object.
             Hashtable sopToPiim = DICOMSOPConstants.sopToPIIMObjectHash;
             string piimType = (string)sopToPiim[sopClassUid];
-            string pimmModality = DICOMSOPConstants.GetModalityValueFromPiimObject(piimType);
-            if (pimmModality == null)
+            string piimModality = DICOMSOPConstants.GetModalityValueFromPiimObject(piimType);
+            if (piimModality == null)
             {
                 // OT is used when no modality is known for the SOP class.
-                pimmModality = "OT";
+                piimModality = "OT";
             }
             IString attributeValue = new DICOMStringAttributeValue();
-            attributeValue.Value = pimmModality;
+            attributeValue.Value = piimModality;
             return attributeValue;
         }
 
