@@ -148,11 +148,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
             // Runs outside the try block, so a failure here reaches the caller instead of
             // returning false. It reads the stored request, not the parameter, so RequestCommand
             // must already hold the move request being checked.
-            string aetOtherAE = DAIUtil.GetStringRepresentationOfValue(this.request,
+            string affectedSOPClassUID = DAIUtil.GetStringRepresentationOfValue(this.request,
                 DICOMConstants.DICOM_AFFECTED_SOP_CLASS_UID_TAG);
             // The object types found here are needed later by ReadDataObject to resolve the query
             // level.
-            objectTypes = ((IObjectMapping)dictionary).GetObjectTypesForSOP(aetOtherAE);
+            objectTypes = ((IObjectMapping)dictionary).GetObjectTypesForSOP(affectedSOPClassUID);
             if (objectTypes == null)
             {
                 ThrowFailException(null, "The objectTypes cannot be determined by the SOP class of the move request command");
@@ -321,11 +321,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
             }
 
             //Set Affected SOP Class UID;
-            string aetOtherAE = DAIUtil.GetStringValue(request,
+            string affectedSOPClassUID = DAIUtil.GetStringValue(request,
                 DICOMConstants.DICOM_AFFECTED_SOP_CLASS_UID_TAG);
             DAIUtil.SetStringValue(responseCommand,
                 DICOMConstants.DICOM_AFFECTED_SOP_CLASS_UID_TAG,
-                aetOtherAE, 21);
+                affectedSOPClassUID, 21);
 
             //MoveRequestID
             uint reqId = DAIUtil.GetUInt16Value(request,
