@@ -307,8 +307,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
         public virtual IList AccessObjects (IList roidCltn)
         {
             IList objectCollection = (IList) contextBroker.CreateInstance(typeof(IList).Name);
-            int tm = roidCltn.Count;
-            for (int i = 0; i < tm; i++)
+            int roidCount = roidCltn.Count;
+            for (int i = 0; i < roidCount; i++)
             {
                 IPersistentDataObject pdo = AccessObject((string)roidCltn[i]);
                 objectCollection.Add(pdo);
