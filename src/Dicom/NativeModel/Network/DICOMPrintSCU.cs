@@ -546,7 +546,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 getSCU = new DICOMNGetSCU();
                 // The timeout is set per command type before each request; N-GET uses its own
                 // configured value.
-                DICOMNetworkDataRepositoryConnection.SetCommandSpecificTimeout(((IDICOMConnection)connection), configurationData, kCommandNGet);
+                DICOMNetworkDataRepositoryConnection.SetCommandSpecificTimeout(connection, configurationData, kCommandNGet);
                 getSCU.Connection = connection;
                 getSCU.Dictionary = dictionary;
                 IDataObject printStatus = (getSCU).NGet(printerIOD);
@@ -609,7 +609,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
         /// </summary>
         public void DeletePageAfterPrint()
         {
-            DICOMNetworkDataRepositoryConnection.SetCommandSpecificTimeout(((IDICOMConnection)connection), configurationData, kCommandNDelete);
+            DICOMNetworkDataRepositoryConnection.SetCommandSpecificTimeout(connection, configurationData, kCommandNDelete);
             DeleteBasicFilmBox();
             DeletePresentationLUT();
             DeleteBasicFilmSession();
@@ -679,7 +679,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
             }
             filmSessionIOD = CreateBasicFilmSessionIOD();
             var createSCU = new DICOMNCreateSCU();
-            DICOMNetworkDataRepositoryConnection.SetCommandSpecificTimeout(((IDICOMConnection)connection), configurationData, kCommandNCreate);
+            DICOMNetworkDataRepositoryConnection.SetCommandSpecificTimeout(connection, configurationData, kCommandNCreate);
             createSCU.Connection = connection;
             createSCU.Dictionary = dictionary;
             createSCU.Create(filmSessionIOD);
@@ -721,7 +721,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
             }
             presentationLUTIOD = CreatePresentationLUTIOD();
             var createSCU = new DICOMNCreateSCU();
-            DICOMNetworkDataRepositoryConnection.SetCommandSpecificTimeout(((IDICOMConnection)connection), configurationData, kCommandNCreate);
+            DICOMNetworkDataRepositoryConnection.SetCommandSpecificTimeout(connection, configurationData, kCommandNCreate);
             createSCU.Connection = connection;
             createSCU.Dictionary = dictionary;
             createSCU.Create(presentationLUTIOD);
@@ -760,7 +760,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
             }
             filmBoxIOD = CreateBasicFilmBoxIOD();
             var createSCU = new DICOMNCreateSCU();
-            DICOMNetworkDataRepositoryConnection.SetCommandSpecificTimeout(((IDICOMConnection)connection), configurationData, kCommandNCreate);
+            DICOMNetworkDataRepositoryConnection.SetCommandSpecificTimeout(connection, configurationData, kCommandNCreate);
             createSCU.Connection = connection;
             createSCU.Dictionary = dictionary;
             createSCU.Create(filmBoxIOD);
@@ -846,7 +846,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 throw ex;
             }
             setSCU = new DICOMNSetSCU();
-            DICOMNetworkDataRepositoryConnection.SetCommandSpecificTimeout(((IDICOMConnection)connection), configurationData, kCommandNSet);
+            DICOMNetworkDataRepositoryConnection.SetCommandSpecificTimeout(connection, configurationData, kCommandNSet);
             setSCU.Connection = connection;
             setSCU.Dictionary = dictionary;
             try
@@ -910,7 +910,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 throw ex;
             }
             setSCU = new DICOMNSetSCU();
-            DICOMNetworkDataRepositoryConnection.SetCommandSpecificTimeout(((IDICOMConnection)connection), configurationData, kCommandNSet);
+            DICOMNetworkDataRepositoryConnection.SetCommandSpecificTimeout(connection, configurationData, kCommandNSet);
             setSCU.Connection = connection;
             setSCU.Dictionary = dictionary;
             for (int i = 0; i < nbrOfAnnotationBoxes; ++i)
@@ -943,7 +943,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
             requestIOD.SOPClassUID = ((IDICOMNServiceDataObject)filmBoxIOD).SOPClassUID;
             requestIOD.SOPInstanceUID = ((IDICOMNServiceDataObject)filmBoxIOD).SOPInstanceUID;
             actionSCU = new DICOMNActionSCU();
-            DICOMNetworkDataRepositoryConnection.SetCommandSpecificTimeout(((IDICOMConnection)connection), configurationData, kCommandNAction);
+            DICOMNetworkDataRepositoryConnection.SetCommandSpecificTimeout(connection, configurationData, kCommandNAction);
             actionSCU.Connection = connection;
             actionSCU.Dictionary = dictionary;
             actionSCU.ActionTypeID = DICOM_ACTION_PRINT;
