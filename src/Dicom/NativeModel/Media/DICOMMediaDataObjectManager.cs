@@ -972,7 +972,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                     if (addIndex >= 0)
                     {
                         List<int> addedKeys = lazyCollection.AddedObjectIndexList;
-                        int addIndexToAdded = FindInList(addedKeys, (int) addIndex);
+                        int addIndexToAdded = FindInList(addedKeys, addIndex);
                         // Only the collection's index entry is removed. The object stays in
                         // recordsAdded, so other add indices keep their positions.
                         addedKeys.RemoveAt(addIndexToAdded);
@@ -1040,7 +1040,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                         Statistics.CountDicomdirRecordDecode();
                         // Calls the accessor directly rather than through RetrieveObject, because
                         // the lock is already held and the timer is already off.
-                        mrdrRecord = (DICOMDataObject) accessor.ReadOneObjectFromArray((int) nextOffset);
+                        mrdrRecord = (DICOMDataObject) accessor.ReadOneObjectFromArray(nextOffset);
                     }
                     else
                     {
