@@ -299,7 +299,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                     var SB = new StringBuilder("Unable to process").Append(ErrorComment(response));
                     ThrowDICOMPeerException(client, LS_NON_RECOVERABLE, SB, 1, dicomStatus);
                 }
-                else if (dicomStatus == 0xFE00 && isCanceling)
+                else if (dicomStatus == DICOM_CANCEL && isCanceling)
                 {
                     // Cancelled
                     // Expected
@@ -400,13 +400,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                     var SB = new StringBuilder("Identifier does not match SOP class").Append(ErrorComment(response));
                     ThrowDICOMPeerException(client, LS_NON_RECOVERABLE, SB, 0x1001, dicomStatus);
                 }
-                else if ((dicomStatus & 0xF000) == 0xC000)
+                else if ((dicomStatus & 0xF000) == DICOM_MOVE_FAILED_ERROR_PROCESS)
                 {
                     // Unable to process
                     var SB = new StringBuilder("Unable to process").Append(Offending(response));
                     ThrowDICOMPeerException(client, LS_NON_RECOVERABLE, SB, 1, dicomStatus);
                 }
-                else if (dicomStatus == 0xFE00 && isCanceling)
+                else if (dicomStatus == DICOM_CANCEL && isCanceling)
                 {
                     // Cancel
                     // Expected
@@ -420,13 +420,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                     var cancelException = new CancelledException("Sub operations terminated due to cancel");
                     throw cancelException;
                 }
-                else if (dicomStatus == 0xB000)
+                else if (dicomStatus == DICOM_MOVE_WARNING)
                 {
                     // Warning
                     var SB = new StringBuilder("Sub operations complete -").Append("one or more failures");
                     ThrowDICOMPeerException(client, LS_NON_RECOVERABLE, SB, 1, dicomStatus);
                 }
-                else if (dicomStatus == 0xFF00)
+                else if (dicomStatus == DICOM_MOVE_PENDING)
                 {
                     // Pending
                     if (!suppressPending || LogEvent.dicomResponse.isOn)
@@ -509,13 +509,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                     var SB = new StringBuilder("Identifier does not match SOP class").Append(ErrorComment(response));
                     ThrowDICOMPeerException(client, LS_NON_RECOVERABLE, SB, 0x1001, dicomStatus);
                 }
-                else if ((dicomStatus & 0xF000) == 0xC000)
+                else if ((dicomStatus & 0xF000) == DICOM_MOVE_FAILED_ERROR_PROCESS)
                 {
                     // Unable to process
                     var SB = new StringBuilder("Unable to process").Append(Offending(response));
                     ThrowDICOMPeerException(client, LS_NON_RECOVERABLE, SB, LS_FATAL, dicomStatus);
                 }
-                else if (dicomStatus == 0xFE00 && isCanceling)
+                else if (dicomStatus == DICOM_CANCEL && isCanceling)
                 {
                     // Cancelled
                     // Expected
@@ -528,7 +528,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 
                     return true;
                 }
-                else if (dicomStatus == 0xB000)
+                else if (dicomStatus == DICOM_MOVE_WARNING)
                 {
                     // Warning
                     if (!suppressWarning || LogEvent.dicomResponse.isOn)
@@ -540,7 +540,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 
                     return true;
                 }
-                else if (dicomStatus == 0xFF00)
+                else if (dicomStatus == DICOM_MOVE_PENDING)
                 {
                     // Pending
                     if (!suppressPending || LogEvent.dicomResponse.isOn)
@@ -1158,7 +1158,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                 UInt16 dicomStatus = ((IUInt16)a).Value;
                 // 0xFE00 counts as cancelled for every command type. The command field is not
                 // consulted.
-                r = dicomStatus == 0xFE00;
+                r = dicomStatus == DICOM_CANCEL;
             }
             else
             {
@@ -1281,20 +1281,20 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                         break;
 
                     case CommandFields.ReceivedCMoveResponse:
-                        r = dicomStatus == 0xA701 ||
-                            dicomStatus == 0xA702 ||
-                            dicomStatus == 0xA801 ||
-                            dicomStatus == 0xA900 ||
-                            (dicomStatus & 0xF000) == 0xC000;
+                        r = dicomStatus == DICOM_MOVE_REFUSED_ERROR_MATCHES ||
+                            dicomStatus == DICOM_MOVE_REFUSED_ERROR_SUBOPERATIONS ||
+                            dicomStatus == DICOM_MOVE_REFUSED_DESTINATION_UNKNOWN ||
+                            dicomStatus == DICOM_MOVE_FAILED_ERROR_MATCH ||
+                            (dicomStatus & 0xF000) == DICOM_MOVE_FAILED_ERROR_PROCESS;
                         break;
 
                     case CommandFields.ReceivedCGetResponse:
                         // C-GET has no 0xA801 case, which matches the get reporter, where an
                         // unknown destination is not a recognised status.
-                        r = dicomStatus == 0xA701 ||
-                            dicomStatus == 0xA702 ||
-                            dicomStatus == 0xA900 ||
-                            (dicomStatus & 0xF000) == 0xC000;
+                        r = dicomStatus == DICOM_MOVE_REFUSED_ERROR_MATCHES ||
+                            dicomStatus == DICOM_MOVE_REFUSED_ERROR_SUBOPERATIONS ||
+                            dicomStatus == DICOM_MOVE_FAILED_ERROR_MATCH ||
+                            (dicomStatus & 0xF000) == DICOM_MOVE_FAILED_ERROR_PROCESS;
                         break;
 
                     // For N-type and unknown command fields, the method logs a warning and returns
