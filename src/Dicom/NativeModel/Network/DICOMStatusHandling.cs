@@ -1236,7 +1236,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                             // Do not suppress
                             var SB = Prefix(null, commandField).Append("No warning status implemented ").Append(
                                 "for response type");
-                            LogError(4, SB, false);
+                            LogError(LS_WARNING, SB, false);
                         }
 
                         break;
@@ -1304,7 +1304,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                             // Do not suppress
                             var SB = Prefix(null, commandField).Append("No warning status implemented ").Append(
                                 "for response type");
-                            LogError(4, SB, false);
+                            LogError(LS_WARNING, SB, false);
                         }
 
                         break;
