@@ -366,8 +366,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic
                 if (retVal == null)
                 {
                     LogEvent.daiStarRepositoryConnection.LogFatalError("Failed to store object on DeviceAccess: " + compositeURI);
-                    FailException fe = new FailException("Failed to store object on DeviceAccess:" + compositeURI);
-                    throw fe;
+                    throw new FailException("Failed to store object on DeviceAccess:" + compositeURI);
                 }
                 persistentDataObject = dataObject as IPersistentDataObject;
             }

@@ -109,8 +109,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic
         {
             // The IndexURI property is passed, not the indexURI parameter, so the index object
             // always carries this instance's URI.
-            IndexDicomObject temp = new IndexDicomObject(result, IndexURI, type, deviceID);
-            return temp;
+            return new IndexDicomObject(result, IndexURI, type, deviceID);
         }
 
         /// <summary>
@@ -270,8 +269,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic
                 DataItemsFactoryUtil.CopyAttributesViaReadAccess(sourceObject, dObj, null, sourceObject.AttributeTags, piimDicomDictionary, null);
             }
 
-            DicomObject dcmobj = DicomObjectFromDataObject.GetDicomObject(dObj);
-            return dcmobj;
+            return DicomObjectFromDataObject.GetDicomObject(dObj);
         }
         #region members of IPersistentDataObject
 

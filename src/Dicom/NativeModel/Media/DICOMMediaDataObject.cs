@@ -28,8 +28,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 		/// </summary>
 		public override IDataObject CreateIDataObject()
 		{
-			DICOMMediaDataObject oDICOMMediaDataObject = new DICOMMediaDataObject();
-			return oDICOMMediaDataObject;
+			return new DICOMMediaDataObject();
 		}
 	}
 }

@@ -834,8 +834,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
             {
                 throw new FailException("Access Level Connection is not initialised");
             }
-            int result = ((IDICOMStreamInput)dicomConnection).ReadMetaHeader(fileName, metaHeader);
-            return result;
+            return ((IDICOMStreamInput)dicomConnection).ReadMetaHeader(fileName, metaHeader);
         }
 
         /// <summary>
@@ -852,8 +851,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
             {
                 throw new FailException("Access Level Connection is not initialised");
             }
-            IByteInputStream result = ((IDICOMStreamInput)dicomConnection).GetByteInputStream(fileName, offset);
-            return result;
+            return ((IDICOMStreamInput)dicomConnection).GetByteInputStream(fileName, offset);
         }
 
         /// <summary>
@@ -889,8 +887,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
             {
                 throw new FailException("Access Level Connection is not initialised");
             }
-            IByteInputStream result = ((IDICOMStreamInput)dicomConnection).ReadMetaHeaderAndStream(fileName, metaHeader);
-            return result;
+            return ((IDICOMStreamInput)dicomConnection).ReadMetaHeaderAndStream(fileName, metaHeader);
         }
 
         /// <summary>

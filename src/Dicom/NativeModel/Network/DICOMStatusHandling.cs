@@ -417,8 +417,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
                     }
 
                     // Throw cancelled exception
-                    var cancelException = new CancelledException("Sub operations terminated due to cancel");
-                    throw cancelException;
+                    throw new CancelledException("Sub operations terminated due to cancel");
                 }
                 else if (dicomStatus == DICOM_MOVE_WARNING)
                 {
