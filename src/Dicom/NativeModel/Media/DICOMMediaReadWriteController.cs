@@ -1016,10 +1016,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
             IDataObjectTypeDefinition DOType = dataDictionary.GetObjectTypeDefinition("IMAGE");
             bool doContainsPixelData = DOType.HasAttributeDefinition(0x00880200u);
 
-            IDataObject tempData = DataItemsFactoryUtil.CreateIDataObject(contextBroker);
-            ((IPkgDataObject)tempData).Init(null, dataDictionary);
-            IDataObject temp = DataItemsFactoryUtil.CreateIDataObject(contextBroker);
-            ((IPkgDataObject)temp).Init(null, dataDictionary);
+            IDataObject fileMetaHeader = DataItemsFactoryUtil.CreateIDataObject(contextBroker);
+            ((IPkgDataObject)fileMetaHeader).Init(null, dataDictionary);
+            IDataObject fileDataSet = DataItemsFactoryUtil.CreateIDataObject(contextBroker);
+            ((IPkgDataObject)fileDataSet).Init(null, dataDictionary);
 
             IByteInputStream byteInputStream = null;
 
@@ -1029,16 +1029,16 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
                 // stream must be closed. Others are read as header data only.
                 if (doContainsPixelData)
                 {
-                    byteInputStream = ((IDataObjectURLInput)dicomConnection).ReadDataObject(roid, (IDataObjectModify)tempData, (IDataObjectModify)temp);
+                    byteInputStream = ((IDataObjectURLInput)dicomConnection).ReadDataObject(roid, (IDataObjectModify)fileMetaHeader, (IDataObjectModify)fileDataSet);
                 }
                 else // read file without pixel data, keep file open
                 {
-                    ((IDataObjectURLInput)dicomConnection).ReadHeaderData(roid, (IDataObjectModify)tempData, (IDataObjectModify)temp);
+                    ((IDataObjectURLInput)dicomConnection).ReadHeaderData(roid, (IDataObjectModify)fileMetaHeader, (IDataObjectModify)fileDataSet);
                 }
 
                 try
                 {
-                    dicomAdministration.AddObject(tempData, temp, roid);
+                    dicomAdministration.AddObject(fileMetaHeader, fileDataSet, roid);
                 }
                 catch (OutAlreadyPresentException e1)
                 {
