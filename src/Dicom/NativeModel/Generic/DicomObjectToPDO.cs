@@ -289,8 +289,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic
                 {
                     // The device id "0" is fixed; the parent ROID is derived from the URI text
                     // alone. Here ROID is computed from the object.
-                    IndexDicomObject temp = CreateIndexDicomObject(dicomObject, objectType, "0", ROID);
-                    parentRoid = ConstructParentROID(temp);
+                    IndexDicomObject indexObject = CreateIndexDicomObject(dicomObject, objectType, "0", ROID);
+                    parentRoid = ConstructParentROID(indexObject);
                 }
                 return parentRoid;
             }
@@ -352,14 +352,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Generic
                 IList children = new List<IDataObject>();
                 foreach (IndexDicomObject index in listOfIndexes)
                 {
-                    IDataObject temp = null;
+                    IDataObject childObject = null;
                     DicomObject resultTemp = index.Result;
                     // Index entries without a loaded DICOM result are skipped, so the count can be
                     // below the number of indexes returned.
                     if (resultTemp != null)
                     {
-                        temp = new DicomObjectToPDO(resultTemp, daistarRep, index.Type, index.IndexURI);
-                        children.Add(temp);
+                        childObject = new DicomObjectToPDO(resultTemp, daistarRep, index.Type, index.IndexURI);
+                        children.Add(childObject);
                     }
                 }
                 timer.Stop();
