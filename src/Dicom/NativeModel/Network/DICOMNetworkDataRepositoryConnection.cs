@@ -1191,13 +1191,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 			// Accept illegal DICOM
 			bool acceptIllegalSCUSCPRoles = SystemConstants.AllowIllegalDICOM;
 
-			string temp =  ConfigUtil.GetConfigStringValue (configData,
+			string settingValue =  ConfigUtil.GetConfigStringValue (configData,
 				enableIllegalDICOMTag, false);
-			if (temp != null) 
+			if (settingValue != null) 
 			{
 				// Any value other than "TRUE", compared case-insensitively, turns illegal role
 				// acceptance off. When the setting is absent, the system default is kept.
-				if (!temp.ToUpper(CultureInfo.InvariantCulture).Equals("TRUE")) 
+				if (!settingValue.ToUpper(CultureInfo.InvariantCulture).Equals("TRUE")) 
 				{
 					acceptIllegalSCUSCPRoles = false;
 				}
@@ -1207,13 +1207,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 			// Log all illegal DICOM
 			bool logAllIllegalDICOM = true;
 
-			temp =  ConfigUtil.GetConfigStringValue (configData,
+			settingValue =  ConfigUtil.GetConfigStringValue (configData,
 				enableIllegalDICOMLoggingTag, false);
-			if (temp != null) 
+			if (settingValue != null) 
 			{
 				// Only "FALSE" turns logging off. Any other value, or a missing one, leaves
 				// logging on.
-				if (temp.ToUpper(CultureInfo.InvariantCulture).Equals("FALSE")) 
+				if (settingValue.ToUpper(CultureInfo.InvariantCulture).Equals("FALSE")) 
 				{
 					logAllIllegalDICOM = false;
 				}
