@@ -303,7 +303,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
         // takes precedence over load.
         if (getChildrenToFrameFatal || getChildrenToFrameImpliesLoad) {
           if (this.IsKindOfType( "MFImage")) {
-            if (getChildrenToFrameFatal) {// ACC-11697 Test : force fault
+            if (getChildrenToFrameFatal) {// Test : force fault
               string textWarn = "MFImage.getChildren to Frame set to Fatal (testmode)";
               Log.LogWarning( LogEvent.frameAccess, textWarn);
               throw new FailException( textWarn);
@@ -355,7 +355,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
           // first the stuff above, then make the next assignment, otherwise we ar inviting problems by double recursion (potential infinite recursion)
 
         } else {
-          // ACC-10217
           //     Strange, Lazy evolution but with firstEvaluation kind of flag (do not call GetChildren first time inside GetChildren)
           //     This to avoid an infinite loop.
           //     Thats about the way we mean this, anyway since it is unclear why GetChildren is called in GetChildren.
@@ -428,7 +427,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
                 string uid = DAIUtil.GetStringValue(nextChild, 524310);
                 bool parentIsSeries = false;
                 if (uid != null) {
-                  // ACC-9214 : code functionality in procedure
                   if (!composedSeriesChecked.TryGetValue( uid, out parentIsSeries)) {
 
                     // for Ultrasound objects
@@ -655,7 +653,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
       if (children == null) {
         children = new ArrayList();
       }
-      // ACC-8615
       string childRoid = ((IPersistentDataObject)child).ROID;
       // Children are kept unique by ROID; a child with an empty or null ROID is never added, but
       // children still counts as initialized.
@@ -752,7 +749,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
             }
             ArrayList accessImages = (ArrayList)normalizedObjects[useIndex];
             ArrayList accessVoxels = null;
-            // ACC-8692 some declarations hoisted outside for-statement
+            // some declarations hoisted outside for-statement
             int voxelPerFrame = 0;
             string voxelType = null;
             int voxelIndex = 0;
@@ -861,15 +858,15 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
 
       // The study's list is created here so the examination can be added before any lazy load has
       // run.
-      if (study.children == null) {				// ACC-11364
-        study.children = new ArrayList();		// ACC-11364
-        study.childrenInitialized = true;		// ACC-11364
+      if (study.children == null) {
+        study.children = new ArrayList();
+        study.childrenInitialized = true;
       }
       study.children.Add( virtualExamination);
       virtualExamination.Parent = study;
       // An empty set of children marks the examination as initialized, so it never asks its
       // virtual delegator for children.
-      virtualExamination.SetChildren( new OrderedCollection());	// ACC-11364
+      virtualExamination.SetChildren( new OrderedCollection());
       return virtualExamination;
     }
 

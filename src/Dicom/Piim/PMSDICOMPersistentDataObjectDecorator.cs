@@ -122,7 +122,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
         	{    
                 Statistics.CountGetRoid();      
 
-				// workaround PIIM-13934:  force new 2nd level roid so we'll have only one 2nd-level data object
+				// workaround:  force new 2nd level roid so we'll have only one 2nd-level data object
 				bool mixedSeries = IsKindOfType("Series") && MustSplitMixedSeries;
 
 				// Fast path without the lock. Split mixed series never use the cached value and

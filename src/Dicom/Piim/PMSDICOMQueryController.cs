@@ -47,7 +47,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
     public class PMSDICOMQueryController : QueryController, IDICOMPMSController, IViewMode
     {
 
-        // Bug #14533 - Dual ViewMode. To find the parent of an image in Exam, both native9 and Web queries can be used.
+        // Dual ViewMode. To find the parent of an image in Exam, both native9 and Web queries can be used.
         //  For Web: Series will have to be queried after the Exam
         //  For Native: The Exam ID will have to be captured from the Image header. This is done using OverLoad. 
 
@@ -104,7 +104,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             // base -> DataQueryController -> QueryController -> ControllerBase -> nativeConnection
             base.Init(nativeReposConnection);
 
-            // Bug #14533 - For Active and Active Web Clients check whether Series are to be split for mixed Modalities. 
+            // For Active and Active Web Clients check whether Series are to be split for mixed Modalities. 
             // Used by View Series	 
             var value = DAIUtil.GetStringValue(config, 0x3001146Bu);
             // The comparison ignores case and culture, so "true" or "True" also enables splitting.
@@ -494,7 +494,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 if (objectType.Equals("SFImage")
                     || objectType.Equals("MFImage")
                     || objectType.Equals("EMRImage")
-                    || objectType.Equals("EnhancedSpectroscopy"))//EV bug2566: Added for Spectroscopy difference
+                    || objectType.Equals("EnhancedSpectroscopy"))//Added for Spectroscopy difference
                 {
                     toadd = readonlyChild.IsKindOfType(objectType);
                 }
@@ -679,7 +679,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                         !resultObjSOPType.ToUpper(CultureInfo.InvariantCulture).Equals("RT") &&
                         !resultObjSOPType.ToUpper(CultureInfo.InvariantCulture).Equals("KO"))
 
-                        // bug 11270 - Removes Dynamic Documents from the new Series Hierarchy
+                        // Removes Dynamic Documents from the new Series Hierarchy
                         // Bug Comment : Because Dynamic Documents in hierarchy has old SRDOCUMENT.
                         // With new PIIM.dll Dynamic Documents have modality SR.
                         // The bug affects ECG, RT Objects, older RTDOSE and SR with new PIIM.dll
@@ -746,7 +746,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 nextReadOnlyParent = CreateReadOnlyParent(nextParent);
                 parentsTodelegatorsMap[nextParent] = nextReadOnlyParent;
 
-                //bug 3119: patch for mixed series support
+                //patch for mixed series support
                 if ((splitmixedSeries) && (nextReadOnlyParent.IsKindOfType("Series")))
                 {
                     // expected object type for this series                    
@@ -765,7 +765,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 {
                     nextReadOnlyParent = (PMSDICOMPersistentDataObjectDecorator)parentsTodelegatorsMap[nextParent];
 
-                    //bug 3119: patch for mixed series support
+                    //patch for mixed series support
                     if ((splitmixedSeries) && (nextReadOnlyParent.IsKindOfType("Series")))
                     {
                         // expected object type for this series                    
@@ -998,7 +998,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 nativeObjectType = ConvertSeriesTypeToQuery(dataQuery, type);
             }
             else if ((type.EndsWith("IMAGE"))
-                || (type.Equals("ENHANCEDSPECTROSCOPY"))  // bug 2556 - ENH SPECTROSCOPY Missing
+                || (type.Equals("ENHANCEDSPECTROSCOPY"))  // ENH SPECTROSCOPY Missing
                 || (type.Equals("PRESENTATIONSTATE"))
                 || (type.Equals("SOFTCOPYPRESENTATIONSTATE"))
                 || (type.Equals("SEGMENTATION"))
@@ -1024,9 +1024,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                     nativeObjectType = "IMAGE";
                 }
             }
-            // bug 3112
             else if ((type.EndsWith("FRAME")) || (type.EndsWith("ENHANCEDFRAME"))
-                        || (type.EndsWith("VOXEL")) || (type.EndsWith("VolumeDefinition"))) // added for bug DHS/145581
+                        || (type.EndsWith("VOXEL")) || (type.EndsWith("VolumeDefinition")))
             {
                 throw new NotPresentException("Query not supported for ObjectType " + type);
             }
@@ -1042,7 +1041,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             string newType = "SERIES";
             // Plain and general series add no modality filter. SCSeries also skips the unknown
             // check, since it may have no modality.
-            if (!type.Equals("SERIES") && !type.ToUpper(CultureInfo.InvariantCulture).Equals("GENERALSERIES")) //EV Bug2560: Added changes wrt above mentioned bug
+            if (!type.Equals("SERIES") && !type.ToUpper(CultureInfo.InvariantCulture).Equals("GENERALSERIES"))
             {
                 modality = DICOMSOPConstants.GetModalityValueFromSeries(type);
                 if (string.Compare(type, "SCSERIES") != 0)
@@ -1082,7 +1081,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             {
                 // By default Image Pseudo Type that do not depend on modality info
             }
-            else if (type.Equals("ENHANCEDSPECTROSCOPY"))  // Bug 2556 - ENH SPECTROSCOPY Missing
+            else if (type.Equals("ENHANCEDSPECTROSCOPY"))  // ENH SPECTROSCOPY Missing
             {
                 newType = "SPECTROSCOPY";
                 modality = DICOMSOPConstants.GetModalityValueFromPiimObject(type);
@@ -1203,7 +1202,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
             // In the old Native repository images and presentations are the same object, so we have to think about
             // excluding one of this things depending are the sications
             else if ((String.Compare(type, "IMAGE", true) == 0) ||
-                     (String.Compare(type, "ENHANCEDSPECTROSCOPY", true) == 0) ||//EV Bug2560: Added for Spectroscopy difference
+                     (String.Compare(type, "ENHANCEDSPECTROSCOPY", true) == 0) ||//Added for Spectroscopy difference
                      (String.Compare(type, "SFImage", true) == 0) ||
                      (String.Compare(type, "MFImage", true) == 0))
             {
@@ -1355,8 +1354,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
 
                         studyObject.Parent = readonlyPatient;
 
-                        // bug bugzilla 4.1 200 (cross query) (parent of study is patient)
-                        // bug 5538 - need .Delegator for the PMSDICOMPersistentDataObject in order for the pointers to work correctly
+                        // (cross query) (parent of study is patient)
+                        // need .Delegator for the PMSDICOMPersistentDataObject in order for the pointers to work correctly
                         readonlyPatientsStudyOnly[registeredPatientID] = readonlyPatient;
                     }
                     else

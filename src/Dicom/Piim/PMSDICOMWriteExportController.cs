@@ -1091,7 +1091,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                         // image because the list is created then.
                         if (DAIUtil.ContainsString(pushedSFSOPInstanceUIDs, objInstanceUID))
                         {
-                            // Solution for [Defect 369377] 
                             // if images are sent again from sender (Bug in sender) ignore all duplicates
                             IDataObject[] normalized0 = new IDataObject[1];
                             normalized0[0] = currentObject;
