@@ -164,12 +164,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
                   }
                 }
                 if (!found) {
-                  IList returnedSeriesDataObjects = new ArrayList();
-                  returnedSeriesDataObjects.Add( sopClassUID);
-                  IList newGog = AdditionalSeries( returnedSeriesDataObjects, (PMSDICOMHierarchicalDataObjectDecorator)delegatorStudy, delegator.Parent, ACPImportContext);
+                  IList sopClasses = new ArrayList();
+                  sopClasses.Add( sopClassUID);
+                  IList newSeriesObjects = AdditionalSeries( sopClasses, (PMSDICOMHierarchicalDataObjectDecorator)delegatorStudy, delegator.Parent, ACPImportContext);
                   // Only the first created series is taken, because exactly one object class was
                   // passed in.
-                  Parent = (IHierarchicalDataObject) newGog[0];
+                  Parent = (IHierarchicalDataObject) newSeriesObjects[0];
                 }
                 else {
                   Parent = (IHierarchicalDataObject)delegatorStudyChildren[existingSeriesIndex];
@@ -448,9 +448,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
                 // Children without an object class are never added to the series when splitting is
                 // on.
                 if (!string.IsNullOrEmpty( uid)) {
-                  bool dummyBool = false;
-                  if (composedSeriesChecked.TryGetValue( uid, out dummyBool)) {
-                    if (dummyBool) {
+                  bool childInSeries = false;
+                  if (composedSeriesChecked.TryGetValue( uid, out childInSeries)) {
+                    if (childInSeries) {
                       temp.Parent = series;
                       series.AddChild(temp);
                     }
