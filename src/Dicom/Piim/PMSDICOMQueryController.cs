@@ -287,10 +287,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                                 // above the domain, so it is rejected.
                                 if ((string.Compare("Study", objectType, true) == 0) || ((string.Compare("Patient", objectType, true) == 0)))
                                 {
-                                    string dryMagic = "ObjectType " + objectType + " above domain " + tmpType;
+                                    string message = "ObjectType " + objectType + " above domain " + tmpType;
                                     if (LogEvent.query.isOn)
-                                        Log(LogEvent.query, dryMagic);
-                                    throw new NotPresentException(dryMagic);
+                                        Log(LogEvent.query, message);
+                                    throw new NotPresentException(message);
                                 }
                                 // Examinations are pseudo objects in DICOM, so the native domain
                                 // used is the delegator of the decorator's parent.
