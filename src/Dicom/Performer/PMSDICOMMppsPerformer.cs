@@ -231,10 +231,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
             // RIS repository (destination of MPPS)
             repFactory = new Zentevik.EvvaVex.Private.Base.DataAccess.Repository.DataRepositoryFactory();
 
-            IDataRepository magic = repFactory.CreateDataRepository(risRepId);
-            ((Private.Connectivity.Interfaces.Utilities.ISessionID)magic).SessionID = sessionStoreID;
+            IDataRepository risRepository = repFactory.CreateDataRepository(risRepId);
+            ((Private.Connectivity.Interfaces.Utilities.ISessionID)risRepository).SessionID = sessionStoreID;
 
-            risConnection = magic.ConnectToRepository();
+            risConnection = risRepository.ConnectToRepository();
             // This fails the job but does not return. The SOP-class check below still casts
             // risConnection to IGetAcceptedAssociation.
             if (!(risConnection is IDICOMNCreate) || !(risConnection is IDICOMNSet))
