@@ -457,12 +457,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
                 }
                 if (lNormalizedLeafObject != null) {
                     ((ISetConverterContext) piim2DicomConvertor).ConverterContext = twoStepMFtoSFprocessing;
-                    bool repository = configurationData != null && configurationData.IsKindOfType("PIIMFileRepository");
+                    bool isPiimFileRepository = configurationData != null && configurationData.IsKindOfType("PIIMFileRepository");
                     string sopClass = DAIUtil.GetStringValue(lNormalizedLeafObject, 0x00080016u);
                     // This private SOP class, and targets of the PIIM file repository type, skip
                     // PIIM-to-DICOM conversion and leave the object in its internal form.
                     isSF2MFComposite = sopClass != null && sopClass.Equals("1.3.46.670589.2.2.1.1");
-                    if (!isSF2MFComposite && !repository) {
+                    if (!isSF2MFComposite && !isPiimFileRepository) {
                         // convert normalized object to composite
                         SetContext(piim2DicomConvertor);
                         lNormalizedLeafObject = piim2DicomConvertor.Convert(lNormalizedLeafObject);
@@ -564,9 +564,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
                             // When references were rewritten, a copy of the first normalized
                             // object is stored in the private sequence of the presentation state.
                             if (flag && firstNormalizedObject.IsKindOfType("PresentationState")) {
-                                IDataObject mpss1 = dataObjectFactory.CreateDataObject(null);
-                                ((IPkgDataObject) mpss1).CopyFrom(((IDataObject) normalizedObjects[0]));
-                                DAIUtil.SetDataObjectValue(requestedCompositeObject[0], 0x20019001u, mpss1);
+                                IDataObject normalizedCopy = dataObjectFactory.CreateDataObject(null);
+                                ((IPkgDataObject) normalizedCopy).CopyFrom(((IDataObject) normalizedObjects[0]));
+                                DAIUtil.SetDataObjectValue(requestedCompositeObject[0], 0x20019001u, normalizedCopy);
                             }
                         }
                     }
