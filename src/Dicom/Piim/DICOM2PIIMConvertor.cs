@@ -192,12 +192,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
                 }
                 else
                 {
-                    string ima = DAIUtil.GetStringValue(dataObjectIn, Tag.ToTag(0x2001, 0x1063));
+                    string transactScuStatus = DAIUtil.GetStringValue(dataObjectIn, Tag.ToTag(0x2001, 0x1063));
 
                     // Exact, case-sensitive match. Sources marked LOCAL or RIS are treated as
                     // coming from elsewhere once imported.
-                    if ("LOCAL".Equals(ima) ||
-                        "RIS".Equals(ima))
+                    if ("LOCAL".Equals(transactScuStatus) ||
+                        "RIS".Equals(transactScuStatus))
                     {
                         DataItemsFactoryUtil.SetIString((IDataObjectWriteAccess)dataObjectIn, Tag.ToTag(0x2001, 0x1063), "ELSEWHERE");
                     }
@@ -607,14 +607,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
 
         private void ConvertReferencedStudyComponentSequence(IDataObject dataObjectIn)
         {
-            IDataObject[] dor = DAIUtil.GetDataObjectArrayValue(dataObjectIn, Tag.ToTag(0x8, 0x1111));
+            IDataObject[] referencedStudyComponents = DAIUtil.GetDataObjectArrayValue(dataObjectIn, Tag.ToTag(0x8, 0x1111));
 
-            if (dor != null &&
-                dor.Length > 0)
+            if (referencedStudyComponents != null &&
+                referencedStudyComponents.Length > 0)
             {
                 // Only the first referenced study component item is renamed to plain SOP instance
                 // and class UID tags.
-                IDataObject temp = dor[0];
+                IDataObject temp = referencedStudyComponents[0];
 
                 if (temp != null)
                 {
@@ -1513,12 +1513,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
 
             // The array length is the number of distinct groups seen, not the highest group
             // offset.
-            int ycount = attributesGroup.Count;
-            if (ycount > 0)
+            int groupCount = attributesGroup.Count;
+            if (groupCount > 0)
             {
-                setIn = new IDataObject[ycount];
+                setIn = new IDataObject[groupCount];
                 int filled = 0;
-                for (int index = 0; index <= 30 && filled < ycount; index++)
+                for (int index = 0; index <= 30 && filled < groupCount; index++)
                 {
                     // Groups are scanned by group number in steps of two, starting at the base
                     // group, and the present ones are packed in ascending group order.
