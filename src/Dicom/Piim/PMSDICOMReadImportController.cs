@@ -279,9 +279,9 @@ public class PMSDICOMReadImportController : IDICOMPMSController, ISetConnectionU
 
         // give the codec access to further off InParams
         if(dorlelioConnection is IInParamsConfiguration) {
-            IDataObject cico = ((IInParamsConfiguration) dorlelioConnection).InParamsData;
-            if(cico != null && dorlelioDicomCodec is IInParamsConfiguration) {
-                ((IInParamsConfiguration) dorlelioDicomCodec).InParamsData = cico;
+            IDataObject inParamsData = ((IInParamsConfiguration) dorlelioConnection).InParamsData;
+            if(inParamsData != null && dorlelioDicomCodec is IInParamsConfiguration) {
+                ((IInParamsConfiguration) dorlelioDicomCodec).InParamsData = inParamsData;
             }
         }
 
@@ -1241,19 +1241,19 @@ public class PMSDICOMReadImportController : IDICOMPMSController, ISetConnectionU
                 // consider the top image root object and find the first bulk
                 // item, wether it is 2005 or 7FE0 and assume that the 'other'
                 // bulk will follow...
-                uint typ1, typ2;
+                uint firstBulkTag, secondBulkTag;
                 if(bulkTagPollOrderImageFirst) {
-                    typ1 = DICOMConst.TAG_IMAGE_PDATA;
-                    typ2 = DICOMConst.TAG_VOXELDATA;
+                    firstBulkTag = DICOMConst.TAG_IMAGE_PDATA;
+                    secondBulkTag = DICOMConst.TAG_VOXELDATA;
                 }
                 else {
-                    typ1 = DICOMConst.TAG_VOXELDATA;
-                    typ2 = DICOMConst.TAG_IMAGE_PDATA;
+                    firstBulkTag = DICOMConst.TAG_VOXELDATA;
+                    secondBulkTag = DICOMConst.TAG_IMAGE_PDATA;
                 }
 
-                IDataAttributeValue bulkItem = DAIUtil.GetBulkDataValue((IDataObject) node, typ1);
+                IDataAttributeValue bulkItem = DAIUtil.GetBulkDataValue((IDataObject) node, firstBulkTag);
                 if(bulkItem == null) {
-                    bulkItem = DAIUtil.GetBulkDataValue((IDataObject) node, typ2);
+                    bulkItem = DAIUtil.GetBulkDataValue((IDataObject) node, secondBulkTag);
                     if(bulkItem != null) {
                         // The poll order flips to whichever bulk tag was just found, so the next
                         // node tries that tag first.
@@ -1820,8 +1820,8 @@ public class PMSDICOMReadImportController : IDICOMPMSController, ISetConnectionU
     private void PreloadEx(PreloadTask preloadTask) {
         if(preloadTask != null) {
             IDICOMConnection iDICOMConnection = ((IDICOMMediaDataRepositoryConnection) nativeReposConnection).AccessLevel;
-            IOpenFileReadEx ddon = iDICOMConnection as IOpenFileReadEx;
-            if(ddon != null) {
+            IOpenFileReadEx openFileReadEx = iDICOMConnection as IOpenFileReadEx;
+            if(openFileReadEx != null) {
                 int readLength = preloadHeadersBatchSize;
                 int indexOfCurrentURI = pendingPreLoadHeaderPoints.IndexOf(preloadTask.refROID);
                 int index = 0;
@@ -1849,7 +1849,7 @@ public class PMSDICOMReadImportController : IDICOMPMSController, ISetConnectionU
                     " on index: " + preloadTask.taskIndex + " Count: " + readLength + " ReadChunkSize: " + preloadTask.readChunkSize);
                 // Streams come back in the same order as refRois, so streams[i] belongs to
                 // refRois[i].
-                IByteInputStream[] streams = ddon.OpenMultipleFilesForRead(refRois, (int)preloadTask.readChunkSize);
+                IByteInputStream[] streams = openFileReadEx.OpenMultipleFilesForRead(refRois, (int)preloadTask.readChunkSize);
                 Log.LogInfoAlways(LogEvent.repositoryConnection, "End: GetMultipleByteInputStreams: " + preloadTask.refROID + 
                     " on index: " + preloadTask.taskIndex + " Count: " + readLength + " ReadChunkSize: " + preloadTask.readChunkSize);
                 for(int i = 0; i < readLength; i++) {
