@@ -380,7 +380,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
 
 
 						// Remove offset attribute
-						((IDataObjectWriteAccess)repeatedGroup).RemoveTag((uint)groupOffsetTag);
+						((IDataObjectWriteAccess)repeatedGroup).RemoveTag(groupOffsetTag);
 
 
 						// Cycle through the attributes in the repeating group and move them

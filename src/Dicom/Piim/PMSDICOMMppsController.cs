@@ -104,7 +104,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
 			verifier.DataObjectCheckLevel = (int) VerificationLevels.VERIFY_PRESENCE;
 			// If verification fails, nothing is sent, because the caller gets a FailException
 			// first.
-			if (!verifier.VerifyDataObject( ((IDataObject) mppsObject)))
+			if (!verifier.VerifyDataObject( mppsObject))
 			{
 					string msg = "Verifier: "+mppsObject +" could not be verified.";
 					Log.LogNonRecoverableError(LogEvent.mppsController, msg);

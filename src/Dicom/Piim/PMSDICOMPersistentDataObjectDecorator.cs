@@ -163,7 +163,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
 							try
 							{
 								PMSDICOMPersistentDataObjectDecorator parent = (PMSDICOMPersistentDataObjectDecorator) Parent;
-								keyExtension = ((IPersistentDataObject) parent.Delegator).ROID;
+								keyExtension = parent.Delegator.ROID;
 
 								// If this Examination was imported and will be reimported, then the ROID must be
 								// extended with the Format-Name and UID of this examination.
@@ -201,7 +201,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
 							try
 							{
 								PMSDICOMPersistentDataObjectDecorator parent = (PMSDICOMPersistentDataObjectDecorator) Parent;
-								keyExtension = ((IPersistentDataObject) parent.Delegator).ROID;
+								keyExtension = parent.Delegator.ROID;
 							}
 							catch (NotPresentException e)
 							{

@@ -1296,7 +1296,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 IDataObject resultObj = (IDataObject)queryResult[j];
                 // The study is found as the ancestor carrying Study Instance UID, 0020,000D. A
                 // result with no such ancestor gets no patient.
-                PMSDICOMPersistentDataObjectDecorator studyObject = (PMSDICOMPersistentDataObjectDecorator)DAIUtil.FindTagInHierarchy((IDataObject)resultObj, 0x0020000Du);
+                PMSDICOMPersistentDataObjectDecorator studyObject = (PMSDICOMPersistentDataObjectDecorator)DAIUtil.FindTagInHierarchy(resultObj, 0x0020000Du);
                 // pure PatientRoot object must be persistent
                 PMSDICOMPersistentDataObjectDecorator readonlyPatient = null;
                 if (studyObject != null)

@@ -1849,7 +1849,7 @@ public class PMSDICOMReadImportController : IDICOMPMSController, ISetConnectionU
                     " on index: " + preloadTask.taskIndex + " Count: " + readLength + " ReadChunkSize: " + preloadTask.readChunkSize);
                 // Streams come back in the same order as refRois, so streams[i] belongs to
                 // refRois[i].
-                IByteInputStream[] streams = openFileReadEx.OpenMultipleFilesForRead(refRois, (int)preloadTask.readChunkSize);
+                IByteInputStream[] streams = openFileReadEx.OpenMultipleFilesForRead(refRois, preloadTask.readChunkSize);
                 Log.LogInfoAlways(LogEvent.repositoryConnection, "End: GetMultipleByteInputStreams: " + preloadTask.refROID + 
                     " on index: " + preloadTask.taskIndex + " Count: " + readLength + " ReadChunkSize: " + preloadTask.readChunkSize);
                 for(int i = 0; i < readLength; i++) {

@@ -205,7 +205,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 // Retrieve the list of patients 
                 IOrderedCollection patientChildren = Factory.CreateIOrderedCollection();
 
-                IList nativePatientResults = (IList) nativeConnection.Root.Children;
+                IList nativePatientResults = nativeConnection.Root.Children;
 
 
                 // Remains null when the DORLELIO connection offers no dictionary; the decorators then
@@ -234,7 +234,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 {
                     // A null native result list yields an empty patient list rather than an
                     // exception.
-                    resultCount = (int)nativePatientResults.Count;
+                    resultCount = nativePatientResults.Count;
                 }
 
 				for(int i=0; i < resultCount ;i++)
