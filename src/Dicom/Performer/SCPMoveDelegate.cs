@@ -285,12 +285,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
                     }
                 }
             }
-            catch (Exceptions.AbsorbedException doh)
+            catch (Exceptions.AbsorbedException e)
             {
                 // A plugin that returns null raises AbsorbedException. That case is logged only as
                 // a warning and answered with SUCCESS.
                 moveStatus = DICOMResponse.SUCCESS;
-                Log.LogWarning(LogEvent.moveSCP, doh.ToString(), doh);
+                Log.LogWarning(LogEvent.moveSCP, e.ToString(), e);
 
             }
             catch (Exceptions.NotPresentException e)
@@ -450,12 +450,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
                     {
                         newInParamsFromPlugin = converter.Convert(inParameters);
                     }
-                    catch (Exceptions.FailException doh)
+                    catch (Exceptions.FailException e)
                     {
                         SetMoveStatus();
                         string message = "Fail Exception occured while getting the ROIDs from the configured plugIn";
-                        Log.LogNonRecoverableError(LogEvent.moveSCP, message, doh);
-                        throw new Exceptions.FailException(message, doh);
+                        Log.LogNonRecoverableError(LogEvent.moveSCP, message, e);
+                        throw new Exceptions.FailException(message, e);
                     }
 
                     if (newInParamsFromPlugin != null)
