@@ -297,7 +297,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                     IDataObject frameObject = null;
                     // Frame numbers are 1-based. The pixel offsets, the sequence item index and
                     // the vector element index all subtract one again, so frame 1 reads element 0.
-                    uint frameOrdinalNrder = (uint)(frameNr + 1);
+                    uint frameOrdinalNumber = (uint)(frameNr + 1);
 
                     // Frames are created during the first attribute that reaches this loop and
                     // reused by index for every later attribute. This relies on the frames list
@@ -321,7 +321,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                         switch (wideTag)
                         {
                             case FrameOrderTag:
-                                DataItemsFactoryUtil.SetIUInt32(frameObject, FrameOrderTag, frameOrdinalNrder);
+                                DataItemsFactoryUtil.SetIUInt32(frameObject, FrameOrderTag, frameOrdinalNumber);
                                 break;
 
                             case FramePixelDataTag:
@@ -329,16 +329,16 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                                 // mapping table. FramePixelDataTag is in that table, so here it
                                 // holds the composite's pixel data, or the loop was already
                                 // skipped.
-                                this.SetFramePixelData(frameObject, frameSize, frameOrdinalNrder, nrFrames, (IBulkData)imageAttributeValue);
+                                this.SetFramePixelData(frameObject, frameSize, frameOrdinalNumber, nrFrames, (IBulkData)imageAttributeValue);
                                 break;
                             case IndexNumberVectorTag:
-                                CreateIndexNumberVector(frameObject, dataDictForNormalized, compositeObject, imageAttributeValue, frameOrdinalNrder);
+                                CreateIndexNumberVector(frameObject, dataDictForNormalized, compositeObject, imageAttributeValue, frameOrdinalNumber);
                                 break;
                             case DICOMObjectToolkit.TagValues.PerFrameFunctionalGroupsSequence:
                                 // Each frame gets a one-item sequence holding its own item from
                                 // the composite's per-frame sequence. FramesToComposite reads back
                                 // item 0 of it.
-                                IDataObject frameObjectTemp = ((IDataObjectArray)imageAttributeValue)[(int)frameOrdinalNrder - 1];
+                                IDataObject frameObjectTemp = ((IDataObjectArray)imageAttributeValue)[(int)frameOrdinalNumber - 1];
                                 IDataObjectArray framesDoArray = DataItemsFactoryUtil.CreateIDataObjectArray(this.contextBroker);
 
                                 framesDoArray.Init(1);
@@ -352,7 +352,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                                 if (imageStyleTag != 0 && strObjectUID.Equals(NMImageStorageUID))
                                 {
                                     this.MapImageVectorAttributeToFrame(frameObject, imageAttributeValue, dataDictForNormalized,
-                                    imageStyleTag, wideTag, frameOrdinalNrder);
+                                    imageStyleTag, wideTag, frameOrdinalNumber);
                                 }
 
                                 break;
