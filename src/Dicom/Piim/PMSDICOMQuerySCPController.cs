@@ -68,7 +68,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
         private static bool alwaysReturnTrueResult = Wall.GetBoolean(myWall, "alwaysReturnTrueResult", false);
         private static bool queryCancelTest = Wall.GetBoolean(myWall, "QueryCancelTest", false);
 
-        private object[] lockRenamed = new object[0];
+        private object[] cancelQueryLock = new object[0];
 
         /// <summary>
         /// Initializes a new instance of the <see cref="PMSDICOMQuerySCPController"/> class.
@@ -504,7 +504,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 // The cancel flag is checked under the same lock that CancelQuery sets it under.
                 // It is cleared when it is seen, so the next query is not cancelled as well.
                 // Matches that were already sent stay sent.
-                lock (this.lockRenamed)
+                lock (this.cancelQueryLock)
                 {
                     if (this.cancelQuery)
                     {
@@ -695,7 +695,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
         {
             // CancelQuery can run on another thread while a response is being sent. The lock pairs
             // it with the check in SendQueryResponse.
-            lock (this.lockRenamed)
+            lock (this.cancelQueryLock)
             {
                 this.cancelQuery = true;
                 if (LogEvent.queryController.isOn)
