@@ -374,7 +374,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 {
                     dorlelioObject = (Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject)currentNormalized[pullIndex];
                     // Single-frame images are queued once the series level is reached.
-                    if ((pullIndex + 1) == 2)
+                    if ((pullIndex + 1) == seriesIndex)
                     {
                         sfImageVector = frameOrImage;
                         
