@@ -432,8 +432,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Piim
 				if (LogEvent.acrnemaSeries.isOn)
 				{
 					string sameOrDifferent = isSame ? "same" : "different";
-					string bvp = (this is IPersistentDataObject) ? ((IPersistentDataObject)this).ROID : "-";
-					Log.LogInfo(LogEvent.acrnemaSeries, "Finding acr/nema Series " + sameOrDifferent + " (roid " + PatientAnonymization.AnonymizePatientInfoForDeployment(bvp) + ")");
+					string roidForLog = (this is IPersistentDataObject) ? ((IPersistentDataObject)this).ROID : "-";
+					Log.LogInfo(LogEvent.acrnemaSeries, "Finding acr/nema Series " + sameOrDifferent + " (roid " + PatientAnonymization.AnonymizePatientInfoForDeployment(roidForLog) + ")");
 				}
 			}
 
