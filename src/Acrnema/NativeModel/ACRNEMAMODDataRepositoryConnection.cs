@@ -340,7 +340,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.NativeModel
 
         #endregion Information
 
-        #region #93419 New ConfigurationSettings implementation based on DSS : ACRNEMAMODDataRepositoryConnection interface
+        #region New ConfigurationSettings implementation based on DSS : ACRNEMAMODDataRepositoryConnection interface
 
         /// <summary>
         /// Gets or sets the configuration data.
@@ -358,7 +358,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.NativeModel
             }
         }
 
-        #endregion #93419 New ConfigurationSettings implementation based on DSS : ACRNEMAMODDataRepositoryConnection interface
+        #endregion New ConfigurationSettings implementation based on DSS : ACRNEMAMODDataRepositoryConnection interface
 
         #region IGetVolumeLabel Members
 

@@ -394,7 +394,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Piim
 				}
 				catch (NotPresentException exc)
 				{
-					// XS15472.  IE.W was crashing when trying to import bad data.  Was originally
+					// IE.W was crashing when trying to import bad data.  Was originally
 					// throwing an uncaught NotPresentException from EqualKeyAttributes which
 					// was killing BitManager.  Now will handle the exception 
 					string newMessage = "Series level has no Key attribute";
@@ -613,7 +613,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Piim
 		}
 
 		/// <summary>
-		/// XS 15192. 
 		/// This method is executed when the user elects only the "Limited View" of the
 		/// acrnema object.  When we do this we don't do a full parse of the entire IDT file.
 		/// Sometimes we get broken acrnema data.  There is nothing we can do to stop the 
@@ -795,8 +794,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Piim
 		}
 		#endregion
 
-		#region Temporary feature: Nov 2004; METEORPROD-1485; for now in ACRNEMA image parsing.
-		// Temporary feature: Nov 2004; METEORPROD-1485; for now embedded in acrnema
+		#region Temporary feature: Nov 2004; for now in ACRNEMA image parsing.
+		// Temporary feature: Nov 2004; for now embedded in acrnema
 		protected static bool mrHasChangedItsMind = Wall.RootGetBoolean("mrHasChangedItsAcrNemaMind", true);
 
 		#endregion
