@@ -1813,7 +1813,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
             return queryExpression;
         }
 
-        ////Step 1 helper method
         private void HandleSkipMarker()
         {
             //Do Nothing, just allow the system to call an idle performer step
