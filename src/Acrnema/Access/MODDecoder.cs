@@ -144,8 +144,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access
 
 			for (int i = 0; i < descriptor.Length; i++)
 			{
-				tag = (uint)descriptor[i][0];
-				length = (uint)descriptor[i][1];
+				tag = descriptor[i][0];
+				length = descriptor[i][1];
 				// The buffer only grows, with 100 bytes of headroom, so smaller fields later reuse
 				// it; the bytes past the length are stale data from earlier fields.
 				if (length > bufSize)
