@@ -185,7 +185,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 						{
 						}
 					}
-					this.status = (int)statusExecuting;
+					this.status = statusExecuting;
 				}
 				this.RunLoop();
 			}
@@ -240,7 +240,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 			int transferControl = 0;
 			IDataObject dataObject = null;
 
-			while (this.status != (int)statusFinished)
+			while (this.status != statusFinished)
 			{
 				bool dataObjectOK = true;
 				VerificationException exceptionA = null;
@@ -351,7 +351,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 							{
 								// A failed ScheduleRequest ends the loop rather than the thread
 								// throwing, so Run still clears its references normally.
-								this.status = (int)statusFinished;
+								this.status = statusFinished;
 							}
 							// stop executing by setting status=finished
 							dataObject = null;
@@ -389,7 +389,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 					{
 						// Waiting is the only state in which RestartPull wakes this thread. The
 						// marker is queued before waiting so the push side sees the stop first.
-						this.status = (int)statusWaiting;
+						this.status = statusWaiting;
 
 						try
 						{
@@ -407,25 +407,25 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 						// resumes. Waking with it finishes the loop.
 						if (!this.interactiveDone)
 						{
-							this.status = (int)statusExecuting;
+							this.status = statusExecuting;
 						}
 						else
 						{
 							// no need to enter somestatus when interactiveDone is called, scheduleRequest
 							// should prevent scheduling from storage, we should be able to finish successfully!!!
-							this.status = (int)statusFinished;
+							this.status = statusFinished;
 						}
 					}
 					else
 					{
-						this.status = (int)statusFinished;
+						this.status = statusFinished;
 					}
 				}
 				catch (System.Exception e)
 				{
 					lock (this)
 					{
-						this.status = (int)statusFinished;
+						this.status = statusFinished;
 					}
 					if (LogEvent.imageTransfer.isOn)
 					{
