@@ -245,7 +245,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                 }
                 //Multiply by the number of copies requested
                 int numberofCopies = DAIUtil.GetInt32Value(this.InParameters, 
-                    (int)DicomDataDictionaryTypes.DD_NUMBER_OF_COPIES.NUMBER_OF_COPIES, (int)1);
+                    (int)DicomDataDictionaryTypes.DD_NUMBER_OF_COPIES.NUMBER_OF_COPIES, 1);
                 if (numberofCopies > 1)
                 {
                     // For example 3 discs with 2 copies gives 6 discs to report.
