@@ -182,7 +182,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
         /// Starts at series level. FilterTags raises it to the highest level that ended up with
         /// tags.
         /// </summary>
-        internal int cookieRootIndex = 1;
+        internal int cookieRootIndex = seriesIndex;
         private bool favorMemoryOptimizeOverCPU = Wall.GetBoolean(myWall, "favorMemoryOptimizeOverCPU", false);
         private bool produceCookies = Wall.GetBoolean(myWall, "produceCookiesAlways", false);
         private bool forcePushExtension = Wall.GetBoolean(myWall, "forcePushExtension", false);
