@@ -45,8 +45,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
         /// </summary>
         private const int defaultFrameRate = 10;
         /// <summary>
-        /// These two defaults are declared but never read. The shown code starts with literal false
-        /// and 0 instead.
+        /// Defaults for the options-dialog flag (from the config) and the compression ratio (from
+        /// the data object), used when these give none.
         /// </summary>
         private const bool defaultShowOptionsDialog = false;
         private const int defaultCompressionRatio = 0;
@@ -189,7 +189,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
                         int frameRateInt = defaultFrameRate;
 
                         string compressionType = null;
-                        int compressionRatioInt = 0;
+                        int compressionRatioInt = defaultCompressionRatio;
 
                         // This is the condition, when we need to init the AVI. Hence the following.
                         // Fetch the frame rate from the resposible data object and then use it
@@ -227,7 +227,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.MultiFormat
                             frameRate = DAIUtil.GetStringValue(configurationData, (uint)EvvaVexDictionaryEntries.CINECAPSHWOPTDLG);
                         }
 
-                        bool showCompressionOptionsDialog = false;
+                        bool showCompressionOptionsDialog = defaultShowOptionsDialog;
                         // The options-dialog flag comes from the config, not the data object. Only
                         // a case-insensitive "true" turns it on.
                         frameRate = DAIUtil.GetStringValue(configurationData, (uint)EvvaVexDictionaryEntries.CINECAPSHWOPTDLG);
