@@ -74,8 +74,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access
         protected virtual string ReadString(uint nrOfChars)
         {
             byte[] buf = ReadBytes(nrOfChars);
-            string val = StringResourcesReducer.CreateNewString(buf, 0, buf.Length);
-            return val;
+            return StringResourcesReducer.CreateNewString(buf, 0, buf.Length);
         }
 
 		/// <summary>

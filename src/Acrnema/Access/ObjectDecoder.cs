@@ -344,16 +344,14 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access
                 case DorlelioValueRepresentation.Unsigned_Integer:
                 case DorlelioValueRepresentation.Undefined:
                     // Unsigned_Integer is stored as raw bytes here, not converted to a number.
-                    byte[] dummy = ReadBytes((uint)length);
-                    activeDataObject.SetByte(tag, dorlelioVr, implVr, dummy);
+                    activeDataObject.SetByte(tag, dorlelioVr, implVr, ReadBytes((uint)length));
                     return;
 
                 default:
                     // nondefined attr -> as bytea (i.e. unknown VR !!!)
                     dorlelioVr = DorlelioValueRepresentation.Undefined;
                     implVr = ImplicitValueRepresentation.Undefined;
-                    byte[] dummy2 = ReadBytes((uint)length);
-                    activeDataObject.SetByte(tag, dorlelioVr, implVr, dummy2);
+                    activeDataObject.SetByte(tag, dorlelioVr, implVr, ReadBytes((uint)length));
                     return;
             } // switch
         } // readSingleAttribute

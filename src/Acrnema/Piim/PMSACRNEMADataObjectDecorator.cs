@@ -480,8 +480,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Piim
 				sb.Append(SystemConstants.eol);
 			}
 
-			string result = sb.ToString();
-			return result;
+			return sb.ToString();
 		}
 		#endregion
 		#region Private bits
