@@ -311,8 +311,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
         {
             // There is no initialization or null check here, so this must follow a successful
             // GetWritableStream; otherwise it throws.
-            string filePath = remoteDataStore.FinalizeStream(fileName);
-            return filePath;
+            return remoteDataStore.FinalizeStream(fileName);
         }
 
         #endregion
