@@ -198,8 +198,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                 // NONE is configured
                 if(requestedMediumType == null)
                 {
-                    IOException ex = new IOException("MediumToWrite is not present in the inParam");
-                    throw ex;
+                    throw new IOException("MediumToWrite is not present in the inParam");
                 }
                 if(!(requestedMediumType.Equals("CD", StringComparison.InvariantCultureIgnoreCase) ||
                    requestedMediumType.Equals("DVD", StringComparison.InvariantCultureIgnoreCase)))
