@@ -1657,13 +1657,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                 // from root to current.
                 if (this.annotateHistory != null && this.annotateHistory.Count > 0)
                 {
-                    string rumbleType = ((IDataObject)newPersistent).Type;
+                    string persistentType = ((IDataObject)newPersistent).Type;
 
                     for (int lp = this.annotateHistory.Count, i = 0; i < lp; i++)
                     {
                         string savedRoid = (string)this.annotateHistory[i];
                        
-                        if (savedRoid.StartsWith(rumbleType, StringComparison.CurrentCultureIgnoreCase) && this.resolver != null)
+                        if (savedRoid.StartsWith(persistentType, StringComparison.CurrentCultureIgnoreCase) && this.resolver != null)
                         {
                             this.resolver.ResolveUIDsToROIDs();
 
