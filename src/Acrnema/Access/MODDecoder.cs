@@ -132,7 +132,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access
 		protected virtual void ReadDataObject(IDataObjectAttributeModify dataObject, uint[][] descriptor)
 		{
 			uint tag, length;
-			int vr, ui;
+			int vr, dicomVr;
 			const int bufEnlargeChunk = 100;
 			int bufSize = bufEnlargeChunk;
 			byte[] buffer = new byte[bufSize];
@@ -158,7 +158,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access
 
 				if (attDef != null)
 				{
-					ui = attDef.DICOMRepresentation;
+					dicomVr = attDef.DICOMRepresentation;
 
 					// For some of the STRINGS in the MOD we did not read the correct
 					// length since the strings can be padded with spaces.
@@ -169,11 +169,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access
 					{
 					}
                     val[0] = StringResourcesReducer.CreateNewString(buffer, 0, (int) length); 
-					write.SetString(tag, vr, ui, val);
+					write.SetString(tag, vr, dicomVr, val);
 				}
 				else // no Definition --> Put it in byte format if ByteArray
 				{
-					ui = 23; // UC.toInt ("OT");
+					dicomVr = 23; // UC.toInt ("OT");
 					vr = (int) AttributeCodecConstant.VR.OT;
 					if (length > 0)
 					{
@@ -181,7 +181,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access
 						// and zero-length unknown fields are skipped.
 						byte[] fieldBytes = new byte[length];
 						Array.Copy(buffer, fieldBytes, (int)length);
-						write.SetByte(tag, vr, ui, fieldBytes);
+						write.SetByte(tag, vr, dicomVr, fieldBytes);
 					}
 				}
 			}	// loop on all Attributes
