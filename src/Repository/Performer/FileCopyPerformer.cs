@@ -98,8 +98,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 
                 // The cast throws if the connection does not expose a native connection;
                 // fileSystem stays null when that connection is not a file system.
-                IDataRepositoryConnection ddc = ((IGetNativeRepositoryConnection)targetConnection).NativeRepositoryConnection;
-                fileSystem = ddc as IFileSystem;
+                IDataRepositoryConnection nativeConnection = ((IGetNativeRepositoryConnection)targetConnection).NativeRepositoryConnection;
+                fileSystem = nativeConnection as IFileSystem;
                 if (targetRepository is IDICOMHomeDir)
                 {
                     targetHomeDir = ((IDICOMHomeDir)targetRepository).DICOMHomeDir;
