@@ -2858,16 +2858,16 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                         skippedObject.ParentKey.StorableObject.IsPulled = false;
 
                         IStorableObject sop = null;
-                        object success = this.pullClient.GetAssociatedObject((IDataObject)skippedObject);
-                        if (success != null)
+                        object associatedObject = this.pullClient.GetAssociatedObject((IDataObject)skippedObject);
+                        if (associatedObject != null)
                         {
-                            if (success is IStorableObject)
+                            if (associatedObject is IStorableObject)
                             {
-                                sop = (IStorableObject)success;
+                                sop = (IStorableObject)associatedObject;
                             }
                             else
                             {
-                                sop = this.sourceRepositoryClient.RepositoryCache.AddStorableObject((IDataObject)success);
+                                sop = this.sourceRepositoryClient.RepositoryCache.AddStorableObject((IDataObject)associatedObject);
                             }
                         }
 
