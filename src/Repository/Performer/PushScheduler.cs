@@ -111,10 +111,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 
             // A null roidArray throws here; an empty array leaves the selected list empty, so no
             // ROID is treated as excluded from multi-frame transfer.
-            int index = roidArray.Length;
+            int roidCount = roidArray.Length;
 
             selectedROIDs = new ArrayList();
-            for (int i = 0; i < index; i++)
+            for (int i = 0; i < roidCount; i++)
             {
                 selectedROIDs.Add(roidArray[i]);
             }
@@ -413,8 +413,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
         /// <param name="additionalROIDs">roid array tyat should be added</param>
         public virtual void AddAdditionalROIDs(string[] additionalROIDs)
         {
-            int index = additionalROIDs.Length;
-            for (int i = 0; i < index; i++)
+            int roidCount = additionalROIDs.Length;
+            for (int i = 0; i < roidCount; i++)
             {
                 selectedROIDs.Add(additionalROIDs[i]);
             }
