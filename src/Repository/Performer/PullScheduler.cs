@@ -242,7 +242,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 
 			while (this.status != statusFinished)
 			{
-				bool dataObjectOK = true;
+				bool skipScheduled = true;
 				VerificationException exceptionA = null;
 				AbsorbedException exceptionB = null;
 				lock (this)
@@ -306,18 +306,18 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 							Base.Utilities.Logging.Log.LogInfo(LogEvent.skipObject, "Skipping invalid object");
 						}
 						this.pushScheduler.ScheduleRequestMarker("SKIP");
-						dataObjectOK = true;
+						skipScheduled = true;
 
 					}
 					else
 					{
 						// Here false means no exception was caught, so the pulled object or the
 						// end-of-data condition still has to be handled below.
-						dataObjectOK = false;
+						skipScheduled = false;
 					}
 				}
 
-				if (!dataObjectOK)
+				if (!skipScheduled)
 				{
 					// A null object with transferControl 2 schedules STOP, and any other null
 					// schedules END. Either way an interactive pull then waits for more ROIDs or
