@@ -255,7 +255,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Piim {
                 // Resolves the parent's equivalents first, then collects every child of each one
                 // as candidates for a match.
                 IList pref = GetEquivalentDelegators(nativeParent, dataDictionary, parentType);
-                IList syblingRules = Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Factory.CreateIOrderedCollection();
+                IList siblingObjects = Zentevik.EvvaVex.Private.Base.Utilities.Brokering.Factory.CreateIOrderedCollection();
 
                 // Pick up the Siblings from the parent refrence for this object.
                 // Just in case there is more than one Native parent, do the same for
@@ -263,11 +263,11 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Piim {
                 for (int indx=0; indx < pref.Count; indx++) {
                     IHierarchicalDataObject pObj = (IHierarchicalDataObject)pref[indx];
                     try {
-                        ((IOrderedCollection)syblingRules).AddAll(pObj.Children);
+                        ((IOrderedCollection)siblingObjects).AddAll(pObj.Children);
                     } catch(NotPresentException) {
                     }
                 }
-                delegators = GetEquivalentDelegators(nativeObject, syblingRules, dataDictionary, objectType);
+                delegators = GetEquivalentDelegators(nativeObject, siblingObjects, dataDictionary, objectType);
             } else {
                 // The default path recurses up a level, then takes the parent's equivalents as the
                 // candidates for a match.
