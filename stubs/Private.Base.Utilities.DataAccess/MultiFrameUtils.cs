@@ -8,8 +8,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
         /// <summary>Rows x Columns x Samples per Pixel x bytes per sample (Bits Allocated rounded up to bytes; 1 bit packs 8 pixels a byte); 0 when Rows or Columns is missing.</summary>
         public static int GetFrameSize(IDataObject dataObject)
         {
-            ushort[] rows = dataObject.HasAttribute(0x00280010u) ? dataObject.GetUInt16(0x00280010u) : null;
-            ushort[] columns = dataObject.HasAttribute(0x00280011u) ? dataObject.GetUInt16(0x00280011u) : null;
+            ushort[] rows = dataObject.HasAttribute(RowsTag) ? dataObject.GetUInt16(RowsTag) : null;
+            ushort[] columns = dataObject.HasAttribute(ColumnsTag) ? dataObject.GetUInt16(ColumnsTag) : null;
             if (rows == null || rows.Length == 0 || columns == null || columns.Length == 0) return 0;
             ushort[] samples = dataObject.HasAttribute(0x00280002u) ? dataObject.GetUInt16(0x00280002u) : null;
             ushort[] bits = dataObject.HasAttribute(0x00280100u) ? dataObject.GetUInt16(0x00280100u) : null;
