@@ -258,12 +258,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 
         public static void SetBulkDataValue(IDataObject dataObject, uint tag, Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData value)
         {
-            dataObject.SetBulkData(tag, 21, DicomRepresentation(dataObject, tag), new[] { value });
+            dataObject.SetBulkData(tag, DorlelioVr, DicomRepresentation(dataObject, tag), new[] { value });
         }
 
         public static void SetBulkDataValue(IDataObject dataObject, uint tag, Zentevik.EvvaVex.Public.Interfaces.DataAccess.Bulk.IBulkData value, int dicomRepresentation)
         {
-            dataObject.SetBulkData(tag, 21, dicomRepresentation, new[] { value });
+            dataObject.SetBulkData(tag, DorlelioVr, dicomRepresentation, new[] { value });
         }
 
         /// <summary>The first bulk data value of the attribute (bytes of an OB/OW value as in-memory bulk data), or null when it is absent or holds none.</summary>
