@@ -93,9 +93,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
             // If directory does not exist, create it.
             if (!Directory.Exists(dir))
             {
-                // The DICOM subfolder gets full control for everyone. The home folder made in
-                // CreateHomeDir uses default security.
-                Directory.CreateDirectory(dir, FileUtil.DirSecurityForEveryoneWithFullControl);
+                // The DICOM subfolder, like the home folder made in CreateHomeDir, uses default
+                // security: it inherits the home folder's access rules.
+                Directory.CreateDirectory(dir);
             }
             return finalPath;
         }
