@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
+using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
 
 namespace Tests
 {
@@ -66,6 +68,23 @@ namespace Tests
             Assert.Contains("stored DICOM\\IM_0003", Dcmtk.Run("mono", start + source + " 1.2.840.10008.5.1.4.1.1.7"));
             Assert.Throws<FileNotFoundException>(() => HostRun.Run(out output, "plugin", "store", "LocalFiles", source + ".absent"));
             Assert.Equal(2, Directory.GetFiles(Path.Combine(home, "DICOM")).Length);
+        }
+
+        [Fact]
+        public void AStoreWhoseFileCannotBeCreatedFailsAndLeavesTheEarlierFileAlone()
+        {
+            ConnectivityHost.HostConfig config = ConnectivityHost.HostConfig.Load(ConnectivityHost.Program.DefaultConfigPath);
+            var device = new ExtensibleFileDevice();
+            device.ConfigurationData = config.Repository("LocalFiles");
+            device.FileInfo = new Dictionary<int, string> { { 524310, "1.2.840.10008.5.1.4.1.1.7" } };
+            var first = (ExtensibleFileConnection)device.OpenFileWrite("first.dcm");
+            // No SOP class entry: the store plug-in cannot make the second file.
+            device.FileInfo = new Dictionary<int, string>();
+            Assert.Throws<FileNotFoundException>(() => device.OpenFileWrite("second.dcm"));
+            byte[] bytes = File.ReadAllBytes(source);
+            first.WriteFinalBytes(bytes.Length, 0, bytes);
+            first.Close();
+            Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(home, "DICOM", "IM_0001")));
         }
 
         [Fact]

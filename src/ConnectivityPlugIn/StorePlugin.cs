@@ -47,7 +47,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
             StringBuilder outputFilePath = new StringBuilder(cachedHomeDir);
             outputFilePath.Append("DICOM\\");
             // This indexer throws KeyNotFoundException when the key is absent. GetWritableStream
-            // catches that and returns its current fileStream field.
+            // catches that and returns null.
             string relativePath = indicativeFileInfo[524310]; // file path from DICOMDIR for Mediabased Image        
 
             string recordType = null;
@@ -171,9 +171,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.ConnectivityPlugIn
             catch (Exception ex)
             {
                 Log.LogFailed(LogEvent.storePlugin, "Error while Creating file ", ex);
+                fileStream = null;
             }
-            // After a failure this returns the previous fileStream value, which is null only if no
-            // earlier call succeeded.
+            // After a failure this returns null, never the stream of an earlier file.
             return fileStream;
         }
 
