@@ -130,6 +130,19 @@ namespace Tests
         }
 
         [Fact]
+        public void ABurnThatFailsEndsTheExportWithoutWaitingForTheTimeout()
+        {
+            MakeMedium(1, 4);
+            // The burner cannot write the disc's label (a folder is in its place): the burn ends Failure after its files.
+            Directory.CreateDirectory(burner + ".label");
+            string output;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal(1, MediaExport(1, "ResumeAction", out output));
+            Assert.True(watch.Elapsed.TotalSeconds < 30, output);
+            Assert.Contains("status Failure", output);
+        }
+
+        [Fact]
         public void ACancelOfTheHangingExportEndsItWithTheFirstDiscOnly()
         {
             MakeMedium(2, 6000);

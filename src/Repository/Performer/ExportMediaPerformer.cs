@@ -545,7 +545,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 
             burnMediaPerformer.Start();
 
-            // Released by OnBurnMediaPerformerChanged on Success or Cancelled, by the tray watch
+            // Released by OnBurnMediaPerformerChanged when the burn ends, by the tray watch
             // thread on error, or by Destroy. (A burn that ended before this wait pulsed already; a pulse of the composer goes by.)
             lock(this)
             {
@@ -636,9 +636,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
 
         public void OnBurnMediaPerformerChanged(IPerformer thePerformer, PerformerStatus status, bool hanging)
         {
-            // Only final states release the waiting burn thread. A hang or progress change keeps
-            // it waiting and is only passed on as a hang or a sub-status.
-            if(status == PerformerStatus.Success || status == PerformerStatus.Cancelled)
+            // Only final states (Success, Cancelled or Failure) release the waiting burn thread. A hang or
+            // progress change keeps it waiting and is only passed on as a hang or a sub-status.
+            if(status != PerformerStatus.Running)
             {
                 lock(this)
                 {
