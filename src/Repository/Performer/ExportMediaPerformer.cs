@@ -897,9 +897,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                     // Determine the component we want to put.
 					string annotatingComponentType = "COMPLETED";
 
-                    // Only a Cancelled status marks the study-level objects FAILED; every other
-                    // status, including failure, marks them COMPLETED.
-                    if(performerStatus == (int)PerformerStatus.Cancelled)
+                    // Only a Success status marks the study-level objects COMPLETED; every other
+                    // status, Cancelled or Failure, marks them FAILED.
+                    if(performerStatus != (int)PerformerStatus.Success)
                     {
 						annotatingComponentType = "FAILED";
                     }
