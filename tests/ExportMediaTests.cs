@@ -80,6 +80,30 @@ namespace Tests
             return HostRun.Run(out output, "media-export", inParams, "60", answer);
         }
 
+        /// <summary>The config of a run with auditing on (set by Audited while its action runs).</summary>
+        private string config;
+
+        /// <summary>Runs the action with auditing on (the shipped config and the setting Audit.Enabled = true) and gives what the log wrote; the setting is off again after it.</summary>
+        private string Audited(Action action)
+        {
+            config = Path.Combine(folder, "audit.config");
+            File.WriteAllText(config, File.ReadAllText(ConnectivityHost.Program.DefaultConfigPath) + "\nwall Audit.Enabled = true\n");
+            TextWriter error = Console.Error;
+            var log = new StringWriter();
+            Console.SetError(log);   // the log stand-in writes to standard error
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetError(error);
+                Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping.Wall.Set("Audit", "Enabled", "false");
+                config = null;
+            }
+            return log.ToString();
+        }
+
         /// <summary>The DICOMDIR of a disc as dcmdump reads it (its file IDs as backslash-separated components).</summary>
         private static string Dicomdir(string disc)
         {
@@ -140,6 +164,21 @@ namespace Tests
             Assert.Equal(1, MediaExport(1, "ResumeAction", out output));
             Assert.True(watch.Elapsed.TotalSeconds < 30, output);
             Assert.Contains("status Failure", output);
+        }
+
+        [Fact]
+        public void AnAuditedExportThatFailsBeforeComposingReleasesItsResources()
+        {
+            MakeMedium(1, 4);
+            string output = null;
+            string log = Audited(delegate
+            {
+                // A Blu-ray disc is asked for: the drive writes CD or DVD, the export fails before it composes.
+                File.WriteAllText(Path.Combine(folder, "media.txt"), "0x30012040 = BD\n0x30012005 = PiimRemovable\n0x30012001 = Burner\n0x30012045 = DISC\n0x30012004 roid = PATIENT+<PATIENT>PID1\n");
+                Assert.Equal(1, HostRun.Run(out output, "--config", config, "media-export", Path.Combine(folder, "media.txt"), "60"));
+            });
+            Assert.Contains("status Failure", output);
+            Assert.DoesNotContain("failed to release its resources", log);
         }
 
         [Fact]

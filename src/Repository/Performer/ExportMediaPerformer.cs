@@ -830,7 +830,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                 Log.LogInfoAlways(LogEvent.unknown, "ExportMediaPerformer::ReleseResources");
             }
 
-            if(AuditTrailUtil.IsAuditEnabled)
+            // Without a compose child (initialization failed before it was made) there are no audit records.
+            if(AuditTrailUtil.IsAuditEnabled && exportToVRPerformer != null)
             {
                 IDataObject outParam = exportToVRPerformer.OutParameters;
                 auditRecords = DAIUtil.GetDataObjectArrayValue(outParam, DataDictionaryTags.DOCOMPLETIONDETAILS);
