@@ -77,10 +77,11 @@ namespace Tests
             string roids = "PATIENT+<PATIENT>PID1" + (patients > 1 ? "\\PATIENT+<PATIENT>PID2" : "");
             File.WriteAllText(inParams, "0x30012005 = PiimRemovable\n0x30012001 = Burner\n0x30012045 = DISC\n0x30012004 roid = " + roids + "\n");
             File.WriteAllText(answer, "type = " + answerType + "\n0x30012056 int32 = 1\n");
-            return HostRun.Run(out output, "media-export", inParams, "60", answer);
+            return config == null ? HostRun.Run(out output, "media-export", inParams, "60", answer)
+                : HostRun.Run(out output, "--config", config, "media-export", inParams, "60", answer);
         }
 
-        /// <summary>The config of a run with auditing on (set by Audited while its action runs).</summary>
+        /// <summary>The config of a run with auditing on (set by Audited while its action runs; MediaExport runs with it then).</summary>
         private string config;
 
         /// <summary>Runs the action with auditing on (the shipped config and the setting Audit.Enabled = true) and gives what the log wrote; the setting is off again after it.</summary>
@@ -179,6 +180,18 @@ namespace Tests
             });
             Assert.Contains("status Failure", output);
             Assert.DoesNotContain("failed to release its resources", log);
+        }
+
+        [Fact]
+        public void AnAuditedExportWhoseBurnIsCancelledEmptiesItsStore()
+        {
+            MakeMedium(2, 6000);
+            string output = null;
+            string log = Audited(delegate { Assert.Equal(1, MediaExport(2, "Cancel", out output)); });
+            Assert.Contains("hanging, sub-status 5: cancelled", output);
+            Assert.DoesNotContain("failed to release its resources", log);
+            // The store of the composed image (DICOM_MEDIA_HOME) is emptied at the end, as without auditing.
+            Assert.Empty(Directory.GetFileSystemEntries(image));
         }
 
         [Fact]

@@ -837,8 +837,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Repository.Performer
                 auditRecords = DAIUtil.GetDataObjectArrayValue(outParam, DataDictionaryTags.DOCOMPLETIONDETAILS);
 
                 // A cancelled burn marks every nested audit event as Failed, because the audit
-                // schema has no cancelled value.
-                if(burnPerfStatus == PerformerStatus.Cancelled)
+                // schema has no cancelled value (a composer that gave no audit records gives none to mark).
+                if(burnPerfStatus == PerformerStatus.Cancelled && auditRecords != null)
                 {
                     // Burning is cancelled set the event status to failed as 17 is not present in PDX.xsd
                     foreach(IDataObject t in auditRecords)
