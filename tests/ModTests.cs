@@ -50,5 +50,15 @@ namespace Tests
             // The private field's 16 spaces as bytes, no more.
             Assert.Contains("0x00091001 " + string.Join("\\", Enumerable.Repeat("32", 16)) + "\n", output.Replace("\r", ""));
         }
+
+        [Fact]
+        public void AShadowAttributeOfTheDefaultBulkTagsIsReadAsBulkData()
+        {
+            Dcmtk.Run("python3", script + " " + Path.Combine(home, "PHYSICALDRIVE1.img") + " --shadow");
+            string output;
+            Assert.Equal(0, HostRun.Run(out output, "repo", "access", "MOD", "30:1:<OKey>0+<PKey>0"));
+            // (8001,0001) is one of the access level's default bulk tags, as the pixel data is.
+            Assert.Contains("0x80010001 Zentevik.EvvaVex.Private.Base.DataAccess.Bulk.BulkData", output);
+        }
     }
 }

@@ -1,11 +1,12 @@
 #!/usr/bin/env python3
 """Writes a small ACR-NEMA MOD disk image (512-byte blocks) in the layout the Acrnema/Access decoders read.
 
-Usage: python3 make_mod_image.py OUT.img [--uids] [--private]
+Usage: python3 make_mod_image.py OUT.img [--uids] [--private] [--shadow]
 (--uids: each object also carries the SOP class, SOP instance, study and series UIDs of its object key and the rest of
 the pixel module (bits stored, high bit, pixel representation), as objects written by a DICOM-aware system do; the
 PIIM view normalizes an object by its SOP class.
---private: the object key's 16-byte field (0018,0015) is described as the private (0009,1001), which no dictionary knows.)
+--private: the object key's 16-byte field (0018,0015) is described as the private (0009,1001), which no dictionary knows.
+--shadow: each object ends with a shadow attribute (8001,0001) of 8 bytes after its pixel data.)
 Block addresses count 512-byte blocks; every structure fills whole 1024-byte sectors (two blocks each):
   0 VOL1 volume label, 2 VOL2 user label 1 (key descriptors, directory table at 10), 4 VOL3 user label 2,
   10/12 directory table entries (the last one valid), 14 a slot with status byte 1 (end of the table),
@@ -78,7 +79,7 @@ def attr(group, element, value):
     return tag(group, element) + struct.pack("<i", len(value)) + value
 
 
-def acr_object(modality, number, name, pixels, uid=None):
+def acr_object(modality, number, name, pixels, uid=None, shadow=False):
     uids = (attr(0x0008, 0x0016, s("1.2.840.10008.5.1.4.1.1.7", 26)) + attr(0x0008, 0x0018, s(uid, 12))) if uid else b""
     bits = (attr(0x0028, 0x0101, struct.pack("<H", 12)) + attr(0x0028, 0x0102, struct.pack("<H", 11))
             + attr(0x0028, 0x0103, struct.pack("<H", 0))) if uid else b""
@@ -86,7 +87,8 @@ def acr_object(modality, number, name, pixels, uid=None):
     rest = (attr(0x0008, 0x0010, s("ACR-NEMA 2.0", 12)) + uids + attr(0x0008, 0x0060, s(modality, 2))
             + attr(0x0010, 0x0010, s(name, len(name) + len(name) % 2)) + study + attr(0x0020, 0x0013, struct.pack("<i", number))
             + attr(0x0028, 0x0010, struct.pack("<H", 4)) + attr(0x0028, 0x0011, struct.pack("<H", 4))
-            + attr(0x0028, 0x0100, struct.pack("<H", 16)) + bits + attr(0x7FE0, 0x0010, pixels))
+            + attr(0x0028, 0x0100, struct.pack("<H", 16)) + bits + attr(0x7FE0, 0x0010, pixels)
+            + (attr(0x8001, 0x0001, bytes(range(8))) if shadow else b""))
     return sector(attr(0x0008, 0x0001, struct.pack("<i", len(rest))) + rest)
 
 
@@ -96,7 +98,7 @@ def okey(modality, number, uid):
             "4", "4", "16", "0"]
 
 
-def main(path, uids=False, private=False):
+def main(path, uids=False, private=False, shadow=False):
     blocks = {
         0: volume_label(),
         2: user_label1(10, private),
@@ -110,9 +112,9 @@ def main(path, uids=False, private=False):
                                      for i in range(3, 11)], 2),
         24: key_dir("DOBJ", OKEY, [(okey("OT", 1, "1.2.3.4.1.1"), (30, 1)), (okey("OT", 2, "1.2.3.4.1.2"), (32, 1))]),
         26: key_dir("DOBJ", OKEY, [(okey("MR", 1, "1.2.3.5.1.1"), (34, 1))]),
-        30: acr_object("OT", 1, "Doe^John", bytes(range(32)), uids and "1.2.3.4.1.1"),
-        32: acr_object("OT", 2, "Doe^John", bytes(range(32, 64)), uids and "1.2.3.4.1.2"),
-        34: acr_object("MR", 1, "Roe^Jane", bytes(range(64, 96)), uids and "1.2.3.5.1.1"),
+        30: acr_object("OT", 1, "Doe^John", bytes(range(32)), uids and "1.2.3.4.1.1", shadow),
+        32: acr_object("OT", 2, "Doe^John", bytes(range(32, 64)), uids and "1.2.3.4.1.2", shadow),
+        34: acr_object("MR", 1, "Roe^Jane", bytes(range(64, 96)), uids and "1.2.3.5.1.1", shadow),
     }
     with open(path, "wb") as out:
         for block in sorted(blocks):
@@ -121,4 +123,4 @@ def main(path, uids=False, private=False):
 
 
 if __name__ == "__main__":
-    main(sys.argv[1], "--uids" in sys.argv[2:], "--private" in sys.argv[2:])
+    main(sys.argv[1], "--uids" in sys.argv[2:], "--private" in sys.argv[2:], "--shadow" in sys.argv[2:])

@@ -32,7 +32,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access.Properties
 	/// handle the Image Request process properly as the Image Request Buffer only store Image instead of 
 	/// Lazy Evaluation Objects.
 	/// <para><i>Config Example:</i>*DefaultBulkTags= 
-	/// [2145386512=w0x7FE00010],[2147553281=w0x80010001],[2164330501=w0x80110005],[2164330502=w0x80110006],[2197884929=w0x83010001]
+	/// [2145386512=w0x7FE00010],[2147549185=w0x80010001],[2148597765=w0x80110005],[2148597766=w0x80110006],[2197880833=w0x83010001]
 	/// <para><u>defaultDeviceNumber</u>
 	/// Specifies the attached device for access level.  The default device number can be overriden by the 
 	/// client by placing the device number in a uint[] parameter to the StartAccess() method.
@@ -73,10 +73,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Acrnema.Access.Properties
 			uint[] tags		= 
 							{
 							/* 0x7FE00010 */	2145386512,
-							/* 0x80010001 */	2147553281,
-							/* 0x80110005 */	2164330501,
-							/* 0x80110006 */	2164330502,
-							/* 0x83010001 */	2197884929
+							/* 0x80010001 */	2147549185,
+							/* 0x80110005 */	2148597765,
+							/* 0x80110006 */	2148597766,
+							/* 0x83010001 */	2197880833
 							};
 			// Bulk values longer than 16384 bytes are evaluated lazily instead of being held in
 			// memory.
