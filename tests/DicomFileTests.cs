@@ -113,6 +113,26 @@ namespace Tests
         }
 
         [Fact]
+        public void JpegLsLosslessPixelDataIsReadDecompressed()
+        {
+            string file = Dcmtk.Make(folder, "image", Image, "");
+            string compressed = Path.Combine(folder, "jpegls.dcm");
+            Dcmtk.Run("dcmcjpls", file + " " + compressed);
+            string target = Path.Combine(folder, "plain.dcm");
+            Host("dicom", "decompress", compressed, target);
+            Assert.Equal(Dcmtk.Tail(file, 32), Dcmtk.Tail(target, 32));
+        }
+
+        [Fact]
+        public void WrittenAsJpegLsNearLosslessTheLossyMethodIsJpegLs()
+        {
+            string file = Dcmtk.Make(folder, "image", Image, "");
+            string target = Path.Combine(folder, "near.dcm");
+            Host("dicom", "write", file, target, "1.2.840.10008.1.2.4.81");
+            Assert.Contains("(0028,2114) CS [ISO_14495_1]", Dcmtk.Run("dcmdump", target));
+        }
+
+        [Fact]
         public void WrittenAsRleDcmtkDecodesTheSamePixels()
         {
             string file = Dcmtk.Make(folder, "image", Image, "");

@@ -2803,6 +2803,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
                 case 21:
                     mthString = "ISO_15444_1";
                     break;
+                case 25:
+                    mthString = "ISO_14495_1";
+                    break;
                 // An unknown format only logs an error, and the method attribute is then set with
                 // a null value.
                 default:

@@ -57,6 +57,8 @@ public class DICOMTransferSyntax : IDICOMTransferSyntax {
         new DICOMTransferSyntax("1.2.840.10008.1.2.4.58", true, false, false, 9, "JPEG_LOSSLESS_PROCESS_15_MIPDEFAULT"),
         new DICOMTransferSyntax("1.2.840.10008.1.2.4.65", true, false, false, 16, "JPEG_LOSSLESS_PROCESS_28_MIPDEFAULT"),
         new DICOMTransferSyntax("1.2.840.10008.1.2.4.66", true, false, false, 17, "JPEG_LOSSLESS_PROCESS_29_MIPDEFAULT"),
+        new DICOMTransferSyntax("1.2.840.10008.1.2.4.80", true, false, false, 24, "JPEG_LS_SEQUENTIAL_LOSSLESS"),
+        new DICOMTransferSyntax("1.2.840.10008.1.2.4.81", true, false, true, 25, "JPEG_LS_SEQUENTIAL_LOSSY"),
         new DICOMTransferSyntax("1.2.840.10008.1.2.5", true, false, false, 19, "RLE_MIPDEFAULT"),
         new DICOMTransferSyntax("1.2.840.10008.1.2.4.90", true, false, false, 20, "JPEG2000_LOSSLESS_PEGASUS"),
         new DICOMTransferSyntax("1.2.840.10008.1.2.4.91", true, false, true, 21, "JPEG2000_PEGASUS"),
