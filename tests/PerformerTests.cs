@@ -144,6 +144,24 @@ namespace Tests
         }
 
         [Fact]
+        public void DicomCopyFailsAtAListedFileItCannotRead()
+        {
+            Directory.CreateDirectory(media);
+            File.Copy(Image("first", "1.2.8.1.1.12"), Path.Combine(media, "first.dcm"));
+            string received = Path.Combine(folder, "received");
+            Directory.CreateDirectory(received);
+            string output;
+            using (var storescp = new Peer("storescp", port => "-od " + received + " " + port, folder))
+            {
+                Environment.SetEnvironmentVariable("STORESCP_PORT", storescp.Port.ToString());
+                // Without a scan first the missing file is only found when it is read to be sent.
+                Assert.Equal(1, HostRun.Run(out output, "perform", "DICOMCopy", HostRun.WriteFile(folder, "copy.txt",
+                    "0x30012005 = Media\n0x30012001 = StoreSCPNode\n0x3001201B = first.dcm\\missing.dcm\n0x30012030 = FALSE\n")));
+            }
+            Assert.Contains("status Failure", output);
+        }
+
+        [Fact]
         public void InteractiveDicomCopyTakesMoreFilesWhileItRuns()
         {
             Directory.CreateDirectory(media);

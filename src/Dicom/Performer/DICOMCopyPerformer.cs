@@ -635,14 +635,18 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Performer
 			}
 			catch (Exception e)
 			{
-				// A header read failure counts as a skip in skip mode; in every case it returns
-				// false rather than throwing.
+				// A header read failure counts as a skip in skip mode; without it the failure is
+				// thrown on and ends the run.
 				if (skipOnFailure)
 				{
                     // accumulate failures to add information for the out params
 					this.AccumulateFailedObjects(fileName, metaHeader);
 				}
                 Log.LogInfoAlways(LogEvent.dicomCopy, "Error while copying object : "+ e.GetType().FullName,e);
+				if (!skipOnFailure)
+				{
+					throw;
+				}
 				return isTransferred;
 			}
 
