@@ -71,6 +71,25 @@ namespace Tests
         }
 
         [Fact]
+        public void EachVolumeOfAnEnhancedXA3DStartsAtItsOwnOrigin()
+        {
+            // A second volume definition of 3 slices, at another origin.
+            string dump = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "Data", "volume.dump"));
+            int start = dump.IndexOf("  (fffe,e000) na (Item with explicit length #=14)", StringComparison.Ordinal);
+            int end = dump.IndexOf("(fffe,e0dd)", start, StringComparison.Ordinal);
+            dump = dump.Insert(end, dump.Substring(start, end - start).Replace("[0\\0\\0]", "[10\\20\\30]"));
+            dump = dump.TrimEnd('\n') + string.Concat(Enumerable.Range(0x300, 0x300).Where(v => (v & 0xF0) == 0).Select(v => "\\" + v.ToString("x"))) + "\n";
+            string output;
+            string[] xa = Convert("Volume2XA3DConverter", Dcmtk.Make(folder, "volumes", dump.Replace("MODALITY", "XA"), ""), out output, XA3DEnabled);
+            string[] positions = Dcmtk.Run("dcmdump", "+L " + xa.Single()).Split('\n').Where(l => l.Contains("(0020,0032)")).ToArray();
+            Assert.Equal(6, positions.Length);
+            Assert.Contains("[0\\0\\5]", positions[2]);
+            // The fourth frame is the first slice of the second volume, the one after it a spacing further along z.
+            Assert.Contains("[10\\20\\30]", positions[3]);
+            Assert.Contains("[10\\20\\32.5]", positions[4]);
+        }
+
+        [Fact]
         public void RawDataAndBackRestoresTheOriginalClassAndInstance()
         {
             string output;

@@ -115,9 +115,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Utilities
                     // Each depth frame gets its own copy of the shared per-volume group so
                     // positions can differ per frame.
                     perFrameFunGroup.InitFrom(xA3dPerFrameFunctionGroup);
-                    // The flat index runs volume by volume, so the first depth of each later
-                    // volume steps from the last frame of the previous volume.
-                    ConvertPlaneOrientionAndPosition(volumeImage, perFrameFunGroup, perFrameFunctionalGroupSequence, volumeIndex * framesPerDepth + depthIndex);
+                    // The first depth of each volume takes the volume's own position (index 0);
+                    // the others step from the frame before them in the flat sequence.
+                    ConvertPlaneOrientionAndPosition(volumeImage, perFrameFunGroup, perFrameFunctionalGroupSequence, depthIndex == 0 ? 0 : volumeIndex * framesPerDepth + depthIndex);
                     perFrameFunctionalGroupSequence[volumeIndex * framesPerDepth + depthIndex] = perFrameFunGroup;
                 }
 
