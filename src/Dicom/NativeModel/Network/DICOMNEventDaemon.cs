@@ -70,9 +70,10 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 		/// <inheritdoc cref="IDICOMNEvent"/>
 		public virtual void Interrupt()
 		{
-			// Unblocking the connection first lets a pending read return so the loop can see the
-			// flag; failures during that call are swallowed so the flag and thread interrupt still
-			// happen.
+			// The flag is set before the connection is unblocked, so a pending read that returns
+			// finds it set; failures during that call are swallowed so the thread interrupt still
+			// happens.
+			isInterrupted = true;
 			try
 			{
 				((IDICOMMultiplexedNetworkConnection)connection).Interrupt();
@@ -80,7 +81,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Network
 			catch (Exception)
 			{
 			}
-			isInterrupted = true;
 			socketEventThread.Interrupt();
 		}
 
