@@ -225,5 +225,27 @@ namespace Tests
                 Assert.ThrowsAny<Exception>(() => HostRun.Run(out output, "network", "echo", "StoreSCP"));
             }
         }
+
+        /// <summary>A TLS peer (storescp +tls) whose certificate is self-signed is not trusted while no TLS setting allows it.</summary>
+        [Fact]
+        public void ATlsPeerWithASelfSignedCertificateIsNotTrusted()
+        {
+            string peerKey = Path.Combine(folder, "peer.key"), peerCert = Path.Combine(folder, "peer.pem");
+            string clientKey = Path.Combine(folder, "client.key"), clientCert = Path.Combine(folder, "client.pem"), client = Path.Combine(folder, "client.p12");
+            Dcmtk.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout " + peerKey + " -out " + peerCert + " -days 1 -subj /CN=localhost");
+            Dcmtk.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout " + clientKey + " -out " + clientCert + " -days 1 -subj /CN=CONNHOST");
+            Dcmtk.Run("openssl", "pkcs12 -export -inkey " + clientKey + " -in " + clientCert + " -out " + client +
+                " -passout pass: -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+            using (var peer = new Peer("storescp", port => "+tls " + peerKey + " " + peerCert + " -ic " + port, folder))
+            {
+                // The shipped config with a peer that the network repository reaches over TLS (certificate, encryption).
+                string config = HostRun.WriteFile(folder, "tls.config", File.ReadAllText(ConnectivityHost.Program.DefaultConfigPath) +
+                    "\nrepository TlsSCP\n  0x30011004 = DORLELIO_DICOM_SCU\n  0x30011028 = STORESCP\n  0x30011029 = " + peer.Port +
+                    "\n  0x30011030 = 127.0.0.1\n  0x300172B0 = " + client + "\n  0x300172B1 = TRUE\nend\n");
+                string output;
+                Exception e = Assert.ThrowsAny<Exception>(() => HostRun.Run(out output, "--config", config, "network", "find", "TlsSCP", "STUDY"));
+                Assert.Contains("Authentication failed", e.Message);
+            }
+        }
     }
 }

@@ -26,9 +26,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
           return;
         Wall tlsConfig = Wall.RootGetWall("TLSConfig");
         tlsUseNullCipher = Wall.GetBoolean(tlsConfig, "tlsUseNullCipher", true);
-        tlsCheckHostName = Wall.GetBoolean(tlsConfig, "tlsCheckHostName", false);
+        tlsCheckHostName = Wall.GetBoolean(tlsConfig, "tlsCheckHostName", true);
         tlsEnableCertificateLookUp = Wall.GetBoolean(tlsConfig, "tlsEnableCertificateLookUp", true);
-        tlsAllowSelfSignedCertificates = Wall.GetBoolean(tlsConfig, "tlsAllowSelfSignedCertificates", true);
+        tlsAllowSelfSignedCertificates = Wall.GetBoolean(tlsConfig, "tlsAllowSelfSignedCertificates", false);
         tlsCheckCertificatePurpose = Wall.GetBoolean(tlsConfig, "tlsCheckCertificatePurpose", true);
         tlsNegotiationTimeout = Wall.GetInt(tlsConfig, "tlsNegotiationTimeout", 30000);
         cipherAlgorithm = Wall.GetInt(tlsConfig, "tlsCipherAlgorithm", 4);
