@@ -5,6 +5,9 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
+using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
+using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 
 namespace Tests
 {
@@ -154,6 +157,26 @@ namespace Tests
             Exception error = Assert.ThrowsAny<Exception>(() => HostRun.Run(out output, "media", "store", "Media", unknown));
             Assert.Contains("No DICOMDIR record info for SOPClass 1.2.826.0.1.3680043.2.1125.99", error.Message);
             Directory.Delete(folder, true);
+        }
+
+        /// <summary>
+        /// A media repository whose target platform (context object 0x30011025, as a PIIM repository passes it down) is
+        /// MARS takes duplicate SOP instances; a repository connected after it in the same process still refuses one.
+        /// </summary>
+        [Fact]
+        public void AMarsRepositoryLeavesOtherRepositoriesRefusingDuplicates()
+        {
+            string mars = HostRun.NewFolder();
+            Environment.SetEnvironmentVariable("DICOM_MEDIA_HOME", mars);
+            ConnectivityHost.HostConfig.Load(ConnectivityHost.Program.DefaultConfigPath);
+            IDataRepository repository = Factory.CreateIDataRepository("Media");
+            ((IContextAccess)repository)[0x30011025u] = "MARS";
+            repository.ConnectToRepository().CloseRepositoryConnection();
+            Environment.SetEnvironmentVariable("DICOM_MEDIA_HOME", medium);
+            string output;
+            Exception error = Assert.ThrowsAny<Exception>(() => HostRun.Run(out output, "media", "store", "Media", Path.Combine(medium, "IMAGES", "IM000001")));
+            Assert.Contains("Already present in data repository: SOP Instance 1.2.826.0.1.3680043.2.1125.1.1.1", error.Message);
+            Directory.Delete(mars, true);
         }
 
         [Fact]

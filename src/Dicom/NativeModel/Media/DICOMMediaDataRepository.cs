@@ -209,11 +209,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
 				platformName = (string)this[targetPlatformNameTag];
 			}
 
-            // For the "MARS" target platform the shared property bundle is changed to allow
-            // duplicate SOP instances and skip the media write safety check. The bundle object is
-            // shared, so this change can carry over to other users of it.
+            // For the "MARS" target platform this repository takes a property bundle of its own that
+            // allows duplicate SOP instances and skips the media write safety check. The shared
+            // bundle is left as it is for the other users of it.
             if (!String.IsNullOrEmpty(platformName) && platformName.Equals("MARS", StringComparison.InvariantCultureIgnoreCase))
 			{
+                properties = (PropertyBundle)Activator.CreateInstance(properties.GetType());
+                properties.InitializeContents();
                 properties["allowDuplicateSOPInstance"] = true;   
                 properties["safetyCheckMediaWrite"] = false;   
 			}
