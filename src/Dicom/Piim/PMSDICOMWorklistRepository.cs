@@ -113,13 +113,6 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                 dictionaryLocation = ConfigUtil.GetConfigStringValue(ConfigurationData, (uint)DORLELIOConstant.DORLELIO_DATADEFINITION_FILE_SET_LOCATION, false /* not a mandatory tag */); 
             }
 
-            // The index-file call must come directly before the Dictionary read further down, so
-            // no other factory call may be placed between them.
-            if (dictionaryLocation != null && dataDictionaryFactory is IDataDictionaryFactoryCtl)
-            {
-                ((IDataDictionaryFactoryCtl) dataDictionaryFactory).UseDataDictionaryIndexFile(dictionaryLocation);
-            }
-
             if (dataDictionaryFactory is IDICOMDataDictionaryFactory)
             {
                 IDataObject[] querableElements = QueryableDefinition;
@@ -142,6 +135,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim
                     supportedSOPs.Add("1.2.840.10008.5.1.4.31");    // Modality Worklist Information Model - FIND
                     ((IDICOMNetworkDataDictionaryFactory) dataDictionaryFactory).SupportedSOPs = supportedSOPs;
                 }
+            }
+
+            // The index-file call must come directly before the Dictionary read below, so
+            // no other factory call may be placed between them.
+            if (dictionaryLocation != null && dataDictionaryFactory is IDataDictionaryFactoryCtl)
+            {
+                ((IDataDictionaryFactoryCtl) dataDictionaryFactory).UseDataDictionaryIndexFile(dictionaryLocation);
             }
 
             // An existing dictionary is kept, so calling this again does not replace the factory's
