@@ -5,7 +5,14 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
+using Zentevik.EvvaVex.Private.Connectivity.Interfaces.Dicom.Piim;
+using Zentevik.EvvaVex.Private.Interfaces.Utilities;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 
@@ -252,6 +259,47 @@ namespace Tests
                 Assert.Contains("(0004,1500) CS [" + folder + "IM_0002]", dicomdir);
                 Assert.True(File.Exists(Path.Combine(root, folder.Replace('\\', '/') + "IM_0002")));
             }
+            Directory.Delete(home, true);
+        }
+
+        /// <summary>
+        /// A CD image of the VR repository closed after its medium got full while the full medium is still there (its
+        /// listener only takes note, as the export's composer does): the close brings the spanned patient back onto the
+        /// medium and rewrites the DICOMDIR with it.
+        /// </summary>
+        [Fact]
+        public void ADiscImageClosedBeforeTheFullMediumIsTakenBringsTheSpannedPatientBack()
+        {
+            string home = HostRun.NewFolder(), disc = Path.Combine(home, "medium");
+            Directory.CreateDirectory(disc);
+            Environment.SetEnvironmentVariable("VR_HOME", home);
+            ConnectivityHost.HostConfig config = ConnectivityHost.HostConfig.Load(ConnectivityHost.Program.DefaultConfigPath);
+            IDataObject definition = config.Repository("VR");
+            Zentevik.EvvaVex.Services.DiscStoreService.Start(DAIUtil.GetUInt32Value(definition, 0x30011E06u).ToString(),
+                new Dictionary<string, string> { { "VRMedium", disc }, { "VROverflow", Path.Combine(home, "overflow") } });
+            Directory.CreateDirectory(Path.Combine(home, "overflow"));
+            Wall.Set("DICOMFileAccessLevelBundle", "dicomHomeDir", disc);
+            IDataRepositoryConnection connection = Factory.CreateIDataRepository("VR").ConnectToRepository();
+            ((IInParamsConfiguration)connection).InParamsData = new DataObject("DEFAULT");
+            int full = 0;
+            ((IMediaFullEvent)connection).MediaFull += delegate(object sender) { full++; };
+            foreach (string name in new[] { "PA1", "PA2", "PB1" })
+            {
+                string file = Make(Path.Combine(home, "in"), name, Dump(SecondaryCapture, name.Substring(0, 2) + "X", 1, name[2] - '0', "", 4096));
+                var dicomFile = new DICOMFileConnection();
+                dicomFile.DICOMHomeDir = Path.GetDirectoryName(file);
+                var meta = (IDataObjectModify)DataItemsFactoryUtil.CreateDataObject(null, DAIDictionaryUtil.DICOMDictionary, "DICOM");
+                var dataSet = (IDataObjectModify)DataItemsFactoryUtil.CreateDataObject(null, DAIDictionaryUtil.DICOMDictionary, "DICOM");
+                dicomFile.ReadDataObject(file, meta, dataSet);
+                IPersistentDataObject stored;
+                ((IDataStore)connection).StoreObject(dataSet, null, out stored);
+            }
+            Assert.Equal(1, full);
+            connection.CloseRepositoryConnection();
+            string dicomdir = Dcmtk.Run("dcmdump", Path.Combine(disc, "DICOMDIR"));
+            Assert.Contains("(0010,0020) LO [PAX]", dicomdir);
+            Assert.Contains("(0010,0020) LO [PBX]", dicomdir);
+            Assert.Empty(Directory.GetFiles(Path.Combine(home, "overflow"), "*", SearchOption.AllDirectories));
             Directory.Delete(home, true);
         }
 

@@ -275,8 +275,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.NativeModel.Media
             destination.Append(SystemConstants.fileSeparator);
             destination.Append(this.dicomAdministration.FileSetPathLeader);
 
-            // Same-drive moves can rename in place; moves across drives need a copy.
-            if (destination[0] == source[0])
+            // Same-drive moves can rename in place when the destination is absent; moves across
+            // drives, or into a medium folder that is still there, move the files one by one.
+            if (destination[0] == source[0] && !Directory.Exists(destination.ToString()))
             {
                 Directory.Move(source.ToString(), destination.ToString());
             }
