@@ -5,6 +5,7 @@ using Xunit;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Access;
 using Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim;
+using Zentevik.EvvaVex.Private.Connectivity.Utilities;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
@@ -65,6 +66,18 @@ namespace Tests
             IDataObject leaf = (IDataObject)normalized[0];
             Assert.Equal("FOREIGN", leaf.Type);
             Assert.True(new PMSDICOMCodec().IsLeafObject(leaf));
+        }
+
+        /// <summary>Normalized levels without a leaf (a series and the levels above it) are no object for composition: conversion failure 2.</summary>
+        [Fact]
+        public void NormalizedLevelsWithoutALeafAreNoObjectForComposition()
+        {
+            IList normalized = new PMSDICOMCodec().CompositeToNormalized(Composite("1.2.840.10008.5.1.4.1.1.2"), "IPersistentDataObject");
+            var levels = new ArrayList(normalized);
+            levels.RemoveAt(0);   // Series, Examination, Study, Patient, Root
+            FailException error = Assert.Throws<FailException>(() => new PMSDICOMCodec().NormalizedToComposite(levels, new DICOMConverter()));
+            Assert.Equal(2, error.ErrorCode);
+            Assert.Equal("Unknown object for composition", error.Message);
         }
 
         [Fact]

@@ -388,8 +388,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
             if (!nestedArray) {
                 firstNormalizedObject = (IDataObject) normalizedObjects[0];
             }
-            // Leaves and nested frame lists are composed into one composite; any other input skips
-            // straight to verification with requestedCompositeObject still null.
+            // Leaves and nested frame lists are composed into one composite; any other input is,
+            // like an unknown nested list, no object for composition (code 2).
             if (nestedArray || latestSeenLeaf == firstNormalizedObject || IsLeafObject(firstNormalizedObject)) {
                 lNormalizedLeafObject = dataObjectFactory.CreateDataObject(null);
                 // The list is walked from the end, so higher levels are merged first and lower
@@ -599,6 +599,8 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Piim {
                         requestedCompositeObject[count] = ConvertOrFilterAttributes(requestedCompositeObject[count], storeSettings, true);
                     }
                 }
+            } else {
+                ThrowFailException("Unknown object for composition", 2);
             }
 
             // Composites produced by the private single-frame to multi-frame SOP class are never
