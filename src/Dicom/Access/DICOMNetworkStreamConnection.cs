@@ -589,6 +589,9 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 				pdvReadAheadThread.ThrowExceptionWhenPending();
 			}
 
+			// The stream of the association this read is for: a read-ahead that waited here while
+			// its association was released reads nothing of the next association.
+			IByteInputStream associationStream = inputStream;
 			// The loop skips over empty non-last PDVs and crosses PDU boundaries until a PDV has
 			// data or the last fragment is reached.
 			while (pdvBytesLeft == 0 && !isIncomingLastFragment)
@@ -599,12 +602,12 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 					{
 						// Control PDUs arriving between data PDUs are handled here. A release or
 						// abort changes the state and ends the loop.
-						while (associationState == mStateAssociated && pduReaderState != readData)
+						while (associationState == mStateAssociated && inputStream == associationStream && pduReaderState != readData)
 						{
 							NextPDU();
 						}
 					}
-					if (associationState != mStateAssociated)
+					if (associationState != mStateAssociated || inputStream != associationStream)
 					{
 						// if not associated, throw an exception and discard pending input data
 						throw new DICOMException("No longer associated");
@@ -2304,12 +2307,13 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 			}
 
 			/// <summary>
-			/// A Thread object cannot be started twice. A start creates a new thread when there is
-			/// none or the stopped one has not ended yet (a new association right after a release).
+			/// A Thread object cannot be started twice. A start creates a new thread whenever the
+			/// timer is not running; a stopped thread (a new association right after a release)
+			/// ends on its own, whether it has ended yet or not.
 			/// </summary>
 			public virtual void StartTimerThread()
 			{
-				if (timerThread == null || (!running && timerThread.IsAlive))
+				if (timerThread == null || !running)
 				{
 					if (associationTimerThreadName == null)
 					{
@@ -2370,7 +2374,7 @@ namespace Zentevik.EvvaVex.Private.Connectivity.Dicom.Access
 					}
 					streamConnection.HandleAssociationTimerEvent();
 				}
-				if (timerThread == Thread.CurrentThread) timerThread = null;
+				Interlocked.CompareExchange(ref timerThread, null, Thread.CurrentThread);
 			}
 		}
 
